@@ -262,8 +262,8 @@ public static class DailyContractCatalog
                     : 0;
         if (solaris is < 0 or > 100_000_000L ||
             experience is < 0 or > 100_000_000L ||
-            boosterDuration is < 0 or
-                > BoosterCatalog.MaximumSecondsPerKind ||
+            boosterDuration < 0 ||
+            boosterDuration > BoosterCatalog.MaximumSecondsPerKind ||
             cipherKeys is < 0 or > MaximumAllCompletedRiftTickets ||
             aetherium is < 0 or > 10000)
         {

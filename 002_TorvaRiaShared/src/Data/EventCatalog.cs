@@ -156,8 +156,7 @@ public static class EventCatalog
     /// da settori e obiettivi propri.</summary>
     public static IReadOnlyList<NpcSpecies> InvasionStandardSpecies(SectorId sector)
         => NpcCatalog.SpeciesFor(sector).Where(s =>
-            s.Ai is not (NpcAiPattern.Commander or NpcAiPattern.FactionBoss or NpcAiPattern.Mine or
-            NpcAiPattern.Station or NpcAiPattern.Spaceball)).ToList();
+            s.Ai is not (NpcAiPattern.FactionBoss or NpcAiPattern.Spaceball)).ToList();
 
     /// <summary>
     /// This picks the lowest Hull, with ties broken by NetworkId. First throws on an empty list,

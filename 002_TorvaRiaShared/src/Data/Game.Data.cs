@@ -12,7 +12,7 @@ public sealed record SpaceballDefinition(NpcSpecies Species, SectorId Sector, fl
 {
     public IReadOnlyList<(FactionId Faction, System.Numerics.Vector2 Position)> Goals()
     {
-        (FactionId, SectorId)[] pairs = [(FactionId.VelvetLotus, SectorId.AstralVolcano), (FactionId.VioletKing, SectorId.MedusaThunderbow), (FactionId.Novaryn, SectorId.NovarynHorizon)];
+        (FactionId, SectorId)[] pairs = [(FactionId.One, SectorId.S1_5), (FactionId.Two, SectorId.S2_5), (FactionId.Three, SectorId.S3_5)];
         List<(FactionId Faction, System.Numerics.Vector2 Position)> values = [];
         foreach ((FactionId faction, SectorId target) in pairs)
         {

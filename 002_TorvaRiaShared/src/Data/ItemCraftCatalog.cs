@@ -207,22 +207,22 @@ public static class ItemCraftCatalog
     public readonly record struct Recipe(int ProductDefinitionId, ShipType ProductHull, Material[] Materials)
     {
         /// <summary>
-        /// Any hull other than Standard marks the recipe as producing a ship rather than a piece.
+        /// Any hull other than the default (0) marks the recipe as producing a ship rather than a piece.
         /// </summary>
-        public bool ProducesHull => ProductHull != ShipType.Standard;
+        public bool ProducesHull => ProductHull != default;
     }
 
     public static bool TryGetRecipe(ItemSynthesisRecipe recipe, out Recipe found)
     {
         found = recipe switch
         {
-            ItemSynthesisRecipe.VortexRepeater => new Recipe(VortexRepeaterId, ShipType.Standard, [new(VoidShardsId, VortexRepeaterVoidShards)]),
-            ItemSynthesisRecipe.ValkyriePod => new Recipe(ValkyriePodId, ShipType.Standard, [new(VoidShardsId, 150)]),
-            ItemSynthesisRecipe.OraclePod => new Recipe(OraclePodId, ShipType.Standard, [new(VoidShardsId, 150)]),
+            ItemSynthesisRecipe.VortexRepeater => new Recipe(VortexRepeaterId, default, [new(VoidShardsId, VortexRepeaterVoidShards)]),
+            ItemSynthesisRecipe.ValkyriePod => new Recipe(ValkyriePodId, default, [new(VoidShardsId, 150)]),
+            ItemSynthesisRecipe.OraclePod => new Recipe(OraclePodId, default, [new(VoidShardsId, 150)]),
             ItemSynthesisRecipe.TitanPrime => new Recipe(0, ShipType.TitanPrime, [new(VoidShardsId, PrimeHullVoidShards), new(ChronoAlloyId, PrimeHullChronoAlloy)]),
-            ItemSynthesisRecipe.SolarLance => new Recipe(SolarLanceId, ShipType.Standard, [new(VoidShardsId, SolarLanceVoidShards)]),
-            ItemSynthesisRecipe.GravitonDriver => new Recipe(GravitonDriverId, ShipType.Standard, [new(VoidShardsId, GravitonDriverVoidShards)]),
-            ItemSynthesisRecipe.QuantumBarrier => new Recipe(QuantumBarrierId, ShipType.Standard, [new(VoidShardsId, QuantumBarrierVoidShards)]),
+            ItemSynthesisRecipe.SolarLance => new Recipe(SolarLanceId, default, [new(VoidShardsId, SolarLanceVoidShards)]),
+            ItemSynthesisRecipe.GravitonDriver => new Recipe(GravitonDriverId, default, [new(VoidShardsId, GravitonDriverVoidShards)]),
+            ItemSynthesisRecipe.QuantumBarrier => new Recipe(QuantumBarrierId, default, [new(VoidShardsId, QuantumBarrierVoidShards)]),
             _ => default
         };
         // Unknown recipes fall to default, which has product id 0 and null Materials.

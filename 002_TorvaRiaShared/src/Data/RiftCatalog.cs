@@ -226,8 +226,7 @@ public static class RiftCatalog
         => Current.SpinBatch(selected, state, masks, draws);
 
     public static bool IsForbiddenInArena(NpcAiPattern ai)
-        => ai is NpcAiPattern.SpawnerHive or NpcAiPattern.SpawnerSwarm or NpcAiPattern.SpawnerForgeTroop
-            or NpcAiPattern.SpawnerForgeAni or NpcAiPattern.FormationAlampNormal;
+        => ai is NpcAiPattern.SpawnerHive;
 
     private static bool IsOutcomeGroup(string group) => group is "ammo" or "part" or "resource" or "nanoHull" or "booster";
 

@@ -193,8 +193,8 @@ public sealed class RiftCatalogData
                     after[another.NetworkId] = anotherMask;
                     // A guaranteed chain always resets the generator state, and Quantity counts
                     // the parts granted.
-                    return new RiftSpinResult(RiftSpinEntryKind.GuaranteedDrill, another.NetworkId, granted,
-                        ItemDefinitionId: 0, Quantity: limit, default, multiplier, RiftGeneratorState.Empty,
+                    return new RiftSpinResult(RiftSpinEntryKind.GuaranteedParts, another.NetworkId, granted,
+                        DefinitionId: 0, Quantity: limit, default, multiplier, RiftGeneratorState.Empty,
                         after);
                 }
 
@@ -206,15 +206,15 @@ public sealed class RiftCatalogData
                 var mask = after[selectedRift.NetworkId];
                 if (mask.Has(part))
                     // Una parte già trovata non si aggiunge ma fa avanzare il progresso.
-                    return new RiftSpinResult(RiftSpinEntryKind.Pure, selectedRift.NetworkId, [(byte)part],
-                        ItemDefinitionId: 0, Quantity: 1, default, 1,
+                    return new RiftSpinResult(RiftSpinEntryKind.Duplicate, selectedRift.NetworkId, [(byte)part],
+                        DefinitionId: 0, Quantity: 1, default, 1,
                         state with { Progress = (byte)Math.Min(state.Progress + 1, generator.MaxProgress) },
                         after);
 
                 after[selectedRift.NetworkId] = mask.With(part);
                 // A new part leaves the progress where it was.
-                return new RiftSpinResult(RiftSpinEntryKind.Drilled, selectedRift.NetworkId, [(byte)part],
-                    ItemDefinitionId: 0, Quantity: 1, default, 1, state, after);
+                return new RiftSpinResult(RiftSpinEntryKind.NewPart, selectedRift.NetworkId, [(byte)part],
+                    DefinitionId: 0, Quantity: 1, default, 1, state, after);
             }
 
             case RiftSpinOutcomeKind.Item:

@@ -3,18 +3,6 @@ using System;
 namespace TorvaRia.Shared.Data;
 
 /// <summary>
-/// How a schedule recurs.
-/// </summary>
-public enum ServerEventScheduleKind
-{
-    Daily,
-
-    Weekly,
-
-    Once,
-}
-
-/// <summary>
 /// One row of a server event's schedule. Pure data.
 /// </summary>
 public readonly record struct ServerEventSchedule(

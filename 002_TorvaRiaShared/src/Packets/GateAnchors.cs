@@ -25,11 +25,11 @@ public static class GateAnchors
 
     public static Vector2 PositionOf(GateAnchor anchor)
     {
-        // Perimeter gates sit at 40% of the half-extent. If HalfWidth were 1000, edge gates would
+        // Perimeter gates sit at 40% of the half-extent. If MaximumX were 1000, edge gates would
         // sit at X = ±400. Both values are compile-time constants, so client and server get
         // identical positions.
-        const float halfWidth = WorldBounds.HalfWidth * EdgeFraction;
-        const float halfHeight = WorldBounds.HalfHeight * EdgeFraction;
+        const float halfWidth = SectorGeometry.MaximumX * EdgeFraction;
+        const float halfHeight = SectorGeometry.MaximumZ * EdgeFraction;
 
         // "Top" anchors use negative Z and "Bottom" anchors positive Z. Any other enum value
         // throws ArgumentOutOfRangeException.
@@ -45,14 +45,14 @@ public static class GateAnchors
             GateAnchor.BottomCenter => new Vector2(0f, halfHeight),
             GateAnchor.BottomRight => new Vector2(halfWidth, halfHeight),
             GateAnchor.InnerLeft => new Vector2(
-                WorldBounds.HalfWidth * -InnerLeftFraction,
-                WorldBounds.HalfHeight * 0f),
+                SectorGeometry.MaximumX * -InnerLeftFraction,
+                SectorGeometry.MaximumZ * 0f),
             GateAnchor.InnerTopRight => new Vector2(
-                WorldBounds.HalfWidth * InnerRightFraction,
-                WorldBounds.HalfHeight * -InnerVerticalFraction),
+                SectorGeometry.MaximumX * InnerRightFraction,
+                SectorGeometry.MaximumZ * -InnerVerticalFraction),
             GateAnchor.InnerBottomRight => new Vector2(
-                WorldBounds.HalfWidth * InnerRightFraction,
-                WorldBounds.HalfHeight * InnerVerticalFraction),
+                SectorGeometry.MaximumX * InnerRightFraction,
+                SectorGeometry.MaximumZ * InnerVerticalFraction),
             _ => throw new ArgumentOutOfRangeException(nameof(anchor)),
         };
     }

@@ -5,6 +5,9 @@ namespace TorvaRia.Shared.Packets;
 /// </summary>
 public struct PacketHeader
 {
+    /// <summary>The one type byte every packet starts with.</summary>
+    public const int Size = Serialization.PacketHeaderSerializer.HeaderSize;
+
     public PacketType Type { get; set; }
 
     public PacketHeader(PacketType type)

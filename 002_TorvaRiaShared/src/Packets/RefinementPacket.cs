@@ -28,16 +28,16 @@ public readonly record struct RefinementPiecesStatePacket(
 
 /// <summary>
 /// One piece's remaining queue, all of which shares a single mineral type. Empty
-/// when <see cref="Mineral"/> is <see cref="ResourceType.None"/> and
+/// when <see cref="Mineral"/> is the default ResourceType (0) and
 /// <see cref="Remaining"/> is 0.
 /// </summary>
 public readonly record struct RefinementPieceCharge(ResourceType Mineral, uint Remaining)
 {
     /// <summary>
     /// Both conditions must hold. A charge that still names a mineral with 0 units left, or names
-    /// None with units remaining, does not count as empty.
+    /// no mineral with units remaining, does not count as empty.
     /// </summary>
-    public bool IsEmpty => Mineral == ResourceType.None && Remaining == 0;
+    public bool IsEmpty => Mineral == default && Remaining == 0;
 }
 
 /// <summary>

@@ -38,7 +38,7 @@ public readonly record struct RiftCompletionResultPacket(byte RiftNetworkId, boo
 				entries.Add(new RiftCompletionEntry(RiftCompletionEntryKind.Item, source, (ushort)item.DefinitionId, item.Quantity));
 			// A booster entry is added only when one is set. An empty Items list adds no item
 			// entries.
-			if (reward.Booster != RiftRewardBooster.None)
+			if (reward.Booster != BoosterKind.None)
 				entries.Add(new RiftCompletionEntry(RiftCompletionEntryKind.Booster, source, (byte)reward.Booster, reward.BoosterMinutes));
 		}
 	}

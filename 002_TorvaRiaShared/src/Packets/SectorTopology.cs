@@ -52,9 +52,9 @@ public static class SectorTopology
         // IV = general PVP from level 6.
         foreach (var (chain, faction) in new[]
         {
-            (1, FactionId.Vanguard),
-            (2, FactionId.Aegis),
-            (3, FactionId.Nexus),
+            (1, FactionId.One),
+            (2, FactionId.Two),
+            (3, FactionId.Three),
         })
         {
             // Each chain adds Sector values chain*10+1 to chain*10+8. For example, chain 2 adds 21

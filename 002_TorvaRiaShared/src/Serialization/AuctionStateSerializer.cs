@@ -134,7 +134,7 @@ public static class AuctionStateSerializer
         lot.AuctionId > 0 &&
         lot.ServerUnixMs >= 0 &&
         lot.EndsUnixMs > lot.ServerUnixMs &&
-        ItemCraftCatalog.GroupOf(lot.DefinitionId) != MaterialGroup.None &&
+        ItemCraftCatalog.GroupOf(lot.DefinitionId) != ItemCraftCatalog.EquipmentGroup.None &&
         lot.HighestBid >= 0 &&
         lot.MinimumNextBid > 0 &&
         lot.MinimumNextBid > lot.HighestBid &&

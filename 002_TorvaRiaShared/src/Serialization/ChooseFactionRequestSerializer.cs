@@ -49,7 +49,7 @@ public static class ChooseFactionRequestSerializer
     /// reject.
     /// </summary>
     private static bool IsPlayable(FactionId faction) => faction is
-        FactionId.Solar or
-        FactionId.Armada or
-        FactionId.Kuiper;
+        FactionId.One or
+        FactionId.Two or
+        FactionId.Three;
 }

@@ -111,7 +111,7 @@ public static class ClanStateSerializer
                    packet.Members.Count == 0;
         // Any other id must be positive, with one of the three factions, a valid name and tag, and
         // at least one member.
-        if (packet.ClanId < 0 || packet.Faction is not FactionId.Colonial and not FactionId.Cylon and not FactionId.Sobek ||
+        if (packet.ClanId < 0 || packet.Faction is not FactionId.One and not FactionId.Two and not FactionId.Three ||
             !ClanWireRules.IsValidName(packet.Name) || !ClanWireRules.IsValidTag(packet.Tag) || packet.Members.Count == 0)
             return false;
         // Usernames are compared ignoring case, so two members differing only in case count as a
@@ -120,7 +120,7 @@ public static class ClanStateSerializer
         var leaders = 0;
         foreach (var member in packet.Members)
         {
-            if (!ClanWireRules.IsValidUsername(member.Username) || member.Role is < ClanMemberRole.Leader or > ClanMemberRole.Member ||
+            if (!ClanWireRules.IsValidUsername(member.Username) || member.Role is < ClanMemberRole.Member or > ClanMemberRole.Leader ||
                 !members.Add(member.Username)) return false;
             if (member.Role == ClanMemberRole.Leader) leaders++;
         }

@@ -20,7 +20,7 @@ public static class CpuSerializer
     /// </summary>
     public const int ShipStateSize = PacketHeader.Size + sizeof(uint) + sizeof(byte);
 
-    public static bool IsActivatable(CpuEffect effect) => effect is CpuEffect.ShieldChargePack or CpuEffect.OverclockBeam;
+    public static bool IsActivatable(CpuEffect effect) => effect is CpuEffect.Cloak or CpuEffect.HomeJump;
 
     public static byte[] Serialize(CpuActivateRequestPacket packet)
     {

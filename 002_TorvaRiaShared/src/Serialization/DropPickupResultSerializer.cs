@@ -76,9 +76,9 @@ public static class DropPickupResultSerializer
         // or any unlisted value fails.
         return packet.Accepted
             ? packet.RejectReason == DropPickupRejectReason.None
-            : packet.RejectReason is DropPickupRejectReason.WrongSector
-                or DropPickupRejectReason.OutOfRange or DropPickupRejectReason.NotExclusiveToYou
-                or DropPickupRejectReason.Encrypted or DropPickupRejectReason.Expired
-                or DropPickupRejectReason.WrongPortal or DropPickupRejectReason.CargoFull;
+            : packet.RejectReason is DropPickupRejectReason.InvalidRequest
+                or DropPickupRejectReason.NotAvailable or DropPickupRejectReason.WarehouseFull
+                or DropPickupRejectReason.ServerError or DropPickupRejectReason.CargoFull
+                or DropPickupRejectReason.Interrupted or DropPickupRejectReason.MissingKey;
     }
 }

@@ -34,8 +34,8 @@ public static class EconomyResultSerializer
 
     /// <summary>
     /// Only SelectShip results are valid. Codes are compared numerically, so every accepted code
-    /// must have a value at or below Busy.
+    /// must have a value at or below ServerError.
     /// </summary>
     private static bool IsValid(EconomyResultPacket packet) => packet.Header.Type == PacketType.EconomyResult && packet.RequestId != 0 &&
-        packet.Action == EconomyAction.SelectShip && packet.Code <= EconomyResultCode.Busy;
+        packet.Action == EconomyAction.SelectShip && packet.Code <= EconomyResultCode.ServerError;
 }

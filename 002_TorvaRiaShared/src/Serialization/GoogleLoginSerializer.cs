@@ -15,7 +15,7 @@ public static class GoogleLoginSerializer
     /// <summary>
     /// One type byte followed by one byte per code character.
     /// </summary>
-    public const int ConfirmRequestSize = 1 + GoogleLoginConfirmation.Length;
+    public const int ConfirmRequestSize = 1 + GoogleLoginConfirmation.CodeLength;
 
     /// <summary>
     /// The start request has no payload: the frame is one type byte.
@@ -124,7 +124,7 @@ public static class GoogleLoginSerializer
         var bytes = new byte[ConfirmRequestSize];
         bytes[0] = (byte)PacketType.GoogleLoginConfirmRequest;
         // Each code character becomes one byte; IsValidCode has already run.
-        for (int index = 0; index < GoogleLoginConfirmation.Length; index++)
+        for (int index = 0; index < GoogleLoginConfirmation.CodeLength; index++)
             bytes[1 + index] = (byte)packet.Code[index];
         return bytes;
     }
@@ -135,7 +135,7 @@ public static class GoogleLoginSerializer
         packet = default;
         if (data.Length != ConfirmRequestSize ||
             data[0] != (byte)PacketType.GoogleLoginConfirmRequest) return false;
-        var chars = new char[GoogleLoginConfirmation.Length];
+        var chars = new char[GoogleLoginConfirmation.CodeLength];
         for (int index = 0; index < chars.Length; index++)
         {
             byte value = data[1 + index];
@@ -210,13 +210,13 @@ public static class GoogleLoginSerializer
     }
 
     /// <summary>
-    /// Started must carry an https URL, and every other status an empty one. Statuses beyond Error
-    /// are rejected.
+    /// Ready must carry an https URL, and every other status an empty one. Statuses beyond
+    /// InvalidRequest are rejected.
     /// </summary>
     static bool IsConsistent(GoogleLoginStartResponsePacket packet) =>
-        packet.Url is not null && packet.Status <= GoogleLoginStartStatus.Error &&
+        packet.Url is not null && packet.Status <= GoogleLoginStartStatus.InvalidRequest &&
         StrictUtf8.GetByteCount(packet.Url) <= MaxUrlBytes &&
-        (packet.Status is GoogleLoginStartStatus.Started
+        (packet.Status is GoogleLoginStartStatus.Ready
             ? packet.Url.StartsWith("https://", StringComparison.Ordinal)
             : packet.Url.Length == 0);
 

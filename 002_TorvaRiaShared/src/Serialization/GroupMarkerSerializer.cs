@@ -22,14 +22,14 @@ public static class GroupMarkerRules
         x is >= -14500 and <= 14500 && z is >= -10500 and <= 10500;
 
     /// <summary>
-    /// None requires entity id 0, and Core or EnemyShip require a nonzero id. Any other kind value,
+    /// None requires entity id 0, and Player or Npc require a nonzero id. Any other kind value,
     /// including arbitrary bytes cast from the wire, is rejected.
     /// </summary>
     public static bool IsValidTarget(GroupTargetKind kind, uint entityId) =>
         kind switch
         {
             GroupTargetKind.None => entityId == 0,
-            GroupTargetKind.Core or GroupTargetKind.EnemyShip => entityId != 0,
+            GroupTargetKind.Player or GroupTargetKind.Npc => entityId != 0,
             _ => false
         };
 }

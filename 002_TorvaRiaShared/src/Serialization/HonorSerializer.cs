@@ -172,10 +172,10 @@ public static class HonorSerializer
         ((byte)packet.LastReason != 0 || (packet.LastDelta == 0 && !packet.LastWasDeath));
 
     /// <summary>
-    /// The faction must lie in 1..Beyondist, so 0 and any later value fail.
+    /// The faction must lie in 1..Three, so 0 and any later value fail.
     /// </summary>
     private static bool IsValid(HonorLeaderboardEntry entry, int previousRank) =>
         entry.Rank > previousRank && entry.Rank <= ushort.MaxValue &&
-        entry.Faction is > 0 and <= FactionId.Beyondist && entry.Honor > 0 && entry.Kills >= 0 &&
+        entry.Faction is > 0 and <= FactionId.Three && entry.Honor > 0 && entry.Kills >= 0 &&
         ClanWireRules.IsValidUsername(entry.Username);
 }

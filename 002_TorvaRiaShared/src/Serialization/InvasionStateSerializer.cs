@@ -67,7 +67,7 @@ public static class InvasionStateSerializer
         return packet.Phase switch
         {
             InvasionPhase.Running => packet.CaptainNpcEntityId == 0 || packet.Wave == packet.WaveCount,
-            InvasionPhase.Succeeded or InvasionPhase.Failed => packet.Alive == 0 && packet.Pending == 0 &&
+            InvasionPhase.Won or InvasionPhase.Lost => packet.Alive == 0 && packet.Pending == 0 &&
                                                                packet.SecondsToNextWave == 0 && packet.SecondsLeft == 0 &&
                                                                packet.CaptainNpcEntityId == 0,
             _ => false,

@@ -147,16 +147,16 @@ public static class InventoryPageSerializer
             return false;
         }
 
-        // Resources and equipment are plain stacks, with no module id, placement, upgrade or
+        // Materials and consumables are plain stacks, with no module id, placement, upgrade or
         // config.
-        if (entry.Kind is InventoryEntryKind.Resource or InventoryEntryKind.Equipment)
+        if (entry.Kind is InventoryEntryKind.Material or InventoryEntryKind.Consumable)
         {
             return entry.Quantity > 0 && entry.ModuleId == 0 && entry.ShipId == 0 &&
                    entry.SlotIndex == -1 && entry.UpgradeLevel == 0 &&
                    entry.PodSlotIndex == -1 && entry.ConfigIndex == NoConfig;
         }
 
-        if (entry.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.GeneratorModule or
+        if (entry.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule or
             InventoryEntryKind.CpuModule or InventoryEntryKind.WingPodModule)
         {
             // La CPU è la sola unità fungibile: una riga conta 1..65535 pezzi.

@@ -182,9 +182,9 @@ namespace TorvaRia.Shared.Serialization
         {
             // Any category value between these two members passes, so new categories must stay
             // inside that range.
-            return category is >= LeaderboardCategory.WeeklyNpc and
-                <= LeaderboardCategory.Statistics &&
-                scope is LeaderboardScope.Global or LeaderboardScope.Faction;
+            return category is >= LeaderboardCategory.HonorLifetime and
+                <= LeaderboardCategory.NpcKills &&
+                scope is LeaderboardScope.Server or LeaderboardScope.Faction;
         }
         /// <summary>
         /// Each entry must come after the one before it. Positions strictly increase and values
@@ -196,7 +196,7 @@ namespace TorvaRia.Shared.Serialization
         {
             LeaderboardEntry entry = entries[index];
             if (entry.Position < 1 || entry.Value < 0 ||
-                entry.Faction is not (FactionId.Vrux or FactionId.Nebulink or FactionId.Stellaris) ||
+                entry.Faction is not (FactionId.One or FactionId.Two or FactionId.Three) ||
                 !HonorCatalog.IsValidRank(entry.RankId) ||
                 !ClanWireRules.IsValidUsername(entry.Username))
                 return false;

@@ -240,19 +240,18 @@ public static class MissileProtocolSerializer
     /// </summary>
     private static bool HasType(ReadOnlySpan<byte> data, int size, PacketType type) => data.Length == size && data[0] == (byte)type;
     /// <summary>
-    /// Entity id 0 is never a valid target, and only RemotePlayer and StaticStation are accepted as
-    /// target kinds.
+    /// Entity id 0 is never a valid target, and only Player and Npc are accepted as target kinds.
     /// </summary>
     private static bool ValidTarget(MissileTargetKind kind, uint entityId) => entityId != 0 && (
-        kind == MissileTargetKind.RemotePlayer ||
-        kind == MissileTargetKind.StaticStation);
+        kind == MissileTargetKind.Player ||
+        kind == MissileTargetKind.Npc);
     /// <summary>
-    /// Status is checked as a byte range from Accepted to InvalidDefinition. Accepted must carry a
+    /// Status is checked as a byte range from Accepted to DuplicateRequest. Accepted must carry a
     /// nonzero missile id, and every other status must carry 0.
     /// </summary>
     private static bool ValidResult(MissileLaunchResultPacket packet) =>
         packet.RequestSequence != 0 && packet.RemainingAmmunition >= 0 && MissileCatalog.IsKnown(packet.Type) &&
-        (byte)packet.Status >= (byte)MissileLaunchStatus.Accepted && (byte)packet.Status <= (byte)MissileLaunchStatus.InvalidDefinition &&
+        (byte)packet.Status >= (byte)MissileLaunchStatus.Accepted && (byte)packet.Status <= (byte)MissileLaunchStatus.DuplicateRequest &&
         (packet.Status == MissileLaunchStatus.Accepted ? packet.MissileEntityId != 0 : packet.MissileEntityId == 0);
     private static bool ValidSpawn(MissileSpawnPacket packet) =>
         packet.MissileEntityId != 0 && packet.AttackerPlayerEntityId != 0 && ValidTarget(packet.TargetKind, packet.TargetEntityId) &&
@@ -262,7 +261,7 @@ public static class MissileProtocolSerializer
         packet.MissileEntityId != 0 && ValidTarget(packet.TargetKind, packet.TargetEntityId) && ValidPosition(packet.Position) &&
         float.IsFinite(packet.ShieldDamage) && packet.ShieldDamage >= 0 && float.IsFinite(packet.HullDamage) && packet.HullDamage >= 0 &&
         MissileCatalog.TryGet(packet.Type, out var definition) && (packet.ShieldDamage > 0 || packet.HullDamage > 0 || definition.HasEffect || definition.SiphonsShield);
-    private static bool ValidDespawn(MissileDespawnPacket packet) => packet.MissileEntityId != 0 && packet.Reason >= MissileDespawnReason.ExpiredAtTarget && packet.Reason <= MissileDespawnReason.CanceledBySectorInstance;
+    private static bool ValidDespawn(MissileDespawnPacket packet) => packet.MissileEntityId != 0 && packet.Reason >= MissileDespawnReason.Expired && packet.Reason <= MissileDespawnReason.Missed;
     /// <summary>
     /// Positions are planar, so Y must be exactly 0, and -0.0f passes because it compares equal to
     /// 0. NaN and infinities fail the IsFinite checks.

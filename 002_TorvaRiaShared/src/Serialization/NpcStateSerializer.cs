@@ -62,7 +62,7 @@ public static class NpcStateSerializer
         packet.NpcEntityId != 0 &&
         Enum.IsDefined(packet.Variant) &&
         (packet.SpeciesNetworkId == 0 || NpcCatalog.TryGetByNetworkId(packet.SpeciesNetworkId, out _)) &&
-        (packet.Type is NpcType.AlienDrone or NpcType.Npc2) &&
+        (packet.Type is NpcType.Passive or NpcType.Aggressive) &&
         float.IsFinite(packet.Hull) && packet.Hull >= 0f &&
         float.IsFinite(packet.Shield) && packet.Shield >= 0f &&
         ((packet.State == NpcLifecycleState.Active && packet.Hull > 0f && packet.RespawnAtTick == 0) ||

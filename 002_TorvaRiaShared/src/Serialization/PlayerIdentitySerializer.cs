@@ -38,7 +38,7 @@ public static class PlayerIdentitySerializer
             && packet.MaximumShield >= 0f
             && packet.MaximumShield <= MaximumDurability
             && HonorCatalog.IsValidTitle(packet.TitleId)
-            && packet.Faction is >= FactionId.None and <= FactionId.Rebels
+            && packet.Faction is >= FactionId.None and <= FactionId.Three
             && HonorCatalog.IsValidRank(packet.RankId)
             && IsValidRiftCompletions(packet.RiftCompletions);
     }

@@ -56,11 +56,11 @@ public static class ResourceCollectResultSerializer
         packet.RequestId != 0 && packet.ResourceEntityId != 0 &&
         (packet.Accepted
             ? packet.RejectReason == ResourceCollectRejectReason.None
-            : packet.RejectReason is ResourceCollectRejectReason.NotFound or
-                ResourceCollectRejectReason.WrongSector or
+            : packet.RejectReason is ResourceCollectRejectReason.InvalidRequest or
+                ResourceCollectRejectReason.NotAvailable or
                 ResourceCollectRejectReason.OutOfRange or
-                ResourceCollectRejectReason.Unavailable or
                 ResourceCollectRejectReason.CargoFull or
-                ResourceCollectRejectReason.PlayerUnavailable or
-                ResourceCollectRejectReason.RateLimited);
+                ResourceCollectRejectReason.ShipUnavailable or
+                ResourceCollectRejectReason.ServerError or
+                ResourceCollectRejectReason.Interrupted);
 }

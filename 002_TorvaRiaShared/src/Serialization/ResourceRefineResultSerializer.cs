@@ -51,8 +51,8 @@ public static class ResourceRefineResultSerializer
         packet.RequestId != Guid.Empty && Enum.IsDefined(packet.Recipe) &&
         (packet.Accepted
             ? packet.RejectReason == ResourceRefineRejectReason.None
-            : packet.RejectReason is ResourceRefineRejectReason.InvalidRecipe or
-                ResourceRefineRejectReason.InsufficientCargo or
-                ResourceRefineRejectReason.PlayerUnavailable or
-                ResourceRefineRejectReason.RateLimited);
+            : packet.RejectReason is ResourceRefineRejectReason.InvalidRequest or
+                ResourceRefineRejectReason.InsufficientMaterials or
+                ResourceRefineRejectReason.ShipUnavailable or
+                ResourceRefineRejectReason.ServerError);
 }

@@ -55,11 +55,11 @@ public static class ResourceStateSerializer
 
     /// <summary>
     /// Resources lie on the Y = 0 plane, so any other Y fails, and NaN or infinite X and Z fail
-    /// too. Only known sectors and the Common, Uncommon and Rare types pass.
+    /// too. Only known sectors and the Ferrite, Silicium and Cobalt types pass.
     /// </summary>
     private static bool IsValid(ResourceStatePacket packet) =>
         packet.ResourceEntityId != 0 && SectorTopology.IsKnown(packet.SectorId) &&
-        packet.ResourceType is ResourceType.Common or ResourceType.Uncommon or ResourceType.Rare &&
+        packet.ResourceType is ResourceType.Ferrite or ResourceType.Silicium or ResourceType.Cobalt &&
         float.IsFinite(packet.Position.X) && packet.Position.Y == 0f &&
         float.IsFinite(packet.Position.Z);
 }

@@ -120,7 +120,7 @@ public static class RiftCompletionSerializer
                 required.Add(new RiftCompletionEntry(RiftCompletionEntryKind.Item,
                     source, (ushort)item.DefinitionId, item.Quantity));
             // Booster entries carry the booster id in Id and its minutes in Quantity.
-            if (part.Booster != RiftBooster.None)
+            if (part.Booster != BoosterKind.None)
                 required.Add(new RiftCompletionEntry(RiftCompletionEntryKind.Booster,
                     source, (byte)part.Booster, part.BoosterMinutes));
         }

@@ -88,7 +88,7 @@ public static class RiftSpinSerializer
             data[offset + 2] = entry.Multiplier;
             data[offset + 3] = entry.ProgressAfter;
             ulong packed = entry.Parts.Packed;
-            for (int index = 0; index < RiftCatalog.PartsMaximum; index++)
+            for (int index = 0; index < RiftWire.MaximumGuaranteedParts; index++)
                 data[offset + 4 + index] = (byte)(packed >> 8 * index);
             BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(offset + 10, 2), entry.DefinitionId);
             data[offset + 12] = (byte)entry.Booster;
@@ -106,7 +106,7 @@ public static class RiftSpinSerializer
         // re-encoding a decoded frame gives back the same bytes.
         if (data.Length < ResultHeaderSize || data.Length > MaximumResultSize ||
             data[0] != (byte)PacketType.RiftSpinResult || data[17] > 1 || data[19] > 1 ||
-            data[20] > 4 || data[21] > RiftCatalog.BatchSizeMaximum ||
+            data[20] > 4 || data[21] > RiftWire.MaximumSpinEntries ||
             data.Length != ResultHeaderSize + PoolMaskSize * data[20] + EntrySize * data[21])
             return false;
         int offset = ResultHeaderSize;
@@ -122,13 +122,13 @@ public static class RiftSpinSerializer
             var kind = (RiftSpinEntryKind)data[offset];
             int quantity = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset + 13, 4));
             ulong packed = 0;
-            for (int part = 0; part < RiftCatalog.PartsMaximum; part++)
+            for (int part = 0; part < RiftWire.MaximumGuaranteedParts; part++)
                 packed |= (ulong)data[offset + 4 + part] << 8 * part;
             int parts = PartCountOf(kind, quantity);
             // Bytes beyond the expected part count must be zero, so every payload has one
             // canonical encoding. For example, 2 parts require packed >> 16 == 0. When all slots
             // are used, no byte is left to check.
-            if (parts < 0 || parts < RiftCatalog.PartsMaximum && packed >> 8 * parts != 0) return false;
+            if (parts < 0 || parts < RiftWire.MaximumGuaranteedParts && packed >> 8 * parts != 0) return false;
             entries[index] = new RiftSpinEntry(kind, data[offset + 1], data[offset + 2], data[offset + 3],
                 new RiftPartIndices(packed, (byte)parts),
                 BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(offset + 10, 2)),
@@ -157,14 +157,14 @@ public static class RiftSpinSerializer
     /// <summary>
     /// The batch must be in range and also be one of the generator's offered sizes.
     /// </summary>
-    public static bool IsAllowedBatch(int batch) => batch >= 1 && batch <= RiftCatalog.BatchSizeMaximum &&
+    public static bool IsAllowedBatch(int batch) => batch >= 1 && batch <= RiftWire.MaximumSpinEntries &&
         RiftCatalog.Generator.BatchSizes.Contains(batch);
 
     /// <summary>Numero di indici di parte attesi per il tipo di entry; -1 se il tipo o la quantità non sono validi.</summary>
     private static int PartCountOf(RiftSpinEntryKind kind, int quantity) => kind switch
     {
         RiftSpinEntryKind.NewPart or RiftSpinEntryKind.Duplicate => 1,
-        RiftSpinEntryKind.GuaranteedParts => quantity is >= 1 and <= RiftCatalog.PartsMaximum ? quantity : -1,
+        RiftSpinEntryKind.GuaranteedParts => quantity is >= 1 and <= RiftWire.MaximumGuaranteedParts ? quantity : -1,
         RiftSpinEntryKind.Item or RiftSpinEntryKind.Booster or RiftSpinEntryKind.NanoHull => 0,
         _ => -1,
     };
@@ -195,7 +195,7 @@ public static class RiftSpinSerializer
             packet.PriceAetherium != generator.Pricing.PriceFor(packet.Discounts) ||
             packet.ProgressBefore > generator.MaxProgress || packet.ProgressAfter > generator.MaxProgress ||
             packet.PoolMasks is null || packet.Entries is null ||
-            packet.Entries.Count > RiftCatalog.BatchSizeMaximum)
+            packet.Entries.Count > RiftWire.MaximumSpinEntries)
             return false;
         // A rift that cannot be extracted only yields a NotExtractable refusal with no pool masks.
         if (!definition.Extractable)
@@ -221,7 +221,7 @@ public static class RiftSpinSerializer
         if (packet.Code == RiftSpinCode.InvalidBatch ? packet.Batch != 0 : !IsAllowedBatch(packet.Batch)) return false;
         // Refusals carry no entries and no spending. PoolComplete is accepted only if the reported
         // masks really complete the pool.
-        if (packet.Code != RiftSpinCode.Success)
+        if (packet.Code != RiftSpinCode.Ok)
             return IsRefusal(packet) &&
                    (packet.Code != RiftSpinCode.PoolComplete || RiftCatalog.Current.IsPoolComplete(pool, final));
         int drawn = packet.Entries.Count;
@@ -283,8 +283,8 @@ public static class RiftSpinSerializer
         int multiplier = RiftGenerator.MultiplierOf(state.Progress);
         int parts = PartCountOf(entry.Kind, entry.Quantity);
         // Gli indici di parte sono validi soltanto se in forma canonica: tutti i byte non usati sono vuoti.
-        if (parts < 0 || entry.Parts.Count != parts || entry.Parts.Packed >> 8 * RiftCatalog.PartsMaximum != 0 ||
-            parts < RiftCatalog.PartsMaximum && entry.Parts.Packed >> 8 * parts != 0)
+        if (parts < 0 || entry.Parts.Count != parts || entry.Parts.Packed >> 8 * RiftWire.MaximumGuaranteedParts != 0 ||
+            parts < RiftWire.MaximumGuaranteedParts && entry.Parts.Packed >> 8 * parts != 0)
             return false;
         switch (entry.Kind)
         {

@@ -64,14 +64,14 @@ public static class SpaceballStateSerializer
     private static bool IsValid(SpaceballStatePacket packet)
     {
         // X must lie in -14500..14500 and Z in -10500..10500, and non-finite values fail. Pushing
-        // is compared by enum order, so any faction value up to Trader passes. Scores and seconds
+        // is compared by enum order, so any faction value up to Three passes. Scores and seconds
         // left may take any value.
         var fieldValid = packet.BallNpcEntityId != 0
             && float.IsFinite(packet.BallX)
             && float.IsFinite(packet.BallZ)
             && packet.BallX is >= -14_500f and <= 14_500f
             && packet.BallZ is >= -10_500f and <= 10_500f
-            && packet.Pushing <= FactionId.Trader;
+            && packet.Pushing <= FactionId.Three;
         // While a restart countdown runs, no faction may be pushing.
         return fieldValid && (packet.SecondsToRestart == 0
             || packet.Pushing == FactionId.None);

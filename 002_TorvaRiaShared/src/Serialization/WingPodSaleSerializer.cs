@@ -98,8 +98,8 @@ public static class WingPodSaleSerializer
         requestId != Guid.Empty && moduleId > 0;
 
     /// <summary>
-    /// A Sold result needs a positive refund and every other code needs exactly 0, so Sold with
-    /// refund 0 fails. Balances must be non-negative; the refund has no upper bound.
+    /// An Accepted result needs a positive refund and every other code needs exactly 0, so Accepted
+    /// with refund 0 fails. Balances must be non-negative; the refund has no upper bound.
     /// </summary>
     private static bool ValidResult(WingPodSaleResultPacket packet) =>
         packet.RequestId != Guid.Empty
@@ -107,5 +107,5 @@ public static class WingPodSaleSerializer
         && Enum.IsDefined(packet.Code)
         && packet.Solaris >= 0
         && packet.AetheriumCents >= 0
-        && (packet.Code == WingPodSaleCode.Sold ? packet.Refund > 0 : packet.Refund == 0);
+        && (packet.Code == WingPodSaleCode.Accepted ? packet.Refund > 0 : packet.Refund == 0);
 }
