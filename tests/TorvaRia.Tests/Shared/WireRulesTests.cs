@@ -1,0 +1,30 @@
+using TorvaRia.Shared.Packets;
+using TorvaRia.Shared.Serialization;
+using Xunit;
+
+namespace TorvaRia.Tests.Shared;
+
+public class WireRulesTests
+{
+    [Theory]
+    [InlineData(ClanMemberRole.Member, true)]
+    [InlineData(ClanMemberRole.Officer, true)]
+    [InlineData(ClanMemberRole.Leader, false)]
+    [InlineData((ClanMemberRole)0, false)]
+    [InlineData((ClanMemberRole)4, false)]
+    public void ClanStateNeedsKnownRolesAndOneLeader(ClanMemberRole role, bool valid)
+    {
+        var clan = new ClanStatePacket(9, FactionId.Two, "Ali Nere", "ALN",
+            [new ClanMemberStatePacket("Capo", ClanMemberRole.Leader), new ClanMemberStatePacket("Marco", ClanMemberRole.Member)]);
+        var frame = ClanStateSerializer.Serialize(clan);
+        Assert.True(ClanStateSerializer.TryDeserialize(frame, out var read));
+        Assert.Equal(clan.Members, read.Members);
+
+        var changed = clan with { Members = [clan.Members[0], new ClanMemberStatePacket("Marco", role)] };
+        if (valid) Assert.Equal(changed.Members, (ClanStateSerializer.TryDeserialize(ClanStateSerializer.Serialize(changed), out var back) ? back : default).Members);
+        else Assert.Throws<ArgumentException>(() => ClanStateSerializer.Serialize(changed));
+        // The last member is role, length, "Marco".
+        frame[^7] = (byte)role;
+        Assert.Equal(valid, ClanStateSerializer.TryDeserialize(frame, out _));
+    }
+}
