@@ -116,8 +116,8 @@ internal static class BuildInfo
         _loaded = true;
         var source = UseTextOverrideForProbes
             ? TextOverrideForProbes
-            : FileAccess.FileExists(ResourcePath)
-                ? FileAccess.GetFileAsString(ResourcePath)
+            : Godot.FileAccess.FileExists(ResourcePath)
+                ? Godot.FileAccess.GetFileAsString(ResourcePath)
                 : null;
         // A missing file is not a problem: Problem stays empty and Current stays null, so
         // DisplayVersion shows "sviluppo".
@@ -126,7 +126,7 @@ internal static class BuildInfo
             return;
         }
 
-        if (!TryParse(source, TorvaRiaTransportProtocol.Version, out var info, out var error))
+        if (!TryParse(source, TorvaRia.Shared.ProtocolConstants.CurrentProtocolVersion, out var info, out var error))
         {
             _current = null;
             _problem = error;
@@ -400,7 +400,7 @@ internal static class BuildInfo
         if (info is null)
         {
             return $"[BUILD] Starforged: Eclipse, sviluppo (nessun build_info.json valido), build {mode}, "
-                + $"protocollo {TorvaRiaTransportProtocol.Version}"
+                + $"protocollo {TorvaRia.Shared.ProtocolConstants.CurrentProtocolVersion}"
                 + (Problem.Length > 0 ? $"; build_info.json scartato: {Problem}" : string.Empty);
         }
 

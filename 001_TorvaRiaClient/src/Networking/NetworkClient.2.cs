@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using TorvaRia.Shared.Constants;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -340,11 +339,11 @@ public sealed partial class NetworkClient
 
             PacketType type = (PacketType)datagram[0];
             // WSS has no channels, so the channel and delivery method are rebuilt from the type
-            // byte to match UDP: BattleSnapshot maps to 2, WorldSnapshot to 1, everything else to
+            // byte to match UDP: NpcSnapshot maps to 2, WorldSnapshot to 1, everything else to
             // 0 with ReliableOrdered.
             byte channel = type switch
             {
-                PacketType.BattleSnapshot => 2,
+                PacketType.NpcSnapshot => 2,
                 PacketType.WorldSnapshot => 1,
                 _ => 0
             };
@@ -630,11 +629,11 @@ public sealed partial class NetworkClient
 
             if (isCombatChannel)
             {
-                // Channel 2 carries only BattleSnapshot; an empty packet or any other type
+                // Channel 2 carries only NpcSnapshot; an empty packet or any other type
                 // arriving there is dropped without logging.
                 if (packetData.Length == 0 ||
                     packetData[0] !=
-                    (byte)PacketType.BattleSnapshot)
+                    (byte)PacketType.NpcSnapshot)
                 {
                     return;
                 }

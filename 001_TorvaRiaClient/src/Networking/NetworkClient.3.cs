@@ -3,19 +3,8 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using Godot;
 using System;
-using TorvaRia.Shared.Formation;
-using TorvaRia.Shared.Enemies;
-using TorvaRia.Shared.Enemies.Custom.DarkOutpost;
-using TorvaRia.Shared.Economy;
-using TorvaRia.Shared.ModernCombat;
 using TorvaRia.Shared.Serialization;
-using TorvaRia.Shared.Inventory;
 using TorvaRia.Shared.Packets;
-using TorvaRia.Shared.Movement;
-using TorvaRia.Shared.Player;
-using TorvaRia.Shared.Ships;
-using TorvaRia.Shared.Networking;
-using TorvaRia.Shared.World;
 using PlayerEntity = Godot.Node3D;
 using ProjectileEntity = Godot.Node3D;
 using NpcEntity = Godot.Node3D;
@@ -74,17 +63,17 @@ public sealed partial class NetworkClient
             // 12500 ms becomes 12.5.
             case PacketType.RadiationState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && RadiationStateSerializer.TryDeserialize(data, out var radiationState) && radiationState.PlayerEntityId == PlayerEntityId) Radiation.Apply(radiationState, Time.GetTicksMsec() / 1000.0); break;
             // Unlike auto-refine, this flag is ignored while the client is not in the world.
-            case PacketType.AutoWeaveState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && AutoWeaveSerializer.TryDeserialize(data, out var autoWeaveState)) AutoWeaveEnabled = autoWeaveState.Enabled; break;
+            case PacketType.AutoWeaveState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && AutoWeaveSerializer.TryDeserialize(data, out AutoWeaveStatePacket autoWeaveState)) AutoWeaveEnabled = autoWeaveState.Enabled; break;
             // The version counter moves on every accepted result. Readers can then tell a new
             // result apart even when it equals the previous one.
-            case PacketType.CpuActivateResult: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && CpuSerializer.TryDeserialize(data, out var cpuActivateResult)) { LastCpuActivateResult = cpuActivateResult; CpuActivateResultVersion++; } break;
+            case PacketType.CpuActivateResult: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && CpuSerializer.TryDeserialize(data, out CpuActivateResultPacket cpuActivateResult)) { LastCpuActivateResult = cpuActivateResult; CpuActivateResultVersion++; } break;
             // States are kept per entity id, and a later state for the same id replaces the
             // earlier one. The id is not compared with the local player.
-            case PacketType.ShipCpuState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && CpuSerializer.TryDeserialize(data, out var shipCpuState)) _shipCpuStates[shipCpuState.PlayerEntityId] = shipCpuState; break;
+            case PacketType.ShipCpuState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && CpuSerializer.TryDeserialize(data, out ShipCpuStatePacket shipCpuState)) _shipCpuStates[shipCpuState.PlayerEntityId] = shipCpuState; break;
             // Needs authentication but not IsInWorld, so this flag can be set before entering the
             // world. Boosters, premium, events, spaceball, boss, invasion and daily contract
             // states follow the same rule.
-            case PacketType.AutoRefineState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && AutoRefineSerializer.TryDeserialize(data, out var autoRefineState)) AutoRefineEnabled = autoRefineState.Enabled; break;
+            case PacketType.AutoRefineState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && AutoRefineSerializer.TryDeserialize(data, out AutoRefineStatePacket autoRefineState)) AutoRefineEnabled = autoRefineState.Enabled; break;
             // The FX queue holds at most 16 entries. When full, the oldest is dequeued before the
             // new one is added, so a 17th effect evicts the first. _lastAbilityFx always holds the
             // newest.
@@ -151,10 +140,10 @@ public sealed partial class NetworkClient
             // Pings count only while in a group and only from a current member. The sound plays
             // just for pings from other players, so the local player's own ping is silent. The
             // marker time is passed in raw milliseconds, not seconds as in the other cases.
-            case PacketType.GroupPing: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && _groups.HasGroup && GroupMarkerSerializer.TryDeserialize(data, out var groupPing) && _groups.MemberPlayerEntityIds.Contains(groupPing.SenderPlayerEntityId)) { GroupMarkers.ApplyPing(groupPing, Time.GetTicksMsec()); if (groupPing.SenderPlayerEntityId != PlayerEntityId) Sound("ui/group_ping"); } break;
+            case PacketType.GroupPing: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && _groups.HasGroup && GroupMarkerSerializer.TryDeserialize(data, out GroupPingPacket groupPing) && _groups.MemberPlayerEntityIds.Contains(groupPing.SenderPlayerEntityId)) { GroupMarkers.ApplyPing(groupPing, Time.GetTicksMsec()); if (groupPing.SenderPlayerEntityId != PlayerEntityId) Sound("ui/group_ping"); } break;
             // The sharer must be a current group member, else the target marker is ignored. No
             // sound is played for targets.
-            case PacketType.GroupTarget: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && _groups.HasGroup && GroupMarkerSerializer.TryDeserialize(data, out var groupTarget) && _groups.MemberPlayerEntityIds.Contains(groupTarget.SharerPlayerEntityId)) GroupMarkers.ApplyTarget(groupTarget, Time.GetTicksMsec()); break;
+            case PacketType.GroupTarget: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && _groups.HasGroup && GroupMarkerSerializer.TryDeserialize(data, out GroupTargetPacket groupTarget) && _groups.MemberPlayerEntityIds.Contains(groupTarget.SharerPlayerEntityId)) GroupMarkers.ApplyTarget(groupTarget, Time.GetTicksMsec()); break;
             // Each accepted packet replaces the whole marker set rather than merging into it.
             case PacketType.EncryptedCacheMarkers: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && EncryptedCacheMarkersSerializer.TryDeserialize(data, out var encryptedCacheMarkers)) _encryptedCacheMarkers = encryptedCacheMarkers; break;
             // The receive time, in seconds, is stored with the contracts so later readers can
@@ -162,7 +151,7 @@ public sealed partial class NetworkClient
             case PacketType.DailyContractsState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && DailyContractsStateSerializer.TryDeserialize(data, out var dailyContracts)) { _dailyContracts = dailyContracts; _dailyContractsReceivedAt = Time.GetTicksMsec() / 1000.0; DailyContractsVersion++; } break;
             // Pieces are applied before RefinementVersion moves, so anything reacting to the new
             // version sees the updated pieces.
-            case PacketType.RefinementPieceState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && RefinementPieceSerializer.TryDeserialize(data, out var refinementPieces)) { RefinementPieces.Apply(refinementPieces, Time.GetTicksMsec() / 1000.0); RefinementVersion++; } break;
+            case PacketType.RefinementPiecesState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && RefinementPieceSerializer.TryDeserialize(data, out RefinementPiecesStatePacket refinementPieces)) { RefinementPieces.Apply(refinementPieces, Time.GetTicksMsec() / 1000.0); RefinementVersion++; } break;
             case PacketType.AuctionState: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered) HandleAuctionState(fromPeer, data); break;
             case PacketType.AuctionResult: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered) HandleAuctionResult(fromPeer, data); break;
             case PacketType.ChatMessage: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered) HandleChatMessage(fromPeer, data); break;

@@ -1,13 +1,6 @@
 using System.Diagnostics;
-using TorvaRia.Shared.Combat;
-using TorvaRia.Shared.Content;
-using TorvaRia.Shared.Inventory;
-using TorvaRia.Shared.Items;
-using TorvaRia.Shared.Movement;
-using TorvaRia.Shared.Networking;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
-using TorvaRia.Shared.World;
 using Godot;
 
 namespace TorvaRia.Client.Networking;
@@ -239,11 +232,11 @@ public sealed partial class NetworkClient
 
             _localShipState = current;
             _localPrediction.TrySetMaximumSpeed(current.MaximumSpeed);
-            // The ship counts as alive unless the stored lifecycle is Destroyed. No lifecycle yet
+            // The ship counts as alive unless the stored lifecycle is Wreck. No lifecycle yet
             // also counts as alive.
             var localShipAlive = _localShipLifecycle is not
             {
-                State: ShipLifecycleState.Destroyed,
+                State: ShipLifecycleState.Wreck,
             };
             // If prediction has no state but a snapshot and a pending move exist, prediction is
             // seeded from the snapshot position toward that move's destination.
@@ -336,14 +329,14 @@ public sealed partial class NetworkClient
             if (_localShipLifecycle is { } previousLifecycle &&
                 lifecycle.ServerTick < previousLifecycle.ServerTick)
                 return;
-            // Respawned is true only on a Destroyed to Respawning change. It must be computed
+            // Respawned is true only on a Wreck to Active change. It must be computed
             // before _localShipLifecycle is overwritten below.
             var respawned = _localShipLifecycle is
             {
-                State: ShipLifecycleState.Destroyed,
+                State: ShipLifecycleState.Wreck,
             } &&
-            lifecycle.State == ShipLifecycleState.Respawning;
-            if (lifecycle.State == ShipLifecycleState.Destroyed ||
+            lifecycle.State == ShipLifecycleState.Active;
+            if (lifecycle.State == ShipLifecycleState.Wreck ||
                 respawned)
             {
                 // Both destruction and respawn invalidate the movement context and throw away move
@@ -375,10 +368,10 @@ public sealed partial class NetworkClient
             _remoteShipLifecycles.TryGetValue(lifecycle.PlayerEntityId, out var previous) &&
             lifecycle.ServerTick < previous.ServerTick)
             return;
-        // On a failed lookup, previous holds the default value. On a Destroyed to Respawning
+        // On a failed lookup, previous holds the default value. On a Wreck to Active
         // change, the remote spatial state starts over, so the old position is dropped.
-        if (previous.State == ShipLifecycleState.Destroyed &&
-            lifecycle.State == ShipLifecycleState.Respawning)
+        if (previous.State == ShipLifecycleState.Wreck &&
+            lifecycle.State == ShipLifecycleState.Active)
             _remotePlayerSpatialStates[lifecycle.PlayerEntityId] =
                 new ClientPlayerSpatialState(lifecycle.PlayerEntityId);
         _remoteShipLifecycles[lifecycle.PlayerEntityId] = lifecycle;

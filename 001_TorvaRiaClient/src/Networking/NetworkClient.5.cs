@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
-using TorvaRia.Shared.Constants;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -145,7 +144,7 @@ public sealed partial class NetworkClient
                     entry.Velocity);
                 hasAuthoritativeLocalPosition = true;
                 authoritativeLocalPosition = entry.Position;
-                if ((_localShipLifecycle?.State != ShipLifecycleState.Destroyed) &&
+                if ((_localShipLifecycle?.State != ShipLifecycleState.Wreck) &&
                     _localShipState is not null &&
                     !_localPrediction.HasState &&
                     _moveToHistory.TryGetLatestPending(

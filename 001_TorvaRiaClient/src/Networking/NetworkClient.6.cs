@@ -1,16 +1,10 @@
 using System;
 using System.Numerics;
 using System.Threading;
-using TorvaRia.Client.Window;
-using TorvaRia.Shared.Constants;
-using TorvaRia.Shared.Network;
-using TorvaRia.Shared.Network.Channels;
-using TorvaRia.Shared.Network.Transport;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
 using GodotTimer = Godot.Timer;
-using SimulationConstants = TorvaRia.Shared.Constants.SimulationConstants;
 
 namespace TorvaRia.Client.Networking;
 
@@ -107,7 +101,7 @@ public sealed partial class NetworkClient
         // yard. An epoch equal to the current one re-arms movement unless an accepted jump
         // demanded a new context; then only a strictly higher epoch counts. Example: at epoch 7
         // after a jump, a resent 7 is dropped and 8 is taken.
-        if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) || CurrentState != ClientConnectionState.Connected || !IsAuthenticated || !IsInWorld || _awaitingGateTravelResult || (_localShipLifecycle is { State: ShipLifecycleState.Yard }) || !MovementContextSerializer.TryDeserialize(data, out MovementContextPacket context) || context.PlayerEntityId != PlayerEntityId || context.SectorId != CurrentSectorId || context.MovementContextEpoch < _movementContextEpoch || (_requiresNewMovementContext && context.MovementContextEpoch <= _movementContextEpoch)) return;
+        if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) || CurrentState != ClientConnectionState.Connected || !IsAuthenticated || !IsInWorld || _awaitingGateTravelResult || (_localShipLifecycle is { State: ShipLifecycleState.Wreck }) || !MovementContextSerializer.TryDeserialize(data, out MovementContextPacket context) || context.PlayerEntityId != PlayerEntityId || context.SectorId != CurrentSectorId || context.MovementContextEpoch < _movementContextEpoch || (_requiresNewMovementContext && context.MovementContextEpoch <= _movementContextEpoch)) return;
         _movementContextEpoch = context.MovementContextEpoch;
         _movementContextReady = true;
         _requiresNewMovementContext = false;
@@ -528,7 +522,7 @@ public sealed partial class NetworkClient
         if (CurrentState != ClientConnectionState.Connected || _serverPeer is null ||
             _serverPeer.ConnectionState != LiteNetLib.ConnectionState.Connected ||
             !_movementContextReady || !IsAuthenticated || !IsInWorld || PlayerEntityId == 0u ||
-            _localShipLifecycle is { State: ShipLifecycleState.Yard })
+            _localShipLifecycle is { State: ShipLifecycleState.Wreck })
             return false;
 
         // Inputs are clamped to [-1, 1] before they are encoded into signed bytes.

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System;
-using TorvaRia.Client.Protocol;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
@@ -21,7 +20,7 @@ public sealed partial class NetworkClient
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !GateCatalog.TryGet(gateId, out var gate) ||
             gate.FromSector != CurrentSectorId)
         {
@@ -44,7 +43,7 @@ public sealed partial class NetworkClient
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !float.IsFinite(destinationX) ||
             !float.IsFinite(destinationZ))
         {
@@ -239,7 +238,7 @@ public sealed partial class NetworkClient
             !IsInWorld ||
             PlayerEntityId == 0 ||
             (action == CombatFireAction.FireLaser &&
-             _localShipLifecycle?.State == ShipLifecycleState.Dead) ||
+             _localShipLifecycle?.State == ShipLifecycleState.Wreck) ||
             (action == CombatFireAction.FireLaser &&
              !_remotePlayerRegistry.Contains(targetPlayerEntityId)) ||
             (action == CombatFireAction.FireRocket && targetPlayerEntityId != 0) ||
@@ -305,7 +304,7 @@ public sealed partial class NetworkClient
             !IsInWorld ||
             PlayerEntityId == 0 ||
             (action == CombatFireAction.FireLaser &&
-             (_localShipLifecycle?.State == ShipLifecycleState.Dead ||
+             (_localShipLifecycle?.State == ShipLifecycleState.Wreck ||
               !_npcs.TryGetValue(targetNpcEntityId, out var target) ||
               target.SectorId != CurrentSectorId ||
               !target.TryGetState(out var targetState) ||
@@ -333,7 +332,7 @@ public sealed partial class NetworkClient
     {
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
-            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !_drops.TryGetValue(dropEntityId, out var drop) ||
             drop.SectorId != CurrentSectorId)
         {
@@ -357,7 +356,7 @@ public sealed partial class NetworkClient
     {
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
-            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !_resources.TryGetValue(resourceEntityId, out var resource) ||
             !resource.IsAvailable ||
             resource.SectorId != CurrentSectorId)
@@ -554,7 +553,7 @@ public sealed partial class NetworkClient
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
             !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !_shipCargoState.HasValue ||
             HasPendingResourceRefineRequest ||
             !Enum.IsDefined(recipe))
@@ -588,7 +587,7 @@ public sealed partial class NetworkClient
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected })
         {
             return;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using TorvaRia.Client.State;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 
@@ -29,7 +28,7 @@ public sealed partial class NetworkClient
         quote = new LocalRespawnQuote(lifecycle.RespawnCostAetherium, waitSeconds, lifecycle.RespawnFreeReason);
         return true;
     }
-    public bool IsLocalShipDestroyed => IsInWorld && _localShipLifecycle?.State == ShipLifecycleState.Destroyed;
+    public bool IsLocalShipDestroyed => IsInWorld && _localShipLifecycle?.State == ShipLifecycleState.Wreck;
     /// <summary>
     /// A request counts as pending for only 3 seconds after sending, so an answer that never comes
     /// cannot block respawning for good.

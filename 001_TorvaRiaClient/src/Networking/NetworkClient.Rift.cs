@@ -1,5 +1,4 @@
 using System;
-using TorvaRia.Client.State;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;

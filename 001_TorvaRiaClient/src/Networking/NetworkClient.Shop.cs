@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using TorvaRia.Client.State;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;

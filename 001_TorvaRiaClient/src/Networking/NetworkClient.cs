@@ -564,7 +564,7 @@ namespace TorvaRia.Client.Networking
                // Optimistic while lifecycle is unknown; a positive destroyed/honored fact is
                // the only suppression path, so a request that still lands gets the server's
                // authoritative rejection rather than a premature local lock-out.
-               && !(_localShipLifecycle is { State: ShipLifecycleState.DestroyedHonored });
+               && !(_localShipLifecycle is { State: ShipLifecycleState.Wreck });
 
         /// <summary>
         /// Stable id of the sector the client currently reports. Defaults to the honored sanctum and is

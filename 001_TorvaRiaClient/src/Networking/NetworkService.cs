@@ -85,8 +85,8 @@ private bool StartConnection()
         var plan = BuildInfo.Plan(
             BuildInfo.IsPublic,
             BuildInfo.Current,
-            Environment.GetEnvironmentVariable("DGW_GAME_WSS_URL"),
-            Environment.GetEnvironmentVariable("DGW_GAME_WSS_CERT_SHA256"),
+            System.Environment.GetEnvironmentVariable(BuildInfo.WssUrlVariable),
+            System.Environment.GetEnvironmentVariable(BuildInfo.WssPinVariable),
             OS.GetCmdlineUserArgs());
 
         // La build pubblica ignora indirizzo e impronta passati fuori pacchetto
