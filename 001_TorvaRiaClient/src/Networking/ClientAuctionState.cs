@@ -72,7 +72,7 @@ internal sealed class ClientAuctionState
         LastResult = null;
         Version++;
         request = new AuctionRequestPacket(
-            AuctionAction.PlaceBid, requestId, auctionId, amount);
+            AuctionAction.Bid, requestId, auctionId, amount);
         return true;
     }
 

@@ -14,14 +14,14 @@ public sealed class ClientFactionBossState
         bool cached = _sectors.TryGetValue(
             packet.Sector, out var previous);
         // The cached packet is the cue transition authority. Arrival plays
-        // its cue only at the Waiting state transition; defeat plays only
-        // when a cached Waiting state changes to Defeated.
-        if (packet.Phase == FactionBossPhase.Waiting
-            && (!cached || previous.Phase != FactionBossPhase.Waiting))
+        // its cue only at the Running state transition; defeat plays only
+        // when a cached Running state changes to Killed.
+        if (packet.Phase == FactionBossPhase.Running
+            && (!cached || previous.Phase != FactionBossPhase.Running))
             NetworkClient.Sound("world/boss_arrive");
         else if (cached
-                 && previous.Phase == FactionBossPhase.Waiting
-                 && packet.Phase == FactionBossPhase.Defeated)
+                 && previous.Phase == FactionBossPhase.Running
+                 && packet.Phase == FactionBossPhase.Killed)
             NetworkClient.Sound("music/stinger_victory");
         // Stored after the cue check, which must compare against the previous phase.
         _sectors[packet.Sector] = packet;

@@ -26,7 +26,7 @@ public sealed class ClientGroupMarkers
     /// <summary>Stores or clears the current shared group target.</summary>
     public void ApplyTarget(GroupTargetPacket packet, ulong nowMilliseconds)
     {
-        if (packet.Kind == GroupTargetKind.Clear)
+        if (packet.Kind == GroupTargetKind.None)
         {
             // A clear removes the target only when it comes from the member who shared it. A clear
             // from anyone else is ignored.

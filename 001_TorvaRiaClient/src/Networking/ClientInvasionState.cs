@@ -23,11 +23,11 @@ public sealed class ClientInvasionState
         {
             // The branches are exclusive, so a packet gives at most one cue. A wave increase while
             // active takes precedence over the victory check.
-            if (packet.Phase == InvasionPhase.Active && packet.Wave > previous.Packet.Wave)
+            if (packet.Phase == InvasionPhase.Running && packet.Wave > previous.Packet.Wave)
             {
                 NetworkClient.Sound("world/invasion_wave");
             }
-            else if (previous.Packet.Phase == InvasionPhase.Active && packet.Phase == InvasionPhase.Won)
+            else if (previous.Packet.Phase == InvasionPhase.Running && packet.Phase == InvasionPhase.Won)
             {
                 NetworkClient.Sound("music/stinger_victory");
             }

@@ -300,8 +300,7 @@ public sealed class ClientLocalPrediction
 
     private static float ResolveMovementSpeed()
     {
-        var ship = default(SharedDataCatalog.LegacyShip);
-        if (!SharedDataCatalog.Current.TryGetLegacyShip(ShipType.Dart, ref ship))
+        if (!SharedDataCatalog.Current.TryGetLegacyShip(ShipType.Dart, out var ship))
         {
             throw new InvalidOperationException("Dati nave Dart assenti nei cataloghi condivisi.");
         }

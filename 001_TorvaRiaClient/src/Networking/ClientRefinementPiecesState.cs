@@ -24,7 +24,7 @@ public sealed class ClientRefinementPiecesState
     public long ShipId => _state?.ShipId ?? 0;
 
     public ResourceType Mineral(RefinementPiece piece) =>
-        _state?.Get(piece).Mineral ?? ResourceType.None;
+        _state?.Get(piece).Mineral ?? default(ResourceType);
 
     /// <summary>Server-reported remaining amount, reduced by local elapsed milliseconds for timed pieces.</summary>
     public long Remaining(RefinementPiece piece, double nowSeconds)
@@ -45,7 +45,7 @@ public sealed class ClientRefinementPiecesState
 
     /// <summary>A piece the refiner may actually consume from.</summary>
     public bool IsLoaded(RefinementPiece piece, double nowSeconds) =>
-        Mineral(piece) != ResourceType.None && Remaining(piece, nowSeconds) > 0;
+        Mineral(piece) != default(ResourceType) && Remaining(piece, nowSeconds) > 0;
 
     public void Apply(RefinementPiecesStatePacket packet, double nowSeconds)
     {

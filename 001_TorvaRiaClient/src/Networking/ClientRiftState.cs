@@ -130,7 +130,7 @@ public sealed class ClientRiftState
             return false;
         }
         // Taking the larger value means a state packet that lags a local answer cannot hand out a
-        // number already accepted. Only Ok and Unsupported answers advance the local count.
+        // number already accepted. Only Ok and NotExtractable answers advance the local count.
         uint latest = Math.Max(state.LastSpinRequestNumber, _lastAcceptedSpinNumber);
         // Adding one at the maximum would wrap to zero, which ApplySpinResult reads as "nothing
         // sent".
@@ -161,7 +161,7 @@ public sealed class ClientRiftState
         }
         _spinPending = false;
         _lastSpin = result;
-        if (result.Code == RiftSpinCode.Ok || result.Code == RiftSpinCode.Unsupported)
+        if (result.Code == RiftSpinCode.Ok || result.Code == RiftSpinCode.NotExtractable)
         {
             _lastAcceptedSpinNumber = Math.Max(_lastAcceptedSpinNumber, result.RequestNumber);
         }

@@ -32,7 +32,7 @@ public sealed class ClientServerEventState
         var previouslyRunning = new HashSet<byte>();
         foreach ((ServerEventDefinition Event, ServerEventPhase Phase, double EndsAtSeconds) entry in _entries)
         {
-            if (entry.Phase == ServerEventPhase.Running)
+            if (entry.Phase == ServerEventPhase.Active)
             {
                 previouslyRunning.Add(entry.Event.NetworkId);
             }
@@ -47,7 +47,7 @@ public sealed class ClientServerEventState
                 // Remaining seconds become an absolute end on the local clock. For example, now
                 // 100 and Seconds 90 give 190.
                 _entries.Add((definition, entry.Phase, nowSeconds + entry.Seconds));
-                started |= entry.Phase == ServerEventPhase.Running && !previouslyRunning.Contains(entry.NetworkId);
+                started |= entry.Phase == ServerEventPhase.Active && !previouslyRunning.Contains(entry.NetworkId);
             }
         }
         // Only a genuine announcement (it was not running in the previous packet), and not the first
@@ -71,7 +71,7 @@ public sealed class ClientServerEventState
             int secondsLeft = Math.Max(0, (int)Math.Ceiling(EndsAtSeconds - nowSeconds));
             // A running event stays until it reaches zero. An upcoming one appears only within
             // PreviewMinutes × 60 seconds of its change.
-            bool visible = Phase == ServerEventPhase.Running
+            bool visible = Phase == ServerEventPhase.Active
                 ? secondsLeft > 0
                 : secondsLeft <= EventCatalog.PreviewMinutes * 60;
             if (visible)

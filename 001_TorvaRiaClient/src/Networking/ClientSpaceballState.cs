@@ -51,7 +51,7 @@ public sealed class ClientSpaceballState
         }
         foreach (ServerEventEntry entry in events.Entries)
         {
-            if (entry.NetworkId == definition.NetworkId && entry.Phase == ServerEventPhase.Running)
+            if (entry.NetworkId == definition.NetworkId && entry.Phase == ServerEventPhase.Active)
             {
                 return;
             }

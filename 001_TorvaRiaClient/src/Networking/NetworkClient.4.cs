@@ -8,14 +8,14 @@ namespace TorvaRia.Client.Networking;
 public sealed partial class NetworkClient
 {
     /// <summary>
-    /// Local and Universe use scope 0; Faction uses the faction number, or 0 before any faction
+    /// Global and System use scope 0; Faction uses the faction number, or 0 before any faction
     /// state. Sector keeps only the low 8 bits of the sector id, so sector 300 (0x12C) expects
     /// scope 44 (0x2C). Any other channel expects 0xFF, and a message whose scope differs is
     /// dropped.
     /// </summary>
     private byte GetExpectedChatScope(ChatChannel channel) => channel switch
     {
-        var item when item == ChatChannel.Local || item == ChatChannel.Universe => 0,
+        var item when item == ChatChannel.Global || item == ChatChannel.System => 0,
         var item when item == ChatChannel.Faction => _accountFactionState is { } factionState ? (byte)factionState.Faction : (byte)0,
         var item when item == ChatChannel.Sector => unchecked((byte)CurrentSectorId),
         _ => 0xFF,
@@ -395,21 +395,18 @@ public sealed partial class NetworkClient
         if (!attackerVisible || !targetVisible)
             return;
         _lastCombatHit = hit;
-        var destroyed = hit.Outcome == CombatShotOutcome.TargetDestroyed;
-        // Hits with no shield or hull damage are not queued unless they destroyed the target.
-        if ((hit.ShieldDamage > 0f || hit.HullDamage > 0f || destroyed))
+        // Hits with no shield or hull damage (misses) are not queued.
+        if ((hit.ShieldDamage > 0f || hit.HullDamage > 0f))
         {
-            // The local hit sound is flagged only for the local player's hits that did not destroy
-            // the target.
-            if (!destroyed && hit.AttackerPlayerEntityId == PlayerEntityId)
+            // The local hit sound is flagged only for the local player's hits.
+            if (hit.AttackerPlayerEntityId == PlayerEntityId)
                 _pendingLocalPvpHitSound = true;
             // The visual queue holds at most 32 hits. The oldest one is dropped to make room.
             if (_pendingPvpVisualHits.Count == 32)
                 _pendingPvpVisualHits.Dequeue();
             _pendingPvpVisualHits.Enqueue(hit);
         }
-        // A local damage visual is queued only when the local ship took shield or hull damage. A
-        // destroying hit with zero damage adds none.
+        // A local damage visual is queued only when the local ship took shield or hull damage.
         if (hit.TargetPlayerEntityId == PlayerEntityId &&
             (hit.ShieldDamage > 0f || hit.HullDamage > 0f))
             QueueLocalDamageVisual(hit.HullDamage);
@@ -461,13 +458,12 @@ public sealed partial class NetworkClient
             !_remotePlayerRegistry.Contains(hit.PlayerEntityId))
             return;
         _lastNpcCombatHit = hit;
-        // Only NpcToPlayer and PlayerToNpc hits with damage or a kill are queued, capped at 32
-        // like player hits.
+        // Only NpcToPlayer and PlayerToNpc hits with damage are queued, capped at 32 like player
+        // hits.
         if ((hit.Direction == NpcCombatDirection.NpcToPlayer ||
              hit.Direction == NpcCombatDirection.PlayerToNpc) &&
             (hit.ShieldDamage > 0f ||
-             hit.HullDamage > 0f ||
-             hit.Outcome == CombatShotOutcome.TargetDestroyed))
+             hit.HullDamage > 0f))
         {
             if (_pendingNpcVisualHits.Count == 32)
                 _pendingNpcVisualHits.Dequeue();

@@ -675,7 +675,7 @@ public sealed partial class NetworkClient
         var wasAuthenticated =
             CurrentAuthenticationState ==
             ClientAuthenticationState.Authenticated;
-        var googleInterrupted = GoogleStage != GoogleAuthenticationStage.Idle;
+        var googleInterrupted = GoogleStage != GoogleLoginStage.Idle;
         var transportAttemptFailed =
             CurrentState == ClientConnectionState.Connecting ||
             CurrentState == ClientConnectionState.Handshaking;
@@ -975,7 +975,7 @@ public sealed partial class NetworkClient
         _pendingUpgradeId = Guid.Empty;
         _lastUpgradeResult = null;
         ItemCraftVersion++;
-        _pendingEconomyAction = EconomyAction.None;
+        _pendingEconomyAction = default;
         EconomyVersion++;
         _auction.Reset();
         _accountProgressionState = null;

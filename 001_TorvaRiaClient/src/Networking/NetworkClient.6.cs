@@ -19,7 +19,7 @@ public sealed partial class NetworkClient
         _groups.Reset();
         _groupChat.Reset();
         LastChatHistoryEnd = null;
-        CurrentSectorId = SectorId.Unknown;
+        CurrentSectorId = SectorId.None;
         LastGateTravelResult = null;
         GateTravelVersion = 0u;
         _hasGateTravelSnapshotBarrier = false;
@@ -27,7 +27,7 @@ public sealed partial class NetworkClient
         ResetRespawnRequest();
         CurrentWorldState = ClientWorldState.NotInWorld;
         PlayerEntityId = 0u;
-        LastEnterWorldRejectReason = EnterWorldRejectReason.Unknown;
+        LastEnterWorldRejectReason = EnterWorldRejectReason.None;
         _remotePlayerRegistry.Clear();
         _npcs.Clear();
         _drops.Clear();
@@ -129,7 +129,7 @@ public sealed partial class NetworkClient
         CurrentSectorId = result.SectorId;
         // A gateless result for an unknown or unchanged sector is a placement, not a jump. It only
         // records the sector and keeps the world state.
-        if (result.GateId == GateId.None && (previousSectorId == SectorId.Unknown || previousSectorId == result.SectorId))
+        if (result.GateId == GateId.None && (previousSectorId == SectorId.None || previousSectorId == result.SectorId))
             return;
 
         _chat.Reset();
@@ -295,10 +295,10 @@ public sealed partial class NetworkClient
 
     public bool SendChooseFactionRequest(FactionId faction)
     {
-        // A faction can only be picked while the account is still Unselected, and only one of the
+        // A faction can only be picked while the account is still None, and only one of the
         // three playable factions.
-        if (!CanManageInventory || faction is not (FactionId.Vanguard or FactionId.CompanyMerchants or FactionId.SyndicateOutlaws)
-            || !_accountFactionState.HasValue || _accountFactionState.Value.Faction != FactionId.Unselected) return false;
+        if (!CanManageInventory || faction is not (FactionId.One or FactionId.Two or FactionId.Three)
+            || !_accountFactionState.HasValue || _accountFactionState.Value.Faction != FactionId.None) return false;
         byte[] payload = ChooseFactionRequestSerializer.Serialize(new ChooseFactionRequestPacket(faction));
         _serverPeer!.Send(payload, 0, LiteNetLib.DeliveryMethod.ReliableOrdered);
         return true;
@@ -442,11 +442,11 @@ public sealed partial class NetworkClient
             return;
 
         _pendingEconomyRequestId = 0u;
-        _pendingEconomyAction = EconomyAction.Unknown;
+        _pendingEconomyAction = default;
         _lastEconomyResult = result;
         EconomyVersion++;
-        // Any outcome other than Success or NoChange starts an inventory refresh.
-        if (result.Code is not EconomyResultCode.Success and not EconomyResultCode.NoChange)
+        // Any outcome other than Accepted starts an inventory refresh.
+        if (result.Code is not EconomyResultCode.Accepted)
             _inventory.BeginRefresh();
     }
 
@@ -489,7 +489,7 @@ public sealed partial class NetworkClient
         _pendingLaserPurchaseId = Guid.Empty;
         _lastLaserPurchaseResult = result;
         LaserPurchaseVersion++;
-        Sound(result.Code == LaserPurchaseCode.Success ? "economy/purchase" : "ui/error");
+        Sound(result.Code == LaserPurchaseCode.Accepted ? "economy/purchase" : "ui/error");
     }
 
     internal static void Sound(string key) => UI.GameAudio.Instance.Play(key, 0f, 1f);
@@ -497,7 +497,7 @@ public sealed partial class NetworkClient
     public bool SendEnterWorldRequest()
     {
         // Without a chosen faction the request is refused and nothing is logged.
-        if (!_accountFactionState.HasValue || _accountFactionState.Value.Faction == FactionId.Unselected) return false;
+        if (!_accountFactionState.HasValue || _accountFactionState.Value.Faction == FactionId.None) return false;
         if (CurrentState != ClientConnectionState.Connected) { GD.PrintErr("[WORLD] Impossibile entrare nel mondo: client non connesso."); return false; }
         if (_serverPeer is null) { GD.PrintErr("[WORLD] Impossibile entrare nel mondo: server peer non disponibile."); return false; }
         if (_serverPeer.ConnectionState != LiteNetLib.ConnectionState.Connected) { GD.PrintErr("[WORLD] Impossibile entrare nel mondo: peer non connesso."); return false; }
@@ -512,7 +512,7 @@ public sealed partial class NetworkClient
         // server answers.
         CurrentWorldState = ClientWorldState.EnteringWorld;
         PlayerEntityId = 0u;
-        LastEnterWorldRejectReason = EnterWorldRejectReason.Unknown;
+        LastEnterWorldRejectReason = EnterWorldRejectReason.None;
         GD.Print("[WORLD] EnterWorldRequest inviata.");
         return true;
     }

@@ -115,7 +115,7 @@ public sealed partial class NetworkClient
 
     public bool SendAbilityUseRequest(
         string abilityId,
-        AbilityTargetKind targetKind = AbilityTargetKind.Self,
+        AbilityTargetKind targetKind = AbilityTargetKind.None,
         uint targetEntityId = 0U)
     {
         if (CurrentState != ClientConnectionState.Connected ||
@@ -125,7 +125,7 @@ public sealed partial class NetworkClient
             PlayerEntityId == 0 ||
             !AbilityCatalog.TryGet(abilityId, out _) ||
             !Enum.IsDefined(targetKind) ||
-            targetKind == AbilityTargetKind.Self != (targetEntityId == 0U) ||
+            targetKind == AbilityTargetKind.None != (targetEntityId == 0U) ||
             targetEntityId == PlayerEntityId)
         {
             return false;
@@ -230,20 +230,20 @@ public sealed partial class NetworkClient
         CombatFireAction action,
         uint targetPlayerEntityId)
     {
-        // A laser needs a known remote player as target and a live ship. A rocket must carry
+        // Start needs a known remote player as target and a live ship. Stop must carry
         // target 0. Any other action is refused.
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            (action == CombatFireAction.FireLaser &&
+            (action == CombatFireAction.Start &&
              _localShipLifecycle?.State == ShipLifecycleState.Wreck) ||
-            (action == CombatFireAction.FireLaser &&
+            (action == CombatFireAction.Start &&
              !_remotePlayerRegistry.Contains(targetPlayerEntityId)) ||
-            (action == CombatFireAction.FireRocket && targetPlayerEntityId != 0) ||
-            (action != CombatFireAction.FireLaser &&
-             action != CombatFireAction.FireRocket))
+            (action == CombatFireAction.Stop && targetPlayerEntityId != 0) ||
+            (action != CombatFireAction.Start &&
+             action != CombatFireAction.Stop))
         {
             return false;
         }
@@ -261,9 +261,9 @@ public sealed partial class NetworkClient
 
         return true;
     }
-    public bool SendMissileLaunchRequest(MissileTargetKind targetKind, uint targetEntityId, MissileType type = MissileType.Ciblage)
+    public bool SendMissileLaunchRequest(MissileTargetKind targetKind, uint targetEntityId, MissileType type = MissileType.Rocket)
     {
-        // An NPC target must be known, in the current sector and in the Alive state. Only the
+        // An NPC target must be known, in the current sector and in the Active state. Only the
         // Player and Npc kinds are accepted, and target 0 is always refused.
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
@@ -276,7 +276,7 @@ public sealed partial class NetworkClient
              (!_npcs.TryGetValue(targetEntityId, out var npc) ||
               npc.SectorId != CurrentSectorId ||
               !npc.TryGetState(out var npcState) ||
-              npcState.State != NpcLifecycleState.Alive)) ||
+              npcState.State != NpcLifecycleState.Active)) ||
             targetKind is not MissileTargetKind.Player and not MissileTargetKind.Npc)
             return false;
         // The sequence sent is the value before the increment. If the counter wraps to 0 it is
@@ -296,22 +296,22 @@ public sealed partial class NetworkClient
         CombatFireAction action,
         uint targetNpcEntityId)
     {
-        // Lasers at NPCs need a live ship and a live NPC in the current sector. A rocket must
+        // Start at an NPC needs a live ship and a live NPC in the current sector. Stop must
         // carry target 0. Any other action is refused.
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            (action == CombatFireAction.FireLaser &&
+            (action == CombatFireAction.Start &&
              (_localShipLifecycle?.State == ShipLifecycleState.Wreck ||
               !_npcs.TryGetValue(targetNpcEntityId, out var target) ||
               target.SectorId != CurrentSectorId ||
               !target.TryGetState(out var targetState) ||
-              targetState.State != NpcLifecycleState.Alive)) ||
-            (action == CombatFireAction.FireRocket && targetNpcEntityId != 0) ||
-            (action != CombatFireAction.FireLaser &&
-             action != CombatFireAction.FireRocket))
+              targetState.State != NpcLifecycleState.Active)) ||
+            (action == CombatFireAction.Stop && targetNpcEntityId != 0) ||
+            (action != CombatFireAction.Start &&
+             action != CombatFireAction.Stop))
         {
             return false;
         }
@@ -671,7 +671,7 @@ public sealed partial class NetworkClient
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is null ||
             CurrentAuthenticationState is
-                ClientAuthenticationState.AuthenticationInProgress or
+                ClientAuthenticationState.Authenticating or
                 ClientAuthenticationState.Authenticated)
         {
             return false;

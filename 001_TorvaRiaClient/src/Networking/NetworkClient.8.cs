@@ -106,10 +106,10 @@ public sealed partial class NetworkClient
             return;
         }
         LastGoogleStart = response;
-        // Only OpenThisMachine moves the flow forward. Any other status returns to Idle, and the
+        // Only Ready moves the flow forward. Any other status returns to Idle, and the
         // response stays in LastGoogleStart for the interface.
-        GoogleStage = response.Status == GoogleLoginStartStatus.OpenThisMachine
-            ? GoogleLoginStage.OpeningBrowser
+        GoogleStage = response.Status == GoogleLoginStartStatus.Ready
+            ? GoogleLoginStage.WaitingBrowser
             : GoogleLoginStage.Idle;
         GoogleVersion++;
     }
@@ -126,17 +126,17 @@ public sealed partial class NetworkClient
             return;
         }
 
-        if (result.Outcome == GoogleLoginOutcome.CodeRequired)
+        if (result.Outcome == GoogleLoginOutcome.ConfirmationRequired)
         {
-            // CodeRequired is accepted only while the browser is opening or a code is awaited.
+            // ConfirmationRequired is accepted only while the browser is opening or a code is awaited.
             // After CancelGoogleLogin sets the stage to Idle, a late prompt is ignored.
             if (GoogleStage is not (
-                GoogleLoginStage.OpeningBrowser or GoogleLoginStage.WaitingCode))
+                GoogleLoginStage.WaitingBrowser or GoogleLoginStage.WaitingCode))
             {
                 return;
             }
             LastGoogleResult = result;
-            // A CodeRequired reply that arrives while a code is in flight means the server refused
+            // A ConfirmationRequired reply that arrives while a code is in flight means the server refused
             // that code, so it counts as a rejection. One that arrives straight from the browser
             // stage, with no code sent yet, is only the first prompt.
             GoogleCodeRejected = GoogleCodePending;
@@ -154,7 +154,7 @@ public sealed partial class NetworkClient
         GoogleStage = GoogleLoginStage.Idle;
         GoogleCodePending = false;
         GoogleCodeRejected = false;
-        if (result.Outcome == GoogleLoginOutcome.Success)
+        if (result.Outcome == GoogleLoginOutcome.LoggedIn)
         {
             _authenticationTimer.Reset();
             CurrentAuthenticationState = ClientAuthenticationState.Authenticated;
@@ -392,7 +392,7 @@ public sealed partial class NetworkClient
         LastItemSaleResult = result;
         ItemSaleTimedOut = false;
         ItemSaleVersion++;
-        if (result.Code != ItemSaleResultCode.Success)
+        if (result.Code != ItemSaleCode.Accepted)
         {
             return;
         }
@@ -833,7 +833,7 @@ public sealed partial class NetworkClient
             LastRegisterRejectReason = response.Reason;
             // This reason is a pending account, not a failure, even though the state becomes
             // Rejected.
-            if (response.Reason == RegisterRejectReason.VerificationSent)
+            if (response.Reason == RegisterRejectReason.EmailVerificationSent)
             {
                 // Not a failure: the account exists and waits on the mail link.
                 GD.Print("[AUTH] Registrazione ricevuta: email di conferma inviata, nessun accesso.");
@@ -845,7 +845,7 @@ public sealed partial class NetworkClient
         }
 
         static RegisterResponsePacket RegisterRequestMalformedResponse()
-            => new(RegisterRejectReason.MalformedRequest, 0);
+            => new(RegisterRejectReason.InvalidRequest, 0);
     }
     #endregion
 }

@@ -5,19 +5,6 @@ using TorvaRia.Shared.Serialization;
 
 namespace TorvaRia.Client.Networking;
 
-/// <summary>
-/// None means no saved states at all. AwaitingServer means states exist but the catalog has no
-/// first chain for the track.
-/// </summary>
-public enum MissionTrackPhase : byte
-{
-    None,
-    Running,
-    Available,
-    AwaitingServer,
-    Finished,
-}
-
 /// <summary>Uno stato di lettura, non uno stato di gioco.</summary>
 public readonly record struct MissionTrackState(
     MissionTrack Track,
@@ -42,7 +29,7 @@ public readonly record struct MissionTrackState(
     public static MissionTrackState Resolve(MissionTrack track, IReadOnlyDictionary<byte, MissionChainStatePacket> states)
     {
         if (states.Count == 0)
-            return new(track, MissionTrackPhase.None, null, null);
+            return new(track, MissionTrackPhase.Waiting, null, null);
 
         MissionChain? running = null;
         MissionChain? finished = null;
@@ -72,15 +59,15 @@ public readonly record struct MissionTrackState(
 
         if (running is not null)
             return new(track, MissionTrackPhase.Running, running, runningState);
-        // A finished chain with a successor makes that successor Available, with no state. Only
+        // A finished chain with a successor makes that successor Next, with no state. Only
         // without a successor is the track Finished.
         if (finished is not null)
             return MissionChainCatalog.TryGetNext(finished.Id, out var nextChain)
-                ? new(track, MissionTrackPhase.Available, nextChain, null)
+                ? new(track, MissionTrackPhase.Next, nextChain, null)
                 : new(track, MissionTrackPhase.Finished, finished, finishedState);
         return MissionChainCatalog.TryGetFirst(track, out var firstChain)
-            ? new(track, MissionTrackPhase.Available, firstChain, null)
-            : new(track, MissionTrackPhase.AwaitingServer, null, null);
+            ? new(track, MissionTrackPhase.Next, firstChain, null)
+            : new(track, MissionTrackPhase.Waiting, null, null);
     }
 
     /// <summary>Ricostruisce una sola catena dallo stato che arriva insieme a un cambio di
@@ -88,7 +75,7 @@ public readonly record struct MissionTrackState(
     public static MissionTrackState Resolve(MissionTrack track, MissionChainStatePacket? state)
     {
         var states = new Dictionary<byte, MissionChainStatePacket>();
-        // A null state leaves the dictionary empty, so Resolve returns the None phase.
+        // A null state leaves the dictionary empty, so Resolve returns the Waiting phase.
         if (state is { } various) states[various.ChainId] = various;
         return Resolve(track, states);
     }

@@ -39,12 +39,12 @@ public sealed partial class NetworkClient
             riftNetworkId = 0;
         else if (!RiftCatalog.TryGet(riftNetworkId, out _))
             return false;
-        if ((action is RiftAction.Enter or RiftAction.VetoVote or RiftAction.TransferVote) && !IsInWorld)
+        if ((action is RiftAction.Enter) && !IsInWorld)
             return false;
-        // paidLives stays 0 except for BuyLives. There it carries the price of the next life,
+        // paidLives stays 0 except for BuyLife. There it carries the price of the next life,
         // based on how many lives were already bought at a placed gate.
         uint paidLives = 0;
-        if (action == RiftAction.BuyLives)
+        if (action == RiftAction.BuyLife)
         {
             if (!Rift.TryGetGate(riftNetworkId, out var gate) || !gate.Placed || !RiftCatalog.Lives.TryGetPrice(gate.LivesBought, out var price)
                 || !RiftEnterSerializer.IsValidLifePrice((uint)price))
@@ -69,15 +69,15 @@ public sealed partial class NetworkClient
     private void HandleRiftSpinResult(IClientTransportPeer fromPeer, ReadOnlySpan<byte> data)
     {
         // The sound plays only when Rift accepted the result; results it rejects stay silent.
-        if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) || !IsAuthenticated || !RiftSpinSerializer.TryDeserialize(data, out var result) || !Rift.ApplySpinResult(result)) return;
-        Sound(result.Code == RiftSpinCode.Completed ? "economy/purchase" : "ui/error");
+        if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) || !IsAuthenticated || !RiftSpinSerializer.TryDeserialize(data, out RiftSpinResultPacket result) || !Rift.ApplySpinResult(result)) return;
+        Sound(result.Code == RiftSpinCode.Ok ? "economy/purchase" : "ui/error");
     }
 
     private void HandleRiftEnterResult(IClientTransportPeer fromPeer, ReadOnlySpan<byte> data)
     {
-        if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) || !IsAuthenticated || !RiftEnterSerializer.TryDeserialize(data, out var result) || !Rift.ApplyEnterResult(result)) return;
-        if (result.Code != RiftEnterCode.Authorized) Sound("ui/error");
-        else if (result.Action == RiftAction.BuyLives) Sound("economy/purchase");
+        if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) || !IsAuthenticated || !RiftEnterSerializer.TryDeserialize(data, out RiftEnterResultPacket result) || !Rift.ApplyEnterResult(result)) return;
+        if (result.Code != RiftEnterCode.Ok) Sound("ui/error");
+        else if (result.Action == RiftAction.BuyLife) Sound("economy/purchase");
     }
 
     private void HandleRiftCompletionResult(IClientTransportPeer fromPeer, ReadOnlySpan<byte> data)

@@ -58,7 +58,7 @@ public sealed partial class NetworkClient
         LastAuthenticationWasSessionToken = true;
         // These outcome fields are reset to defaults, so values from an earlier attempt are not
         // read as this attempt's result.
-        LastRegisterRejectReason = RegisterRejectReason.InvalidUsername;
+        LastRegisterRejectReason = RegisterRejectReason.None;
         _pendingLoginUsername = username;
         // Lo stesso account, rientrando con il gettone sara' lo stesso: lo
         // memorizziamo fin da subito perche' il gettone che il server ci dara'
@@ -109,7 +109,7 @@ public sealed partial class NetworkClient
             return;
         }
 
-        if (!SessionTokenSerializer.TryDeserialize(data, out var issued))
+        if (!SessionTokenSerializer.TryDeserialize(data, out SessionTokenIssuedPacket issued))
         {
             Godot.GD.PrintErr("[AUTH] SessionTokenIssued non valido.");
             return;

@@ -387,7 +387,7 @@ namespace TorvaRia.Client.Networking
         /// Unknown until a targeted authoritative reply arrives.
         /// </summary>
         public bool TryGetMissileAmmoState(out MissileAmmoStatePacket state)
-            => TryGetMissileAmmoState(MissileType.GuidedTorpedo, out state);
+            => TryGetMissileAmmoState(MissileType.Rocket, out state);
 
         /// <summary>The caller's exact stock for one torpedo type, captured from a targeted reply.</summary>
         public bool TryGetMissileAmmoState(
@@ -550,7 +550,7 @@ namespace TorvaRia.Client.Networking
         /// caller holds at least one torpedo. False while the ammunition state is still unknown.
         /// </summary>
         public bool CanRequestMissileLaunch
-            => CanRequestMissileLaunchOf(MissileType.GuidedTorpedo);
+            => CanRequestMissileLaunchOf(MissileType.Rocket);
 
         /// <summary>
         /// Readiness for one torpedo type, by the same rule, against the selected type's own
@@ -913,9 +913,9 @@ namespace TorvaRia.Client.Networking
         /// </summary>
         public MissionTrackState GetMissionTrack(MissionTrack track)
         {
-            // Initiation uses slot 1 and every other track shares slot 0. Asking for a different
-            // non-Initiation track therefore fails the Track check and rebuilds that slot.
-            var slot = track == MissionTrack.Initiation ? 1 : 0;
+            // Front uses slot 1 and every other track shares slot 0. Asking for a different
+            // non-Front track therefore fails the Track check and rebuilds that slot.
+            var slot = track == MissionTrack.Front ? 1 : 0;
             // uint.MaxValue marks the unauthenticated view. After logout the first read differs
             // from any authenticated version, so the cache is rebuilt against the empty chain set
             // instead of returning the previous account's track.
