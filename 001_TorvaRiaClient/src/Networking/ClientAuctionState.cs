@@ -191,6 +191,17 @@ public sealed class ClientBoosterState
         Version++;
     }
 
+    public bool TryTakeGrant(out BoosterKind kind, out int seconds)
+    {
+        (kind, seconds) = _pendingGrant.GetValueOrDefault();
+        // Returns the grant at most once, since it clears the pending grant on success.
+        if (_pendingGrant is null)
+            return false;
+
+        _pendingGrant = null;
+        return true;
+    }
+
     public void Reset()
     {
         _expiresAtSeconds.Clear();
