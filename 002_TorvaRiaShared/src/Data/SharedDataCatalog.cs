@@ -17,7 +17,8 @@ public sealed class SharedDataCatalog
         float DisplaySpeed,
         int WeaponSlots,
         int EquipmentSlots,
-        ushort CargoCapacity);
+        ushort CargoCapacity,
+        int TickModulo);
 
     public readonly record struct LegacyLaser(
         int DamageMultiplier,
@@ -78,7 +79,8 @@ public sealed class SharedDataCatalog
             if (!Enum.IsDefined(type) || !_ships.TryAdd(type, new LegacyShip(
                 PositiveFloat(ship.GetProperty("baseHp")), NonnegativeFloat(ship.GetProperty("baseShield")),
                 PositiveFloat(ship.GetProperty("baseSpeed")), PositiveInt(ship.GetProperty("weaponSlots")),
-                PositiveInt(ship.GetProperty("generatorSlots")), checked((ushort)PositiveInt(ship.GetProperty("cargoCapacity"))))))
+                PositiveInt(ship.GetProperty("generatorSlots")), checked((ushort)PositiveInt(ship.GetProperty("cargoCapacity"))),
+                PositiveInt(ship.GetProperty("tickModulo")))))
                 throw new InvalidDataException($"Invalid or duplicate legacy ship ID: {identifier}");
         }
         // Undefined and repeated IDs were already rejected above, so a matching count means every
