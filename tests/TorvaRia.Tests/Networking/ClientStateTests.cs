@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using TorvaRia.Client.Networking;
+using TorvaRia.Shared;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Xunit;
@@ -30,6 +31,23 @@ public class ClientStateTests
         auction.ApplyResult(new AuctionResultPacket(request.RequestId, 3, AuctionResultCode.TooLow));
         Assert.Equal(AuctionResultCode.TooLow, auction.LastResult?.Code);
         Assert.False(auction.TryBeginBid(99, 700, out _));
+    }
+
+    [Fact]
+    public void ConnectionPlanTakesThePublicFileOnlyAndDevelopmentSettingsOtherwise()
+    {
+        var json = $$"""{"version":"1.2.3","protocolVersion":{{ProtocolConstants.CurrentProtocolVersion}},"wssUrl":"wss://game.example/ws"}""";
+        Assert.True(BuildInfo.TryParse(json, ProtocolConstants.CurrentProtocolVersion, out var info, out _));
+        Assert.False(BuildInfo.TryParse(json, ProtocolConstants.CurrentProtocolVersion + 1, out _, out _));
+
+        var plan = BuildInfo.Plan(true, info, "wss://other.example/", null, []);
+        Assert.Equal((info!.WssEndpoint, false, true), (plan.Wss, plan.Udp, plan.IgnoredOutsideSettings));
+        Assert.Equal(BuildInfo.MissingServerMessage, BuildInfo.Plan(true, null, null, null, []).Error);
+
+        Assert.True(BuildInfo.Plan(false, info, null, null, []).Udp);
+        plan = BuildInfo.Plan(false, null, "wss://env.example/", null, [BuildInfo.WssUrlArgument + "wss://arg.example/"]);
+        Assert.Equal(("arg.example", false), (plan.Wss?.Host, plan.Udp));
+        Assert.NotEmpty(BuildInfo.Plan(false, null, "not a url", null, []).Error);
     }
 
     [Fact]
