@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Numerics;
 using TorvaRia.Client.Networking;
 using TorvaRia.Shared;
 using TorvaRia.Shared.Packets;
@@ -147,5 +148,26 @@ public class ClientStateTests
         Assert.True(meter.TryCloseWindow(1, 0, out var report));
         Assert.Contains("snap 2 ", report);
         Assert.Contains("late 1, lost 2, stale 1", report);
+    }
+
+    [Fact]
+    public void PredictionAdvancesFixedTicksCapsCatchUpAndNeverRewinds()
+    {
+        var prediction = new ClientLocalPrediction();
+        Assert.False(prediction.TrySetTarget(Vector3.Zero, 1000, 0, 0));
+        Assert.True(prediction.TrySetMaximumSpeed(100));
+        Assert.True(prediction.TrySetTarget(Vector3.Zero, 1000, 0, 0));
+        prediction.Update(Ms(100));
+        Assert.True(prediction.TryGetVisualPosition(out var position));
+        Assert.Equal(10f, position.X, 3);
+        prediction.Update(Ms(2100));
+        prediction.TryGetVisualPosition(out position);
+        Assert.Equal(35f, position.X, 3);
+
+        var history = new ClientMoveToHistory();
+        Assert.True(prediction.TryReconcile(new Vector3(50, 0, 0), new Vector2(1000, 0), history, 7, Ms(3000), 200));
+        prediction.TryGetVisualPosition(out position);
+        Assert.Equal(60f, position.X, 3);
+        Assert.False(prediction.TryReconcile(Vector3.Zero, Vector2.Zero, history, 7, Ms(3100), 0));
     }
 }
