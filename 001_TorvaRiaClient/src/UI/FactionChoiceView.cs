@@ -173,9 +173,9 @@ internal sealed partial class FactionChoiceView : CenterContainer
 
     private static readonly Faction[] Factions =
     [
-        new(FactionId.AresSyndicate, "Ares Syndicate", SectorId.StellarReach, "1-1", "Corsari e mercenari: la forza è l'unica legge."),
-        new(FactionId.AegisDirectorate, "Aegis Directorate", SectorId.HelmarAccord, "2-1", "Ordine, disciplina e la flotta più antica della galassia."),
-        new(FactionId.HeliosCollective, "Helios Collective", SectorId.VoidSanctum, "3-1", "Scienziati e pionieri che cercano la luce oltre il vuoto."),
+        new(FactionId.One, "Ares Syndicate", SectorId.HomeOne, "1-1", "Corsari e mercenari: la forza è l'unica legge."),
+        new(FactionId.Two, "Aegis Directorate", SectorId.HomeTwo, "2-1", "Ordine, disciplina e la flotta più antica della galassia."),
+        new(FactionId.Three, "Helios Collective", SectorId.HomeThree, "3-1", "Scienziati e pionieri che cercano la luce oltre il vuoto."),
     ];
 
     private Button Card(int index, ButtonGroup group)
@@ -183,6 +183,7 @@ internal sealed partial class FactionChoiceView : CenterContainer
         var faction = Factions[index];
         var card = new Button
         {
+            Name = faction.Id.ToString(),
             ToggleMode = true,    // one Selected at a time, drawn as the highlighted card
             ButtonGroup = group,
             ThemeTypeVariation = "MenuCard",
@@ -203,11 +204,17 @@ internal sealed partial class FactionChoiceView : CenterContainer
         // GetChild(0).
         card.AddChild(_contents[index]);
 
-        Control emblem = FactionEmblem.Create(faction.Id, 92f);
-        emblem.MouseFilter = MouseFilterEnum.Ignore;
-        // The cast throws if FactionEmblem.Create returns anything other than a TextureRect,
-        // because _Process resizes it through _emblems.
-        _emblems[index] = (TextureRect)emblem;
+        var emblem = new TextureRect
+        {
+            Name = "Emblem",
+            Texture = InterfaceTextureCatalog.LoadFactionEmblem(faction.Id),
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            CustomMinimumSize = new Vector2(92f, 92f),
+            MouseFilter = MouseFilterEnum.Ignore,
+        };
+        // _Process resizes the emblem through _emblems.
+        _emblems[index] = emblem;
         _contents[index].AddChild(emblem);
         var info = new VBoxContainer
         {
@@ -236,7 +243,7 @@ internal sealed partial class FactionChoiceView : CenterContainer
         info.AddChild(new Label
         {
             // The starting sector is the one concrete thing the choice changes — name it on the card.
-            Text = $"Parti da {faction.Sector} · {HudFormat.SectorName(faction.Home)}",
+            Text = $"Parti da {faction.Sector} · {SpaceMapView.RegionName(faction.Home)}",
             ThemeTypeVariation = "ValueLabel",
             Modulate = HudStyle.Mint,
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -147,6 +147,15 @@ internal sealed partial class LoadingOverlay : Control
         _status.Text = status;
     }
 
+    // Stops the tracking and leaves the reason on screen; the bar holds where it was and the
+    // overlay stays up, so nothing behind it can be used.
+    public void Fail(string message)
+    {
+        _failed = true;
+        _status.Text = message;
+        _status.AddThemeColorOverride("font_color", HudStyle.Amber);
+    }
+
     // Track the in-world steps off the real client state instead of sprinkling bar writes through
     // its handlers. The callback fires once, when the background is ready.
     public void TrackWorld(NetworkClient client, Func<bool> backgroundReady, Action? ready = null)

@@ -464,7 +464,7 @@ public partial class LoginScreen : Control
             case ConnectionRejectReason.ServerFull:
                 return ServerFullText;
 
-            case ConnectionRejectReason.ServerShuttingDown:
+            case ConnectionRejectReason.ServerUnavailable:
                 return ServerUnavailableText;
 
             default:
@@ -510,7 +510,7 @@ public partial class LoginScreen : Control
         string? nickname = _usernameInput?.Text?.Trim();
         if (!string.IsNullOrEmpty(nickname))
         {
-            _entryPrefetch.Prefetch(nickname, SectorId.Argona0, _entryAliens);
+            _entryPrefetch.Prefetch(nickname, SectorId.HomeOne, _entryAliens);
         }
         else
         {
@@ -732,7 +732,7 @@ public partial class LoginScreen : Control
                 // they are shown on the login status through LastLoginRejectReason.
                 if (client.LastAuthenticationWasRegistration && _registration != null)
                 {
-                    if (client.LastRegisterRejectReason == RegisterRejectReason.EmailNotVerified)
+                    if (client.LastRegisterRejectReason == RegisterRejectReason.EmailVerificationSent)
                     {
                         // Non loggato: il pannello passa alla verifica
                         // invece di dire «login non riuscito», perché resta
@@ -793,7 +793,7 @@ public partial class LoginScreen : Control
                 SetStatus(AccountBlockedText);
                 break;
 
-            case LoginRejectReason.TokenExpired:
+            case LoginRejectReason.SessionTokenInvalid:
                 // Permesso inutilizzabile: si toglie, così il prossimo
                 // tentativo chiede la password.
                 SavedCredentials.ClearToken();
@@ -861,7 +861,7 @@ public partial class LoginScreen : Control
         // Account creato in attesa della conferma email: il login si
         // riapre col nick già scritto e la scelta di «Ricorda».
         if (_pendingRegistration is { } sent && !_registration.IsGoogle
-            && _networkService.Client.LastRegisterRejectReason == RegisterRejectReason.EmailNotVerified)
+            && _networkService.Client.LastRegisterRejectReason == RegisterRejectReason.EmailVerificationSent)
         {
             _usernameInput.Text = sent.Nickname;
             _rememberCheck.ButtonPressed = sent.Remember;
@@ -911,14 +911,14 @@ public partial class LoginScreen : Control
             ? _networkService.Client.SendGoogleRegisterRequest(
                 form.Nickname,
                 form.BirthDate,
-                form.Remember,
+                form.AcceptedTerms,
                 form.InviteKey)
             : _networkService.Client.SendRegisterRequest(
                 form.Nickname,
                 form.Email,
                 form.Password,
                 form.BirthDate,
-                form.Remember,
+                form.AcceptedTerms,
                 form.InviteKey);
         if (!sent)
         {
@@ -1143,7 +1143,7 @@ public partial class LoginScreen : Control
 
         // In attesa del browser: si apre l'indirizzo ricevuto dal server.
         if (client.GoogleStage == GoogleLoginStage.WaitingBrowser
-            && client.LastGoogleStart is { Status: GoogleLoginStartStatus.Pending } pending)
+            && client.LastGoogleStart is { Status: GoogleLoginStartStatus.Ready } pending)
         {
             // Solo un indirizzo di accesso Google valido si apre.
             if (!NetworkClient.IsGoogleSignInUrl(pending.Url))
@@ -1165,11 +1165,11 @@ public partial class LoginScreen : Control
         // perché.
         if (client.GoogleStage == GoogleLoginStage.Idle
             && client.LastGoogleResult is null
-            && client.LastGoogleStart is { Status: not GoogleLoginStartStatus.Pending } failed)
+            && client.LastGoogleStart is { Status: not GoogleLoginStartStatus.Ready } failed)
         {
             string start = failed.Status switch
             {
-                GoogleLoginStartStatus.Unavailable => "Accesso con Google non disponibile su questo server.",
+                GoogleLoginStartStatus.NotConfigured => "Accesso con Google non disponibile su questo server.",
                 GoogleLoginStartStatus.TooManyAttempts => "Troppi tentativi: riprova fra qualche minuto.",
                 _ => "Accesso con Google non riuscito."
             };
@@ -1184,7 +1184,7 @@ public partial class LoginScreen : Control
 
         switch (result.Outcome)
         {
-            case GoogleLoginOutcome.NoLinkedAccount:
+            case GoogleLoginOutcome.RegistrationRequired:
             {
                 // Email verificata e non legata a nessun nick: la pagina di
                 // registrazione compare già compilata, solo il nick manca.
@@ -1193,7 +1193,7 @@ public partial class LoginScreen : Control
                 _registration = new RegistrationView(
                     System.DateOnly.FromDateTime(System.DateTime.Now),
                     googleEmail: result.Email,
-                    googleNickname: result.Nickname);
+                    suggestedNickname: result.Nickname);
                 _registration.Submitted += OnRegistrationSubmitted;
                 _registration.BackRequested += CloseRegistration;
                 AddChild(_registration);
@@ -1201,14 +1201,14 @@ public partial class LoginScreen : Control
                 break;
             }
 
-            case GoogleLoginOutcome.EmailTaken:
+            case GoogleLoginOutcome.EmailInUse:
                 // Mai collegare un account qui: chi controllasse l'indirizzo
                 // Google prenderebbe la proprietà di quell'account.
                 SetStatus("Esiste già un account con " + result.Email +
                           ": entra con la password e collega Google dal Pannello.");
                 break;
 
-            case GoogleLoginOutcome.CodeCancelled:
+            case GoogleLoginOutcome.Denied:
             {
                 // Troppi codici sbagliati cancellano il tentativo lato
                 // server: l'accesso va ripetuto.
@@ -1218,11 +1218,11 @@ public partial class LoginScreen : Control
                 break;
             }
 
-            case GoogleLoginOutcome.Cancelled:
+            case GoogleLoginOutcome.Expired:
                 SetStatus(GoogleExpiredText);
                 break;
 
-            case GoogleLoginOutcome.AlreadyAuthenticated:
+            case GoogleLoginOutcome.AlreadyConnected:
                 SetStatus("Questo account è già connesso.");
                 break;
 
@@ -1305,7 +1305,7 @@ public partial class LoginScreen : Control
                 _factionRequestPending,
                 _factionRequestPending ? "Scelta in attesa del server..." : state.Status switch
                 {
-                    FactionChoiceStatus.Rejected => "Scelta rifiutata. Scegli una fazione valida.",
+                    FactionChoiceStatus.InvalidRequest => "Scelta rifiutata. Scegli una fazione valida.",
                     FactionChoiceStatus.ServerError => "Errore del server nella scelta. Riprova.",
                     _ => string.Empty
                 });

@@ -106,7 +106,7 @@ internal sealed partial class RegistrationView : CenterContainer
         // digits. A pasted "1a" becomes "1" and does not count as full.
         _day.TextChanged += _ => AdvanceWhenFull(_day, _month);
         _month.TextChanged += _ => AdvanceWhenFull(_month, _year);
-        _errors["BirthDate"] = Error(rows, "BirthDate");
+        _errors["BirthDate"] = FieldError(rows, "BirthDate");
         _invite = Field(rows, "InviteKey", "Chiave d'invito", "SFE-XXXX-XXXX-XXXX (se l'hai ricevuta)", 64);
         _terms = new CheckBox
         {
@@ -120,7 +120,7 @@ internal sealed partial class RegistrationView : CenterContainer
         LinkButton termsLink = new() { Name = "ReadTerms", Text = "Leggi termini e privacy" };
         termsLink.Pressed += ShowTerms;
         rows.AddChild(termsLink);
-        _errors["Terms"] = Error(rows, "Terms");
+        _errors["Terms"] = FieldError(rows, "Terms");
         _remember = new CheckBox { Name = "RememberCheck", Text = "Ricorda credenziali", FocusMode = Control.FocusModeEnum.None };
         rows.AddChild(_remember);
         _remember.Visible = !IsGoogle; // no password to remember
@@ -180,21 +180,21 @@ internal sealed partial class RegistrationView : CenterContainer
     /// </summary>
     public static string MessageOf(RegisterRejectReason reason) => reason switch
     {
-        RegisterRejectReason.InvalidNickname => $"Da {RegistrationRules.NicknameMinLength} a {RegistrationRules.NicknameMaxLength} caratteri: " +
+        RegisterRejectReason.NicknameInvalid => $"Da {RegistrationRules.NicknameMinLength} a {RegistrationRules.NicknameMaxLength} caratteri: " +
             "lettere, numeri e _, almeno una lettera, niente _ all'inizio, alla fine o doppio.",
         RegisterRejectReason.NicknameTaken => "Nickname già in uso.",
-        RegisterRejectReason.ReservedNickname => "Nickname non consentito.",
-        RegisterRejectReason.InvalidEmail => "Email non valida.",
+        RegisterRejectReason.NicknameNotAllowed => "Nickname non consentito.",
+        RegisterRejectReason.EmailInvalid => "Email non valida.",
         RegisterRejectReason.EmailTaken => "Email già registrata.",
-        RegisterRejectReason.InvalidPassword => $"Da {RegistrationRules.PasswordMinLength} a {RegistrationRules.PasswordMaxLength} caratteri.",
-        RegisterRejectReason.InvalidAge => $"Devi avere almeno {RegistrationRules.MinimumAge} anni per registrarti.",
-        RegisterRejectReason.InvalidBirthDate => "Data di nascita non valida.",
+        RegisterRejectReason.PasswordInvalid => $"Da {RegistrationRules.PasswordMinLength} a {RegistrationRules.PasswordMaxLength} caratteri.",
+        RegisterRejectReason.TooYoung => $"Devi avere almeno {RegistrationRules.MinimumAge} anni per registrarti.",
+        RegisterRejectReason.BirthDateInvalid => "Data di nascita non valida.",
         RegisterRejectReason.TermsNotAccepted => "Accetta termini e privacy per continuare.",
-        RegisterRejectReason.CoolingDown => "Troppi tentativi: riprova fra qualche minuto.",
+        RegisterRejectReason.TooManyAttempts => "Troppi tentativi: riprova fra qualche minuto.",
         RegisterRejectReason.AlreadyAuthenticated => "La sessione è già autenticata.",
         RegisterRejectReason.ServerError => "Errore del server. Riprova.",
-        RegisterRejectReason.GoogleTokenInvalid => "Accesso con Google scaduto: torna al login e riprova.",
-        RegisterRejectReason.ProvisioningDenied => InviteKeyRejectedText,
+        RegisterRejectReason.GoogleExpired => "Accesso con Google scaduto: torna al login e riprova.",
+        RegisterRejectReason.InviteKeyInvalid => InviteKeyRejectedText,
         _ => "Richiesta di registrazione non valida.",
     };
 
@@ -204,12 +204,12 @@ internal sealed partial class RegistrationView : CenterContainer
     /// </summary>
     private static string FieldOf(RegisterRejectReason reason) => reason switch
     {
-        RegisterRejectReason.InvalidNickname or RegisterRejectReason.NicknameTaken or RegisterRejectReason.ReservedNickname => "Nickname",
-        RegisterRejectReason.InvalidEmail or RegisterRejectReason.EmailTaken => "Email",
-        RegisterRejectReason.InvalidPassword => "Password",
-        RegisterRejectReason.InvalidAge or RegisterRejectReason.InvalidBirthDate => "BirthDate",
+        RegisterRejectReason.NicknameInvalid or RegisterRejectReason.NicknameTaken or RegisterRejectReason.NicknameNotAllowed => "Nickname",
+        RegisterRejectReason.EmailInvalid or RegisterRejectReason.EmailTaken => "Email",
+        RegisterRejectReason.PasswordInvalid => "Password",
+        RegisterRejectReason.TooYoung or RegisterRejectReason.BirthDateInvalid => "BirthDate",
         RegisterRejectReason.TermsNotAccepted => "Terms",
-        RegisterRejectReason.ProvisioningDenied => "InviteKey",
+        RegisterRejectReason.InviteKeyInvalid => "InviteKey",
         _ => string.Empty,
     };
 
@@ -224,8 +224,8 @@ internal sealed partial class RegistrationView : CenterContainer
         string suggestion = _nickname.Text.Trim();
         RegisterRejectReason nicknameProblem = RegistrationRules.CheckNickname(suggestion);
         if (nicknameProblem != RegisterRejectReason.None) SetError("Nickname", MessageOf(nicknameProblem));
-        if (!IsGoogle && !RegistrationRules.TryNormalizeEmail(_email.Text, out _)) SetError("Email", MessageOf(RegisterRejectReason.InvalidEmail));
-        if (!IsGoogle && !RegistrationRules.IsValidPassword(_password.Text)) SetError("Password", MessageOf(RegisterRejectReason.InvalidPassword));
+        if (!IsGoogle && !RegistrationRules.TryNormalizeEmail(_email.Text, out _)) SetError("Email", MessageOf(RegisterRejectReason.EmailInvalid));
+        if (!IsGoogle && !RegistrationRules.IsValidPassword(_password.Text)) SetError("Password", MessageOf(RegisterRejectReason.PasswordInvalid));
         else if (!IsGoogle && _confirm.Text != _password.Text) SetError("Confirm", "Le password non coincidono.");
         DateOnly birthDate = default;
         int day = Number(_day), month = Number(_month), year = Number(_year);
@@ -235,7 +235,7 @@ internal sealed partial class RegistrationView : CenterContainer
         // below would throw for a day past the month's end. Example: 31/04 is refused because
         // April has 30 days.
         if (day <= 0 || month <= 0 || year <= 0) SetError("BirthDate", "Scrivi giorno, mese e anno.");
-        else if (month > 12 || year < _currentYear - RegistrationRules.MaximumAge || year > _currentYear || day > DateTime.DaysInMonth(year, month)) SetError("BirthDate", MessageOf(RegisterRejectReason.InvalidBirthDate));
+        else if (month > 12 || year < _currentYear - RegistrationRules.MaximumAge || year > _currentYear || day > DateTime.DaysInMonth(year, month)) SetError("BirthDate", MessageOf(RegisterRejectReason.BirthDateInvalid));
         else
         {
             birthDate = new DateOnly(year, month, day);
@@ -252,10 +252,10 @@ internal sealed partial class RegistrationView : CenterContainer
         // top must stay ahead of every check.
         foreach (Label error in _errors.Values) if (error.Visible) { _status.Text = "Controlla i campi segnati."; return; }
         // In Google mode the email and password are sent empty and remember as false. Only the
-        // nickname, birth date and invite key come from the form.
+        // nickname, birth date, terms box and invite key come from the form.
         Submitted?.Invoke(IsGoogle
-            ? new RegistrationForm(suggestion, string.Empty, string.Empty, birthDate, false, key)
-            : new RegistrationForm(suggestion, _email.Text.Trim(), _password.Text, birthDate, _remember.ButtonPressed, key));
+            ? new RegistrationForm(suggestion, string.Empty, string.Empty, birthDate, false, _terms.ButtonPressed, key)
+            : new RegistrationForm(suggestion, _email.Text.Trim(), _password.Text, birthDate, _remember.ButtonPressed, _terms.ButtonPressed, key));
     }
 
     /// <summary>Same window, new content: hides the form and shows "controlla la posta" with the given address (roles/09 §09.4.1). When a site is known, a link opens its confirmation page for a new email.</summary>
@@ -305,8 +305,17 @@ internal sealed partial class RegistrationView : CenterContainer
         rows.AddChild(FieldTitle(new Label { Name = name + "Label", Text = label }));
         LineEdit field = new() { Name = name + "Input", PlaceholderText = placeholder, MaxLength = maximum };
         rows.AddChild(field);
-        _errors[name] = Error(rows, name);
+        _errors[name] = FieldError(rows, name);
         return field;
+    }
+
+    /// <summary>A hidden error line under a field, named after it; SetError fills and shows it.</summary>
+    private static Label FieldError(VBoxContainer rows, string name)
+    {
+        Label error = new() { Name = name + "Error", Visible = false, AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        error.AddThemeColorOverride("font_color", HudStyle.Amber);
+        rows.AddChild(error);
+        return error;
     }
 
     private static Label FieldTitle(Label label)

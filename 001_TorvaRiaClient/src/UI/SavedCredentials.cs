@@ -59,7 +59,7 @@ internal static class SavedCredentials
     public static bool TryLoad(out RememberedLogin login)
     {
         login = default;
-        if (!FileAccess.FileExists(FilePath))
+        if (!Godot.FileAccess.FileExists(FilePath))
         {
             return false;
         }
@@ -121,7 +121,7 @@ internal static class SavedCredentials
 
     public static void Clear()
     {
-        if (!FileAccess.FileExists(FilePath))
+        if (!Godot.FileAccess.FileExists(FilePath))
         {
             return;
         }
