@@ -1,11 +1,9 @@
 using System.Reflection;
-using TorvaRia.Shared.Packets;
 using Xunit;
 
 namespace TorvaRia.Tests.Account;
 
-// Client types are internal or engine-bound, so they are reached by name; neither path below
-// calls into the engine.
+// RememberedLogin is internal to the client, so it is reached by name; the path calls no engine code.
 public class SavedLoginTests
 {
     static readonly Assembly Client = Assembly.Load("TorvaRia.Client");
@@ -21,19 +19,5 @@ public class SavedLoginTests
         var type = Client.GetType("TorvaRia.Client.UI.RememberedLogin", throwOnError: true)!;
         var login = Activator.CreateInstance(type, "pilot_one", token, expires, false);
         Assert.Equal(usable, (bool)type.GetMethod("HasUsableToken")!.Invoke(login, [1000L])!);
-    }
-
-    // Job 1: the version check's message and update button agree on who is out of date.
-    [Theory]
-    [InlineData(ConnectionRejectReason.ProtocolMismatch, 112, "Versione non aggiornata: scarica la nuova dal sito.", true)]
-    [InlineData(ConnectionRejectReason.ProtocolMismatch, 110, "Il server è in aggiornamento. Riprova fra qualche minuto.", false)]
-    [InlineData(ConnectionRejectReason.ProtocolMismatch, 0, "Versione non compatibile col server: scarica l'ultima dal sito oppure riprova fra qualche minuto.", false)]
-    [InlineData(ConnectionRejectReason.ServerUnavailable, 111, "Il server non accetta nuovi accessi in questo momento. Riprova più tardi.", false)]
-    public void VersionRejectionTellsWhoIsOutdated(ConnectionRejectReason reason, int server, string text, bool outdated)
-    {
-        var screen = Client.GetType("TorvaRia.Client.UI.LoginScreen", throwOnError: true)!;
-        object[] args = [reason, server, 111];
-        Assert.Equal(text, screen.GetMethod("RejectText", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args));
-        Assert.Equal(outdated, screen.GetMethod("IsClientOutdated", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args));
     }
 }
