@@ -1,9 +1,7 @@
 using System;
 using TorvaRia.Client.Networking;
-using TorvaRia.Client.ProceduralMap;
 using TorvaRia.Shared;
 using TorvaRia.Shared.Data;
-using TorvaRia.Shared.Networking;
 using TorvaRia.Shared.Packets;
 using Godot;
 

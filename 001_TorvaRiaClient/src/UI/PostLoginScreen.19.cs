@@ -10,7 +10,6 @@ namespace TorvaRia.Client.UI;
 
 public partial class PostLoginScreen : Control
 {
-    private NetworkService _networkService = null!;
     private string _trackedMission = "";
     /// <summary>
     /// Starts at uint.MaxValue rather than 0, so an incoming version of 0 differs from it. The same
@@ -24,7 +23,7 @@ public partial class PostLoginScreen : Control
     private uint _missionStatesSeenVersion = uint.MaxValue;
     private uint _boosterHudVersion = uint.MaxValue;
     private readonly Dictionary<string, string> _padLabels = new();
-    private MissileType _selectedSingleMissile = MissileType.BasicMissile;
+    private MissileType _selectedSingleMissile = MissileType.Rocket;
     private readonly string[] _moduleSlots = ModuleSlots.Empty();
     private readonly HotbarSlot[] _moduleButtons = new HotbarSlot[3];
     private string _moduleSlotsKey = string.Empty;
@@ -92,11 +91,9 @@ public partial class PostLoginScreen : Control
     private uint _displayedClanChatVersion = uint.MaxValue;
     private uint _displayedClanVersion = uint.MaxValue;
     private readonly List<ClanMemberStatePacket> _clanSelectableMembers = new();
-    private readonly Dictionary<ClanAction, Button> _clanActionButtons = new();
     private Dictionary<string, Vector2> _hudPositions = new();
     private readonly Dictionary<string, Control> _draggables = new();
     private readonly HudDragGesture _minimapDrag = new();
-    internal SectorId MinimapSectorForProbes { get; set; } = SectorId.GalacticHangar;
     private readonly Dictionary<string, (Control Content, Button Toggle)> _collapsibles = new();
     private HashSet<string> _collapsedHud = new();
     private readonly List<TouchAim.Candidate> _touchAimCandidates = new();

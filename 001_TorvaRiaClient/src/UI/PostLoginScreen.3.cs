@@ -7,56 +7,10 @@ namespace TorvaRia.Client.UI;
 
 public partial class PostLoginScreen : Control
 {
-    /// <summary>
-    /// null! only silences the nullable warning. It must be set before any clan button or the
-    /// Auto-Weave toggle fires, because those handlers dereference it directly.
-    /// </summary>
-    private NetworkService _networkService = null!;
-
-    private const int HudFontSize = 14;
-    private const int HudNarrowFontSize = 11;
-    private PanelContainer? _settingsPanel;
-    private bool _automaticMissileLaunchEnabled;
-    private bool _autoWeaveEnabled;
-    private bool _autoRefineEnabled;
-    private PanelContainer? _clanPanel;
-    private Label? _clanOwnLabel;
-    private RichTextLabel? _clanMembers;
-    private RichTextLabel? _clanPending;
-    private Label? _clanViewed;
-    private Label? _clanFeedback;
-    private LineEdit? _clanSearchTag;
-    private LineEdit? _clanNameInput;
-    private LineEdit? _clanTagInput;
-    private LineEdit? _clanTargetUsername;
-    private OptionButton? _clanProposalPicker;
-    private OptionButton? _clanMemberPicker;
-
-    // The clan is reached in two steps and one path at a time. The wide stack at once showed
-    // the banner, the creation fields and both proposal lists together, clipped by the cockpit
-    // margin: the panel was taller than the screen.
-    private ClanPath _clanPath = ClanPath.Choice;
-    private VBoxContainer? _clanChoice;
-    private VBoxContainer? _clanJoin;
-    private VBoxContainer? _clanCreate;
-    private VBoxContainer? _clanPendingBox;
-    private VBoxContainer? _clanManage;
-
-    // Mobile-friendly sizing: phone touch targets and panel width.
-    internal const float MobileTouchSide = 44f;
-    internal const float ActionFeedbackWidth = 460f;
-    private const int BurstWeaponSlots = 10;
-
     // Each clan button disables itself while its action would be a guaranteed
     // refusal. The server still answers every press with a reasoned reply
     // (SPEC-0034 Q5) — disabling is just the visible half of the same rule.
     private readonly Dictionary<ClanAction, Button> _clanActionButtons = [];
-
-    /// <summary>
-    /// The platform is checked once, when the type is initialised, and stays fixed for the whole
-    /// process.
-    /// </summary>
-    internal static bool IsMobileLayout { get; } = OS.HasFeature("ios") || OS.HasFeature("android");
 
     /// <summary>
     /// The clan lives on the terminal site (SPEC-0034): opening it asks for the list,

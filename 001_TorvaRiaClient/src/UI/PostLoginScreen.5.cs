@@ -2,11 +2,8 @@ using Godot;
 using System.Collections.Generic;
 using System.Linq;
 using TorvaRia.Client.Networking;
-using TorvaRia.Client.Rendering;
-using TorvaRia.Client.Vfx;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
-using TorvaRia.Shared.Networking;
 using LiteNetLib;
 using MathF = System.MathF;
 

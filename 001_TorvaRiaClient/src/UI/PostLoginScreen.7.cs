@@ -1,9 +1,4 @@
-using TorvaRia.Client.Cache;
-using TorvaRia.Client.Interaction;
-using TorvaRia.Client.Media;
 using TorvaRia.Client.Networking;
-using TorvaRia.Client.World;
-using TorvaRia.Shared.Game;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using TorvaRia.Client.Networking;
 using TorvaRia.Shared.Data;
-using TorvaRia.Shared.Domain;
 using TorvaRia.Shared.Packets;
 using Godot;
 

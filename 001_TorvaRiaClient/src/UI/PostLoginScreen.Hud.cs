@@ -1,13 +1,5 @@
 using TorvaRia.Client.Networking;
-using TorvaRia.Client.Presentation;
-using TorvaRia.Client.Presentation.Models;
-using TorvaRia.Shared.Chat;
 using TorvaRia.Shared.Data;
-using TorvaRia.Shared.Diagnostics;
-using TorvaRia.Shared.Factions;
-using TorvaRia.Shared.Models;
-using TorvaRia.Shared.Protocol;
-using TorvaRia.Shared.Static;
 using Godot;
 using System;
 using System.Collections.Generic;
