@@ -776,13 +776,13 @@ public partial class PostLoginScreen : Control
 
         if (_remoteHitBeams.TryGetValue(playerEntityId, out var existing))
         {
-            if (existing.AttackerId == attackerId && existing.Volley.Profile == profile
-                && existing.Volley.Heavy == heavy)
+            if (existing.AttackerEntityId == attackerId && existing.Beam.Profile == profile
+                && existing.Beam.Heavy == heavy)
             {
-                existing.Volley.Lane = NextLaserLane(attackerId);
-                existing.Volley.Impact = impact;
+                existing.Beam.Lane = NextLaserLane(attackerId);
+                existing.Beam.Impact = impact;
                 _remoteHitBeams[playerEntityId] = (
-                    existing.Volley, now + NpcHitBeamMilliseconds, attackerId);
+                    existing.Beam, now + NpcHitBeamMilliseconds, attackerId);
                 return;
             }
             else
@@ -804,7 +804,7 @@ public partial class PostLoginScreen : Control
     {
         if (_remoteHitBeams.Remove(playerEntityId, out var beam))
         {
-            _laserVolleyPool.Return(beam.Volley);
+            _laserVolleyPool.Return(beam.Beam);
         }
     }
 

@@ -465,6 +465,8 @@ private void RefreshInfo(NetworkClient client)
 	ShipDurabilityPacket currentHull = default;
 	bool hasDurability = client.IsInWorld
 		&& client.TryGetShipDurability(client.PlayerEntityId, out currentHull);
+	string DurabilityText(float current, float maximum, bool extraHull, CultureInfo culture)
+		=> FormatStat(current, maximum, hasDurability, hasStats, extraHull, culture);
 	// Ship-tab hierarchy: the active ship, then survivability (Hull/Shield),
 	// then performance (Speed/Laser/Slots).
 	_info.SetRows("Ship", new[]

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
+using System.Globalization;
 using Godot;
 using TorvaRia.Client.Networking;
 using TorvaRia.Shared.Data;
@@ -62,13 +62,13 @@ public partial class PostLoginScreen : Control
     private readonly Dictionary<uint, MeshInstance3D> _remotePlayerVisuals = new();
     private readonly Dictionary<uint, ulong> _remotePlayerHitFlashUntil = new();
     private readonly HashSet<uint> _remoteShieldOnlyHitFlashes = new();
-    private readonly Dictionary<uint, (LaserVolley Volley, ulong ExpiresAtMs, uint EnemyId)> _remoteHitBeams = new();
+    private readonly Dictionary<uint, (LaserVolley Beam, ulong ExpiresAtMilliseconds, uint AttackerEntityId)> _remoteHitBeams = new();
     private readonly Dictionary<uint, int> _laserLaneByAttacker = new();
     private readonly List<uint> _beamScratch = new(8);
     private readonly Dictionary<uint, MeshInstance3D> _npcVisuals = new();
     private readonly Dictionary<uint, ulong> _npcHitFlashUntil = new();
     private readonly HashSet<uint> _npcShieldOnlyHitFlashes = new();
-    private readonly Dictionary<uint, (LaserVolley Volley, ulong ExpiresAtMs, uint EnemyId)> _npcHitBeams = new();
+    private readonly Dictionary<uint, (LaserVolley Beam, ulong ExpiresAtMilliseconds, uint AttackerEntityId)> _npcHitBeams = new();
     private readonly Dictionary<uint, (uint TargetPlayerId, ulong AtMs)> _npcAttackFacing = new();
     private readonly Dictionary<uint, MeshInstance3D> _dropVisuals = new();
     private readonly List<uint> _removedDropIds = new();
@@ -110,20 +110,20 @@ public partial class PostLoginScreen : Control
         int CargoBefore);
 
     /// <summary>
-    /// Returns "in attesa" when a.durable is false, only the current value when a.hasStats is
+    /// Returns "in attesa" when durable is false, only the current value when hasStats is
     /// false, and "current / maximum" otherwise. Both figures use N0, so they show no decimals.
     /// </summary>
-    static string FormatStat(float current, float maximum, [Optional, DefaultParameterValue(false)] bool extraHull, ref NumberContext a)
+    internal static string FormatStat(float current, float maximum, bool durable, bool hasStats, bool extraHull, CultureInfo italian)
     {
-        if (!a.durable) { return "in attesa"; }
-        if (!a.hasStats) { return current.ToString("N0", a.italian); }
-        var fraction = current.ToString("N0", a.italian) + " / " + maximum.ToString("N0", a.italian);
+        if (!durable) { return "in attesa"; }
+        if (!hasStats) { return current.ToString("N0", italian); }
+        var fraction = current.ToString("N0", italian) + " / " + maximum.ToString("N0", italian);
 
         // Show overhealth only once it is a whole, displayable number.
         var overhealth = MathF.Round(current) - MathF.Round(maximum);
         // The suffix needs extraHull, a positive maximum and at least one whole point over it. For
         // example, current 1200.3 and maximum 1000 give an overhealth of 200, so "(+200)" is
         // added. Current 1000.4 rounds to 1000, which gives 0, so nothing is added.
-        return extraHull && maximum > 0 && overhealth >= 1f ? fraction + " (+" + overhealth.ToString("N0", a.italian) + ")" : fraction;
+        return extraHull && maximum > 0 && overhealth >= 1f ? fraction + " (+" + overhealth.ToString("N0", italian) + ")" : fraction;
     }
 }

@@ -383,7 +383,7 @@ public partial class PostLoginScreen : Control
     private void ConnectLeaderboard(LeaderboardView board)
     {
         board.Request = (category, scope) => _networkService.Client.SendLeaderboardRequest(category, scope);
-        board.Lookup = LookupLeaderboardPlayer;
+        board.Lookup = TryReadLeaderboard;
         board.OwnName = () => _networkService.Client.AuthenticatedUsername;
     }
 
