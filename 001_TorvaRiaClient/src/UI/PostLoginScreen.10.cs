@@ -91,7 +91,7 @@ public partial class PostLoginScreen
             if (!npc.Value.Visible ||
                 !client.Npcs.TryGetValue(npc.Key, out var state) ||
                 !state.TryGetState(out var packet) ||
-                packet.State != NpcLifecycleState.Alive ||
+                packet.State != NpcLifecycleState.Active ||
                 !TryProjectWorldToScreen(npc.Value.GlobalPosition, out var npcScreen))
                 continue;
             _touchAimCandidates.Add(new TouchAim.Candidate(npc.Key, false, npcScreen - ownScreen));
@@ -261,7 +261,7 @@ public partial class PostLoginScreen
         }
         // A gate in range wins, then a rift. Only when neither applies is the Earth CPU effect
         // requested.
-        if (!TryUseContextRift()) RequestCpu(CpuEffect.Earth);
+        if (!TryUseContextRift()) RequestCpu(CpuEffect.HomeJump);
     }
     internal static FactionId RiftFaction(NetworkClient client) =>
         client.TryGetAccountFaction(out var faction) ? faction.Faction : FactionId.None;
@@ -384,8 +384,7 @@ public partial class PostLoginScreen
                 // A missile launch is a discrete action, not a held state:
                 // reporting it active would turn its cell grey and stuck once
                 // the client prediction has no cooldown to restore from.
-                selected.Active = false;
-                return selected;
+                return selected with { Active = false };
             }
             case "cmd:gate":
                 return new MobilePadState(null, _contextButton.Text, string.Empty, 0f, false, !_contextButton.Disabled, true);
@@ -526,7 +525,7 @@ public partial class PostLoginScreen
         var client = _networkService.Client;
         string missileName = MissileCatalog.Get(type).Name;
         // An NPC selection takes priority over a player selection.
-        var kind = _selectedNpcTargetId != 0 ? MissileTargetKind.Npc : MissileTargetKind.Ship;
+        var kind = _selectedNpcTargetId != 0 ? MissileTargetKind.Npc : MissileTargetKind.Player;
         uint targetId = _selectedNpcTargetId != 0 ? _selectedNpcTargetId : _selectedCombatTargetId;
         if (targetId == 0)
         {
@@ -543,7 +542,7 @@ public partial class PostLoginScreen
             Time.GetTicksMsec() < _nextAutomaticMissileAttemptAtMilliseconds)
             return;
         // Automatic launch follows what is being fired at, not what is selected.
-        var kind = _requestedNpcFireTargetId != 0 ? MissileTargetKind.Npc : MissileTargetKind.Ship;
+        var kind = _requestedNpcFireTargetId != 0 ? MissileTargetKind.Npc : MissileTargetKind.Player;
         uint targetId = _requestedNpcFireTargetId != 0
             ? _requestedNpcFireTargetId
             : _requestedFireTargetId;
@@ -610,7 +609,7 @@ public partial class PostLoginScreen
             if (!npc.Value.Visible ||
                 !client.Npcs.TryGetValue(npc.Key, out var state) ||
                 !state.TryGetState(out var packet) ||
-                packet.State != NpcLifecycleState.Alive)
+                packet.State != NpcLifecycleState.Active)
                 continue;
             // The pick point is raised 0.45 units above the visual's origin.
             Vector3 centre = npc.Value.GlobalPosition + Vector3.Up * 0.45f;

@@ -197,18 +197,18 @@ public partial class PostLoginScreen : Control
         NetworkClient client = _networkService!.Client;
         ClientPlayerSpatialState? spatial = client.LocalPlayerSpatialState;
 
-        // Only one charge or request at a time. The Home sector, a missing snapshot, an active
+        // Only one charge or request at a time. No current sector, a missing snapshot, an active
         // transition or a destroyed ship all block the jump.
         if (_chargingGateId != GateId.None
             || _gateRequestAwaiting
             || !client.IsInWorld
             || !client.IsConnected
             || _gateTransitionRemaining > 0
-            || client.CurrentSectorId == SectorId.Home
+            || client.CurrentSectorId == SectorId.None
             || spatial is null
             || !spatial.HasSnapshot
             || (client.TryGetShipLifecycle(client.PlayerEntityId, out ShipLifecyclePacket life)
-                && life.State == ShipLifecycleState.Destroyed))
+                && life.State == ShipLifecycleState.Wreck))
         {
             return;
         }
@@ -241,7 +241,7 @@ public partial class PostLoginScreen : Control
         // charge-up, so arriving there costs no texture decodes or mesh builds.
         GateDefinition destination = default;
 
-        if (GateCatalog.TryGet(gateId, ref destination))
+        if (GateCatalog.TryGet(gateId, out destination))
         {
             SectorBackgroundCatalog.PrefetchSector(destination.ToSector);
             _alienMeshes.PrefetchSector(destination.ToSector);
@@ -293,7 +293,7 @@ public partial class PostLoginScreen : Control
             && spatial is not null
             && spatial.HasSnapshot
             && !(client.TryGetShipLifecycle(client.PlayerEntityId, out ShipLifecyclePacket life)
-                && life.State == ShipLifecycleState.Destroyed)
+                && life.State == ShipLifecycleState.Wreck)
             && !rejected
             && _gateRequestWaitSeconds < 8.0)
         {
@@ -593,7 +593,7 @@ public partial class PostLoginScreen : Control
             if (expiresAt <= now
                 || !_remotePlayerVisuals.ContainsKey(remotePlayerId)
                 || (client.TryGetShipLifecycle(remotePlayerId, out ShipLifecyclePacket flashLifecycle)
-                    && flashLifecycle.State == ShipLifecycleState.Destroyed))
+                    && flashLifecycle.State == ShipLifecycleState.Wreck))
             {
                 expiredFlashes.Add(remotePlayerId);
             }
@@ -628,12 +628,12 @@ public partial class PostLoginScreen : Control
             }
 
             if (client.TryGetShipLifecycle(targetPlayerId, out ShipLifecyclePacket lifecycle)
-                && lifecycle.State == ShipLifecycleState.Destroyed)
+                && lifecycle.State == ShipLifecycleState.Wreck)
             {
                 continue;
             }
 
-            bool missed = packet.Outcome == CombatShotOutcome.Missed;
+            bool missed = packet.Outcome == CombatShotOutcome.Miss;
 
             if (localTarget)
             {
@@ -660,7 +660,7 @@ public partial class PostLoginScreen : Control
                     packet.ShieldDamage,
                     packet.HullDamage,
                     packet.Outcome,
-                    feedAnchorRadius: null);
+                    radius: null);
             }
             else
             {
@@ -705,7 +705,7 @@ public partial class PostLoginScreen : Control
                             packet.ShieldDamage,
                             packet.HullDamage,
                             packet.Outcome,
-                            feedAnchorRadius: null);
+                            radius: null);
                     }
                 }
             }
@@ -822,7 +822,7 @@ public partial class PostLoginScreen : Control
         }
 
         // Dial species share one static mesh instead of the alien mesh cache.
-        if (species.Ai == NpcAiPattern.Dial)
+        if (species.Ai == NpcAiPattern.Spaceball)
         {
             // Dial species get their mesh whatever the scale value.
             scale = ShipVisualScale.Alien(species.Id, state.Variant);
@@ -850,11 +850,11 @@ public partial class PostLoginScreen : Control
 
         if (_alienMeshes.Contains(mesh))
         {
-            return LaserVolley.NoseMount(bounds, imported: true);
+            return LaserVolley.NoseMount(bounds, noseAtPositiveX: true);
         }
 
         return mesh == _voyagerMesh || mesh == _wingFighterMesh
-            ? LaserVolley.NoseMount(bounds, imported: false)
+            ? LaserVolley.NoseMount(bounds, noseAtPositiveX: false)
             : bounds.GetCenter();
     }
 

@@ -31,7 +31,7 @@ public partial class PostLoginScreen : Control
                 continue;
             }
 
-            if (hit.Direction == NpcCombatDirection.AlienToPlayer)
+            if (hit.Direction == NpcCombatDirection.NpcToPlayer)
             {
                 // The alien keeps facing its target for 1500 ms after its last shot.
                 _npcAttackFacing[hit.NpcEntityId] = (hit.PlayerEntityId, Time.GetTicksMsec() + 1500);
@@ -42,7 +42,7 @@ public partial class PostLoginScreen : Control
                 }
                 if (hit.PlayerEntityId == client.PlayerEntityId && _localPlayerVisual.Visible)
                 {
-                    if (hit.Outcome == CombatShotOutcome.MissedByDodge)
+                    if (hit.Outcome == CombatShotOutcome.Miss)
                     {
                         _floatingCombatText.TryShowMiss(_localPlayerVisual.Position, LocalNumberRadius());
                     }
@@ -56,7 +56,7 @@ public partial class PostLoginScreen : Control
                 continue;
             }
 
-            bool missed = hit.Outcome == CombatShotOutcome.MissedByDodge;
+            bool missed = hit.Outcome == CombatShotOutcome.Miss;
             if (visual.Visible && SpaceballVisuals.IsBallMesh(visual.Mesh))
             {
                 // Attacker position for the burst: the local ship, a known remote ship, or else
@@ -246,7 +246,7 @@ public partial class PostLoginScreen : Control
         byte activeConfig = 0;
         foreach (InventoryEntryPacket entry in client.Inventory.Entries)
         {
-            if (entry.Kind == InventoryEntryKind.ShipConfigurationState && entry.ShipId == cargo.PersistentShipId)
+            if (entry.Kind == InventoryEntryKind.OwnedShip && entry.ShipId == cargo.PersistentShipId)
             {
                 activeConfig = entry.ConfigIndex;
             }
@@ -256,7 +256,7 @@ public partial class PostLoginScreen : Control
         {
             // Only CPUs of this ship's active configuration count; ids unknown to CpuCatalog are
             // skipped.
-            if (entry.Kind != InventoryEntryKind.Cpu || entry.ShipId != cargo.PersistentShipId
+            if (entry.Kind != InventoryEntryKind.CpuModule || entry.ShipId != cargo.PersistentShipId
                 || entry.ConfigIndex != activeConfig
                 || !CpuCatalog.TryGet(entry.DefinitionId, out CpuDefinition def) || def.Effect != effect)
             {
@@ -270,18 +270,18 @@ public partial class PostLoginScreen : Control
     private static string DescribeCpuResult(CpuActivateResultPacket result)
     {
         // Any effect other than the optic veil is named as the return navigator.
-        string name = result.Effect == CpuEffect.OpticVeil ? "Velo ottico" : "Navigatore di rientro";
+        string name = result.Effect == CpuEffect.Cloak ? "Velo ottico" : "Navigatore di rientro";
         // Unlisted codes read as a server error.
         return result.Code switch
         {
-            CpuActivateCode.Ok => result.Effect == CpuEffect.OpticVeil
+            CpuActivateCode.Accepted => result.Effect == CpuEffect.Cloak
                 ? $"Velo ottico attivo fino al primo attacco · cariche {result.ChargesLeft}"
                 : $"Rientro alla stazione fra 2 s · cariche {result.ChargesLeft}",
-            CpuActivateCode.NoCharge => name + ": nessuna CPU con cariche sulla nave",
+            CpuActivateCode.NotEquipped => name + ": nessuna CPU con cariche sulla nave",
             CpuActivateCode.InCombat => name + ": solo fuori combattimento",
-            CpuActivateCode.WrongRegion => name + ": non vale da questo settore",
+            CpuActivateCode.NotAllowedHere => name + ": non vale da questo settore",
             CpuActivateCode.AlreadyActive => name + ": già in corso",
-            CpuActivateCode.NoShip => name + ": nave non disponibile",
+            CpuActivateCode.NotAvailable => name + ": nave non disponibile",
             _ => name + ": errore del server",
         };
     }
@@ -299,7 +299,7 @@ public partial class PostLoginScreen : Control
         string module = ModuleSlots.Usable(_moduleSlots, slot, OwnsSlotEntry);
         if (module == "optic_veil")
         {
-            RequestCpu(CpuEffect.OpticVeil);
+            RequestCpu(CpuEffect.Cloak);
         }
         else
         {
@@ -598,7 +598,7 @@ public partial class PostLoginScreen : Control
             if (!client.TryGetRemotePlayerSpatialState(playerId, out ClientPlayerSpatialState? spatial) || spatial is null
                 || !spatial.SnapshotBuffer.TryGetLatest(out ClientPlayerSnapshotSample sample)
                 || (client.TryGetShipLifecycle(playerId, out ShipLifecyclePacket lifecycle)
-                    && lifecycle.State == ShipLifecycleState.WreckedOnDelivery)
+                    && lifecycle.State == ShipLifecycleState.Wreck)
                 // A cloaked pilot cannot be targeted.
                 || (client.TryGetShipCpuState(playerId, out ShipCpuStatePacket cpu) && cpu.Cloaked))
             {
@@ -685,21 +685,21 @@ public partial class PostLoginScreen : Control
     private int NextLaserLane(uint attackerId)
     {
         NetworkClient client = _networkService.Client;
-        // An attacker whose ship state is unknown is treated as a MorningStar.
+        // An attacker whose ship state is unknown gets the default (no) ship type.
         byte hullType = attackerId == client.PlayerEntityId
-            ? client.TryGetLocalShipState(out ShipStatePacket local) ? (byte)local.ShipType : (byte)ShipType.MorningStar
-            : client.TryGetRemoteShipState(attackerId, out ShipStatePacket remote) ? (byte)remote.ShipType : (byte)ShipType.MorningStar;
+            ? client.TryGetLocalShipState(out ShipStatePacket local) ? (byte)local.ShipType : (byte)default(ShipType)
+            : client.TryGetRemoteShipState(attackerId, out ShipStatePacket remote) ? (byte)remote.ShipType : (byte)default(ShipType);
         // Bounds the per-attacker lane memory; clearing only restarts every attacker's alternation
         // at lane 0.
         if (_laserLaneByAttacker.Count > 64)
         {
             _laserLaneByAttacker.Clear();
         }
-        // Lanes alternate 0, 1, 0... per attacker. A non-MorningStar attacker with fewer than
+        // Lanes alternate 0, 1, 0... per attacker. A known-hull attacker with fewer than
         // BurstWeaponSlots cannons on its second hit gets next = 1, so lane 3.
         int next = _laserLaneByAttacker.TryGetValue(attackerId, out int current) ? 1 - current : 0;
         _laserLaneByAttacker[attackerId] = next;
-        if (hullType == (byte)ShipType.MorningStar)
+        if (hullType == (byte)default(ShipType))
         {
             return next;
         }
@@ -713,10 +713,10 @@ public partial class PostLoginScreen : Control
     {
         NetworkClient client = _networkService.Client;
         ShipType type = attackerId == client.PlayerEntityId
-            ? client.TryGetLocalShipState(out ShipStatePacket local) ? local.ShipType : ShipType.MorningStar
-            : client.TryGetRemoteShipState(attackerId, out ShipStatePacket remote) ? remote.ShipType : ShipType.MorningStar;
-        // MorningStar, or a hull missing from the catalog, counts as four cannons.
-        return type == ShipType.MorningStar
+            ? client.TryGetLocalShipState(out ShipStatePacket local) ? local.ShipType : default(ShipType)
+            : client.TryGetRemoteShipState(attackerId, out ShipStatePacket remote) ? remote.ShipType : default(ShipType);
+        // An unknown hull, or one missing from the catalog, counts as four cannons.
+        return type == default(ShipType)
             || !SharedDataCatalog.Current.TryGetLegacyShip(type, out var definition)
             ? 4 : definition.WeaponSlots;
     }
@@ -734,7 +734,7 @@ public partial class PostLoginScreen : Control
     {
         // Ore reads as ore; the rest splits on whether the crate is a cache.
         // A vanished crate falls back to the generic pickup.
-        if (loot.Kind == LootKind.Ore)
+        if (loot.Kind == LootKind.Resource)
         {
             return "loot/ore_pickup";
         }

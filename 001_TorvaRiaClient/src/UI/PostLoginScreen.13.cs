@@ -145,7 +145,7 @@ public partial class PostLoginScreen : Control
                     _lootRewards.Remove(key);
                     _lootTractor.Cancel(loot.Kind, loot.LootEntityId);
                     break;
-                case TorvaRia.Shared.Packets.LootCollectionState.Collected:
+                case TorvaRia.Shared.Packets.LootCollectionState.Completed:
                     if (loot.CollectorEntityId == client.PlayerEntityId)
                         _audio.Play(LootSoundKey(loot));
                     // Remove both reads and consumes the baseline, so reward text is built at most
@@ -253,8 +253,8 @@ public partial class PostLoginScreen : Control
                 Name = $"ResourceVisual_{entry.Key}",
                 Mesh = entry.Value.ResourceType switch
                 {
-                    TorvaRia.Shared.Packets.ResourceType.ResourceA => _resourceAMesh,
-                    TorvaRia.Shared.Packets.ResourceType.ResourceB => _resourceBMesh,
+                    TorvaRia.Shared.Packets.ResourceType.Ferrite => _resourceAMesh,
+                    TorvaRia.Shared.Packets.ResourceType.Silicium => _resourceBMesh,
                     _ => _resourceCMesh,
                 },
                 Visible = false,
@@ -314,9 +314,9 @@ public partial class PostLoginScreen : Control
         // An unknown lifecycle counts as not destroyed. A beam is dropped if either end is
         // destroyed.
         var attackerDestroyed = _networkService.Client.TryGetShipLifecycle(entry.AttackerEntityId, out var attackerLifecycle)
-            && attackerLifecycle.State == TorvaRia.Shared.Packets.ShipLifecycleState.Destroyed;
+            && attackerLifecycle.State == TorvaRia.Shared.Packets.ShipLifecycleState.Wreck;
         var targetDestroyed = _networkService.Client.TryGetShipLifecycle(playerEntityId, out var targetLifecycle)
-            && targetLifecycle.State == TorvaRia.Shared.Packets.ShipLifecycleState.Destroyed;
+            && targetLifecycle.State == TorvaRia.Shared.Packets.ShipLifecycleState.Wreck;
         if (now >= entry.ExpiresAtMilliseconds || source is null || attackerDestroyed ||
             !targetVisual.IsVisibleInTree() || targetDestroyed)
         {

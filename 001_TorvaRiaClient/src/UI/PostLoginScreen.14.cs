@@ -141,7 +141,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 				LocalShipTrail remoteTrail = remoteVisual.GetNode<LocalShipTrail>("Trail");
 				bool remoteDestroyed =
 					client.TryGetShipLifecycle(remoteLabelPair.Key, out ShipLifecyclePacket remoteLifecycle)
-						&& remoteLifecycle.State == ShipLifecycleState.Destroyed;
+						&& remoteLifecycle.State == ShipLifecycleState.Wreck;
 				// Esplosione radiale SOLO per chi era effettivamente visibile: un wreck
 				// consumato nella stessa sync lascia la nave invisibile e nessuna AoE.
 				if (remoteDestroyed && _remoteActiveShips.Remove(remoteLabelPair.Key)
@@ -239,7 +239,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 		{
 			Mesh? alienMesh = GetAlienMesh(npcState, out float alienScale);
 			bool bossFighter = alienMesh is null
-				&& npcState.Type == NpcType.BossMothershipSpecialty && _voyagerMesh is not null;
+				&& npcState.Type == NpcType.Passive && _voyagerMesh is not null;
 			bool wingBoss = alienMesh is null
 				&& npcState.Type == NpcType.Aggressive && _wingFighterMesh is not null;
 			bool bundledHull = alienMesh is not null || bossFighter || wingBoss;
@@ -258,7 +258,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 			// the entry is removed.
 			if (_npcAttackFacing.TryGetValue(npcVisualPair.Key, out (uint PlayerId, ulong Expires) aim)
 				&& now < aim.Expires
-				&& npcState.State == NpcLifecycleState.Alive)
+				&& npcState.State == NpcLifecycleState.Active)
 			{
 				if ((aim.PlayerId == client.PlayerEntityId
 					? (Node3D?)_localPlayerVisual
@@ -282,7 +282,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 			// Rotation priority: spinning species first, then the ball's own spin, then facing.
 			// Only the first two never take pitch from velocity.
 			if (MonolithSpin.Spins(npcState.SpeciesNetworkId)
-				&& npcState.State != NpcLifecycleState.Destroyed)
+				&& npcState.State != NpcLifecycleState.Wreck)
 				npcVisualPair.Value.Rotation = new Vector3(0f, MonolithSpin.Yaw(now), 0f);
 			else if (ballCover)
 				npcVisualPair.Value.Rotation = _spaceballFx.Spin(delta, client.Spaceball.Pushing != 0);
@@ -295,14 +295,14 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 						: bundledHull ? ImportedShipYawOffset : 0f);
 			npcVisualPair.Value.Position = sceneNpcPosition;
 			npcVisualPair.Value.MaterialOverride =
-				npcState.State == NpcLifecycleState.Destroyed ? _npcWreckMaterial
+				npcState.State == NpcLifecycleState.Wreck ? _npcWreckMaterial
 				: bundledHull ? null
 				: npcState.Type == NpcType.Aggressive ? _npcAggressiveMaterial
 				: _npcPassiveMaterial;
 			// Wrecks are flattened to 0.45 height. Aggressive NPCs without an alien mesh are drawn
 			// 1.25 times larger, and that factor is also multiplied by ShipVisualScale.Npc for
 			// bundled hulls.
-			Vector3 npcScale = npcState.State == NpcLifecycleState.Destroyed
+			Vector3 npcScale = npcState.State == NpcLifecycleState.Wreck
 				? new Vector3(1.0f, 0.45f, 1.0f)
 				: npcState.Type == NpcType.Aggressive && alienMesh is null
 				? new Vector3(1.25f, 1.25f, 1.25f) : Vector3.One;
@@ -325,7 +325,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 				}
 			}
 			NpcHitFlash.Apply(npcVisualPair.Value, npcHitFlash, _npcShieldOnlyHitFlashes.Contains(npcVisualPair.Key));
-			bool nowDestroyed = npcState.State == NpcLifecycleState.Destroyed;
+			bool nowDestroyed = npcState.State == NpcLifecycleState.Wreck;
 			// Same rule as for remote ships: the explosion plays once, only for an NPC that was
 			// active and visible before this frame.
 			if (nowDestroyed && _activeNpcs.Remove(npcVisualPair.Key) && npcVisualPair.Value.Visible)
@@ -335,7 +335,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 					* npcVisualPair.Value.Mesh.GetAabb().GetCenter()),
 					ShipHitRadius(npcVisualPair.Value), npcState.Variant);
 				_audio.Play(GameAudio.ExplosionKey(ShipHitRadius(npcVisualPair.Value),
-					npcState.Variant == NpcVariant.Ice));
+					npcState.Variant == NpcVariant.Apex));
 			}
 			else if (!nowDestroyed)
 				_activeNpcs.Add(npcVisualPair.Key);
@@ -348,7 +348,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 			// The fire target is read only when alienFiring is true. Otherwise no laser source is
 			// passed.
 			uint alienFireTarget = 0u;
-			bool alienFiring = npcState.State == NpcLifecycleState.Alive
+			bool alienFiring = npcState.State == NpcLifecycleState.Active
 				&& _alienLaserBeams.TryGetTarget(npcVisualPair.Key, out alienFireTarget);
 			_alienLaserBeams.Refresh(npcVisualPair.Key, npcVisualPair.Value,
 				alienFiring ? GetLaserSource(alienFireTarget) : null, now);
@@ -399,7 +399,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 			resourceVisualPair.Value.MaterialOverride =
 				resourceVisualPair.Value.Mesh is PrimitiveMesh ? resource.ResourceType switch
 				{
-					ResourceType.A => _resourceAMaterial, ResourceType.B => _resourceBMaterial,
+					ResourceType.Ferrite => _resourceAMaterial, ResourceType.Silicium => _resourceBMaterial,
 					_ => _resourceCMaterial } : null;
 			resourceVisualPair.Value.Visible = resource.IsAvailable
 				&& !_lootTractor.Hides(LootKind.Resource, resourceVisualPair.Key);
@@ -527,7 +527,7 @@ private static string GetMissionDebugDescription(NetworkClient client)
 	// The "\nMissione: " prefix is what RefreshInfo strips before showing the mission row.
 	StringBuilder description = new("\nMissione: ");
 	MissionTrackState main = client.GetMissionTrack(MissionTrack.Main);
-	MissionTrackState line = client.GetMissionTrack(MissionTrack.Faction);
+	MissionTrackState line = client.GetMissionTrack(MissionTrack.Front);
 	// Both tracks are shown for the same pilot level.
 	int level = MissionLevel(client);
 	description.Append(main.IsRunning

@@ -14,14 +14,14 @@ public partial class PostLoginScreen : Control
     private static bool MissionGatesHighlighted(NetworkClient client)
     {
         // Either track is enough to highlight the gates.
-        foreach (var track in new[] { MissionTrack.Career, MissionTrack.Faction })
+        foreach (var track in new[] { MissionTrack.Main, MissionTrack.Front })
         {
             var step = client.GetMissionTrack(track).CurrentStep;
             if (step is null) continue;
-            if (step.Objective == MissionObjective.TravelToSector) return true;
+            if (step.Objective == MissionObjective.VisitSector) return true;
             // This step highlights only while the current sector is not accepted. If the account's
             // faction is unknown, it highlights nothing.
-            if (step.Objective == MissionObjective.EnterFactionSector
+            if (step.Objective == MissionObjective.VisitSector
                 && client.TryGetAccountFaction(out var state)
                 && !step.AcceptsSector(state.Faction, client.CurrentSectorId)) return true;
         }
@@ -73,7 +73,7 @@ public partial class PostLoginScreen : Control
         // never read as zero before the client's tick has caught up.
         ulong now = Math.Max(client.LastReceivedServerTick, lifecycle.ServerTick);
         // This is checked before protection, so a destroyed ship never reports a protection time.
-        if (lifecycle.State == ShipLifecycleState.Destroyed)
+        if (lifecycle.State == ShipLifecycleState.Wreck)
         {
             return "Distrutta, in attesa di riparazione alla base";
         }
@@ -106,7 +106,7 @@ public partial class PostLoginScreen : Control
 
         // A remote player with no lifecycle packet yet counts as alive.
         return playerId != 0 && client.RemotePlayers.Contains(playerId)
-            && (!client.TryGetShipLifecycle(playerId, out ShipLifecyclePacket remoteLifecycle) || remoteLifecycle.State != ShipLifecycleState.Destroyed)
+            && (!client.TryGetShipLifecycle(playerId, out ShipLifecyclePacket remoteLifecycle) || remoteLifecycle.State != ShipLifecycleState.Wreck)
             && client.TryGetRemotePlayerSpatialState(playerId, out ClientPlayerSpatialState? remote) && remote is not null
             && remote.SnapshotBuffer.TryGetInterpolatedPosition(targetTick, out position);
     }
@@ -130,7 +130,7 @@ public partial class PostLoginScreen : Control
                     _localPlayerVisual.ToGlobal(ShipHitCentre(_localPlayerMesh))),
                 ShipHitRadius(_localPlayerMesh));
             _audio!.SetSlot("repair", "ship/repair_bot_loop", -10f, true,
-                busName: "Effects", volumeResponse: 0.3f);
+                bus: "Effects", fadeSeconds: 0.3f);
         }
         else
         {
@@ -437,8 +437,8 @@ public partial class PostLoginScreen : Control
         {
             EnterWorldRejectReason.NotAuthenticated => "Ingresso rifiutato: sessione non autenticata.",
             EnterWorldRejectReason.AlreadyInWorld => "Ingresso rifiutato: giocatore già presente nel mondo.",
-            EnterWorldRejectReason.AssignmentUnavailable => "Mondo temporaneamente non disponibile.",
-            EnterWorldRejectReason.InternalError => "Errore server durante l'ingresso nel mondo.",
+            EnterWorldRejectReason.WorldUnavailable => "Mondo temporaneamente non disponibile.",
+            EnterWorldRejectReason.ServerError => "Errore server durante l'ingresso nel mondo.",
             _ => "Ingresso nel mondo rifiutato.",
         };
     }

@@ -38,7 +38,7 @@ public partial class PostLoginScreen : Control
                 return _dartMesh ?? _remotePlayerMesh;
             case ShipType.Titan:
                 return _titanMesh ?? _remotePlayerMesh;
-            case ShipType.Stealther:
+            case ShipType.Raptor:
                 return _stealtherMesh ?? _remotePlayerMesh;
         }
 
@@ -109,10 +109,10 @@ public partial class PostLoginScreen : Control
         ShipType? shipType = mesh == _dartMesh
             ? ShipType.Dart
             : mesh == _stealtherMesh
-                ? ShipType.Stealther
+                ? ShipType.Raptor
                 : mesh == _titanMesh
                     ? ShipType.Titan
-                    : null;
+                    : (ShipType?)null;
         if (shipType is null)
         {
             foreach (KeyValuePair<ShipType, Mesh> candidate in _hullMeshes)

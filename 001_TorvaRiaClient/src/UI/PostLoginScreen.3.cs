@@ -58,7 +58,7 @@ public partial class PostLoginScreen : Control
         header.AddChild(_clanOwnLabel);
         Button refresh = new() { Name = "ClanRefresh", Text = "AGGIORNA" };
         refresh.Pressed += () =>
-            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.ListClans, 0, string.Empty, string.Empty, string.Empty));
+            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.QueryMyState, 0, string.Empty, string.Empty, string.Empty));
         header.AddChild(refresh);
 
         // The landing page: exactly one way forward, choosing the other after one step back.
@@ -99,7 +99,7 @@ public partial class PostLoginScreen : Control
         search.AddChild(_clanSearchTag);
         Button searchButton = new() { Name = "ClanSearch", Text = "CERCA" };
         searchButton.Pressed += () =>
-            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.ViewClan, 0, string.Empty, string.Empty, _clanSearchTag.Text.Trim()));
+            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.QueryClanByTag, 0, string.Empty, string.Empty, _clanSearchTag.Text.Trim()));
         // Pressing Enter in the tag field runs exactly the same search as the CERCA button.
         _clanSearchTag.TextSubmitted += _ => searchButton.EmitSignal(BaseButton.SignalName.Pressed);
         search.AddChild(searchButton);
@@ -109,7 +109,7 @@ public partial class PostLoginScreen : Control
         found.AddChild(foundContent);
         _clanViewed = new Label { Text = "Scrivi il tag di un clan e premi CERCA.", AutowrapMode = TextServer.AutowrapMode.WordSmart };
         foundContent.AddChild(_clanViewed);
-        AddClanActionButton(foundContent, "CHIEDI DI ENTRARE", ClanAction.RequestJoin);
+        AddClanActionButton(foundContent, "CHIEDI DI ENTRARE", ClanAction.Apply);
         _clanJoin.AddChild(ClanBackLink());
 
         // Founding: a clan name and a short tag of up to sixteen characters.
@@ -125,7 +125,7 @@ public partial class PostLoginScreen : Control
         _clanTagInput = new LineEdit { PlaceholderText = "Tag (sigla breve)", MaxLength = 16 };
         _clanTagInput.TextChanged += _ => RefreshClanUi();
         _clanCreate.AddChild(_clanTagInput);
-        AddClanActionButton(_clanCreate, "CREA", ClanAction.Found);
+        AddClanActionButton(_clanCreate, "CREA", ClanAction.Create);
         _clanCreate.AddChild(ClanBackLink());
 
         _clanPendingBox = new VBoxContainer { Name = "ClanPendingBox" };
@@ -141,11 +141,11 @@ public partial class PostLoginScreen : Control
         _clanPendingBox.AddChild(_clanProposalPicker);
         HFlowContainer proposalActions = new();
         _clanPendingBox.AddChild(proposalActions);
-        AddClanActionButton(proposalActions, "ACCETTA", ClanAction.Accept);
-        AddClanActionButton(proposalActions, "RIFIUTA", ClanAction.Reject);
-        AddClanActionButton(proposalActions, "RITIRA LA DOMANDA", ClanAction.Cancel);
-        AddClanActionButton(proposalActions, "APPROVA", ClanAction.Approve);
-        AddClanActionButton(proposalActions, "RESPINGI", ClanAction.Deny);
+        AddClanActionButton(proposalActions, "ACCETTA", ClanAction.AcceptInvitation);
+        AddClanActionButton(proposalActions, "RIFIUTA", ClanAction.DeclineInvitation);
+        AddClanActionButton(proposalActions, "RITIRA LA DOMANDA", ClanAction.WithdrawApplication);
+        AddClanActionButton(proposalActions, "APPROVA", ClanAction.ApproveApplication);
+        AddClanActionButton(proposalActions, "RESPINGI", ClanAction.RejectApplication);
 
         _clanManage = new VBoxContainer { Name = "ClanManage", Visible = false };
         _clanManage.AddThemeConstantOverride("separation", 8);
@@ -158,10 +158,10 @@ public partial class PostLoginScreen : Control
         _clanManage.AddChild(_clanMemberPicker);
         HFlowContainer memberActions = new();
         _clanManage.AddChild(memberActions);
-        AddClanActionButton(memberActions, "ESPELLI", ClanAction.Expel);
-        AddClanActionButton(memberActions, "UFFICIALE", ClanAction.Promote);
-        AddClanActionButton(memberActions, "MEMBRO", ClanAction.Demote);
-        AddClanActionButton(memberActions, "NUOVA GUIDA", ClanAction.Transfer);
+        AddClanActionButton(memberActions, "ESPELLI", ClanAction.Kick);
+        AddClanActionButton(memberActions, "UFFICIALE", ClanAction.PromoteOfficer);
+        AddClanActionButton(memberActions, "MEMBRO", ClanAction.DemoteOfficer);
+        AddClanActionButton(memberActions, "NUOVA GUIDA", ClanAction.TransferLeadership);
         _clanManage.AddChild(new Label { Text = "INVITA UN PILOTA", ThemeTypeVariation = "TitleLabel" });
         HBoxContainer inviteRow = new();
         _clanManage.AddChild(inviteRow);
@@ -169,14 +169,14 @@ public partial class PostLoginScreen : Control
         _clanTargetUsername.TextChanged += _ => RefreshClanUi();
         inviteRow.AddChild(_clanTargetUsername);
         AddClanActionButton(inviteRow, "INVITA", ClanAction.Invite);
-        AddClanActionButton(inviteRow, "REVOCA", ClanAction.Revoke);
+        AddClanActionButton(inviteRow, "REVOCA", ClanAction.RevokeInvitation);
         HBoxContainer leaveRow = new();
         _clanManage.AddChild(leaveRow);
         AddClanActionButton(leaveRow, "ESCI DAL CLAN", ClanAction.Leave);
         AddClanActionButton(leaveRow, "SCIOGLI IL CLAN", ClanAction.Disband);
 
         // Leaving, disbanding and expelling turn fire-red on hover.
-        foreach (ClanAction emphatic in new[] { ClanAction.Leave, ClanAction.Disband, ClanAction.Expel })
+        foreach (ClanAction emphatic in new[] { ClanAction.Leave, ClanAction.Disband, ClanAction.Kick })
         {
             StyleBoxFlat fireRed = HudStyle.Slot(HudStyle.Fire);
             fireRed.ContentMarginLeft = fireRed.ContentMarginRight = 12f;
@@ -223,23 +223,23 @@ public partial class PostLoginScreen : Control
         {
             ClanResultCode.Accepted => result.Action switch
             {
-                ClanAction.Found => "Clan creato.",
-                ClanAction.RequestJoin => "Domanda inviata: aspetta la risposta del clan.",
-                ClanAction.Accept => "Benvenuto nel clan.",
+                ClanAction.Create => "Clan creato.",
+                ClanAction.Apply => "Domanda inviata: aspetta la risposta del clan.",
+                ClanAction.AcceptInvitation => "Benvenuto nel clan.",
                 ClanAction.Leave => "Sei uscito dal clan.",
                 ClanAction.Disband => "Clan sciolto.",
-                ClanAction.ListClans or ClanAction.ViewClan or ClanAction.ListPendingRequests => string.Empty,
+                ClanAction.QueryMyState or ClanAction.QueryClanByTag or ClanAction.QueryMyState => string.Empty,
                 _ => "Fatto.",
             },
-            ClanResultCode.NoSuchClan => "Nessun clan con quel tag.",
-            ClanResultCode.NameTaken => "Nome o tag già usati da un altro clan.",
-            ClanResultCode.AlreadyInClan => "Fai già parte di un clan.",
-            ClanResultCode.ClanFull => "Il clan è al completo.",
-            ClanResultCode.AlreadyRequested => "C'è già una richiesta in attesa.",
+            ClanResultCode.NotFound => "Nessun clan con quel tag.",
+            ClanResultCode.NameOrTagTaken => "Nome o tag già usati da un altro clan.",
+            ClanResultCode.AlreadyMember => "Fai già parte di un clan.",
+            ClanResultCode.Full => "Il clan è al completo.",
+            ClanResultCode.AlreadyPending => "C'è già una richiesta in attesa.",
             ClanResultCode.NoPendingRequest => "Non c'è nessuna richiesta da gestire.",
-            ClanResultCode.NotAuthorised => "Il tuo ruolo non lo permette.",
+            ClanResultCode.NotAllowed => "Il tuo ruolo non lo permette.",
             ClanResultCode.RateLimited => "Troppe richieste: riprova fra poco.",
-            ClanResultCode.Invalid => "Richiesta non valida: controlla i campi.",
+            ClanResultCode.InvalidRequest => "Richiesta non valida: controlla i campi.",
             _ => "Errore del server: riprova.",
         };
     }

@@ -126,7 +126,7 @@ public partial class PostLoginScreen : Control
             // An opened clan panel asks for the current directory listing.
             if (_activeInfoPanel == _clanPanel)
             {
-                _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.BrowseDirectory, 0, "", "", ""));
+                _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.QueryMyState, 0, "", "", ""));
                 RefreshClanUi(force: true);
             }
         };
@@ -214,11 +214,11 @@ public partial class PostLoginScreen : Control
         AddChild(_controlPanel);
         _controlPanel.Closed += () => _isFollowingCursor = false;
         _info = new InfoPanelView();
-        _controlPanel.AddSection("info", "Info", Scrolling(PhoneCompact(_info)), onOpened: RefreshControlPanelTexts);
+        _controlPanel.AddSection("info", "Info", Scrolling(PhoneCompact(_info)), opened: RefreshControlPanelTexts);
         // CreateInventoryModal and CreateShopModal must run first, because their views are used
         // here.
         _controlPanel.AddSection("equipment", "Equipaggiamento", _inventoryView,
-            onOpened: () => { if (!_networkService.Client.SendEconomyQuery()) _networkService.Client.SendInventoryQuery(); _networkService.Client.SendAuctionQuery(); });
+            opened: () => { if (!_networkService.Client.SendEconomyQuery()) _networkService.Client.SendInventoryQuery(); _networkService.Client.SendAuctionQuery(); });
         _controlPanel.SetTabs("equipment", _inventoryView.SectionTabs);
         _controlPanel.SetHeaderExtra("equipment", _inventoryView.ConfigBar);
         var economyStatus = _inventoryView.EconomyStatusLabel;
@@ -226,13 +226,13 @@ public partial class PostLoginScreen : Control
         economyStatus.AddThemeFontSizeOverride("font_size", 12);
         _info.AddDiagnostic(economyStatus);
         _controlPanel.AddSection("techlab", "Tech Lab", Scrolling(_inventoryView.TakeTechLabView()),
-            onOpened: () => { if (!_networkService.Client.SendEconomyQuery()) _networkService.Client.SendInventoryQuery(); });
+            opened: () => { if (!_networkService.Client.SendEconomyQuery()) _networkService.Client.SendInventoryQuery(); });
         _controlPanel.AddSection("shop", "Negozio", _shopView,
-            onOpened: () => { if (!_networkService.Client.SendEconomyQuery()) _networkService.Client.SendInventoryQuery(); });
+            opened: () => { if (!_networkService.Client.SendEconomyQuery()) _networkService.Client.SendInventoryQuery(); });
         _controlPanel.SetTabs("shop", _shopView.GetNode<TabContainer>("Tabs"));
         _shopView.GetNode<Control>("Header").Visible = false;
         var auctionView = _inventoryView.TakeAuctionView();
-        _controlPanel.AddSection("auction", "Asta", IsMobileLayout ? Scrolling(auctionView) : auctionView, onOpened: () => _networkService.Client.SendAuctionQuery());
+        _controlPanel.AddSection("auction", "Asta", IsMobileLayout ? Scrolling(auctionView) : auctionView, opened: () => _networkService.Client.SendAuctionQuery());
         _trackedMission = MissionBoardView.LoadTracked(SettingsFilePath);
         _missionBoard = new MissionBoardView();
         _missionBoard.TrackRequested += track =>
@@ -243,14 +243,14 @@ public partial class PostLoginScreen : Control
             RefreshMissionTracker(_networkService.Client);
         };
         _controlPanel.AddSection("missions", "Missioni", Scrolling(_missionBoard),
-            onOpened: () => { RefreshMissionBoard(_networkService.Client); _missionBoard.SelectTracked(); });
+            opened: () => { RefreshMissionBoard(_networkService.Client); _missionBoard.SelectTracked(); });
         _riftNexus = new RiftNexusView();
         _riftNexus.Bind(() => _networkService?.Client);
         _controlPanel.AddSection("rift", "Rift Nexus", _riftNexus);
         _controlPanel.AddSection("clan", "Clan", Embedded(_clanPanel),
-            onOpened: () =>
+            opened: () =>
             {
-                _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.BrowseDirectory, 0, "", "", ""));
+                _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.QueryMyState, 0, "", "", ""));
                 RefreshClanUi(force: true);
             });
         // The layout is read once at build time, so the choice between scrolling and plain stays
@@ -261,15 +261,15 @@ public partial class PostLoginScreen : Control
         _controlPanel.AddSection("cargo", "Stiva", Scrolling(Embedded(_refineryPanel)));
         _statisticsSection = new StatisticsSectionView();
         ConnectLeaderboard(_statisticsSection.Board);
-        _controlPanel.AddSection("statistics", "Statistiche", Scrolling(PhoneCompact(_statisticsSection)), onOpened: () => { RefreshControlPanelTexts(); _statisticsSection.Board.Activate(); });
+        _controlPanel.AddSection("statistics", "Statistiche", Scrolling(PhoneCompact(_statisticsSection)), opened: () => { RefreshControlPanelTexts(); _statisticsSection.Board.Activate(); });
         _honorSection = new HonorSectionView();
         ConnectLeaderboard(_honorSection.Board);
-        _controlPanel.AddSection("honor", "Onore", Scrolling(PhoneCompact(_honorSection)), onOpened: () => { RefreshControlPanelTexts(); _honorSection.Board.Activate(); });
+        _controlPanel.AddSection("honor", "Onore", Scrolling(PhoneCompact(_honorSection)), opened: () => { RefreshControlPanelTexts(); _honorSection.Board.Activate(); });
         var spaceMap = new SpaceMapView(
             () => _networkService.Client.CurrentSectorId,
             () => (RiftFaction(_networkService.Client), RiftGateVisuals.Placed(_networkService.Client.Rift)));
         // Tabs are set again after every Refresh, on each open.
-        _controlPanel.AddSection("spacemap", "Mappa spaziale", spaceMap, onOpened: () => { spaceMap.Refresh(); _controlPanel.SetTabs("spacemap", spaceMap.Tabs); });
+        _controlPanel.AddSection("spacemap", "Mappa spaziale", spaceMap, opened: () => { spaceMap.Refresh(); _controlPanel.SetTabs("spacemap", spaceMap.Tabs); });
         _controlPanel.SetTabs("spacemap", spaceMap.Tabs);
         var settingsContent = new VBoxContainer { Name = "SettingsSection" };
         settingsContent.AddThemeConstantOverride("separation", 12);

@@ -204,7 +204,7 @@ public partial class PostLoginScreen
         }
 
         // A non-normal variant is appended to the species name in upper case.
-        return npc.Variant == NpcVariant.Normal
+        return npc.Variant == NpcVariant.Standard
             ? species.Name
             : $"{species.Name} {npc.Variant.ToString().ToUpperInvariant()}";
     }
@@ -224,8 +224,8 @@ public partial class PostLoginScreen
         _fireButton.SetPressedNoSignal(requestedNpcTarget || requestedTarget);
         _ammoBar.Refresh(client);
         _autoWeaveButton.SetPressedNoSignal(_autoWeaveEnabled);
-        int veilCharges = CpuCharges(client, CpuEffect.CloakShare);
-        int rescueCharges = CpuCharges(client, CpuEffect.CorporationRescueShare);
+        int veilCharges = CpuCharges(client, CpuEffect.Cloak);
+        int rescueCharges = CpuCharges(client, CpuEffect.HomeJump);
         _padVeilCharges = veilCharges;
         RenderVeil(veilCharges, client.IsCpuCloaked);
 
@@ -245,7 +245,7 @@ public partial class PostLoginScreen
             _contextButton.TooltipText = context.Action switch
             {
                 RiftAction.Continue => "Continua: la prossima ondata parte dopo il conto alla rovescia",
-                RiftAction.LeaveAndSave => "Esci e salva: ritorno alla base da cui sei entrato, l'ondata successiva resta salvata",
+                RiftAction.ExitSave => "Esci e salva: ritorno alla base da cui sei entrato, l'ondata successiva resta salvata",
                 _ => "Salta nel " + context.Rift.Name,
             };
             // The pending check takes engine time in seconds.
@@ -262,7 +262,7 @@ public partial class PostLoginScreen
             _contextButton.Disabled = rescueCharges == 0;
         }
 
-        if (client.TryGetConfigState(out ConfigStatePacket? config))
+        if (client.TryGetConfigState(out ConfigStatePacket config))
         {
             // The check guards the unsigned subtraction. A ready tick already passed yields 0
             // rather than wrapping to a huge ulong.
@@ -275,7 +275,7 @@ public partial class PostLoginScreen
             _configButton.Text = "CFG";
         }
         _configButton.Disabled = !client.CanRequestConfigSwitch;
-        if (client.TryGetArrayState(out ArrayStatePacket? array))
+        if (client.TryGetArrayState(out ArrayStatePacket array))
         {
             // Same guarded subtraction as the config timer. For example, 21 ticks left gives (21 +
             // 19) / 20 = 2s.
@@ -407,8 +407,8 @@ public partial class PostLoginScreen
 
     private void RefreshMissionTracker(NetworkClient client)
     {
-        MissionTrackState generality = client.GetMissionTrack(MissionTrack.General);
-        MissionTrackState chain = client.GetMissionTrack(MissionTrack.FrontLine);
+        MissionTrackState generality = client.GetMissionTrack(MissionTrack.Main);
+        MissionTrackState chain = client.GetMissionTrack(MissionTrack.Front);
         // Announcing contracts first matters: a new contracts version resets _contractHudNextMsec
         // to 0, so the tracker below redraws on this same call.
         AnnounceContracts(client);
@@ -524,8 +524,8 @@ public partial class PostLoginScreen
     // Board sources: both mission tracks, the daily contracts and the account level.
     private void RefreshMissionBoard(NetworkClient client)
     {
-        MissionTrackState generality = client.GetMissionTrack(MissionTrack.General);
-        MissionTrackState chain = client.GetMissionTrack(MissionTrack.FrontLine);
+        MissionTrackState generality = client.GetMissionTrack(MissionTrack.Main);
+        MissionTrackState chain = client.GetMissionTrack(MissionTrack.Front);
         DailyContractsStatePacket? contracts = client.TryGetDailyContracts(out DailyContractsStatePacket contractsState, out int rerollsLeft)
             ? contractsState
             : null;
@@ -611,7 +611,7 @@ public partial class PostLoginScreen
         }
         _riftEnterShown = enter;
         // Only a non-zero code for these three actions produces a toast.
-        if (enter.Code != 0 && enter.Action is RiftAction.Enter or RiftAction.Continue or RiftAction.LeaveAndSave)
+        if (enter.Code != 0 && enter.Action is RiftAction.Enter or RiftAction.Continue or RiftAction.ExitSave)
         {
             RiftCatalog.TryGet(enter.RiftNetworkId, out RiftDefinition definition);
             ShowActionFeedback(RiftText.EnterCode(enter.Action, enter.Code, definition), ErrorFeedbackColor);

@@ -25,9 +25,9 @@ public partial class PostLoginScreen
         _clanPendingBox.Visible = clans.Pending.Count > 0;
         // Invite and own-request buttons show only without a clan; join-request buttons show only
         // with one.
-        foreach (var action in new[] { ClanAction.AcceptInvite, ClanAction.RejectInvite, ClanAction.CancelOwnProposal })
+        foreach (var action in new[] { ClanAction.AcceptInvitation, ClanAction.DeclineInvitation, ClanAction.WithdrawApplication })
             _clanActionButtons[action].Visible = !hasOwn;
-        foreach (var action in new[] { ClanAction.AcceptPending, ClanAction.RejectPending })
+        foreach (var action in new[] { ClanAction.ApproveApplication, ClanAction.RejectApplication })
             _clanActionButtons[action].Visible = hasOwn;
 
         var members = new StringBuilder();
@@ -89,40 +89,40 @@ public partial class PostLoginScreen
         if (_clanSelectableMembers.Count > 0)
             _clanMemberPicker.Select(selectedMemberIndex);
         var inClan = clans.OwnClan is { ClanId: not 0 };
-        var founder = ownRole == ClanMemberRole.Founder;
-        var manager = founder || ownRole == ClanMemberRole.Captain;
+        var founder = ownRole == ClanMemberRole.Leader;
+        var manager = founder || ownRole == ClanMemberRole.Officer;
         var withoutClan = clans.OwnClan is { ClanId: 0 };
         var hasName = ClanWireRules.IsValidName(_clanNameInput.Text.Trim());
         var hasTag = ClanWireRules.IsValidTag(_clanTagInput.Text.Trim());
         var hasUsername = ClanWireRules.IsValidUsername(_clanTargetUsername.Text.Trim());
         var selected = GetSelectedClanProposal();
         var selectedMember = GetSelectedClanMember();
-        SetClanActionEnabled(ClanAction.RequestCreate, withoutClan && hasName && hasTag);
-        SetClanActionEnabled(ClanAction.RequestJoin, withoutClan && viewed is { ClanId: not 0 });
-        SetClanActionEnabled(ClanAction.AcceptInvite,
-            !inClan && selected is { Kind: ClanPendingKind.Invite });
-        SetClanActionEnabled(ClanAction.RejectInvite,
-            selected is { Kind: ClanPendingKind.Invite });
-        SetClanActionEnabled(ClanAction.CancelOwnProposal,
-            selected is { Kind: ClanPendingKind.OwnRequest });
-        SetClanActionEnabled(ClanAction.AcceptPending,
-            manager && selected is { Kind: ClanPendingKind.JoinRequest } && selected.Value.ClanId == clans.OwnClan?.ClanId);
-        SetClanActionEnabled(ClanAction.RejectPending,
-            manager && selected is { Kind: ClanPendingKind.JoinRequest } && selected.Value.ClanId == clans.OwnClan?.ClanId);
-        SetClanActionEnabled(ClanAction.InviteMember,
+        SetClanActionEnabled(ClanAction.Create, withoutClan && hasName && hasTag);
+        SetClanActionEnabled(ClanAction.Apply, withoutClan && viewed is { ClanId: not 0 });
+        SetClanActionEnabled(ClanAction.AcceptInvitation,
+            !inClan && selected is { Kind: ClanPendingKind.Invitation });
+        SetClanActionEnabled(ClanAction.DeclineInvitation,
+            selected is { Kind: ClanPendingKind.Invitation });
+        SetClanActionEnabled(ClanAction.WithdrawApplication,
+            selected is { Kind: ClanPendingKind.OwnApplication });
+        SetClanActionEnabled(ClanAction.ApproveApplication,
+            manager && selected is { Kind: ClanPendingKind.Application } && selected.Value.ClanId == clans.OwnClan?.ClanId);
+        SetClanActionEnabled(ClanAction.RejectApplication,
+            manager && selected is { Kind: ClanPendingKind.Application } && selected.Value.ClanId == clans.OwnClan?.ClanId);
+        SetClanActionEnabled(ClanAction.Invite,
             manager && clans.OwnClan is { Members.Count: < 50 } && hasUsername);
-        SetClanActionEnabled(ClanAction.CancelInvite, manager && hasUsername);
+        SetClanActionEnabled(ClanAction.RevokeInvitation, manager && hasUsername);
         // The founder is never a valid target. A captain may kick only plain members; the founder
         // may kick any other member.
-        var targetManageable = selectedMember is { Role: not ClanMemberRole.Founder };
-        SetClanActionEnabled(ClanAction.KickMember,
-            targetManageable && (founder || (ownRole == ClanMemberRole.Captain && selectedMember!.Value.Role == ClanMemberRole.Member)));
-        SetClanActionEnabled(ClanAction.PromoteCaptain, founder && targetManageable && selectedMember!.Value.Role == ClanMemberRole.Member);
-        SetClanActionEnabled(ClanAction.DemoteCaptain, founder && targetManageable && selectedMember!.Value.Role == ClanMemberRole.Captain);
+        var targetManageable = selectedMember is { Role: not ClanMemberRole.Leader };
+        SetClanActionEnabled(ClanAction.Kick,
+            targetManageable && (founder || (ownRole == ClanMemberRole.Officer && selectedMember!.Value.Role == ClanMemberRole.Member)));
+        SetClanActionEnabled(ClanAction.PromoteOfficer, founder && targetManageable && selectedMember!.Value.Role == ClanMemberRole.Member);
+        SetClanActionEnabled(ClanAction.DemoteOfficer, founder && targetManageable && selectedMember!.Value.Role == ClanMemberRole.Officer);
         SetClanActionEnabled(ClanAction.TransferLeadership, founder && targetManageable);
         // The founder may leave only while being the sole member.
-        SetClanActionEnabled(ClanAction.LeaveClan, inClan && (!founder || clans.OwnClan?.Members.Count == 1));
-        SetClanActionEnabled(ClanAction.DisbandClan, founder);
+        SetClanActionEnabled(ClanAction.Leave, inClan && (!founder || clans.OwnClan?.Members.Count == 1));
+        SetClanActionEnabled(ClanAction.Disband, founder);
 
         // The feedback is overwritten only when a result exists; otherwise the previous text
         // stays.

@@ -38,7 +38,7 @@ public partial class PostLoginScreen
         else if (client.TryGetLocalShipState(out ShipStatePacket localShip))
         {
             SharedDataCatalog.LegacyShip ship = default;
-            if (SharedDataCatalog.Current.TryGetLegacyShip(localShip.ShipType, ref ship))
+            if (SharedDataCatalog.Current.TryGetLegacyShip(localShip.ShipType, out ship))
             {
                 hullMax = ship.Hull;
                 shieldMax = ship.Shield;
@@ -118,7 +118,7 @@ public partial class PostLoginScreen
                 || !client.Npcs.TryGetValue(entry.Key, out ClientNpcSpatialState npc)
                 || npc is null
                 || !npc.TryGetState(out NpcStatePacket npcState)
-                || npcState.State != NpcLifecycleState.Alive)
+                || npcState.State != NpcLifecycleState.Active)
             {
                 continue;
             }
@@ -254,7 +254,7 @@ public partial class PostLoginScreen
     {
         // A miss text is shown only for deflected missiles still known as flying, and only at a
         // target that is currently visible.
-        if (despawn.Reason == MissileDespawnReason.ImpactDeflected
+        if (despawn.Reason == MissileDespawnReason.Missed
             && _missileEffects.TryGetFlying(despawn.MissileEntityId, out MissileSpawnPacket spawn))
         {
             Node3D target = FindMissileTargetNode(spawn.TargetKind, spawn.TargetEntityId);
@@ -337,7 +337,7 @@ public partial class PostLoginScreen
     private void ProcessScreen(NetworkClient client, double delta)
     {
         // When signed out, the prefetch is reset. When signed in but outside the world, the
-        // prefetch targets the home sector, or Sol if no faction is known, and advances one warm
+        // prefetch targets the home sector, or SectorId.None if no faction is known, and advances one warm
         // step per frame.
         if (!client.IsAuthenticated)
         {
@@ -347,7 +347,7 @@ public partial class PostLoginScreen
         {
             _entryPrefetch.Prefetch(
                 client.AuthenticatedUsername,
-                client.TryGetAccountFaction(out AccountFactionStatePacket home) ? home.HomeSector : SectorId.Sol,
+                client.TryGetAccountFaction(out AccountFactionStatePacket home) ? home.HomeSector : SectorId.None,
                 _alienMeshes);
             _entryPrefetch.WarmStep();
         }
@@ -453,15 +453,15 @@ public partial class PostLoginScreen
 
             if (!client.IsInWorld)
             {
-                StopWorldAudio(stopLoops: true);
+                StopWorldAudio(effects: true);
             }
             _lastWorldState = client.CurrentWorldState;
             RefreshWorldUi();
         }
 
         long timing = LoadTimings.Start();
-        // Outside the world, Sol is used as the sector for scenery.
-        _sectorParallaxBackground.LoadSectorTheme(client.IsInWorld ? client.CurrentSectorId : SectorId.Sol);
+        // Outside the world, SectorId.None is used as the sector for scenery.
+        _sectorParallaxBackground.LoadSectorTheme(client.IsInWorld ? client.CurrentSectorId : SectorId.None);
         LoadTimings.RecordSince("sector background", null, timing, 10.0);
         timing = LoadTimings.Start();
         if (client.IsInWorld)
@@ -471,17 +471,17 @@ public partial class PostLoginScreen
         LoadTimings.RecordSince("sector aliens", null, timing, 10.0);
         timing = LoadTimings.Start();
         _sectorBackdrop.SetSector(
-            client.IsInWorld ? client.CurrentSectorId : SectorId.Sol,
+            client.IsInWorld ? client.CurrentSectorId : SectorId.None,
             _sectorParallaxBackground.HasSectorArtwork);
         LoadTimings.RecordSince("sector backdrop", null, timing, 10.0);
         timing = LoadTimings.Start();
-        _sectorGateVisuals.SetSector(client.IsInWorld ? client.CurrentSectorId : SectorId.Sol);
-        _riftGateVisuals.Refresh(client.IsInWorld ? client.CurrentSectorId : SectorId.Sol, client.Rift, RiftFaction(client));
+        _sectorGateVisuals.SetSector(client.IsInWorld ? client.CurrentSectorId : SectorId.None);
+        _riftGateVisuals.Refresh(client.IsInWorld ? client.CurrentSectorId : SectorId.None, client.Rift, RiftFaction(client));
         RefreshRiftFeedback(client);
         LoadTimings.RecordSince("sector gates", null, timing, 10.0);
         timing = LoadTimings.Start();
-        _sectorStationVisuals.SetSector(client.IsInWorld ? client.CurrentSectorId : SectorId.Sol);
-        _radiationZoneVisuals.SetSector(client.IsInWorld ? client.CurrentSectorId : SectorId.Sol);
+        _sectorStationVisuals.SetSector(client.IsInWorld ? client.CurrentSectorId : SectorId.None);
+        _radiationZoneVisuals.SetSector(client.IsInWorld ? client.CurrentSectorId : SectorId.None);
         LoadTimings.RecordSince("sector station", null, timing, 10.0);
         UpdateInfoPanelVisibility();
         ApplyResponsiveHudLayout();
@@ -500,7 +500,7 @@ public partial class PostLoginScreen
                 _chatHistoryRequestedInWorld = client.SendChatHistoryRequest(GetSelectedChatChannel());
             }
             bool shipDestroyed = client.TryGetShipLifecycle(client.PlayerEntityId, out ShipLifecyclePacket shipLifecycle)
-                && shipLifecycle.State == ShipLifecycleState.Destroyed;
+                && shipLifecycle.State == ShipLifecycleState.Wreck;
             bool shipDamaged = client.TryConsumeLocalDamageVisual(out bool shieldPenetrated);
             // The PvP hit sound is separate from local damage and plays at -7.
             if (client.TryConsumeLocalPvpHitSound())
@@ -542,7 +542,7 @@ public partial class PostLoginScreen
                 {
                     // Only ship entries whose id fits a byte and names a defined ShipType are
                     // kept. The rest are skipped before the cast.
-                    if (entry.Kind != InventoryEntryKind.Ship || entry.DefinitionId < byte.MinValue
+                    if (entry.Kind != InventoryEntryKind.OwnedShip || entry.DefinitionId < byte.MinValue
                         || entry.DefinitionId > byte.MaxValue || !Enum.IsDefined((ShipType)(byte)entry.DefinitionId))
                     {
                         continue;
@@ -640,7 +640,7 @@ public partial class PostLoginScreen
             if (_selectedNpcTargetId != 0
                 && (!client.Npcs.TryGetValue(_selectedNpcTargetId, out ClientNpcSpatialState? npc)
                     || !npc.TryGetState(out NpcStatePacket npcState)
-                    || npcState.State != NpcLifecycleState.Alive))
+                    || npcState.State != NpcLifecycleState.Active))
             {
                 _selectedNpcTargetId = 0;
             }
@@ -648,7 +648,7 @@ public partial class PostLoginScreen
             if (_requestedNpcFireTargetId != 0
                 && (!client.Npcs.TryGetValue(_requestedNpcFireTargetId, out ClientNpcSpatialState? requestedNpc)
                     || !requestedNpc.TryGetState(out NpcStatePacket requestedState)
-                    || requestedState.State != NpcLifecycleState.Alive))
+                    || requestedState.State != NpcLifecycleState.Active))
             {
                 _requestedNpcFireTargetId = 0;
             }
@@ -741,10 +741,10 @@ public partial class PostLoginScreen
             _missileEffects.Clear();
         }
 
-        RefreshChatUi(revealHistory: false);
+        RefreshChatUi(force: false);
         _groupPanel.Refresh(
-            revealHistory: false);
-        RefreshClanUi(revealHistory: false);
+            force: false);
+        RefreshClanUi(force: false);
         if (client.IsInWorld)
         {
             UpdateCursorDestination(delta);

@@ -66,7 +66,7 @@ public partial class PostLoginScreen
                     ServerEventBannerView.FactionBossLines(boss, new Vector2(localState.Position.X, localState.Position.Z)),
                     null);
             }
-            else if (client.CurrentSectorId == SectorId.Spaceball && client.Spaceball.TryGet(now, out SpaceballStatePacket ball, out double ballSeconds))
+            else if (client.CurrentSectorId == SpaceballSector && client.Spaceball.TryGet(now, out SpaceballStatePacket ball, out double ballSeconds))
             {
                 // An unknown account faction falls back to faction value 0 rather than skipping
                 // the spaceball rows.
@@ -246,12 +246,12 @@ public partial class PostLoginScreen
             SectorMinimapView.DrawEncryptedCaches(canvas, map, caches);
         }
 
-        if (client.CurrentSectorId == SectorId.Spaceball && client.Spaceball.TryGet(Time.GetTicksMsec() / 1000d, out SpaceballStatePacket ball, out _))
+        if (client.CurrentSectorId == SpaceballSector && client.Spaceball.TryGet(Time.GetTicksMsec() / 1000d, out SpaceballStatePacket ball, out _))
         {
             SectorMinimapView.DrawSpaceball(canvas, map, ball);
         }
 
-        if (client.FactionBosses.TryGet(client.CurrentSectorId, out FactionBossStatePacket boss) && boss.Phase == FactionBossPhase.Active)
+        if (client.FactionBosses.TryGet(client.CurrentSectorId, out FactionBossStatePacket boss) && boss.Phase == FactionBossPhase.Running)
         {
             SectorMinimapView.DrawFactionBoss(canvas, map, new Vector2(boss.BossX, boss.BossZ), SpaceMapView.FactionColor(client.CurrentSectorId));
         }
@@ -394,7 +394,7 @@ public partial class PostLoginScreen
 
             if (key.Keycode == Key.H)
             {
-                RequestCpu(CpuEffect.Heal);
+                RequestCpu(CpuEffect.Repair);
                 GetViewport().SetInputAsHandled();
                 return;
             }
@@ -777,7 +777,7 @@ public partial class PostLoginScreen
             if (npc.Value.Visible
                 && client.Npcs.TryGetValue(npc.Key, out ClientNpcSpatialState? npcSpatial)
                 && npcSpatial.TryGetState(out NpcStatePacket npcState)
-                && npcState.State == NpcLifecycleState.Alive)
+                && npcState.State == NpcLifecycleState.Active)
             {
                 // NPCs are aimed 0.45 units above their origin.
                 Vector3 aimPoint = npc.Value.GlobalPosition + Vector3.Up * 0.45f;

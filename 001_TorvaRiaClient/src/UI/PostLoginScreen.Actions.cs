@@ -139,7 +139,7 @@ public partial class PostLoginScreen
         if (_seenLaserAmmunitionStateVersion != client.LaserAmmunitionStateVersion) {
             _seenLaserAmmunitionStateVersion = client.LaserAmmunitionStateVersion;
             if (client.TryGetLaserAmmunitionState(out var laserAmmunition) &&
-                laserAmmunition.Reason == LaserAmmunitionStateReason.FireStopped) {
+                laserAmmunition.Reason == LaserAmmunitionStateReason.InsufficientAmmunition) {
                 _audio.Play("combat/no_ammo");
                 // The server stopped firing, so the pending fire targets are dropped.
                 _requestedFireTargetId = 0;
@@ -152,14 +152,14 @@ public partial class PostLoginScreen
         if (_seenCpuResultVersion != client.CpuActivateResultVersion) {
             _seenCpuResultVersion = client.CpuActivateResultVersion;
             if (client.LastCpuActivateResult is { } cpu &&
-                cpu.Code == CpuActivateCode.Activated && cpu.Effect == CpuEffect.Return)
+                cpu.Code == CpuActivateCode.Accepted && cpu.Effect == CpuEffect.HomeJump)
             {
                 _audio.Play("ship/return_navigator");
             }
             // Sound plays only for an activated Return, but every result gets a message.
             if (client.LastCpuActivateResult is { } cpuResult) {
                 ShowActionFeedback(DescribeCpuResult(cpuResult),
-                    cpuResult.Code == CpuActivateCode.Activated
+                    cpuResult.Code == CpuActivateCode.Accepted
                         ? new Color(0.46f, 0.85f, 0.64f)
                         : new Color(1f, 0.42f, 0.47f));
             }
@@ -204,10 +204,10 @@ public partial class PostLoginScreen
             ShowActionFeedback(pickupResult.Accepted
                     ? reward
                     : pickupResult.RejectReason switch {
-                        DropPickupRejectReason.HoldFull => "Stiva piena: raffina o vendi i grezzi",
-                        DropPickupRejectReason.WalletUnavailable => "Magazzino pieno",
-                        DropPickupRejectReason.DropShipUnavailable => "Raccolta interrotta",
-                        DropPickupRejectReason.CargoKeyRequired => "Serve una chiave cifrata: comprala nel Negozio",
+                        DropPickupRejectReason.CargoFull => "Stiva piena: raffina o vendi i grezzi",
+                        DropPickupRejectReason.WarehouseFull => "Magazzino pieno",
+                        DropPickupRejectReason.Interrupted => "Raccolta interrotta",
+                        DropPickupRejectReason.MissingKey => "Serve una chiave cifrata: comprala nel Negozio",
                         _ => $"Drop rifiutato: {pickupResult.RejectReason}"
                     },
                 !pickupResult.Accepted ? new Color(1f, 0.42f, 0.47f)
@@ -227,10 +227,10 @@ public partial class PostLoginScreen
             ShowActionFeedback(collectResult.Accepted
                     ? "Raccolto " + resourceName + ": nella stiva della nave"
                     : collectResult.RejectReason switch {
-                        ResourceCollectRejectReason.HoldFull => "Stiva piena: raffina o vendi i grezzi",
+                        ResourceCollectRejectReason.CargoFull => "Stiva piena: raffina o vendi i grezzi",
                         ResourceCollectRejectReason.OutOfRange => "Avvicinati al minerale per raccoglierlo",
-                        ResourceCollectRejectReason.Exhausted => "Minerale esaurito: torna fra poco",
-                        ResourceCollectRejectReason.DropShipUnavailable => "Raccolta interrotta",
+                        ResourceCollectRejectReason.NotAvailable => "Minerale esaurito: torna fra poco",
+                        ResourceCollectRejectReason.Interrupted => "Raccolta interrotta",
                         _ => $"Raccolta rifiutata: {collectResult.RejectReason}"
                     },
                 collectResult.Accepted ? new Color(0.46f, 0.85f, 0.64f) : new Color(1f, 0.42f, 0.47f));
@@ -246,11 +246,11 @@ public partial class PostLoginScreen
     /// are known, and adds the player's level when progression is available.
     /// </summary>
     private static string DescribeGateReject(NetworkClient client, GateTravelResultPacket gate) => gate.RejectReason switch {
-        GateTravelRejectReason.OutOfRange => "Gate rifiutato: troppo lontano dal portale",
-        GateTravelRejectReason.WrongGate => "Gate rifiutato: portale di un altro settore",
-        GateTravelRejectReason.ShipDestroyed => "Gate rifiutato: nave distrutta",
-        GateTravelRejectReason.UnknownGate => "Gate rifiutato: portale non valido",
-        GateTravelRejectReason.PlayerLevelTooLow => "Gate rifiutato: " +
+        GateTravelRejectReason.TooFar => "Gate rifiutato: troppo lontano dal portale",
+        GateTravelRejectReason.WrongSector => "Gate rifiutato: portale di un altro settore",
+        GateTravelRejectReason.Wreck => "Gate rifiutato: nave distrutta",
+        GateTravelRejectReason.InvalidGate => "Gate rifiutato: portale non valido",
+        GateTravelRejectReason.LevelTooLow => "Gate rifiutato: " +
             (GateCatalog.TryGet(gate.GateId, out var definition) &&
             SectorTopology.TryGetRule(definition.ToSector, out var rule)
                 ? $"{SectorTopology.Label(definition.ToSector)} richiede " +
@@ -279,9 +279,9 @@ public partial class PostLoginScreen
     };
 
     private static string ClanPendingText(ClanPendingEntryPacket entry) => entry.Kind switch {
-        ClanPendingKind.ReceivedInvitation => $"Invito da {entry.ClanName} [{entry.ClanTag}]",
-        ClanPendingKind.ReceivedApplication => $"Domanda di {entry.ApplicantUsername}",
-        ClanPendingKind.OutgoingApplication => $"La tua domanda a {entry.ClanName} [{entry.ClanTag}]",
+        ClanPendingKind.Invitation => $"Invito da {entry.ClanName} [{entry.ClanTag}]",
+        ClanPendingKind.Application => $"Domanda di {entry.ApplicantUsername}",
+        ClanPendingKind.OwnApplication => $"La tua domanda a {entry.ClanName} [{entry.ClanTag}]",
         _ => $"{entry.ClanName} [{entry.ClanTag}]"
     };
 
@@ -311,14 +311,14 @@ public partial class PostLoginScreen
         ClanActionRequestPacket request = action switch {
             ClanAction.Create => new ClanActionRequestPacket(
                 action, 0, string.Empty, _clanNameInput.Text.Trim(), _clanTagInput.Text.Trim()),
-            ClanAction.RefreshViewed => new ClanActionRequestPacket(action, viewedClanId),
-            ClanAction.AcceptInvitation or ClanAction.RejectInvitation or
+            ClanAction.QueryClan => new ClanActionRequestPacket(action, viewedClanId),
+            ClanAction.AcceptInvitation or ClanAction.DeclineInvitation or
             ClanAction.WithdrawApplication => new ClanActionRequestPacket(action, proposal?.ClanId ?? 0),
-            ClanAction.AcceptApplication or ClanAction.RejectApplication =>
+            ClanAction.ApproveApplication or ClanAction.RejectApplication =>
                 new ClanActionRequestPacket(action, 0, proposal?.ApplicantUsername ?? string.Empty),
             ClanAction.Invite or ClanAction.Apply => new ClanActionRequestPacket(
                 action, 0, _clanTargetUsername.Text.Trim()),
-            ClanAction.Promote or ClanAction.Demote or ClanAction.Expel or ClanAction.TransferLeadership =>
+            ClanAction.PromoteOfficer or ClanAction.DemoteOfficer or ClanAction.Kick or ClanAction.TransferLeadership =>
                 new ClanActionRequestPacket(action, 0, member?.Username ?? string.Empty),
             _ => new ClanActionRequestPacket(action)
         };

@@ -26,7 +26,7 @@ public partial class PostLoginScreen
     /// </summary>
     private static byte GetChatScope(NetworkClient client, ChatChannel channel) => channel switch
     {
-        ChatChannel.Local or ChatChannel.System => 0,
+        ChatChannel.Global or ChatChannel.System => 0,
         ChatChannel.Faction => client.TryGetAccountFaction(out var faction) ? (byte)faction.Faction : (byte)0,
         ChatChannel.Sector => (byte)client.CurrentSectorId,
         _ => byte.MaxValue

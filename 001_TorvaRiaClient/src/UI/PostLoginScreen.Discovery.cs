@@ -1,4 +1,5 @@
 using TorvaRia.Client.Networking;
+using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -13,9 +14,9 @@ public partial class PostLoginScreen
         var client = _networkService.Client;
         var hasState = client.TryGetShipCargoState(out var cargo);
         var refineryActive = client.TryGetShipLifecycle(client.PlayerEntityId, out var lifecycle) &&
-                             lifecycle.State == ShipLifecycleState.Refining;
+                             lifecycle.State == ShipLifecycleState.Wreck;
         // Cargo is passed only when known. The second argument is true only with known cargo and
-        // the ship not in the Refining state.
+        // the ship not a wreck.
         _refineryTree.Refresh(hasState ? cargo : null, hasState && !refineryActive,
             client.HasPendingResourceRefineRequest, client.LastResourceRefineResult,
             client.HasPendingOreSale, client.LastOreSaleResult);
@@ -108,14 +109,22 @@ public partial class PostLoginScreen
             return;
         }
 
-        _groupTargetRing.ShowUnder(targetVisual, canAssist: true);
+        _groupTargetRing.ShowUnder(targetVisual, hostile: false);
     }
+
+    /// <summary>
+    /// The sector the spaceball event is played in, from the event catalog; None when the catalog
+    /// holds no such event.
+    /// </summary>
+    private static SectorId SpaceballSector
+        => EventCatalog.TryGet("spaceball", out ServerEventDefinition spaceball) && spaceball.Spaceball is { } ball
+            ? ball.Sector : SectorId.None;
 
     /// Porte della Spaceball: visibili solo nella Fortezza quando c'è uno stato di partita.
     private void RefreshSpaceballGoals(NetworkClient client)
     {
         // Visible is written only when it differs from the computed state.
-        var show = client.CurrentSectorId == SectorId.SpaceballFortress &&
+        var show = client.CurrentSectorId == SpaceballSector &&
                    client.Spaceball.TryGet(Time.GetTicksMsec() / 1000.0, out _, out _);
         foreach (var goal in _spaceballGoals)
             if (goal.Visible != show) goal.Visible = show;
@@ -129,7 +138,7 @@ public partial class PostLoginScreen
         // slot, and only when the invasion branch fails.
         if (client.Invasions.TryGet(client.CurrentSectorId, Time.GetTicksMsec() / 1000.0,
                 out var invasion, out _) &&
-            invasion.Phase == InvasionPhase.Active && invasion.CaptainNpcEntityId != 0)
+            invasion.Phase == InvasionPhase.Running && invasion.CaptainNpcEntityId != 0)
         {
             _npcVisuals.TryGetValue(invasion.CaptainNpcEntityId, out captain);
         }
@@ -146,7 +155,7 @@ public partial class PostLoginScreen
             return;
         }
 
-        _captainRing.ShowUnder(captain, canAssist: true);
+        _captainRing.ShowUnder(captain, hostile: false);
     }
     
     private void ShareSelectedTargetWithGroup()

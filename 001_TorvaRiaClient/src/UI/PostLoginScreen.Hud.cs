@@ -280,7 +280,7 @@ public partial class PostLoginScreen
             InterfaceTextureCatalog.LoadItemIcon(VeilIcon),
             "VELO",
             "Velo ottico\nOccultamento fino al primo attacco; usa le cariche della CPU montata.\nTrascinalo su Q, W o E per dargli un tasto.",
-            () => RequestCpu(CpuEffect.RemoteCloak));
+            () => RequestCpu(CpuEffect.Cloak));
         _veilButton.Visible = false;
         // Only drag data is supplied; the default callables leave nothing droppable onto the veil
         // button.
