@@ -311,16 +311,19 @@ public partial class PostLoginScreen
         ClanActionRequestPacket request = action switch {
             ClanAction.Create => new ClanActionRequestPacket(
                 action, 0, string.Empty, _clanNameInput.Text.Trim(), _clanTagInput.Text.Trim()),
-            ClanAction.QueryClan => new ClanActionRequestPacket(action, viewedClanId),
+            // Apply goes to the clan found by tag; Invite and RevokeInvitation name the typed pilot.
+            ClanAction.QueryClan or ClanAction.Apply =>
+                new ClanActionRequestPacket(action, viewedClanId, string.Empty, string.Empty, string.Empty),
             ClanAction.AcceptInvitation or ClanAction.DeclineInvitation or
-            ClanAction.WithdrawApplication => new ClanActionRequestPacket(action, proposal?.ClanId ?? 0),
+            ClanAction.WithdrawApplication =>
+                new ClanActionRequestPacket(action, proposal?.ClanId ?? 0, string.Empty, string.Empty, string.Empty),
             ClanAction.ApproveApplication or ClanAction.RejectApplication =>
-                new ClanActionRequestPacket(action, 0, proposal?.ApplicantUsername ?? string.Empty),
-            ClanAction.Invite or ClanAction.Apply => new ClanActionRequestPacket(
-                action, 0, _clanTargetUsername.Text.Trim()),
+                new ClanActionRequestPacket(action, 0, proposal?.ApplicantUsername ?? string.Empty, string.Empty, string.Empty),
+            ClanAction.Invite or ClanAction.RevokeInvitation => new ClanActionRequestPacket(
+                action, 0, _clanTargetUsername.Text.Trim(), string.Empty, string.Empty),
             ClanAction.PromoteOfficer or ClanAction.DemoteOfficer or ClanAction.Kick or ClanAction.TransferLeadership =>
-                new ClanActionRequestPacket(action, 0, member?.Username ?? string.Empty),
-            _ => new ClanActionRequestPacket(action)
+                new ClanActionRequestPacket(action, 0, member?.Username ?? string.Empty, string.Empty, string.Empty),
+            _ => new ClanActionRequestPacket(action, 0, string.Empty, string.Empty, string.Empty)
         };
         // Only reports whether the request could be sent; the server's answer arrives later.
         _clanFeedback.Text = _networkService.Client.SendClanAction(request)
