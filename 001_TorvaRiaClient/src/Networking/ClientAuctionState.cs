@@ -2,6 +2,8 @@ using System.Diagnostics;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TorvaRia.Tests")]
+
 namespace TorvaRia.Client.Networking;
 
 /// <summary>Cached public and private auction state, including one request.</summary>
@@ -72,7 +74,7 @@ internal sealed class ClientAuctionState
         LastResult = null;
         Version++;
         request = new AuctionRequestPacket(
-            AuctionAction.PlaceBid, requestId, auctionId, amount);
+            AuctionAction.Bid, requestId, auctionId, amount);
         return true;
     }
 
@@ -189,6 +191,17 @@ public sealed class ClientBoosterState
         if (packet.GrantedKind != BoosterKind.None)
             _pendingGrant = (packet.GrantedKind, packet.GrantedSeconds);
         Version++;
+    }
+
+    public bool TryTakeGrant(out BoosterKind kind, out int seconds)
+    {
+        (kind, seconds) = _pendingGrant.GetValueOrDefault();
+        // Returns the grant at most once, since it clears the pending grant on success.
+        if (_pendingGrant is null)
+            return false;
+
+        _pendingGrant = null;
+        return true;
     }
 
     public void Reset()

@@ -1,13 +1,6 @@
 using System.Diagnostics;
-using TorvaRia.Shared.Combat;
-using TorvaRia.Shared.Content;
-using TorvaRia.Shared.Inventory;
-using TorvaRia.Shared.Items;
-using TorvaRia.Shared.Movement;
-using TorvaRia.Shared.Networking;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
-using TorvaRia.Shared.World;
 using Godot;
 
 namespace TorvaRia.Client.Networking;
@@ -15,14 +8,14 @@ namespace TorvaRia.Client.Networking;
 public sealed partial class NetworkClient
 {
     /// <summary>
-    /// Local and Universe use scope 0; Faction uses the faction number, or 0 before any faction
+    /// Global and System use scope 0; Faction uses the faction number, or 0 before any faction
     /// state. Sector keeps only the low 8 bits of the sector id, so sector 300 (0x12C) expects
     /// scope 44 (0x2C). Any other channel expects 0xFF, and a message whose scope differs is
     /// dropped.
     /// </summary>
     private byte GetExpectedChatScope(ChatChannel channel) => channel switch
     {
-        var item when item == ChatChannel.Local || item == ChatChannel.Universe => 0,
+        var item when item == ChatChannel.Global || item == ChatChannel.System => 0,
         var item when item == ChatChannel.Faction => _accountFactionState is { } factionState ? (byte)factionState.Faction : (byte)0,
         var item when item == ChatChannel.Sector => unchecked((byte)CurrentSectorId),
         _ => 0xFF,
@@ -239,11 +232,11 @@ public sealed partial class NetworkClient
 
             _localShipState = current;
             _localPrediction.TrySetMaximumSpeed(current.MaximumSpeed);
-            // The ship counts as alive unless the stored lifecycle is Destroyed. No lifecycle yet
+            // The ship counts as alive unless the stored lifecycle is Wreck. No lifecycle yet
             // also counts as alive.
             var localShipAlive = _localShipLifecycle is not
             {
-                State: ShipLifecycleState.Destroyed,
+                State: ShipLifecycleState.Wreck,
             };
             // If prediction has no state but a snapshot and a pending move exist, prediction is
             // seeded from the snapshot position toward that move's destination.
@@ -336,14 +329,14 @@ public sealed partial class NetworkClient
             if (_localShipLifecycle is { } previousLifecycle &&
                 lifecycle.ServerTick < previousLifecycle.ServerTick)
                 return;
-            // Respawned is true only on a Destroyed to Respawning change. It must be computed
+            // Respawned is true only on a Wreck to Active change. It must be computed
             // before _localShipLifecycle is overwritten below.
             var respawned = _localShipLifecycle is
             {
-                State: ShipLifecycleState.Destroyed,
+                State: ShipLifecycleState.Wreck,
             } &&
-            lifecycle.State == ShipLifecycleState.Respawning;
-            if (lifecycle.State == ShipLifecycleState.Destroyed ||
+            lifecycle.State == ShipLifecycleState.Active;
+            if (lifecycle.State == ShipLifecycleState.Wreck ||
                 respawned)
             {
                 // Both destruction and respawn invalidate the movement context and throw away move
@@ -375,10 +368,10 @@ public sealed partial class NetworkClient
             _remoteShipLifecycles.TryGetValue(lifecycle.PlayerEntityId, out var previous) &&
             lifecycle.ServerTick < previous.ServerTick)
             return;
-        // On a failed lookup, previous holds the default value. On a Destroyed to Respawning
+        // On a failed lookup, previous holds the default value. On a Wreck to Active
         // change, the remote spatial state starts over, so the old position is dropped.
-        if (previous.State == ShipLifecycleState.Destroyed &&
-            lifecycle.State == ShipLifecycleState.Respawning)
+        if (previous.State == ShipLifecycleState.Wreck &&
+            lifecycle.State == ShipLifecycleState.Active)
             _remotePlayerSpatialStates[lifecycle.PlayerEntityId] =
                 new ClientPlayerSpatialState(lifecycle.PlayerEntityId);
         _remoteShipLifecycles[lifecycle.PlayerEntityId] = lifecycle;
@@ -402,21 +395,18 @@ public sealed partial class NetworkClient
         if (!attackerVisible || !targetVisible)
             return;
         _lastCombatHit = hit;
-        var destroyed = hit.Outcome == CombatShotOutcome.TargetDestroyed;
-        // Hits with no shield or hull damage are not queued unless they destroyed the target.
-        if ((hit.ShieldDamage > 0f || hit.HullDamage > 0f || destroyed))
+        // Hits with no shield or hull damage (misses) are not queued.
+        if ((hit.ShieldDamage > 0f || hit.HullDamage > 0f))
         {
-            // The local hit sound is flagged only for the local player's hits that did not destroy
-            // the target.
-            if (!destroyed && hit.AttackerPlayerEntityId == PlayerEntityId)
+            // The local hit sound is flagged only for the local player's hits.
+            if (hit.AttackerPlayerEntityId == PlayerEntityId)
                 _pendingLocalPvpHitSound = true;
             // The visual queue holds at most 32 hits. The oldest one is dropped to make room.
             if (_pendingPvpVisualHits.Count == 32)
                 _pendingPvpVisualHits.Dequeue();
             _pendingPvpVisualHits.Enqueue(hit);
         }
-        // A local damage visual is queued only when the local ship took shield or hull damage. A
-        // destroying hit with zero damage adds none.
+        // A local damage visual is queued only when the local ship took shield or hull damage.
         if (hit.TargetPlayerEntityId == PlayerEntityId &&
             (hit.ShieldDamage > 0f || hit.HullDamage > 0f))
             QueueLocalDamageVisual(hit.HullDamage);
@@ -468,13 +458,12 @@ public sealed partial class NetworkClient
             !_remotePlayerRegistry.Contains(hit.PlayerEntityId))
             return;
         _lastNpcCombatHit = hit;
-        // Only NpcToPlayer and PlayerToNpc hits with damage or a kill are queued, capped at 32
-        // like player hits.
+        // Only NpcToPlayer and PlayerToNpc hits with damage are queued, capped at 32 like player
+        // hits.
         if ((hit.Direction == NpcCombatDirection.NpcToPlayer ||
              hit.Direction == NpcCombatDirection.PlayerToNpc) &&
             (hit.ShieldDamage > 0f ||
-             hit.HullDamage > 0f ||
-             hit.Outcome == CombatShotOutcome.TargetDestroyed))
+             hit.HullDamage > 0f))
         {
             if (_pendingNpcVisualHits.Count == 32)
                 _pendingNpcVisualHits.Dequeue();
