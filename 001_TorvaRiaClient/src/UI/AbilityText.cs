@@ -125,7 +125,7 @@ public static class AbilityText
             "cruise_protocol" => $"Accesa: {Signed(N("speedMod"))} velocità e {Signed(N("dmgMod"))} danno.",
             "barrage_overdrive" => $"Lanciarazzi multiplo con ricarica di {Seconds(N("multiPodCooldownOverrideSec"))} "
                 + $"e {Signed(N("torpedoDmgMod"))} danno dei razzi.",
-            "fury_passive" => Signed(N(ShipAbility.FuryFractionKey)) + " danno per ogni 1% di scafo mancante.",
+            "fury_passive" => Signed(N("furyFraction")) + " danno per ogni 1% di scafo mancante.",
             "kinetic_mirror" => $"Rimanda al giocatore che ti colpisce col laser il "
                 + Percent(N("reflectDamagePct")) + " del danno subito.",
             _ => ability.Kind == AbilityKind.Passive ? "Effetto passivo della nave." : "Abilità della nave.",

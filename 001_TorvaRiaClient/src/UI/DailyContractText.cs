@@ -80,11 +80,9 @@ internal static class DailyContractText
         title = "CONTRATTI — " + completed + "/" + state.Value.Contracts.Length;
         if (current is not null)
         {
-            // QuestLine is a value type, so this changes a copy and returns it. The copy gets the
-            // counter title but keeps the first unfinished contract's progress.
-            QuestLine value = current.Value;
-            value.Title = title;
-            return value;
+            // QuestLine is a value type, so `with` returns a copy. The copy gets the counter title
+            // but keeps the first unfinished contract's progress.
+            return current.Value with { Title = title };
         }
 
         // With nothing left to do, the bar shows contracts done out of contracts sent.

@@ -101,27 +101,27 @@ internal sealed partial class HonorSectionView : VBoxContainer
             nextCategory = "grado massimo raggiunto";
             honorNeeded = "—";
         }
-        _rank.SetRows(("Onore di sempre", honor is null ? "in attesa" : HonorText.Number(honor.Value.LifetimeHonor)),
+        _rank.SetRows(new[] { ("Onore di sempre", honor is null ? "in attesa" : HonorText.Number(honor.Value.LifetimeHonor)),
                       ("Posizione in fazione", placement),
                       ("Grado successivo", nextCategory),
-                      ("Onore richiesto", honorNeeded));
+                      ("Onore richiesto", honorNeeded) });
         _rank.SetNote("Il grado dipende anche dalla posizione nella tua fazione per onore di sempre.");
 
         // Without an honor packet the week card keeps a single waiting row; the rank card above is
         // already filled.
         if (honor is not { } week)
         {
-            _week.SetRows(("Stato", "in attesa del server"));
+            _week.SetRows(new[] { ("Stato", "in attesa del server") });
             return;
         }
         // An unknown title id gives an empty name, which is shown as no title this week.
         string title = HonorText.TitleName(week.TitleId);
-        _week.SetRows(
+        _week.SetRows(new[] {
             ("Titolo", title.Length > 0 ? title : "nessuno questa settimana"),
             ("Onore", HonorText.Number(week.WeeklyHonor)),
             ("Posizione", week.WeeklyRank > 0 ? HonorText.Ordinal(week.WeeklyRank) : "fuori classifica"),
             ("Uccisioni · morti", HonorText.Number(week.WeeklyKills) + " · " + HonorText.Number(week.WeeklyDeaths)),
-            ("Nuova classifica fra", HonorText.Remaining(week.SecondsToReset)));
+            ("Nuova classifica fra", HonorText.Remaining(week.SecondsToReset)) });
     }
 
     public override void _Notification(int what)

@@ -1,4 +1,3 @@
-using TorvaRia.Shared.Items;
 using Godot;
 
 namespace TorvaRia.Client.UI;

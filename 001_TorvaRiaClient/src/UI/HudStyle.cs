@@ -30,6 +30,7 @@ internal static partial class HudStyle
     public static readonly Color SafeFill = new("#003319");
     public static readonly Color BarTrack = new("#000000CC");
     public static readonly Color QuestFill = new("#10131799");
+    public static readonly Color Mint = new("#75D9A3");
 
     /// <summary>
     /// SystemFont uses the first installed family in this list, ending with the generic monospace
@@ -105,6 +106,15 @@ internal static partial class HudStyle
         var box = Flat(new Color(color, fill), color, radius: 3, border: border);
         box.ShadowColor = new Color(color, 68 / 255f);
         box.ShadowSize = shadow;
+        return box;
+    }
+
+    // Hover keeps the resting card and only turns its outline to the accent; the glow stays
+    // for the pressed (active) state.
+    public static StyleBoxFlat SlotHover()
+    {
+        var box = Slot();
+        box.BorderColor = Accent;
         return box;
     }
 
@@ -206,6 +216,8 @@ internal static partial class HudStyle
         ShadowColor = new Color(0, 0, 0, 0.8f),
         ShadowOffset = new Vector2(1, 1),
     };
+
+    public static LabelSettings Title(int size) => Title(size, Colors.White);
 
     public static LabelSettings Title(int size, Color color) => new()
     {
@@ -637,6 +649,22 @@ internal static partial class HudStyle
 
     private static Texture2D SwitchIcon(bool on, float alpha) =>
         Icon($"switch{on}{alpha}", () => ToggleBox(on, alpha, 3, 26, 4, 18));
+
+    /// <summary>
+    /// A framed box with a square knob: off sits left in Muted, on sits right in the accent, so a
+    /// check box and a switch share one drawing. Alpha fades the whole glyph for disabled states.
+    /// </summary>
+    private static Image ToggleBox(bool on, float alpha, int border, int width, int inset, int height)
+    {
+        var image = Image.CreateEmpty(width, height, false, Image.Format.Rgba8);
+        image.Fill(Colors.Transparent);
+        image.FillRect(new Rect2I(0, 0, width, height), new Color(on ? Accent : SlotLine, alpha));
+        image.FillRect(new Rect2I(border, border, width - border * 2, height - border * 2), new Color(SlotFill, SlotFill.A * alpha));
+        int knob = height - inset * 2;
+        int x = on ? width - inset - knob : inset;
+        image.FillRect(new Rect2I(x, inset, knob, knob), new Color(on ? Accent : Muted, alpha));
+        return image;
+    }
 
     /// <summary>
     /// The key is "block" plus width, height and both colours, so Block(10, 18, ...) keys start

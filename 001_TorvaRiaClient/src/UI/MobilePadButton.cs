@@ -7,7 +7,7 @@ namespace TorvaRia.Client.UI;
 /// One round touch button of the on-screen pad. A hidden button never reports a hit,
 /// so a finger cannot press a control that is not on screen.
 /// </summary>
-internal sealed class MobilePadButton : Control
+internal sealed partial class MobilePadButton : Control
 {
     private MobilePadState _state;
     private bool _editing;

@@ -1126,7 +1126,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
 
     /// <summary>Cosmos backdrop with a plain fallback when the texture is missing.</summary>
     private static Texture2D? CosmosTexture()
-        => SectorBackgroundCatalog.TryLoadGradedMinimap(SectorBackgroundCatalog.Background(SectorId.T2Nexus), out Texture2D? texture)
+        => SectorBackgroundCatalog.TryLoadGradedMinimap(SectorBackgroundCatalog.Background(SectorId.SN_2), out Texture2D? texture)
             ? texture
             : SectorBackgroundCatalog.FallbackTexture(new Color(0.10f, 0.08f, 0.16f));
 

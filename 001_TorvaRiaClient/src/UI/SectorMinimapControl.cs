@@ -15,6 +15,34 @@ internal static class SectorMinimapProjection
     /// 4500.
     /// </summary>
     private static readonly Rect2 WorldBounds = new(-8500f, -4500f, 17000f, 9000f);
+
+    /// <summary>
+    /// Bounds are inclusive: (8500, -4500) is inside, (8501, 0) is not.
+    /// </summary>
+    public static bool Contains(Vector2 world) =>
+        world.X >= WorldBounds.Position.X && world.X <= WorldBounds.End.X &&
+        world.Y >= WorldBounds.Position.Y && world.Y <= WorldBounds.End.Y;
+
+    /// <summary>
+    /// The sector corners land MarkerPadding plus pad inside the map; points beyond the sector
+    /// clamp to that inset. X and Y scale independently.
+    /// </summary>
+    public static Vector2 WorldToMap(Vector2 world, Rect2 map, float pad = 0f)
+    {
+        var inset = new Vector2(MarkerPadding + pad, MarkerPadding + pad);
+        var t = ((world - WorldBounds.Position) / WorldBounds.Size).Clamp(Vector2.Zero, Vector2.One);
+        return map.Position + inset + t * (map.Size - inset * 2f);
+    }
+
+    /// <summary>
+    /// Inverse of WorldToMap without pad; clicks in the margin clamp to the sector corner.
+    /// </summary>
+    public static Vector2 MapToWorld(Vector2 mapPoint, Rect2 map)
+    {
+        var inset = new Vector2(MarkerPadding, MarkerPadding);
+        var t = ((mapPoint - map.Position - inset) / (map.Size - inset * 2f)).Clamp(Vector2.Zero, Vector2.One);
+        return WorldBounds.Position + t * WorldBounds.Size;
+    }
 }
 
 internal static class SectorMinimapRadar
@@ -41,7 +69,7 @@ internal static class SectorMinimapRadar
         {
             if (npc.SectorId == client.CurrentSectorId &&
                 npc.TryGetState(out NpcStatePacket state) &&
-                state.State == NpcLifecycleState.Alive &&
+                state.State == NpcLifecycleState.Active &&
                 npc.SnapshotBuffer.TryGetLatest(out ClientPlayerSnapshotSample snapshot))
             {
                 // The radar plane is X and Z, so height is ignored.
@@ -81,7 +109,7 @@ internal static class SectorMinimapRadar
             : FactionId.None;
         // Falls back to the account faction when the player identity is missing or has no faction.
         if (localFaction == FactionId.None &&
-            client.TryGetAccountFaction(out AccountFactionStatePacket? accountFaction))
+            client.TryGetAccountFaction(out AccountFactionStatePacket accountFaction))
         {
             localFaction = accountFaction.Faction;
         }
@@ -108,7 +136,7 @@ internal static class SectorMinimapRadar
             // A player with no lifecycle packet yet is still shown. Only a known Destroyed state
             // hides the ship.
             if (client.TryGetShipLifecycle(playerEntityId, out ShipLifecyclePacket lifecycle) &&
-                lifecycle.State == ShipLifecycleState.Destroyed)
+                lifecycle.State == ShipLifecycleState.Wreck)
             {
                 continue;
             }

@@ -1,4 +1,3 @@
-using TorvaRia.Client.Audio;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using Godot;
@@ -43,13 +42,13 @@ internal static class SectorMinimapView
         SectorTopology.TryGetRule(sector, out var rule)
             ? rule.PvpRule switch
             {
-                SectorPvpRule.SafeZone => "Zona sicura",
-                SectorPvpRule.FactionControlled => $"PvP fazioni dal liv. {SectorMechanics.FactionRuleMinimumLevel}",
-                SectorPvpRule.DeathProtectedGates => "PvP aperto · portali protetti",
-                SectorPvpRule.ContestedOpen => "PvP aperto",
-                SectorPvpRule.ProceduralInvasion => "PvP puro",
-                SectorPvpRule.StationSafe => "Sicura presso la stazione",
-                SectorPvpRule.BountyArena => "Arena del Rift · niente PvP",
+                SectorPvpRule.None => "Zona sicura",
+                SectorPvpRule.FactionBelowLevel => $"PvP fazioni dal liv. {SectorTopology.FactionPvpMinimumLevel}",
+                SectorPvpRule.OpenWithGateProtection => "PvP aperto · portali protetti",
+                SectorPvpRule.Open => "PvP aperto",
+                SectorPvpRule.Pure => "PvP puro",
+                SectorPvpRule.SafeNearStation => "Sicura presso la stazione",
+                SectorPvpRule.Rift => "Arena del Rift · niente PvP",
                 _ => "PvP non definito"
             }
             : "Settore sconosciuto";
@@ -61,19 +60,19 @@ internal static class SectorMinimapView
         SectorTopology.TryGetRule(sector, out var rule)
             ? rule.PvpRule switch
             {
-                SectorPvpRule.SafeZone => "ZONA SICURA",
-                SectorPvpRule.FactionControlled => $"PVP LIV. {SectorMechanics.FactionRuleMinimumLevel}+",
-                SectorPvpRule.DeathProtectedGates => "PVP · GATE SICURI",
-                SectorPvpRule.ContestedOpen => "PVP APERTO",
-                SectorPvpRule.ProceduralInvasion => "PVP PURO",
-                SectorPvpRule.StationSafe => "SICURA IN BASE",
-                SectorPvpRule.BountyArena => "RIFT · NO PVP",
+                SectorPvpRule.None => "ZONA SICURA",
+                SectorPvpRule.FactionBelowLevel => $"PVP LIV. {SectorTopology.FactionPvpMinimumLevel}+",
+                SectorPvpRule.OpenWithGateProtection => "PVP · GATE SICURI",
+                SectorPvpRule.Open => "PVP APERTO",
+                SectorPvpRule.Pure => "PVP PURO",
+                SectorPvpRule.SafeNearStation => "SICURA IN BASE",
+                SectorPvpRule.Rift => "RIFT · NO PVP",
                 _ => "PVP ?"
             }
             : "SETTORE ?";
 
     public static bool IsSafeZone(SectorId sector) =>
-        SectorTopology.TryGetRule(sector, out var rule) && rule.PvpRule == SectorPvpRule.SafeZone;
+        SectorTopology.TryGetRule(sector, out var rule) && rule.PvpRule == SectorPvpRule.None;
 
     /// <summary>
     /// Sectors with no rule entry get neutral grey-blue. Any unlisted rule value falls to red.
@@ -82,11 +81,11 @@ internal static class SectorMinimapView
         SectorTopology.TryGetRule(sector, out var rule)
             ? rule.PvpRule switch
             {
-                SectorPvpRule.SafeZone => new Color(0.46f, 0.85f, 0.64f),
-                SectorPvpRule.FactionControlled
-                or SectorPvpRule.DeathProtectedGates
-                or SectorPvpRule.StationSafe => new Color(0.95f, 0.8f, 0.2f),
-                SectorPvpRule.BountyArena => HudStyle.Amber,
+                SectorPvpRule.None => new Color(0.46f, 0.85f, 0.64f),
+                SectorPvpRule.FactionBelowLevel
+                or SectorPvpRule.OpenWithGateProtection
+                or SectorPvpRule.SafeNearStation => new Color(0.95f, 0.8f, 0.2f),
+                SectorPvpRule.Rift => HudStyle.Amber,
                 _ => new Color(1f, 0.42f, 0.47f)
             }
             : new Color(0.8f, 0.85f, 0.9f);
@@ -177,7 +176,7 @@ internal static class SectorMinimapView
         // The dark base goes down first, so translucent art or the fallback tint blends over it.
         // The Deep sector deliberately keeps just this base.
         canvas.DrawRect(map, new Color(0.04f, 0.08f, 0.12f), true);
-        if (!DrawSectorArt(canvas, map, sector) && sector != SectorId.Deep)
+        if (!DrawSectorArt(canvas, map, sector) && sector != SectorId.None)
             canvas.DrawRect(map, SectorBackgroundCatalog.ThemeOf(sector).FallbackTint * 0.85f, true);
         // i runs 1..3, giving three inner lines per axis and a 4x4 grid without drawing the
         // borders.

@@ -14,17 +14,17 @@ internal static class SpaceMapLayout
 {
 	private static readonly Dictionary<SectorId, Vector2> LowerCells = new()
 	{
-		[SectorId.X11] = new(0, 2), [SectorId.X12] = new(1, 2), [SectorId.X13] = new(2, 1), [SectorId.X14] = new(2, 3),
-		[SectorId.X41] = new(3, 2), [SectorId.X44] = new(4.3f, 2), [SectorId.X42] = new(5, 1), [SectorId.X43] = new(5, 3),
-		[SectorId.X23] = new(6, 0), [SectorId.X22] = new(7, 0), [SectorId.X21] = new(8, 0), [SectorId.X24] = new(6, 1),
-		[SectorId.X33] = new(6, 3), [SectorId.X34] = new(6, 4), [SectorId.X32] = new(7, 4), [SectorId.X31] = new(8, 4),
+		[SectorId.S1_1] = new(0, 2), [SectorId.S1_2] = new(1, 2), [SectorId.S1_3] = new(2, 1), [SectorId.S1_4] = new(2, 3),
+		[SectorId.S4_1] = new(3, 2), [SectorId.S4_4] = new(4.3f, 2), [SectorId.S4_2] = new(5, 1), [SectorId.S4_3] = new(5, 3),
+		[SectorId.S2_3] = new(6, 0), [SectorId.S2_2] = new(7, 0), [SectorId.S2_1] = new(8, 0), [SectorId.S2_4] = new(6, 1),
+		[SectorId.S3_3] = new(6, 3), [SectorId.S3_4] = new(6, 4), [SectorId.S3_2] = new(7, 4), [SectorId.S3_1] = new(8, 4),
 	};
 	private static readonly Dictionary<SectorId, Vector2> UpperCells = new()
 	{
-		[SectorId.X18] = new(0, 2), [SectorId.X16] = new(1, 1), [SectorId.X17] = new(1, 3), [SectorId.X15] = new(2, 2),
-		[SectorId.X25] = new(3, 2), [SectorId.X26] = new(4, 1), [SectorId.X27] = new(4, 3), [SectorId.X28] = new(5, 2),
-		[SectorId.X35] = new(6, 2), [SectorId.X36] = new(7, 1), [SectorId.X37] = new(7, 3), [SectorId.X38] = new(8, 2),
-		[SectorId.X44] = new(3.5f, -0.5f), [SectorId.X45] = new(3.5f, 4.5f)
+		[SectorId.S1_8] = new(0, 2), [SectorId.S1_6] = new(1, 1), [SectorId.S1_7] = new(1, 3), [SectorId.S1_5] = new(2, 2),
+		[SectorId.S2_5] = new(3, 2), [SectorId.S2_6] = new(4, 1), [SectorId.S2_7] = new(4, 3), [SectorId.S2_8] = new(5, 2),
+		[SectorId.S3_5] = new(6, 2), [SectorId.S3_6] = new(7, 1), [SectorId.S3_7] = new(7, 3), [SectorId.S3_8] = new(8, 2),
+		[SectorId.S4_4] = new(3.5f, -0.5f), [SectorId.S4_5] = new(3.5f, 4.5f)
 	};
 	public const float ThumbnailAspect = 1.8892989f;
 	public const float LineClearance = 4f;
@@ -241,7 +241,7 @@ internal sealed partial class SpaceMapView : VBoxContainer
 		string faction = (value / 10) switch { 1 => "Ares Syndicate", 2 => "Aegis Directorate", 3 => "Helios Collective", _ => string.Empty };
 		// A units digit of 5 or more marks the faction's upper sector.
 		if (faction.Length > 0) return value % 10 < 5 ? faction : faction + " · settore superiore";
-		return sector switch { SectorId.X44 => "Centro Galassia", SectorId.X45 => "Wormhole",
+		return sector switch { SectorId.S4_4 => "Centro Galassia", SectorId.S4_5 => "Wormhole",
 			_ => SectorTopology.IsRiftSlot(sector) ? "Arena del Rift Nexus" : "Battle Map" };
 	}
 	private void UpdateDetails()
