@@ -150,7 +150,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
                 var defId = HudAmmo.DefinitionId(kind);
                 var quantity = 0;
                 foreach (var entry in client.Inventory.Entries)
-                    if (entry.Kind == InventoryEntryKind.Ammunition && entry.DefinitionId == defId) quantity += entry.Quantity;
+                    if (entry.Kind == InventoryEntryKind.Consumable && entry.DefinitionId == defId) quantity += entry.Quantity;
                 _known[kind] = quantity;
             }
         }

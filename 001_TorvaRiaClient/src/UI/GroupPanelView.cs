@@ -72,10 +72,10 @@ internal partial class GroupPanelView : PanelContainer
         _groupInvitationLabel = new Label { Text = "Nessun invito" };
         invitationRow.AddChild(_groupInvitationLabel);
         _groupAcceptButton = new Button { Text = "Accetta" };
-        _groupAcceptButton.Pressed += () => TrySendGroupAction(GroupAction.AcceptInvite);
+        _groupAcceptButton.Pressed += () => TrySendGroupAction(GroupAction.Accept);
         invitationRow.AddChild(_groupAcceptButton);
         _groupDeclineButton = new Button { Text = "Rifiuta" };
-        _groupDeclineButton.Pressed += () => TrySendGroupAction(GroupAction.DeclineInvite);
+        _groupDeclineButton.Pressed += () => TrySendGroupAction(GroupAction.Decline);
         invitationRow.AddChild(_groupDeclineButton);
 
         var leaderRow = new HBoxContainer();
@@ -88,7 +88,7 @@ internal partial class GroupPanelView : PanelContainer
         _groupRemoveButton.Pressed += () => TrySendGroupAction(GroupAction.Remove, GetSelectedGroupMemberId());
         leaderRow.AddChild(_groupRemoveButton);
         _groupTransferButton = new Button { Text = "Guida" };
-        _groupTransferButton.Pressed += () => TrySendGroupAction(GroupAction.TransferLeader, GetSelectedGroupMemberId());
+        _groupTransferButton.Pressed += () => TrySendGroupAction(GroupAction.TransferLeadership, GetSelectedGroupMemberId());
         leaderRow.AddChild(_groupTransferButton);
 
         _groupLeaveButton = new Button { Text = "Esci dal gruppo" };
@@ -169,6 +169,6 @@ internal partial class GroupPanelView : PanelContainer
         // Runs on every refresh that has a result. This replaces the "request sent" text,
         // including on forced refreshes.
         if (groups.LastActionResult is { } result)
-            _groupFeedback!.Text = result.Code == GroupResultCode.Success ? $"{result.Action}: confermato dal server" : $"{result.Action}: {result.Code}";
+            _groupFeedback!.Text = result.Code == GroupResultCode.Accepted ? $"{result.Action}: confermato dal server" : $"{result.Action}: {result.Code}";
     }
 }

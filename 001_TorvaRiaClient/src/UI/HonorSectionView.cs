@@ -154,7 +154,7 @@ internal static class HonorText
     }
 
     public static string FactionName(FactionId faction) =>
-        faction is FactionId.Federation or FactionId.Orion or FactionId.Wanderers
+        faction is FactionId.One or FactionId.Two or FactionId.Three
             ? SpaceMapView.RegionName((SectorId)((byte)faction * 10 + 1))
             : "—";
 
@@ -201,8 +201,8 @@ internal static class HonorText
         LeaderboardCategory.HonorLifetime => "Onore di sempre",
         LeaderboardCategory.HonorWeekly => "Onore della settimana",
         LeaderboardCategory.Experience => "Esperienza",
-        LeaderboardCategory.PlayerKills => "Uccisioni PvP",
-        LeaderboardCategory.AlienKills => "Alieni distrutti",
+        LeaderboardCategory.PvpKills => "Uccisioni PvP",
+        LeaderboardCategory.NpcKills => "Alieni distrutti",
         _ => category.ToString(),
     };
 
@@ -210,8 +210,8 @@ internal static class HonorText
     {
         LeaderboardCategory.HonorLifetime or LeaderboardCategory.HonorWeekly => "Onore",
         LeaderboardCategory.Experience => "XP",
-        LeaderboardCategory.PlayerKills => "Uccisioni",
-        LeaderboardCategory.AlienKills => "Alieni",
+        LeaderboardCategory.PvpKills => "Uccisioni",
+        LeaderboardCategory.NpcKills => "Alieni",
         _ => "Valore",
     };
 
@@ -224,8 +224,8 @@ internal static class HonorText
         string outcome = state.LastWasDeath ? $"Abbattuto da {other}" : $"Hai abbattuto {other}";
         string reason = state.LastReason switch
         {
-            HonorReason.SameFaction => " (stessa fazione)",
-            HonorReason.Repeat => $" (stesso pilota entro {HonorCatalog.RepeatCooldownMinutes} minuti)",
+            HonorReason.SameFactionKill => " (stessa fazione)",
+            HonorReason.RepeatedVictim => $" (stesso pilota entro {HonorCatalog.RepeatCooldownMinutes} minuti)",
             HonorReason.LevelGap => " (divario di livello)",
             HonorReason.Companion => " (compagno)",
             _ => string.Empty,

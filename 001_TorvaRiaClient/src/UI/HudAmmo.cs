@@ -22,10 +22,10 @@ internal static class HudAmmo
 	public static readonly LaserAmmunitionType[] Lasers =
 	[
 		LaserAmmunitionType.X1,
-		LaserAmmunitionType.R5Iso,
+		LaserAmmunitionType.X2,
 		LaserAmmunitionType.X4,
-		LaserAmmunitionType.P8,
-		LaserAmmunitionType.R5Nrm,
+		LaserAmmunitionType.X6,
+		LaserAmmunitionType.Syp2,
 		LaserAmmunitionType.X3,
 	];
 	public static IReadOnlyList<string> Kinds { get; } = BuildKinds();
@@ -84,16 +84,16 @@ internal static class HudAmmo
 	{
 		if (TryGetMissile(kind, out var definition)) return definition.ItemDefinitionId;
 		if (!TryGetLaser(kind, out var laser)) return 0;
-		// The ids are keyed by type, not by position in Lasers: X3 and R5Nrm sit in the opposite
+		// The ids are keyed by type, not by position in Lasers: X3 and Syp2 sit in the opposite
 		// order there. An unknown kind gives 0.
 		return laser switch
 		{
 			LaserAmmunitionType.X1 => 2003,
-			LaserAmmunitionType.R5Iso => 2004,
+			LaserAmmunitionType.X2 => 2004,
 			LaserAmmunitionType.X4 => 2005,
-			LaserAmmunitionType.P8 => 2006,
+			LaserAmmunitionType.X6 => 2006,
 			LaserAmmunitionType.X3 => 2007,
-			LaserAmmunitionType.R5Nrm => 2008,
+			LaserAmmunitionType.Syp2 => 2008,
 			_ => 0,
 		};
 	}

@@ -242,9 +242,9 @@ internal static class InterfaceTextureCatalog
     /// <summary>Emblema della fazione.</summary>
     public static Texture2D? LoadFactionEmblem(TorvaRia.Shared.Packets.FactionId faction) => faction switch
     {
-        TorvaRia.Shared.Packets.FactionId.Ares => LoadFrom("UI/Factions/", "ares_syndicate.png"),
-        TorvaRia.Shared.Packets.FactionId.Aegis => LoadFrom("UI/Factions/", "aegis_directorate.png"),
-        TorvaRia.Shared.Packets.FactionId.Helios => LoadFrom("UI/Factions/", "helios_collective.png"),
+        TorvaRia.Shared.Packets.FactionId.One => LoadFrom("UI/Factions/", "ares_syndicate.png"),
+        TorvaRia.Shared.Packets.FactionId.Two => LoadFrom("UI/Factions/", "aegis_directorate.png"),
+        TorvaRia.Shared.Packets.FactionId.Three => LoadFrom("UI/Factions/", "helios_collective.png"),
         _ => null,
     };
 

@@ -836,10 +836,10 @@ internal sealed partial class MissionBoardView : BoxContainer
     /// <summary>The point of a contract, in one line.</summary>
     internal static string Hint(ContractObjective objective) => objective switch
     {
-        ContractObjective.Kill => "Conta solo la specie indicata, e solo se il premio dell'abbattimento arriva a te.",
-        ContractObjective.Refine => "Raffina nella Stiva le leghe che usano quel minerale.",
-        ContractObjective.Collect => "Contano i grezzi raccolti dai nodi e dalle casse degli alieni.",
-        ContractObjective.FindPackage => "Le cache sono sparse nel settore: avvicinati e raccoglile.",
+        ContractObjective.KillSpecies => "Conta solo la specie indicata, e solo se il premio dell'abbattimento arriva a te.",
+        ContractObjective.RefineOre => "Raffina nella Stiva le leghe che usano quel minerale.",
+        ContractObjective.CollectOre => "Contano i grezzi raccolti dai nodi e dalle casse degli alieni.",
+        ContractObjective.OpenCaches => "Le cache sono sparse nel settore: avvicinati e raccoglile.",
         _ => string.Empty
     };
 

@@ -193,21 +193,21 @@ internal static class MissionChainText
         // configuration, shows no counter.
         return step.Objective switch
         {
-            MissionObjective.DestroyNpcs => count + " " + SpeciesNames(step) + In(step),
-            MissionObjective.ReachSectors => "Raggiungi " + Sectors(step),
-            MissionObjective.OwnItems => "Possiedi " + count + " " + OfferNames(step),
-            MissionObjective.SellAllRaw => count + " grezzi venduti",
-            MissionObjective.GatherRaw => count + " grezzi raccolti" + In(step),
-            MissionObjective.RefineMineral => count + " " + OreName(step) + " raffinato",
+            MissionObjective.KillSpecies => count + " " + SpeciesNames(step) + In(step),
+            MissionObjective.VisitSector => "Raggiungi " + Sectors(step),
+            MissionObjective.BuyItem => "Possiedi " + count + " " + OfferNames(step),
+            MissionObjective.SellOre => count + " grezzi venduti",
+            MissionObjective.CollectOre => count + " grezzi raccolti" + In(step),
+            MissionObjective.RefineOre => count + " " + OreName(step) + " raffinato",
             MissionObjective.OpenCaches => count + " cache aperte",
             MissionObjective.UpgradeItem => $"{count} {ItemName(step.ItemDefinitionId)} al livello {step.Level}",
             MissionObjective.SwitchConfig => "Passa alla configurazione 2",
-            MissionObjective.UpgradePod => $"{count} Wing-Pod al livello {step.Level}",
-            MissionObjective.OpenEncryptedCache => count + " Encrypted Cache aperte",
-            MissionObjective.DefeatPlayers => count + " piloti nemici" + In(step),
-            MissionObjective.PartyDestroy => $"{count} {SpeciesNames(step)} in gruppo{In(step)}",
-            MissionObjective.JoinEvents => step.Count > 1 ? count + " eventi: " + EventNames(step) : "Partecipa: " + EventNames(step),
-            MissionObjective.WinRiftRaids => step.Count > 1 ? count + " vittorie: " + RiftNames(step) : "Vinci: " + RiftNames(step),
+            MissionObjective.WingPodLevel => $"{count} Wing-Pod al livello {step.Level}",
+            MissionObjective.OpenEncrypted => count + " Encrypted Cache aperte",
+            MissionObjective.PvpKill => count + " piloti nemici" + In(step),
+            MissionObjective.GroupKill => $"{count} {SpeciesNames(step)} in gruppo{In(step)}",
+            MissionObjective.EventJoin => step.Count > 1 ? count + " eventi: " + EventNames(step) : "Partecipa: " + EventNames(step),
+            MissionObjective.RiftClear => step.Count > 1 ? count + " vittorie: " + RiftNames(step) : "Vinci: " + RiftNames(step),
             _ => step.Count > 1 ? step.Title + ": " + count : step.Title
         };
     }
@@ -217,27 +217,27 @@ internal static class MissionChainText
     {
         switch (step.Objective)
         {
-            case MissionObjective.Travel:
+            case MissionObjective.VisitGate:
                 return "I portali sono gli anelli bianchi sulla minimappa: basta entrare nel loro raggio.";
-            case MissionObjective.ScanStation:
+            case MissionObjective.KillPassive:
                 return "Gli alieni passivi non attaccano per primi: sceglili come bersaglio e spara.";
-            case MissionObjective.RefineAlloy:
+            case MissionObjective.Refine:
                 return "Apri la Stiva dal Pannello di controllo e premi RAFFINA sotto la lega.";
-            case MissionObjective.OpenShop:
+            case MissionObjective.Purchase:
                 return "Apri il Negozio dal Pannello di controllo: vale qualunque acquisto, anche le munizioni.";
-            case MissionObjective.DestroyNpcs:
+            case MissionObjective.KillSpecies:
                 return $"Cerca {SpeciesNames(step)} {(step.Sectors.Count > 0 ? "in " + Sectors(step) : "nei settori")}: "
                     + "l'abbattimento conta quando il premio arriva a te, anche in gruppo.";
-            case MissionObjective.ReachSectors:
+            case MissionObjective.VisitSector:
                 return "Apri la Mappa spaziale e attraversa i portali fino a " + Sectors(step) + ": vale anche se ci sei già.";
-            case MissionObjective.OwnItems:
+            case MissionObjective.BuyItem:
                 return "Compra " + OfferNames(step) + " al Negozio dal Pannello di controllo: conta anche ciò che possiedi già.";
-            case MissionObjective.SellAllRaw:
+            case MissionObjective.SellOre:
                 return "Apri la Stiva dal Pannello di controllo e premi VENDI TUTTI I GREZZI, lontano dai combattimenti.";
-            case MissionObjective.GatherRaw:
+            case MissionObjective.CollectOre:
                 return "Contano i grezzi raccolti dai nodi e dalle casse dei relitti"
                     + (step.Sectors.Count > 0 ? " in " + Sectors(step) : string.Empty) + ".";
-            case MissionObjective.RefineMineral:
+            case MissionObjective.RefineOre:
                 return "Raffina nella Stiva le leghe che usano " + OreName(step) + ": contano le unità consumate dalle ricette.";
             case MissionObjective.OpenCaches:
                 return "Le cache sono sparse nei settori: avvicinati e raccoglile. Valgono anche le Encrypted Cache.";
@@ -246,19 +246,19 @@ internal static class MissionChainText
                     + $"fino al livello {step.Level}.";
             case MissionObjective.SwitchConfig:
                 return "In volo premi C o il pulsante CFG per passare alla configurazione 2.";
-            case MissionObjective.UpgradePod:
+            case MissionObjective.WingPodLevel:
                 return $"I Wing-Pod salgono di livello con l'esperienza degli alieni abbattuti: portane al livello {step.Level}.";
-            case MissionObjective.OpenEncryptedCache:
+            case MissionObjective.OpenEncrypted:
                 return "Le Encrypted Cache sono i segni viola sulla minimappa: per aprirle serve una chiave cifrata, che si compra nel Negozio.";
-            case MissionObjective.DefeatPlayers:
+            case MissionObjective.PvpKill:
                 return "Abbatti piloti di un'altra fazione" + (step.Sectors.Count > 0 ? " in " + Sectors(step) : string.Empty)
                     + ": conta solo se ricevi onore.";
-            case MissionObjective.PartyDestroy:
+            case MissionObjective.GroupKill:
                 return "Forma un gruppo di almeno due piloti dalla sezione Gruppo e abbattete "
                     + SpeciesNames(step) + In(step) + ".";
-            case MissionObjective.JoinEvents:
+            case MissionObjective.EventJoin:
                 return "Partecipa a " + EventNames(step) + " quando il server lo annuncia: conta se ricevi il premio dell'evento.";
-            case MissionObjective.WinRiftRaids:
+            case MissionObjective.RiftClear:
                 return $"Completa le parti di {RiftNames(step)} col Generatore (Pannello di controllo › Rift Nexus), premi "
                     + "PREPARA IL SALTO, entra dal portale nella tua base x-1 o x-8 e supera tutte le 10 "
                     + "ondate: conta il completamento.";
@@ -339,7 +339,7 @@ internal static class MissionChainText
         // is never named after its key.
         foreach (ShopOffer offer in ShopCatalog.Offers)
         {
-            if (offer.DefinitionId == definitionId && offer.Category != ShopCategory.Key)
+            if (offer.DefinitionId == definitionId && offer.Category != ShopCategory.Material)
             {
                 return offer.Name;
             }

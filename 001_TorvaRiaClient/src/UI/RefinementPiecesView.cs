@@ -62,7 +62,7 @@ internal sealed partial class RefinementPiecesView : Container
 
     private static readonly RefinementPiece[] Pieces =
     [
-        RefinementPiece.Engine, RefinementPiece.Shield, RefinementPiece.Weapons,
+        RefinementPiece.Engines, RefinementPiece.Shields, RefinementPiece.Weapons,
     ];
 
     private static readonly CultureInfo Italian = CultureInfo.GetCultureInfo("it-IT");
@@ -132,23 +132,23 @@ internal sealed partial class RefinementPiecesView : Container
 
     public static string PieceName(RefinementPiece piece) => piece switch
     {
-        RefinementPiece.Engine => "Motori",
-        RefinementPiece.Shield => "Scudi",
+        RefinementPiece.Engines => "Motori",
+        RefinementPiece.Shields => "Scudi",
         RefinementPiece.Weapons => "Armi",
         _ => piece.ToString(),
     };
 
     private static string BonusName(RefinementPiece piece) => piece switch
     {
-        RefinementPiece.Engine => "velocità",
-        RefinementPiece.Shield => "scudo",
+        RefinementPiece.Engines => "velocità",
+        RefinementPiece.Shields => "scudo",
         _ => "danno",
     };
 
     private static string IconOf(RefinementPiece piece) => piece switch
     {
-        RefinementPiece.Engine => "engine",
-        RefinementPiece.Shield => "shield",
+        RefinementPiece.Engines => "engine",
+        RefinementPiece.Shields => "shield",
         _ => "laser",
     };
 
@@ -239,9 +239,9 @@ internal sealed partial class RefinementPiecesView : Container
         {
             var reason = PieceName(result.Piece) + ": " + result.RejectReason switch
             {
-                ResourceRefineRejectReason.InsufficientInventory => "minerale insufficiente in stiva.",
-                ResourceRefineRejectReason.CombatLockoutActive => "ferma la nave e attendi 10 s fuori combattimento.",
-                ResourceRefineRejectReason.Rejected => "richiesta rifiutata dal server.",
+                ResourceRefineRejectReason.InsufficientMaterials => "minerale insufficiente in stiva.",
+                ResourceRefineRejectReason.ShipUnavailable => "ferma la nave e attendi 10 s fuori combattimento.",
+                ResourceRefineRejectReason.InvalidRequest => "richiesta rifiutata dal server.",
                 _ => "errore del server, riprova.",
             };
             return reason;

@@ -44,10 +44,10 @@ internal sealed partial class RefineryTreeView : VBoxContainer
     /// </summary>
     private static readonly Recipe[] Recipes =
     [
-        new(ResourceRefineRecipe.Fergaspiro, Ore.Pyronite, Ore.Ferrite, Ore.Silicium),
-        new(ResourceRefineRecipe.Silicosecobal, Ore.Cryonite, Ore.Cobalt, Ore.Silicium),
-        new(ResourceRefineRecipe.Piroald, Ore.Valkyrium, Ore.Pyronite, Ore.Cryonite),
-        new(ResourceRefineRecipe.DarkValkyCryo, Ore.Darkmatter, Ore.Valkyrium, Ore.Cryonite)
+        new(ResourceRefineRecipe.FerriteAndSiliciumToPyronite, Ore.Pyronite, Ore.Ferrite, Ore.Silicium),
+        new(ResourceRefineRecipe.CobaltAndSiliciumToCryonite, Ore.Cryonite, Ore.Cobalt, Ore.Silicium),
+        new(ResourceRefineRecipe.PyroniteAndCryoniteToValkyrium, Ore.Valkyrium, Ore.Pyronite, Ore.Cryonite),
+        new(ResourceRefineRecipe.ValkyriumAndCryoniteToDarkmatter, Ore.Darkmatter, Ore.Valkyrium, Ore.Cryonite)
     ];
     /// <summary>Prima riga i tre grezzi, poi i raffinati nell'ordine delle
     /// ricette.</summary>
@@ -226,7 +226,7 @@ internal sealed partial class RefineryTreeView : VBoxContainer
         foreach (ushort units in _owned) cargoUsed += units;
         // This keeps the bar range at least 1, so a missing cargo state or a zero capacity never
         // gives an empty range.
-        _load.MaxValue = Math.Max(1, cargo?.Capacity ?? 1);
+        _load.MaxValue = Math.Max(1, (int)(cargo?.Capacity ?? 1));
         _load.Value = cargoUsed;
         _loadText.Text = cargo is null ? "— / —" : $"{Format(cargoUsed)} / {Format(cargo.Value.Capacity)}";
         foreach (Recipe recipe in Recipes)
@@ -279,10 +279,10 @@ internal sealed partial class RefineryTreeView : VBoxContainer
     internal static string SaleText(OreSaleResultPacket? last)
         => last is not { } sale ? string.Empty : sale.Code switch
         {
-            OreSaleCode.Ok => $"Venduti {SoldText(sale)}: +{Format(sale.Earned)} Solaris.",
-            OreSaleCode.NothingSold => "Niente da vendere: la stiva non ha più quei minerali.",
-            OreSaleCode.Combat => "In combattimento: potrai vendere 10 s dopo l'ultimo scontro.",
-            OreSaleCode.Dead => "Nave distrutta: rinasci per vendere.",
+            OreSaleCode.Accepted => $"Venduti {SoldText(sale)}: +{Format(sale.Earned)} Solaris.",
+            OreSaleCode.NothingToSell => "Niente da vendere: la stiva non ha più quei minerali.",
+            OreSaleCode.InCombat => "In combattimento: potrai vendere 10 s dopo l'ultimo scontro.",
+            OreSaleCode.NotAvailable => "Nave distrutta: rinasci per vendere.",
             _ => "Vendita non riuscita: errore del server."
         };
 

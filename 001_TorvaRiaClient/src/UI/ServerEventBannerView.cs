@@ -87,7 +87,7 @@ internal static class ServerEventBannerView
 
     public static string Invitation(ServerEventTimer timer, SectorId current)
     {
-        if (timer.Event.Type != ServerEventType.MonsterRun || timer.Phase != ServerEventPhase.Active
+        if (timer.Event.Type != ServerEventType.Spaceball || timer.Phase != ServerEventPhase.Active
             || timer.Event.Sectors.Count == 0)
         {
             return string.Empty;
@@ -169,7 +169,7 @@ internal static class ServerEventBannerView
     {
         // A distance of 1234 becomes 12.34, rounds to 12, then 1200, and is shown as "1.200".
         string distance =
-            ownPosition.HasValue && state.Phase == FactionBossPhase.Active
+            ownPosition.HasValue && state.Phase == FactionBossPhase.Running
                 ? " · a " +
                     Thousands(
                         (uint)(Mathf.RoundToInt(
@@ -181,13 +181,13 @@ internal static class ServerEventBannerView
         string sector = SectorTopology.Label(state.Sector);
         return state.Phase switch
         {
-            FactionBossPhase.Won =>
+            FactionBossPhase.Killed =>
             [
                 state.OwnRewardSolaris > 0
                     ? $"{sector}: boss abbattuto! Premio {Thousands(state.OwnRewardSolaris)} Solaris"
                     : $"{sector}: boss abbattuto.",
             ],
-            FactionBossPhase.Lost => [$"{sector}: il boss si è ritirato."],
+            FactionBossPhase.Escaped => [$"{sector}: il boss si è ritirato."],
             _ =>
             [
                 state.OwnRank == 0

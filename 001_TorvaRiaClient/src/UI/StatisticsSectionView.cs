@@ -43,8 +43,8 @@ internal sealed partial class StatisticsSectionView : VBoxContainer
             "StatisticsLeaderboard",
             "Classifiche",
             LeaderboardCategory.Experience,
-            LeaderboardCategory.Honor,
-            LeaderboardCategory.Kills);
+            LeaderboardCategory.HonorLifetime,
+            LeaderboardCategory.PvpKills);
         AddChild(Board);
 
         // Null inputs fill every card with "in attesa" placeholders, so the cards have rows before
