@@ -127,7 +127,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
         bool anyInPool = false;
         foreach (var rift in RiftCatalog.All)
         {
-            if (!RiftCatalog.TryGetPool(rift, out var p) || p.Kind != RiftPoolKind.SharedPartFinding)
+            if (!RiftCatalog.TryGetPool(rift, out var p) || p.Kind != RiftPoolKind.Shared)
                 continue;
             poolBody.AddChild(BuildRow(rift));
             anyInPool = true;
@@ -139,7 +139,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
 
         foreach (var rift in RiftCatalog.All)
         {
-            if (RiftCatalog.TryGetPool(rift, out var p) && p.Kind == RiftPoolKind.SharedPartFinding)
+            if (RiftCatalog.TryGetPool(rift, out var p) && p.Kind == RiftPoolKind.Shared)
                 continue;
             left.AddChild(BuildRow(rift));
         }
@@ -211,7 +211,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
         actions.Alignment = BoxContainer.AlignmentMode.Center;
         body.AddChild(actions);
         _prepare = ActionButton("Prepare", HudStyle.Hull, "PREPARA IL SALTO");
-        _prepare.Pressed += () => OnAction(RiftAction.PlaceGate, _selected);
+        _prepare.Pressed += () => OnAction(RiftAction.PrepareJump, _selected);
         actions.AddChild(_prepare);
         _buyLife = ActionButton("BuyLife", HudStyle.Amber, "COMPRA VITE");
         // This button only opens the confirmation; BuyLife is sent from the confirm column.
@@ -836,7 +836,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
             accent = HudStyle.Amber;
         }
         else if (data.LastEnter is { } enter
-                 && enter.Action is RiftAction.BuyLife or RiftAction.PlaceGate or RiftAction.SetMultiplierNextSpin or RiftAction.ClearMultiplierNextSpin
+                 && enter.Action is RiftAction.BuyLife or RiftAction.PrepareJump or RiftAction.ArmMultiplier or RiftAction.DisarmMultiplier
                  && enter.Code != RiftEnterCode.Ok)
         {
             // The lookup result is not checked, so target may be null for an unknown rift id.
@@ -972,7 +972,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
         else
         {
             enabled = true;
-            reason = RiftCatalog.TryGetPool(rift, out var p) && p.Kind == RiftPoolKind.SharedPartFinding
+            reason = RiftCatalog.TryGetPool(rift, out var p) && p.Kind == RiftPoolKind.Shared
                 ? "Le parti vanno a caso a Ember, Bastion o Splinter; i ticket si usano per primi."
                 : "I ticket si usano per primi, poi l'Aetherium.";
         }
@@ -1091,7 +1091,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
 
     private void OnArmedToggled(bool pressed)
     {
-        OnAction(pressed ? RiftAction.SetMultiplierNextSpin : RiftAction.ClearMultiplierNextSpin, 0);
+        OnAction(pressed ? RiftAction.ArmMultiplier : RiftAction.DisarmMultiplier, 0);
         // The box goes back to the last known server state right after the request. It shows the
         // new state only when a refresh brings UseMultiplierNextSpin. Multiplier actions carry
         // rift id 0.
@@ -1209,7 +1209,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
         foreach (RiftText.SpinOddsGroup group in RiftText.SpinOdds(RiftCatalog.Generator))
         {
             _odds.Newline();
-            _odds.PushColor(group.Kind == RiftSpinOutcomeKind.FreePart ? HudStyle.Hull : HudStyle.Amber);
+            _odds.PushColor(group.Kind == RiftSpinOutcomeKind.Part ? HudStyle.Hull : HudStyle.Amber);
             _odds.AddText(group.Title + " · " + RiftText.Percent(group.Percent));
             _odds.Pop();
             foreach (RiftText.SpinOddsRow row in group.Rows)

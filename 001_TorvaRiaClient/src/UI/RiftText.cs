@@ -107,7 +107,7 @@ internal static class RiftText
             badges.Add($"PREMIUM −{pricing.PremiumPercent}%");
         }
 
-        if ((discounts & RiftDiscountFlags.Pack) != 0)
+        if ((discounts & RiftDiscountFlags.DiscountPack) != 0)
         {
             badges.Add($"PACCHETTO SCONTO −{pricing.DiscountPackPercent}%");
         }
@@ -122,22 +122,22 @@ internal static class RiftText
         // identifiable.
         return code switch
         {
-            RiftSpinCode.Applied => "Lotto completato.",
-            RiftSpinCode.InsufficientFunds =>
+            RiftSpinCode.Ok => "Lotto completato.",
+            RiftSpinCode.NotEnoughAetherium =>
                 "Ticket e Aetherium non bastano per il lotto intero: nulla è stato addebitato.",
-            RiftSpinCode.BasinComplete =>
+            RiftSpinCode.PoolComplete =>
                 "Tutti i portali del bacino hanno tutte le parti: prepara il salto e completa un portale prima di girare ancora.",
             RiftSpinCode.InvalidBatch => "Lotto non valido: si gira a 1, 5, 10 o 100 giri.",
             RiftSpinCode.LevelTooLow => rift is null
                 ? "Livello troppo basso per questo portale."
                 : $"Serve il livello {rift.MinLevel} per girare per il {rift.Name}.",
-            RiftSpinCode.Duplicate => "Richiesta già ricevuta dal server: nulla è stato addebitato di nuovo.",
-            RiftSpinCode.InventoryFull => "Magazzino pieno: libera qualche casella prima di girare.",
+            RiftSpinCode.StaleRequest => "Richiesta già ricevuta dal server: nulla è stato addebitato di nuovo.",
+            RiftSpinCode.WarehouseFull => "Magazzino pieno: libera qualche casella prima di girare.",
             RiftSpinCode.Busy => "Il server sta ancora elaborando una tua richiesta: riprova tra un attimo.",
-            RiftSpinCode.Locked => "Generatore non disponibile adesso (in combattimento o con un'altra sessione nel mondo): riprova tra poco.",
-            RiftSpinCode.InternalError => "Errore del server: nulla è stato addebitato. Riprova più tardi.",
+            RiftSpinCode.NotAvailable => "Generatore non disponibile adesso (in combattimento o con un'altra sessione nel mondo): riprova tra poco.",
+            RiftSpinCode.ServerError => "Errore del server: nulla è stato addebitato. Riprova più tardi.",
             RiftSpinCode.PriceChanged => "Il prezzo del giro è cambiato (inizio o fine del fine settimana): controlla il nuovo prezzo e rigira.",
-            RiftSpinCode.ZenithRestricted => ZenithSpinReason,
+            RiftSpinCode.NotExtractable => ZenithSpinReason,
             _ => $"{UnknownPrefix} ({(byte)code}).",
         };
     }
@@ -179,11 +179,11 @@ internal static class RiftText
         string region = RiftCatalog.TryGet(entry.RiftNetworkId, out RiftDefinition? rift) ? Of(rift) : "del Rift";
         return entry.Kind switch
         {
-            RiftSpinEntryKind.PartNew => $"Parte {PartList(entry.Parts)} {region}: nuova!",
-            RiftSpinEntryKind.PartDuplicate => $"Parte {PartList(entry.Parts)} {region} duplicata! " +
+            RiftSpinEntryKind.NewPart => $"Parte {PartList(entry.Parts)} {region}: nuova!",
+            RiftSpinEntryKind.Duplicate => $"Parte {PartList(entry.Parts)} {region} duplicata! " +
                 $"Moltiplicatore a ×{RiftGenerator.MultiplierOf(entry.ProgressAfter)}",
-            RiftSpinEntryKind.PartRepair => $"{times}{entry.Parts.Count} {(entry.Parts.Count == 1 ? "parte nuova" : "parti nuove")} {region} ({PartList(entry.Parts)})",
-            RiftSpinEntryKind.Resource => $"{times}Hai ricevuto {Number(entry.Quantity)}× {ItemName(entry.DefinitionId)}",
+            RiftSpinEntryKind.GuaranteedParts => $"{times}{entry.Parts.Count} {(entry.Parts.Count == 1 ? "parte nuova" : "parti nuove")} {region} ({PartList(entry.Parts)})",
+            RiftSpinEntryKind.Item => $"{times}Hai ricevuto {Number(entry.Quantity)}× {ItemName(entry.DefinitionId)}",
             RiftSpinEntryKind.Booster => $"{times}Hai ricevuto {BoosterText.Reward(entry.Booster, entry.Quantity * 60)}",
             RiftSpinEntryKind.NanoHull => $"{times}Nano-scafo: +{entry.Quantity}% dello scafo, oltre il massimo diventa vita extra",
             _ => $"{UnknownPrefix} ({(byte)entry.Kind})",
@@ -193,8 +193,8 @@ internal static class RiftText
     /// <summary>Colour that tells the player at a glance whether something improved.</summary>
     public static Color EntryColor(RiftSpinEntry entry) => entry.Kind switch
     {
-        RiftSpinEntryKind.PartNew or RiftSpinEntryKind.PartRepair => HudStyle.Hull,
-        RiftSpinEntryKind.PartDuplicate => HudStyle.Amber,
+        RiftSpinEntryKind.NewPart or RiftSpinEntryKind.GuaranteedParts => HudStyle.Hull,
+        RiftSpinEntryKind.Duplicate => HudStyle.Amber,
         RiftSpinEntryKind.Booster => HudStyle.Accent,
         RiftSpinEntryKind.NanoHull => HudStyle.ExtraHull,
         _ => Colors.White,
@@ -262,7 +262,7 @@ internal static class RiftText
     public static string OutcomeReward(RiftSpinOutcome outcome) => outcome.Kind switch
     {
         RiftSpinOutcomeKind.Part => "1 parte di un portale del bacino, nuova o doppia",
-        RiftSpinOutcomeKind.Resource => $"{Number(outcome.Quantity)}× {ItemName(outcome.DefinitionId)}",
+        RiftSpinOutcomeKind.Item => $"{Number(outcome.Quantity)}× {ItemName(outcome.DefinitionId)}",
         RiftSpinOutcomeKind.NanoHull => $"+{outcome.Quantity}% dello scafo, oltre il massimo diventa vita extra",
         RiftSpinOutcomeKind.Booster =>
             "+" + BoosterText.Duration(outcome.Quantity * 60) +
@@ -361,7 +361,7 @@ internal static class RiftText
     {
         // Outside combat this always returns 0, which PhaseLines reads as "no captain on the
         // field".
-        return run.Phase == RiftRunPhase.Combat ? run.CaptainNpcEntityId : 0;
+        return run.Phase == RiftRunPhase.SubWave ? run.CaptainNpcEntityId : 0;
     }
 
 
@@ -401,7 +401,7 @@ internal static class RiftText
 
         // The gate is treated as destroyed when it is no longer placed, or when the run failed
         // with 0 lives. Any other case, including both null, gets the generic one-life line.
-        return gate is { Placed: false } || run is { Phase: RiftRunPhase.Failed, Lives: 0 }
+        return gate is { Placed: false } || run is { Phase: RiftRunPhase.Closed, Lives: 0 }
             ? "Vite finite: il portale è distrutto e le sue parti sono azzerate."
             : "La morte nel Rift toglie una vita: si torna alla base x-1.";
     }
@@ -434,10 +434,10 @@ internal static class RiftText
         return run.Phase switch
         {
             RiftRunPhase.Countdown => Clock(seconds),
-            RiftRunPhase.Combat => $"ONDATA {run.Wave}.{run.SubWave}",
+            RiftRunPhase.SubWave => $"ONDATA {run.Wave}.{run.SubWave}",
             RiftRunPhase.Choice => seconds > 0 ? "SCEGLI " + Clock(seconds) : "SCEGLI",
-            RiftRunPhase.Completed => "VINTA",
-            RiftRunPhase.Failed => run.Lives > 0 ? "CHIUSA" : "DISTRUTTO",
+            RiftRunPhase.Won => "VINTA",
+            RiftRunPhase.Closed => run.Lives > 0 ? "CHIUSA" : "DISTRUTTO",
             _ => string.Empty,
         };
     }
@@ -462,12 +462,12 @@ internal static class RiftText
         return run.Phase switch
         {
             RiftRunPhase.Countdown => [$"Ondata {run.Wave}/{run.WaveCount} fra {Clock(seconds)} · {lives}"],
-            RiftRunPhase.Combat when Captain(run) != 0 =>
+            RiftRunPhase.SubWave when Captain(run) != 0 =>
             [
                 $"Ondata {run.Wave}/{run.WaveCount} · sotto-ondata {run.SubWave}/{run.SubWaveCount}",
                 $"Vivi {run.Alive} · in arrivo {run.Pending} · {lives} · CAPO in campo",
             ],
-            RiftRunPhase.Combat =>
+            RiftRunPhase.SubWave =>
             [
                 $"Ondata {run.Wave}/{run.WaveCount} · sotto-ondata {run.SubWave}/{run.SubWaveCount}",
                 $"Vivi {run.Alive} · in arrivo {run.Pending} · {lives}",
@@ -479,8 +479,8 @@ internal static class RiftText
                     ? "CONTINUA a sinistra, ESCI E SALVA a destra: [J] sul portale; allo scadere: Esci e salva"
                     : "CONTINUA a sinistra, ESCI E SALVA a destra: [J] sul portale",
             ],
-            RiftRunPhase.Completed => ["Rift completato: premio ricevuto. Ritorno alla base da cui sei entrato."],
-            RiftRunPhase.Failed => [run.Lives <= 0 ? "Vite finite: il portale è distrutto. Ritorno in x-1."
+            RiftRunPhase.Won => ["Rift completato: premio ricevuto. Ritorno alla base da cui sei entrato."],
+            RiftRunPhase.Closed => [run.Lives <= 0 ? "Vite finite: il portale è distrutto. Ritorno in x-1."
                 : $"Istanza chiusa · vite {run.Lives}: ritorno in x-1."],
             _ => [],
         };
@@ -535,7 +535,7 @@ internal static class RiftText
         // other source are not shown, and guaranteed rewards have no lead text.
         foreach (RiftCompletionSource source in new[]
             {
-            RiftCompletionSource.Guaranteed, RiftCompletionSource.FirstTime, RiftCompletionSource.RareDrop
+            RiftCompletionSource.Reward, RiftCompletionSource.FirstTime, RiftCompletionSource.Rare
         })
         {
             List<string> entries = result.Entries.Where(e => e.Source == source).Select(CompletionEntry).ToList();
@@ -544,7 +544,7 @@ internal static class RiftText
                 string lead = source switch
                 {
                     RiftCompletionSource.FirstTime => "Bonus della prima volta: ",
-                    RiftCompletionSource.RareDrop => "Drop raro: ",
+                    RiftCompletionSource.Rare => "Drop raro: ",
                     _ => string.Empty,
                 };
                 lines.Add(lead + string.Join(", ", entries));
@@ -564,7 +564,7 @@ internal static class RiftText
     /// <summary>One completion entry as a player line.</summary>
     public static string CompletionEntry(RiftCompletionEntry entry) => entry.Kind switch
     {
-        RiftCompletionEntryKind.Resource => Number(entry.Quantity) + "× " + ItemName((int)entry.Id),
+        RiftCompletionEntryKind.Item => Number(entry.Quantity) + "× " + ItemName((int)entry.Id),
         RiftCompletionEntryKind.Booster => BoosterText.Reward((BoosterKind)(byte)entry.Id, entry.Quantity * 60),
         _ => $"{UnknownPrefix} ({(byte)entry.Kind})",
     };
@@ -579,8 +579,8 @@ internal static class RiftText
         // per-action switch.
         switch (code)
         {
-            case RiftEnterCode.Duplicate: return "Richiesta già ricevuta dal server: nulla è cambiato.";
-            case RiftEnterCode.InternalError: return "Errore del server: riprova più tardi.";
+            case RiftEnterCode.StaleRequest: return "Richiesta già ricevuta dal server: nulla è cambiato.";
+            case RiftEnterCode.ServerError: return "Errore del server: riprova più tardi.";
             case RiftEnterCode.Busy: return "Il server sta ancora elaborando una tua richiesta: riprova tra un attimo.";
         }
 
@@ -588,61 +588,61 @@ internal static class RiftText
         {
             RiftAction.Enter => code switch
             {
-                RiftEnterCode.Applied => "Salto nel " + name + ".",
+                RiftEnterCode.Ok => "Salto nel " + name + ".",
                 RiftEnterCode.LevelTooLow => level,
                 RiftEnterCode.NotPlaced => "Il " + name + " non è piazzato: completa le parti e premi PREPARA IL SALTO.",
                 RiftEnterCode.InCombat => "In combattimento: potrai saltare 10 s dopo l'ultimo scontro.",
-                RiftEnterCode.NotInBase => "Troppo lontano: avvicinati al portale del " + name + " nella base x-1 o x-8 della tua fazione.",
-                RiftEnterCode.Capacity => "Rift pieni, riprova tra poco.",
-                RiftEnterCode.AlreadyInRift => "Sei già in un'istanza del Rift.",
-                RiftEnterCode.ActualHullRequired => "Si salta solo con la nave intera: riparala prima.",
-                RiftEnterCode.Locked =>
+                RiftEnterCode.TooFar => "Troppo lontano: avvicinati al portale del " + name + " nella base x-1 o x-8 della tua fazione.",
+                RiftEnterCode.SlotsFull => "Rift pieni, riprova tra poco.",
+                RiftEnterCode.AlreadyInside => "Sei già in un'istanza del Rift.",
+                RiftEnterCode.ShipDamaged => "Si salta solo con la nave intera: riparala prima.",
+                RiftEnterCode.NotAvailable =>
                     "Salto non disponibile adesso (nave distrutta, salto in corso o fuori dal mondo).",
                 _ => $"{UnknownPrefix} ({(byte)code})."
             },
-            RiftAction.Prepare => code switch
+            RiftAction.PrepareJump => code switch
             {
-                RiftEnterCode.Applied => "Salto preparato: il " + name + " ti aspetta nelle tue basi x-1 e x-8 con 5 vite.",
+                RiftEnterCode.Ok => "Salto preparato: il " + name + " ti aspetta nelle tue basi x-1 e x-8 con 5 vite.",
                 RiftEnterCode.LevelTooLow => level,
-                RiftEnterCode.MissingParts => "Mancano parti del " + name + ": completale col generatore.",
-                RiftEnterCode.Placed => "Il " + name + " è già piazzato nelle tue basi x-1 e x-8.",
+                RiftEnterCode.NotComplete => "Mancano parti del " + name + ": completale col generatore.",
+                RiftEnterCode.AlreadyPlaced => "Il " + name + " è già piazzato nelle tue basi x-1 e x-8.",
                 RiftEnterCode.InCombat => "In combattimento: riprova 10 s dopo l'ultimo scontro.",
-                RiftEnterCode.AlreadyInRift => "Sei in un'istanza del Rift: esci prima di preparare un salto.",
-                RiftEnterCode.Locked => "Non disponibile adesso: riprova tra poco.",
+                RiftEnterCode.AlreadyInside => "Sei in un'istanza del Rift: esci prima di preparare un salto.",
+                RiftEnterCode.NotAvailable => "Non disponibile adesso: riprova tra poco.",
                 _ => $"{UnknownPrefix} ({(byte)code})."
             },
             RiftAction.BuyLife => code switch
             {
-                RiftEnterCode.Applied => "Vita comprata per il " + name + ".",
+                RiftEnterCode.Ok => "Vita comprata per il " + name + ".",
                 RiftEnterCode.NotPlaced => "Le vite si comprano solo col " + name + " piazzato.",
-                RiftEnterCode.AlreadyInRift => "Le vite si comprano fuori dall'istanza.",
-                RiftEnterCode.InsufficientFunds => "Aetherium insufficiente per la vita.",
-                RiftEnterCode.LifeCapReached => $"Limite raggiunto: al più {RiftCatalog.Lives.MaxPurchases} vite comprate per piazzamento.",
+                RiftEnterCode.AlreadyInside => "Le vite si comprano fuori dall'istanza.",
+                RiftEnterCode.NotEnoughAetherium => "Aetherium insufficiente per la vita.",
+                RiftEnterCode.LifeLimitReached => $"Limite raggiunto: al più {RiftCatalog.Lives.MaxPurchases} vite comprate per piazzamento.",
                 RiftEnterCode.PriceChanged => "Il prezzo della vita è cambiato: controlla il nuovo prezzo e riprova.",
-                RiftEnterCode.Locked => "Non disponibile adesso: riprova tra poco.",
+                RiftEnterCode.NotAvailable => "Non disponibile adesso: riprova tra poco.",
                 _ => $"{UnknownPrefix} ({(byte)code})."
             },
             // Choice portal outcomes. Duplicate/Busy/InternalError are handled as generic
             // answers above; the per-button text covers the rest.
-            RiftAction.ChoiceContinue or RiftAction.ChoiceExit => code switch
+            RiftAction.Continue or RiftAction.ExitSave => code switch
             {
-                RiftEnterCode.Applied => action == RiftAction.ChoiceContinue
+                RiftEnterCode.Ok => action == RiftAction.Continue
                     ? "Continua: la prossima ondata parte fra 15 s."
                     : "Esci e salva: ritorno alla base da cui sei entrato, l'ondata successiva resta salvata.",
-                RiftEnterCode.NotInRift => "Non sei in un'istanza del Rift.",
-                RiftEnterCode.WrongPhase => "I portali di scelta valgono solo a ondata finita.",
-                RiftEnterCode.TooFar => action == RiftAction.ChoiceContinue
+                RiftEnterCode.NotInside => "Non sei in un'istanza del Rift.",
+                RiftEnterCode.NotInChoice => "I portali di scelta valgono solo a ondata finita.",
+                RiftEnterCode.TooFarFromPortal => action == RiftAction.Continue
                     ? "Avvicinati al portale CONTINUA, a sinistra."
                     : "Avvicinati al portale ESCI E SALVA, a destra.",
-                RiftEnterCode.Locked => "Non disponibile adesso.",
+                RiftEnterCode.NotAvailable => "Non disponibile adesso.",
                 _ => $"{UnknownPrefix} ({(byte)code})."
             },
-            RiftAction.MultiplierArm or RiftAction.MultiplierDisarm => code switch
+            RiftAction.ArmMultiplier or RiftAction.DisarmMultiplier => code switch
             {
-                RiftEnterCode.Applied => action == RiftAction.MultiplierArm
+                RiftEnterCode.Ok => action == RiftAction.ArmMultiplier
                     ? "Moltiplicatore armato per il prossimo giro."
                     : "Moltiplicatore disarmato.",
-                RiftEnterCode.Locked => "Non disponibile adesso: riprova tra poco.",
+                RiftEnterCode.NotAvailable => "Non disponibile adesso: riprova tra poco.",
                 _ => $"{UnknownPrefix} ({(byte)code})."
             },
             _ => $"{UnknownPrefix}: azione {(byte)action}."
