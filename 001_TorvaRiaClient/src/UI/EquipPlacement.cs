@@ -30,7 +30,7 @@ internal static class EquipPlacement
     /// Ship entries themselves are never warehouse items.
     /// </summary>
     public static bool IsWarehouseEntry(InventoryEntryPacket item)
-        => item.ShipId == 0 && item.Kind != InventoryEntryKind.Ship;
+        => item.ShipId == 0 && item.Kind != InventoryEntryKind.OwnedShip;
 
     public static bool IsMounted(IReadOnlyList<InventoryEntryPacket> entries, long moduleId)
     {
@@ -126,7 +126,7 @@ internal static class EquipPlacement
         var countPerModel = new Dictionary<int, int>();
         foreach (var entry in entries)
         {
-            if (entry.Kind == InventoryEntryKind.Ship)
+            if (entry.Kind == InventoryEntryKind.OwnedShip)
             {
                 countPerModel[entry.DefinitionId] = countPerModel.GetValueOrDefault(entry.DefinitionId) + 1;
             }
@@ -135,7 +135,7 @@ internal static class EquipPlacement
         var names = new Dictionary<long, string>();
         foreach (var entry in entries)
         {
-            if (entry.Kind != InventoryEntryKind.Ship)
+            if (entry.Kind != InventoryEntryKind.OwnedShip)
             {
                 continue;
             }
@@ -219,19 +219,19 @@ internal static class EquipPlacement
     /// d'inventario; null per i motivi sconosciuti.</summary>
     public static string? RejectText(InventoryTransferRejectReason reason) => reason switch
     {
-        InventoryTransferRejectReason.BadRequest => "Richiesta non valida: inventario da rileggere.",
-        InventoryTransferRejectReason.NotDocked => "Ferma la nave e attendi 10 s fuori combattimento.",
-        InventoryTransferRejectReason.OwnershipFailed => "Trasferimento rifiutato dal server.",
-        InventoryTransferRejectReason.Exception => "Errore server. Riprova.",
+        InventoryTransferRejectReason.InvalidRequest => "Richiesta non valida: inventario da rileggere.",
+        InventoryTransferRejectReason.NotAvailable => "Ferma la nave e attendi 10 s fuori combattimento.",
+        InventoryTransferRejectReason.Rejected => "Trasferimento rifiutato dal server.",
+        InventoryTransferRejectReason.ServerError => "Errore server. Riprova.",
         InventoryTransferRejectReason.SlotOccupied => "Posto occupato: smonta prima l'oggetto che c'è.",
-        InventoryTransferRejectReason.ModuleNotFound => "Oggetto non più nel magazzino.",
-        InventoryTransferRejectReason.WrongSlotType => "Questo oggetto non entra in quel posto.",
-        InventoryTransferRejectReason.AlreadyMounted => "Già montato qui.",
-        InventoryTransferRejectReason.DuplicateAspect => "Già sullo scafo o in un drone nella stessa configurazione: conterebbe due volte.",
-        InventoryTransferRejectReason.WingPodNotShared => WingPodNotRemovableText,
-        InventoryTransferRejectReason.BackPodNotOccupied => "In quello slot non c'è un drone.",
-        InventoryTransferRejectReason.BackPodFull => "Il drone è pieno in questa configurazione.",
-        InventoryTransferRejectReason.ModuleNotInPlace => "L'oggetto non è più montato lì.",
+        InventoryTransferRejectReason.NotOwned => "Oggetto non più nel magazzino.",
+        InventoryTransferRejectReason.WrongPlace => "Questo oggetto non entra in quel posto.",
+        InventoryTransferRejectReason.AlreadyMountedHere => "Già montato qui.",
+        InventoryTransferRejectReason.PodAndHullSameConfig => "Già sullo scafo o in un drone nella stessa configurazione: conterebbe due volte.",
+        InventoryTransferRejectReason.WingPodNotRemovable => WingPodNotRemovableText,
+        InventoryTransferRejectReason.NoWingPodThere => "In quello slot non c'è un drone.",
+        InventoryTransferRejectReason.WingPodFull => "Il drone è pieno in questa configurazione.",
+        InventoryTransferRejectReason.NotMountedThere => "L'oggetto non è più montato lì.",
         _ => null,
     };
 }

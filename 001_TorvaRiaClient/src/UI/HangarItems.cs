@@ -121,10 +121,10 @@ internal static class HangarItems
         {
             InventoryEntryKind.Material => ItemCraftCatalog.TryGetMaterialDataId(item.DefinitionId, out _),
             InventoryEntryKind.Consumable => ConsumableIcons.ContainsKey(item.DefinitionId),
-            InventoryEntryKind.Laser => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.Laser,
-            InventoryEntryKind.Generator => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.Generator,
-            InventoryEntryKind.WingPod => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.WingPod,
-            InventoryEntryKind.Cpu => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.Cpu,
+            InventoryEntryKind.WeaponModule => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.Weapon,
+            InventoryEntryKind.EquipmentModule => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.Generator,
+            InventoryEntryKind.WingPodModule => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.WingPod,
+            InventoryEntryKind.CpuModule => ItemCraftCatalog.GroupOf(item.DefinitionId) == ItemCraftCatalog.EquipmentGroup.Cpu,
             _ => false,
         };
     }
@@ -132,7 +132,7 @@ internal static class HangarItems
     /// <summary>L&apos;entrata è un modulo d&apos;attrezzatura — laser, generatore, Wing-Pod o CPU.</summary>
     public static bool IsModule(InventoryEntryPacket item)
     {
-        return item.Kind is InventoryEntryKind.Laser or InventoryEntryKind.Generator or InventoryEntryKind.WingPod or InventoryEntryKind.Cpu;
+        return item.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule or InventoryEntryKind.WingPodModule or InventoryEntryKind.CpuModule;
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ internal static class HangarItems
                 // a Wing-Pod above level 0 whose icon actually loads. Otherwise the base id is
                 // used.
                 var levelId = $"{baseId}_lv{item.UpgradeLevel}";
-                return item.Kind == InventoryEntryKind.WingPod
+                return item.Kind == InventoryEntryKind.WingPodModule
                     && item.UpgradeLevel > 0
                     && InterfaceTextureCatalog.LoadItemIcon(levelId) is not null
                     ? levelId
@@ -175,10 +175,10 @@ internal static class HangarItems
         // gets the same neutral grey as the default branch.
         return item.Kind switch
         {
-            InventoryEntryKind.Laser => new Color(1f, 0.45f, 0.25f, 1f),
-            InventoryEntryKind.Generator => new Color(0.25f, 0.8f, 1f, 1f),
-            InventoryEntryKind.WingPod => new Color(0.35f, 0.95f, 0.55f, 1f),
-            InventoryEntryKind.Cpu => new Color(0.75f, 0.55f, 1f, 1f),
+            InventoryEntryKind.WeaponModule => new Color(1f, 0.45f, 0.25f, 1f),
+            InventoryEntryKind.EquipmentModule => new Color(0.25f, 0.8f, 1f, 1f),
+            InventoryEntryKind.WingPodModule => new Color(0.35f, 0.95f, 0.55f, 1f),
+            InventoryEntryKind.CpuModule => new Color(0.75f, 0.55f, 1f, 1f),
             InventoryEntryKind.Consumable => IconId(item) switch
             {
                 "ammo_x1" => new Color(1f, 0.35f, 0.3f, 1f),
@@ -187,7 +187,7 @@ internal static class HangarItems
                 "ammo_x4" => new Color(0.92f, 0.95f, 1f, 1f),
                 "ammo_x5" => new Color(0.9f, 0.45f, 1f, 1f),
                 "ammo_x6" => new Color(1f, 0.6f, 0.2f, 1f),
-                "ammo_syp-2" => LaserVolley.AmmoColor(LaserVolley.ProfileFor(LaserAmmunitionType.Plasma)),
+                "ammo_syp-2" => LaserVolley.AmmoColor(LaserVolley.ProfileFor(LaserAmmunitionType.Syp2)),
                 "missile" => new Color(1f, 0.85f, 0.35f, 1f),
                 _ => new Color(0.8f, 0.84f, 0.9f, 1f),
             },
@@ -253,11 +253,11 @@ internal static class HangarItems
                 return $"{name} · materiale\n{item.Quantity.ToString("N0", Italian)} unità\n{MaterialUse(item.DefinitionId)}";
             case InventoryEntryKind.Consumable:
                 return ConsumableText(item, name);
-            case InventoryEntryKind.WingPod:
+            case InventoryEntryKind.WingPodModule:
                 return $"{name} · Wing-Pod · livello {item.UpgradeLevel}\n"
                     + $"{WingPodLevelText.Tooltip(item.UpgradeLevel, item.Experience)}\n"
                     + $"{ItemCraftCatalog.WingPodSlots(item.DefinitionId)} alloggiamenti per laser o generatori";
-            case InventoryEntryKind.Cpu:
+            case InventoryEntryKind.CpuModule:
                 // A CPU that is in the equipment group but not in CpuCatalog gets only its name
                 // and kind.
                 if (!CpuCatalog.TryGet(item.DefinitionId, out var cpu))
@@ -272,14 +272,14 @@ internal static class HangarItems
             default:
                 // Unknown kinds have already returned above, so only Laser and Generator reach
                 // this branch.
-                var kind = item.Kind == InventoryEntryKind.Laser ? "laser" : "generatore";
+                var kind = item.Kind == InventoryEntryKind.WeaponModule ? "laser" : "generatore";
                 var head = $"{name} · {kind} · livello {item.UpgradeLevel}";
                 if (!ItemCraftCatalog.TryGetEquipmentDataId(item.DefinitionId, out var data))
                 {
                     return head;
                 }
 
-                var group = item.Kind == InventoryEntryKind.Laser ? "weapons" : "generators";
+                var group = item.Kind == InventoryEntryKind.WeaponModule ? "weapons" : "generators";
                 // If the group is missing, or no definition below matches, only the header line is
                 // shown.
                 if (!SharedDataCatalog.Current.Equipment.TryGetProperty(group, out var definitions))
@@ -296,7 +296,7 @@ internal static class HangarItems
                         continue;
                     }
 
-                    if (item.Kind == InventoryEntryKind.Laser)
+                    if (item.Kind == InventoryEntryKind.WeaponModule)
                     {
                         return $"{head}\ndanno {definition.GetProperty("baseDamage").GetInt32()} per colpo · "
                              + $"tier {definition.GetProperty("tier").GetInt32()}";
@@ -326,10 +326,10 @@ internal static class HangarItems
         {
             InventoryEntryKind.Material => "materiale",
             InventoryEntryKind.Consumable => "munizione",
-            InventoryEntryKind.Laser => "laser",
-            InventoryEntryKind.Generator => "generatore",
-            InventoryEntryKind.WingPod => "Wing-Pod",
-            InventoryEntryKind.Cpu => "CPU",
+            InventoryEntryKind.WeaponModule => "laser",
+            InventoryEntryKind.EquipmentModule => "generatore",
+            InventoryEntryKind.WingPodModule => "Wing-Pod",
+            InventoryEntryKind.CpuModule => "CPU",
             _ => $"tipo {(byte)kind}",
         };
     }
@@ -352,9 +352,9 @@ internal static class HangarItems
     private static string ConsumableText(InventoryEntryPacket item, string name)
     {
         var count = item.Quantity.ToString("N0", Italian);
-        // TryGet fills this through ref. It stays at its default if the laser has no definition.
+        // TryGet fills this through out. It is left at its default if the laser has no definition.
         LaserAmmunitionDefinition ammunition = default;
-        if (TryGetLaser(item.DefinitionId, out var laser) && LaserAmmunitionRules.TryGet(laser, ref ammunition))
+        if (TryGetLaser(item.DefinitionId, out var laser) && LaserAmmunitionRules.TryGet(laser, out ammunition))
         {
             var fiction = $"danno ×{ammunition.DamageMultiplier} per colpo";
             // GetProperty throws if the shared data has no "ammoCells". This differs from the
@@ -395,14 +395,14 @@ internal static class HangarItems
     /// <summary>A cosa serve una CPU, con i numeri del suo catalogo.</summary>
     public static string CpuEffectText(CpuDefinition cpu) => cpu.Effect switch
     {
-        CpuEffect.RepairHull => $"ripara lo scafo intero in {cpu.FullRepairSeconds} s, da sola, a nave ferma fuori combattimento",
+        CpuEffect.Repair => $"ripara lo scafo intero in {cpu.FullRepairSeconds} s, da sola, a nave ferma fuori combattimento",
         CpuEffect.Cargo => "stiva ×" + cpu.CargoMultiplier.ToString("0.#", Italian),
         CpuEffect.MissileCooldown => "ricarica dei razzi ×" + cpu.CooldownMultiplier.ToString("0.##", Italian),
-        CpuEffect.LaserMisses => $"−{(int)Math.Round(cpu.MissReduction * 100f)}% di colpi laser mancati",
-        CpuEffect.LaserResupply => $"compra {cpu.BuyQuantity.ToString("N0", Italian)} colpi sotto quota {cpu.BelowQuantity.ToString("N0", Italian)}",
-        CpuEffect.MissileResupply => $"compra {cpu.BuyQuantity.ToString("N0", Italian)} dell'ultimo razzo lanciato sotto quota {cpu.BelowQuantity.ToString("N0", Italian)}",
-        CpuEffect.CloakOnEngage => $"occultamento fino al primo attacco · {cpu.Charges} usi",
-        CpuEffect.FactionReturn => $"salto alla stazione di fazione · {cpu.Charges} salti",
+        CpuEffect.Accuracy => $"−{(int)Math.Round(cpu.MissReduction * 100f)}% di colpi laser mancati",
+        CpuEffect.AutoLaserAmmo => $"compra {cpu.BuyQuantity.ToString("N0", Italian)} colpi sotto quota {cpu.BelowQuantity.ToString("N0", Italian)}",
+        CpuEffect.AutoMissiles => $"compra {cpu.BuyQuantity.ToString("N0", Italian)} dell'ultimo razzo lanciato sotto quota {cpu.BelowQuantity.ToString("N0", Italian)}",
+        CpuEffect.Cloak => $"occultamento fino al primo attacco · {cpu.Charges} usi",
+        CpuEffect.HomeJump => $"salto alla stazione di fazione · {cpu.Charges} salti",
         _ => string.Empty,
     };
 

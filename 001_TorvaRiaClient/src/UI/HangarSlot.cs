@@ -167,7 +167,7 @@ internal sealed partial class HangarSlot : Button
         // level.
         _badge.Text = !HasItem
             ? string.Empty
-            : Item.Kind is InventoryEntryKind.Cpu or InventoryEntryKind.Weapon
+            : Item.Kind is InventoryEntryKind.CpuModule or InventoryEntryKind.WeaponModule
                 ? $"×{count}"
                 : Item.Quantity > 1 ? count
                 : Item.UpgradeLevel > 1 ? $"L{Item.UpgradeLevel}"

@@ -329,17 +329,17 @@ internal sealed partial class HangarView : HFlowContainer
         // A module from the ship fits any warehouse slot. Highlighting lights only the empty ones.
         if (drag.FromShip) return slot.Kind == HangarSlotKind.Warehouse;
         // A housing fits even when occupied; whether that is allowed is left to EquipRefusal.
-        if (slot.Kind == HangarSlotKind.PodHousing) return drag.Kind is InventoryEntryKind.Weapon or InventoryEntryKind.Generator;  // Gli unici pezzi che un pod sa ospitare.
+        if (slot.Kind == HangarSlotKind.PodHousing) return drag.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule;  // Gli unici pezzi che un pod sa ospitare.
         // An occupied pod slot never fits. Other occupied ship slots do fit, and the refusal
         // callback decides.
         if (slot.Kind == HangarSlotKind.Pod && slot.HasItem) return false;
         // Unknown kinds map to Warehouse, which the last test then rules out.
         return slot.Kind == drag.Kind switch
         {
-            InventoryEntryKind.Weapon => HangarSlotKind.Weapon,
-            InventoryEntryKind.Generator => HangarSlotKind.Generator,
-            InventoryEntryKind.WingPod => HangarSlotKind.Pod,
-            InventoryEntryKind.Cpu => HangarSlotKind.Cpu,
+            InventoryEntryKind.WeaponModule => HangarSlotKind.Weapon,
+            InventoryEntryKind.EquipmentModule => HangarSlotKind.Generator,
+            InventoryEntryKind.WingPodModule => HangarSlotKind.Pod,
+            InventoryEntryKind.CpuModule => HangarSlotKind.Cpu,
             _ => HangarSlotKind.Warehouse,
         }
         && slot.Kind != HangarSlotKind.Warehouse;
@@ -435,10 +435,10 @@ internal sealed partial class HangarView : HFlowContainer
         _shipSlots.Clear();
         if (!ShowHull) cpuSlots = generatorSlots = weaponSlots = 0;
         if (!ShowPods) podSlots = 0;
-        FillShip(_weapons, HangarSlotKind.Weapon, InventoryEntryKind.Weapon, weaponSlots, mounted);
-        FillShip(_generators, HangarSlotKind.Generator, InventoryEntryKind.Generator, generatorSlots, mounted);
-        FillShip(_cpus, HangarSlotKind.Cpu, InventoryEntryKind.Cpu, cpuSlots, mounted);
-        FillShip(_pods, HangarSlotKind.Pod, InventoryEntryKind.WingPod, podSlots, mounted);
+        FillShip(_weapons, HangarSlotKind.Weapon, InventoryEntryKind.WeaponModule, weaponSlots, mounted);
+        FillShip(_generators, HangarSlotKind.Generator, InventoryEntryKind.EquipmentModule, generatorSlots, mounted);
+        FillShip(_cpus, HangarSlotKind.Cpu, InventoryEntryKind.CpuModule, cpuSlots, mounted);
+        FillShip(_pods, HangarSlotKind.Pod, InventoryEntryKind.WingPodModule, podSlots, mounted);
         // Housings are rebuilt from scratch on every refresh, unlike the ship grids, which reuse
         // their slots.
         if (ShowPods) FillHousings(mounted, housed);
@@ -603,7 +603,7 @@ internal sealed partial class HangarView : HFlowContainer
     {
         Clear(_housings);
         // Ordered by slot index, so sections follow the pod order whatever the order of the list.
-        var pods = mounted.Where(item => item.Kind == InventoryEntryKind.WingPod).OrderBy(item => item.SlotIndex);
+        var pods = mounted.Where(item => item.Kind == InventoryEntryKind.WingPodModule).OrderBy(item => item.SlotIndex);
         foreach (var pod in pods)
         {
             _housings.AddChild(new Label
@@ -729,9 +729,9 @@ internal sealed partial class HangarView : HFlowContainer
 
     internal static WarehouseTab TabOf(InventoryEntryPacket item) => item.Kind switch
     {
-        InventoryEntryKind.Weapon => WarehouseTab.Weapons,
-        InventoryEntryKind.Generator => WarehouseTab.Generators,
-        InventoryEntryKind.Cpu => WarehouseTab.Cpu,
+        InventoryEntryKind.WeaponModule => WarehouseTab.Weapons,
+        InventoryEntryKind.EquipmentModule => WarehouseTab.Generators,
+        InventoryEntryKind.CpuModule => WarehouseTab.Cpu,
         _ => WarehouseTab.Other,
     };
 

@@ -18,7 +18,7 @@ public partial class InventoryManagementScreen : Control
         // Modules fitted into a wing pod are placed with ShipId -1, the shared bay, not on the
         // selected ship, so they move with the pod rather than with a hull. The pod itself goes in
         // with config 0, and everything else takes the config chosen in the destination picker.
-        var inPod = kind is HangarSlotKind.WingPodWeapon or HangarSlotKind.WingPodShield;
+        var inPod = kind is HangarSlotKind.PodHousing;
         place = new(inPod ? -1 : ship.ShipId, (short)slotIndex, (sbyte)podSlot,
             kind == HangarSlotKind.Pod ? (byte)0 : SelectedConfig());
         return true;
@@ -216,7 +216,7 @@ public partial class InventoryManagementScreen : Control
     static byte ActiveConfigOf(ClientInventoryState inventory, long shipId)
     {
         foreach (var ship in inventory.Entries)
-            if (ship.Kind == InventoryEntryKind.Ship && ship.ShipId == shipId)
+            if (ship.Kind == InventoryEntryKind.OwnedShip && ship.ShipId == shipId)
                 return ship.ConfigIndex;
         return 1;
     }
@@ -235,9 +235,9 @@ public partial class InventoryManagementScreen : Control
             // ShipId -1 when IsBayHoused holds, and must belong to the ship's active config.
             if (!IsBayPod(item) && (item.ShipId != (IsBayHoused(item) ? -1 : shipId)
                 || item.ConfigIndex != activeConfig)) continue;
-            if (item.Kind == InventoryEntryKind.Weapon) weaponCount++;
-            else if (item.Kind == InventoryEntryKind.Equipment) equipmentCount++;
-            else if (item.Kind == InventoryEntryKind.WingPod) podCount++;
+            if (item.Kind == InventoryEntryKind.WeaponModule) weaponCount++;
+            else if (item.Kind == InventoryEntryKind.EquipmentModule) equipmentCount++;
+            else if (item.Kind == InventoryEntryKind.WingPodModule) podCount++;
         }
         return (weaponCount, equipmentCount, podCount);
     }
@@ -319,7 +319,7 @@ public partial class InventoryManagementScreen : Control
         _podDestinations.Add(-1);
         var selectedModule = TryGetSelected(_ships, _shipEntries, out _)
             && TryGetWarehouseSelected(out var item)
-            && item.Kind is InventoryEntryKind.Weapon or InventoryEntryKind.Equipment;
+            && item.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule;
         // Pod destinations are offered only for weapons and equipment, and only with a ship
         // selected.
         if (selectedModule)
@@ -368,8 +368,8 @@ public partial class InventoryManagementScreen : Control
         }
         // Any module kind not listed takes its slot count from EquipmentSlots.
         var slotCount = item.Kind switch
-        { InventoryEntryKind.Weapon => stats.WeaponSlots, InventoryEntryKind.WingPod => WingPodSlotCount,
-            InventoryEntryKind.CpuChip => stats.CpuSlots, _ => stats.EquipmentSlots };
+        { InventoryEntryKind.WeaponModule => stats.WeaponSlots, InventoryEntryKind.WingPodModule => WingPodSlotCount,
+            InventoryEntryKind.CpuModule => stats.CpuSlots, _ => stats.EquipmentSlots };
         for (var position = 0; position < slotCount; position++) _slot.AddItem($"{SlotName(item)} {position + 1}", position);
         _slot.Select(0);
     }
@@ -399,7 +399,7 @@ public partial class InventoryManagementScreen : Control
         _buyLaser.Disabled = !economyReady || !purchaseQuantityValid || client.HasPendingLaserPurchase;
         var purchaseType = (LaserAmmunitionType)(byte)_laserPurchaseType.GetSelectedId();
         var purchaseRule = new LaserAmmunitionDefinition();
-        LaserAmmunitionRules.TryGet(purchaseType, ref purchaseRule);
+        LaserAmmunitionRules.TryGet(purchaseType, out purchaseRule);
         // A positive credit price is shown in credits. Otherwise the premium price is in cents, so
         // 250 is displayed as "2,5 Vanadium".
         var purchasePrice = purchaseRule.CreditPrice > 0
@@ -415,10 +415,10 @@ public partial class InventoryManagementScreen : Control
                 LaserPurchaseCode.Accepted =>
                     $" · Acquistate. Scorta {purchaseResult.RemainingAmmunition}, crediti {purchaseResult.Credits}.",
                 LaserPurchaseCode.InsufficientCredits => " · Crediti insufficienti.",
-                LaserPurchaseCode.InsufficientPremiumCurrency => " · Vanadium insufficiente.",
-                LaserPurchaseCode.StackFull => " · Magazzino o stack pieno.",
-                LaserPurchaseCode.CombatTimer => " · In combattimento: potrai comprare 10 s dopo l'ultimo scontro.",
-                LaserPurchaseCode.NotAvailableInWorld => " · " + ShopScreen.NotAvailableText(client.IsInWorld),
+                LaserPurchaseCode.InsufficientVanadium => " · Vanadium insufficiente.",
+                LaserPurchaseCode.InventoryFull => " · Magazzino o stack pieno.",
+                LaserPurchaseCode.InCombat => " · In combattimento: potrai comprare 10 s dopo l'ultimo scontro.",
+                LaserPurchaseCode.NotAvailable => " · " + ShopScreen.NotAvailableText(client.IsInWorld),
                 _ => " · Errore server. Riprova.",
             };
         _economyStatus.Text = !canManage && !OpenedInWorld
@@ -437,12 +437,12 @@ public partial class InventoryManagementScreen : Control
                 EconomyResultCode.AlreadyOwned => " · Nave già posseduta.",
                 EconomyResultCode.InsufficientCredits => " · Crediti insufficienti.",
                 EconomyResultCode.NotOwned => " · Nave non posseduta.",
-                EconomyResultCode.CombatActive => " · Ferma la nave e attendi 10 s fuori combattimento.",
+                EconomyResultCode.NotAvailable => " · Ferma la nave e attendi 10 s fuori combattimento.",
                 _ => " · Errore server. Riprova.",
             };
         var factionAvailable = client.TryGetAccountFaction(out var accountFaction);
         var hasFaction = factionAvailable
-            && accountFaction.Faction != AccountFaction.None;
+            && accountFaction.Faction != FactionId.None;
         _refresh.Disabled = !canManage || inventory.IsLoading
             || inventory.HasPendingTransfer;
         // Inside the world Enter is always enabled. Outside it needs ready, a confirmed faction
@@ -466,7 +466,7 @@ public partial class InventoryManagementScreen : Control
                     ? "Scelta fazione in attesa del server..."
                     : accountFaction.Status switch
                     {
-                        FactionChoiceStatus.Rejected =>
+                        FactionChoiceStatus.InvalidRequest =>
                             "Scelta rifiutata. Seleziona una fazione valida.",
                         FactionChoiceStatus.ServerError =>
                             "Errore server nella scelta. Riprova.",
@@ -516,7 +516,7 @@ public partial class InventoryManagementScreen : Control
     static string RecipeProductName(ItemSynthesisRecipe recipe)
     {
         var craft = default(ItemCraftCatalog.Recipe);
-        if (!ItemCraftCatalog.TryGetRecipe(recipe, ref craft))
+        if (!ItemCraftCatalog.TryGetRecipe(recipe, out craft))
             return recipe.ToString();
         // Hull products are named by the catalog entry whose legacyShipType matches the enum
         // value, falling back to the enum name.

@@ -28,7 +28,7 @@ namespace TorvaRia.Client.UI
                 return;
             }
             ItemCraftCatalog.Recipe recipe = default;
-            if (!ItemCraftCatalog.TryGetRecipe(selected, ref recipe))
+            if (!ItemCraftCatalog.TryGetRecipe(selected, out recipe))
             {
                 _synthesisStatus.Text = "Banco di sintesi: ricetta fuori catalogo.";
                 return;
@@ -70,15 +70,14 @@ namespace TorvaRia.Client.UI
         {
             return reason switch
             {
-                ItemCraftRejectReason.MissingMaterials => "Materiali insufficienti.",
-                ItemCraftRejectReason.InsufficientSolaris => "Solaris insufficienti.",
-                ItemCraftRejectReason.InventoryFull => "Magazzino pieno.",
-                ItemCraftRejectReason.InCombat => "Ferma la nave e attendi 10 s fuori combattimento.",
-                ItemCraftRejectReason.MaximumReached => "Livello massimo già raggiunto.",
-                ItemCraftRejectReason.NotAvailable => "Richiesta rifiutata dal server.",
+                ItemCraftRejectReason.InsufficientMaterials => "Materiali insufficienti.",
+                ItemCraftRejectReason.InsufficientCredits => "Solaris insufficienti.",
+                ItemCraftRejectReason.WarehouseFull => "Magazzino pieno.",
+                ItemCraftRejectReason.MaximumLevel => "Livello massimo già raggiunto.",
+                ItemCraftRejectReason.ItemUnavailable => "Richiesta rifiutata dal server.",
                 ItemCraftRejectReason.ServerError => "Errore server. Riprova.",
                 ItemCraftRejectReason.PodBayFull => "Baia dei droni piena (" + WingPodSlotCount + "/" + WingPodSlotCount + "): vendi un drone per farne un altro.",
-                ItemCraftRejectReason.AlreadyOwned => "Hai già questo drone: se ne può avere uno per tipo.",
+                ItemCraftRejectReason.PermanentPodOwned => "Hai già questo drone: se ne può avere uno per tipo.",
                 _ => null,
             };
         }
@@ -90,7 +89,7 @@ namespace TorvaRia.Client.UI
         internal static string SynthesisDoneText(ItemSynthesisResultPacket result)
         {
             ItemCraftCatalog.Recipe recipe = default;
-            if (!ItemCraftCatalog.TryGetRecipe(result.Recipe, ref recipe))
+            if (!ItemCraftCatalog.TryGetRecipe(result.Recipe, out recipe))
             {
                 return "Assemblato: modulo #" + result.ModuleId + ", lo trovi in magazzino.";
             }
@@ -106,7 +105,7 @@ namespace TorvaRia.Client.UI
                 // The entry is built only to obtain a display name; all fields other than kind,
                 // definition and module id are placeholders.
                 return "Assemblato: " + HangarItems.Name(new InventoryEntryPacket(
-                    InventoryEntryKind.WingPod, recipe.ProductDefinitionId, 1, result.ModuleId,
+                    InventoryEntryKind.WingPodModule, recipe.ProductDefinitionId, 1, result.ModuleId,
                     0, -1, 0, -1)) + ", già montato nella baia dei droni.";
             }
             return "Assemblato: modulo #" + result.ModuleId + ", lo trovi in magazzino.";
@@ -226,7 +225,7 @@ namespace TorvaRia.Client.UI
             // Both ids must be positive: level 0 or module id 0 excludes the entry even when its
             // kind matches.
             return item.ModuleId > 0 && item.UpgradeLevel > 0 && item.Kind is
-                InventoryEntryKind.Equipment or InventoryEntryKind.Module or InventoryEntryKind.WingPod;
+                InventoryEntryKind.EquipmentModule or InventoryEntryKind.WeaponModule or InventoryEntryKind.WingPodModule;
         }
 
         private static string ModuleName(int definitionId)
@@ -268,7 +267,7 @@ namespace TorvaRia.Client.UI
             _auctionRefresh.Disabled = !manager;
             var status = !manager ? "Asta: sessione non disponibile."
                 : !hasState ? "Asta: in attesa del lotto server..."
-                : "Asta #" + auction.AuctionId + ": " + HangarItems.Name(new InventoryEntryPacket(InventoryEntryKind.Module, auction.DefinitionId, 1, 0, 0, -1, 0, -1))
+                : "Asta #" + auction.AuctionId + ": " + HangarItems.Name(new InventoryEntryPacket(LotKind(auction.DefinitionId), auction.DefinitionId, 1, 0, 0, -1, 0, -1))
                 + " · migliore " + auction.HighestBid + " crediti · minimo " + auction.MinimumNextBid + " · scade tra " + remainingMs / 1000 + "s" + (auction.IsLeader ? " · Sei in testa" : string.Empty);
             var result = string.Empty;
             if (client.HasPendingAuctionBid)
@@ -305,12 +304,12 @@ namespace TorvaRia.Client.UI
             return code switch
             {
                 AuctionResultCode.Accepted => "Offerta confermata.",
-                AuctionResultCode.Duplicate => "Offerta già registrata.",
+                AuctionResultCode.AlreadyApplied => "Offerta già registrata.",
                 AuctionResultCode.TooLow => "Rilancio troppo basso.",
                 AuctionResultCode.InsufficientCredits => "Crediti insufficienti.",
-                AuctionResultCode.InventoryFull => "Magazzino pieno.",
-                AuctionResultCode.Expired => "Lotto scaduto. Aggiorna.",
-                AuctionResultCode.InCombat => "Ferma la nave e attendi 10 s fuori combattimento.",
+                AuctionResultCode.WarehouseFull => "Magazzino pieno.",
+                AuctionResultCode.NotCurrent => "Lotto scaduto. Aggiorna.",
+                AuctionResultCode.MustLeaveWorld => "Ferma la nave e attendi 10 s fuori combattimento.",
                 _ => "Errore asta. Riprova.",
             };
         }
@@ -336,13 +335,13 @@ namespace TorvaRia.Client.UI
 
         private static bool IsShopPod(InventoryEntryPacket item)
         {
-            return item.Kind == InventoryEntryKind.WingPod && item.ShipId == 0
+            return item.Kind == InventoryEntryKind.WingPodModule && item.ShipId == 0
                 && ShopCatalog.TryGetPodOffer(item.DefinitionId, out _);
         }
 
         private static bool IsPermanentPod(InventoryEntryPacket item)
         {
-            return item.Kind == InventoryEntryKind.WingPod && item.ShipId == 0
+            return item.Kind == InventoryEntryKind.WingPodModule && item.ShipId == 0
                 && ShopCatalog.IsPermanentPod(item.DefinitionId);
         }
 
@@ -380,12 +379,12 @@ namespace TorvaRia.Client.UI
 
         private static string PodName(int definitionId)
         {
-            return HangarItems.Name(new InventoryEntryPacket(InventoryEntryKind.WingPod, definitionId, 1, 0, 0, -1, 0, -1));
+            return HangarItems.Name(new InventoryEntryPacket(InventoryEntryKind.WingPodModule, definitionId, 1, 0, 0, -1, 0, -1));
         }
 
         private string PodSaleHint()
         {
-            if (!TryGetWarehouseSelected(out var entry) || entry.Kind != InventoryEntryKind.WingPod)
+            if (!TryGetWarehouseSelected(out var entry) || entry.Kind != InventoryEntryKind.WingPodModule)
             {
                 return PodSaleIdleText;
             }
@@ -431,7 +430,7 @@ namespace TorvaRia.Client.UI
 
         internal static string DescribePodSale(WingPodSaleResultPacket sale, int definitionId)
         {
-            if (sale.Code != WingPodSaleCode.Sold)
+            if (sale.Code != WingPodSaleCode.Accepted)
             {
                 return PodSaleCodeText(sale.Code) ?? "Errore server nella vendita. Riprova.";
             }
@@ -445,15 +444,14 @@ namespace TorvaRia.Client.UI
         {
             return code switch
             {
-                WingPodSaleCode.Sold => "Drone venduto.",
-                WingPodSaleCode.Busy => "Vendita rifiutata: riprova fra un attimo.",
+                WingPodSaleCode.Accepted => "Drone venduto.",
                 WingPodSaleCode.InCombat => "Attendi 10 s fuori combattimento per vendere.",
-                WingPodSaleCode.NotFound => "Il drone non è più tuo.",
-                WingPodSaleCode.NotSellable => "Si vendono solo i droni del negozio.",
+                WingPodSaleCode.NotOwned => "Il drone non è più tuo.",
+                WingPodSaleCode.NotAPod => "Si vendono solo i droni del negozio.",
 
                 WingPodSaleCode.NotAvailable => "Ora non si vende: nave distrutta o sessione non pronta.",
                 WingPodSaleCode.ServerError => "Errore server nella vendita. Riprova.",
-                WingPodSaleCode.NotRefundable => "Questo drone resta per sempre: non si vende.",
+                WingPodSaleCode.Permanent => "Questo drone resta per sempre: non si vende.",
                 _ => null,
             };
         }
@@ -522,8 +520,8 @@ namespace TorvaRia.Client.UI
             }
             var podSlot = SelectedPodSlot();
             var placement = new EquipPlace(
-                module.Kind == InventoryEntryKind.WingPod || podSlot != -1 ? -1 : ship.ShipId,
-                (short)_slot.GetSelectedId(), podSlot, module.Kind == InventoryEntryKind.WingPod ? (byte)0 : SelectedConfig());
+                module.Kind == InventoryEntryKind.WingPodModule || podSlot != -1 ? -1 : ship.ShipId,
+                (short)_slot.GetSelectedId(), podSlot, module.Kind == InventoryEntryKind.WingPodModule ? (byte)0 : SelectedConfig());
 
             // A local refusal is shown instead of sending, so a request refused locally never
             // reaches the server.

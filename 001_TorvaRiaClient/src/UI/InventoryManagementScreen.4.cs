@@ -91,12 +91,12 @@ public partial class InventoryManagementScreen
         // The check order decides which reason is shown: drones redirect to the pod sale, stacks
         // are refused, non-modules or modules without an id show the idle guide, and only then do
         // the catalog and mount checks run.
-        if (item.Kind == InventoryEntryKind.Drone)
+        if (item.Kind == InventoryEntryKind.WingPodModule)
         {
             return PodSaleRedirectText;
         }
 
-        if (item.Kind is InventoryEntryKind.Item or InventoryEntryKind.Ammo)
+        if (item.Kind is InventoryEntryKind.Material or InventoryEntryKind.Consumable)
         {
             return StackNotSellableText;
         }
@@ -131,19 +131,19 @@ public partial class InventoryManagementScreen
 
     internal static string DescribeItemSale(ItemSaleResultPacket sale, string name)
     {
-        return sale.Code == ItemSaleCode.Sold
+        return sale.Code == ItemSaleCode.Accepted
             ? $"{name} venduto: +{Solaris(sale.Refund)}."
             : ItemSaleCodeText(sale.Code) ?? "Errore server nella vendita. Riprova.";
     }
 
     internal static string? ItemSaleCodeText(ItemSaleCode code) => code switch
     {
-        ItemSaleCode.Sold => "Oggetto venduto.",
-        ItemSaleCode.NotFound => "L'oggetto non è più tuo.",
+        ItemSaleCode.Accepted => "Oggetto venduto.",
+        ItemSaleCode.NotOwned => "L'oggetto non è più tuo.",
         ItemSaleCode.Mounted => "Montato: smontalo prima di venderlo.",
-        ItemSaleCode.InvalidItem => NotSellableText,
-        ItemSaleCode.TooSoon => "Attendi 10 s fuori combattimento per vendere.",
-        ItemSaleCode.Unavailable => "Ora non si vende: nave distrutta o sessione non pronta.",
+        ItemSaleCode.NotSellable => NotSellableText,
+        ItemSaleCode.InCombat => "Attendi 10 s fuori combattimento per vendere.",
+        ItemSaleCode.NotAvailable => "Ora non si vende: nave distrutta o sessione non pronta.",
         ItemSaleCode.ServerError => "Errore server nella vendita. Riprova.",
         _ => null
     };
@@ -381,7 +381,7 @@ public partial class InventoryManagementScreen
                 ? new TechLabRecipe((int)value, HullDataId(recipe.ProductHull), HullName(recipe.ProductHull),
                     "Scafo nuovo nell'hangar", requirements.ToArray())
                 : new TechLabRecipe((int)value, ItemDataId(recipe.ProductDefinitionId),
-                    HangarItems.Name(new InventoryEntryPacket(InventoryEntryKind.Module,
+                    HangarItems.Name(new InventoryEntryPacket(LotKind(recipe.ProductDefinitionId),
                         recipe.ProductDefinitionId, 1, 0, 0, -1, 0, -1, 0, 0)),
                     "Modulo al livello 1", requirements.ToArray(),
                     client.Inventory.IsComplete
@@ -452,7 +452,7 @@ public partial class InventoryManagementScreen
         // Only Statistics-group products have ownership limits; every other product is never
         // blocked here.
         if (ItemCraftCatalog.GroupOf(productDefinitionId) !=
-            ItemCraftCatalog.EquipmentGroup.Statistics)
+            ItemCraftCatalog.EquipmentGroup.WingPod)
         {
             return null;
         }
@@ -463,7 +463,7 @@ public partial class InventoryManagementScreen
         {
             // Only drones not placed on a ship (ShipId 0) count toward the bay and toward
             // ownership.
-            if (entry.ShipId == 0 && entry.Kind == InventoryEntryKind.Drone)
+            if (entry.ShipId == 0 && entry.Kind == InventoryEntryKind.WingPodModule)
             {
                 pods++;
                 if (entry.DefinitionId == productDefinitionId)
@@ -485,7 +485,7 @@ public partial class InventoryManagementScreen
 
     private TechLabRequirement MaterialNeed(int definitionId, int quantity)
     {
-        var open = new InventoryEntryPacket(InventoryEntryKind.Item, definitionId, quantity,
+        var open = new InventoryEntryPacket(InventoryEntryKind.Material, definitionId, quantity,
             0, 0, -1, 0, -1, 0, 0);
         return new TechLabRequirement(HangarItems.IconId(open), HangarItems.Name(open),
             OwnedMaterial(definitionId), quantity);

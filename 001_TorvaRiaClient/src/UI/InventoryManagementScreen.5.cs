@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using TorvaRia.Shared.Data;
-using TorvaRia.Shared.Gameplay;
 using TorvaRia.Shared.Packets;
 using Godot;
 using TorvaRia.Client.Networking;
 using System.Globalization;
-using static TorvaRia.Client.UI.FleetText;
 
 namespace TorvaRia.Client.UI;
 
@@ -216,8 +214,10 @@ public partial class InventoryManagementScreen : Control
     private static InventoryEntryKind LotKind(int definitionId)
         => ItemCraftCatalog.GroupOf(definitionId) switch
         {
-            ItemCraftCatalog.EquipmentGroup.ShipUpgrade => InventoryEntryKind.ShipUpgrade,
-            ItemCraftCatalog.EquipmentGroup.Relic => InventoryEntryKind.Relic,
+            ItemCraftCatalog.EquipmentGroup.Weapon => InventoryEntryKind.WeaponModule,
+            ItemCraftCatalog.EquipmentGroup.Generator => InventoryEntryKind.EquipmentModule,
+            ItemCraftCatalog.EquipmentGroup.WingPod => InventoryEntryKind.WingPodModule,
+            ItemCraftCatalog.EquipmentGroup.Cpu => InventoryEntryKind.CpuModule,
             _ => InventoryEntryKind.Material,
         };
 
@@ -326,7 +326,7 @@ public partial class InventoryManagementScreen : Control
             // Ignores the mouse, so the card underneath still takes the clicks.
             Panel glow = new Panel { Name = "Glow", MouseFilter = MouseFilterEnum.Ignore, Visible = active };
             glow.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-            glow.AddThemeStyleboxOverride("panel", HudStyle.Glow(HudStyle.Accent, border: 2, radius: 6));
+            glow.AddThemeStyleboxOverride("panel", HudStyle.Glow(HudStyle.Accent, border: 2));
             card.AddChild(glow);
             // Moved to index 0 so it draws behind the icon and labels Card added first.
             card.MoveChild(glow, 0);
@@ -340,7 +340,7 @@ public partial class InventoryManagementScreen : Control
             }
             else
             {
-                var hover = HudStyle.Glow(new Color(HudStyle.Accent, 0.6f), border: 1, radius: 4);
+                var hover = HudStyle.Glow(new Color(HudStyle.Accent, 0.6f), border: 1);
                 card.MouseEntered += () => glow.AddThemeStyleboxOverride("panel", hover);
                 card.MouseExited += () => glow.AddThemeStyleboxOverride("panel", new StyleBoxEmpty());
                 card.Pressed += () => ToggleShipInspection(index);
@@ -375,6 +375,31 @@ public partial class InventoryManagementScreen : Control
             card.MouseFilter = MouseFilterEnum.Ignore;
             _ammoCards.AddChild(card);
         }
+    }
+
+    /// <summary>
+    /// A fleet card shows its ship in the hangar; pressing the shown one again goes back to the
+    /// ship in flight.
+    /// </summary>
+    private void ToggleShipInspection(int index)
+    {
+        if (index < 0 || index >= _shipEntries.Count)
+        {
+            return;
+        }
+
+        long shipId = _shipEntries[index].ShipId;
+        long activeShipId = _service.Client.TryGetEconomyState(out EconomyStatePacket economy) ? economy.ActiveShipId : 0;
+        // As in OnShipPicked, 0 means the view follows the ship in flight.
+        _pickedShipId = shipId == activeShipId || shipId == _pickedShipId ? 0 : shipId;
+        int shown = _shipEntries.FindIndex(ship => ship.ShipId == (_pickedShipId == 0 ? activeShipId : shipId));
+        if (shown < 0)
+        {
+            return;
+        }
+
+        _ships.Select(shown, true);
+        OnShipSelected();
     }
 
     /// <summary>Square card: scene icon on top, a name label and an optional footer below.</summary>

@@ -108,7 +108,7 @@ public partial class InventoryManagementScreen : Control
     private byte _lastConfigInUse;
     private long _configChoiceShipId;
     private static readonly CultureInfo ItalianCulture = CultureInfo.GetCultureInfo("it-IT");
-    private static bool IsBayPod(InventoryEntryPacket item) => item.ShipId == PodBay && item.Kind == InventoryEntryKind.Pod;
+    private static bool IsBayPod(InventoryEntryPacket item) => item.ShipId == PodBay && item.Kind == InventoryEntryKind.WingPodModule;
     private static bool IsBayHoused(InventoryEntryPacket item) => item.ShipId == PodBay && item.PodSlotIndex != HullSlot;
 
     public override void _Ready()
@@ -182,7 +182,7 @@ public partial class InventoryManagementScreen : Control
         _activateShip.Pressed += OnActivateShip;
         _buyLaser.Pressed += OnBuyLaser;
         // Each item's ID is the enum value, so lookups must go by ID, not by list position.
-        foreach (var type in new[] { LaserAmmunitionType.Normal, LaserAmmunitionType.Doom, LaserAmmunitionType.ShieldBuster, LaserAmmunitionType.QuantumDisaggregation, LaserAmmunitionType.AbsoluteEnd, LaserAmmunitionType.Collectible })
+        foreach (var type in new[] { LaserAmmunitionType.X1, LaserAmmunitionType.X2, LaserAmmunitionType.X3, LaserAmmunitionType.X4, LaserAmmunitionType.Syp2, LaserAmmunitionType.X6 })
             _laserPurchaseType.AddItem(LaserAmmunitionRules.DisplayName(type), (int)type);
         _laserPurchaseType.Select(0);
         _laserPurchaseType.ItemSelected += _ => RefreshControls();
@@ -195,9 +195,9 @@ public partial class InventoryManagementScreen : Control
         _auctionBid.Pressed += OnAuctionBid;
         _auctionRefresh.Pressed += OnAuctionRefresh;
         _enter.Pressed += OnEnter;
-        _factionOne.Pressed += () => OnChooseFaction(FactionId.Terran);
-        _factionTwo.Pressed += () => OnChooseFaction(FactionId.Xenon);
-        _factionThree.Pressed += () => OnChooseFaction(FactionId.Kran);
+        _factionOne.Pressed += () => OnChooseFaction(FactionId.One);
+        _factionTwo.Pressed += () => OnChooseFaction(FactionId.Two);
+        _factionThree.Pressed += () => OnChooseFaction(FactionId.Three);
         if (OpenedInWorld)
         {
             _enter.Text = "Chiudi";
@@ -331,16 +331,16 @@ public partial class InventoryManagementScreen : Control
 
     /// <summary>
     /// Management requires a connected, authenticated client outside an active sector. Only
-    /// Disconnected, SectorLoading and SectorLoaded qualify.
+    /// NotInWorld, EnteringWorld and InWorld qualify.
     /// </summary>
     private static bool CanManage(NetworkClient client) => client.IsConnected && client.IsAuthenticated &&
-        client.CurrentWorldState is ClientWorldState.Disconnected or ClientWorldState.SectorLoading or ClientWorldState.SectorLoaded;
+        client.CurrentWorldState is ClientWorldState.NotInWorld or ClientWorldState.EnteringWorld or ClientWorldState.InWorld;
 
     /// <summary>
     /// Ships, materials and ammunition are not modules.
     /// </summary>
     private static bool IsModule(InventoryEntryPacket item)
-        => item.Kind is InventoryEntryKind.Laser or InventoryEntryKind.Shield or InventoryEntryKind.Cpu or InventoryEntryKind.Pod;
+        => item.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule or InventoryEntryKind.CpuModule or InventoryEntryKind.WingPodModule;
 
     private static int SelectedIndex(ItemList list)
     {
@@ -352,13 +352,13 @@ public partial class InventoryManagementScreen : Control
     private static string ItemText(InventoryEntryPacket item) => item.Kind switch
     {
         InventoryEntryKind.Material => $"{MaterialName(item.DefinitionId)} ×{item.Quantity}",
-        InventoryEntryKind.Ammunition => $"{HangarItems.Name(item)} ×{item.Quantity.ToString("N0", CultureInfo.GetCultureInfo("it-IT"))}",
+        InventoryEntryKind.Consumable => $"{HangarItems.Name(item)} ×{item.Quantity.ToString("N0", CultureInfo.GetCultureInfo("it-IT"))}",
         _ => $"{ModuleName(item.DefinitionId)} · modulo #{item.ModuleId} · L{item.UpgradeLevel}",
     };
 
     private static string SlotName(InventoryEntryPacket item) => item.Kind switch
     {
-        InventoryEntryKind.Laser => "Laser", InventoryEntryKind.Pod => "Pod", InventoryEntryKind.Cpu => "CPU", _ => "Generatore",
+        InventoryEntryKind.WeaponModule => "Laser", InventoryEntryKind.WingPodModule => "Pod", InventoryEntryKind.CpuModule => "CPU", _ => "Generatore",
     };
 
     private bool TryGetSelected(ItemList list, List<InventoryEntryPacket> entries, out InventoryEntryPacket item)
@@ -386,7 +386,7 @@ public partial class InventoryManagementScreen : Control
         {
             foreach (var ship in inventory.Entries)
             {
-                if (ship.Kind != InventoryEntryKind.Ship) continue;
+                if (ship.Kind != InventoryEntryKind.OwnedShip) continue;
                 _shipEntries.Add(ship);
                 _ships.AddItem($"{ShipTypeName(ship.DefinitionId)} · nave #{ship.ShipId}{(ship.ShipId == activeShip ? " · ATTIVA" : string.Empty)}");
             }

@@ -25,9 +25,9 @@ public sealed partial class ShopScreen : VBoxContainer
     private static readonly (string Title, string Icon, ShopCategory[] Categories)[] Tabs =
     [
         ("Navi", "ship", [ShopCategory.Ship]),
-        ("Munizioni", "missile", [ShopCategory.MissileAmmunition, ShopCategory.Ammunition]),
+        ("Munizioni", "missile", [ShopCategory.Missile, ShopCategory.Material]),
         ("Laser", "laser", [ShopCategory.Laser]),
-        ("Generatori", "shield", [ShopCategory.Generator, ShopCategory.Shield]),
+        ("Generatori", "shield", [ShopCategory.Engine, ShopCategory.Shield]),
         ("Assetti", "array", [ShopCategory.Array]),
         ("Droni", "wing_pod", [ShopCategory.WingPod]),
         ("CPU", "cpu", [ShopCategory.Cpu]),
@@ -208,7 +208,7 @@ public sealed partial class ShopScreen : VBoxContainer
         header.AddChild(title);
         var close = new Button { Name = "CloseShop", Text = "CHIUDI ✕", MouseFilter = MouseFilterEnum.Stop };
         close.Pressed += () => CloseRequested?.Invoke();
-        TouchScroll.FingerSize(close, minimumHeight: 44f);
+        TouchScroll.FingerSize(close, height: 44f);
         header.AddChild(close);
 
         _balance = new Label { Name = "Balance", Text = "Saldi in attesa del server..." };
@@ -226,7 +226,7 @@ public sealed partial class ShopScreen : VBoxContainer
             // AddTab has just added the page to the TabContainer, which makes it the last tab.
             _tabs.SetTabIcon(_tabs.GetTabCount() - 1, InterfaceTextureCatalog.LoadShopTabIcon(icon));
             // Le munizioni laser stanno nella scheda dei razzi, prima delle offerte del catalogo.
-            if (categories.Contains(ShopCategory.MissileAmmunition))
+            if (categories.Contains(ShopCategory.Missile))
             {
                 // Laser ammo rows are added before the catalog offers, so they take the first card
                 // and the first visible detail.
@@ -254,7 +254,7 @@ public sealed partial class ShopScreen : VBoxContainer
         // stable sort then orders by first price, which needs a non-empty Prices list. Other
         // categories keep catalog order.
         return category == ShopCategory.Ship
-            ? offers.OrderBy(o => o.Currency != ShopCurrency.Credits).ThenBy(o => o.Prices[0])
+            ? offers.OrderBy(o => o.Currency != ShopCurrency.Solaris).ThenBy(o => o.Prices[0])
             : offers;
     }
 
@@ -392,7 +392,7 @@ public sealed partial class ShopScreen : VBoxContainer
         foreach (var type in Enum.GetValues<LaserAmmunitionType>())
         {
             // Types without a definition get no row.
-            if (!LaserAmmunitionRules.TryGet(type, ref definition))
+            if (!LaserAmmunitionRules.TryGet(type, out definition))
             {
                 continue;
             }
@@ -412,15 +412,15 @@ public sealed partial class ShopScreen : VBoxContainer
     private static string CategoryName(ShopCategory category) => category switch
     {
         ShopCategory.Laser => "laser",
-        ShopCategory.Generator => "motore",
+        ShopCategory.Engine => "motore",
         ShopCategory.Shield => "scudo",
         ShopCategory.Ship => "nave",
-        ShopCategory.MissileAmmunition => "razzi",
+        ShopCategory.Missile => "razzi",
         ShopCategory.WingPod => "drone Wing-Pod",
         ShopCategory.Array => "assetto",
         ShopCategory.Cpu => "CPU",
         ShopCategory.TacticalModule => "modulo tattico · si compra una volta",
-        ShopCategory.Ammunition => "materiale · nel magazzino",
+        ShopCategory.Material => "materiale · nel magazzino",
         _ => string.Empty,
     };
 
@@ -429,11 +429,11 @@ public sealed partial class ShopScreen : VBoxContainer
     {
         ShopCategory.Ship => InterfaceTextureCatalog.LoadItemIcon(ShipArt.ArtId(offer.Ship))
             ?? InterfaceTextureCatalog.LoadShopTabIcon("ship"),
-        ShopCategory.MissileAmmunition => InterfaceTextureCatalog.LoadItemIcon(
+        ShopCategory.Missile => InterfaceTextureCatalog.LoadItemIcon(
             MissileCatalog.TryGetByItem(offer.DefinitionId, out var missile) ? missile.DataId : "missile"),
         ShopCategory.Array => InterfaceTextureCatalog.LoadItemIcon(offer.ArrayId),
         ShopCategory.TacticalModule => InterfaceTextureCatalog.LoadItemIcon(offer.ModuleId),
-        ShopCategory.Ammunition => ItemCraftCatalog.TryGetMaterialDataId(offer.DefinitionId, out var materialId)
+        ShopCategory.Material => ItemCraftCatalog.TryGetMaterialDataId(offer.DefinitionId, out var materialId)
             ? InterfaceTextureCatalog.LoadItemIcon(materialId) : null,
         _ => ItemCraftCatalog.TryGetEquipmentDataId(offer.DefinitionId, out var itemId)
             ? InterfaceTextureCatalog.LoadItemIcon(itemId) : null,
@@ -450,7 +450,7 @@ public sealed partial class ShopScreen : VBoxContainer
         var cooldown = (missile.CooldownTicks / 20.0).ToString("0.#", ItalianCulture) + " s";
         // For example, a PvP multiplier of 0.6 appends "(−40% ai giocatori)". Multipliers of 1 or
         // more add nothing.
-        var damage = missile.Group == MissileGroup.Oha
+        var damage = missile.Group == MissileGroup.Salvo
             ? missile.SiphonsShield
                 ? $"salva di {missile.SalvoSize} × {N(missile.Damage)} di scudo, che passa alla tua nave"
                 : $"salva di {missile.SalvoSize} × {N(missile.Damage)}" + (missile.PvpDamageMultiplier < 1f ? " (−" + Percent(1f - missile.PvpDamageMultiplier) + " ai giocatori)" : string.Empty)
@@ -459,15 +459,15 @@ public sealed partial class ShopScreen : VBoxContainer
                 : missile.BreaksTarget
                     ? $"danno {N(missile.Damage)} · toglie il bersaglio e −{Percent(missile.AccuracyPenalty)} di precisione per {missile.EffectTicks / 20ul} s"
                     : "danno " + N(missile.Damage) + " all'impatto";
-        var cadence = missile.Group == MissileGroup.OhaB88R ? "ricarica " + cooldown + ", comune ai razzi"
-            : missile.Group == MissileGroup.Oha ? "ricarica " + cooldown + " del lanciarazzi"
+        var cadence = missile.Group == MissileGroup.Single ? "ricarica " + cooldown + ", comune ai razzi"
+            : missile.Group == MissileGroup.Salvo ? "ricarica " + cooldown + " del lanciarazzi"
             : "ricarica " + cooldown;
         return $"{damage} · precisione {Percent(missile.Accuracy)} · {cadence}";
     }
 
     // SYP-2 ha la sua icona; le altre cariche usano ammo_x{n}.
     internal static string AmmoIconId(LaserAmmunitionType type) =>
-        type == LaserAmmunitionType.SupercellSyp2
+        type == LaserAmmunitionType.Syp2
             ? "ammo_syp-2"
             : $"ammo_x{(byte)type}";
 
@@ -562,11 +562,11 @@ public sealed partial class ShopScreen : VBoxContainer
         if (withQuantity)
         {
             quantityField = new LineEdit { Name = "Quantity", Text = "100", CustomMinimumSize = new Vector2(90f, 0f), PlaceholderText = "quantità" };
-            TouchScroll.FingerSize(quantityField, minimumWidth: 90f, minimumHeight: 44f);
+            TouchScroll.FingerSize(quantityField, minimumWidth: 90f, height: 44f);
             commerce.AddChild(quantityField);
         }
         var buy = new Button { Name = "Buy", Text = "COMPRA", CustomMinimumSize = new Vector2(110f, 36f), MouseFilter = MouseFilterEnum.Stop };
-        TouchScroll.FingerSize(buy, minimumWidth: 110f, minimumHeight: 44f);
+        TouchScroll.FingerSize(buy, minimumWidth: 110f, height: 44f);
         commerce.AddChild(buy);
         var note = new Label { Name = "Note", AutowrapMode = TextServer.AutowrapMode.WordSmart };
         note.AddThemeColorOverride("font_color", HudStyle.Amber);
@@ -669,6 +669,17 @@ public sealed partial class ShopScreen : VBoxContainer
         };
         tab.Cards.AddChild(button);
         return (price, buy, quantityField, note, podsLabel, cardPods);
+    }
+
+    // Fondo della carta: la carta scelta ha il bordo e l'alone d'accento, il passaggio del puntatore lo schiarisce.
+    private static StyleBoxFlat CardStyle(bool hover, bool pressed)
+    {
+        var box = HudStyle.Slot(pressed ? HudStyle.Accent : null);
+        if (hover)
+        {
+            box.BorderColor = pressed ? HudStyle.Accent.Lightened(0.25f) : HudStyle.Accent with { A = 0.6f };
+        }
+        return box;
     }
 
     // Riquadro quadrato per l'icona; con l'alone aggiunge anche la piastra dietro l'immagine.
@@ -948,11 +959,11 @@ public sealed partial class ShopScreen : VBoxContainer
         // server's figure stays the floor.
         var ownedPods = ProbeOwnedPods
             ?? System.Math.Max(pods, inventoryComplete ? client.Inventory.Entries.Count(
-                entry => entry.ShipId == 0 && entry.Kind == InventoryEntryKind.WingPod && ShopCatalog.TryGetPodOffer(entry.DefinitionId, out _)) : 0);
+                entry => entry.ShipId == 0 && entry.Kind == InventoryEntryKind.WingPodModule && ShopCatalog.TryGetPodOffer(entry.DefinitionId, out _)) : 0);
         // This counts every unmounted wing pod, whether or not it matches a pod offer, against the
         // bay size read from the catalog.
         var bayFull = (ProbeOwnedDrones ?? (inventoryComplete ? client.Inventory.Entries.Count(
-                entry => entry.ShipId == 0 && entry.Kind == InventoryEntryKind.WingPod) : 0)) >= PodBaySlots;
+                entry => entry.ShipId == 0 && entry.Kind == InventoryEntryKind.WingPodModule) : 0)) >= PodBaySlots;
         // A null level skips the level check entirely, so offers are not blocked before
         // progression arrives.
         var level = ProbeLevel ?? (client is not null && client.TryGetAccountProgression(out var progression) ? (int?)progression.Level : null);
@@ -961,7 +972,7 @@ public sealed partial class ShopScreen : VBoxContainer
         var ownedKeys = ProbeOwnedKeys
             ?? (inventoryComplete
                 ? client.Inventory.Entries
-                    .Where(entry => entry.Kind == InventoryEntryKind.EncryptedCacheKey && entry.DefinitionId == 1007)
+                    .Where(entry => entry.Kind == InventoryEntryKind.Material && entry.DefinitionId == 1007)
                     .Sum(entry => entry.Quantity)
                 : 0);
         foreach (var row in _offerRows)
@@ -975,9 +986,9 @@ public sealed partial class ShopScreen : VBoxContainer
             // ladder steps. Other ladders always price from step 0, and the quantity is at least 1
             // so an invalid entry still shows a total.
             var ladderReachable = (!droneCase || ownedPods < offer.Prices.Count)
-                                  && offer.TryGetTotal(droneCase ? pods : 0, System.Math.Max(quantity, 1), ref ladderTotal);
+                                  && offer.TryGetTotal(droneCase ? pods : 0, System.Math.Max(quantity, 1), out ladderTotal);
             var fullBay = droneCase && bayFull;
-            var keyCap = offer.Category == ShopCategory.Ammunition;
+            var keyCap = offer.Category == ShopCategory.Material;
             var keyCapHit = keyCap && ownedKeys >= offer.MaximumOwned;
             // This is owned + quantity > cap, written without the addition. With a cap of 5, 3
             // keys owned and 3 typed, 3 > 2 holds, so the note offers the 2 still allowed.
@@ -1013,7 +1024,7 @@ public sealed partial class ShopScreen : VBoxContainer
                 : !ladderReachable ? "Hai già il massimo di Wing-Pod, Reaper e Dagger insieme."
                 : fullBay ? PodBayFullText
                 : keyCapWrap ? KeyCapText(offer, ownedKeys)
-                : !Affordable(economy, offer.Currency, ladderTotal) ? offer.Currency == ShopCurrency.Credits ? "Solaris insufficienti." : "Aetherium insufficiente."
+                : !Affordable(economy, offer.Currency, ladderTotal) ? offer.Currency == ShopCurrency.Solaris ? "Solaris insufficienti." : "Aetherium insufficiente."
                 : string.Empty;
             row.Buy.Disabled = note.Length > 0;
             row.Note.Text = note;
@@ -1030,15 +1041,15 @@ public sealed partial class ShopScreen : VBoxContainer
         foreach (var row in _ammoRows)
         {
             var quantity = ReadQuantity(row.Quantity);
-            LaserAmmunitionRules.TryGet(row.Type, ref definition);
+            LaserAmmunitionRules.TryGet(row.Type, out definition);
             // Same precedence as the build-time label: a positive credit price, otherwise cents of
             // the premium currency.
             var unitPrice = definition.CreditPrice > 0 ? definition.CreditPrice : definition.PremiumCentPrice;
-            var currency = definition.CreditPrice > 0 ? ShopCurrency.Credits : ShopCurrency.VanadiumTokens;
+            var currency = definition.CreditPrice > 0 ? ShopCurrency.Solaris : ShopCurrency.Aetherium;
             var note = !hasEconomy ? "Accedi per comprare."
                 : purchasePending ? "Acquisto in attesa del server..."
                 : quantity < 1 ? "Indica una quantità."
-                : !Affordable(economy, currency, unitPrice * quantity) ? currency == ShopCurrency.Credits ? "Solaris insufficienti." : "Aetherium insufficiente."
+                : !Affordable(economy, currency, unitPrice * quantity) ? currency == ShopCurrency.Solaris ? "Solaris insufficienti." : "Aetherium insufficiente."
                 : string.Empty;
             row.Buy.Disabled = note.Length > 0;
             row.Note.Text = note;
@@ -1068,11 +1079,11 @@ public sealed partial class ShopScreen : VBoxContainer
         {
             return laser.Code switch
             {
-                LaserPurchaseCode.Success => $"{LaserAmmunitionRules.DisplayName(laser.Type)}: ora ne hai {laser.RemainingAmmunition.ToString("N0", ItalianCulture)}.",
+                LaserPurchaseCode.Accepted => $"{LaserAmmunitionRules.DisplayName(laser.Type)}: ora ne hai {laser.RemainingAmmunition.ToString("N0", ItalianCulture)}.",
                 LaserPurchaseCode.InsufficientCredits => "Solaris insufficienti.",
                 LaserPurchaseCode.InsufficientVanadium => "Aetherium insufficiente.",
-                LaserPurchaseCode.StorageFull => "Magazzino o pila piena.",
-                LaserPurchaseCode.CombatLocked => InCombatText,
+                LaserPurchaseCode.InventoryFull => "Magazzino o pila piena.",
+                LaserPurchaseCode.InCombat => InCombatText,
                 LaserPurchaseCode.NotAvailable => NotAvailableText(client.IsInWorld),
                 _ => "Errore del server: riprova.",
             };
@@ -1089,27 +1100,27 @@ public sealed partial class ShopScreen : VBoxContainer
         var name = offer?.Name ?? "Oggetto";
         return code switch
         {
-            ShopPurchaseCode.Success => offer?.Category switch
+            ShopPurchaseCode.Accepted => offer?.Category switch
             {
                 ShopCategory.Ship => $"{name} comprata: la trovi in «Navi e inventario».",
                 ShopCategory.Array => $"{name} comprato: sceglilo dal pulsante ARRAY.",
                 ShopCategory.TacticalModule => $"{name} comprato: è sul primo tasto libero fra Q, W ed E.",
-                ShopCategory.MissileAmmunition => $"{name}: acquisto completato.",
-                ShopCategory.Ammunition => $"{name}: acquisto completato, è nel magazzino.",
+                ShopCategory.Missile => $"{name}: acquisto completato.",
+                ShopCategory.Material => $"{name}: acquisto completato, è nel magazzino.",
                 ShopCategory.WingPod => $"{name} comprato: è già montato nella baia dei droni.",
                 _ => $"{name} comprato: è nel magazzino, equipaggialo da «Navi e inventario».",
             },
-            ShopPurchaseCode.InsufficientFunds => "Solaris insufficienti.",
-            ShopPurchaseCode.InsufficientVanadium => "Aetherium insufficiente.",
-            ShopPurchaseCode.InventoryFull => "Magazzino pieno: libera un posto.",
+            ShopPurchaseCode.InsufficientSolaris => "Solaris insufficienti.",
+            ShopPurchaseCode.InsufficientAetherium => "Aetherium insufficiente.",
+            ShopPurchaseCode.WarehouseFull => "Magazzino pieno: libera un posto.",
             ShopPurchaseCode.AlreadyOwned => $"{name}: già posseduto.",
-            ShopPurchaseCode.OwnershipLimit => offer is not null && offer.Category == ShopCategory.Ammunition
+            ShopPurchaseCode.LimitReached => offer is not null && offer.Category == ShopCategory.Material
                 ? $"{name}: hai già il massimo di {offer.MaximumOwned} nel magazzino."
                 : $"{name}: limite raggiunto.",
             ShopPurchaseCode.NotAvailable => "Acquisto non disponibile qui.",
-            ShopPurchaseCode.CombatLocked => InCombatText,
-            ShopPurchaseCode.NoCharacter => NotAvailableText(inWorld),
-            ShopPurchaseCode.CorruptOffer => "Errore del server: riprova.",
+            ShopPurchaseCode.InCombat => InCombatText,
+            ShopPurchaseCode.NotAtStation => NotAvailableText(inWorld),
+            ShopPurchaseCode.ServerError => "Errore del server: riprova.",
             ShopPurchaseCode.PodBayFull => PodBayFullText,
             ShopPurchaseCode.LevelTooLow => LevelTooLowText(offer),
             _ => null,
@@ -1122,16 +1133,16 @@ public sealed partial class ShopScreen : VBoxContainer
 
     private static bool Owned(NetworkClient client, ShopOffer offer) => offer.Category switch
     {
-        ShopCategory.Ship => client.Inventory.Entries.Any(entry => entry.Kind == InventoryEntryKind.Ship && entry.DefinitionId == (byte)offer.Ship),
+        ShopCategory.Ship => client.Inventory.Entries.Any(entry => entry.Kind == InventoryEntryKind.OwnedShip && entry.DefinitionId == (byte)offer.Ship),
         ShopCategory.Array => client.OwnsArray(offer.ArrayId),
         ShopCategory.TacticalModule => client.OwnsTacticalModule(offer.ModuleId),
         _ => false,
     };
 
     private static bool Affordable(EconomyStatePacket economy, ShopCurrency currency, long total) =>
-        currency == ShopCurrency.Credits ? economy.Credits >= total : economy.VanadiumCents >= total;
+        currency == ShopCurrency.Solaris ? economy.Credits >= total : economy.VanadiumCents >= total;
 
-    private static string Price(ShopCurrency currency, long amount) => currency == ShopCurrency.Credits ? Solaris(amount) : Aetherium(amount);
+    private static string Price(ShopCurrency currency, long amount) => currency == ShopCurrency.Solaris ? Solaris(amount) : Aetherium(amount);
 
     /// <summary>
     /// it-IT grouping uses dots, so 1234567 reads "1.234.567 SLR".
@@ -1154,7 +1165,7 @@ public sealed partial class ShopScreen : VBoxContainer
         var catalog = SharedDataCatalog.Current;
         switch (offer.Category)
         {
-            case ShopCategory.Laser or ShopCategory.Generator or ShopCategory.Shield or ShopCategory.WingPod:
+            case ShopCategory.Laser or ShopCategory.Engine or ShopCategory.Shield or ShopCategory.WingPod:
             {
                 if (!ItemCraftCatalog.TryGetEquipmentDataId(offer.DefinitionId, out var itemId))
                 {
@@ -1187,7 +1198,7 @@ public sealed partial class ShopScreen : VBoxContainer
                     {
                         return $"danno {item.GetProperty("baseDamage").GetInt32()} per colpo · tier {item.GetProperty("tier").GetInt32()}{upgrade}";
                     }
-                    if (offer.Category == ShopCategory.Generator)
+                    if (offer.Category == ShopCategory.Engine)
                     {
                         return $"+{item.GetProperty("speedBonus").GetInt32()} velocità";
                     }
@@ -1213,7 +1224,7 @@ public sealed partial class ShopScreen : VBoxContainer
                     }
                 }
                 return string.Empty;
-            case ShopCategory.MissileAmmunition:
+            case ShopCategory.Missile:
                 return !MissileCatalog.TryGetByItem(offer.DefinitionId, out var missile)
                     ? string.Empty
                     : MissileEffects(missile) + " · si compra ovunque";
@@ -1226,7 +1237,7 @@ public sealed partial class ShopScreen : VBoxContainer
                     }
                 }
                 return string.Empty;
-            case ShopCategory.Ammunition:
+            case ShopCategory.Material:
                 return $"apre una Encrypted Cache delle mappe di battaglia · massimo {offer.MaximumOwned} nel magazzino";
             case ShopCategory.Array:
                 foreach (var item in catalog.Arrays.GetProperty("arrays").EnumerateArray())
