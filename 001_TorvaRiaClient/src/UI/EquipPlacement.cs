@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
+
+[assembly: InternalsVisibleTo("TorvaRia.Tests")]
 
 namespace TorvaRia.Client.UI;
 
