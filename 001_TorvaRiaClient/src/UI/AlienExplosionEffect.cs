@@ -17,8 +17,8 @@ namespace TorvaRia.Client.UI;
 ///   - a main sprite-sheet eruption, picked by the creature's radius (small, ship or
 ///     large sheet),
 ///   - up to two follow-on detonations of the small sheet, set off the centre:
-///       - a Stray shows both,
-///       - a Raider shows one,
+///       - an Apex shows both,
+///       - an Alpha shows one,
 ///       - anything else shows none,
 ///   - over that a flash, a shock ring, glow sparks and cold debris chunks.
 ///
@@ -38,7 +38,7 @@ internal sealed partial class AlienExplosionEffect : Node3D
     /// <summary>Cold debris chunks per burst.</summary>
     internal const int DebrisCount = 6;
 
-    /// <summary>Follow-on detonations at most (Stray: two, Raider: one, others: none).</summary>
+    /// <summary>Follow-on detonations at most (Apex: two, Alpha: one, others: none).</summary>
     private const int SecondaryCount = 2;
     private const int SheetFrames = 16;
     private const int SheetColumns = 4;
@@ -102,8 +102,8 @@ internal sealed partial class AlienExplosionEffect : Node3D
     /// <summary>The follow-on detonations a variant shows after its first.</summary>
     internal static int SecondariesFor(NpcVariant variant) => variant switch
     {
-        NpcVariant.Raider => 1,
-        NpcVariant.Stray => SecondaryCount,
+        NpcVariant.Alpha => 1,
+        NpcVariant.Apex => SecondaryCount,
         _ => 0,
     };
 
@@ -319,6 +319,60 @@ internal sealed partial class AlienExplosionEffect : Node3D
             slot.Age = slot.Lifetime;
             slot.Root.Visible = false;
         }
+    }
+
+    /// <summary>Pose every piece of a burst for its current age.</summary>
+    private static void Advance(Slot slot)
+    {
+        double age = slot.Age;
+        float r = slot.Radius;
+
+        // The eruption sheets: the main one from the start, each follow-on after its delay.
+        if (slot.HasSheet) AdvanceSheet(slot, 0, age, slot.Main, r * slot.Main.SizeInRadii);
+        for (int s = 1; s < slot.Sheets.Length; s++)
+        {
+            if (s <= slot.Secondaries && slot.SheetMaterials[s].AlbedoTexture != null)
+                AdvanceSheet(slot, s, age - SecondaryDelays[s - 1], Small, r * Small.SizeInRadii * 0.6f);
+        }
+
+        // Flash: a hot billboard that swells fast and is gone within FlashSeconds.
+        float flashT = Mathf.Clamp((float)(age / FlashSeconds), 0f, 1f);
+        float flashEase = 1f - (1f - flashT) * (1f - flashT);
+        slot.Flash.Visible = flashT < 1f;
+        slot.Flash.Scale = Vector3.One * r * (1.4f + 2f * flashEase);
+        slot.FlashMaterial.AlbedoColor = WithAlpha(FlashColor, 0.9f * (1f - flashT));
+
+        // Shock ring: flat, widening and thinning out over ShockSeconds.
+        float shockT = Mathf.Clamp((float)(age / ShockSeconds), 0f, 1f);
+        slot.Shock.Visible = shockT < 1f;
+        slot.Shock.Scale = Vector3.One * r * (0.4f + 2f * shockT);
+        slot.ShockMaterial.AlbedoColor = WithAlpha(ShockColor, 0.75f * (1f - shockT) * (1f - shockT));
+
+        // Glow sparks: thrown out along their directions, slowing, shrinking and fading.
+        float sparkT = Mathf.Clamp((float)(age / SparkSeconds), 0f, 1f);
+        float sparkTravel = r * (0.3f + 2.2f * (1f - (1f - sparkT) * (1f - sparkT)));
+        for (int i = 0; i < SparkCount; i++)
+        {
+            MeshInstance3D spark = slot.Sparks[i];
+            spark.Visible = sparkT < 1f;
+            spark.Position = slot.SparkDirections[i] * sparkTravel;
+            spark.Scale = Vector3.One * r * 0.14f * (1f - 0.7f * sparkT);
+        }
+        slot.SparkMaterial.AlbedoColor = WithAlpha(SparkColor, 1f - sparkT);
+
+        // Debris: glowing chunks that cool to dark as they drift out over the whole burst.
+        float t = Mathf.Clamp((float)(age / slot.Lifetime), 0f, 1f);
+        float travel = r * (0.3f + 1.9f * (1f - (1f - t) * (1f - t)));
+        for (int i = 0; i < DebrisCount; i++)
+        {
+            MeshInstance3D chunk = slot.Debris[i];
+            chunk.Position = slot.DebrisDirections[i] * travel;
+            chunk.Scale = Vector3.One * r * 0.1f * (1f - 0.5f * t);
+            // Rotation depends only on index and t, so frames are reproducible.
+            chunk.Rotation = new Vector3(i * 0.9f + t * 5f, i * 1.7f, t * 3f);
+        }
+        Color debris = DebrisHot.Lerp(DebrisColor, Mathf.Clamp(t * 3f, 0f, 1f));
+        slot.DebrisMaterial.AlbedoColor = WithAlpha(debris, 1f - t * t);
     }
 
     private static void AdvanceSheet(

@@ -26,7 +26,7 @@ internal sealed class AlienLaserBeams
 		for (int i = 0; i < Capacity; i++)
 		{
 			// Rosso e 1× bastano per una torretta NPC: niente flag da inviare.
-			var v = new LaserVolley(LaserAmmoProfile.X1)
+			var v = new LaserVolley(LaserAmmoProfile.X1, 1)
 			{
 				Name = $"AlienLaser_{i}",
 				Visible = false,
@@ -91,7 +91,7 @@ internal sealed class AlienLaserBeams
 		float progress =
 			1f - (float)(active.Expires - now) / 240f;
 		var aim = target.GlobalPosition + Vector3.Up * TargetHeight;
-		active.Volley.UpdatePose(npcVisual, aim, progress);
+		active.Volley.UpdatePose(npcVisual, aim, progress, imported: true);
 	}
 
 	public void Stop(uint npcEntityId)

@@ -38,7 +38,7 @@ public sealed class AlienMeshCache
 	/// ancora in cache.
 	public int PrefetchSector(SectorId sector)
 	{
-		if (sector == SectorId.Hub) return 0;
+		if (sector == SectorId.None) return 0;
 		var paths = new List<string>();
 		foreach (var species in NpcCatalog.SpeciesFor(sector))
 		{
@@ -55,7 +55,7 @@ public sealed class AlienMeshCache
 	/// dopo un viaggio.
 	public int PreloadSector(SectorId sector)
 	{
-		if (sector == SectorId.Hub || sector == _preloadedSector) return 0;
+		if (sector == SectorId.None || sector == _preloadedSector) return 0;
 		// The sector is recorded before loading, so asking for the same sector again returns 0.
 		_preloadedSector = sector;
 		int loaded = 0;

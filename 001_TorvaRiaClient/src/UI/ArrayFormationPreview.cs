@@ -1,5 +1,4 @@
 using System;
-using TorvaRia.Client.Game;
 using Godot;
 
 namespace TorvaRia.Client.UI;

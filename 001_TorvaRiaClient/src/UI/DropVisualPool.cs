@@ -306,7 +306,7 @@ internal sealed class DropVisualPool
                     return $"{booster.Name} ({BoosterText.Duration(quantity * 60)})";
                 }
                 var oreType = default(ResourceType);
-                if (AlienOreDrops.TryGetOre(itemDefinitionId, ref oreType))
+                if (AlienOreDrops.TryGetOre(itemDefinitionId, out oreType))
                 {
                     return $"{quantity} {oreType.ToString().ToLowerInvariant()}";
                 }

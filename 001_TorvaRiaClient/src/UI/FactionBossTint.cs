@@ -6,7 +6,7 @@ using TorvaRia.Shared.Packets;
 namespace TorvaRia.Client.UI;
 
 /// <summary>
-/// Coloured overlay for boss ships: faction colour on the RoleAssault
+/// Coloured overlay for boss ships: faction colour on the FactionBoss
 /// species and gold on the Lord Scavenger. Unknown or other species
 /// get no tint.
 /// </summary>
@@ -29,9 +29,9 @@ internal static class FactionBossTint
         }
 
         Color color;
-        // The RoleAssault check comes first, so the gold tint applies only to a Lord Scavenger
-        // that is not RoleAssault.
-        if (species.Ai == NpcAiPattern.RoleAssault)
+        // The FactionBoss check comes first, so the gold tint applies only to a Lord Scavenger
+        // that is not a FactionBoss.
+        if (species.Ai == NpcAiPattern.FactionBoss)
         {
             color = SpaceMapView.FactionColor(sector); // Same colours as the space map
             // The faction colour gets the same alpha as the gold, so all tints are equally

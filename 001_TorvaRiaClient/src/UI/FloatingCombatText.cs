@@ -254,7 +254,7 @@ internal sealed partial class FloatingCombatText : Node3D
         var screenHeight = camera.GetViewport().GetVisibleRect().Size.Y;
         var safe = ScreenSafeArea.KeepOnScreen(camera, ToGlobal(anchor), ToGlobal(_targets[index]),
             _radii[index], ReservedPixels(screenHeight, camera.Size), 0f,
-            HalfWidthPixels(screenHeight), anchorOnly: false);
+            HalfWidthPixels(screenHeight), attached: false);
         // KeepOnScreen works in global space, so the result is mapped back into this node's local
         // space.
         return ToLocal(safe);

@@ -428,10 +428,10 @@ public sealed partial class GameAudio : Node
     /// never mute.</summary>
     internal static string EngineKey(ShipType type) => type switch
     {
-        ShipType.RusticSkiff or ShipType.NimbleSchooner or ShipType.StealthDart or ShipType.Bastion
-            or ShipType.BulwarkTitan or ShipType.PlasmaRunner => "ship/engine_light_loop",
-        ShipType.ImperialCruiser or ShipType.HeavyFreighter or ShipType.DireWorldbreaker
-            or ShipType.VoidReaver or ShipType.TheCleaver or ShipType.TheGuillotine => "ship/engine_heavy_loop",
+        ShipType.Prospector or ShipType.Strider or ShipType.Dart or ShipType.Bastion
+            or ShipType.Titan or ShipType.Raptor => "ship/engine_light_loop",
+        ShipType.Vindicator or ShipType.TitanPrime or ShipType.ColossusPrime
+            or ShipType.Nemesis or ShipType.Valkyrie or ShipType.ValkyriePrime => "ship/engine_heavy_loop",
         _ => "ship/engine_medium_loop",
     };
 
@@ -440,8 +440,8 @@ public sealed partial class GameAudio : Node
     /// groups fall back to the rocket launcher.</summary>
     internal static string MissileLaunchKey(MissileDefinition definition) => definition.Group switch
     {
-        MissileGroup.ClusterMissile => "missiles/salvo_launch",
-        MissileGroup.DeathSpear => "missiles/torpedo_launch",
+        MissileGroup.Salvo => "missiles/salvo_launch",
+        MissileGroup.Tactical => "missiles/torpedo_launch",
         _ => "missiles/rocket_launch",
     };
 
@@ -449,12 +449,12 @@ public sealed partial class GameAudio : Node
     /// - the effect type (0-9) is already per-type, so it keys cleanly.</summary>
     internal static string MissileImpactKey(MissileType type) => type switch
     {
-        MissileType.EmpCluster => "missiles/emp_impact",
-        MissileType.CryoSwarm => "missiles/cryo_impact",
-        MissileType.RepulsorSwarm => "missiles/swarm_impact",
-        MissileType.BusterTorpedo => "missiles/buster_impact",
-        MissileType.LeechTorpedo => "missiles/leech_impact",
-        MissileType.NovaCluster => "combat/explosion_medium",
+        MissileType.Emp => "missiles/emp_impact",
+        MissileType.Cryo => "missiles/cryo_impact",
+        MissileType.Swarm => "missiles/swarm_impact",
+        MissileType.Buster => "missiles/buster_impact",
+        MissileType.Leech => "missiles/leech_impact",
+        MissileType.Mamba => "combat/explosion_medium",
         _ => "combat/explosion_small",
     };
 

@@ -1,4 +1,3 @@
-using TorvaRia.Shared.Network;
 using Godot;
 
 namespace TorvaRia.Client.UI;

@@ -547,16 +547,16 @@ internal sealed partial class LootTractorEffects : Node3D
             case 1008: name = "Ticket Rift"; break;
             case 1100: name = "minerali"; break; // ore notification keeps its resource name
             default:
-                if (AlienOreDrops.TryGetOre(itemDefinitionId, ref ore)) { name = ore.ToString(); break; }
+                if (AlienOreDrops.TryGetOre(itemDefinitionId, out ore)) { name = ore.ToString(); break; }
                 // Laser ammo (measured: "oggetto #2003" while rig 3 was live).
                 switch (itemDefinitionId)
                 {
-                    case 2003: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Focus); break;
-                    case 2004: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Piercing); break;
-                    case 2005: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Fire); break;
-                    case 2006: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Ice); break;
-                    case 2007: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Plasma); break;
-                    case 2008: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Supercharged); break;
+                    case 2003: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X1); break;
+                    case 2004: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X2); break;
+                    case 2005: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X3); break;
+                    case 2006: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X4); break;
+                    case 2007: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X6); break;
+                    case 2008: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Syp2); break;
                     // Unknown ids fall back to the material key, or else to a generic label with
                     // the numeric id.
                     default: name = ItemCraftCatalog.TryGetMaterialDataId(itemDefinitionId, out var key) ? key : $"oggetto #{itemDefinitionId}"; break;

@@ -125,7 +125,7 @@ internal static class ModelCatalog
     {
         // Non-pod items have no pod model. Pod ids other than 5004, 5001 and 5002 all use the
         // reaper files.
-        if (ItemCraftCatalog.GroupOf(definitionId) != ItemCraftCatalog.EquipmentGroup.Pod)
+        if (ItemCraftCatalog.GroupOf(definitionId) != ItemCraftCatalog.EquipmentGroup.WingPod)
         {
             return null;
         }

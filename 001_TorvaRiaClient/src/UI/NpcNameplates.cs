@@ -140,7 +140,7 @@ internal sealed partial class NpcNameplates : Node3D
             speciesNetworkId, out TorvaRia.Shared.Data.NpcSpecies? species)
             ? species!.Name
             : "Alieno";
-        return variant == TorvaRia.Shared.Data.NpcVariant.Normal
+        return variant == TorvaRia.Shared.Data.NpcVariant.Standard
             ? $"-:{speciesName}:-"
             : $"-:{speciesName} {variant.ToString().ToUpperInvariant()}:-";
     }

@@ -43,7 +43,7 @@ internal static class NpcTargetGeometry
         {
             return 0f;
         }
-        Vector3 screenCentre = camera.UnprojectPosition(centre);
+        Vector2 screenCentre = camera.UnprojectPosition(centre);
         // Offsetting along the camera's right axis measures the radius across the view.
         Vector3 horizon = centre + camera.GlobalTransform.Basis.X.Normalized() * sceneRadius;
         return ((camera.UnprojectPosition(horizon) - screenCentre) * pixelScale).Length();

@@ -1,4 +1,3 @@
-using TorvaRia.Client.Core;
 using TorvaRia.Shared;
 using Godot;
 

@@ -68,8 +68,8 @@ internal sealed partial class RadiationZoneVisuals : Node3D
 
     public void SetSector(TorvaRia.Shared.Packets.SectorId sector)
     {
-        // Primadon is the only sector without the zone.
-        Visible = sector != TorvaRia.Shared.Packets.SectorId.Primadon;
+        // Only the no-sector value, outside the world, has no zone.
+        Visible = sector != TorvaRia.Shared.Packets.SectorId.None;
     }
 
     /// <summary>How dark a depth sits in the zone - its haze alpha.</summary>

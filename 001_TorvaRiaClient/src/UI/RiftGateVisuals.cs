@@ -97,16 +97,16 @@ internal sealed partial class RiftGateVisuals : Node3D
 
         if (SectorTopology.IsRiftSlot(sector))
         {
-            // Any phase but the arena shows nothing in the rift slot.
-            if (state.Active.Phase == RiftRunPhase.Arena)
+            // Any phase but the choice shows nothing in the rift slot.
+            if (state.Active.Phase == RiftRunPhase.Choice)
             {
                 if (ArenaRift(rift) is { } arenaRift)
                 {
                     System.Numerics.Vector2 continuePosition = default, exitPosition = default;
                     // Each portal appears only if the catalog places it in this sector.
-                    if (RiftCatalog.TryGetChoicePortal(sector, RiftChoicePortal.Continue, ref continuePosition))
+                    if (RiftCatalog.TryGetChoicePortal(sector, RiftChoicePortal.Continue, out continuePosition))
                         markers.Add(new RiftMarker(arenaRift, continuePosition, Lit: true, Arena: true, RiftPortalKind.Continue));
-                    if (RiftCatalog.TryGetChoicePortal(sector, RiftChoicePortal.ExitSave, ref exitPosition))
+                    if (RiftCatalog.TryGetChoicePortal(sector, RiftChoicePortal.ExitSave, out exitPosition))
                         markers.Add(new RiftMarker(arenaRift, exitPosition, Lit: true, Arena: true, RiftPortalKind.ExitSave));
                 }
             }
@@ -122,7 +122,7 @@ internal sealed partial class RiftGateVisuals : Node3D
         // succeeds.
         foreach (var definition in RiftCatalog.All)
             if (IsPlaced(rift, definition.NetworkId)
-                && RiftCatalog.TryGetEntrance(definition, sector, ref position))
+                && RiftCatalog.TryGetEntrance(definition, sector, out position))
                 markers.Add(new RiftMarker(definition, position, Lit: true, Arena: false, RiftPortalKind.Entrance));
         return markers;
     }
@@ -178,7 +178,7 @@ internal sealed partial class RiftGateVisuals : Node3D
                 {
                     RiftPortalKind.Continue => RiftAction.Continue,
                     RiftPortalKind.ExitSave => RiftAction.ExitSave,
-                    _ => RiftAction.Jump,
+                    _ => RiftAction.Enter,
                 };
                 context = new RiftContext(marker.Rift, action, marker.Kind);
             }
@@ -371,13 +371,13 @@ internal sealed partial class RiftGateVisuals : Node3D
         var key = ((long)sector << 32) | ((long)faction << 24);
         if (SectorTopology.IsRiftSlot(sector))
         {
-            var arena = rift?.TryGet(out var state) == true && state.Active.Phase == RiftRunPhase.Arena;
+            var arena = rift?.TryGet(out var state) == true && state.Active.Phase == RiftRunPhase.Choice;
             // Rift slot: the arena flag plus the run's rift network id in the low bits. ArenaRift
             // answers for any phase but None, so the id stays in the key outside the arena too.
             return key | (arena ? 1L << 20 : 0) | (uint)(ArenaRift(rift)?.NetworkId ?? 0);
         }
         foreach (var definition in RiftCatalog.All)
-            if (IsPlaced(rift, definition.NetworkId)) key |= 1L << Math.Min(19, definition.NetworkId);
+            if (IsPlaced(rift, definition.NetworkId)) key |= 1L << Math.Min(19, (int)definition.NetworkId);
         return key;
     }
 

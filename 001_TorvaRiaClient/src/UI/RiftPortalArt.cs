@@ -173,7 +173,7 @@ internal static class RiftPieceCatalog
 	{
 		string packed = "res://Assets/" + path;
 		// The packed copy wins over a downloaded shared file with the same path.
-		if (FileAccess.FileExists(packed)) return FileAccess.GetFileAsString(packed);
+		if (Godot.FileAccess.FileExists(packed)) return Godot.FileAccess.GetFileAsString(packed);
 		string file = SharedFile(path);
 		return file is null ? null : System.IO.File.ReadAllText(file);
 	}

@@ -45,7 +45,7 @@ internal sealed partial class SectorBackdrop : Node3D
         // The Environment is only created in _Ready, so this must not be called before the node is
         // ready.
         _worldEnvironment.Environment.BackgroundColor = BackgroundOf(sector);
-        _stars.Visible = !sectorHasArtwork && sector != SectorId.Safe1;
+        _stars.Visible = !sectorHasArtwork && sector != SectorId.S4_5;
         // The old mesh is kept while hidden and is replaced on the next visible sector.
         if (_stars.Visible)
         {
@@ -56,10 +56,10 @@ internal sealed partial class SectorBackdrop : Node3D
     public static Color BackgroundOf(SectorId sector)
         => FactionOf(sector) switch
         {
-            FactionId.Nu => new Color(0.025f, 0.05f, 0.095f, 1f),
-            FactionId.Om => new Color(0.058f, 0.037f, 0.085f, 1f),
-            FactionId.Pi => new Color(0.023f, 0.065f, 0.07f, 1f),
-            FactionId.None when sector != SectorId.Safe1 => new Color(0.063f, 0.047f, 0.065f, 1f),
+            FactionId.Two => new Color(0.025f, 0.05f, 0.095f, 1f),
+            FactionId.One => new Color(0.058f, 0.037f, 0.085f, 1f),
+            FactionId.Three => new Color(0.023f, 0.065f, 0.07f, 1f),
+            FactionId.None when sector != SectorId.S4_5 => new Color(0.063f, 0.047f, 0.065f, 1f),
             _ => NeutralBackground
         };
 
@@ -73,9 +73,9 @@ internal sealed partial class SectorBackdrop : Node3D
         FactionId faction = FactionOf(sector);
         Color tint = faction switch
         {
-            FactionId.Nu => new Color(0.38f, 0.55f, 0.73f, 1f),
-            FactionId.Om => new Color(0.56f, 0.43f, 0.69f, 1f),
-            FactionId.Pi => new Color(0.38f, 0.65f, 0.62f, 1f),
+            FactionId.Two => new Color(0.38f, 0.55f, 0.73f, 1f),
+            FactionId.One => new Color(0.56f, 0.43f, 0.69f, 1f),
+            FactionId.Three => new Color(0.38f, 0.65f, 0.62f, 1f),
             _ => new Color(0.65f, 0.55f, 0.48f, 1f)
         };
         // The same sector always gives the same star field. Only the low byte of the sector feeds

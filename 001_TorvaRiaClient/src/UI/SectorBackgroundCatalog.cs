@@ -19,7 +19,7 @@ internal static class SectorBackgroundCatalog
     internal readonly record struct Theme(string Id, Color FallbackTint);
 
     /// <summary>
-    /// The same tint and id as the Outpost entry; any sector not listed in the switch gets it.
+    /// The same tint and id as the S4_5 entry; any sector not listed in the switch gets it.
     /// </summary>
     private static readonly Theme Unknown = new(
         "Null_Space", new Color(0.078f, 0.051f, 0.169f));
@@ -71,27 +71,27 @@ internal static class SectorBackgroundCatalog
     // faction region.
     private static SectorBackgroundCatalog.Theme FallbackThemeOf(SectorId sector) => sector switch
     {
-        SectorId.Collector or SectorId.Swarm or SectorId.Stalker
-            or SectorId.Flagship =>
+        SectorId.S1_1 or SectorId.S1_2 or SectorId.S1_3
+            or SectorId.S1_4 =>
             new("Syndicate_Soft", new Color(0.227f, 0.082f, 0.094f)),
-        SectorId.Lancer or SectorId.Striker or SectorId.Carrier
-            or SectorId.Vanguard =>
+        SectorId.S2_1 or SectorId.S2_2 or SectorId.S2_3
+            or SectorId.S2_4 =>
             new("Directorate_Soft", new Color(0.071f, 0.137f, 0.220f)),
-        SectorId.Drone or SectorId.Worker or SectorId.Relay
-            or SectorId.Dreadnought =>
+        SectorId.S3_1 or SectorId.S3_2 or SectorId.S3_3
+            or SectorId.S3_4 =>
             new("Collective_Soft", new Color(0.067f, 0.188f, 0.165f)),
-        SectorId.RaiderWing or SectorId.SupportGroup or SectorId.Overlord =>
+        SectorId.S4_1 or SectorId.S4_2 or SectorId.S4_3 =>
             new("Battle_Frontier", new Color(0.165f, 0.071f, 0.157f)),
-        SectorId.Core =>
+        SectorId.S4_4 =>
             new("Eclipse_Core", new Color(0.102f, 0.031f, 0.149f)),
-        SectorId.Skirmisher or SectorId.Marauder or SectorId.Hive
-            or SectorId.Barrage or SectorId.Betrayer or SectorId.Guardian
-            or SectorId.Mothership or SectorId.HeroPack or SectorId.SecondWave
-            or SectorId.ThirdWave or SectorId.Interceptor or SectorId.Harbinger =>
+        SectorId.S1_5 or SectorId.S1_6 or SectorId.S1_7
+            or SectorId.S2_5 or SectorId.S2_6 or SectorId.S2_7
+            or SectorId.S3_5 or SectorId.S3_6 or SectorId.S3_7
+            or SectorId.S5_1 or SectorId.S5_2 or SectorId.S5_3 =>
             new("Deep_Swarm", new Color(0.133f, 0.039f, 0.161f)),
-        SectorId.Miner or SectorId.Smuggler or SectorId.Trader =>
+        SectorId.S1_8 or SectorId.S2_8 or SectorId.S3_8 =>
             new("Corsair_Nebula", new Color(0.122f, 0.161f, 0.071f)),
-        SectorId.Outpost => new("Null_Space", new Color(0.078f, 0.051f, 0.169f)),
+        SectorId.S4_5 => new("Null_Space", new Color(0.078f, 0.051f, 0.169f)),
         _ => Unknown
     };
 
@@ -225,7 +225,7 @@ internal static class SectorBackgroundCatalog
         GradeSpec? grade = background.Backdrop.Grade;
         texture = grade is null ? null : BuildGradedMinimap(background.Backdrop, grade);
         LoadTimings.RecordSince(
-            "minimap", background.Sector.ToString(), started, thresholdMs: 10);
+            "minimap", background.Sector.ToString(), started, threshold: 10);
         GradedMinimaps[background.Sector] = texture;
         return texture is not null;
     }
@@ -368,7 +368,7 @@ internal static class SectorBackgroundCatalog
             }
             long started = LoadTimings.Start();
             Cache[path] = ImageTexture.CreateFromImage(image);
-            LoadTimings.RecordSince("prepared map", LoadTimings.ShortPath(path), started, thresholdMs: 10);
+            LoadTimings.RecordSince("prepared map", LoadTimings.ShortPath(path), started, threshold: 10);
             return true;
         }
         return false;
@@ -584,7 +584,7 @@ internal static class SectorBackgroundCatalog
         {
             long hitStarted = LoadTimings.Start();
             var cached = ImageTexture.CreateFromImage(image);
-            LoadTimings.RecordSince("map ready", LoadTimings.ShortPath(relativePath), hitStarted, thresholdMs: 10);
+            LoadTimings.RecordSince("map ready", LoadTimings.ShortPath(relativePath), hitStarted, threshold: 10);
             return cached;
         }
         if (!string.IsNullOrEmpty(SharedRootOverrideForLocalProbes))
@@ -631,7 +631,7 @@ internal static class SectorBackgroundCatalog
             image.GenerateMipmaps();
         }
         var texture = ImageTexture.CreateFromImage(image);
-        LoadTimings.RecordSince("map", LoadTimings.ShortPath(absolute), started, thresholdMs: 10);
+        LoadTimings.RecordSince("map", LoadTimings.ShortPath(absolute), started, threshold: 10);
         return texture;
     }
 

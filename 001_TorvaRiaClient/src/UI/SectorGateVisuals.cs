@@ -370,9 +370,9 @@ internal sealed partial class SectorGateVisuals : Node3D
         _sector = sector;
         _lightColour = SectorStationVisuals.FactionHue(sector) is { } hue
             ? Color.FromHsv(hue, 0.85f, 1f) : GateChargeEffect.NeutralColor;
-        if (sector == SectorId.SolTransitZone)
+        if (sector == SectorId.None)
         {
-            // Stops a burst still in flight when entering this sector.
+            // Stops a burst still in flight when leaving the world.
             _jumpParticles.Restart();
             _jumpParticles.Emitting = false;
         }
@@ -421,7 +421,7 @@ internal sealed partial class SectorGateVisuals : Node3D
         // Gates within one unit of the centre get no lean.
         if (toWorld.LengthSquared() < 1f) return Vector3.Zero;
         bool fromWorld = SectorTopology.TryGetAnchor(gate.FromSector, gate.ToSector, out var anchor)
-            && anchor is >= GateAnchor.Pluto and <= GateAnchor.EuropaReach;
+            && anchor is >= GateAnchor.TopLeft and <= GateAnchor.BottomRight;
         return fromWorld ? toWorld.Normalized() : -toWorld.Normalized();
     }
 
@@ -491,6 +491,136 @@ internal sealed partial class SectorGateVisuals : Node3D
             mesh.SurfaceAddVertex(innerStart);
             mesh.SurfaceAddVertex(outerEnd);
             mesh.SurfaceAddVertex(innerEnd);
+        }
+    }
+}
+
+/// <summary>
+/// The jump flash drawn where a ship leaves or arrives: the closing frames of the gate_jump sheet on
+/// a camera-facing quad, or a fading glow while the sheet has not loaded.
+/// </summary>
+internal sealed partial class GateJumpSprite : Node3D
+{
+    internal const string SheetPath = "World/gate_jump.png";
+    private const int SheetColumns = 4;
+    private const int SheetFrames = 16;
+    /// <summary>The sheet's frames before this one are the gathering charge, which GateChargeEffect draws.</summary>
+    private const int FirstArrivalFrame = 10;
+    private const double FramesPerSecond = 20d;
+    private const double Seconds = (SheetFrames - FirstArrivalFrame) / FramesPerSecond;
+
+    private MeshInstance3D? _quad;
+    private StandardMaterial3D? _material;
+    private Texture2D? _sheet;
+    private double _elapsed;
+
+    /// <summary>Whether the flash is still running.</summary>
+    public bool IsPlaying { get; private set; }
+
+    /// <summary>Whether the flash draws the gate_jump sheet rather than the plain glow.</summary>
+    internal bool UsesSheet => _sheet != null;
+
+    /// <summary>The sheet frame on show.</summary>
+    internal int Frame { get; private set; }
+
+    public override void _Ready() => EnsureBuilt();
+
+    private void EnsureBuilt()
+    {
+        if (_quad != null) return;
+        _sheet = FxTextureCatalog.Load(SheetPath);
+        _material = new StandardMaterial3D
+        {
+            ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
+            Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
+            BlendMode = BaseMaterial3D.BlendModeEnum.Add,
+            CullMode = BaseMaterial3D.CullModeEnum.Disabled,
+            BillboardMode = BaseMaterial3D.BillboardModeEnum.Enabled,
+            BillboardKeepScale = true,
+            DisableFog = true,
+            AlbedoTexture = _sheet ?? ShipExplosionEffect.GlowTexture(),
+            Uv1Scale = _sheet != null ? new Vector3(1f / SheetColumns, 1f / SheetColumns, 1f) : Vector3.One,
+        };
+        _quad = new MeshInstance3D
+        {
+            Name = "Flash",
+            Mesh = new QuadMesh { Size = Vector2.One },
+            MaterialOverride = _material,
+            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+        };
+        AddChild(_quad);
+        Visible = false;
+    }
+
+    /// <summary>Starts the flash from its first arrival frame, drawn size units across.</summary>
+    public void PlayArrival(float size)
+    {
+        EnsureBuilt();
+        Scale = Vector3.One * (float.IsFinite(size) && size > 0f ? size : 1f);
+        _elapsed = 0d;
+        IsPlaying = true;
+        Visible = true;
+        Pose();
+    }
+
+    /// <summary>Moves the flash on by delta seconds, hiding it once its last frame has shown.</summary>
+    public void Advance(double delta)
+    {
+        if (!IsPlaying) return;
+        _elapsed += System.Math.Max(0d, delta);
+        if (_elapsed >= Seconds)
+        {
+            Stop();
+            return;
+        }
+        Pose();
+    }
+
+    public void Stop()
+    {
+        IsPlaying = false;
+        Visible = false;
+    }
+
+    private void Pose()
+    {
+        Frame = System.Math.Min(SheetFrames - 1, FirstArrivalFrame + (int)(_elapsed * FramesPerSecond));
+        if (_sheet != null)
+        {
+            _material!.Uv1Offset = new Vector3(
+                (Frame % SheetColumns) / (float)SheetColumns, (Frame / SheetColumns) / (float)SheetColumns, 0f);
+            return;
+        }
+        // Without the sheet the glow swells and fades over the same time.
+        float t = (float)(_elapsed / Seconds);
+        _quad!.Scale = Vector3.One * (0.6f + 0.6f * t);
+        _material!.AlbedoColor = new Color(0.55f, 0.95f, 1f, 1f - t);
+    }
+}
+
+/// <summary>
+/// Draw flags for the tilted fallback gate model: it rises out of the flight plane, so its surfaces
+/// are drawn as a layer under the ships that neither casts shadows nor writes depth.
+/// </summary>
+internal static class GatePlanarDepth
+{
+    internal const int RenderPriority = -1;
+
+    public static void Apply(Node3D gate)
+    {
+        foreach (var node in gate.FindChildren("*", nameof(MeshInstance3D), true, false))
+        {
+            if (node is not MeshInstance3D mesh || mesh.Mesh == null) continue;
+            mesh.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
+            for (int surface = 0; surface < mesh.Mesh.GetSurfaceCount(); surface++)
+            {
+                if (mesh.GetActiveMaterial(surface) is not BaseMaterial3D source) continue;
+                var material = (BaseMaterial3D)source.Duplicate();
+                material.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
+                material.DepthDrawMode = BaseMaterial3D.DepthDrawModeEnum.Disabled;
+                material.RenderPriority = RenderPriority;
+                mesh.SetSurfaceOverrideMaterial(surface, material);
+            }
         }
     }
 }

@@ -310,8 +310,8 @@ internal sealed partial class SectorParallaxBackground : Node3D
         // Old nodes are removed before building, so counts and lists describe only this sector.
         Clear();
         HasSectorArtwork = false;
-        // Universe has no background: it only clears the nodes and restores the light.
-        if (sector == SectorId.Universe)
+        // No sector has no background: it only clears the nodes and restores the light.
+        if (sector == SectorId.None)
         {
             RestoreLight();
             return;
@@ -348,7 +348,7 @@ internal sealed partial class SectorParallaxBackground : Node3D
     {
         EnsureBuilt();
         // Degenerate views leave every layer where it was.
-        if (Sector == SectorId.Universe || cameraSize <= 0f || aspect <= 0f) return;
+        if (Sector == SectorId.None || cameraSize <= 0f || aspect <= 0f) return;
         var target = new Vector2(sceneTarget.X, sceneTarget.Z);
         var view = new Vector2(cameraSize * aspect, cameraSize);
 
@@ -417,7 +417,7 @@ internal sealed partial class SectorParallaxBackground : Node3D
 
     private void UpdateFromCamera()
     {
-        if (Sector == SectorId.Universe) return;
+        if (Sector == SectorId.None) return;
         // The camera is looked up once among the siblings and then cached.
         _camera ??= GetParent()?.GetNodeOrNull<Camera3D>("PreviewCamera");
         if (_camera is null) return;

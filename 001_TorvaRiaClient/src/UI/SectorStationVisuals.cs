@@ -144,9 +144,9 @@ internal sealed partial class SectorStationVisuals : Node3D
     {
       return rule.HomeFaction switch
       {
-        FactionId.Ares => AresCrimsonHue,
-        FactionId.Aegis => AegisBlueHue,
-        FactionId.Helios => HeliosGreenHue,
+        FactionId.One => AresCrimsonHue,
+        FactionId.Two => AegisBlueHue,
+        FactionId.Three => HeliosGreenHue,
         _ => null,
       };
     }

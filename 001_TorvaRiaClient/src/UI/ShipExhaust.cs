@@ -28,40 +28,40 @@ internal sealed class ShipExhaust {
 
     // Nozzle formations per ship type, in model-local space.
     private static readonly Dictionary<ShipType, ShipExhaust> Rows = new() {
-        // Scout: one centred nozzle with two smaller side nozzles, aimed along the Dart model's rear.
-        // Interceptor: one nozzle pair.
-        [ShipType.Scout] = new ShipExhaust(Rear("Ships/Dart/Dart.glb"),
+        // Dart: one centred nozzle with two smaller side nozzles, aimed along the Dart model's rear.
+        // Raptor: one nozzle pair.
+        [ShipType.Dart] = new ShipExhaust(Rear("Ships/Dart/Dart.glb"),
             new EngineNozzle(new Vector3(0f, .177f, -.44f), .045f),
             new EngineNozzle(new Vector3(-.27f, .167f, -.37f), .035f),
             new EngineNozzle(new Vector3(.27f, .167f, -.37f), .035f)),
-        [ShipType.Interceptor] = Tail(new[] { Pair(0.96f, 0.10f, 0.23f, 0.085f) }),
+        [ShipType.Raptor] = Tail(new[] { Pair(0.96f, 0.10f, 0.23f, 0.085f) }),
 
-        [ShipType.Carrier] = Tail(new[] { Pair(0.8f, -0.057f, .053f, .047f), Pair(0.8f, -0.07f, 0.147f, .04f) }),
+        [ShipType.Titan] = Tail(new[] { Pair(0.8f, -0.057f, .053f, .047f), Pair(0.8f, -0.07f, 0.147f, .04f) }),
 
-        // Whisper: one aft nozzle pair.
-        [ShipType.Whisper] = Tail(new[] { Pair(0.968f, -0.024f, 0.166f, 0.083f) }),
+        // Titan Prime: one aft nozzle pair.
+        [ShipType.TitanPrime] = Tail(new[] { Pair(0.968f, -0.024f, 0.166f, 0.083f) }),
 
-        // Gunship and Heavy Cruiser: two nozzle pairs each.
-        [ShipType.Gunship] = Tail(new[] { Pair(1, 0.02f, .29f, .045f), Pair(.92f, -.15f, .27f, .045f) }),
-        [ShipType.HeavyCruiser] = Tail(
+        // Prospector and Lancer: two nozzle pairs each.
+        [ShipType.Prospector] = Tail(new[] { Pair(1, 0.02f, .29f, .045f), Pair(.92f, -.15f, .27f, .045f) }),
+        [ShipType.Lancer] = Tail(
             new[] { Pair(.96f, .09f, 0.171f, 0.085f), Pair(.956f, -.126f, .165f, .075f) }),
 
-        // Bulk Freighter: one nozzle pair with a centred third nozzle. Ark: one nozzle pair.
-        [ShipType.BulkFreighter] = Tail(new[] { Pair(.977f, -.02f, .253f, .078f), new[] { new EngineNozzle(new Vector3(.977f, -.02f, 0), .078f) } }),
-        [ShipType.Ark] = Tail(new[] { Pair(.96f, -.124f, .24f, .064f) }),
+        // Warden: one nozzle pair with a centred third nozzle. Strider: one nozzle pair.
+        [ShipType.Warden] = Tail(new[] { Pair(.977f, -.02f, .253f, .078f), new[] { new EngineNozzle(new Vector3(.977f, -.02f, 0), .078f) } }),
+        [ShipType.Strider] = Tail(new[] { Pair(.96f, -.124f, .24f, .064f) }),
 
-        [ShipType.Frigate] = Tail(new[] { Pair(.957f, .16f, .056f, .04f) }),
-        [ShipType.Corvette] = Tail(new[] { Pair(0.999f, -0.045f, .117f, 0.094f) }),
-        [ShipType.Destroyer] = Tail(new[] { Pair(.955f, .032f, 0.182f, .087f) }),
-        [ShipType.SonarFrigate] = Tail(new[] { Pair(.95f, -.038f, 0.263f, .046f) }),
-        [ShipType.Sentinel] = Tail(new[] { Pair(.903f, -.232f, 0.265f, .066f) }),
-        [ShipType.Raider] = Tail(new[] { Pair(.916f, .014f, .084f, .047f), Pair(.842f, -.102f, 0.345f, 0.093f) }),
-        [ShipType.Marauder] = Tail(new[] { Pair(0.999f, .057f, 0.193f, 0.093f) }),
-        [ShipType.Apex] = Tail(new[] { Pair(.943f, .055f, 0.161f, .064f), Pair(.922f, -.069f, 0.319f, .048f) }),
+        [ShipType.Seraph] = Tail(new[] { Pair(.957f, .16f, .056f, .04f) }),
+        [ShipType.Phantom] = Tail(new[] { Pair(0.999f, -0.045f, .117f, 0.094f) }),
+        [ShipType.Bastion] = Tail(new[] { Pair(.955f, .032f, 0.182f, .087f) }),
+        [ShipType.Mirage] = Tail(new[] { Pair(.95f, -.038f, 0.263f, .046f) }),
+        [ShipType.Manticore] = Tail(new[] { Pair(.903f, -.232f, 0.265f, .066f) }),
+        [ShipType.Nemesis] = Tail(new[] { Pair(.916f, .014f, .084f, .047f), Pair(.842f, -.102f, 0.345f, 0.093f) }),
+        [ShipType.ValkyriePrime] = Tail(new[] { Pair(0.999f, .057f, 0.193f, 0.093f) }),
+        [ShipType.ColossusPrime] = Tail(new[] { Pair(.943f, .055f, 0.161f, .064f), Pair(.922f, -.069f, 0.319f, .048f) }),
 
-        // Factory: two nozzle pairs with a centred nozzle. Battleship: one broad nozzle pair.
-        [ShipType.Factory] = Tail(new[] { Pair(1, -.015f, .19f, .064f), Pair(1, -.142f, .209f, .066f), new[] { new EngineNozzle(new Vector3(1, -.015f, 0), .073f) } }),
-        [ShipType.Battleship] = Tail(new[] { Pair(0.967f, .01f, .171f, .083f) }),
+        // Vindicator: two nozzle pairs with a centred nozzle. Valkyrie: one broad nozzle pair.
+        [ShipType.Vindicator] = Tail(new[] { Pair(1, -.015f, .19f, .064f), Pair(1, -.142f, .209f, .066f), new[] { new EngineNozzle(new Vector3(1, -.015f, 0), .073f) } }),
+        [ShipType.Valkyrie] = Tail(new[] { Pair(0.967f, .01f, .171f, .083f) }),
     };
 
     /// <summary>Gets every configured nozzle in model-local thrust order.</summary>

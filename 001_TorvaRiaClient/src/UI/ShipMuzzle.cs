@@ -18,11 +18,11 @@ namespace TorvaRia.Client.UI;
 internal static class ShipMuzzle
 {
     /// <summary>
-    /// Flayer: the outer tip of the swept wing.
+    /// Colossus Prime: the outer tip of the swept wing.
     /// </summary>
     private static readonly Dictionary<ShipType, Vector3> Rows = new()
     {
-        [ShipType.Flayer] = new(-1.000f, -0.052f, 0.000f),
+        [ShipType.ColossusPrime] = new(-1.000f, -0.052f, 0.000f),
     };
 
     /// <summary>

@@ -21,22 +21,22 @@ internal static class ShipVisualScale
     /// </summary>
     public static float Player(ShipType type) => type switch
     {
-        ShipType.Prawn => 2.1f,
-        ShipType.Bass => 1.95f,
-        ShipType.Barracuda => 2.75f,
-        ShipType.Piranha => 1.5f,
-        ShipType.ReefShark => 2.2f,
-        ShipType.SwordFish => 2.3f,
-        ShipType.ManOFWar => 2.4f,
-        ShipType.Lanternfish => 2.5f,
-        ShipType.Octopus or ShipType.Orca or ShipType.Spaceball => 2.8f,
-        ShipType.Krait => 2.7f,
-        ShipType.Anglerfish => 3.2f,
-        ShipType.Squid => 2.9f,
-        ShipType.Narwhal => 3f,
-        ShipType.Flayer => 3.9f,
-        ShipType.Coalition => 3.05f,
-        ShipType.Whale => 3.1f,
+        ShipType.Raptor => 2.1f,
+        ShipType.Titan => 1.95f,
+        ShipType.Dart => 2.75f,
+        ShipType.TitanPrime => 1.5f,
+        ShipType.Prospector => 2.2f,
+        ShipType.Lancer => 2.3f,
+        ShipType.Warden => 2.4f,
+        ShipType.Strider => 2.5f,
+        ShipType.Seraph or ShipType.Phantom or ShipType.Bastion => 2.8f,
+        ShipType.Mirage => 2.7f,
+        ShipType.Manticore => 3.2f,
+        ShipType.Nemesis => 2.9f,
+        ShipType.ValkyriePrime => 3f,
+        ShipType.ColossusPrime => 3.9f,
+        ShipType.Vindicator => 3.05f,
+        ShipType.Valkyrie => 3.1f,
         _ => 1f,
     };
 
@@ -45,8 +45,8 @@ internal static class ShipVisualScale
     /// </summary>
     public static float Npc(NpcType type) => type switch
     {
-        NpcType.Merchant => 1.25f,
-        NpcType.Colonizer => 1.7f,
+        NpcType.Passive => 1.25f,
+        NpcType.Aggressive => 1.7f,
         _ => 1f,
     };
 
@@ -57,8 +57,8 @@ internal static class ShipVisualScale
     /// </summary>
     public static float Alien(string speciesId, NpcVariant variant)
     {
-        // Example: "overlord" at Legendary is 3.6 * 1.6 = 5.76, capped to the Flayer's 3.9.
-        // "hive_monolith" at Legendary stays 9.6 because bosses skip the cap.
+        // Example: "overlord" at Apex is 3.6 * 1.6 = 5.76, capped to the Colossus Prime's 3.9.
+        // "hive_monolith" at Apex stays 9.6 because bosses skip the cap.
         float maximumLength = BaseAlien(speciesId) * Variant(variant);
         return IsBoss(speciesId) ? maximumLength : MathF.Min(AlienMaximum, maximumLength);
     }
@@ -87,14 +87,14 @@ internal static class ShipVisualScale
         _ => 0f,
     };
 
-    /// <summary>Non-boss hostile hulls are capped at the Flayer size.</summary>
-    public static float AlienMaximum => Player(ShipType.Flayer);
+    /// <summary>Non-boss hostile hulls are capped at the Colossus Prime size.</summary>
+    public static float AlienMaximum => Player(ShipType.ColossusPrime);
 
-    /// <summary>Named variants are a discrete visual tier.</summary>
+    /// <summary>Alpha and Apex variants are a discrete visual tier.</summary>
     public static float Variant(NpcVariant variant) => variant switch
     {
-        NpcVariant.Named => 1.3f,
-        NpcVariant.Legendary => 1.6f,
+        NpcVariant.Alpha => 1.3f,
+        NpcVariant.Apex => 1.6f,
         _ => 1f,
     };
 }

@@ -190,6 +190,36 @@ namespace TorvaRia.Client.UI
             }
         }
 
+        /// <summary>
+        /// Moves one burst's sparks on by delta and poses its flash, heads and trails for the
+        /// burst's age: sparks slow down, cool from white-hot to orange and fade out.
+        /// </summary>
+        private static void Advance(SparkBurst burst, double delta)
+        {
+            float t = Mathf.Clamp((float)(burst.Age / SparkSeconds), 0f, 1f);
+            float step = (float)delta;
+            // Drag halves the speed about every 0.2 s.
+            float drag = Mathf.Exp(-3.5f * step);
+            for (int i = 0; i < SparksPerBurst; i++)
+            {
+                burst.Velocities[i] *= drag;
+                var head = burst.Heads[i].Position + burst.Velocities[i] * step;
+                burst.Heads[i].Position = head;
+                // The trail sits a short way back along the flight, so the pair reads as a streak.
+                burst.Tails[i].Position = head - burst.Velocities[i] * 0.035f;
+                burst.Heads[i].Scale = Vector3.One * burst.Size * (1f - 0.6f * t);
+                burst.Tails[i].Scale = Vector3.One * burst.Size * 0.6f * (1f - 0.6f * t);
+            }
+            Color spark = SparkHot.Lerp(SparkCool, t);
+            burst.HeadMaterial.AlbedoColor = new Color(spark.R, spark.G, spark.B, 1f - t);
+            burst.TailMaterial.AlbedoColor = new Color(SparkCool.R, SparkCool.G, SparkCool.B, 0.6f * (1f - t));
+
+            float flashT = Mathf.Clamp((float)(burst.Age / FlashSeconds), 0f, 1f);
+            burst.Flash.Visible = flashT < 1f;
+            burst.Flash.Scale = Vector3.One * burst.Size * (2f + 2f * flashT);
+            burst.FlashMaterial.AlbedoColor = new Color(SparkHot.R, SparkHot.G, SparkHot.B, 1f - flashT);
+        }
+
         private static readonly Color SparkHot = new Color(1f, 0.95f, 0.75f, 1f);
         private static readonly Color SparkCool = new Color(1f, 0.55f, 0.18f, 1f);
 

@@ -113,9 +113,9 @@ internal static class SpaceballVisuals
     /// <summary>A faction's color, or the idle glow when nobody is pushing.</summary>
     public static Color ColorOf(FactionId faction) => faction switch
     {
-        FactionId.Ares => SpaceMapView.FactionColor(SectorId.Ares),
-        FactionId.Aegis => SpaceMapView.FactionColor(SectorId.Aegis),
-        FactionId.Helios => SpaceMapView.FactionColor(SectorId.Helios),
+        FactionId.One => SpaceMapView.FactionColor(SectorId.HomeOne),
+        FactionId.Two => SpaceMapView.FactionColor(SectorId.HomeTwo),
+        FactionId.Three => SpaceMapView.FactionColor(SectorId.HomeThree),
         _ => Idle,
     };
 
@@ -227,9 +227,9 @@ internal static class SpaceballVisuals
     /// <summary>Short faction name for pills and scoreboards.</summary>
     public static string ShortName(FactionId faction) => faction switch
     {
-        FactionId.Ares => "Ares",
-        FactionId.Aegis => "Aegis",
-        FactionId.Helios => "Helios",
+        FactionId.One => "Ares",
+        FactionId.Two => "Aegis",
+        FactionId.Three => "Helios",
         _ => "—",
     };
 
@@ -276,7 +276,7 @@ internal static class SpaceballVisuals
         => $"Ares {state.ScoreOne} · Aegis {state.ScoreTwo} · Helios {state.ScoreThree}";
 
     /// <summary>The three factions in order, for the score row.</summary>
-    private static readonly FactionId[] Sides = { FactionId.Ares, FactionId.Aegis, FactionId.Helios };
+    private static readonly FactionId[] Sides = { FactionId.One, FactionId.Two, FactionId.Three };
 
     /// <summary>
     /// The score as spans: each faction's name in its own color followed by its score. The viewer's

@@ -330,6 +330,15 @@ public partial class WingPodVisuals : Node3D
         // A ship is marked seen even with no pods, so it keeps its entry and its eased heading
         // while it carries none.
         _seen.Add(playerEntityId);
+        // Every pod is hidden first and EnsurePod shows the ones placed below, so a slot emptied
+        // since the last frame stops being drawn.
+        foreach (var drawn in ship.Pods)
+        {
+            if (drawn is not null)
+            {
+                drawn.Visible = false;
+            }
+        }
         for (var index = 0; index < pods.Count; index++)
         {
             var pod = pods[index];
@@ -362,6 +371,7 @@ public partial class WingPodVisuals : Node3D
                 shipPosition.X + ship.Offsets[placed].X,
                 HoverHeight,
                 shipPosition.Z + ship.Offsets[placed].Y);
+            ship.Pods[placed]!.Scale = Vector3.One * PodSize(shipLength);
         }
 
         // The pods' angle follows their ship's: a difference past a half-circle turns the other way, so the pods never spin the long way round.
@@ -518,6 +528,21 @@ public partial class WingPodVisuals : Node3D
         };
         AddChild(pod);
         return pod;
+    }
+
+    /// <summary>
+    /// Makes sure a slot on one ship has its pod node, drawing the model of the pod's definition
+    /// and level, and shows it.
+    /// </summary>
+    private void EnsurePod(ShipPods ship, uint playerEntityId, int slot, int definitionId, int level)
+    {
+        var pod = ship.Pods[slot] ??= NewPod(playerEntityId, slot);
+        var mesh = MeshFor(definitionId, level);
+        if (pod.Mesh != mesh)
+        {
+            pod.Mesh = mesh;
+        }
+        pod.Visible = true;
     }
 
     /// <summary>The mesh for a pod's definition and level, loaded once; null where no model has been authored yet.</summary>
