@@ -101,27 +101,27 @@ internal sealed partial class HonorSectionView : VBoxContainer
             nextCategory = "grado massimo raggiunto";
             honorNeeded = "—";
         }
-        _rank.SetRows(("Onore di sempre", honor is null ? "in attesa" : HonorText.Number(honor.Value.LifetimeHonor)),
+        _rank.SetRows(new[] { ("Onore di sempre", honor is null ? "in attesa" : HonorText.Number(honor.Value.LifetimeHonor)),
                       ("Posizione in fazione", placement),
                       ("Grado successivo", nextCategory),
-                      ("Onore richiesto", honorNeeded));
+                      ("Onore richiesto", honorNeeded) });
         _rank.SetNote("Il grado dipende anche dalla posizione nella tua fazione per onore di sempre.");
 
         // Without an honor packet the week card keeps a single waiting row; the rank card above is
         // already filled.
         if (honor is not { } week)
         {
-            _week.SetRows(("Stato", "in attesa del server"));
+            _week.SetRows(new[] { ("Stato", "in attesa del server") });
             return;
         }
         // An unknown title id gives an empty name, which is shown as no title this week.
         string title = HonorText.TitleName(week.TitleId);
-        _week.SetRows(
+        _week.SetRows(new[] {
             ("Titolo", title.Length > 0 ? title : "nessuno questa settimana"),
             ("Onore", HonorText.Number(week.WeeklyHonor)),
             ("Posizione", week.WeeklyRank > 0 ? HonorText.Ordinal(week.WeeklyRank) : "fuori classifica"),
             ("Uccisioni · morti", HonorText.Number(week.WeeklyKills) + " · " + HonorText.Number(week.WeeklyDeaths)),
-            ("Nuova classifica fra", HonorText.Remaining(week.SecondsToReset)));
+            ("Nuova classifica fra", HonorText.Remaining(week.SecondsToReset)) });
     }
 
     public override void _Notification(int what)
@@ -154,7 +154,7 @@ internal static class HonorText
     }
 
     public static string FactionName(FactionId faction) =>
-        faction is FactionId.Federation or FactionId.Orion or FactionId.Wanderers
+        faction is FactionId.One or FactionId.Two or FactionId.Three
             ? SpaceMapView.RegionName((SectorId)((byte)faction * 10 + 1))
             : "—";
 
@@ -201,8 +201,8 @@ internal static class HonorText
         LeaderboardCategory.HonorLifetime => "Onore di sempre",
         LeaderboardCategory.HonorWeekly => "Onore della settimana",
         LeaderboardCategory.Experience => "Esperienza",
-        LeaderboardCategory.PlayerKills => "Uccisioni PvP",
-        LeaderboardCategory.AlienKills => "Alieni distrutti",
+        LeaderboardCategory.PvpKills => "Uccisioni PvP",
+        LeaderboardCategory.NpcKills => "Alieni distrutti",
         _ => category.ToString(),
     };
 
@@ -210,8 +210,8 @@ internal static class HonorText
     {
         LeaderboardCategory.HonorLifetime or LeaderboardCategory.HonorWeekly => "Onore",
         LeaderboardCategory.Experience => "XP",
-        LeaderboardCategory.PlayerKills => "Uccisioni",
-        LeaderboardCategory.AlienKills => "Alieni",
+        LeaderboardCategory.PvpKills => "Uccisioni",
+        LeaderboardCategory.NpcKills => "Alieni",
         _ => "Valore",
     };
 
@@ -224,8 +224,8 @@ internal static class HonorText
         string outcome = state.LastWasDeath ? $"Abbattuto da {other}" : $"Hai abbattuto {other}";
         string reason = state.LastReason switch
         {
-            HonorReason.SameFaction => " (stessa fazione)",
-            HonorReason.Repeat => $" (stesso pilota entro {HonorCatalog.RepeatCooldownMinutes} minuti)",
+            HonorReason.SameFactionKill => " (stessa fazione)",
+            HonorReason.RepeatedVictim => $" (stesso pilota entro {HonorCatalog.RepeatCooldownMinutes} minuti)",
             HonorReason.LevelGap => " (divario di livello)",
             HonorReason.Companion => " (compagno)",
             _ => string.Empty,
