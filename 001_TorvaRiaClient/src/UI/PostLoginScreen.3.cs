@@ -7,56 +7,10 @@ namespace TorvaRia.Client.UI;
 
 public partial class PostLoginScreen : Control
 {
-    /// <summary>
-    /// null! only silences the nullable warning. It must be set before any clan button or the
-    /// Auto-Weave toggle fires, because those handlers dereference it directly.
-    /// </summary>
-    private NetworkService _networkService = null!;
-
-    private const int HudFontSize = 14;
-    private const int HudNarrowFontSize = 11;
-    private PanelContainer? _settingsPanel;
-    private bool _automaticMissileLaunchEnabled;
-    private bool _autoWeaveEnabled;
-    private bool _autoRefineEnabled;
-    private PanelContainer? _clanPanel;
-    private Label? _clanOwnLabel;
-    private RichTextLabel? _clanMembers;
-    private RichTextLabel? _clanPending;
-    private Label? _clanViewed;
-    private Label? _clanFeedback;
-    private LineEdit? _clanSearchTag;
-    private LineEdit? _clanNameInput;
-    private LineEdit? _clanTagInput;
-    private LineEdit? _clanTargetUsername;
-    private OptionButton? _clanProposalPicker;
-    private OptionButton? _clanMemberPicker;
-
-    // The clan is reached in two steps and one path at a time. The wide stack at once showed
-    // the banner, the creation fields and both proposal lists together, clipped by the cockpit
-    // margin: the panel was taller than the screen.
-    private ClanPath _clanPath = ClanPath.Choice;
-    private VBoxContainer? _clanChoice;
-    private VBoxContainer? _clanJoin;
-    private VBoxContainer? _clanCreate;
-    private VBoxContainer? _clanPendingBox;
-    private VBoxContainer? _clanManage;
-
-    // Mobile-friendly sizing: phone touch targets and panel width.
-    internal const float MobileTouchSide = 44f;
-    internal const float ActionFeedbackWidth = 460f;
-    private const int BurstWeaponSlots = 10;
-
     // Each clan button disables itself while its action would be a guaranteed
     // refusal. The server still answers every press with a reasoned reply
     // (SPEC-0034 Q5) — disabling is just the visible half of the same rule.
     private readonly Dictionary<ClanAction, Button> _clanActionButtons = [];
-
-    /// <summary>
-    /// The platform is checked once, when the type is initialised, and stays fixed for the whole
-    /// process.
-    /// </summary>
-    internal static bool IsMobileLayout { get; } = OS.HasFeature("ios") || OS.HasFeature("android");
 
     /// <summary>
     /// The clan lives on the terminal site (SPEC-0034): opening it asks for the list,
@@ -104,7 +58,7 @@ public partial class PostLoginScreen : Control
         header.AddChild(_clanOwnLabel);
         Button refresh = new() { Name = "ClanRefresh", Text = "AGGIORNA" };
         refresh.Pressed += () =>
-            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.ListClans, 0, string.Empty, string.Empty, string.Empty));
+            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.QueryMyState, 0, string.Empty, string.Empty, string.Empty));
         header.AddChild(refresh);
 
         // The landing page: exactly one way forward, choosing the other after one step back.
@@ -145,7 +99,7 @@ public partial class PostLoginScreen : Control
         search.AddChild(_clanSearchTag);
         Button searchButton = new() { Name = "ClanSearch", Text = "CERCA" };
         searchButton.Pressed += () =>
-            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.ViewClan, 0, string.Empty, string.Empty, _clanSearchTag.Text.Trim()));
+            _networkService.Client.SendClanAction(new ClanActionRequestPacket(ClanAction.QueryClanByTag, 0, string.Empty, string.Empty, _clanSearchTag.Text.Trim()));
         // Pressing Enter in the tag field runs exactly the same search as the CERCA button.
         _clanSearchTag.TextSubmitted += _ => searchButton.EmitSignal(BaseButton.SignalName.Pressed);
         search.AddChild(searchButton);
@@ -155,7 +109,7 @@ public partial class PostLoginScreen : Control
         found.AddChild(foundContent);
         _clanViewed = new Label { Text = "Scrivi il tag di un clan e premi CERCA.", AutowrapMode = TextServer.AutowrapMode.WordSmart };
         foundContent.AddChild(_clanViewed);
-        AddClanActionButton(foundContent, "CHIEDI DI ENTRARE", ClanAction.RequestJoin);
+        AddClanActionButton(foundContent, "CHIEDI DI ENTRARE", ClanAction.Apply);
         _clanJoin.AddChild(ClanBackLink());
 
         // Founding: a clan name and a short tag of up to sixteen characters.
@@ -171,7 +125,7 @@ public partial class PostLoginScreen : Control
         _clanTagInput = new LineEdit { PlaceholderText = "Tag (sigla breve)", MaxLength = 16 };
         _clanTagInput.TextChanged += _ => RefreshClanUi();
         _clanCreate.AddChild(_clanTagInput);
-        AddClanActionButton(_clanCreate, "CREA", ClanAction.Found);
+        AddClanActionButton(_clanCreate, "CREA", ClanAction.Create);
         _clanCreate.AddChild(ClanBackLink());
 
         _clanPendingBox = new VBoxContainer { Name = "ClanPendingBox" };
@@ -187,11 +141,11 @@ public partial class PostLoginScreen : Control
         _clanPendingBox.AddChild(_clanProposalPicker);
         HFlowContainer proposalActions = new();
         _clanPendingBox.AddChild(proposalActions);
-        AddClanActionButton(proposalActions, "ACCETTA", ClanAction.Accept);
-        AddClanActionButton(proposalActions, "RIFIUTA", ClanAction.Reject);
-        AddClanActionButton(proposalActions, "RITIRA LA DOMANDA", ClanAction.Cancel);
-        AddClanActionButton(proposalActions, "APPROVA", ClanAction.Approve);
-        AddClanActionButton(proposalActions, "RESPINGI", ClanAction.Deny);
+        AddClanActionButton(proposalActions, "ACCETTA", ClanAction.AcceptInvitation);
+        AddClanActionButton(proposalActions, "RIFIUTA", ClanAction.DeclineInvitation);
+        AddClanActionButton(proposalActions, "RITIRA LA DOMANDA", ClanAction.WithdrawApplication);
+        AddClanActionButton(proposalActions, "APPROVA", ClanAction.ApproveApplication);
+        AddClanActionButton(proposalActions, "RESPINGI", ClanAction.RejectApplication);
 
         _clanManage = new VBoxContainer { Name = "ClanManage", Visible = false };
         _clanManage.AddThemeConstantOverride("separation", 8);
@@ -204,10 +158,10 @@ public partial class PostLoginScreen : Control
         _clanManage.AddChild(_clanMemberPicker);
         HFlowContainer memberActions = new();
         _clanManage.AddChild(memberActions);
-        AddClanActionButton(memberActions, "ESPELLI", ClanAction.Expel);
-        AddClanActionButton(memberActions, "UFFICIALE", ClanAction.Promote);
-        AddClanActionButton(memberActions, "MEMBRO", ClanAction.Demote);
-        AddClanActionButton(memberActions, "NUOVA GUIDA", ClanAction.Transfer);
+        AddClanActionButton(memberActions, "ESPELLI", ClanAction.Kick);
+        AddClanActionButton(memberActions, "UFFICIALE", ClanAction.PromoteOfficer);
+        AddClanActionButton(memberActions, "MEMBRO", ClanAction.DemoteOfficer);
+        AddClanActionButton(memberActions, "NUOVA GUIDA", ClanAction.TransferLeadership);
         _clanManage.AddChild(new Label { Text = "INVITA UN PILOTA", ThemeTypeVariation = "TitleLabel" });
         HBoxContainer inviteRow = new();
         _clanManage.AddChild(inviteRow);
@@ -215,14 +169,14 @@ public partial class PostLoginScreen : Control
         _clanTargetUsername.TextChanged += _ => RefreshClanUi();
         inviteRow.AddChild(_clanTargetUsername);
         AddClanActionButton(inviteRow, "INVITA", ClanAction.Invite);
-        AddClanActionButton(inviteRow, "REVOCA", ClanAction.Revoke);
+        AddClanActionButton(inviteRow, "REVOCA", ClanAction.RevokeInvitation);
         HBoxContainer leaveRow = new();
         _clanManage.AddChild(leaveRow);
         AddClanActionButton(leaveRow, "ESCI DAL CLAN", ClanAction.Leave);
         AddClanActionButton(leaveRow, "SCIOGLI IL CLAN", ClanAction.Disband);
 
         // Leaving, disbanding and expelling turn fire-red on hover.
-        foreach (ClanAction emphatic in new[] { ClanAction.Leave, ClanAction.Disband, ClanAction.Expel })
+        foreach (ClanAction emphatic in new[] { ClanAction.Leave, ClanAction.Disband, ClanAction.Kick })
         {
             StyleBoxFlat fireRed = HudStyle.Slot(HudStyle.Fire);
             fireRed.ContentMarginLeft = fireRed.ContentMarginRight = 12f;
@@ -269,23 +223,23 @@ public partial class PostLoginScreen : Control
         {
             ClanResultCode.Accepted => result.Action switch
             {
-                ClanAction.Found => "Clan creato.",
-                ClanAction.RequestJoin => "Domanda inviata: aspetta la risposta del clan.",
-                ClanAction.Accept => "Benvenuto nel clan.",
+                ClanAction.Create => "Clan creato.",
+                ClanAction.Apply => "Domanda inviata: aspetta la risposta del clan.",
+                ClanAction.AcceptInvitation => "Benvenuto nel clan.",
                 ClanAction.Leave => "Sei uscito dal clan.",
                 ClanAction.Disband => "Clan sciolto.",
-                ClanAction.ListClans or ClanAction.ViewClan or ClanAction.ListPendingRequests => string.Empty,
+                ClanAction.QueryMyState or ClanAction.QueryClanByTag or ClanAction.QueryMyState => string.Empty,
                 _ => "Fatto.",
             },
-            ClanResultCode.NoSuchClan => "Nessun clan con quel tag.",
-            ClanResultCode.NameTaken => "Nome o tag già usati da un altro clan.",
-            ClanResultCode.AlreadyInClan => "Fai già parte di un clan.",
-            ClanResultCode.ClanFull => "Il clan è al completo.",
-            ClanResultCode.AlreadyRequested => "C'è già una richiesta in attesa.",
+            ClanResultCode.NotFound => "Nessun clan con quel tag.",
+            ClanResultCode.NameOrTagTaken => "Nome o tag già usati da un altro clan.",
+            ClanResultCode.AlreadyMember => "Fai già parte di un clan.",
+            ClanResultCode.Full => "Il clan è al completo.",
+            ClanResultCode.AlreadyPending => "C'è già una richiesta in attesa.",
             ClanResultCode.NoPendingRequest => "Non c'è nessuna richiesta da gestire.",
-            ClanResultCode.NotAuthorised => "Il tuo ruolo non lo permette.",
+            ClanResultCode.NotAllowed => "Il tuo ruolo non lo permette.",
             ClanResultCode.RateLimited => "Troppe richieste: riprova fra poco.",
-            ClanResultCode.Invalid => "Richiesta non valida: controlla i campi.",
+            ClanResultCode.InvalidRequest => "Richiesta non valida: controlla i campi.",
             _ => "Errore del server: riprova.",
         };
     }
