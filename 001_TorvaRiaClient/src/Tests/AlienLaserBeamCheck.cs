@@ -79,7 +79,7 @@ public partial class AlienLaserBeamCheck : SceneTree
                 {
                     Mesh = mesh!,
                     Position = position,
-                    Scale = Vector3.One * ShipVisualScale.Alien(model, NpcVariant.Normal)
+                    Scale = Vector3.One * ShipVisualScale.Alien(model, NpcVariant.Standard)
                 };
                 _world.AddChild(alien);
                 var offset = _dart.Position - position;

@@ -57,7 +57,7 @@ public partial class AlienModelPreview : SceneTree
         world.AddChild(_camera);
         PlanarWorldCamera.Configure(_camera);
         _camera.AddChild(new SectorBackdrop());
-        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.S16);
+        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.S1_6);
         PlanarWorldCamera.Follow(_camera, Vector3.Zero);
         world.AddChild(new DirectionalLight3D
         {
@@ -80,16 +80,16 @@ public partial class AlienModelPreview : SceneTree
         // The census takes Species 0 to 5 and the boss row below takes 6 to 9. The position arrays
         // must keep those counts.
         for (int i = 0; i < censusAreas.Length; i++)
-            AddAlien(census, Species[i].Item1, NpcVariant.Normal,
+            AddAlien(census, Species[i].Item1, NpcVariant.Standard,
                 new Vector3(censusAreas[i], 0f, -12f), Species[i].Item2);
 
         var bossAreas = new[] { -25f, -15f, -3.5f, 16f };
         for (int i = 0; i < bossAreas.Length; i++)
-            AddAlien(census, Species[6 + i].Item1, NpcVariant.Normal,
+            AddAlien(census, Species[6 + i].Item1, NpcVariant.Standard,
                 new Vector3(bossAreas[i], 0f, 5f), Species[6 + i].Item2);
 
         var variants = Page(world);
-        var npcVariants = new[] { NpcVariant.Normal, NpcVariant.Elite, NpcVariant.Cosmic };
+        var npcVariants = new[] { NpcVariant.Standard, NpcVariant.Elite, NpcVariant.Cosmic };
         for (int i = 0; i < npcVariants.Length; i++)
         {
             AddAlien(variants, "stalker", npcVariants[i], new Vector3(-24f + i * 8f, 0f, -4f),
@@ -144,7 +144,7 @@ public partial class AlienModelPreview : SceneTree
             Scale = Vector3.One * scale
         };
         page.AddChild(model);
-        var label = variant == NpcVariant.Normal ? id : $"{id} {variant.ToString().ToUpperInvariant()}";
+        var label = variant == NpcVariant.Standard ? id : $"{id} {variant.ToString().ToUpperInvariant()}";
         AddLabel(model, $"{label} {longest:0.0}");
     }
 

@@ -28,8 +28,8 @@ public partial class AssignedEquipmentCheck : SceneTree
     private static readonly int ShieldId = Definition("aegis_shell_a2");
     private static readonly InventoryEntryPacket[] Page =
     {
-        new(InventoryEntryKind.Ship, 4, 1, 0, TitanId, -1, 0, -1, 1),
-        new(InventoryEntryKind.Ship, 5, 1, 0, DartId, -1, 0, -1, 1),
+        new(InventoryEntryKind.OwnedShip, 4, 1, 0, TitanId, -1, 0, -1, 1),
+        new(InventoryEntryKind.OwnedShip, 5, 1, 0, DartId, -1, 0, -1, 1),
         new(InventoryEntryKind.Module, 3007, 1, 41, 0, -1, 12, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 42, 0, -1, 5, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 44, 0, -1, 3, -1, 0),
@@ -37,8 +37,8 @@ public partial class AssignedEquipmentCheck : SceneTree
         new(InventoryEntryKind.Shield, ShieldId, 1, 49, 0, -1, 1, -1, 0),
         new(InventoryEntryKind.Drone, 5001, 1, 43, 0, -1, 6, -1, 0),
         // Due pile: le pile non hanno un posto, «montato» non c'entra.
-        new(InventoryEntryKind.Commodity, 2003, 5000, 0, 0, -1, 0, -1, 0),
-        new(InventoryEntryKind.Resource, 1002, 150, 0, 0, -1, 0, -1, 0),
+        new(InventoryEntryKind.Material, 2003, 5000, 0, 0, -1, 0, -1, 0),
+        new(InventoryEntryKind.Material, 1002, 150, 0, 0, -1, 0, -1, 0),
         // Head-to-head: il Titan monta il 41, il Dart monta il 42 e lo scudo.
         new(InventoryEntryKind.Module, 3007, 1, 41, TitanId, 0, 12, -1, 1),
         new(InventoryEntryKind.Module, 3007, 1, 42, DartId, 2, 5, -1, 1),

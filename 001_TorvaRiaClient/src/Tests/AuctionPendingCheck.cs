@@ -114,7 +114,7 @@ public partial class AuctionPendingCheck : SceneTree
 
             void Result(
                 Guid request,
-                AuctionResultCode code = AuctionResultCode.Success)
+                AuctionResultCode code = AuctionResultCode.Accepted)
             {
                 Data(
                     AuctionResultSerializer.Serialize(
@@ -232,7 +232,7 @@ public partial class AuctionPendingCheck : SceneTree
                 new AuctionResultPacket(
                     active.RequestId,
                     1,
-                    AuctionResultCode.Success));
+                    AuctionResultCode.Accepted));
             dispatch(
                 new Peer(),
                 unreferenced,

@@ -73,7 +73,7 @@ namespace TorvaRia.Client.Tests
                         {
                             new BoosterTimer(BoosterKind.Damage, 3252),
                             new BoosterTimer(BoosterKind.Shield, 3600),
-                            new BoosterTimer(BoosterKind.Xp, 36000),
+                            new BoosterTimer(BoosterKind.Experience, 36000),
                         }), now);
                         _screen.RefreshBoosterTracker(_boosters);
                         break;

@@ -23,7 +23,7 @@ namespace TorvaRia.Client.Tests
                 BoosterTimer[] active =
                 {
                     new BoosterTimer(BoosterKind.Damage, 3252),
-                    new BoosterTimer(BoosterKind.Xp, 3840),
+                    new BoosterTimer(BoosterKind.Experience, 3840),
                 };
                 // 3252 s is 54 min 12 s; 3840 s is 1 h 4 min, shown with hours
                 Check(BoosterText.Hud(active) == "DANNO 54:12\nXP 1:04:00", "riquadro: " + BoosterText.Hud(active));

@@ -135,7 +135,7 @@ public partial class ClanUiCheck : SceneTree
         Find<Button>("ClanJoinPath").EmitSignal(BaseButton.SignalName.Pressed);
         _clans.ApplyState(new ClanStatePacket(
             7UL, FactionId.CostellaRossa, "Lupi Neri", "LUPI",
-            new[] { new ClanMemberStatePacket("Capo", ClanMemberRole.Comandante) }), "Luigi");
+            new[] { new ClanMemberStatePacket("Capo", ClanMemberRole.Leader) }), "Luigi");
         _screen.RenderClanUi(_clans, "Luigi");
         Check(Visible("ClanJoin") && !Visible("ClanCreate"), "UNISCITI A UN CLAN non apre la ricerca");
         // This path depends on the scene's structure, where the label is the first child of the
@@ -144,7 +144,7 @@ public partial class ClanUiCheck : SceneTree
         // The clan built above has one member, so the card must read "1 membri".
         Check(found.Text == "Lupi Neri [LUPI] · 1 membri", $"scheda del clan trovato: {found.Text}");
         _clans.ApplyResult(new ClanActionResultPacket(
-            ClanAction.FindClan, ClanResultCode.ClanNotFound, 0UL));
+            ClanAction.QueryClanByTag, ClanResultCode.NotFound, 0UL));
         _screen.RenderClanUi(_clans, "Luigi");
         Check(Find<Label>("ClanFeedback").Text == "Nessun clan con quel tag.",
             $"esito a parole: {Find<Label>("ClanFeedback").Text}");
@@ -156,9 +156,9 @@ public partial class ClanUiCheck : SceneTree
         clans.ApplyState(new ClanStatePacket(
             9UL, FactionId.CostellaRossa, "Stelle Cadenti", "SC", new[]
             {
-                new ClanMemberStatePacket("Luigi", ClanMemberRole.Comandante),
-                new ClanMemberStatePacket("Marco", ClanMemberRole.Ufficiale),
-                new ClanMemberStatePacket("Anna", ClanMemberRole.Membro),
+                new ClanMemberStatePacket("Luigi", ClanMemberRole.Leader),
+                new ClanMemberStatePacket("Marco", ClanMemberRole.Officer),
+                new ClanMemberStatePacket("Anna", ClanMemberRole.Member),
             }), "Luigi");
         _screen.RenderClanUi(clans, "Luigi");
         Check(Visible("ClanManage") && !Visible("ClanChoice") && !Visible("ClanJoin"),

@@ -62,7 +62,7 @@ public partial class ConnectionFlowCheck : SceneTree
         _steps.Add(() => ExpectReject("Versione non compatibile col server: scarica l'ultima dal sito oppure riprova fra qualche minuto.", false, null)); // rifiuto inviato senza il suo protocollo
         _steps.Add(() => Reject(ConnectionRejectReason.ServerFull, serverOffset: 0));
         _steps.Add(() => ExpectReject("Il server è pieno. Riprova fra qualche minuto.", false, null));
-        _steps.Add(() => Reject(ConnectionRejectReason.LoginNotAvailable, serverOffset: 0));
+        _steps.Add(() => Reject(ConnectionRejectReason.ServerUnavailable, serverOffset: 0));
         _steps.Add(() => ExpectReject("Il server non accetta nuovi accessi in questo momento. Riprova più tardi.", false, null));
         _steps.Add(() => Check(LoginScreen.RejectText(ConnectionRejectReason.None, 0, 111) == "Connessione rifiutata dal server.", "testo generico"));
         _steps.Add(StepClosedBetweenAttempts);

@@ -30,20 +30,20 @@ public partial class CpuChargesCheck : SceneTree
     private static readonly Packets.InventoryEntryPacket[] Page =
     [
         // Le due navi: quella attiva usa la configurazione 2, l'altra la 1.
-        new(Packets.InventoryEntryKind.Ship, 3, 1, 0, ActiveShip, -1, 0, -1, 2, 0),
-        new(Packets.InventoryEntryKind.Ship, 4, 1, 0, OtherShip, -1, 0, -1, 1, 0),
+        new(Packets.InventoryEntryKind.OwnedShip, 3, 1, 0, ActiveShip, -1, 0, -1, 2, 0),
+        new(Packets.InventoryEntryKind.OwnedShip, 4, 1, 0, OtherShip, -1, 0, -1, 1, 0),
         // La CPU a cariche della nave attiva nella configurazione in uso e il navigatore
         // nell'altra configurazione.
-        new(Packets.InventoryEntryKind.Cpu, 6012, 7, 61, ActiveShip, 0, 1, -1, 2, 0),
-        new(Packets.InventoryEntryKind.Cpu, 6011, 1, 62, ActiveShip, 0, 1, -1, 1, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6012, 7, 61, ActiveShip, 0, 1, -1, 2, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6011, 1, 62, ActiveShip, 0, 1, -1, 1, 0),
         // Quella di un'altra nave, che non deve contare.
-        new(Packets.InventoryEntryKind.Cpu, 6015, 20, 63, OtherShip, 0, 1, -1, 1, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6015, 20, 63, OtherShip, 0, 1, -1, 1, 0),
         // Le stesse sfuse, senza nave.
-        new(Packets.InventoryEntryKind.Cpu, 6012, 7, 61, 0, -1, 1, -1, 0, 0),
-        new(Packets.InventoryEntryKind.Cpu, 6011, 1, 62, 0, -1, 1, -1, 0, 0),
-        new(Packets.InventoryEntryKind.Cpu, 6015, 20, 63, 0, -1, 1, -1, 0, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6012, 7, 61, 0, -1, 1, -1, 0, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6011, 1, 62, 0, -1, 1, -1, 0, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6015, 20, 63, 0, -1, 1, -1, 0, 0),
         // Una copia nella nave attiva ma nella configurazione non in uso.
-        new(Packets.InventoryEntryKind.Cpu, 6012, 7, 61, ActiveShip, 1, 1, -1, 1, 0),
+        new(Packets.InventoryEntryKind.CpuModule, 6012, 7, 61, ActiveShip, 1, 1, -1, 1, 0),
     ];
 
     public override bool _Process(double delta)

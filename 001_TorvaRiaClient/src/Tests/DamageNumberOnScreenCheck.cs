@@ -97,13 +97,13 @@ public partial class DamageNumberOnScreenCheck : SceneTree
         // Projections are taken only after one processed frame with the camera placed.
         await ToSignal(this, SceneTree.SignalName.ProcessFrame);
         var alien = new Vector3(0f, 0f, alienZ);
-        UI.NpcStatusBars.Maximums(species.NetworkId, Shared.Data.NpcVariant.Common,
+        UI.NpcStatusBars.Maximums(species.NetworkId, Shared.Data.NpcVariant.Standard,
             out float maxHp, out float maxShield);
         bars.BeginFrame();
         plates.BeginFrame();
         bars.Show(camera, 78u, alien, 1.5f, new Shared.Packets.NpcStatePacket(78u, Shared.Packets.NpcType.Alien,
-            maxHp, maxShield, Shared.Packets.NpcLifecycleState.Active, 1UL, 0UL, species.NetworkId, Shared.Data.NpcVariant.Common));
-        plates.Show(camera, 78u, alien, 1.5f, species.NetworkId, Shared.Data.NpcVariant.Common);
+            maxHp, maxShield, Shared.Packets.NpcLifecycleState.Active, 1UL, 0UL, species.NetworkId, Shared.Data.NpcVariant.Standard));
+        plates.Show(camera, 78u, alien, 1.5f, species.NetworkId, Shared.Data.NpcVariant.Standard);
         bars.EndFrame();
         plates.EndFrame();
         // These are the pixels covered by a 1.5 world radius, taking camera.Size as the world
@@ -159,7 +159,7 @@ public partial class DamageNumberOnScreenCheck : SceneTree
         Check(Shared.Data.NpcCatalog.TryGet(id, out var species), id + " non nel bestiario");
         Mesh mesh = UI.ModelCatalog.LoadMesh(UI.ModelCatalog.Alien(id))!;
         Check(mesh != null, "modello " + id + " assente");
-        var alien = new MeshInstance3D { Mesh = mesh, Scale = Vector3.One * UI.ShipVisualScale.Alien(id, Shared.Data.NpcVariant.Common) };
+        var alien = new MeshInstance3D { Mesh = mesh, Scale = Vector3.One * UI.ShipVisualScale.Alien(id, Shared.Data.NpcVariant.Standard) };
         viewport.AddChild(alien);
         UI.PostLoginScreen.UpdateVisualFacing(alien, new System.Numerics.Vector3(0, 0, -1), 10d, 0f + Mathf.Pi / 2f);
         var ship = new Vector3(0f, 0f, shipBelow);
@@ -184,14 +184,14 @@ public partial class DamageNumberOnScreenCheck : SceneTree
         Vector3 alienCenter = alien.GlobalTransform * mesh.GetAabb().GetCenter();
         float radius = UI.PostLoginScreen.ShipHitRadius(alien);
         // Un mostro ferito: 60 per cento dello scafo e 40 per cento dello scudo.
-        UI.NpcStatusBars.Maximums(species.NetworkId, Shared.Data.NpcVariant.Common,
+        UI.NpcStatusBars.Maximums(species.NetworkId, Shared.Data.NpcVariant.Standard,
             out float maxHp, out float maxShield);
         bars.BeginFrame();
         plates.BeginFrame();
         bars.Show(camera, 77u, alienCenter, radius, new Shared.Packets.NpcStatePacket(77u, Shared.Packets.NpcType.Alien,
             maxHp * 0.6f, maxShield * 0.4f, Shared.Packets.NpcLifecycleState.Active, 1UL, 0UL, species.NetworkId,
-            Shared.Data.NpcVariant.Common));
-        plates.Show(camera, 77u, alienCenter, radius, species.NetworkId, Shared.Data.NpcVariant.Common);
+            Shared.Data.NpcVariant.Standard));
+        plates.Show(camera, 77u, alienCenter, radius, species.NetworkId, Shared.Data.NpcVariant.Standard);
         bars.EndFrame();
         plates.EndFrame();
         // Il punto naturale del numero sopra l'alieno: deve cadere fuori dalla parte libera.

@@ -34,20 +34,20 @@ public partial class EquipmentPanelCheck : SceneTree
         new(InventoryEntryKind.Module, 3007, 1, 60, OtherShipId, 0, 9, -1, 1),
         new(InventoryEntryKind.ShipTemplate, 5, 1, 0, ShipId, -1, 0, -1, 1),
         new(InventoryEntryKind.Module, 3007, 1, 41, 0, -1, 12, -1, 0),
-        new(InventoryEntryKind.Ammo, 2003, 5000, 0, 0, -1, 0, -1, 0),
-        new(InventoryEntryKind.Ammo, 2002, 20, 0, 0, -1, 0, -1, 0),
+        new(InventoryEntryKind.Consumable, 2003, 5000, 0, 0, -1, 0, -1, 0),
+        new(InventoryEntryKind.Consumable, 2002, 20, 0, 0, -1, 0, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 42, ShipId, 0, 16, -1, 1),
-        new(InventoryEntryKind.WingPod, 5001, 1, 43, -1, 0, 6, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, -1, 0, 6, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 44, -1, 1, 3, 0, 1),
-        new(InventoryEntryKind.WingPod, 5002, 1, 47, -1, 4, 2, -1, 0),
-        new(InventoryEntryKind.WingPod, 5003, 1, 49, -1, 2, 1, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5002, 1, 47, -1, 4, 2, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5003, 1, 49, -1, 2, 1, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 46, ShipId, 2, 8, -1, 2),
         new(InventoryEntryKind.Module, 3007, 1, 60, 0, -1, 9, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 42, 0, -1, 16, -1, 0),
-        new(InventoryEntryKind.WingPod, 5001, 1, 43, 0, -1, 6, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, 0, -1, 6, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 44, 0, -1, 3, -1, 0),
-        new(InventoryEntryKind.WingPod, 5002, 1, 47, 0, -1, 2, -1, 0),
-        new(InventoryEntryKind.WingPod, 5003, 1, 49, 0, -1, 1, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5002, 1, 47, 0, -1, 2, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5003, 1, 49, 0, -1, 1, -1, 0),
         new(InventoryEntryKind.Module, 3007, 1, 46, 0, -1, 8, -1, 0),
     ];
     private PostLoginScreen _world = null!;
@@ -342,7 +342,7 @@ public partial class EquipmentPanelCheck : SceneTree
                     hull.TabButton(WarehouseTab.Other).EmitSignal(BaseButton.SignalName.Pressed);
                     return false;
                 case 16:
-                    Check(hull!.WarehouseSlots.Where(s => s.HasItem).All(s => s.Item.Kind == InventoryEntryKind.Ammo) && hull.WarehouseSlots.Count(s => s.HasItem) == 2, "Altro: le munizioni, senza i droni della baia");
+                    Check(hull!.WarehouseSlots.Where(s => s.HasItem).All(s => s.Item.Kind == InventoryEntryKind.Consumable) && hull.WarehouseSlots.Count(s => s.HasItem) == 2, "Altro: le munizioni, senza i droni della baia");
                     Capture($"warehouse-nave-altro-{size}.png");
                     // Tab 2 is Droni.
                     header.CurrentTab = 2;

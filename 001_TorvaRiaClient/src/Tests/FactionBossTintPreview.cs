@@ -45,7 +45,7 @@ public partial class FactionBossTintPreview : SceneTree
         PlanarWorldCamera.Follow(_camera, Vector3.Zero);
         world.AddChild(new DirectionalLight3D { Transform = (Transform3D)GD.StrToVar("Transform3D(0.87758255, 0.3088544, -0.36668488, 0, 0.7648422, 0.64421767, 0.47942555, -0.56535417, 0.6712122, 0, 0, 0)") });
         var hive = ModelCatalog.LoadMesh(ModelCatalog.Alien("hive_sovereign"));
-        float scale = ShipVisualScale.Alien("hive_sovereign", Shared.Data.NpcVariant.Normal);
+        float scale = ShipVisualScale.Alien("hive_sovereign", Shared.Data.NpcVariant.Standard);
         for (int i = 0; i < _models.Length; i++)
         {
             // x = -21 + i * 14 gives -21, -7, 7 and 21. That is four evenly spaced models centred

@@ -36,7 +36,7 @@ public partial class GameplayReferencePreview : SceneTree
         PlanarWorldCamera.Configure(_camera);
         var backdrop = new SectorBackdrop();
         _camera.AddChild(backdrop);
-        backdrop.SetSector(SectorId.S11, false);
+        backdrop.SetSector(SectorId.S1_1, false);
 
         root.AddChild(new DirectionalLight3D { RotationDegrees = new Vector3(-55, -25, 0), LightEnergy = 1.5f });
         _ship = ModelCatalog.Instantiate("Ships/Titan/Goliath.glb");

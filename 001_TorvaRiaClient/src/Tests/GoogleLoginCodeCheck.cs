@@ -186,7 +186,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
     private void StepBadUrl()
     {
         Check(Client.GoogleStage == GoogleLoginStage.Starting && Status == "Apertura di Google...", "avvio non partito");
-        Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ok,
+        Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ready,
             "https://accounts.google.com.evil.example/o/oauth2")));
     }
 
@@ -196,7 +196,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
         Check(Status == "Indirizzo di accesso non valido." && Client.GoogleStage == GoogleLoginStage.Idle
             && Node<Button>("GoogleButton").Text == "ENTRA CON GOOGLE", "indirizzo non valido senza avviso o non in Idle");
         PressGoogle();
-        Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ok, Url)));
+        Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ready, Url)));
     }
 
     private void StepBrowserOpened()
@@ -278,7 +278,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
     {
         CheckCodeStage("Nel browser è comparso un codice di 6 cifre. Scrivilo qui.");
         SendCode("111111");
-        Result(GoogleLoginOutcome.TimedOut);
+        Result(GoogleLoginOutcome.Expired);
     }
 
     private void StepSpontaneousExpired()
@@ -286,7 +286,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
         // Anche senza un codice inviato, il server può chiudere l'accesso da sé.
         CheckCodeStage("Nel browser è comparso un codice di 6 cifre. Scrivilo qui.");
         Check(!Client.GoogleCodePending && Client.GoogleCodeAttempts == 0, "codice in attesa prima dell'Expired spontaneo");
-        Result(GoogleLoginOutcome.TimedOut);
+        Result(GoogleLoginOutcome.Expired);
         Check(Client.GoogleStage == GoogleLoginStage.Idle, "Expired spontaneo non torna a Idle");
     }
 
@@ -397,7 +397,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
     private void StartToCode()
     {
         PressGoogle();
-        Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ok, Url)));
+        Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ready, Url)));
         Check(Client.GoogleStage == GoogleLoginStage.WaitingBrowser, "nuovo avvio non arrivato al browser");
         Result(GoogleLoginOutcome.BrowserPending);
         Check(Client.GoogleStage == GoogleLoginStage.WaitingCode && Client.GoogleCodeAttempts == 0,

@@ -76,14 +76,14 @@ public partial class GoogleLoginFlowCheck : SceneTree
                     $"pannello del login {panel} fuori in altezza da {Root.Size}");
 
                 Google(GoogleLoginStage.Idle, new GoogleLoginStartResponsePacket(
-                    GoogleLoginStartStatus.Unavailable, ""), null);
+                    GoogleLoginStartStatus.NotConfigured, ""), null);
             }
             else if (_frames == 5)
             {
                 Check(Status == "Accesso con Google non disponibile su questo server.",
                     "manca l'avviso «non disponibile»");
                 Google(GoogleLoginStage.WaitingBrowser, new GoogleLoginStartResponsePacket(
-                    GoogleLoginStartStatus.Ok, Url), null);
+                    GoogleLoginStartStatus.Ready, Url), null);
             }
             else if (_frames == 7)
             {
@@ -102,14 +102,14 @@ public partial class GoogleLoginFlowCheck : SceneTree
                     Node<Button>("GoogleButton").Text == "ENTRA CON GOOGLE",
                     "annullamento senza avviso");
                 Google(GoogleLoginStage.Idle, null, new GoogleLoginResultPacket(
-                    GoogleLoginOutcome.EmailTaken, 0, "pilota@gmail.com", ""));
+                    GoogleLoginOutcome.EmailInUse, 0, "pilota@gmail.com", ""));
             }
             else if (_frames == 11)
             {
                 Check(Status.Contains("pilota@gmail.com") && Status.Contains("password"),
                     "email già usata senza avviso");
                 Google(GoogleLoginStage.Idle, null, new GoogleLoginResultPacket(
-                    GoogleLoginOutcome.NeedsRegistration, 0, "nuova@gmail.com", "Nuova"));
+                    GoogleLoginOutcome.RegistrationRequired, 0, "nuova@gmail.com", "Nuova"));
             }
             else if (_frames == 13)
             {
@@ -163,7 +163,7 @@ public partial class GoogleLoginFlowCheck : SceneTree
                     "dal modulo corto non si torna al login");
 
                 Google(GoogleLoginStage.Idle, null, new GoogleLoginResultPacket(
-                    GoogleLoginOutcome.Entered, 9, "", "Nuova"));
+                    GoogleLoginOutcome.LoggedIn, 9, "", "Nuova"));
             }
             else if (_frames == 23)
             {
@@ -227,7 +227,7 @@ public partial class GoogleLoginFlowCheck : SceneTree
         Set(nameof(NetworkClient.GoogleStage), stage);
         Set(nameof(NetworkClient.LastGoogleStart), start);
         Set(nameof(NetworkClient.LastGoogleResult), result);
-        if (result is { Outcome: GoogleLoginOutcome.Entered })
+        if (result is { Outcome: GoogleLoginOutcome.LoggedIn })
             Set(nameof(NetworkClient.CurrentAuthenticationState), ClientAuthenticationState.Authenticated);
         Set(nameof(NetworkClient.GoogleVersion), Client.GoogleVersion + 1u);
     }

@@ -42,31 +42,31 @@ public partial class HangarCheck : SceneTree
     /// </summary>
     private static readonly InventoryEntryPacket[] Page =
     [
-        new(InventoryEntryKind.Ship, 5, 1, 0, ShipId, -1, 0, -1, 1, 0),
-        new(InventoryEntryKind.Ship, 3, 1, 0, OtherShipId, -1, 0, -1, 1, 0),
-        new(InventoryEntryKind.Weapon, 3007, 1, 41, 0, -1, 12, -1, 0, 0),
+        new(InventoryEntryKind.OwnedShip, 5, 1, 0, ShipId, -1, 0, -1, 1, 0),
+        new(InventoryEntryKind.OwnedShip, 3, 1, 0, OtherShipId, -1, 0, -1, 1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 41, 0, -1, 12, -1, 0, 0),
         new(InventoryEntryKind.Shield, ShieldId, 1, 49, 0, -1, 1, -1, 0, 0),
-        new(InventoryEntryKind.Pod, 5002, 1, 45, 0, -1, 1, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5002, 1, 45, 0, -1, 1, -1, 0, 0),
         new(InventoryEntryKind.Shard, 1002, 150, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Ammo, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Weapon, 3007, 1, 42, 0, -1, 16, -1, 0, 0),
+        new(InventoryEntryKind.Consumable, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 42, 0, -1, 16, -1, 0, 0),
         new(InventoryEntryKind.Shield, EngineId, 1, 50, 0, -1, 1, -1, 0, 0),
-        new(InventoryEntryKind.Cpu, RepairR4Id, 1, 51, 0, -1, 1, -1, 0, 0),
-        new(InventoryEntryKind.Pod, 5001, 1, 43, 0, -1, 6, -1, 0, 0),
-        new(InventoryEntryKind.Weapon, 3007, 1, 44, 0, -1, 3, -1, 0, 0),
-        new(InventoryEntryKind.Pod, 5004, 1, 48, 0, -1, 1, -1, 0, 12_400),
-        new(InventoryEntryKind.Weapon, 3007, 1, 46, 0, -1, 8, -1, 0, 0),
-        new(InventoryEntryKind.Weapon, 3007, 1, 47, 0, -1, 2, -1, 0, 0),
+        new(InventoryEntryKind.CpuModule, RepairR4Id, 1, 51, 0, -1, 1, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, 0, -1, 6, -1, 0, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 44, 0, -1, 3, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5004, 1, 48, 0, -1, 1, -1, 0, 12_400),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 46, 0, -1, 8, -1, 0, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 47, 0, -1, 2, -1, 0, 0),
         // Montati: sulla prima nave, nella baia e dentro i pod.
-        new(InventoryEntryKind.Weapon, 3007, 1, 42, ShipId, 0, 16, -1, 1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 42, ShipId, 0, 16, -1, 1, 0),
         new(InventoryEntryKind.Shield, EngineId, 1, 50, ShipId, 1, 1, -1, 1, 0),
-        new(InventoryEntryKind.Cpu, RepairR4Id, 1, 51, ShipId, 0, 1, -1, 1, 0),
-        new(InventoryEntryKind.Cpu, RepairR1Id, 1, 52, 0, -1, 1, -1, 0, 0),
-        new(InventoryEntryKind.Pod, 5001, 1, 43, Bay, 0, 6, -1, 0, 0),
-        new(InventoryEntryKind.Weapon, 3007, 1, 44, Bay, 1, 3, 0, 1, 0),
-        new(InventoryEntryKind.Pod, 5004, 1, 48, Bay, 2, 1, -1, 0, 12_400),
-        new(InventoryEntryKind.Weapon, 3007, 1, 46, ShipId, 2, 8, -1, 2, 0),
-        new(InventoryEntryKind.Weapon, 3007, 1, 47, Bay, 0, 2, 0, 2, 0),
+        new(InventoryEntryKind.CpuModule, RepairR4Id, 1, 51, ShipId, 0, 1, -1, 1, 0),
+        new(InventoryEntryKind.CpuModule, RepairR1Id, 1, 52, 0, -1, 1, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, Bay, 0, 6, -1, 0, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 44, Bay, 1, 3, 0, 1, 0),
+        new(InventoryEntryKind.WingPodModule, 5004, 1, 48, Bay, 2, 1, -1, 0, 12_400),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 46, ShipId, 2, 8, -1, 2, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 47, Bay, 0, 2, 0, 2, 0),
     ];
 
     private readonly List<string> _requests = [];
@@ -90,10 +90,10 @@ public partial class HangarCheck : SceneTree
 
     private static readonly InventoryEntryPacket[] ExtraPage =
     [
-        new(InventoryEntryKind.Ammo, 2002, 64, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Ammo, HudAmmo.DefinitionId(HudAmmo.Kind(LaserAmmunitionType.Amarantine)), 10_000, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Ammo, MissileCatalog.All[1].ItemDefinitionId, 3, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Ammo, 2, 7, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.Consumable, 2002, 64, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.Consumable, HudAmmo.DefinitionId(HudAmmo.Kind(LaserAmmunitionType.Amarantine)), 10_000, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.Consumable, MissileCatalog.All[1].ItemDefinitionId, 3, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.Consumable, 2, 7, 0, 0, -1, 0, -1, 0, 0),
     ];
     /// <summary>
     /// This is the same expression as the second ExtraPage entry. The two must stay equal, or
@@ -119,7 +119,7 @@ public partial class HangarCheck : SceneTree
         Check(valkyrie.Contains("\nLivello massimo\n") && !valkyrie.Contains("Esperienza"), $"Valkyrie al 6 nel suggerimento: {valkyrie}");
         // Un pod comprato al negozio parte dal suo livello.
         string bought = HangarItems.Describe(new InventoryEntryPacket(
-            InventoryEntryKind.Pod, 5_003, 1, 60, 0, -1, 4, -1, 0, 0));
+            InventoryEntryKind.WingPodModule, 5_003, 1, 60, 0, -1, 4, -1, 0, 0));
         Check(bought.Contains("Esperienza 800.000 / 3.000.000"), $"pod comprato al 4: {bought}");
     }
 
@@ -287,7 +287,7 @@ public partial class HangarCheck : SceneTree
         var items = KnownItems();
         // Ogni tipo del magazzino (le navi a parte) deve avere almeno un oggetto noto.
         foreach (InventoryEntryKind kind in Enum.GetValues<InventoryEntryKind>())
-            Check(kind == InventoryEntryKind.Ship || items.Any(item => item.Kind == kind),
+            Check(kind == InventoryEntryKind.OwnedShip || items.Any(item => item.Kind == kind),
                 $"tipo {kind} senza alcun oggetto noto al magazzino: aggiungilo a KnownItems e a HangarItems");
         // A standalone slot in the tree renders each catalogue item without touching the
         // inventory. It is removed and freed at the end.
@@ -308,7 +308,7 @@ public partial class HangarCheck : SceneTree
             // Known items show only the icon, and the name goes to the tooltip. The unknown id
             // checked below is the opposite case: no icon, and text with «Ignoto» and #2.
             Check(slot.IconTexture is not null && slot.Text.Length == 0, $"{tag}: casella senza icona o col nome scritto");
-            bool ammo = item.Kind is InventoryEntryKind.Ammo or InventoryEntryKind.Shard;
+            bool ammo = item.Kind is InventoryEntryKind.Consumable or InventoryEntryKind.Shard;
             // The stacks hold 1 234 and the grouping is a dot: 1 234 shows as «×1.234» and 10 000
             // as «×10.000».
             Check(!ammo || slot.BadgeText == "×1.234", $"{tag}: riga della pila «{slot.BadgeText}» invece di «×1.234»");
@@ -358,10 +358,10 @@ public partial class HangarCheck : SceneTree
             // Shield kind.
             var type = ItemCraftCatalog.GroupOf(definitionId) switch
             {
-                ItemCraftCatalog.EquipmentGroup.Weapon => InventoryEntryKind.Weapon,
+                ItemCraftCatalog.EquipmentGroup.Weapon => InventoryEntryKind.WeaponModule,
                 ItemCraftCatalog.EquipmentGroup.Generator => InventoryEntryKind.Shield,
-                ItemCraftCatalog.EquipmentGroup.Pod => InventoryEntryKind.Pod,
-                ItemCraftCatalog.EquipmentGroup.Cpu => InventoryEntryKind.Cpu,
+                ItemCraftCatalog.EquipmentGroup.Pod => InventoryEntryKind.WingPodModule,
+                ItemCraftCatalog.EquipmentGroup.Cpu => InventoryEntryKind.CpuModule,
                 _ => default(InventoryEntryKind),
             };
             if (type != default(InventoryEntryKind))
@@ -385,7 +385,7 @@ public partial class HangarCheck : SceneTree
         foreach (var element in SharedDataCatalog.Current.Equipment.GetProperty("legacyEquipment").GetProperty("laserAmmo").EnumerateArray())
             ammos.Add(element.GetProperty("definitionId").GetInt32());
         foreach (int ammo in ammos)
-            items.Add(new InventoryEntryPacket(InventoryEntryKind.Ammo, ammo, 1_234, 0, 0, -1, 0, -1, 0, 0));
+            items.Add(new InventoryEntryPacket(InventoryEntryKind.Consumable, ammo, 1_234, 0, 0, -1, 0, -1, 0, 0));
         return items;
     }
 
@@ -443,7 +443,7 @@ public partial class HangarCheck : SceneTree
         hangar.SelectTab(WarehouseTab.Other);
         Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Shard
               && s.IconTexture == InterfaceTextureCatalog.LoadItemIcon("void_shards")), "schegge senza icona");
-        Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Ammo
+        Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Consumable
               && s.IconTexture == InterfaceTextureCatalog.LoadItemIcon("ammo_x1")), "munizioni x1 senza icona");
         Check(WarehouseSlot(hangar, 41).GetTooltip().Contains("danno"), "tooltip del laser senza il danno");
         Check(hangar.WarehouseSlots.Count(s => !s.HasItem) >= 1, "nel magazzino serve una casella libera");
@@ -690,9 +690,9 @@ public partial class HangarCheck : SceneTree
             Check(hangar.WarehouseSlots.Any(s => !s.HasItem), $"scheda {tab} senza casella libera dove smontare");
         }
         // This runs with Other open, because Other is the last tab of the loop.
-        Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Ammo)
+        Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Consumable)
               && hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Shard)
-              && hangar.WarehouseSlots.Count(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Pod) == 1,
+              && hangar.WarehouseSlots.Count(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.WingPodModule) == 1,
             "Altro deve avere munizioni, materiali e il solo Wing-Pod fuori dalla baia");
 
         // Dalla scheda Armi si monta; con Altro aperta lo smontaggio trova comunque una casella libera.
@@ -738,7 +738,7 @@ public partial class HangarCheck : SceneTree
         Root.AddChild(second);
         var reopened = (HangarView)second.FindChild("Hangar", recursive: true, owned: false)!;
         Check(reopened.Tab == WarehouseTab.Cpu && reopened.TabButton(WarehouseTab.Cpu).ButtonPressed
-              && reopened.WarehouseSlots.Where(s => s.HasItem).All(s => s.Item!.Kind == InventoryEntryKind.Cpu),
+              && reopened.WarehouseSlots.Where(s => s.HasItem).All(s => s.Item!.Kind == InventoryEntryKind.CpuModule),
             "la seconda schermata non riapre la scheda CPU: " + reopened.Tab);
         Root.RemoveChild(second);
         second.QueueFree();

@@ -33,8 +33,8 @@ public partial class HangarCostCheck : SceneTree
     {
         var entries = new List<InventoryEntryPacket>
         {
-            new(InventoryEntryKind.Ship, 4, 1, 0, ShipId, -1, 0, -1, 1, 0),
-            new(InventoryEntryKind.Ship, 13, 1, 0, OtherShipId, -1, 0, -1, 1, 0),
+            new(InventoryEntryKind.OwnedShip, 4, 1, 0, ShipId, -1, 0, -1, 1, 0),
+            new(InventoryEntryKind.OwnedShip, 13, 1, 0, OtherShipId, -1, 0, -1, 1, 0),
         };
         ItemCraftCatalog.TryGetEquipmentDefinitionId("aegis_shell_a2", out int shellId);
         ItemCraftCatalog.TryGetEquipmentDefinitionId("ion_thruster_t3", out int thrusterId);
@@ -43,7 +43,7 @@ public partial class HangarCostCheck : SceneTree
         // thrusters. Module ids run 1000 to 1119 and upgrade levels cycle 1 to 16.
         for (int i = 0; i < 120; i++)
         {
-            var kind = i % 3 == 0 ? InventoryEntryKind.Frame : InventoryEntryKind.Pod;
+            var kind = i % 3 == 0 ? InventoryEntryKind.Frame : InventoryEntryKind.WingPodModule;
             int definitionId = kind == InventoryEntryKind.Frame ? 3007 : i % 3 == 1 ? shellId : thrusterId;
             entries.Add(new(kind, definitionId, 1, Frame + i, 0, -1, (byte)(1 + i % 16), -1, 0, 0));
         }
@@ -297,7 +297,7 @@ public partial class HangarCostCheck : SceneTree
             // the ship hangar's tab.
             foreach (InventoryEntryPacket entry in client.Inventory.Entries)
             {
-                if (entry.ShipId == 0 && entry.Kind != InventoryEntryKind.Ship
+                if (entry.ShipId == 0 && entry.Kind != InventoryEntryKind.OwnedShip
                     && HangarView.TabOf(entry) == shipHangar.Tab)
                     expected.Add(entry.ModuleId);
             }

@@ -47,7 +47,7 @@ public partial class HonorUiCheck : SceneTree
             // cooldown needs no edit here.
             Check(HonorText.Rules().Any(rule => rule.Item2.Contains(
                 $"{HonorCatalog.RepeatCooldownMinutes} minuti")), "regole");
-            Check(HonorText.FactionName(FactionId.Aegis) == "Aegis Directorate"
+            Check(HonorText.FactionName(FactionId.Two) == "Aegis Directorate"
                 && HonorText.FactionName(FactionId.None) == "—", "nomi delle fazioni come in Info");
             // The remaining checks use only HonorText, so the view can be freed now.
             section.QueueFree();

@@ -34,23 +34,23 @@ public partial class ItemCraftUiCheck : SceneTree
     const byte WeaponLevel = 12;
     static readonly InventoryEntryPacket[] Page =
     [
-        new(InventoryEntryKind.Vessel, 5, 1, 0, ShipId, -1, 0, -1, 1, 0),
+        new(InventoryEntryKind.OwnedShip, 5, 1, 0, ShipId, -1, 0, -1, 1, 0),
         new(InventoryEntryKind.Material, 1002, OwnedShards, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Equipment, 3007, 1, 41, 0, -1, WeaponLevel, -1, 0, 0),
-        new(InventoryEntryKind.Equipment, 3007, 1, 42, ShipId, 0, 16, -1, 1, 0),
-        new(InventoryEntryKind.WingPod, 5001, 1, 43, -1, 0, 6, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 41, 0, -1, WeaponLevel, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 42, ShipId, 0, 16, -1, 1, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, -1, 0, 6, -1, 0, 0),
         // Pod 1 alloggia il laser 2 nella config 1: l'albero lo deve mostrare anche dentro la pagina sintetica.
-        new(InventoryEntryKind.Equipment, 3007, 1, 44, -1, 1, 3, 0, 1, 0),
-        new(InventoryEntryKind.WingPod, 5004, 1, 48, -1, 2, 1, -1, 0, 0),
-        new(InventoryEntryKind.Equipment, 3007, 1, 46, ShipId, 0, 8, -1, 2, 0),
-        new(InventoryEntryKind.WingPod, 5002, 1, 47, -1, 4, 2, -1, 0, Wingpod125),
-        new(InventoryEntryKind.WingPod, 5002, 1, 45, 0, -1, 4, -1, 0, 0),
-        new(InventoryEntryKind.Equipment, 3007, 1, 42, 0, -1, 16, -1, 0, 0),
-        new(InventoryEntryKind.WingPod, 5001, 1, 43, 0, -1, 6, -1, 0, 0),
-        new(InventoryEntryKind.Equipment, 3007, 1, 44, 0, -1, 3, -1, 0, 0),
-        new(InventoryEntryKind.WingPod, 5004, 1, 48, 0, -1, 1, -1, 0, 0),
-        new(InventoryEntryKind.Equipment, 3007, 1, 46, 0, -1, 8, -1, 0, 0),
-        new(InventoryEntryKind.WingPod, 5002, 1, 47, 0, -1, 2, -1, 0, Wingpod125)
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 44, -1, 1, 3, 0, 1, 0),
+        new(InventoryEntryKind.WingPodModule, 5004, 1, 48, -1, 2, 1, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 46, ShipId, 0, 8, -1, 2, 0),
+        new(InventoryEntryKind.WingPodModule, 5002, 1, 47, -1, 4, 2, -1, 0, Wingpod125),
+        new(InventoryEntryKind.WingPodModule, 5002, 1, 45, 0, -1, 4, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 42, 0, -1, 16, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, 0, -1, 6, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 44, 0, -1, 3, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5004, 1, 48, 0, -1, 1, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, 3007, 1, 46, 0, -1, 8, -1, 0, 0),
+        new(InventoryEntryKind.WingPodModule, 5002, 1, 47, 0, -1, 2, -1, 0, Wingpod125)
     ];
     /// <summary>
     /// A const, so the static Page array above can use it whatever the declaration order. It
@@ -468,15 +468,15 @@ public partial class ItemCraftUiCheck : SceneTree
             if (reason != ItemCraftRejectReason.Unknown)
                 Check(!string.IsNullOrWhiteSpace(InventoryManagementScreen.KnownRejectText(reason)),
                     $"motivo di sintesi {reason} senza testo");
-        var full = InventoryManagementScreen.KnownRejectText(ItemCraftRejectReason.BayFull);
+        var full = InventoryManagementScreen.KnownRejectText(ItemCraftRejectReason.PodBayFull);
         Check(full.Contains("10/10") && full.Contains("vendi un drone"), "baia piena nel Tech Lab: " + full);
         // Il sintetizzato si monta nella baia subito: il testo dice dove finisce, non un generico «assemblato».
         var built = InventoryManagementScreen.SynthesisDoneText(new ItemSynthesisResultPacket(
             Guid.NewGuid(), ItemSynthesisRecipe.ValkyriePod, true, ItemCraftRejectReason.Unknown, 91));
         Check(built == "Assemblato: Valkyrie Pod, già montato nella baia dei droni.", "Valkyrie sintetizzato: " + built);
-        Check(InventoryManagementScreen.KnownRejectText(ItemCraftRejectReason.DefinitionOwned).Contains("uno per tipo"),
+        Check(InventoryManagementScreen.KnownRejectText(ItemCraftRejectReason.PermanentPodOwned).Contains("uno per tipo"),
             "drone permanente già posseduto: " + InventoryManagementScreen.KnownRejectText(
-                ItemCraftRejectReason.DefinitionOwned));
+                ItemCraftRejectReason.PermanentPodOwned));
         // Row puts ship 0 in the warehouse (slot -1) and any other ship in slot 0. Here one
         // Valkyrie is in the warehouse and one is on ship -1.
         var owned = new List<InventoryEntryPacket> { Row(5001, 1), Row(5001, 1, -1) };
@@ -497,7 +497,7 @@ public partial class ItemCraftUiCheck : SceneTree
     }
 
     static InventoryEntryPacket Row(int definition, long id, long ship = 0)
-        => new(InventoryEntryKind.WingPod, definition, 1, id, ship, ship == 0 ? (short)-1 : (short)0, 0, -1, 0, 0);
+        => new(InventoryEntryKind.WingPodModule, definition, 1, id, ship, ship == 0 ? (short)-1 : (short)0, 0, -1, 0, 0);
 
     /// <summary>
     /// The reject and recipe texts do not depend on the window size, so they are checked once,

@@ -160,17 +160,17 @@ public partial class ItemSaleUiCheck : SceneTree
     {
         InventoryEntryPacket[] entries =
         [
-            new(InventoryEntryKind.Ship, 5, 1, 0, DartId, -1, 0, -1, 1, 0),
-            new(InventoryEntryKind.Ship, 4, 1, 0, TitanId, -1, 0, -1, 1, 0),
-            ..withCannon ? new[] { Stored(InventoryEntryKind.Weapon, CannonId, FreeCannon, level: 7) }
+            new(InventoryEntryKind.OwnedShip, 5, 1, 0, DartId, -1, 0, -1, 1, 0),
+            new(InventoryEntryKind.OwnedShip, 4, 1, 0, TitanId, -1, 0, -1, 1, 0),
+            ..withCannon ? new[] { Stored(InventoryEntryKind.WeaponModule, CannonId, FreeCannon, level: 7) }
                 : Array.Empty<InventoryEntryPacket>(),
-            Stored(InventoryEntryKind.Weapon, CannonId, MountedCannon, level: 3),
-            Stored(InventoryEntryKind.Weapon, IonId, Aetherium),
+            Stored(InventoryEntryKind.WeaponModule, CannonId, MountedCannon, level: 3),
+            Stored(InventoryEntryKind.WeaponModule, IonId, Aetherium),
             Stored(InventoryEntryKind.Drone, 5003, Reaper),
-            Stored(InventoryEntryKind.Weapon, 3007, Vortex),
+            Stored(InventoryEntryKind.WeaponModule, 3007, Vortex),
             Stored(InventoryEntryKind.Shield, ShieldId, Shield),
-            new(InventoryEntryKind.Ammunition, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
-            new(InventoryEntryKind.Weapon, CannonId, 1, MountedCannon, TitanId, 0, 3, -1, 1, 0),
+            new(InventoryEntryKind.Consumable, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
+            new(InventoryEntryKind.WeaponModule, CannonId, 1, MountedCannon, TitanId, 0, 3, -1, 1, 0),
         ];
         return entries;
     }
@@ -215,7 +215,7 @@ public partial class ItemSaleUiCheck : SceneTree
         throw new InvalidOperationException($"modulo {moduleId} assente dalla lista del magazzino");
     }
 
-    private static string Name(int definition, InventoryEntryKind kind = InventoryEntryKind.Weapon) =>
+    private static string Name(int definition, InventoryEntryKind kind = InventoryEntryKind.WeaponModule) =>
         HangarItems.Name(new InventoryEntryPacket(kind, definition, 1, 1, 0, -1, 0, -1, 0, 0));
 
     private int ItemSaleRequests() =>
@@ -333,8 +333,8 @@ public partial class ItemSaleUiCheck : SceneTree
         ItemSaleSerializer.TryDeserialize(data, out ItemSaleRequestPacket sent);
         int sentBefore = _peer.Sent.Count;
         Receive(ItemSaleSerializer.Serialize(new ItemSaleResultPacket(
-            sent.RequestId, FreeCannon, ItemSaleCode.Ok, 50_000, 1_050_000)));
-        Check(!_client.HasPendingItemSale && _client.LastItemSaleResult is { Code: ItemSaleCode.Ok },
+            sent.RequestId, FreeCannon, ItemSaleCode.Accepted, 50_000, 1_050_000)));
+        Check(!_client.HasPendingItemSale && _client.LastItemSaleResult is { Code: ItemSaleCode.Accepted },
             "esito accettato non registrato");
         Check(_client.TryGetEconomyState(out EconomyStatePacket updated) && updated.Credits == 1_050_000,
             "saldo Solaris non aggiornato dall'esito");
@@ -347,7 +347,7 @@ public partial class ItemSaleUiCheck : SceneTree
 
         // Un esito ripetuto non rilegge l'inventario un'altra volta.
         Receive(ItemSaleSerializer.Serialize(new ItemSaleResultPacket(
-            sent.RequestId, FreeCannon, ItemSaleCode.Ok, 50_000, 1_050_000)));
+            sent.RequestId, FreeCannon, ItemSaleCode.Accepted, 50_000, 1_050_000)));
         // The same reply a second time must not start another reload.
         Check(_peer.Sent.Count == sentBefore + 1, "un esito ripetuto ha riletto di nuovo l'inventario");
 
@@ -445,7 +445,7 @@ public partial class ItemSaleUiCheck : SceneTree
         // Senza esito nessuno sa se è partita: l'inventario riletto governa, e un esito
         // tardivo non sblocca e non scrive il testo della vendita persa.
         Receive(ItemSaleSerializer.Serialize(new ItemSaleResultPacket(
-            second.RequestId, Shield, ItemSaleCode.Ok, 500, 1_050_500)));
+            second.RequestId, Shield, ItemSaleCode.Accepted, 500, 1_050_500)));
         Check(_client.LastItemSaleResult is null &&
               _client.TryGetEconomyState(out EconomyStatePacket late) && late.Credits == 1_050_000,
             "esito tardivo applicato");

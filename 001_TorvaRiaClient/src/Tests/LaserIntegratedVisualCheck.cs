@@ -237,7 +237,7 @@ public partial class LaserIntegratedVisualCheck : SceneTree
                         foreach (var npc in Client.Npcs.Values)
                         {
                             if (npc.TryGetState(out NpcStatePacket npcState) &&
-                                npcState.State == NpcLifecycleState.Alive &&
+                                npcState.State == NpcLifecycleState.Active &&
                                 npc.SnapshotBuffer.TryGetLatest(out var sample))
                             {
                                 _npcId = npc.NpcEntityId;
@@ -264,7 +264,7 @@ public partial class LaserIntegratedVisualCheck : SceneTree
                     if (NpcBeam(LaserAmmoProfile.X2, Client.PlayerEntityId))
                     {
                         Check(Client.TryGetLastNpcCombatHit(out var npcHit) &&
-                            npcHit.Direction == NpcCombatDirection.Outgoing &&
+                            npcHit.Direction == NpcCombatDirection.PlayerToNpc &&
                             npcHit.LaserAmmunitionType == LaserAmmunitionType.X2,
                             "x2 server NPC hit");
                         Capture("pilot-npc-x2"); Mark("pilot-npc-x2", "ok");
@@ -301,7 +301,7 @@ public partial class LaserIntegratedVisualCheck : SceneTree
                     break;
                 case 22:
                     if (Client.TryGetLastNpcCombatHit(out var peerNpcHit) &&
-                        peerNpcHit.Direction == NpcCombatDirection.Outgoing &&
+                        peerNpcHit.Direction == NpcCombatDirection.PlayerToNpc &&
                         peerNpcHit.PlayerEntityId == _peerId)
                     {
                         // The observer does not choose an NPC. It takes the NPC id from the

@@ -42,9 +42,9 @@ public partial class LordScavengerCheck : SceneTree
             // Normal scale is compared exactly and ALPHA within a tolerance, and ALPHA must not
             // exceed AlienMaximum.
             Check(
-                ShipVisualScale.Alien("lord_scavenger", NpcVariant.Normal) == 2.4f
-                    && ShipVisualScale.Alien("lord_scavenger", NpcVariant.Normal)
-                        > ShipVisualScale.Alien("scavenger", NpcVariant.Normal)
+                ShipVisualScale.Alien("lord_scavenger", NpcVariant.Standard) == 2.4f
+                    && ShipVisualScale.Alien("lord_scavenger", NpcVariant.Standard)
+                        > ShipVisualScale.Alien("scavenger", NpcVariant.Standard)
                     && Mathf.IsEqualApprox(
                         ShipVisualScale.Alien("lord_scavenger", NpcVariant.Alpha),
                         3.12f)
@@ -52,23 +52,23 @@ public partial class LordScavengerCheck : SceneTree
                         <= ShipVisualScale.AlienMaximum,
                 "scala del Lord Scavenger");
 
-            Material bossGlow = FactionBossTint.OverlayFor(lord.NetworkId, SectorId.Sector1_8);
-            Material bossEnd = FactionBossTint.OverlayFor(lord.NetworkId, SectorId.Sector3_8);
+            Material bossGlow = FactionBossTint.OverlayFor(lord.NetworkId, SectorId.S1_8);
+            Material bossEnd = FactionBossTint.OverlayFor(lord.NetworkId, SectorId.S3_8);
             // ReferenceEquals requires one shared material instance across sectors, not an equal
             // copy. A non-StandardMaterial3D or null overlay for the sovereign throws, which still
             // ends as FAIL.
             Check(
                 bossGlow is StandardMaterial3D glow && ReferenceEquals(bossGlow, bossEnd)
                 && glow.AlbedoColor == FactionBossTint.LordScavengerGold
-                && glow.AlbedoColor != ((StandardMaterial3D)FactionBossTint.OverlayFor(sovereign.NetworkId, SectorId.Sector1_8)).AlbedoColor
-                && FactionBossTint.OverlayFor(scavenger.NetworkId, SectorId.Sector1_1) is null,
+                && glow.AlbedoColor != ((StandardMaterial3D)FactionBossTint.OverlayFor(sovereign.NetworkId, SectorId.S1_8)).AlbedoColor
+                && FactionBossTint.OverlayFor(scavenger.NetworkId, SectorId.S1_1) is null,
                 "velo oro del Lord Scavenger");
             Check(
-                NpcNameplates.Compose(lord.NetworkId, NpcVariant.Normal).Contains("Lord Scavenger")
+                NpcNameplates.Compose(lord.NetworkId, NpcVariant.Standard).Contains("Lord Scavenger")
                 && NpcNameplates.Compose(lord.NetworkId, NpcVariant.Alpha).Contains("Lord Scavenger ALPHA"),
                 $"nome sopra il Lord Scavenger: {NpcNameplates.Compose(lord.NetworkId, NpcVariant.Alpha)}");
 
-            foreach (SectorId sector in new[] { SectorId.Sector1_8, SectorId.Sector2_8, SectorId.Sector3_8 })
+            foreach (SectorId sector in new[] { SectorId.S1_8, SectorId.S2_8, SectorId.S3_8 })
             {
                 // Each x-8 sector is checked separately, so a failure names the sector.
                 Check(

@@ -69,7 +69,7 @@ namespace TorvaRia.Client.Tests
                         uint target = 0;
                         foreach (var npc in client.Npcs.Values)
                         {
-                            if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Attackable) continue;
+                            if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Active) continue;
                             // In death mode only GalacticSoldier targets are accepted.
                             if (_deathMode && state.Type != NpcType.GalacticSoldier) continue;
                                 if (npc.SnapshotBuffer.TryGetLatest(out var position) && System.Numerics.Vector3.Distance(player.Position, position.Position) < 110f) { target = npc.NpcEntityId; break; }
@@ -121,7 +121,7 @@ namespace TorvaRia.Client.Tests
                     case Phase.Death:
                         // Keeps waiting while the NPC is absent, not yet Dying, or a launch is
                         // still pending; only the overall timeout ends this wait.
-                        if (!client.Npcs.TryGetValue(_npcId, out var dyingNpc) || !dyingNpc.TryGetState(out var dead) || dead.State != NpcLifecycleState.Dying || client.HasPendingMissileLaunch) return false;
+                        if (!client.Npcs.TryGetValue(_npcId, out var dyingNpc) || !dyingNpc.TryGetState(out var dead) || dead.State != NpcLifecycleState.Wreck || client.HasPendingMissileLaunch) return false;
                         // One or two missiles may have been accepted before the NPC started dying;
                         // with 10 initial rounds, 8 or 9 passes.
                         Check(client.TryGetMissileAmmoState(out var deathAmmo) && deathAmmo.Ammunition >= _initialAmmo - 2 && deathAmmo.Ammunition < _initialAmmo,"unexpected ammunition at NPC death");

@@ -151,28 +151,28 @@ public partial class MissileBudgetCheck : Node
 					CheckWheelZoom();
 					CheckInfoPanels();
 					Check(_client.TryGetLaserAmmunitionState(out var initialLaser)
-						&& initialLaser.Type is FS.LaserAmmunitionType.X1_KATANIUM, "initial laser selection from server");
-					Check(AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1_KATANIUM))
-						&& AmmoSlot(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1_KATANIUM))
+						&& initialLaser.Type is FS.LaserAmmunitionType.X1, "initial laser selection from server");
+					Check(AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1))
+						&& AmmoSlot(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1))
 							.GetNode<Label>("Count").Text.Length > 0,
 						"authoritative laser stock shown in ammo bar");
 					// The server must confirm X2 before X1 is restored. This exercises both a
 					// UI-driven and a request-driven selection change.
-					Click(AmmoSlot(U.HudAmmo.Kind(FS.LaserAmmunitionType.X2_PRODIUM)));
+					Click(AmmoSlot(U.HudAmmo.Kind(FS.LaserAmmunitionType.X2)));
 					Next(Phase.LaserSelected);
 					break;
 				case Phase.LaserSelected:
 					if (!_client.TryGetLaserAmmunitionState(out var temporaryLaser)
-						|| temporaryLaser.Type is not FS.LaserAmmunitionType.X2_PRODIUM
-						|| !AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X2_PRODIUM))) break;
-					Check(_client.SendLaserAmmunitionSelectRequest(FS.LaserAmmunitionType.X1_KATANIUM),
+						|| temporaryLaser.Type is not FS.LaserAmmunitionType.X2
+						|| !AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X2))) break;
+					Check(_client.SendLaserAmmunitionSelectRequest(FS.LaserAmmunitionType.X1),
 						"restore x1 laser selection");
 					Next(Phase.LaserRestored);
 					break;
 				case Phase.LaserRestored:
 					if (!_client.TryGetLaserAmmunitionState(out var restoredLaser)
-						|| restoredLaser.Type is not FS.LaserAmmunitionType.X1_KATANIUM
-						|| !AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1_KATANIUM))) break;
+						|| restoredLaser.Type is not FS.LaserAmmunitionType.X1
+						|| !AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1))) break;
 					for (int index = 0; index < 4; ++index)
 					{
 						// The casts 0 to 3 select the first four laser profiles.
@@ -228,14 +228,14 @@ public partial class MissileBudgetCheck : Node
 							// MaxValue-4). The z offset index*2-5 places the four missiles at -3,
 							// -1, 1 and 3.
 							Call("OnMissileSpawn", new FS.MissileSpawnPacket(uint.MaxValue - index,
-								_client.PlayerEntityId, FS.MissileTargetKind.NPC, _client.PlayerEntityId,
+								_client.PlayerEntityId, FS.MissileTargetKind.Npc, _client.PlayerEntityId,
 								_client.CurrentSectorId, center + new System.Numerics.Vector3(-10, 0, (int)(index * 2 - 5)),
 								_client.LastReceivedServerTick, TorvaRia.Shared.Data.MissileType.R_MISS, 1));
 						}
 						Check(_effects.EffectCount == 4, "four missile effects created");
 						// With four effects already live, a fifth spawn must leave the count at 4.
 						Call("OnMissileSpawn", new FS.MissileSpawnPacket(uint.MaxValue - 5,
-							_client.PlayerEntityId, FS.MissileTargetKind.NPC, _client.PlayerEntityId,
+							_client.PlayerEntityId, FS.MissileTargetKind.Npc, _client.PlayerEntityId,
 							_client.CurrentSectorId, center, _client.LastReceivedServerTick,
 							TorvaRia.Shared.Data.MissileType.R_MISS, 1));
 						Check(_effects.EffectCount == 4, "fifth missile rejected");
@@ -336,7 +336,7 @@ public partial class MissileBudgetCheck : Node
 					// Every condition must hold in the same frame. These are: server acceptance, a
 					// spawn received, ammunition changed, and the UI having consumed the latest
 					// missile result.
-					if (_client.LastMissileLaunchResult is { Status: FS.MissileLaunchStatus.ACCEPTED } result
+					if (_client.LastMissileLaunchResult is { Status: FS.MissileLaunchStatus.Accepted } result
 						&& _actualMissile != 0
 						&& _client.TryGetMissileAmmoState(out var afterLaunch)
 						&& afterLaunch.Ammunition != _initialAmmo
@@ -429,12 +429,12 @@ public partial class MissileBudgetCheck : Node
 
 	private void CheckStarterShipHud()
 	{
-		Check(_client.TryGetLocalShipState(out var ship) && ship.ShipType is FS.ShipType.DART,
+		Check(_client.TryGetLocalShipState(out var ship) && ship.ShipType is FS.ShipType.Dart,
 			"new account must receive authoritative Dart state");
 		Check(Field<Mesh>("_dartMesh") != null, "low-poly Dart mesh must load from the imported scene");
 		var local = Field<MeshInstance3D>("_localPlayerMesh");
 		Check(local.Visible && local.Mesh == Field<Mesh>("_dartMesh")
-			&& local.Scale.IsEqualApprox(Vector3.One * U.ShipVisualScale.Player(FS.ShipType.DART)),
+			&& local.Scale.IsEqualApprox(Vector3.One * U.ShipVisualScale.Player(FS.ShipType.Dart)),
 			"local Dart uses the imported mesh and current visual scale");
 		Check(_client.TryGetShipDurability(_client.PlayerEntityId, out var durability)
 			&& durability.Hull > 0 && Field<HBoxContainer>("_hudTopBar").IsVisibleInTree()
@@ -538,7 +538,7 @@ public partial class MissileBudgetCheck : Node
 		{
 			// Only active pirate NPCs with a snapshot are candidates. Ties keep the first one
 			// found, and 0 means none was found.
-			if (!state.TryGetState(out var npc) || npc.State != FS.NpcLifecycleState.ACTIVE
+			if (!state.TryGetState(out var npc) || npc.State != FS.NpcLifecycleState.Active
 				|| npc.Type != FS.NpcType.PIRATE
 				|| !state.SnapshotBuffer.TryGetLatest(out var snapshot)) continue;
 			float distance = System.Numerics.Vector3.Distance(snapshot.Position, _client.LocalPlayerSpatialState.Position);

@@ -151,7 +151,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                         Vector3 nearestPosition = default;
                         foreach (var npc in client.Npcs.Values)
                         {
-                            if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Alive
+                            if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Active
                                 || state.Type != NpcType.Drone
                                 || !npc.SnapshotBuffer.TryGetLatest(out var sample)) continue;
 
@@ -289,7 +289,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     // A wreck attacker waits until its own ship is reported Destroyed.
                     if (_scenario == "wreck" && _attacker
                         && (!client.TryGetShipLifecycle(client.PlayerEntityId, out var ship)
-                            || ship.State != ShipLifecycleState.Destroyed)) break;
+                            || ship.State != ShipLifecycleState.Wreck)) break;
                     Check(_spawnSeen && !_impactSeen, "observer receives despawn after spawn, without impact");
                     _ended = Time.GetTicksMsec();
                     _phase = Phase.Cleanup;
@@ -318,7 +318,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     }
                     if (_scenario == "wreck"
                         && (!client.TryGetShipLifecycle(_attackerId, out var restored)
-                            || restored.State != ShipLifecycleState.Alive)) break;
+                            || restored.State != ShipLifecycleState.Active)) break;
                     // The pattern binds as _attacker && (_scenario is "gate" or "wreck").
                     if (_attacker && _scenario is "gate" or "wreck")
                     {
@@ -447,8 +447,8 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
         // The expected reason depends on the scenario: Intercepted for gate, OwnerDisconnect for
         // target-lost, NoValidTarget otherwise. The scene effect must already be gone.
         Check(despawn.Reason == (_scenario == "gate" ? MissileDespawnReason.Intercepted
-            : _targetDisconnect ? MissileDespawnReason.OwnerDisconnect
-            : MissileDespawnReason.NoValidTarget) && _effects!.EffectCount == 0,
+            : _targetDisconnect ? MissileDespawnReason.AttackerGone
+            : MissileDespawnReason.TargetLost) && _effects!.EffectCount == 0,
             "authoritative despawn removed scene effect");
         _despawnSeen = true;
     }

@@ -189,7 +189,7 @@ public partial class MovementContextCheck : SceneTree
             SendContext(2, SectorId.Jorak);
             Blocked("Wreck moved");
             lifecycle(peer, ShipLifecycleSerializer.Serialize(new ShipLifecyclePacket(
-                42, ShipLifecycleState.Normal, 113, 0,
+                42, ShipLifecycleState.Active, 113, 0,
                 173, 0,
                 RespawnFreeReason.Normal)));
             // A respawn also needs a newer epoch: 2 is refused and 3 unlocks.

@@ -264,7 +264,7 @@ namespace TorvaRia.Client.Tests
                 NpcSpecies stalker = NpcCatalog.All.First(species => species.Id == "stalker");
                 npcPlates.BeginFrame();
                 npcPlates.Show(camera, 10, CenterOf(npc), PostLoginScreen.ShipHitRadius(npc),
-                    scavenger.NetworkId, NpcVariant.Normal);
+                    scavenger.NetworkId, NpcVariant.Standard);
                 npcPlates.EndFrame();
                 Check(npcPlates.TextOf(10) == "-:Scavenger:-",
                     $"alien plate reads '{npcPlates.TextOf(10)}'");

@@ -142,7 +142,7 @@ public partial class RefinementPiecesCheck : SceneTree
             100d);
         // The accepted result gives the outcome label the "torna in stiva" text checked later.
         _view.Refresh(Cargo, assigned: true, requestSent: false, res: new RefinementLoadResultPacket(
-            Guid.NewGuid(), RefinementPiece.Motori, ResourceType.Pyronite, 12,
+            Guid.NewGuid(), RefinementPiece.Engines, ResourceType.Pyronite, 12,
             true, ResourceRefineRejectReason.None, 1), state: _mobileState, now: 100d);
     }
 
@@ -187,32 +187,32 @@ public partial class RefinementPiecesCheck : SceneTree
         }
 
         // MAX rispetta la scorta, il + non la supera e CARICA manda la quantità scelta.
-        Expect(_view.SelectedForProbes(RefinementPiece.Motori) == ResourceType.Pyronite, "scelta iniziale");
+        Expect(_view.SelectedForProbes(RefinementPiece.Engines) == ResourceType.Pyronite, "scelta iniziale");
         // The quantity starts at 1, so two presses of + give 3. Three presses of - stop at 1,
         // never 0. With this Cargo, MAX is 12 for Pyronite and 4 for Valkyrium, and + never goes
         // past MAX.
         Pressed("More");
         Pressed("More");
-        Expect(_view.QuantityForProbes(RefinementPiece.Motori) == 3, "+: " + _view.QuantityForProbes(RefinementPiece.Motori));
+        Expect(_view.QuantityForProbes(RefinementPiece.Engines) == 3, "+: " + _view.QuantityForProbes(RefinementPiece.Engines));
         Pressed("Less");
         Pressed("Less");
         Pressed("Less");
-        Expect(_view.QuantityForProbes(RefinementPiece.Motori) == 1, "- sotto 1: " + _view.QuantityForProbes(RefinementPiece.Motori));
+        Expect(_view.QuantityForProbes(RefinementPiece.Engines) == 1, "- sotto 1: " + _view.QuantityForProbes(RefinementPiece.Engines));
         Pressed("Max");
-        Expect(_view.QuantityForProbes(RefinementPiece.Motori) == 12, "MAX: " + _view.QuantityForProbes(RefinementPiece.Motori));
+        Expect(_view.QuantityForProbes(RefinementPiece.Engines) == 12, "MAX: " + _view.QuantityForProbes(RefinementPiece.Engines));
         Pressed("More");
-        Expect(_view.QuantityForProbes(RefinementPiece.Motori) == 12, "+ oltre la scorta");
+        Expect(_view.QuantityForProbes(RefinementPiece.Engines) == 12, "+ oltre la scorta");
         Pressed("Valkyrium");
         Pressed("Max");
-        Expect(_view.SelectedForProbes(RefinementPiece.Motori) == ResourceType.Valkyrium
-            && _view.QuantityForProbes(RefinementPiece.Motori) == 4, "valkyrium e MAX");
+        Expect(_view.SelectedForProbes(RefinementPiece.Engines) == ResourceType.Valkyrium
+            && _view.QuantityForProbes(RefinementPiece.Engines) == 4, "valkyrium e MAX");
 
         (RefinementPiece, ResourceType, int)? asked = null;
         // This handler goes on the phone view. The one added in Check belongs to the freed desktop
         // view.
         _view.LoadRequested += (piece, mineral, quantity) => asked = (piece, mineral, quantity);
-        _view.PressLoadForProbes(RefinementPiece.Motori);
-        Expect(asked is not null && asked.Value == (RefinementPiece.Motori, ResourceType.Valkyrium, 4), "CARICA: " + asked);
+        _view.PressLoadForProbes(RefinementPiece.Engines);
+        Expect(asked is not null && asked.Value == (RefinementPiece.Engines, ResourceType.Valkyrium, 4), "CARICA: " + asked);
 
         // Senza carico l'anteprima riporta il bonus.
         _view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: new ClientRefinementPiecesState(), now: 100d);
@@ -224,9 +224,9 @@ public partial class RefinementPiecesCheck : SceneTree
         RefinementPiecesView view = _view;
 
         // Choices joins node names in child order, so these strings also check the display order.
-        Expect(Choices(RefinementPiece.Motori) == "Pyronite,Cryonite,Valkyrium", "motori: " + Choices(RefinementPiece.Motori));
-        Expect(Choices(RefinementPiece.Scudi) == "Pyronite,Cryonite,Valkyrium,Darkmatter", "scudi: " + Choices(RefinementPiece.Scudi));
-        Expect(Choices(RefinementPiece.Armi) == "Valkyrium,Darkmatter", "armi: " + Choices(RefinementPiece.Armi));
+        Expect(Choices(RefinementPiece.Engines) == "Pyronite,Cryonite,Valkyrium", "motori: " + Choices(RefinementPiece.Engines));
+        Expect(Choices(RefinementPiece.Shields) == "Pyronite,Cryonite,Valkyrium,Darkmatter", "scudi: " + Choices(RefinementPiece.Shields));
+        Expect(Choices(RefinementPiece.Weapons) == "Valkyrium,Darkmatter", "armi: " + Choices(RefinementPiece.Weapons));
 
         var state = new ClientRefinementPiecesState();
 
@@ -254,39 +254,39 @@ public partial class RefinementPiecesCheck : SceneTree
         view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 190d);
         Expect(Text("Motori", "Loaded") == "Valkyrium · 18:30" && Text("Armi", "Loaded") == "Darkmatter · 250 unità", "il conto non scorre: " + Text("Motori", "Loaded"));
         // Long past expiry, the remainder is clamped to 0, never negative.
-        Expect(state.Remaining(RefinementPiece.Motori, 99_999d) == 0L, "il residuo va sotto zero");
+        Expect(state.Remaining(RefinementPiece.Engines, 99_999d) == 0L, "il residuo va sotto zero");
 
         // Il trascinamento su una carta.
-        view.DropForProbes(RefinementPiece.Motori, ResourceType.Pyronite);
+        view.DropForProbes(RefinementPiece.Engines, ResourceType.Pyronite);
         // The drop selects Pyronite at its full stock of 12. The refresh updates the replacement
         // preview.
         view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 190d);
-        Expect(view.SelectedForProbes(RefinementPiece.Motori) == ResourceType.Pyronite
-            && view.QuantityForProbes(RefinementPiece.Motori) == 12, "trascinamento sui motori");
+        Expect(view.SelectedForProbes(RefinementPiece.Engines) == ResourceType.Pyronite
+            && view.QuantityForProbes(RefinementPiece.Engines) == 12, "trascinamento sui motori");
 
         // L'anteprima della sostituzione, e un minerale che quel pezzo non prende resta fuori.
         Expect(Text("Motori", "Preview").StartsWith("Sostituisce valkyrium: tornano in stiva 1 unità."),
             "anteprima: " + Text("Motori", "Preview"));
-        view.DropForProbes(RefinementPiece.Armi, ResourceType.Pyronite);
+        view.DropForProbes(RefinementPiece.Weapons, ResourceType.Pyronite);
         // Armi only accepts Valkyrium and Darkmatter, so a Pyronite drop must leave the selection
         // unchanged.
-        Expect(view.SelectedForProbes(RefinementPiece.Armi) != ResourceType.Pyronite, "pyronite sulle armi");
+        Expect(view.SelectedForProbes(RefinementPiece.Weapons) != ResourceType.Pyronite, "pyronite sulle armi");
 
         // CARICA: la quantità scelta col minerale scelto per quel pezzo.
         (RefinementPiece, ResourceType, int)? asked = null;
         view.LoadRequested += (piece, mineral, quantity) => asked = (piece, mineral, quantity);
-        view.PressLoadForProbes(RefinementPiece.Motori);
-        Expect(asked is not null && asked.Value == (RefinementPiece.Motori, ResourceType.Pyronite, 12), "CARICA: " + asked);
+        view.PressLoadForProbes(RefinementPiece.Engines);
+        Expect(asked is not null && asked.Value == (RefinementPiece.Engines, ResourceType.Pyronite, 12), "CARICA: " + asked);
 
         // Gli esiti, accettato e rifiutato.
         var lid = Guid.NewGuid();
         Expect(RefinementPiecesView.OutcomeText(new RefinementLoadResultPacket(
-                lid, RefinementPiece.Motori, ResourceType.Pyronite, 12, true,
+                lid, RefinementPiece.Engines, ResourceType.Pyronite, 12, true,
                 ResourceRefineRejectReason.None, 1))
             == "Motori: caricate 12 unità di pyronite. Il minerale di prima torna in stiva: 1 unità.", "esito accettato");
         Expect(RefinementPiecesView.OutcomeText(new RefinementLoadResultPacket(
-                    lid, RefinementPiece.Armi, ResourceType.Darkmatter, 5, false,
-                    ResourceRefineRejectReason.YourShipIsDestroyed, 0))
+                    lid, RefinementPiece.Weapons, ResourceType.Darkmatter, 5, false,
+                    ResourceRefineRejectReason.ShipUnavailable, 0))
                 .Contains("fuori combattimento"),
             "esito rifiutato");
 

@@ -73,7 +73,7 @@ public partial class RefineryTreeCheck : SceneTree
             Check(!refinePyronite.Disabled && !refineCryonite.Disabled && !refineValkyrium.Disabled
                   && !refineDarkmatter.Disabled, "ricette spente con gli ingredienti");
             refineValkyrium.EmitSignal(BaseButton.SignalName.Pressed);
-            Check(refined == ResourceRefineRecipe.Valkyrium, $"ricetta chiesta: {refined}");
+            Check(refined == ResourceRefineRecipe.PyroniteAndCryoniteToValkyrium, $"ricetta chiesta: {refined}");
             // The third flag set to true puts the view in waiting: refine buttons are off and the
             // result shows progress.
             tree.Refresh(

@@ -139,7 +139,7 @@ public partial class RegistrationFlowCheck : SceneTree
                 // These lines fake a server refusal of the registration. Frame 9 expects it to
                 // show under the nickname field.
                 Set("LastAuthenticationWasRegistration", true);
-                Set("LastRegisterRejectReason", RegisterRejectReason.NicknameAlreadyUsed);
+                Set("LastRegisterRejectReason", RegisterRejectReason.NicknameTaken);
                 Set("CurrentAuthenticationState", ClientAuthenticationState.Rejected);
                 return false;
             }

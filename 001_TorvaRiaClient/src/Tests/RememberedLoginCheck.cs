@@ -322,9 +322,9 @@ public partial class RememberedLoginCheck : SceneTree
     {
         foreach ((LoginRejectReason reason, string text) in new[]
         {
-            (LoginRejectReason.EmailNotConfirmed,
+            (LoginRejectReason.EmailNotVerified,
                 "Conferma prima la tua email: ti abbiamo rimandato il collegamento. Controlla la posta."),
-            (LoginRejectReason.AccountDisabled, "Account bloccato. Contatta il supporto."),
+            (LoginRejectReason.AccountBlocked, "Account bloccato. Contatta il supporto."),
         })
         {
             FakeConnected();
@@ -343,7 +343,7 @@ public partial class RememberedLoginCheck : SceneTree
     private void StepGoogleBlocked()
     {
         typeof(NetworkClient).GetProperty(nameof(NetworkClient.LastGoogleResult))
-            .SetValue(Client, new GoogleLoginResultPacket(GoogleLoginOutcome.AccountDisabled, 0, "", ""));
+            .SetValue(Client, new GoogleLoginResultPacket(GoogleLoginOutcome.AccountBlocked, 0, "", ""));
         var version = typeof(NetworkClient).GetProperty(nameof(NetworkClient.GoogleVersion));
         // GoogleVersion is raised by one so the screen treats LastGoogleResult as new.
         version.SetValue(Client, (uint)version.GetValue(Client) + 1);

@@ -68,7 +68,7 @@ public partial class RespawnButtonCheck : SceneTree
             BindingFlags.Instance | BindingFlags.NonPublic)!;
         ship.SetValue(client, new ShipLifecyclePacket(
             7,
-            ShipLifecycleState.Destroyed,
+            ShipLifecycleState.Wreck,
             100,
             0,
             0,
@@ -78,7 +78,7 @@ public partial class RespawnButtonCheck : SceneTree
             && paid.CostAetherium == 150 && !paid.IsWaiting,
             "rinascita a 150 AET non letta dal relitto");
         ship.SetValue(client, new ShipLifecyclePacket(
-            7, ShipLifecycleState.Destroyed, 100, 2500, 0,
+            7, ShipLifecycleState.Wreck, 100, 2500, 0,
             0, RespawnFreeReason.None));
         // Compared within one second rather than exactly.
         Check(client.TryGetLocalRespawnQuote(out NetworkClient.LocalRespawnQuote waiting)
@@ -86,7 +86,7 @@ public partial class RespawnButtonCheck : SceneTree
             && !client.CanRequestRespawn,
             "attesa di 120 s non letta dal relitto o pulsante acceso");
         ship.SetValue(client, new ShipLifecyclePacket(
-            7, ShipLifecycleState.Destroyed, 100, 0, 0,
+            7, ShipLifecycleState.Wreck, 100, 0, 0,
             0, RespawnFreeReason.IncludedWithPremium));
         Check(client.TryGetLocalRespawnQuote(out NetworkClient.LocalRespawnQuote premium)
             && premium.FreeReason == RespawnFreeReason.IncludedWithPremium,

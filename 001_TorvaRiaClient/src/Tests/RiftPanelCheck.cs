@@ -580,12 +580,12 @@ public partial class RiftPanelCheck : SceneTree
             // Only kinds that name parts get Ember and part index 1. The item and booster fields
             // are filled only for their own kinds.
             RiftSpinEntry entry = new(kind,
-                kind is RiftSpinEntryKind.NewPart or RiftSpinEntryKind.Duplicate or RiftSpinEntryKind.Guaranteed
+                kind is RiftSpinEntryKind.NewPart or RiftSpinEntryKind.Duplicate or RiftSpinEntryKind.GuaranteedParts
                     ? Ember.NetworkId : (byte)0,
                 1, 1,
-                kind is RiftSpinEntryKind.NewPart or RiftSpinEntryKind.Duplicate or RiftSpinEntryKind.Guaranteed
+                kind is RiftSpinEntryKind.NewPart or RiftSpinEntryKind.Duplicate or RiftSpinEntryKind.GuaranteedParts
                     ? RiftPartIndices.Of(new byte[] { 1 }) : RiftPartIndices.None,
-                kind == RiftSpinEntryKind.ItemGrant ? (ushort)2004 : (ushort)0,
+                kind == RiftSpinEntryKind.Item ? (ushort)2004 : (ushort)0,
                 kind == RiftSpinEntryKind.Booster ? BoosterKind.Booster_x1 : BoosterKind.None,
                 1);
             Expect(!RiftText.Entry(entry).StartsWith("Esito sconosciuto"), $"voce {kind} senza testo");
@@ -593,12 +593,12 @@ public partial class RiftPanelCheck : SceneTree
 
         foreach (RiftCompletionEntryKind kind in Enum.GetValues<RiftCompletionEntryKind>())
             Expect(!RiftText.CompletionEntry(new RiftCompletionEntry(kind, RiftCompletionSource.Direct,
-                kind == RiftCompletionEntryKind.ItemGrant ? (ushort)2004 : (ushort)1, 1))
+                kind == RiftCompletionEntryKind.Item ? (ushort)2004 : (ushort)1, 1))
                 .StartsWith("Esito sconosciuto"), $"voce del premio {kind} senza testo");
 
         // Dal catalogo, non scritti a mano.
         string item = RiftText.ItemName(2004);
-        string grant = RiftText.Entry(new RiftSpinEntry(RiftSpinEntryKind.ItemGrant, (byte)0, 1, 0,
+        string grant = RiftText.Entry(new RiftSpinEntry(RiftSpinEntryKind.Item, (byte)0, 1, 0,
             RiftPartIndices.None, (ushort)2004, BoosterKind.None, 100));
         Expect(grant == "Hai ricevuto 100× " + item, "voce oggetto: " + grant);
         string duplicate = RiftText.Entry(new RiftSpinEntry(RiftSpinEntryKind.Duplicate, Ember.NetworkId, 1, 2,
@@ -606,7 +606,7 @@ public partial class RiftPanelCheck : SceneTree
         // Part indices are zero-based in the entry but shown one-based, so index 6 reads as "Parte
         // 7".
         Expect(duplicate == "Parte 7 dell'Ember duplicata! Moltiplicatore a ×3", "voce doppione: " + duplicate);
-        string guaranteed = RiftText.Entry(new RiftSpinEntry(RiftSpinEntryKind.Guaranteed, Splinter.NetworkId, 3, 0,
+        string guaranteed = RiftText.Entry(new RiftSpinEntry(RiftSpinEntryKind.GuaranteedParts, Splinter.NetworkId, 3, 0,
             RiftPartIndices.Of(new byte[] { 3, 8, 16 }), (ushort)0, BoosterKind.None, 3));
         // The indices 3, 8 and 16 appear as 4, 9 and 17.
         Expect(guaranteed == "×3: 3 parti nuove dello Splinter (4, 9, 17)", "voce garantite: " + guaranteed);
@@ -616,7 +616,7 @@ public partial class RiftPanelCheck : SceneTree
         // Nome e id del Bastion dal catalogo.
         Expect(Bastion.Id == "bastion_rift" && Bastion.Name.StartsWith("Bastion"), "Bastion: " + Bastion.Id);
 
-        Expect(RiftText.EnterCode(RiftAction.Prepare, RiftEnterCode.Full, Ember) == "Rift pieni, riprova tra poco.", "testo dei Rift pieni");
+        Expect(RiftText.EnterCode(RiftAction.PrepareJump, RiftEnterCode.SlotsFull, Ember) == "Rift pieni, riprova tra poco.", "testo dei Rift pieni");
         // The arguments are batch size, tickets held and price per spin. 10 with no tickets at 100
         // costs 1.000 AET. 5 with 12 tickets is paid fully in tickets. 100 with 20 tickets at 55
         // leaves 80 spins, and 80 × 55 = 4.400 AET.

@@ -30,9 +30,9 @@ public partial class RiftVisualCheck : SceneTree
     /// <summary>Le basi x-8 di ogni fazione, dove i portali del Rift compaiono come in x-1.</summary>
     private static readonly (FactionId faction, SectorId sector)[] Eights =
     {
-        (FactionId.Aurora, SectorId.Edge_Aurora_8),
-        (FactionId.CrimsonVanguard, SectorId.Edge_Crimson_Vanguard_8),
-        (FactionId.ObsidianWings, SectorId.Edge_Obsidian_Wings_8),
+        (FactionId.One, SectorId.S1_8),
+        (FactionId.Two, SectorId.S2_8),
+        (FactionId.Three, SectorId.S3_8),
     };
 
     public RiftVisualCheck()
@@ -97,7 +97,7 @@ public partial class RiftVisualCheck : SceneTree
         ? at : throw new InvalidOperationException("ingresso assente");
 
     /// <summary>Il posto fisso di un portale di scelta.</summary>
-    private static System.Numerics.Vector2 ChoiceAt(RiftChoicePortal portal) => RiftCatalog.TryGetChoicePortal(SectorId.Instance_Rift_3, portal, out var at)
+    private static System.Numerics.Vector2 ChoiceAt(RiftChoicePortal portal) => RiftCatalog.TryGetChoicePortal(SectorId.Rift3, portal, out var at)
         ? at : throw new InvalidOperationException("portale di scelta assente");
 
     /// <summary>Chi vede un portale e dove, senza scena: stato, base e fazione.</summary>
@@ -107,39 +107,39 @@ public partial class RiftVisualCheck : SceneTree
         var empty = State(Array.Empty<byte>(), RiftActiveRun.None);
         var hasEmber = State(new[] { Ember.NetworkId }, RiftActiveRun.None);
         // 1-1 è la casa della fazione 1: lì compare, e nelle basi degli altri resta vuota.
-        Check(RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, empty, FactionId.Aurora).Count == 0, "1-1: portali non piazzati visibili");
-        Check(RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, null, FactionId.Aurora).Count == 0, "1-1: portali senza stato");
-        var homebase = RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, hasEmber, FactionId.Aurora);
+        Check(RiftGateVisuals.Markers(SectorId.S1_1, empty, FactionId.One).Count == 0, "1-1: portali non piazzati visibili");
+        Check(RiftGateVisuals.Markers(SectorId.S1_1, null, FactionId.One).Count == 0, "1-1: portali senza stato");
+        var homebase = RiftGateVisuals.Markers(SectorId.S1_1, hasEmber, FactionId.One);
         Check(homebase.Count == 1 && homebase[0].Rift == Ember && homebase[0].Lit && !homebase[0].Arena
             && homebase[0].Kind == RiftPortalKind.Entrance, "1-1: il solo Ember piazzato");
         // Both the catalog and a fixed coordinate are checked, so moving Ember's 1-1 entrance in
         // the catalog fails here too.
-        Check(homebase[0].Position == Entrance(Ember, SectorId.Edge_Aurora_1)
+        Check(homebase[0].Position == Entrance(Ember, SectorId.S1_1)
             && homebase[0].Position == new System.Numerics.Vector2(-3500, -3900),
             $"Ember in 1-1 non a -3500/-3900: {homebase[0].Position}");
         // Neutral sees no portal, even in a base with a placement.
-        Check(RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, hasEmber, FactionId.CrimsonVanguard).Count == 0
-            && RiftGateVisuals.Markers(SectorId.Edge_Crimson_Vanguard_1, hasEmber, FactionId.Aurora).Count == 0
-            && RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, hasEmber, FactionId.Neutral).Count == 0,
+        Check(RiftGateVisuals.Markers(SectorId.S1_1, hasEmber, FactionId.Two).Count == 0
+            && RiftGateVisuals.Markers(SectorId.S2_1, hasEmber, FactionId.One).Count == 0
+            && RiftGateVisuals.Markers(SectorId.S1_1, hasEmber, FactionId.None).Count == 0,
             "portale in casa d'altri");
         // 2-1 e 3-1 hanno l'ingresso specchiato rispetto a 1-1.
-        Check(RiftGateVisuals.Markers(SectorId.Edge_Crimson_Vanguard_1, hasEmber, FactionId.CrimsonVanguard)[0].Position
+        Check(RiftGateVisuals.Markers(SectorId.S2_1, hasEmber, FactionId.Two)[0].Position
             == new System.Numerics.Vector2(3500, -3900)
-            && RiftGateVisuals.Markers(SectorId.Edge_Obsidian_Wings_1, hasEmber, FactionId.ObsidianWings)[0].Position
+            && RiftGateVisuals.Markers(SectorId.S3_1, hasEmber, FactionId.Three)[0].Position
             == new System.Numerics.Vector2(3500, 3900), "specchio di 2-1 e 3-1");
-        Check(RiftGateVisuals.Markers(SectorId.Edge_Aurora_2, hasEmber, FactionId.Aurora).Count == 0
-            && RiftGateVisuals.Markers(SectorId.Core_4, hasEmber, FactionId.Aurora).Count == 0
-            && RiftGateVisuals.Markers(SectorId.Edge_Aurora_7, hasEmber, FactionId.Aurora).Count == 0
-            && RiftGateVisuals.Markers(SectorId.Core_5, hasEmber, FactionId.Aurora).Count == 0,
+        Check(RiftGateVisuals.Markers(SectorId.S1_2, hasEmber, FactionId.One).Count == 0
+            && RiftGateVisuals.Markers(SectorId.S4_4, hasEmber, FactionId.One).Count == 0
+            && RiftGateVisuals.Markers(SectorId.S1_7, hasEmber, FactionId.One).Count == 0
+            && RiftGateVisuals.Markers(SectorId.S4_5, hasEmber, FactionId.One).Count == 0,
             "portali del Rift fuori dalle basi x-1 e x-8");
         CheckEightRules(hasEmber, empty);
         // Markers come back in catalog order. The scene checks pair gates.Gates[i] with markers[i]
         // by index, so both lists must share this order.
-        Check(RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, State(new[] { Ember.NetworkId, Bastion.NetworkId, Zenith.NetworkId }, RiftActiveRun.None), FactionId.Aurora).Select(m => m.Rift)
+        Check(RiftGateVisuals.Markers(SectorId.S1_1, State(new[] { Ember.NetworkId, Bastion.NetworkId, Zenith.NetworkId }, RiftActiveRun.None), FactionId.One).Select(m => m.Rift)
             .SequenceEqual(new[] { Ember, Bastion, Zenith }), "più portali piazzati insieme");
         Check(RiftGateVisuals.Placed(State(new[] { Bastion.NetworkId, Zenith.NetworkId }, RiftActiveRun.None))
             .SequenceEqual(new[] { Bastion, Zenith }), "portali piazzati per la mappa spaziale");
-        var choice = RiftGateVisuals.Markers(SectorId.Instance_Rift_3, State(new[] { Ember.NetworkId }, Choice(3)), FactionId.Aurora);
+        var choice = RiftGateVisuals.Markers(SectorId.Rift3, State(new[] { Ember.NetworkId }, Choice(3)), FactionId.One);
         // Continue always comes first and to the left (X < 0), and ExitSave second and to the
         // right (X > 0).
         Check(choice.Count == 2 && choice[0].Kind == RiftPortalKind.Continue && choice[1].Kind == RiftPortalKind.ExitSave
@@ -152,7 +152,7 @@ public partial class RiftVisualCheck : SceneTree
             "etichette dei portali");
         // In the instance, the choice portals exist only in the Choice phase.
         foreach (var state in new[] { SubWave(), Countdown(), RiftActiveRun.None })
-            Check(RiftGateVisuals.Markers(SectorId.Instance_Rift_3, State(new[] { Ember.NetworkId }, state), FactionId.Aurora).Count == 0,
+            Check(RiftGateVisuals.Markers(SectorId.Rift3, State(new[] { Ember.NetworkId }, state), FactionId.One).Count == 0,
                 $"portali nell'istanza in fase {state.Phase}");
         Check(RiftGateVisuals.SignOf(Ember) == default && RiftGateVisuals.SignOf(Bastion) == RiftSign.HookedCircle
             && RiftGateVisuals.SignOf(Splinter) == RiftSign.Diamond && RiftGateVisuals.SignOf(Zenith) == RiftSign.Crown,
@@ -167,59 +167,59 @@ public partial class RiftVisualCheck : SceneTree
             "linee delle sagome");
         Check(RiftText.GateColor(Ember) == new Color("FFA830") && RiftText.GateColor(Zenith) == new Color("E9EEF6"),
             "colori di Ember e Zenith");
-        var dka = Entrance(Ember, SectorId.Edge_Aurora_1);
+        var dka = Entrance(Ember, SectorId.S1_1);
         // The offset (200, 150) is 250 units from the entrance and must trigger the jump. The
         // (320, 0) offset below must not. The jump radius therefore lies between 250 and 320.
-        Check(RiftGateVisuals.TryGetContext(SectorId.Edge_Aurora_1, dka + new System.Numerics.Vector2(200, 150), hasEmber, FactionId.Aurora, out var context)
+        Check(RiftGateVisuals.TryGetContext(SectorId.S1_1, dka + new System.Numerics.Vector2(200, 150), hasEmber, FactionId.One, out var context)
             && context.Rift == Ember && context.Action == RiftAction.Enter && RiftGateVisuals.ContextLabel(context) == "SALTA RIFT",
             "salto vicino all'Ember piazzato");
-        Check(!RiftGateVisuals.TryGetContext(SectorId.Edge_Aurora_1, dka + new System.Numerics.Vector2(320, 0), hasEmber, FactionId.Aurora, out _)
-            && !RiftGateVisuals.TryGetContext(SectorId.Edge_Aurora_1, dka, empty, FactionId.Aurora, out _)
-            && !RiftGateVisuals.TryGetContext(SectorId.Edge_Aurora_1, dka, hasEmber, FactionId.CrimsonVanguard, out _)
-            && !RiftGateVisuals.TryGetContext(SectorId.Edge_Aurora_1, null, hasEmber, FactionId.Aurora, out _),
+        Check(!RiftGateVisuals.TryGetContext(SectorId.S1_1, dka + new System.Numerics.Vector2(320, 0), hasEmber, FactionId.One, out _)
+            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, dka, empty, FactionId.One, out _)
+            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, dka, hasEmber, FactionId.Two, out _)
+            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, null, hasEmber, FactionId.One, out _),
             "salto fuori raggio, senza piazzamento, in casa d'altri o senza posizione");
         var choiceState = State(new[] { Ember.NetworkId }, Choice(3));
-        Check(RiftGateVisuals.TryGetContext(SectorId.Instance_Rift_3, ChoiceAt(RiftChoicePortal.Continue) + new System.Numerics.Vector2(100, 50), choiceState, FactionId.Aurora, out var cont)
+        Check(RiftGateVisuals.TryGetContext(SectorId.Rift3, ChoiceAt(RiftChoicePortal.Continue) + new System.Numerics.Vector2(100, 50), choiceState, FactionId.One, out var cont)
             && cont.Action == RiftAction.Continue && RiftGateVisuals.ContextLabel(cont) == "CONTINUA"
-            && RiftGateVisuals.TryGetContext(SectorId.Instance_Rift_3, ChoiceAt(RiftChoicePortal.ExitSave) - new System.Numerics.Vector2(100, 0), choiceState, FactionId.Aurora, out var exit)
-            && exit.Action == RiftAction.Exit && RiftGateVisuals.ContextLabel(exit) == "ESCI E SALVA"
-            && !RiftGateVisuals.TryGetContext(SectorId.Instance_Rift_3, new System.Numerics.Vector2(0, 1500), choiceState, FactionId.Aurora, out _)
-            && !RiftGateVisuals.TryGetContext(SectorId.Instance_Rift_3, ChoiceAt(RiftChoicePortal.Continue), State(new[] { Ember.NetworkId }, SubWave()), FactionId.Aurora, out _),
+            && RiftGateVisuals.TryGetContext(SectorId.Rift3, ChoiceAt(RiftChoicePortal.ExitSave) - new System.Numerics.Vector2(100, 0), choiceState, FactionId.One, out var exit)
+            && exit.Action == RiftAction.ExitSave && RiftGateVisuals.ContextLabel(exit) == "ESCI E SALVA"
+            && !RiftGateVisuals.TryGetContext(SectorId.Rift3, new System.Numerics.Vector2(0, 1500), choiceState, FactionId.One, out _)
+            && !RiftGateVisuals.TryGetContext(SectorId.Rift3, ChoiceAt(RiftChoicePortal.Continue), State(new[] { Ember.NetworkId }, SubWave()), FactionId.One, out _),
             "portali di scelta col tasto del salto");
         // An instance shows the rift name only while a run is active, and "Rift 2" otherwise. Home
         // sectors keep their own label either way.
-        Check(RiftGateVisuals.SectorLabel(SectorId.Instance_Rift_2, choiceState) == "EMBER"
-            && RiftGateVisuals.SectorLabel(SectorId.Instance_Rift_2, empty) == "Rift 2"
-            && RiftGateVisuals.SectorLabel(SectorId.Edge_Aurora_1, choiceState) == "1-1", "nome del settore");
+        Check(RiftGateVisuals.SectorLabel(SectorId.Rift2, choiceState) == "EMBER"
+            && RiftGateVisuals.SectorLabel(SectorId.Rift2, empty) == "Rift 2"
+            && RiftGateVisuals.SectorLabel(SectorId.S1_1, choiceState) == "1-1", "nome del settore");
         // Models are asked for ahead of time from 1-2 but not in 1-1 itself, not for another
         // faction, and not without a placement. In the instance they are asked for during a
         // sub-wave.
-        Check(RiftGateVisuals.UpcomingModels(SectorId.Edge_Aurora_2, hasEmber, FactionId.Aurora).SequenceEqual(new[] { ModelCatalog.Rift(Ember.Id) })
-            && RiftGateVisuals.UpcomingModels(SectorId.Edge_Aurora_1, hasEmber, FactionId.Aurora).Count == 0
-            && RiftGateVisuals.UpcomingModels(SectorId.Edge_Aurora_2, hasEmber, FactionId.CrimsonVanguard).Count == 0
-            && RiftGateVisuals.UpcomingModels(SectorId.Edge_Aurora_2, empty, FactionId.Aurora).Count == 0
-            && RiftGateVisuals.UpcomingModels(SectorId.Instance_Rift_3, State(new[] { Ember.NetworkId }, SubWave()), FactionId.Aurora)
+        Check(RiftGateVisuals.UpcomingModels(SectorId.S1_2, hasEmber, FactionId.One).SequenceEqual(new[] { ModelCatalog.Rift(Ember.Id) })
+            && RiftGateVisuals.UpcomingModels(SectorId.S1_1, hasEmber, FactionId.One).Count == 0
+            && RiftGateVisuals.UpcomingModels(SectorId.S1_2, hasEmber, FactionId.Two).Count == 0
+            && RiftGateVisuals.UpcomingModels(SectorId.S1_2, empty, FactionId.One).Count == 0
+            && RiftGateVisuals.UpcomingModels(SectorId.Rift3, State(new[] { Ember.NetworkId }, SubWave()), FactionId.One)
                 .SequenceEqual(new[] { ModelCatalog.Rift(Ember.Id) })
             && ModelCatalog.Rift("zenith_rift") == "Rift/ZenithRift/ZenithRift.glb", "modelli da leggere in anticipo");
         // Vite e rinascite nella schermata di morte.
         var backUp = new RiftGateState(Ember.NetworkId, Ember.FullMask, true, 2, 1, 4, 2, 0);
         // The wave in the text, 4.2, comes from the gate state passed in, not from the run, which
         // is at wave 6.
-        Check(RiftText.DeathHint(SectorId.Instance_Rift_1, SubWave(2), backUp)
+        Check(RiftText.DeathHint(SectorId.Rift1, SubWave(2), backUp)
             == $"Vite rimaste 2/6: rientra dal portale in x-1 o x-8, riparti dall'ondata 4.2. {RiftText.WreckHint()}"
             && RiftText.WreckHint() == $"Senza rinascita entro {RiftCatalog.Instance.WreckTimeoutSeconds / 60} minuti torni alla base da solo.",
-            "morte con vite: " + RiftText.DeathHint(SectorId.Instance_Rift_1, SubWave(2), backUp));
-        Check(RiftText.DeathHint(SectorId.Instance_Rift_1, null,
+            "morte con vite: " + RiftText.DeathHint(SectorId.Rift1, SubWave(2), backUp));
+        Check(RiftText.DeathHint(SectorId.Rift1, null,
             new RiftGateState(Ember.NetworkId, RiftPartsMask.Empty, false, 0, 0, 0, 0, 0)).Contains("il portale è distrutto"),
             "morte a vite finite");
-        Check(RiftText.DeathHint(SectorId.Edge_Aurora_1, SubWave(3), backUp) is null, "riga di morte fuori dall'istanza");
+        Check(RiftText.DeathHint(SectorId.S1_1, SubWave(3), backUp) is null, "riga di morte fuori dall'istanza");
         // The captain id counts only in the SubWave phase. In Choice the same id 77 gives 0.
         Check(RiftText.Captain(SubWave(3, 77)) == 77 && RiftText.Captain(Choice(3) with { CaptainNpcEntityId = 77 }) == 0,
             "capo solo a sotto-ondata in corso");
         // La regola PvP del Rift sulla minimappa.
-        Check(SectorMinimapView.PvpBadge(SectorId.Instance_Rift_1) == "RIFT · NO PVP"
-            && SectorMinimapView.PvpRuleName(SectorId.Instance_Rift_1) == "Arena del Rift · niente PvP"
-            && !SectorMinimapView.IsSafeZone(SectorId.Instance_Rift_1),
+        Check(SectorMinimapView.PvpBadge(SectorId.Rift1) == "RIFT · NO PVP"
+            && SectorMinimapView.PvpRuleName(SectorId.Rift1) == "Arena del Rift · niente PvP"
+            && !SectorMinimapView.IsSafeZone(SectorId.Rift1),
             "regola PvP del Rift in minimappa");
     }
 
@@ -240,7 +240,7 @@ public partial class RiftVisualCheck : SceneTree
                 $"{label}: il solo Ember piazzato");
             // Every faction's x-8 uses the unmirrored 1-1 coordinates, not its own mirrored x-1
             // ones. 2-8 and 3-8 therefore also sit at −3500/−3900.
-            Check(mine[0].Position == Entrance(Ember, eight) && mine[0].Position == Entrance(Ember, SectorId.Edge_Aurora_1),
+            Check(mine[0].Position == Entrance(Ember, eight) && mine[0].Position == Entrance(Ember, SectorId.S1_1),
                 $"{label}: Ember in {mine[0].Position} invece della posizione di 1-1");
             foreach (var other in Eights)
             {
@@ -250,7 +250,7 @@ public partial class RiftVisualCheck : SceneTree
                     && !RiftGateVisuals.TryGetContext(eight, Entrance(Ember, eight), ember, other.faction, out _),
                     $"{label}: portale visibile alla fazione {other.faction}");
             }
-            Check(RiftGateVisuals.Markers(eight, ember, FactionId.Neutral).Count == 0, $"{label}: portale senza fazione");
+            Check(RiftGateVisuals.Markers(eight, ember, FactionId.None).Count == 0, $"{label}: portale senza fazione");
             var dka = Entrance(Ember, eight);
             Check(RiftGateVisuals.TryGetContext(eight, dka + new System.Numerics.Vector2(200, 150), ember, faction, out var context)
                 && context.Rift == Ember && context.Action == RiftAction.Enter && RiftGateVisuals.ContextLabel(context) == "SALTA RIFT",
@@ -264,7 +264,7 @@ public partial class RiftVisualCheck : SceneTree
                 var distance = System.Numerics.Vector2.Distance(at, station);
                 // The 1-unit slack absorbs float rounding. Any x-8 entrance must be at least as
                 // far from its station as in 1-1, and always more than 300 units away.
-                Check(distance >= System.Numerics.Vector2.Distance(Entrance(rift, SectorId.Edge_Aurora_1), SectorStations.Station(SectorId.Edge_Aurora_1)) - 1f
+                Check(distance >= System.Numerics.Vector2.Distance(Entrance(rift, SectorId.S1_1), SectorStations.Station(SectorId.S1_1)) - 1f
                     && distance > 300f,
                     $"{label}: {rift.Name} a {distance:F0} dalla stazione");
                 // Entrances must stay inside ±8500 on X and ±4500 on Y.
@@ -424,9 +424,9 @@ public partial class RiftVisualCheck : SceneTree
         RiftGateVisuals.ModelsMissingForProbes = true;
         try
         {
-            gates.Refresh(SectorId.Edge_Aurora_8, placed, FactionId.Aurora);
+            gates.Refresh(SectorId.S1_8, placed, FactionId.One);
             await Frames(2);
-            var markers = RiftGateVisuals.Markers(SectorId.Edge_Aurora_8, placed, FactionId.Aurora);
+            var markers = RiftGateVisuals.Markers(SectorId.S1_8, placed, FactionId.One);
             Check(gates.Gates.Count == markers.Count && markers.Count > 0, "ripiego: portali assenti");
             // Passing false expects the Jump Gate model, the 0.18 hole radius and the drawn sign
             // instead of the rift's own model.
@@ -434,7 +434,7 @@ public partial class RiftVisualCheck : SceneTree
         }
         finally { RiftGateVisuals.ModelsMissingForProbes = false; }
         // Un settore senza portali svuota la scena.
-        gates.Refresh(SectorId.None, null, FactionId.Neutral);
+        gates.Refresh(SectorId.None, null, FactionId.None);
         await Frames(2);
     }
 
@@ -484,22 +484,22 @@ public partial class RiftVisualCheck : SceneTree
             Root.AddChild(overlay);
             // Ember e Zenith piazzati insieme.
             var placed = State(new[] { Ember.NetworkId, Zenith.NetworkId }, RiftActiveRun.None);
-            gates.Refresh(SectorId.Edge_Aurora_1, placed, FactionId.Aurora);
-            station.SetSector(SectorId.Edge_Aurora_1);
+            gates.Refresh(SectorId.S1_1, placed, FactionId.One);
+            station.SetSector(SectorId.S1_1);
             await Frames(2);
-            var homeMarkers = RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, placed, FactionId.Aurora);
+            var homeMarkers = RiftGateVisuals.Markers(SectorId.S1_1, placed, FactionId.One);
             // Counting the Node3D children as well catches leftover nodes that Gates no longer
             // lists.
             Check(gates.Gates.Count == 2 && gates.GetChildren().OfType<Node3D>().Count() == 2, "due portali in 1-1");
             for (var i = 0; i < homeMarkers.Count; i++) CheckGate(camera, gates.Gates[i], homeMarkers[i]);
             // Ricostruire a stato invariato non deve cambiare nulla.
             var homeGate = gates.Gates[0];
-            gates.Refresh(SectorId.Edge_Aurora_1, placed, FactionId.Aurora);
+            gates.Refresh(SectorId.S1_1, placed, FactionId.One);
             // Refreshing with an unchanged state must keep the same node instances. This is
             // checked at once, with no frames in between.
             Check(ReferenceEquals(gates.Gates[0], homeGate), "portali ricostruiti a stato invariato");
             // In base d'altri non ci sono portali piazzati della fazione 1.
-            gates.Refresh(SectorId.Edge_Aurora_1, placed, FactionId.CrimsonVanguard);
+            gates.Refresh(SectorId.S1_1, placed, FactionId.Two);
             // The child count is read only after two frames, so any removal deferred to the end of
             // a frame has completed.
             await Frames(2);
@@ -515,7 +515,7 @@ public partial class RiftVisualCheck : SceneTree
                     $"due portali in {SectorTopology.Label(eight)}");
                 for (var i = 0; i < shown.Count; i++) CheckGate(camera, gates.Gates[i], shown[i]);
                 // Un'altra fazione non li vede.
-                gates.Refresh(eight, placed, faction == FactionId.Aurora ? FactionId.CrimsonVanguard : FactionId.Aurora);
+                gates.Refresh(eight, placed, faction == FactionId.One ? FactionId.Two : FactionId.One);
                 await Frames(2);
                 Check(gates.Gates.Count == 0 && gates.GetChildCount() == 0,
                     $"portali visibili in {SectorTopology.Label(eight)} a un'altra fazione");
@@ -523,9 +523,9 @@ public partial class RiftVisualCheck : SceneTree
             await CheckFallback(camera, gates, placed);
             // Tutti e quattro: ciascuno col proprio modello, tutti diversi fra loro.
             var all = State(RiftCatalog.All.Select(r => r.NetworkId), RiftActiveRun.None);
-            gates.Refresh(SectorId.Edge_Aurora_1, all, FactionId.Aurora);
+            gates.Refresh(SectorId.S1_1, all, FactionId.One);
             await Frames(2);
-            var four = RiftGateVisuals.Markers(SectorId.Edge_Aurora_1, all, FactionId.Aurora);
+            var four = RiftGateVisuals.Markers(SectorId.S1_1, all, FactionId.One);
             Check(gates.Gates.Count == 4 && four.Count == 4, "quattro portali in 1-1");
             for (var i = 0; i < four.Count; i++) CheckGate(camera, gates.Gates[i], four[i]);
             // Each marker is mapped back to its gate by index. Four distinct meshes mean no two
@@ -533,14 +533,14 @@ public partial class RiftVisualCheck : SceneTree
             Check(four.Select(m => ModelMesh(gates.Gates[four.IndexOf(m)]).Mesh).Distinct().Count() == 4,
                 "quattro portali con lo stesso modello");
             // Durante un'ondata l'istanza non ha portali.
-            gates.Refresh(SectorId.Instance_Rift_1, State(new[] { Ember.NetworkId }, SubWave()), FactionId.Aurora);
+            gates.Refresh(SectorId.Rift1, State(new[] { Ember.NetworkId }, SubWave()), FactionId.One);
             await Frames(2);
             Check(gates.Gates.Count == 0, "portali nell'istanza a sotto-ondata in corso");
             // Nella scelta i due portali compaiono nell'istanza.
-            gates.Refresh(SectorId.Instance_Rift_1, State(new[] { Ember.NetworkId }, Choice(3)), FactionId.Aurora);
+            gates.Refresh(SectorId.Rift1, State(new[] { Ember.NetworkId }, Choice(3)), FactionId.One);
             await Frames(2);
-            var shownChoice = RiftGateVisuals.Markers(SectorId.Instance_Rift_1,
-                State(new[] { Ember.NetworkId }, Choice(3)), FactionId.Aurora);
+            var shownChoice = RiftGateVisuals.Markers(SectorId.Rift1,
+                State(new[] { Ember.NetworkId }, Choice(3)), FactionId.One);
             Check(gates.Gates.Count == 2, "due portali di scelta");
             // Continue uses its own model, while ExitSave is checked against the Jump Gate
             // fallback.
@@ -556,17 +556,17 @@ public partial class RiftVisualCheck : SceneTree
                 viewport.Size = size;
                 var tag = $"{size.X}x{size.Y}";
                 // 1-1 intera col portale dell'Ember e quello di Zenith, e il caccia al punto d'ingresso dell'Ember.
-                var ember = Entrance(Ember, SectorId.Edge_Aurora_1);
-                var zenith = Entrance(Zenith, SectorId.Edge_Aurora_1);
-                gates.Refresh(SectorId.Edge_Aurora_1, placed, FactionId.Aurora);
-                station.SetSector(SectorId.Edge_Aurora_1);
-                sectorGates.SetSector(SectorId.Edge_Aurora_1);
+                var ember = Entrance(Ember, SectorId.S1_1);
+                var zenith = Entrance(Zenith, SectorId.S1_1);
+                gates.Refresh(SectorId.S1_1, placed, FactionId.One);
+                station.SetSector(SectorId.S1_1);
+                sectorGates.SetSector(SectorId.S1_1);
                 var mid = (ember + zenith) * 0.5f;
                 camera.Size = 90f;
                 PlanarWorldCamera.Follow(camera, SectorSceneScale.ToScene(mid.X, mid.Y));
                 var nearEmber = ember + new System.Numerics.Vector2(240f, 120f);
                 ship.Position = SectorSceneScale.ToScene(nearEmber.X, nearEmber.Y);
-                overlay.Show(SectorId.Edge_Aurora_1, placed, new Vector2(nearEmber.X, nearEmber.Y), mobile, null);
+                overlay.Show(SectorId.S1_1, placed, new Vector2(nearEmber.X, nearEmber.Y), mobile, null);
                 await Shot(folder, $"rift-x1-{tag}", rendering);
                 if (rendering) CheckSignPixels(overlay.EmberOnMap, RiftText.GateColor(Ember), $"x-1 {tag}");
                 // Stesso piazzamento, da vicino su Zenith.
@@ -574,25 +574,25 @@ public partial class RiftVisualCheck : SceneTree
                 PlanarWorldCamera.Follow(camera, SectorSceneScale.ToScene(zenith.X, zenith.Y));
                 await Shot(folder, $"rift-x1-zenith-{tag}", rendering);
                 // Tutti e quattro in vista.
-                gates.Refresh(SectorId.Edge_Aurora_1, all, FactionId.Aurora);
+                gates.Refresh(SectorId.S1_1, all, FactionId.One);
                 // Each entrance is divided by the count before summing, which gives the centroid
                 // of all four.
-                var middle = RiftCatalog.All.Aggregate(System.Numerics.Vector2.Zero, (sum, rift) => sum + Entrance(rift, SectorId.Edge_Aurora_1) / RiftCatalog.All.Count);
+                var middle = RiftCatalog.All.Aggregate(System.Numerics.Vector2.Zero, (sum, rift) => sum + Entrance(rift, SectorId.S1_1) / RiftCatalog.All.Count);
                 camera.Size = 110f;
                 PlanarWorldCamera.Follow(camera, SectorSceneScale.ToScene(middle.X, middle.Y));
-                var toSplinter = Entrance(Splinter, SectorId.Edge_Aurora_1) + new System.Numerics.Vector2(60, 20);
+                var toSplinter = Entrance(Splinter, SectorId.S1_1) + new System.Numerics.Vector2(60, 20);
                 ship.Position = SectorSceneScale.ToScene(toSplinter.X, toSplinter.Y);
-                overlay.Show(SectorId.Edge_Aurora_1, all, new Vector2(toSplinter.X, toSplinter.Y), mobile, null);
+                overlay.Show(SectorId.S1_1, all, new Vector2(toSplinter.X, toSplinter.Y), mobile, null);
                 await Shot(folder, $"rift-x1-all-{tag}", rendering);
                 // In 1-8 gli stessi portali.
                 camera.Size = 36f;
-                gates.Refresh(SectorId.Edge_Aurora_1, placed, FactionId.Aurora);
-                gates.Refresh(SectorId.Edge_Aurora_8, placed, FactionId.Aurora);
-                station.SetSector(SectorId.Edge_Aurora_8);
-                sectorGates.SetSector(SectorId.Edge_Aurora_8);
-                var homeStation = SectorStations.Station(SectorId.Edge_Aurora_8);
-                var nearDka = Entrance(Ember, SectorId.Edge_Aurora_8);
-                var nearZenith = Entrance(Zenith, SectorId.Edge_Aurora_8);
+                gates.Refresh(SectorId.S1_1, placed, FactionId.One);
+                gates.Refresh(SectorId.S1_8, placed, FactionId.One);
+                station.SetSector(SectorId.S1_8);
+                sectorGates.SetSector(SectorId.S1_8);
+                var homeStation = SectorStations.Station(SectorId.S1_8);
+                var nearDka = Entrance(Ember, SectorId.S1_8);
+                var nearZenith = Entrance(Zenith, SectorId.S1_8);
                 // This centres the view on the station and both entrances together.
                 var middleOfEight = (homeStation + nearDka + nearZenith) / 3f;
                 camera.Size = 120f;
@@ -600,32 +600,32 @@ public partial class RiftVisualCheck : SceneTree
                 // Il caccia accanto all'Ember di questa base: il salto aggancia quello.
                 var eightShip = nearDka + new System.Numerics.Vector2(240f, 120f);
                 ship.Position = SectorSceneScale.ToScene(eightShip.X, eightShip.Y);
-                overlay.Show(SectorId.Edge_Aurora_8, placed, new Vector2(eightShip.X, eightShip.Y), mobile, null);
+                overlay.Show(SectorId.S1_8, placed, new Vector2(eightShip.X, eightShip.Y), mobile, null);
                 await Shot(folder, $"rift-x8-{tag}", rendering);
                 if (rendering) CheckSignPixels(overlay.EmberOnMap, RiftText.GateColor(Ember), $"x-8 {tag}");
                 // The ship sits at (240, 120) from the entrance, about 268 units away. The jump
                 // must still catch it, which narrows the radius to between 268 and 320.
-                Check(RiftGateVisuals.TryGetContext(SectorId.Edge_Aurora_8, eightShip, placed, FactionId.Aurora, out var ctx8)
+                Check(RiftGateVisuals.TryGetContext(SectorId.S1_8, eightShip, placed, FactionId.One, out var ctx8)
                     && RiftGateVisuals.ContextLabel(ctx8) == "SALTA RIFT" && ctx8.Rift == Ember,
                     $"x-8 {tag}: SALTA RIFT");
                 camera.Size = 36f;
                 // L'arena: ondata, poi scelta e conto alla rovescia, col banner del Rift.
                 var during = State(new[] { Ember.NetworkId }, SubWave(3, 77), 3);
-                gates.Refresh(SectorId.Instance_Rift_1, during, FactionId.Aurora);
-                station.SetSector(SectorId.Instance_Rift_1);
-                sectorGates.SetSector(SectorId.Instance_Rift_1);
+                gates.Refresh(SectorId.Rift1, during, FactionId.One);
+                station.SetSector(SectorId.Rift1);
+                sectorGates.SetSector(SectorId.Rift1);
                 ship.Position = SectorSceneScale.ToScene(300f, -200f);
                 PlanarWorldCamera.Follow(camera, ship.Position);
-                overlay.Show(SectorId.Instance_Rift_1, during, new Vector2(300f, -200f), mobile, SubWave(3, 77));
+                overlay.Show(SectorId.Rift1, during, new Vector2(300f, -200f), mobile, SubWave(3, 77));
                 await Shot(folder, $"rift-arena-wave-{tag}", rendering);
                 if (rendering) CheckBanner(overlay, $"arena {tag}", "ONDATA 6.2");
                 var choiceState = State(new[] { Ember.NetworkId }, Choice(3, 292), 3);
-                gates.Refresh(SectorId.Instance_Rift_1, choiceState, FactionId.Aurora);
+                gates.Refresh(SectorId.Rift1, choiceState, FactionId.One);
                 // I due portali di scelta e l'arena nel mezzo: CONTINUA a sinistra, ESCI E SALVA a destra.
                 ship.Position = SectorSceneScale.ToScene(0f, 350f);
                 PlanarWorldCamera.Follow(camera, SectorSceneScale.ToScene(0f, 0f));
                 camera.Size = 55f;
-                overlay.Show(SectorId.Instance_Rift_1, choiceState, new Vector2(0f, 350f), mobile, Choice(3, 292));
+                overlay.Show(SectorId.Rift1, choiceState, new Vector2(0f, 350f), mobile, Choice(3, 292));
                 await Shot(folder, $"rift-arena-choice-{tag}", rendering);
                 if (rendering)
                 {
@@ -635,8 +635,8 @@ public partial class RiftVisualCheck : SceneTree
                 }
                 camera.Size = 36f;
                 var countdown = State(new[] { Ember.NetworkId }, Countdown(3), 3);
-                gates.Refresh(SectorId.Instance_Rift_1, countdown, FactionId.Aurora);
-                overlay.Show(SectorId.Instance_Rift_1, countdown, new Vector2(0f, 350f), mobile, Countdown(3));
+                gates.Refresh(SectorId.Rift1, countdown, FactionId.One);
+                overlay.Show(SectorId.Rift1, countdown, new Vector2(0f, 350f), mobile, Countdown(3));
                 await Shot(folder, $"rift-arena-countdown-{tag}", rendering);
             }
             GD.Print("PASS rift visual: in x-1 e x-8 solo i portali piazzati e solo nelle basi della propria fazione "
@@ -746,14 +746,14 @@ public partial class RiftVisualCheck : SceneTree
             var map = new Rect2(margin + padding + (_mobile ? 48f : 0f), Size.Y - mapHeight - margin - padding, inner, mapHeight);
             Vector2 OnMap(System.Numerics.Vector2 world) => SectorMinimapProjection.WorldToMap(new Vector2(world.X, world.Y), map, 7.5f);
             // The faction here is always Aurora, so other factions' views are not drawn.
-            var markers = RiftGateVisuals.Markers(_sector, _rift, FactionId.Aurora);
+            var markers = RiftGateVisuals.Markers(_sector, _rift, FactionId.One);
             SectorMinimapView.Draw(this, map, _sector, _player, false, RiftGateVisuals.SectorLabel(_sector, _rift));
             RiftGateVisuals.DrawMinimap(this, map, markers);
             SectorMinimapView.DrawGateMarkers(this, map, _sector, false);
             SectorMinimapView.DrawLocalMarker(this, map, _player, 0f, false);
             // I punti dei segnali sulla minimappa, per cercarli nella cattura.
             if (RiftCatalog.TryGetEntrance(Ember, _sector, out var home)
-                || RiftCatalog.TryGetEntrance(Ember, SectorId.Edge_Aurora_1, out home)) EmberOnMap = OnMap(home);
+                || RiftCatalog.TryGetEntrance(Ember, SectorId.S1_1, out home)) EmberOnMap = OnMap(home);
             ContinueOnMap = OnMap(ChoiceAt(RiftChoicePortal.Continue));
             ExitOnMap = OnMap(ChoiceAt(RiftChoicePortal.ExitSave));
             if (_mobile)

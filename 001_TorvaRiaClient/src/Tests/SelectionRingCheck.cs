@@ -61,7 +61,7 @@ namespace TorvaRia.Client.Tests
                 viewport.AddChild(new DirectionalLight3D { RotationDegrees = new Vector3(-55, -25, 0) });
 
                 // Two aliens and a Titan, with the same models and scales used in flight.
-                float waspScale = ShipVisualScale.Alien("wasp", NpcVariant.Regular);
+                float waspScale = ShipVisualScale.Alien("wasp", NpcVariant.Standard);
                 // The two identical wasps give a selected model and an unselected reference for
                 // the pixel comparison. The Titan is the larger target. Their yaws are 0, 0.6 and
                 // 1.2 rad.

@@ -13,7 +13,7 @@ namespace TorvaRia.Client.Tests;
 public partial class ServerEventBannerCheck : SceneTree
 {
     private const string SettingsPath = "user://server_event_banner_check.cfg";
-    private static readonly SpaceballStatePacket BallState = new(2, 1, 0, 77u, 0f, 0f, FactionId.Aegis, 0, 600);
+    private static readonly SpaceballStatePacket BallState = new(2, 1, 0, 77u, 0f, 0f, FactionId.Two, 0, 600);
     private static readonly MobileDisplay.Insets Notch = new(48f, 0f, 0f, 14f);
     private static readonly Rect2 BossMap = new(20f, 420f, 226f, 140f);
     private static readonly Vector2 BossAt = new(-4200f, 3100f);
@@ -87,14 +87,14 @@ public partial class ServerEventBannerCheck : SceneTree
         var client = new ClientServerEventState();
         client.Apply(new ServerEventsStatePacket(new[]
         {
-            new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Pending, 598),
-            new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 760),
-            new ServerEventEntry((byte)ServerEventId.RiftRun, ServerEventPhase.Pending, 3600)
+            new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Upcoming, 598),
+            new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 760),
+            new ServerEventEntry((byte)ServerEventId.RiftRun, ServerEventPhase.Upcoming, 3600)
         }), 1000);
         var visible = client.Visible(1000);
         // In-progress events come before pending ones, even though Spaceball is listed second in
         // the packet.
-        Check(visible.Count == 2 && visible[0].Event.Id == "spaceball" && visible[0].Phase == ServerEventPhase.InProgress && visible[1].Event.Id == "invasion_x3",
+        Check(visible.Count == 2 && visible[0].Event.Id == "spaceball" && visible[0].Phase == ServerEventPhase.Active && visible[1].Event.Id == "invasion_x3",
             "eventi visibili o ordine sbagliati");
         var lines = ServerEventBannerView.Lines(visible);
         // The banner is built at time 1000. Spaceball is in progress with 760 s left, shown as
@@ -103,7 +103,7 @@ public partial class ServerEventBannerCheck : SceneTree
         Check(lines[0] == "SPACEBALL · 4-4 · 12:40" && lines[1] == "INVASIONE DELLE X-3 · fra 09:58",
             "intestazioni del riquadro: " + string.Join(" | ", lines));
         var boss = ServerEventBannerView.Header(new ServerEventTimer(
-            EventCatalog.All.First(e => e.Id == "faction_boss_x8"), ServerEventPhase.InProgress, 65));
+            EventCatalog.All.First(e => e.Id == "faction_boss_x8"), ServerEventPhase.Active, 65));
         Check(boss.Item1 == "BOSS DI FAZIONE · X-8" && boss.Item2 == "01:05", "intestazione del boss di fazione");
 
         // Il tempo passa tra un pacchetto e l'altro: il conto scende in locale.
@@ -174,7 +174,7 @@ public partial class ServerEventBannerCheck : SceneTree
         client.Apply(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.WaveInProgress, 1, 3, 8, 0, 0, 900, 0, 0), 0d);
         client.RetainActive(new ServerEventsStatePacket(new[]
         {
-            new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.InProgress, 600)
+            new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Active, 600)
         }));
         // The invasion state is kept while InvasionX3 is listed in progress. It is dropped once an
         // events packet no longer lists it.
@@ -205,7 +205,7 @@ public partial class ServerEventBannerCheck : SceneTree
         fight.Apply(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.WaveInProgress, 91, 0, 0, 0, 0, 0f, 0f));
         fight.RetainActive(new ServerEventsStatePacket(new[]
         {
-            new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 600)
+            new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600)
         }));
         // A list holding only Spaceball removes the boss state, because its own event is absent.
         Check(!fight.TryGet((SectorId)18, out _), "boss rimasto dopo la fine del suo evento");
@@ -221,8 +221,8 @@ public partial class ServerEventBannerCheck : SceneTree
                 && ModelCatalog.Alien("hive_sovereign") == "_Tripo/out/aliens/hive_sovereign/HiveSovereign.glb"
                 && ModelCatalog.LoadMesh(ModelCatalog.Alien("hive_sovereign")) is { } bossModel
                 && bossModel != ModelCatalog.LoadMesh(ModelCatalog.Alien("hive_monolith"))
-                && ShipVisualScale.Alien("hive_sovereign", NpcVariant.Normal) == 5f
-                && ShipVisualScale.Alien("hive_sovereign", NpcVariant.Normal) < ShipVisualScale.Alien("hive_monolith", NpcVariant.Normal),
+                && ShipVisualScale.Alien("hive_sovereign", NpcVariant.Standard) == 5f
+                && ShipVisualScale.Alien("hive_sovereign", NpcVariant.Standard) < ShipVisualScale.Alien("hive_monolith", NpcVariant.Standard),
             "velo, modello e scala del boss");
 
         // L'anello del capo è più grande di quello del bersaglio e ha il suo colore.
@@ -253,20 +253,20 @@ public partial class ServerEventBannerCheck : SceneTree
         // scorer. A restart of 9 s with 2 s elapsed reads "fra 7 s". 5 s left with 6 elapsed reads
         // "Partita finita".
         Check(playing is { Count: 2 } && playing[0] == "Ares 2 · Aegis 1 · Helios 0" && playing[1] == "La spinge Aegis"
-                && SpaceballVisuals.Lines(BallState, 0, FactionId.Aegis)[1] == "La spinge la tua fazione"
-                && SpaceballVisuals.Lines(BallState, 0, FactionId.Helios)[1] == "La spinge Aegis: riprendila!"
-                && SpaceballVisuals.Lines(BallState with { Pushing = 0 }, 0, FactionId.Aegis)[1] == "Palla ferma: sparale per spingerla"
-                && SpaceballVisuals.Lines(BallState with { Pushing = 0, SecondsToRestart = 9 }, 2, FactionId.Ares, FactionId.Aegis)[1] == "Gol di Aegis! Si riparte fra 7 s"
+                && SpaceballVisuals.Lines(BallState, 0, FactionId.Two)[1] == "La spinge la tua fazione"
+                && SpaceballVisuals.Lines(BallState, 0, FactionId.Three)[1] == "La spinge Aegis: riprendila!"
+                && SpaceballVisuals.Lines(BallState with { Pushing = 0 }, 0, FactionId.Two)[1] == "Palla ferma: sparale per spingerla"
+                && SpaceballVisuals.Lines(BallState with { Pushing = 0, SecondsToRestart = 9 }, 2, FactionId.One, FactionId.Two)[1] == "Gol di Aegis! Si riparte fra 7 s"
                 && SpaceballVisuals.Lines(BallState with { Pushing = 0, SecondsToRestart = 9 }, 2)[1] == "Gol! Si riparte fra 7 s"
                 && SpaceballVisuals.Lines(BallState with { SecondsLeft = 5 }, 6)[1] == "Partita finita",
             "righe della Spaceball: " + string.Join(" | ", SpaceballVisuals.Lines(BallState, 0)));
 
-        var name = SpaceballVisuals.ScoreRow(BallState, FactionId.Aegis);
+        var name = SpaceballVisuals.ScoreRow(BallState, FactionId.Two);
         // There are six spans, one name/score pair per faction. Only the viewer's faction name
         // carries a badge, and scores use the numbers font.
         Check(name.Length == 6 && name[0].Text == "ARES" && name[1].Text == "2" && name[2].Text == "AEGIS" && name[2].Badge && !name[0].Badge
                 && !name[4].Badge && name[1].Font == BannerFont.Numbers
-                && name[0].Color == SpaceballVisuals.ColorOf(FactionId.Ares) && name[4].Color == SpaceballVisuals.ColorOf(FactionId.Helios), "riga del punteggio");
+                && name[0].Color == SpaceballVisuals.ColorOf(FactionId.One) && name[4].Color == SpaceballVisuals.ColorOf(FactionId.Three), "riga del punteggio");
 
         foreach (var text in new[]
         {
@@ -287,10 +287,10 @@ public partial class ServerEventBannerCheck : SceneTree
         Check(client.LastScorer == (FactionId)0, "gol inventato al primo pacchetto");
         client.Apply(BallState with { ScoreThree = 1, SecondsToRestart = 10 }, 1);
         // The third score going from 0 to 1 is credited to Helios.
-        Check(client.LastScorer == FactionId.Helios, "chi ha segnato");
-        client.RetainActive(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 600) }));
-        Check(client.TryGet(0, out _, out _) && client.Pushing == FactionId.Aegis, "partita tolta in corso");
-        client.RetainActive(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.InProgress, 600) }));
+        Check(client.LastScorer == FactionId.Three, "chi ha segnato");
+        client.RetainActive(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600) }));
+        Check(client.TryGet(0, out _, out _) && client.Pushing == FactionId.Two, "partita tolta in corso");
+        client.RetainActive(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Active, 600) }));
         // When Spaceball is not in progress, the match, the pusher and the last scorer are all
         // cleared.
         Check(!client.TryGet(0, out _, out _) && (byte)client.Pushing == 0 && client.LastScorer == 0, "partita rimasta a evento finito");
@@ -307,7 +307,7 @@ public partial class ServerEventBannerCheck : SceneTree
             $"intestazione del Rift: {header}");
         var choice = ServerEventBannerView.RiftHeader(RiftChoiceTimed, 292);
         var pressed = ServerEventBannerView.RiftHeader(RiftChoiceTimed, 20);
-        var victory = RiftWave with { Phase = RiftRunPhase.Victory };
+        var victory = RiftWave with { Phase = RiftRunPhase.Won };
         var gone = RiftWave with { Phase = RiftRunPhase.Failed, Lives = 0 };
         // With 292 s left the choice header reads "SCEGLI 04:52" in the gate colour. At 20 s the
         // time turns amber while the title keeps the gate colour. With no time it reads just
@@ -352,7 +352,7 @@ public partial class ServerEventBannerCheck : SceneTree
 
         // Sopra si legge prima l'evento, poi il Rift.
         var client = new ClientServerEventState();
-        client.Apply(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 600) }), 0);
+        client.Apply(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600) }), 0);
         var layout = ServerEventBannerView.Build(client.Visible(0), (SectorId)61, detail: null, width: 240f,
             rift: ServerEventBannerView.RiftHeader(RiftWave, 0));
         // Event headers come first, and the rift header is always the last row.
@@ -409,7 +409,7 @@ public partial class ServerEventBannerCheck : SceneTree
     private void CheckBall()
     {
         Check(SpaceballVisuals.IsBall(18) && !SpaceballVisuals.IsBall(17)
-                && ShipVisualScale.Alien("spaceball", NpcVariant.Normal) == 2.5f, "specie e scala della palla");
+                && ShipVisualScale.Alien("spaceball", NpcVariant.Standard) == 2.5f, "specie e scala della palla");
 
         // La mesh è in codice: quattro superfici, e una sfera semplice non conta come palla.
         var mesh = SpaceballVisuals.Mesh as ArrayMesh;
@@ -428,12 +428,12 @@ public partial class ServerEventBannerCheck : SceneTree
         Root.AddChild(holder);
         var ball = new MeshInstance3D { Mesh = SpaceballVisuals.Mesh, MaterialOverride = new StandardMaterial3D() };
         holder.AddChild(ball);
-        SpaceballVisuals.ApplyFaction(ball, FactionId.Aegis);
+        SpaceballVisuals.ApplyFaction(ball, FactionId.Two);
         var lit = ball.GetSurfaceOverrideMaterial(3);
         // In Godot, MaterialOverride would cover every surface override, so it must be cleared.
         // Surface 3 gets the shared per-faction material itself, while surfaces 0 and 2 keep the
         // mesh's own materials.
-        Check(ball.MaterialOverride == null && ReferenceEquals(lit, SpaceballVisuals.MaterialFor(FactionId.Aegis))
+        Check(ball.MaterialOverride == null && ReferenceEquals(lit, SpaceballVisuals.MaterialFor(FactionId.Two))
                 && ball.GetSurfaceOverrideMaterial(0) == null && ball.GetSurfaceOverrideMaterial(2) == null,
             "il colore della fazione va solo sulle parti luminose");
         SpaceballVisuals.ApplyFaction(ball, 0);
@@ -476,7 +476,7 @@ public partial class ServerEventBannerCheck : SceneTree
             Check(bossMarker.R > 0.6f && bossMarker.G < 0.4f, $"segnalino del boss assente: {bossMarker}");
             var at = SectorMinimapProjection.WorldToMap(Vector2.Zero, BallMap, 6f);
             var ball = image.GetPixel((int)at.X, (int)at.Y);
-            var faction = SpaceballVisuals.ColorOf(FactionId.Aegis);
+            var faction = SpaceballVisuals.ColorOf(FactionId.Two);
             Check(Mathf.Abs(ball.R - faction.R) + Mathf.Abs(ball.G - faction.G) + Mathf.Abs(ball.B - faction.B) < 0.1f, $"palla sulla minimappa: {ball}");
             _canvas!.QueueFree();
             _canvas = null;
@@ -638,33 +638,33 @@ public partial class ServerEventBannerCheck : SceneTree
     private static Shot[] Shots() => new Shot[] {
         new(
             "ferma",
-            new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 1242) }),
+            new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242) }),
             (SectorId)44,
-            () => SpaceballVisuals.Rows(BallState with { Pushing = 0 }, 0, FactionId.Aegis)),
+            () => SpaceballVisuals.Rows(BallState with { Pushing = 0 }, 0, FactionId.Two)),
         new(
             "spinta",
-            new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 1242) }),
+            new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242) }),
             (SectorId)44,
             () =>
             {
-                var ball = BallState with { Pushing = FactionId.Helios };
-                return SpaceballVisuals.Rows(ball, 0, FactionId.Aegis);
+                var ball = BallState with { Pushing = FactionId.Three };
+                return SpaceballVisuals.Rows(ball, 0, FactionId.Two);
             }),
         new(
             "gol",
-            new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 1242) }),
+            new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242) }),
             (SectorId)44,
             () =>
             {
                 var ball = BallState with { Pushing = 0, ScoreTwo = 2, SecondsToRestart = 9 };
-                return SpaceballVisuals.Rows(ball, 0, FactionId.Aegis, FactionId.Aegis);
+                return SpaceballVisuals.Rows(ball, 0, FactionId.Two, FactionId.Two);
             }),
         new(
             "fuori",
             new(new[]
             {
-                new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.InProgress, 1242),
-                new ServerEventEntry((byte)ServerEventId.FactionBossX8, ServerEventPhase.Pending, 598)
+                new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242),
+                new ServerEventEntry((byte)ServerEventId.FactionBossX8, ServerEventPhase.Upcoming, 598)
             }),
             (SectorId)21,
             () => null),
@@ -672,8 +672,8 @@ public partial class ServerEventBannerCheck : SceneTree
             "invasione",
             new(new[]
             {
-                new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.InProgress, 640),
-                new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Pending, 598)
+                new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Active, 640),
+                new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Upcoming, 598)
             }),
             (SectorId)13,
             () => ServerEventBannerView.Plain(ServerEventBannerView.InvasionLines(

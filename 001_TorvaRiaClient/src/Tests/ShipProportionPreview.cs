@@ -54,8 +54,8 @@ public partial class ShipProportionPreview : SceneTree
         AddModel(world, 2, "Titan", "Ships/Titan/Goliath.glb", -5.5f, ShipVisualScale.Player(ShipType.Titan));
         // Same model as the Titan, so only the scale differs between the pair.
         AddModel(world, 3, "Titan Prime", "Ships/Titan/Goliath.glb", 5.5f, ShipVisualScale.Player(ShipType.TitanPrime));
-        AddModel(world, 4, "Scavenger", ModelCatalog.Alien("scavenger"), 16.5f, ShipVisualScale.Alien("scavenger", NpcVariant.Base));
-        AddModel(world, 5, "Stalker", ModelCatalog.Alien("stalker"), 27.5f, ShipVisualScale.Alien("stalker", NpcVariant.Base));
+        AddModel(world, 4, "Scavenger", ModelCatalog.Alien("scavenger"), 16.5f, ShipVisualScale.Alien("scavenger", NpcVariant.Standard));
+        AddModel(world, 5, "Stalker", ModelCatalog.Alien("stalker"), 27.5f, ShipVisualScale.Alien("stalker", NpcVariant.Standard));
     }
 
     private void AddModel(Node3D world, int index, string title, string path, float x, float scale)

@@ -830,17 +830,17 @@ public partial class ShopUiCheck : SceneTree
         foreach (var code in Enum.GetValues<ShopPurchaseCode>())
             if (string.IsNullOrWhiteSpace(ShopScreen.PurchaseCodeText(code, drone, true)))
                 throw new InvalidOperationException($"esito d'acquisto {code} senza testo");
-        var bayFull = ShopScreen.PurchaseCodeText(ShopPurchaseCode.BayFull, drone, true);
+        var bayFull = ShopScreen.PurchaseCodeText(ShopPurchaseCode.PodBayFull, drone, true);
         if (!bayFull.Contains("10/10") || !bayFull.Contains("vendi un drone"))
             throw new InvalidOperationException("baia piena: " + bayFull);
-        var bought = ShopScreen.PurchaseCodeText(ShopPurchaseCode.Success, drone, true);
+        var bought = ShopScreen.PurchaseCodeText(ShopPurchaseCode.Accepted, drone, true);
         if (!bought.Contains("già montato"))
             throw new InvalidOperationException("drone comprato: " + bought);
         var key = ShopCatalog.Offers.Single(o => o.Category == ShopCategory.CipherKey);
         var capped = ShopScreen.PurchaseCodeText(ShopPurchaseCode.LimitReached, key, false);
         if (capped != "Chiave cifrata: hai già il massimo di 20 nel magazzino.")
             throw new InvalidOperationException("tetto delle chiavi dal server: " + capped);
-        if (!ShopScreen.PurchaseCodeText(ShopPurchaseCode.Success, key, false).Contains("magazzino"))
+        if (!ShopScreen.PurchaseCodeText(ShopPurchaseCode.Accepted, key, false).Contains("magazzino"))
             throw new InvalidOperationException("chiave comprata senza dire dove va");
         // With 15 keys owned under a cap of 20, the note offers 20 − 15 = 5 more.
         if (!ShopScreen.KeyCapText(key, 20).Contains("massimo di 20") ||

@@ -209,7 +209,7 @@ public partial class SpaceMapCheck : SceneTree
         }
         Check(!RiftCatalog.IsHomeBase(FactionId.Tase, SectorId.ApprenticeshipSpringAfterlife)
               && !RiftCatalog.IsHomeBase(FactionId.Tase, SectorId.RemembranceRespawnAfterlife)
-              && !RiftCatalog.IsHomeBase(FactionId.Null, SectorId.ZenithRespawn),
+              && !RiftCatalog.IsHomeBase(FactionId.None, SectorId.ZenithRespawn),
             $"{label}: x-8 d'altri o senza fazione");
         // Under the headless display the pixel check is skipped, because it reads the rendered
         // viewport texture.

@@ -51,9 +51,9 @@ public partial class SpaceballBallCheck : SceneTree
         WorldLighting.Apply(environment);
         world.AddChild(new WorldEnvironment { Environment = environment });
 
-        float scale = ShipVisualScale.Alien("spaceball", NpcVariant.Normal);
+        float scale = ShipVisualScale.Alien("spaceball", NpcVariant.Standard);
         _idle = Ball(world, IdleAt, scale, FactionId.None);
-        _pushed = Ball(world, PushedAt, scale, FactionId.Aegis);
+        _pushed = Ball(world, PushedAt, scale, FactionId.Two);
 
         _idleFx = new SpaceballBallFx();
         _pushedFx = new SpaceballBallFx();

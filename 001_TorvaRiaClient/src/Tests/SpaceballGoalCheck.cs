@@ -207,7 +207,7 @@ public partial class SpaceballGoalCheck : SceneTree
                 var along = place - System.Numerics.Vector2.Normalize(place) * goalRadius * fraction;
                 _ball = new MeshInstance3D { Mesh = SpaceballVisuals.Mesh };
                 _ball.Position = SectorSceneScale.ToScene(along.X, along.Y);
-                _ball.Scale = Vector3.One * ShipVisualScale.Alien("spaceball", NpcVariant.Normal);
+                _ball.Scale = Vector3.One * ShipVisualScale.Alien("spaceball", NpcVariant.Standard);
                 _world.AddChild(_ball);
                 SpaceballVisuals.ApplyFaction(_ball, faction);
             }
@@ -256,7 +256,7 @@ public partial class SpaceballGoalCheck : SceneTree
         {
             var faction = _places[index].Faction;
             // Any faction other than Ares and Demeter maps to Arena3.
-            var sector = faction == FactionId.Ares ? SectorId.Arena1
+            var sector = faction == FactionId.One ? SectorId.Arena1
                 : faction == FactionId.Demeter ? SectorId.Arena2
                 : SectorId.Arena3;
             // The same destination is reused through ref for each lookup.

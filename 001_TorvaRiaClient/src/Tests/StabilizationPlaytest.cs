@@ -281,7 +281,7 @@ public partial class StabilizationPlaytest : SceneTree
                     // The bid has to be pending right after Pressed, before any frame passes.
                     Check(Client.HasPendingAuctionBid, "real bid submitted");
                     await Until(() => !Client.HasPendingAuctionBid, "bid response");
-                    Check(Client.LastAuctionResult is { Code: AuctionResultCode.Success }, "Bid rejected: " + Client.LastAuctionResult?.Code);
+                    Check(Client.LastAuctionResult is { Code: AuctionResultCode.Accepted }, "Bid rejected: " + Client.LastAuctionResult?.Code);
                     await Until(() => Client.TryGetAuctionState(out var state) && state.HighestBid == command.Value && state.IsLeader, "bid state confirmation");
                     Check(Field<Label>(_inventory!, "_auctionStatus").Text.Contains("Sei in testa"), "bid leader feedback");
                     await Capture("bid-" + command.Value);
@@ -338,14 +338,14 @@ public partial class StabilizationPlaytest : SceneTree
                     await ToSignal(this, SceneTree.SignalName.ProcessFrame);
                     var version = Client.Groups.Version;
                     await Press(Field<Button>(GroupPanel, "_groupInviteButton"));
-                    await Until(() => Client.Groups.Version > version && Client.Groups.LastActionResult is { Action: GroupAction.Invite, Code: GroupResultCode.Success }, "UI invite accepted");
+                    await Until(() => Client.Groups.Version > version && Client.Groups.LastActionResult is { Action: GroupAction.Invite, Code: GroupResultCode.Accepted }, "UI invite accepted");
                     break;
                 }
                 case "accept":
                     await Until(() => Client.Groups.PendingInvitation != null, "invitation");
                     await OpenPanel("_groupPanel");
                     await Press(Field<Button>(GroupPanel, "_groupAcceptButton"));
-                    await Until(() => Client.Groups.HasGroup && Client.Groups.LastActionResult is { Action: GroupAction.Accept, Code: GroupResultCode.Success }, "UI accept");
+                    await Until(() => Client.Groups.HasGroup && Client.Groups.LastActionResult is { Action: GroupAction.Accept, Code: GroupResultCode.Accepted }, "UI accept");
                     break;
                 case "group-full":
                     // With 5 members the picker must list the 4 others, and inviting must be
@@ -368,7 +368,7 @@ public partial class StabilizationPlaytest : SceneTree
                     picker.Select(picker.ItemCount - 1);
                     picker.EmitSignal(OptionButton.SignalName.ItemSelected, picker.Selected);
                     await Press(Field<Button>(GroupPanel, "_groupRemoveButton"));
-                    await Until(() => Client.Groups.MemberPlayerEntityIds.Count == 4 && Client.Groups.LastActionResult is { Action: GroupAction.Remove, Code: GroupResultCode.Success }, "last member removal");
+                    await Until(() => Client.Groups.MemberPlayerEntityIds.Count == 4 && Client.Groups.LastActionResult is { Action: GroupAction.Remove, Code: GroupResultCode.Accepted }, "last member removal");
                     break;
                 }
                 case "clan":

@@ -50,20 +50,20 @@ public partial class TechLabCheck : SceneTree
         new InventoryEntryPacket(
             InventoryEntryKind.Module, 3007, 1, 42, 77, 1, 3, -1, 2, 0),
         new InventoryEntryPacket(
-            InventoryEntryKind.Equipment, 5003, 1, 60, 0, -1, 2, -1, 0, 125_000),
+            InventoryEntryKind.EquipmentModule, 5003, 1, 60, 0, -1, 2, -1, 0, 125_000),
         new InventoryEntryPacket(
-            InventoryEntryKind.Equipment, 5003, 1, 60, -1, 0, 2, -1, 0, 125_000),
+            InventoryEntryKind.EquipmentModule, 5003, 1, 60, -1, 0, 2, -1, 0, 125_000),
         new InventoryEntryPacket(
-            InventoryEntryKind.Equipment, 5004, 1, 61, 0, -1, 4, -1, 0, 0),
+            InventoryEntryKind.EquipmentModule, 5004, 1, 61, 0, -1, 4, -1, 0, 0),
         new InventoryEntryPacket(
-            InventoryEntryKind.Equipment, 5001, 1, 62, 0, -1, 6, -1, 0, 10_000_000)
+            InventoryEntryKind.EquipmentModule, 5001, 1, 62, 0, -1, 6, -1, 0, 10_000_000)
     };
 
     // La stessa pagina con sette droni in più: baia piena.
     private static readonly InventoryEntryPacket[] FullBayPage = Page
         .Concat(Enumerable.Range(0, 7).Select(
             i => new InventoryEntryPacket(
-                InventoryEntryKind.Equipment, 5004, 1, 70 + i, 0, -1, 1, -1, 0, 0)))
+                InventoryEntryKind.EquipmentModule, 5004, 1, 70 + i, 0, -1, 1, -1, 0, 0)))
         .ToArray();
 
     private PostLoginScreen _world;
@@ -224,7 +224,7 @@ public partial class TechLabCheck : SceneTree
                 {
                     SetUpgradeResult(new ItemUpgradeResultPacket(
                         Guid.NewGuid(), 41, _step == 2,
-                        _step == 2 ? ItemCraftRejectReason.None : ItemCraftRejectReason.MaterialMissing,
+                        _step == 2 ? ItemCraftRejectReason.None : ItemCraftRejectReason.InsufficientMaterials,
                         _step == 2 ? (byte)13 : (byte)0));
                     _waitUntil = Time.GetTicksMsec() + 450;
                     return false;
@@ -239,7 +239,7 @@ public partial class TechLabCheck : SceneTree
                     $"dopo un potenziamento riuscito l'esito deve restare vuoto: {outcome.Text}");
 
                 SetUpgradeResult(new ItemUpgradeResultPacket(
-                    Guid.NewGuid(), 41, false, ItemCraftRejectReason.MaterialMissing, 0));
+                    Guid.NewGuid(), 41, false, ItemCraftRejectReason.InsufficientMaterials, 0));
                 _waitUntil = Time.GetTicksMsec() + 450;
                 return false;
             }

@@ -335,7 +335,7 @@ public partial class VisualPolishPreview : SceneTree
         MeshInstance3D[] crates = new MeshInstance3D[tableIds.Length];
         for (int index = 0; index < tableIds.Length; index++)
         {
-            Check(pool.TryRent(tableIds[index], SectorId.Sector44, out MeshInstance3D visual,
+            Check(pool.TryRent(tableIds[index], SectorId.S4_4, out MeshInstance3D visual,
                 out DropVisualKind kind, persistent: false), "drop " + tableIds[index]);
             // Only the first five tables have a glow. The last one must have none.
             Check(DropVisualPool.HasGlow(kind) == (index < 5), $"bagliore su {kind}");
@@ -691,7 +691,7 @@ public partial class VisualPolishPreview : SceneTree
         int[] tables = [1001, 1101, 1102, 1103, 1002];
         int crates = 0;
         foreach (int table in tables)
-            while (drops.TryRent(table, SectorId.Sector44, out MeshInstance3D visual, out _, persistent: false)
+            while (drops.TryRent(table, SectorId.S4_4, out MeshInstance3D visual, out _, persistent: false)
                 && crates < 40)
             {
                 // Ten crates per row, 6.2 apart, with rows 2.2 apart. For example, crate 23 sits

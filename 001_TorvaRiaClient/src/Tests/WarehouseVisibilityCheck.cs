@@ -51,10 +51,10 @@ public partial class WarehouseVisibilityCheck : SceneTree
         Laser(D),
         Laser(E),
         Laser(F),
-        new InventoryEntryPacket(InventoryEntryKind.Equipment, ShieldId, 1, 69, 0, -1, 1, -1, 0, 0),   // scudo
-        new InventoryEntryPacket(InventoryEntryKind.Pod, 5001, 1, 70, 0, -1, 6, -1, 0, 0),             // la Valkyrie
-        new InventoryEntryPacket(InventoryEntryKind.Pod, 5003, 1, 71, 0, -1, 1, -1, 0, 0),             // il Reaper
-        new InventoryEntryPacket(InventoryEntryKind.Resource, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
+        new InventoryEntryPacket(InventoryEntryKind.EquipmentModule, ShieldId, 1, 69, 0, -1, 1, -1, 0, 0),   // scudo
+        new InventoryEntryPacket(InventoryEntryKind.WingPodModule, 5001, 1, 70, 0, -1, 6, -1, 0, 0),             // la Valkyrie
+        new InventoryEntryPacket(InventoryEntryKind.WingPodModule, 5003, 1, 71, 0, -1, 1, -1, 0, 0),             // il Reaper
+        new InventoryEntryPacket(InventoryEntryKind.Material, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
         new InventoryEntryPacket(InventoryEntryKind.Material, 1002, 150, 0, 0, -1, 0, -1, 0, 0),
 
         // I posti: A e B sul Dart, C sul Titan, D ed E sul drone della baia, i due droni nella baia.
@@ -63,8 +63,8 @@ public partial class WarehouseVisibilityCheck : SceneTree
         Laser(C, ship: TitanId, slot: 0, config: 1),
         Laser(D, ship: Bay, slot: 0, pod: 0, config: 1),
         Laser(E, ship: Bay, slot: 1, pod: 0, config: 2),
-        new InventoryEntryPacket(InventoryEntryKind.Pod, 5001, 1, Valkyrie, -1, 0, 6, -1, 0, 0),
-        new InventoryEntryPacket(InventoryEntryKind.Pod, 5003, 1, Reaper, -1, 1, 1, -1, 0, 0),
+        new InventoryEntryPacket(InventoryEntryKind.WingPodModule, 5001, 1, Valkyrie, -1, 0, 6, -1, 0, 0),
+        new InventoryEntryPacket(InventoryEntryKind.WingPodModule, 5003, 1, Reaper, -1, 1, 1, -1, 0, 0),
     ];
 
     /// <summary>
