@@ -41,7 +41,7 @@ public partial class AlienPreloadCheck : SceneTree
             Require(populated.Length > 0, "no sector has species");
 
             var cache = new AlienMeshCache();
-            var start = SectorId.S11_SuppliesHold;
+            var start = SectorId.S1_1;
             var species = NpcCatalog.SpeciesFor(start);
             Require(species.Count > 0, "1-1 without species");
 

@@ -21,7 +21,7 @@ public partial class AutoRefineSettingsCheck : SceneTree
         try
         {
             // A file left by an earlier run would make the toggle start on.
-            if (FileAccess.FileExists(SettingsPath))
+            if (Godot.FileAccess.FileExists(SettingsPath))
             {
                 DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(SettingsPath));
             }

@@ -30,7 +30,7 @@ public partial class BackdropSharpnessCheck : SceneTree
     private int _stage;
     private bool _failed;
 
-    private SectorId _sector = SectorId.Ember;
+    private SectorId _sector = SectorId.S1_1;
     private float _zoom = 36f;
     private string _tag = string.Empty;
     private bool _onlyBackdrop;

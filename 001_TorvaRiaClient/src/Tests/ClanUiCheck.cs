@@ -43,13 +43,13 @@ public partial class ClanUiCheck : SceneTree
                 Root.Size = Sizes[_size];
                 Root.ContentScaleSize = Root.Size;
                 // This turns processing back on after frame 4 of the previous size disabled it.
-                _screen.ProcessMode = ProcessModeEnum.Inherit;
+                _screen.ProcessMode = Node.ProcessModeEnum.Inherit;
             }
 
             if (_frames == 4)
             {
                 // Processing of the screen stays off until frame 1 of the next size.
-                _screen.ProcessMode = ProcessModeEnum.Disabled;
+                _screen.ProcessMode = Node.ProcessModeEnum.Disabled;
                 _screen.GetNode<Control>("CenterContainer").Visible = false;
                 ((ControlPanelView)_screen.FindChild("ControlPanel", true, false)!).Open("clan");
                 _panel = (Control)_screen.FindChild("ClanPanel", true, false)!;

@@ -96,7 +96,7 @@ public partial class ConnectionFlowCheck : SceneTree
                 _credentials = Path.Combine(Path.GetTempPath(), $"dgw-connection-{Guid.NewGuid():N}.cfg");
                 // Points saved credentials at a temporary file, so the user's own remembered login
                 // is not read or overwritten.
-                Environment.SetEnvironmentVariable("DGW_TEST_CREDENTIALS_PATH", _credentials);
+                System.Environment.SetEnvironmentVariable("DGW_TEST_CREDENTIALS_PATH", _credentials);
                 // The token stays valid for one hour (now + 3600 s), well beyond the run.
                 Check(SavedCredentials.SaveToken("pilot_one", SessionTokenRules.Create(), SavedCredentials.NowUnixSeconds + 3600),
                     "accesso ricordato non salvato");

@@ -97,7 +97,7 @@ public partial class ExportAssetsCheck : SceneTree
             var anyFont = ResourceLoader.Exists($"{Packaged}Fonts/ScienceGothic-Bd.ttf");
             // The .png is checked as a resource and the .ico as a plain file. Both must be
             // present.
-            var icons = ResourceLoader.Exists($"{Packaged}AppIcon/app_icon.png") && FileAccess.FileExists($"{Packaged}AppIcon/app_icon.ico");
+            var icons = ResourceLoader.Exists($"{Packaged}AppIcon/app_icon.png") && Godot.FileAccess.FileExists($"{Packaged}AppIcon/app_icon.ico");
             foreach (var relative in sourceMissing)
             {
                 GD.Print($"AVVISO manca anche nella sorgente: {relative}");
@@ -156,7 +156,7 @@ public partial class ExportAssetsCheck : SceneTree
         var path = $"{Packaged}{relative}";
         // The .json test ignores case. Every other extension is checked through ResourceLoader.
         return relative.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
-            ? FileAccess.FileExists(path)
+            ? Godot.FileAccess.FileExists(path)
             : ResourceLoader.Exists(path);
     }
 

@@ -105,7 +105,7 @@ public partial class GameplayReferencePreview : SceneTree
         // While orbiting, the bow points at the target rather than along the direction of travel.
         var visibleDirection = orbitActive ? _target!.Position - position : velocity;
         PostLoginScreen.UpdateVisualFacing(_ship, new System.Numerics.Vector3(visibleDirection.X, 0, visibleDirection.Z), delta, -1.5707964f);
-        _trail!.UpdateTrail(velocity.Length(), delta, ShipExhaust.For(ShipType.Goliath), 1.8f, 1.8f);
+        _trail!.UpdateTrail(velocity.Length(), delta, ShipExhaust.For(ShipType.Titan), 1.8f, 1.8f);
         _target!.Visible = orbitActive;
         PlanarWorldCamera.Follow(_camera!, position);
         _status!.Text = $"TORVARIA WAR · CONFRONTO VISIVO OFFLINE · {seconds:F1}s\n{phase}\nCamera e scia del gioco · nessuna sessione multiplayer";

@@ -189,7 +189,7 @@ public partial class GateVisualCheck : SceneTree
             var ship = ModelCatalog.Instantiate("Ships/Titan/Goliath.glb")!;
             world.AddChild(ship);
             ship.Position = center;
-            ship.Scale = Vector3.One * ShipVisualScale.Player(ShipType.Goliath);
+            ship.Scale = Vector3.One * ShipVisualScale.Player(ShipType.Titan);
             var baseScale = ship.Scale;
 
             // The charge starts in the gate and lies on its tilted face

@@ -95,7 +95,7 @@ public partial class HitFeedbackCheck : SceneTree
         Mesh? mesh = ModelCatalog.LoadMesh(ModelCatalog.Alien(id));
         Check(mesh is not null, "modello " + id + " assente");
         MeshInstance3D instance = new() { Mesh = mesh, Position = position };
-        instance.Scale = Vector3.One * ShipVisualScale.Alien(id, NpcVariant.Aggressive);
+        instance.Scale = Vector3.One * ShipVisualScale.Alien(id, NpcVariant.Standard);
         _world.AddChild(instance);
         return instance;
     }

@@ -54,9 +54,9 @@ namespace TorvaRia.Client.Tests
         /// Runs one stage per pass. Each stage restarts the frame counter, so at least six frames
         /// pass after the window resize before the stage acts.
         /// </summary>
-        public override void _Process(double delta)
+        public override bool _Process(double delta)
         {
-            if (_screen is null) return;
+            if (_screen is null) return false;
             // Stages 0–4 run at 960x540; stages 5 and 6 run on a fresh screen at 390x844.
             int width = Sizes[_stage < 5 ? 0 : 1].X;
             int height = Sizes[_stage < 5 ? 0 : 1].Y;
@@ -64,7 +64,7 @@ namespace TorvaRia.Client.Tests
             if (_frames < 6)
             {
                 _frames++;
-                return;
+                return false;
             }
             switch (_stage)
             {
@@ -134,6 +134,7 @@ namespace TorvaRia.Client.Tests
                     Quit();
                     break;
             }
+            return false;
         }
 
         private void DragPanels()

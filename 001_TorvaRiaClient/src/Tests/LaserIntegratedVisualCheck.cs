@@ -102,7 +102,7 @@ public partial class LaserIntegratedVisualCheck : SceneTree
                             // the server reports a faction other than None.
                             if (!_factionRequested)
                             {
-                                Check(Client.SendChooseFactionRequest(FactionId.Rebel),
+                                Check(Client.SendChooseFactionRequest(FactionId.One),
                                     "choose faction");
                                 _factionRequested = true;
                             }

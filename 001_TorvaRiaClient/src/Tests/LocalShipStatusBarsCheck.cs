@@ -62,7 +62,7 @@ public partial class LocalShipStatusBarsCheck : SceneTree
 
             var ships = new (string Path, float Scale, Vector3 Position)[]
             {
-                ("Ships/Dart/Dart.glb", ShipVisualScale.Player(ShipType.Scout), new Vector3(-6f, 0f, 0f)),
+                ("Ships/Dart/Dart.glb", ShipVisualScale.Player(ShipType.Dart), new Vector3(-6f, 0f, 0f)),
                 ("Ships/Titan/Goliath.glb", ShipVisualScale.Player(ShipType.Titan), new Vector3(7f, 0f, 0f)),
             };
 

@@ -36,7 +36,7 @@ public partial class LoginRetryCheck : SceneTree
                 // A unique temp file, exposed through the environment variable before anything is
                 // saved, keeps the test away from the real stored login.
                 _credentials = Path.Combine(Path.GetTempPath(), $"dgw-credentials-{Guid.NewGuid():N}.cfg");
-                Environment.SetEnvironmentVariable("DGW_TEST_CREDENTIALS_PATH", _credentials);
+                System.Environment.SetEnvironmentVariable("DGW_TEST_CREDENTIALS_PATH", _credentials);
                 _token = SessionTokenRules.Create();
                 // The token stays valid for an hour from now.
                 Check(SavedCredentials.SaveToken("pilot_one", _token, SavedCredentials.NowUnixSeconds + 3600), "accesso ricordato non salvato");

@@ -603,7 +603,7 @@ public partial class MissileBudgetCheck : Node
 				(_recording == null ? "Audio Playing only. " : "Master bus WAVs from real backend; not speaker/hardware capture or listening assessment. Mix cues are synthetic, manual launch/impact are authoritative. ") +
 				"Automated input, no human listening or physical device. Frame interval uses monotonic wall time including capture/scheduling stalls, not GPU time. Godot delta is a separate clamped diagnostic."
 		};
-		using FileAccess file = FileAccess.Open(_output + "/metrics.json", FileAccess.ModeFlags.Write);
+		using Godot.FileAccess file = Godot.FileAccess.Open(_output + "/metrics.json", Godot.FileAccess.ModeFlags.Write);
 		Check(file != null, "metrics file");
 		file.StoreString(JsonSerializer.Serialize(metrics, new JsonSerializerOptions { WriteIndented = true }));
 	}

@@ -46,7 +46,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
         _targetDisconnect = _scenario == "target-lost";
         _initialAmmo = int.Parse(Required("DGW_TEST_EXPECT_AMMO"));
         _directory = Required("DGW_TEST_G7_DIRECTORY");
-        _render = Environment.GetEnvironmentVariable("DGW_TEST_G7_RENDER") == "1";
+        _render = System.Environment.GetEnvironmentVariable("DGW_TEST_G7_RENDER") == "1";
         if (_render)
         {
             int width = int.Parse(Required("DGW_TEST_G7_WIDTH"));
@@ -472,7 +472,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
         {
             // Sharing ReadWrite and Delete keeps this read from blocking the other run's write or
             // move.
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+            using var stream = new FileStream(path, FileMode.Open, System.IO.FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
             using var reader = new StreamReader(stream);
             value = reader.ReadToEnd();
@@ -491,7 +491,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
     /// <summary>
     /// An empty value counts as missing.
     /// </summary>
-    private static string Required(string name) => Environment.GetEnvironmentVariable(name)
+    private static string Required(string name) => System.Environment.GetEnvironmentVariable(name)
         is { Length: > 0 } value ? value : throw new InvalidOperationException(name + " missing");
     private static void Check(bool value, string message)
     { if (!value) throw new InvalidOperationException(message); }

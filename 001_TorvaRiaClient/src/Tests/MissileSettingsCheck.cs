@@ -36,7 +36,7 @@ public partial class MissileSettingsCheck : SceneTree
 
             // The file must be absent only before "enable". "disable" and "verify-off" expect it
             // to exist already.
-            Check(FileAccess.FileExists(args[0]) == (args[1] != "enable"), "unexpected settings file state");
+            Check(Godot.FileAccess.FileExists(args[0]) == (args[1] != "enable"), "unexpected settings file state");
             CheckButton control = CreateSettingsButton(args[0], out PostLoginScreen screen);
             switch (args[1])
             {

@@ -67,7 +67,7 @@ public partial class MissileTypesPreview : SceneTree
         Vector3 world = scene * SectorSceneScale.SceneToWorld;
         // The missile id and target id are both row + 1, so Target finds this row's end point.
         return new MissileSpawnPacket((uint)(row + 1), 1, MissileTargetKind.Player, (uint)(row + 1),
-            SectorId.AlphaCentauri, new Vec3(world.X, 0f, world.Z), 1UL, missile.Type, (byte)missile.SalvoSize);
+            SectorId.S1_1, new Vec3(world.X, 0f, world.Z), 1UL, missile.Type, (byte)missile.SalvoSize);
     }
 
     public override bool _Process(double delta)

@@ -139,7 +139,7 @@ public partial class MobilePadCheck : SceneTree
 			{
 				// With the screen's own processing off, pad state changes only through the calls
 				// made below.
-				_world.ProcessMode = ProcessModeEnum.Disabled;
+				_world.ProcessMode = Node.ProcessModeEnum.Disabled;
 				_pad = _world.MobilePadForProbes ?? throw new System.InvalidOperationException("pulsanti del telefono assenti");
 				// CheckPlay depends on this recording order: the laser tap first, then CFG.
 				_pad.Invoked += _invoked.Add;

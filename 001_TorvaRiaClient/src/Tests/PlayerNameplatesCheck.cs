@@ -321,7 +321,7 @@ namespace TorvaRia.Client.Tests
                             212_345f, 256_000f, 18_500f, 20_000f, 600f, 2_000f);
                         // The combat-text sample is added only in the 960x540 capture.
                         if (size.X == 960) competitionFeedback.TryShow(titan.Position, bars.NumberRadius(titan.Position,
-                            PostLoginScreen.VisualRadius(titan)), 1545f, isKill: true, isGain: false);
+                            PostLoginScreen.VisualRadius(titan)), 1545f, localTarget: true, critical: false);
                         // Three frames let the plates and bars settle. FramePostDraw then ensures
                         // the viewport texture holds a drawn frame before it is read.
                         for (int settle = 0; settle < 3; settle++) await ToSignal(this, SceneTree.SignalName.ProcessFrame);

@@ -41,7 +41,7 @@ public partial class RegistrationFlowCheck : SceneTree
                 Root.ContentScaleSize = Root.Size;
                 // Each pass gets its own file name from a new Guid, so the two window sizes never
                 // share a credentials file.
-                Environment.SetEnvironmentVariable(
+                System.Environment.SetEnvironmentVariable(
                     "DGW_TEST_CREDENTIALS_PATH",
                     Path.Combine(Path.GetTempPath(), $"dgw-registration-{Guid.NewGuid():N}.cfg"));
                 // The client is reset to signed out with no faction before the login screen is

@@ -58,7 +58,7 @@ public partial class RegistrationInviteCheck : SceneTree
                 LoginScreen.OpenBrowser = url => { _opened = url; return Error.Ok; };
                 // A fresh file name from a new Guid on every run, so credentials saved by one run
                 // are never reused by another.
-                Environment.SetEnvironmentVariable("DGW_TEST_CREDENTIALS_PATH",
+                System.Environment.SetEnvironmentVariable("DGW_TEST_CREDENTIALS_PATH",
                     System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"dgw-invite-{Guid.NewGuid():N}.cfg"));
                 StartSize();
                 return false;

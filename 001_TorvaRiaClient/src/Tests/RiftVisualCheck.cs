@@ -470,14 +470,14 @@ public partial class RiftVisualCheck : SceneTree
             viewport.AddChild(camera);
             PlanarWorldCamera.Configure(camera);
             // The station is kept only for drawing; its processing is off.
-            var station = new SectorStationVisuals { ProcessMode = ProcessModeEnum.Disabled };
+            var station = new SectorStationVisuals { ProcessMode = Node.ProcessModeEnum.Disabled };
             viewport.AddChild(station);
             var sectorGates = new SectorGateVisuals();
             viewport.AddChild(sectorGates);
             var gates = new RiftGateVisuals();
             viewport.AddChild(gates);
             var ship = ModelCatalog.Instantiate("Ships/Titan/Goliath.glb");
-            ship.Scale = Vector3.One * ShipVisualScale.Player(ShipType.Goliath);
+            ship.Scale = Vector3.One * ShipVisualScale.Player(ShipType.Titan);
             viewport.AddChild(ship);
             var overlay = new Overlay { MouseFilter = Control.MouseFilterEnum.Ignore };
             overlay.SetAnchorsPreset(Control.LayoutPreset.FullRect);

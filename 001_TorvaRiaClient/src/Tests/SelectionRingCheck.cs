@@ -69,7 +69,7 @@ namespace TorvaRia.Client.Tests
                 {
                     (ModelCatalog.Alien("wasp"), waspScale, new Vector3(-8, 0, 0)),
                     (ModelCatalog.Alien("wasp"), waspScale, new Vector3(0, 0, 0)),
-                    ("Ships/Titan/Goliath.glb", ShipVisualScale.Player(ShipType.Goliath), new Vector3(9, 0, 0)),
+                    ("Ships/Titan/Goliath.glb", ShipVisualScale.Player(ShipType.Titan), new Vector3(9, 0, 0)),
                 };
                 var visuals = new MeshInstance3D[targets.Length];
                 for (int i = 0; i < targets.Length; i++)

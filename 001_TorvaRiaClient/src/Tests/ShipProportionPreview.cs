@@ -44,7 +44,7 @@ public partial class ShipProportionPreview : SceneTree
         PlanarWorldCamera.Configure(_camera);
         _camera.AddChild(new SectorBackdrop());
         // The backdrop was the camera's only child just added, so index 0 finds it.
-        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.Minestrike);
+        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.S1_2);
         PlanarWorldCamera.Follow(_camera, Vector3.Zero);
         world.AddChild(new DirectionalLight3D { RotationDegrees = new Vector3(-55, -25, 0), LightEnergy = 1.5f });
 

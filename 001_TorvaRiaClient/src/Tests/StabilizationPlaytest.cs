@@ -25,7 +25,7 @@ public partial class StabilizationPlaytest : SceneTree
     private PostLoginScreen? _world;
     private NetworkClient Client => GetRoot().GetNode<NetworkService>("NetworkService").Client;
 
-    private static string Env(string name) => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException("Missing " + name);
+    private static string Env(string name) => System.Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException("Missing " + name);
     private static void Check(bool ok, string message) { if (!ok) throw new InvalidOperationException(message); }
     /// <summary>
     /// Reads a private instance field by reflection. A renamed field, or a field that holds null,
@@ -311,7 +311,7 @@ public partial class StabilizationPlaytest : SceneTree
                 {
                     // Throws OverflowException if Value is negative or larger than uint.MaxValue.
                     uint peer = checked((uint)command.Value);
-                    await Until(() => Client.TryGetLocalShipState(out var localState) && localState.ShipType == ShipType.Stealther && Client.TryGetRemoteShipState(peer, out var remoteState) && remoteState.ShipType == ShipType.Stealther && Field<Dictionary<uint, MeshInstance3D>>(_world!, "_remotePlayerVisuals").ContainsKey(peer), "two Raptor states");
+                    await Until(() => Client.TryGetLocalShipState(out var localState) && localState.ShipType == ShipType.Raptor && Client.TryGetRemoteShipState(peer, out var remoteState) && remoteState.ShipType == ShipType.Raptor && Field<Dictionary<uint, MeshInstance3D>>(_world!, "_remotePlayerVisuals").ContainsKey(peer), "two Raptor states");
                     var stealther = Field<Mesh>(_world!, "_stealtherMesh"); var local = Field<MeshInstance3D>(_world!, "_localPlayerMesh"); var remote = Field<Dictionary<uint, MeshInstance3D>>(_world!, "_remotePlayerVisuals")[peer];
                     Check(stealther is ArrayMesh mesh && mesh.GetSurfaceCount() > 0 && local.Mesh == stealther && remote.Mesh == stealther && local.MaterialOverride == null && remote.MaterialOverride == null && remote.Visible, "Stealther local/remote imported mesh/material");
                     await Capture("stealther");

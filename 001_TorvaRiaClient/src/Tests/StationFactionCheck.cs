@@ -206,7 +206,7 @@ public partial class StationFactionCheck : SceneTree
             for (int i = 0; i < 3; i++)
             {
                 var station = new SectorStationVisuals();
-                station.ProcessMode = ProcessModeEnum.Always;
+                station.ProcessMode = Node.ProcessModeEnum.Always;
                 viewport.AddChild(station);
                 station.SetSector(sectors[i]);
                 Check(station.HasStation, $"station in {sectors[i]}");

@@ -84,9 +84,9 @@ public partial class WorldEntryPrefetchCheck : SceneTree
                 $"memory read back {remembered} {hull}");
             Require(!entry.TryRead("Other", out _, out _), "memory shared between accounts");
             // Hulls owned are remembered per account beside the location, without duplicates.
-            entry.RememberOwned("Pilot", [ShipType.Titan, ShipType.Stealther, ShipType.Titan]);
+            entry.RememberOwned("Pilot", [ShipType.Titan, ShipType.Raptor, ShipType.Titan]);
             var owned = entry.ReadOwned("pilot");
-            Require(owned.Count == 2 && owned.Contains(ShipType.Titan) && owned.Contains(ShipType.Stealther)
+            Require(owned.Count == 2 && owned.Contains(ShipType.Titan) && owned.Contains(ShipType.Raptor)
                     && entry.ReadOwned("Other").Count == 0, $"owned hulls read back: {string.Join(',', owned)}");
 
             var root = new Node3D();
