@@ -89,7 +89,7 @@ public partial class AlienModelPreview : SceneTree
                 new Vector3(bossAreas[i], 0f, 5f), Species[6 + i].Item2);
 
         var variants = Page(world);
-        var npcVariants = new[] { NpcVariant.Standard, NpcVariant.Elite, NpcVariant.Cosmic };
+        var npcVariants = new[] { NpcVariant.Standard, NpcVariant.Alpha, NpcVariant.Apex };
         for (int i = 0; i < npcVariants.Length; i++)
         {
             AddAlien(variants, "stalker", npcVariants[i], new Vector3(-24f + i * 8f, 0f, -4f),

@@ -356,12 +356,12 @@ public partial class AuctionPendingCheck : SceneTree
             // leader copy, so IsLeader must read false.
             Result(
                 laterRequest.RequestId,
-                AuctionResultCode.Superseded);
+                AuctionResultCode.NotCurrent);
             Data(stateBytes);
             Check(
                 !client.HasPendingAuctionBid &&
                     client.LastAuctionResult?.Code ==
-                        AuctionResultCode.Superseded &&
+                        AuctionResultCode.NotCurrent &&
                     client.TryGetAuctionState(
                         out observedState) &&
                     !observedState.IsLeader,

@@ -101,7 +101,7 @@ public partial class DamageNumberOnScreenCheck : SceneTree
             out float maxHp, out float maxShield);
         bars.BeginFrame();
         plates.BeginFrame();
-        bars.Show(camera, 78u, alien, 1.5f, new Shared.Packets.NpcStatePacket(78u, Shared.Packets.NpcType.Alien,
+        bars.Show(camera, 78u, alien, 1.5f, new Shared.Packets.NpcStatePacket(78u, Shared.Packets.NpcType.Aggressive,
             maxHp, maxShield, Shared.Packets.NpcLifecycleState.Active, 1UL, 0UL, species.NetworkId, Shared.Data.NpcVariant.Standard));
         plates.Show(camera, 78u, alien, 1.5f, species.NetworkId, Shared.Data.NpcVariant.Standard);
         bars.EndFrame();
@@ -188,7 +188,7 @@ public partial class DamageNumberOnScreenCheck : SceneTree
             out float maxHp, out float maxShield);
         bars.BeginFrame();
         plates.BeginFrame();
-        bars.Show(camera, 77u, alienCenter, radius, new Shared.Packets.NpcStatePacket(77u, Shared.Packets.NpcType.Alien,
+        bars.Show(camera, 77u, alienCenter, radius, new Shared.Packets.NpcStatePacket(77u, Shared.Packets.NpcType.Aggressive,
             maxHp * 0.6f, maxShield * 0.4f, Shared.Packets.NpcLifecycleState.Active, 1UL, 0UL, species.NetworkId,
             Shared.Data.NpcVariant.Standard));
         plates.Show(camera, 77u, alienCenter, radius, species.NetworkId, Shared.Data.NpcVariant.Standard);

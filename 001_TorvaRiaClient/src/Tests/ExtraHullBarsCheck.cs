@@ -74,7 +74,7 @@ public partial class ExtraHullBarsCheck : SceneTree
         var bars = new LocalShipStatusBars();
         viewport.AddChild(bars);
 
-        static void Show(LocalShipStatusBars b, Camera3D c, Node3D r, Node3D m, float hull)
+        static void Show(LocalShipStatusBars b, Camera3D c, Node3D r, MeshInstance3D m, float hull)
         {
             b.Show(c, r.ToGlobal(PostLoginScreen.ShipHitCentre(m)), PostLoginScreen.ShipHitRadius(m), hull, 1000f, 600f, 1200f, 40f, 100f);
         }

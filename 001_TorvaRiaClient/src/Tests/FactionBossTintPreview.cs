@@ -12,9 +12,9 @@ public partial class FactionBossTintPreview : SceneTree
     /// </summary>
     private static readonly Shared.Packets.SectorId[] Sectors =
     {
-        Shared.Packets.SectorId.Azurite,
-        Shared.Packets.SectorId.Vermilion,
-        Shared.Packets.SectorId.Violet,
+        Shared.Packets.SectorId.HomeTwo,
+        Shared.Packets.SectorId.HomeOne,
+        Shared.Packets.SectorId.HomeThree,
     };
     private Camera3D _camera;
     private int _frames;

@@ -110,14 +110,14 @@ public partial class GameAudioCheck : SceneTree
             var musicKeys = new HashSet<string>();
             foreach (SectorId sectorId in Enum.GetValues<SectorId>())
             {
-                if (sectorId != SectorId.PveHub)
+                if (sectorId != SectorId.Central)
                 {
                     musicKeys.Add(GameAudio.SectorMusicKey(sectorId));
                     musicKeys.Add(GameAudio.SectorAmbienceKey(sectorId, false));
                 }
             }
 
-            musicKeys.Add(GameAudio.SectorAmbienceKey(SectorId.PveHub, true));
+            musicKeys.Add(GameAudio.SectorAmbienceKey(SectorId.Central, true));
             // The set drops duplicates, so two sectors sharing a key lower the count and fail this
             // check.
             Check(musicKeys.Count == 11, $"5 brani e 6 ambienti di settore, non {musicKeys.Count}");

@@ -13,10 +13,10 @@ public partial class HomeMapMinimap : Control
         // Both projections below take this same rect, so the gate ring and player dot line up with
         // the sector map drawn inside it.
         Rect2 rect = new(0, 36, 260, 185.6f);
-        SectorMinimapView.Draw(this, rect, SectorId.PlayerHome,
+        SectorMinimapView.Draw(this, rect, SectorId.S1_1,
             WorldPosition, SectorGeometry.IsInRadiation(WorldPosition.X, WorldPosition.Y));
         GateDefinition gate = default;
-        GateCatalog.TryGet(GateCatalog.Between(SectorId.PlayerHome, SectorId.NavigationBelt), ref gate);
+        GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), ref gate);
         DrawArc(SectorMinimapProjection.WorldToMap(new Vector2(gate.PositionXZ.X, gate.PositionXZ.Y), rect), 5f, 0, Mathf.Tau, 24, Colors.Gold, 1.5f);
         DrawCircle(SectorMinimapProjection.WorldToMap(WorldPosition, rect, 4f), 4f,
             SectorGeometry.IsInRadiation(WorldPosition.X, WorldPosition.Y) ? Colors.Red : Colors.Cyan);

@@ -44,12 +44,12 @@ public partial class HomeMapPreview : SceneTree
         world.AddChild(_camera);
         _camera.AddChild(new SectorBackdrop());
         // Index 0 holds only while the backdrop is the camera's first child.
-        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.Sector11);
+        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.S1_1);
         var gates = new SectorGateVisuals();
-        world.AddChild(gates); gates.SetSector(SectorId.Sector11);
+        world.AddChild(gates); gates.SetSector(SectorId.S1_1);
 
         var radiation = new RadiationZoneVisuals();
-        world.AddChild(radiation); radiation.SetSector(SectorId.Sector11);
+        world.AddChild(radiation); radiation.SetSector(SectorId.S1_1);
         var light = new DirectionalLight3D { LightEnergy = 1.5f, RotationDegrees = new Vector3(-55, -25, 0) };
         world.AddChild(light);
         _ship = ModelCatalog.Instantiate("Ships/Dart/Dart.glb"); _ship.Scale = Vector3.One * ShipVisualScale.Player(ShipType.Dart);

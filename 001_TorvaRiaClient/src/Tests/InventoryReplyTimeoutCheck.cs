@@ -142,7 +142,7 @@ public partial class InventoryReplyTimeoutCheck : SceneTree
             Dispatch(InventoryTransferResultSerializer.Serialize(
                 new InventoryTransferResultPacket(
                     retryRequest.RequestId, false,
-                    InventoryTransferRejectReason.TooManyRequests)));
+                    InventoryTransferRejectReason.Rejected)));
             Check(!state.HasPendingTransfer && state.LastTransferResult != null &&
                   !state.LastTransferResult!.Value.Accepted, "throttled rejection did not unlock");
             Check(client.SendInventoryTransfer(

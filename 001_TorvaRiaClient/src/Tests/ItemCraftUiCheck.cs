@@ -465,14 +465,14 @@ public partial class ItemCraftUiCheck : SceneTree
     {
         // Unknown is the only reason allowed to have no text.
         foreach (var reason in Enum.GetValues<ItemCraftRejectReason>())
-            if (reason != ItemCraftRejectReason.Unknown)
+            if (reason != ItemCraftRejectReason.None)
                 Check(!string.IsNullOrWhiteSpace(InventoryManagementScreen.KnownRejectText(reason)),
                     $"motivo di sintesi {reason} senza testo");
         var full = InventoryManagementScreen.KnownRejectText(ItemCraftRejectReason.PodBayFull);
         Check(full.Contains("10/10") && full.Contains("vendi un drone"), "baia piena nel Tech Lab: " + full);
         // Il sintetizzato si monta nella baia subito: il testo dice dove finisce, non un generico «assemblato».
         var built = InventoryManagementScreen.SynthesisDoneText(new ItemSynthesisResultPacket(
-            Guid.NewGuid(), ItemSynthesisRecipe.ValkyriePod, true, ItemCraftRejectReason.Unknown, 91));
+            Guid.NewGuid(), ItemSynthesisRecipe.ValkyriePod, true, ItemCraftRejectReason.None, 91));
         Check(built == "Assemblato: Valkyrie Pod, già montato nella baia dei droni.", "Valkyrie sintetizzato: " + built);
         Check(InventoryManagementScreen.KnownRejectText(ItemCraftRejectReason.PermanentPodOwned).Contains("uno per tipo"),
             "drone permanente già posseduto: " + InventoryManagementScreen.KnownRejectText(

@@ -282,6 +282,21 @@ public partial class KillRewardFeedCheck : SceneTree
         void Set(string name, object value) => typeof(NetworkClient).GetProperty(name)!.SetValue(client, value);
     }
 
+    /// <summary>
+    /// A rise in credits plays the credits sound, but not right after a paying kill reward,
+    /// whose feed line already tells it.
+    /// </summary>
+    private static void CheckEconomySound(NetworkClient client, IClientTransportPeer peer,
+        Action<IClientTransportPeer, byte[]> reliable)
+    {
+        reliable(peer, EconomyStateSerializer.Serialize(new EconomyStatePacket(1_000, 1)));
+        reliable(peer, EconomyStateSerializer.Serialize(new EconomyStatePacket(2_000, 1)));
+        Check(client.LastEconomySoundForProbes == "loot/credits", "crediti saliti senza suono: " + client.LastEconomySoundForProbes);
+        reliable(peer, KillRewardSerializer.Serialize(Premium));
+        reliable(peer, EconomyStateSerializer.Serialize(new EconomyStatePacket(3_000, 1)));
+        Check(client.LastEconomySoundForProbes is null, "suono dei crediti dopo la ricompensa: " + client.LastEconomySoundForProbes);
+    }
+
     private void CheckLook()
     {
         var feed = _world.KillRewardFeedForProbes;
@@ -380,7 +395,7 @@ public partial class KillRewardFeedCheck : SceneTree
         var actionLabel = (Label)action.GetChild(0);
         feed.Clear();
         action.Visible = false;
-        var positive = new HonorStatePacket(new DateOnly(2026, 11, 16), 340, 4, 1, 2, 1_200, 2, 3_600, 80, HonorReason.Assist, false, 7);
+        var positive = new HonorStatePacket(new DateOnly(2026, 11, 16), 340, 4, 1, 2, 1_200, 2, 3_600, 80, HonorReason.EnemyKill, false, 7);
         _world.ShowHonorEventForProbes(positive, "rival");
         Check(!action.Visible, $"onore positivo: avviso singolo «{actionLabel.Text}» mostrato");
         Same(feed.Labels.Select(label => label.Text).ToList(), ["+80 Onore"], "onore positivo");
@@ -391,7 +406,7 @@ public partial class KillRewardFeedCheck : SceneTree
         Check(action.Visible && actionLabel.Text == HonorText.Event(death, "rival"), $"morte: avviso «{actionLabel.Text}»");
         Check(feed.LineCount == 1, "morte: righe aggiunte");
         action.Visible = false;
-        var zero = positive with { LastDelta = 0, LastReason = HonorReason.QueueSessionExpired };
+        var zero = positive with { LastDelta = 0, LastReason = HonorReason.RepeatedVictim };
         _world.ShowHonorEventForProbes(zero, "rival");
         Check(action.Visible && actionLabel.Text == HonorText.Event(zero, "rival"), $"onore zero: avviso «{actionLabel.Text}»");
         Check(feed.LineCount == 1, "onore zero: righe aggiunte");

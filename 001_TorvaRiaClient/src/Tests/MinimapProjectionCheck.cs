@@ -79,8 +79,8 @@ public partial class MinimapProjectionCheck : SceneTree
 			Check(SectorMinimapView.DisplayCoordinates(Vector2.Zero).IsEqualApprox(displaySize * .5f), "display center is half the safe area");
 			Check(SectorMinimapView.DisplayCoordinates(new(14500f, -10500f)).IsEqualApprox(new(displaySize.X, 0f)), "display clamps to the border in the radiation zone");
 			Check(SectorMinimapView.MapName(SectorId.HomeOne) == "1-1", "map number");
-			Check(SectorMinimapView.MapName(SectorId.StationAlpha) == "4-4" && SectorMinimapView.MapName(SectorId.Perimeter) == "1-5"
-				&& SectorMinimapView.MapName(SectorId.FactionNexus) == "N-2", "map name from topology");
+			Check(SectorMinimapView.MapName(SectorId.S4_4) == "4-4" && SectorMinimapView.MapName(SectorId.S1_5) == "1-5"
+				&& SectorMinimapView.MapName(SectorId.SN_2) == "N-2", "map name from topology");
 
 			GD.Print("PASS full-sector minimap: corners, click/marker round trips, borders, gate and player position");
 			Quit(0);

@@ -47,8 +47,8 @@ namespace TorvaRia.Client.Tests
                         if (!client.TryGetAccountFaction(out var faction)) return false;
                         // Returns without advancing so the next frame reads the faction again
                         // after the choice is applied.
-                        if (faction.Faction == FactionId.None) { Check(client.SendChooseFactionRequest(FactionId.VegaEmpire),"faction request rejected"); return false; }
-                        Check(faction.Faction == FactionId.VegaEmpire && client.SendEnterWorldRequest(),"world request rejected"); _phase = Phase.World; break;
+                        if (faction.Faction == FactionId.None) { Check(client.SendChooseFactionRequest(FactionId.One),"faction request rejected"); return false; }
+                        Check(faction.Faction == FactionId.One && client.SendEnterWorldRequest(),"world request rejected"); _phase = Phase.World; break;
                     case Phase.World:
                         if (!client.IsInWorld || !client.TryGetMissileAmmoState(out var ammo)) return false;
                         _initialAmmo = ammo.Ammunition;
@@ -71,7 +71,7 @@ namespace TorvaRia.Client.Tests
                         {
                             if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Active) continue;
                             // In death mode only GalacticSoldier targets are accepted.
-                            if (_deathMode && state.Type != NpcType.GalacticSoldier) continue;
+                            if (_deathMode && state.Type != NpcType.Aggressive) continue;
                                 if (npc.SnapshotBuffer.TryGetLatest(out var position) && System.Numerics.Vector3.Distance(player.Position, position.Position) < 110f) { target = npc.NpcEntityId; break; }
                         }
                         if (target == 0) return false;

@@ -84,7 +84,7 @@ public partial class MissionLevelChainsCheck : SceneTree
         // Both panels have their own step, however many chains are in progress.
         MissionChainStatePacket main = new(5, 1, 2), front = new(106, 1, 3);
         MissionTrackState state = Main(main, front);
-        Check(state.IsRunning && state.Chain.Id == 5 && state.CurrentStep.Objective == MissionObjective.CraftShip,
+        Check(state.IsRunning && state.Chain.Id == 5 && state.CurrentStep.Objective == MissionObjective.BuyItem,
             $"principale in corso: {state.Phase} {state.Chain?.Id}");
         MissionTrackState stateFront = Front(main, front);
         Check(stateFront.IsRunning && stateFront.Chain.Id == 106, "Fronte in corso insieme alla principale");
@@ -192,8 +192,7 @@ public partial class MissionLevelChainsCheck : SceneTree
             $"suggerimento e avviso del Rift: {MissionChainText.StepHint(Step(110, 2))} / {MissionChainText.Completed(110, 2)}");
         // The with expression makes a shallow copy, so emptying Rifts on the copy leaves the
         // catalogue's step untouched for the checks that follow.
-        MissionStep cleared = Step(110, 2) with { };
-        cleared.Rifts = Array.Empty<string>();
+        MissionStep cleared = Step(110, 2) with { Rifts = Array.Empty<string>() };
         // With Count 3 the Rift line counts victories, so progress 1 reads "1/3 vittorie".
         Check(MissionChainText.Progress(cleared, 0) == "Vinci: un portale del Rift" && MissionChainText.Progress(Step(110, 2) with { Count = 3 }, 1) == "1/3 vittorie: Ember Rift",
             "Rift senza portali o con più vittorie");
@@ -312,6 +311,11 @@ public partial class MissionLevelChainsCheck : SceneTree
         => _screen.FindChild(name, true, false) as T ?? throw new InvalidOperationException(name + " assente");
 
     /// <summary>The control stays within the width of the window.</summary>
+    /// <summary>The board redrawn from the running states and the choice saved by TRACCIA.</summary>
+    private void RefreshRunning()
+        => _board.Refresh(Main(MainState, FrontState), Front(MainState, FrontState), Contracts, 18720,
+            MissionBoardView.LoadTracked(SettingsPath));
+
     private void CheckInside(Control control)
     {
         Rect2 rect = control.GetGlobalRect();

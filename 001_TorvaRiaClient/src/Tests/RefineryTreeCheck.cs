@@ -89,7 +89,7 @@ public partial class RefineryTreeCheck : SceneTree
                 "a nave distrutta si raffina o si vende");
 
             var saleSession = Guid.NewGuid();
-            var result = new OreSaleResultPacket(saleSession, OreSaleCode.Sold, 1234, 5, 0,
+            var result = new OreSaleResultPacket(saleSession, OreSaleCode.Accepted, 1234, 5, 0,
                 12_415, 20_000);
             // With the hold empty, sell-all is disabled and drops its price suffix.
             tree.Refresh(new ShipCargoStatePacket(7, 200, 0, 0, 0, 3, 0, 0, 0), true, false,
@@ -103,7 +103,7 @@ public partial class RefineryTreeCheck : SceneTree
                       OreSaleCode.InCombat, 0, 0, 0, 0, 0))
                   == "In combattimento: potrai vendere 10 s dopo l'ultimo scontro.", "testo in combattimento");
             Check(RefineryTreeView.SaleText(new OreSaleResultPacket(saleSession,
-                      OreSaleCode.ShipDestroyed, 0, 0, 0, 0, 0))
+                      OreSaleCode.NotAvailable, 0, 0, 0, 0, 0))
                   == "Nave distrutta: rinasci per vendere.", "testo a nave distrutta");
 
             GD.Print("PASS refinery tree: quantità e carico, RAFFINA con gli ingredienti"
@@ -145,7 +145,7 @@ public partial class RefineryTreeCheck : SceneTree
         content.AddChild(_column);
         _mobileTree = new RefineryTreeView();
         _column.AddChild(_mobileTree);
-        var result = new OreSaleResultPacket(Guid.NewGuid(), OreSaleCode.Sold,
+        var result = new OreSaleResultPacket(Guid.NewGuid(), OreSaleCode.Accepted,
             1234, 30, 20, 12_840, 20_000);
         _mobileTree.Refresh(new ShipCargoStatePacket(7, 500, 1234, 30, 20, 25, 12, 20, 0),
             true, false, null, false, result);

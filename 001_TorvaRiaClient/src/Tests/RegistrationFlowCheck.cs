@@ -197,7 +197,7 @@ public partial class RegistrationFlowCheck : SceneTree
                 typeof(NetworkClient).GetMethod("DispatchPacket", BindingFlags.Instance | BindingFlags.NonPublic)!
                     .CreateDelegate<Dispatch>(Client)(
                     _peer, RegistrationSerializer.Serialize(new RegisterResponsePacket(
-                        RegisterRejectReason.CaptchaInvalid, 0)), 0, DeliveryMethod.ReliableOrdered);
+                        RegisterRejectReason.InvalidRequest, 0)), 0, DeliveryMethod.ReliableOrdered);
                 Check(Client.CurrentAuthenticationState != ClientAuthenticationState.Authenticated &&
                       Client.AuthenticatedAccountId == 0,
                     "la registrazione con password ha autenticato");

@@ -204,7 +204,7 @@ public partial class RememberedLoginCheck : SceneTree
             "accesso ricordato non segnalato nel campo della password");
         FakeConnected();
         PressLogin();
-        Check(SessionTokenSerializer.TryDeserialize(Last(PacketType.SessionTokenLoginRequest), out var tokenLogin)
+        Check(SessionTokenSerializer.TryDeserialize(Last(PacketType.SessionTokenLoginRequest), out SessionTokenLoginRequestPacket tokenLogin)
             && tokenLogin.Token == _token,
             "Login non manda il gettone salvato");
         // FakeConnected gave a fresh Peer, so only packets sent since then are searched.
@@ -312,7 +312,7 @@ public partial class RememberedLoginCheck : SceneTree
         // Clearing the checkbox alone must send the revoke and delete the file. Login is not
         // pressed.
         Node<CheckBox>("RememberCheck").ButtonPressed = false;
-        Check(SessionTokenSerializer.TryDeserialize(Last(PacketType.SessionTokenRevokeRequest), out var revoke)
+        Check(SessionTokenSerializer.TryDeserialize(Last(PacketType.SessionTokenRevokeRequest), out SessionTokenRevokeRequestPacket revoke)
             && revoke.Token == _token, "spunta tolta senza revoca del gettone");
         Check(!File.Exists(_file), "spunta tolta: file non cancellato");
         Client.Disconnect();

@@ -271,7 +271,7 @@ public partial class VisualPolishPreview : SceneTree
         (string Species, NpcVariant Variant, float X)[] aliens =
         [
             ("wasp", NpcVariant.Swarm, -13f),
-            ("crusher", NpcVariant.Elite, -2f),
+            ("crusher", NpcVariant.Alpha, -2f),
             ("overlord", NpcVariant.Boss, 11f),
         ];
         AlienExplosionEffect explosions = new();

@@ -268,8 +268,8 @@ public partial class WingPodsCheck : SceneTree
         viewport.AddChild(pods);
         var ships = new (ShipType Type, Vector3 At, float Heading, ShipPodEntry[] Pods)[]
         {
-            (ShipType.Crawler, new Vector3(-8f, 0, 0), 0f, FullSet),
-            (ShipType.Vagrant, new Vector3(9f, 0, 1), -0.6f, FullSet[..4]),
+            (ShipType.Titan, new Vector3(-8f, 0, 0), 0f, FullSet),
+            (ShipType.Dart, new Vector3(9f, 0, 1), -0.6f, FullSet[..4]),
         };
         // la lunghezza di ogni scafo viene dal suo modello in scala: è la
         // stessa che i pod usano per la formazione.
