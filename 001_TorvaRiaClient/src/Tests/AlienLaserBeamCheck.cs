@@ -88,7 +88,7 @@ public partial class AlienLaserBeamCheck : SceneTree
                     10d,
                     Single.Pi * 0.5f);
                 _aliens[index] = alien;
-                var muzzle = LaserVolley.NoseMount(mesh!.GetAabb(), forward: true);
+                var muzzle = LaserVolley.NoseMount(mesh!.GetAabb(), noseAtPositiveX: true);
                 var tip = alien.ToGlobal(muzzle);
                 var center = alien.ToGlobal(mesh.GetAabb().GetCenter());
                 var radius = mesh.GetAabb().Size.X * alien.Scale.X * 0.5f;
@@ -118,7 +118,7 @@ public partial class AlienLaserBeamCheck : SceneTree
                     var matches = false;
                     foreach (var alien in _aliens)
                         matches |= origin.DistanceTo(alien.ToGlobal(
-                            LaserVolley.NoseMount(alien.Mesh.GetAabb(), forward: true))) < 0.01f;
+                            LaserVolley.NoseMount(alien.Mesh.GetAabb(), noseAtPositiveX: true))) < 0.01f;
                     Check(matches, "raggio non partito dalla punta");
                     // A beam with one cannon is expected to have exactly four children.
                     Check(beam.GetChildCount() == 4, "un solo cannone per il raggio dell'alieno");
@@ -158,7 +158,7 @@ public partial class AlienLaserBeamCheck : SceneTree
             for (var index = 0; index < _aliens.Length; index++)
                 _beams.Start((uint)(index + 1), 7,
                     LaserVolley.NoseMount(_aliens[index].Mesh.GetAabb(),
-                        forward: true), _start);
+                        noseAtPositiveX: true), _start);
         }
         catch (Exception exception)
         {

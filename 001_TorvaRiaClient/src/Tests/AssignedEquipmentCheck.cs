@@ -30,21 +30,21 @@ public partial class AssignedEquipmentCheck : SceneTree
     {
         new(InventoryEntryKind.OwnedShip, 4, 1, 0, TitanId, -1, 0, -1, 1),
         new(InventoryEntryKind.OwnedShip, 5, 1, 0, DartId, -1, 0, -1, 1),
-        new(InventoryEntryKind.Module, 3007, 1, 41, 0, -1, 12, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 42, 0, -1, 5, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 44, 0, -1, 3, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 45, 0, -1, 2, -1, 0),
-        new(InventoryEntryKind.Shield, ShieldId, 1, 49, 0, -1, 1, -1, 0),
-        new(InventoryEntryKind.Drone, 5001, 1, 43, 0, -1, 6, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 41, 0, -1, 12, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 42, 0, -1, 5, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 44, 0, -1, 3, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 45, 0, -1, 2, -1, 0),
+        new(InventoryEntryKind.EquipmentModule, ShieldId, 1, 49, 0, -1, 1, -1, 0),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, 0, -1, 6, -1, 0),
         // Due pile: le pile non hanno un posto, «montato» non c'entra.
         new(InventoryEntryKind.Material, 2003, 5000, 0, 0, -1, 0, -1, 0),
         new(InventoryEntryKind.Material, 1002, 150, 0, 0, -1, 0, -1, 0),
         // Head-to-head: il Titan monta il 41, il Dart monta il 42 e lo scudo.
-        new(InventoryEntryKind.Module, 3007, 1, 41, TitanId, 0, 12, -1, 1),
-        new(InventoryEntryKind.Module, 3007, 1, 42, DartId, 2, 5, -1, 1),
-        new(InventoryEntryKind.Shield, ShieldId, 1, 49, DartId, 0, 1, -1, 1),
-        new(InventoryEntryKind.Module, 3007, 1, 44, DartId, 1, 3, -1, 2),
-        new(InventoryEntryKind.Drone, 5001, 1, 43, -1, 0, 6, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 41, TitanId, 0, 12, -1, 1),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 42, DartId, 2, 5, -1, 1),
+        new(InventoryEntryKind.EquipmentModule, ShieldId, 1, 49, DartId, 0, 1, -1, 1),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 44, DartId, 1, 3, -1, 2),
+        new(InventoryEntryKind.WingPodModule, 5001, 1, 43, -1, 0, 6, -1, 0),
     };
 
     private PostLoginScreen _world;

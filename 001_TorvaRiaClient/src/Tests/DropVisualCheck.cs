@@ -208,22 +208,22 @@ public partial class DropVisualCheck : SceneTree
                     && !DropVisualPool.IsCache(DropVisualKind.PyroniteCrate)
                     && !DropVisualPool.IsCache(DropVisualKind.CryoniteCrate),
                 "pyronite e cryonite devono sembrare casse, non cache");
-            Check(pool.TryRent(1104, SectorId.S1_6, out MeshInstance3D pyriteCrate, out DropVisualKind pyriteKind, invalidateGeometry: false)
+            Check(pool.TryRent(1104, SectorId.S1_6, out MeshInstance3D pyriteCrate, out DropVisualKind pyriteKind, encrypted: false)
                 && pyriteKind == DropVisualKind.PyroniteCrate && Model(pyriteCrate).MaterialOverlay == pool.PyroniteOverlay,
                 "cassa di pyronite senza il suo velo");
             // Each crate is returned at once so these rents don't reduce the capacity counted
             // later.
             pool.Return(pyriteCrate);
-            Check(pool.TryRent(1105, SectorId.S1_1, out MeshInstance3D cryoCrate, out DropVisualKind cryoKind, invalidateGeometry: false)
+            Check(pool.TryRent(1105, SectorId.S1_1, out MeshInstance3D cryoCrate, out DropVisualKind cryoKind, encrypted: false)
                 && cryoKind == DropVisualKind.CryoniteCrate && Model(cryoCrate).MaterialOverlay == pool.CryoniteOverlay,
                 "cassa di cryonite senza il suo velo");
             pool.Return(cryoCrate);
 
             // 3. animazione reale nel processo: il modello si muove, la radice resta ferma
             // e il modello resta vicino alla base.
-            Check(pool.TryRent(1102, SectorId.S1_1, out MeshInstance3D crystal, out DropVisualKind ck, invalidateGeometry: false)
+            Check(pool.TryRent(1102, SectorId.S1_1, out MeshInstance3D crystal, out DropVisualKind ck, encrypted: false)
                 && ck == DropVisualKind.SiliciumCrate, "cassa non disponibile");
-            Check(pool.TryRent(9001, SectorId.S1_6, out MeshInstance3D dome, out DropVisualKind dk, invalidateGeometry: false)
+            Check(pool.TryRent(9001, SectorId.S1_6, out MeshInstance3D dome, out DropVisualKind dk, encrypted: false)
                 && dk == DropVisualKind.CacheHigh, "cache non disponibile");
             ((Node3D)crystal).Position = new Vector3(3.0f, 1.0f, -2.0f);
             pool.Animate(crystal, 0.0f);
@@ -243,12 +243,12 @@ public partial class DropVisualCheck : SceneTree
             // 9002 and 9001 both resolve to CacheHigh in R16, so the node returned above must come
             // back with its rotation reset to zero.
             Check(pool.TryRent(9002, SectorId.S1_6, out MeshInstance3D reused,
-                    out DropVisualKind reusedKind, invalidateGeometry: false)
+                    out DropVisualKind reusedKind, encrypted: false)
                 && reused == dome && reused.Rotation == Vector3.Zero, "il pool non riusa il nodo reso");
 
             // 5. pressione massima: esaurito il pool, nessun nodo nuovo e il noleggio fallisce.
             int rented = 1;
-            while (pool.TryRent(9001, SectorId.S1_6, out MeshInstance3D _, out DropVisualKind _, invalidateGeometry: false))
+            while (pool.TryRent(9001, SectorId.S1_6, out MeshInstance3D _, out DropVisualKind _, encrypted: false))
             {
                 rented++;
             }

@@ -26,7 +26,7 @@ public partial class EncryptedCacheUiCheck : SceneTree
             Root.AddChild(parent);
             DropVisualPool pool = new(parent);
             Check(pool.TryRent(9001, (SectorId)41, out MeshInstance3D encrypted,
-                out DropVisualKind encryptedKind, withModel: true)
+                out DropVisualKind encryptedKind, encrypted: true)
                 && encryptedKind == DropVisualKind.EncryptedCache
                 && encrypted.Mesh is null
                 && encrypted.GetNode<MeshInstance3D>("Model") is { MaterialOverlay: null } encryptedModel
@@ -36,7 +36,7 @@ public partial class EncryptedCacheUiCheck : SceneTree
             // The same drop id and sector rented with withModel false must still come back as an
             // ordinary medium cache.
             Check(pool.TryRent(9001, (SectorId)41, out MeshInstance3D normal,
-                out DropVisualKind normalKind, withModel: false)
+                out DropVisualKind normalKind, encrypted: false)
                 && normalKind == DropVisualKind.CacheMedium
                 && normal.Mesh is null
                 && normal.GetNode<MeshInstance3D>("Model").MaterialOverlay is null,
@@ -44,7 +44,7 @@ public partial class EncryptedCacheUiCheck : SceneTree
             // Starts at 1 to count the encrypted rent above. The loop rents until the pool
             // refuses, so the total must equal the per-sector limit.
             int encryptedRents = 1;
-            while (pool.TryRent(9002, (SectorId)42, out _, out _, withModel: true)) encryptedRents++;
+            while (pool.TryRent(9002, (SectorId)42, out _, out _, encrypted: true)) encryptedRents++;
             Check(encryptedRents == WorldCacheCatalog.EncryptedTier.MaximumPerSector,
                 $"posti delle casse cifrate nel pool: {encryptedRents}");
 

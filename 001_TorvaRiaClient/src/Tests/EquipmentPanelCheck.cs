@@ -30,25 +30,25 @@ public partial class EquipmentPanelCheck : SceneTree
     private static readonly string[] TabNames = ["Panoramica", "Nave", "Droni"];
     private static readonly InventoryEntryPacket[] Page =
     [
-        new(InventoryEntryKind.ShipTemplate, 4, 1, 0, OtherShipId, -1, 0, -1, 1),
-        new(InventoryEntryKind.Module, 3007, 1, 60, OtherShipId, 0, 9, -1, 1),
-        new(InventoryEntryKind.ShipTemplate, 5, 1, 0, ShipId, -1, 0, -1, 1),
-        new(InventoryEntryKind.Module, 3007, 1, 41, 0, -1, 12, -1, 0),
+        new(InventoryEntryKind.OwnedShip, 4, 1, 0, OtherShipId, -1, 0, -1, 1),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 60, OtherShipId, 0, 9, -1, 1),
+        new(InventoryEntryKind.OwnedShip, 5, 1, 0, ShipId, -1, 0, -1, 1),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 41, 0, -1, 12, -1, 0),
         new(InventoryEntryKind.Consumable, 2003, 5000, 0, 0, -1, 0, -1, 0),
         new(InventoryEntryKind.Consumable, 2002, 20, 0, 0, -1, 0, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 42, ShipId, 0, 16, -1, 1),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 42, ShipId, 0, 16, -1, 1),
         new(InventoryEntryKind.WingPodModule, 5001, 1, 43, -1, 0, 6, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 44, -1, 1, 3, 0, 1),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 44, -1, 1, 3, 0, 1),
         new(InventoryEntryKind.WingPodModule, 5002, 1, 47, -1, 4, 2, -1, 0),
         new(InventoryEntryKind.WingPodModule, 5003, 1, 49, -1, 2, 1, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 46, ShipId, 2, 8, -1, 2),
-        new(InventoryEntryKind.Module, 3007, 1, 60, 0, -1, 9, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 42, 0, -1, 16, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 46, ShipId, 2, 8, -1, 2),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 60, 0, -1, 9, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 42, 0, -1, 16, -1, 0),
         new(InventoryEntryKind.WingPodModule, 5001, 1, 43, 0, -1, 6, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 44, 0, -1, 3, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 44, 0, -1, 3, -1, 0),
         new(InventoryEntryKind.WingPodModule, 5002, 1, 47, 0, -1, 2, -1, 0),
         new(InventoryEntryKind.WingPodModule, 5003, 1, 49, 0, -1, 1, -1, 0),
-        new(InventoryEntryKind.Module, 3007, 1, 46, 0, -1, 8, -1, 0),
+        new(InventoryEntryKind.WeaponModule, 3007, 1, 46, 0, -1, 8, -1, 0),
     ];
     private PostLoginScreen _world = null!;
     private int _frames;

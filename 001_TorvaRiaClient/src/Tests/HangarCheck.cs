@@ -45,12 +45,12 @@ public partial class HangarCheck : SceneTree
         new(InventoryEntryKind.OwnedShip, 5, 1, 0, ShipId, -1, 0, -1, 1, 0),
         new(InventoryEntryKind.OwnedShip, 3, 1, 0, OtherShipId, -1, 0, -1, 1, 0),
         new(InventoryEntryKind.WeaponModule, 3007, 1, 41, 0, -1, 12, -1, 0, 0),
-        new(InventoryEntryKind.Shield, ShieldId, 1, 49, 0, -1, 1, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, ShieldId, 1, 49, 0, -1, 1, -1, 0, 0),
         new(InventoryEntryKind.WingPodModule, 5002, 1, 45, 0, -1, 1, -1, 0, 0),
-        new(InventoryEntryKind.Shard, 1002, 150, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.Material, 1002, 150, 0, 0, -1, 0, -1, 0, 0),
         new(InventoryEntryKind.Consumable, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
         new(InventoryEntryKind.WeaponModule, 3007, 1, 42, 0, -1, 16, -1, 0, 0),
-        new(InventoryEntryKind.Shield, EngineId, 1, 50, 0, -1, 1, -1, 0, 0),
+        new(InventoryEntryKind.EquipmentModule, EngineId, 1, 50, 0, -1, 1, -1, 0, 0),
         new(InventoryEntryKind.CpuModule, RepairR4Id, 1, 51, 0, -1, 1, -1, 0, 0),
         new(InventoryEntryKind.WingPodModule, 5001, 1, 43, 0, -1, 6, -1, 0, 0),
         new(InventoryEntryKind.WeaponModule, 3007, 1, 44, 0, -1, 3, -1, 0, 0),
@@ -59,7 +59,7 @@ public partial class HangarCheck : SceneTree
         new(InventoryEntryKind.WeaponModule, 3007, 1, 47, 0, -1, 2, -1, 0, 0),
         // Montati: sulla prima nave, nella baia e dentro i pod.
         new(InventoryEntryKind.WeaponModule, 3007, 1, 42, ShipId, 0, 16, -1, 1, 0),
-        new(InventoryEntryKind.Shield, EngineId, 1, 50, ShipId, 1, 1, -1, 1, 0),
+        new(InventoryEntryKind.EquipmentModule, EngineId, 1, 50, ShipId, 1, 1, -1, 1, 0),
         new(InventoryEntryKind.CpuModule, RepairR4Id, 1, 51, ShipId, 0, 1, -1, 1, 0),
         new(InventoryEntryKind.CpuModule, RepairR1Id, 1, 52, 0, -1, 1, -1, 0, 0),
         new(InventoryEntryKind.WingPodModule, 5001, 1, 43, Bay, 0, 6, -1, 0, 0),
@@ -308,7 +308,7 @@ public partial class HangarCheck : SceneTree
             // Known items show only the icon, and the name goes to the tooltip. The unknown id
             // checked below is the opposite case: no icon, and text with «Ignoto» and #2.
             Check(slot.IconTexture is not null && slot.Text.Length == 0, $"{tag}: casella senza icona o col nome scritto");
-            bool ammo = item.Kind is InventoryEntryKind.Consumable or InventoryEntryKind.Shard;
+            bool ammo = item.Kind is InventoryEntryKind.Consumable or InventoryEntryKind.Material;
             // The stacks hold 1 234 and the grouping is a dot: 1 234 shows as «×1.234» and 10 000
             // as «×10.000».
             Check(!ammo || slot.BadgeText == "×1.234", $"{tag}: riga della pila «{slot.BadgeText}» invece di «×1.234»");
@@ -359,7 +359,7 @@ public partial class HangarCheck : SceneTree
             var type = ItemCraftCatalog.GroupOf(definitionId) switch
             {
                 ItemCraftCatalog.EquipmentGroup.Weapon => InventoryEntryKind.WeaponModule,
-                ItemCraftCatalog.EquipmentGroup.Generator => InventoryEntryKind.Shield,
+                ItemCraftCatalog.EquipmentGroup.Generator => InventoryEntryKind.EquipmentModule,
                 ItemCraftCatalog.EquipmentGroup.Pod => InventoryEntryKind.WingPodModule,
                 ItemCraftCatalog.EquipmentGroup.Cpu => InventoryEntryKind.CpuModule,
                 _ => default(InventoryEntryKind),
@@ -371,7 +371,7 @@ public partial class HangarCheck : SceneTree
                 continue;
             }
             if (ItemCraftCatalog.TryGetMaterialDataId(definitionId, out _))
-                items.Add(new InventoryEntryPacket(InventoryEntryKind.Shard, definitionId, 1_234, 0, 0, -1, 0, -1, 0, 0));
+                items.Add(new InventoryEntryPacket(InventoryEntryKind.Material, definitionId, 1_234, 0, 0, -1, 0, -1, 0, 0));
         }
         // This is a set because the three sources can list the same ammo id, and each id should be
         // checked once.
@@ -441,7 +441,7 @@ public partial class HangarCheck : SceneTree
         }
         // Shards and ammo have slots only while the Other tab is open.
         hangar.SelectTab(WarehouseTab.Other);
-        Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Shard
+        Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Material
               && s.IconTexture == InterfaceTextureCatalog.LoadItemIcon("void_shards")), "schegge senza icona");
         Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Consumable
               && s.IconTexture == InterfaceTextureCatalog.LoadItemIcon("ammo_x1")), "munizioni x1 senza icona");
@@ -586,7 +586,7 @@ public partial class HangarCheck : SceneTree
         Check(title.Text == "Magazzino (14/100 slot) · 7 montati", "titolo della lista: " + title.Text);
         Check(WarehouseSlot(hangar, 46).ShowsMounted && !WarehouseSlot(hangar, 41).ShowsMounted
               && !WarehouseSlot(hangar, 45).ShowsMounted
-              && !hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Shard && s.ShowsMounted),
+              && !hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Material && s.ShowsMounted),
             "segno «montato» solo sul laser della config 2");
         string mounted = WarehouseSlot(hangar, 46).GetTooltip();
         Check(mounted.EndsWith("\nMontato in: Dart · Config 2 · slot 3"), "tooltip del laser 46: " + mounted);
@@ -691,7 +691,7 @@ public partial class HangarCheck : SceneTree
         }
         // This runs with Other open, because Other is the last tab of the loop.
         Check(hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Consumable)
-              && hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Shard)
+              && hangar.WarehouseSlots.Any(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.Material)
               && hangar.WarehouseSlots.Count(s => s.HasItem && s.Item!.Kind == InventoryEntryKind.WingPodModule) == 1,
             "Altro deve avere munizioni, materiali e il solo Wing-Pod fuori dalla baia");
 

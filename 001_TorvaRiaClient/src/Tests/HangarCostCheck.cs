@@ -43,13 +43,13 @@ public partial class HangarCostCheck : SceneTree
         // thrusters. Module ids run 1000 to 1119 and upgrade levels cycle 1 to 16.
         for (int i = 0; i < 120; i++)
         {
-            var kind = i % 3 == 0 ? InventoryEntryKind.Frame : InventoryEntryKind.WingPodModule;
-            int definitionId = kind == InventoryEntryKind.Frame ? 3007 : i % 3 == 1 ? shellId : thrusterId;
+            var kind = i % 3 == 0 ? InventoryEntryKind.WeaponModule : InventoryEntryKind.WingPodModule;
+            int definitionId = kind == InventoryEntryKind.WeaponModule ? 3007 : i % 3 == 1 ? shellId : thrusterId;
             entries.Add(new(kind, definitionId, 1, Frame + i, 0, -1, (byte)(1 + i % 16), -1, 0, 0));
         }
         // Frames fitted to the ship.
         for (short frame = 0; frame < 4; frame++)
-            entries.Add(new(InventoryEntryKind.Frame, 3007, 1, Frame + 120 + frame, ShipId, frame, 8, -1, 1, 0));
+            entries.Add(new(InventoryEntryKind.WeaponModule, 3007, 1, Frame + 120 + frame, ShipId, frame, 8, -1, 1, 0));
         // The list holds 2 ships, 120 warehouse items and 4 fitted frames (module ids 1120 to
         // 1123), 126 entries in all.
         return entries;
@@ -263,7 +263,7 @@ public partial class HangarCostCheck : SceneTree
                 // Always the first frame still in the warehouse. Even samples fit it to ShipId at
                 // slot 3. Odd samples keep it in the warehouse but move it to the end. Either way
                 // the slots after its old place shift.
-                int index = entries.FindIndex(e => e.ShipId == 0 && e.Kind == InventoryEntryKind.Frame);
+                int index = entries.FindIndex(e => e.ShipId == 0 && e.Kind == InventoryEntryKind.WeaponModule);
                 InventoryEntryPacket moved = entries[index];
                 bool fit = sample % 2 == 0;
                 // Remove plus Add keeps 126 entries, so the page slicing above still fits.

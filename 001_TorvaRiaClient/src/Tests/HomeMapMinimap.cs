@@ -16,7 +16,7 @@ public partial class HomeMapMinimap : Control
         SectorMinimapView.Draw(this, rect, SectorId.S1_1,
             WorldPosition, SectorGeometry.IsInRadiation(WorldPosition.X, WorldPosition.Y));
         GateDefinition gate = default;
-        GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), ref gate);
+        GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), out gate);
         DrawArc(SectorMinimapProjection.WorldToMap(new Vector2(gate.PositionXZ.X, gate.PositionXZ.Y), rect), 5f, 0, Mathf.Tau, 24, Colors.Gold, 1.5f);
         DrawCircle(SectorMinimapProjection.WorldToMap(WorldPosition, rect, 4f), 4f,
             SectorGeometry.IsInRadiation(WorldPosition.X, WorldPosition.Y) ? Colors.Red : Colors.Cyan);

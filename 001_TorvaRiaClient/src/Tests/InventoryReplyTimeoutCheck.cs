@@ -64,7 +64,7 @@ public partial class InventoryReplyTimeoutCheck : SceneTree
                 .GetMethod("CheckInventoryReplyTimeout", BindingFlags.Instance | BindingFlags.NonPublic)!
                 .CreateDelegate<Action>(client);
             weapon = new InventoryEntryPacket(
-                InventoryEntryKind.Module, 1, 1, 7, 0, -1, 1, -1, 0, 0);
+                InventoryEntryKind.WeaponModule, 1, 1, 7, 0, -1, 1, -1, 0, 0);
             ClientInventoryState state = client.Inventory;
 
             // Page 0 is answered with more pages pending, so the next query must ask for page 1.

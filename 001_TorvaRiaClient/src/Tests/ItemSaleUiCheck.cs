@@ -166,9 +166,9 @@ public partial class ItemSaleUiCheck : SceneTree
                 : Array.Empty<InventoryEntryPacket>(),
             Stored(InventoryEntryKind.WeaponModule, CannonId, MountedCannon, level: 3),
             Stored(InventoryEntryKind.WeaponModule, IonId, Aetherium),
-            Stored(InventoryEntryKind.Drone, 5003, Reaper),
+            Stored(InventoryEntryKind.WingPodModule, 5003, Reaper),
             Stored(InventoryEntryKind.WeaponModule, 3007, Vortex),
-            Stored(InventoryEntryKind.Shield, ShieldId, Shield),
+            Stored(InventoryEntryKind.EquipmentModule, ShieldId, Shield),
             new(InventoryEntryKind.Consumable, 2003, 5000, 0, 0, -1, 0, -1, 0, 0),
             new(InventoryEntryKind.WeaponModule, CannonId, 1, MountedCannon, TitanId, 0, 3, -1, 1, 0),
         ];
@@ -383,7 +383,7 @@ public partial class ItemSaleUiCheck : SceneTree
         // Lo scudo dell'A1, libero, si vende al 25% dalla videata.
         Select(Shield);
         // 500 Solaris at 25% means a listing of 2,000.
-        Check(!sell.Disabled && Status(_screen!).Text == Name(ShieldId, InventoryEntryKind.Shield) +
+        Check(!sell.Disabled && Status(_screen!).Text == Name(ShieldId, InventoryEntryKind.EquipmentModule) +
               ": rende 500 Solaris (25% del listino).",
             $"scudo A1: «{Status(_screen!).Text}»");
         sell.EmitSignal(BaseButton.SignalName.Pressed);

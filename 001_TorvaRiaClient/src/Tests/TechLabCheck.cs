@@ -36,19 +36,19 @@ public partial class TechLabCheck : SceneTree
     private static readonly InventoryEntryPacket[] Page = new[]
     {
         new InventoryEntryPacket(
-            InventoryEntryKind.Currency, 5, 1, 0, 77, -1, 0, -1, 1, 0),
+            InventoryEntryKind.OwnedShip, 5, 1, 0, 77, -1, 0, -1, 1, 0),
         new InventoryEntryPacket(
             InventoryEntryKind.Material, 1002, 120, 0, 0, -1, 0, -1, 0, 0),
         new InventoryEntryPacket(
             InventoryEntryKind.Material, 1003, 5, 0, 0, -1, 0, -1, 0, 0),
         new InventoryEntryPacket(
-            InventoryEntryKind.Module, 3007, 1, 41, 0, -1, 12, -1, 0, 0),
+            InventoryEntryKind.WeaponModule, 3007, 1, 41, 0, -1, 12, -1, 0, 0),
         new InventoryEntryPacket(
-            InventoryEntryKind.Module, 3007, 1, 42, 0, -1, 3, -1, 0, 0),
+            InventoryEntryKind.WeaponModule, 3007, 1, 42, 0, -1, 3, -1, 0, 0),
         new InventoryEntryPacket(
-            InventoryEntryKind.Module, 3007, 1, 42, 77, 0, 3, -1, 1, 0),
+            InventoryEntryKind.WeaponModule, 3007, 1, 42, 77, 0, 3, -1, 1, 0),
         new InventoryEntryPacket(
-            InventoryEntryKind.Module, 3007, 1, 42, 77, 1, 3, -1, 2, 0),
+            InventoryEntryKind.WeaponModule, 3007, 1, 42, 77, 1, 3, -1, 2, 0),
         new InventoryEntryPacket(
             InventoryEntryKind.EquipmentModule, 5003, 1, 60, 0, -1, 2, -1, 0, 125_000),
         new InventoryEntryPacket(

@@ -42,8 +42,8 @@ public partial class WarehouseVisibilityCheck : SceneTree
     /// </summary>
     private static readonly InventoryEntryPacket[] Page =
     [
-        new InventoryEntryPacket(InventoryEntryKind.Catalog, 5, 1, 0, DartId, -1, 0, -1, 1, 0),
-        new InventoryEntryPacket(InventoryEntryKind.Catalog, 4, 1, 0, TitanId, -1, 0, -1, 1, 0),
+        new InventoryEntryPacket(InventoryEntryKind.OwnedShip, 5, 1, 0, DartId, -1, 0, -1, 1, 0),
+        new InventoryEntryPacket(InventoryEntryKind.OwnedShip, 4, 1, 0, TitanId, -1, 0, -1, 1, 0),
 
         Laser(A),
         Laser(B),
@@ -73,7 +73,7 @@ public partial class WarehouseVisibilityCheck : SceneTree
     /// </summary>
     private static Shared.Packets.InventoryEntryPacket Laser(
         long id, long ship = 0, short slot = -1, sbyte pod = -1, byte config = 0) =>
-        new(InventoryEntryKind.Module, 3007, 1, id, ship, slot, 3, pod, config, 0);
+        new(InventoryEntryKind.WeaponModule, 3007, 1, id, ship, slot, 3, pod, config, 0);
 
     private PostLoginScreen? _world;
     private int _frames;
