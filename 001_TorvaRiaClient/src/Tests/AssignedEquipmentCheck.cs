@@ -433,9 +433,9 @@ public partial class AssignedEquipmentCheck : SceneTree
             // ConfigIndex must be 2, the configuration on the page, even though nothing switched
             // the ship's own configuration.
             Check(
-                PacketHeaderSerializer.TryDeserialize(peer.Sent[0], ref header)
+                PacketHeaderSerializer.TryDeserialize(peer.Sent[0], out header)
                 && header.Type == PacketType.InventoryTransferRequest
-                && InventoryTransferRequestSerializer.TryDeserialize(peer.Sent[0], ref transfer)
+                && InventoryTransferRequestSerializer.TryDeserialize(peer.Sent[0], out transfer)
                 && transfer.Action == InventoryTransferAction.Equip && transfer.ModuleId == 45 && transfer.ShipId == TitanId
                 && transfer.SlotIndex == 3 && transfer.PodSlotIndex == -1 && transfer.ConfigIndex == 2,
                 "Equip atteso: modulo 45, Titan, slot 4, scafo, config 2");

@@ -513,8 +513,8 @@ public partial class EquipmentPanelCheck : SceneTree
         // One Guid serves all three packets. The expected texts show an Aetherium amount of
         // 750_000 printed as 7.500, while a Solaris amount of 100_000 prints as 100.000.
         var voices = Guid.NewGuid();
-        Check(InventoryManagementScreen.DescribePodSale(new(voices, 9, WingPodSaleCode.Completed, 750_000, 0, 750_000), 5003) == "Reaper venduto: +7.500 Aetherium." &&
-              InventoryManagementScreen.DescribePodSale(new(voices, 9, WingPodSaleCode.Completed, 100_000, 100_000, 0), 5004) == "Dagger venduto: +100.000 Solaris." &&
+        Check(InventoryManagementScreen.DescribePodSale(new(voices, 9, WingPodSaleCode.Accepted, 750_000, 0, 750_000), 5003) == "Reaper venduto: +7.500 Aetherium." &&
+              InventoryManagementScreen.DescribePodSale(new(voices, 9, WingPodSaleCode.Accepted, 100_000, 100_000, 0), 5004) == "Dagger venduto: +100.000 Solaris." &&
               InventoryManagementScreen.DescribePodSale(new(voices, 9, WingPodSaleCode.NotAvailable, 0, 0, 0), 5001).Contains("non si vende"),
               "testi della vendita dei droni");
         CheckDroneTexts();
@@ -600,14 +600,14 @@ public partial class EquipmentPanelCheck : SceneTree
         }
         // Each reject reason must keep its own wording; a shared text fails the run.
         Check(template.Distinct().Count() == template.Count, "due motivi di rifiuto con lo stesso testo: " + string.Join(" | ", template));
-        Check(EquipPlacement.RejectText(InventoryTransferRejectReason.ItemNotAvailable) == "Un drone non si smonta: puoi solo venderlo.",
+        Check(EquipPlacement.RejectText(InventoryTransferRejectReason.WingPodNotRemovable) == "Un drone non si smonta: puoi solo venderlo.",
             "il rifiuto del server e quello del client sul drone devono dire la stessa cosa");
         foreach (WingPodSaleCode code in Enum.GetValues<WingPodSaleCode>())
         {
             Check(!string.IsNullOrWhiteSpace(InventoryManagementScreen.PodSaleCodeText(code)), $"vendita: esito {code} senza testo");
         }
-        Check(InventoryManagementScreen.PodSaleCodeText(WingPodSaleCode.NotAvailable) != InventoryManagementScreen.PodSaleCodeText(WingPodSaleCode.NotRunning)
-            && !InventoryManagementScreen.PodSaleCodeText(WingPodSaleCode.NotRunning).Contains("asta"),
+        Check(InventoryManagementScreen.PodSaleCodeText(WingPodSaleCode.NotAvailable) != InventoryManagementScreen.PodSaleCodeText(WingPodSaleCode.NotAPod)
+            && !InventoryManagementScreen.PodSaleCodeText(WingPodSaleCode.NotAPod).Contains("asta"),
             "NotAvailable non copre più i droni dell'asta");
         Check(InventoryManagementScreen.PodRefundText(5003, 2, 0) == "rende 7.500 AET (vinto all'asta)", "Reaper dell'asta: " + InventoryManagementScreen.PodRefundText(5003, 2, 0));
         Check(InventoryManagementScreen.PodRefundText(5004, 2, 0) == "rende 50.000 SLR (vinto all'asta)", "Dagger dell'asta: " + InventoryManagementScreen.PodRefundText(5004, 2, 0));

@@ -91,7 +91,7 @@ public partial class HangarCheck : SceneTree
     private static readonly InventoryEntryPacket[] ExtraPage =
     [
         new(InventoryEntryKind.Consumable, 2002, 64, 0, 0, -1, 0, -1, 0, 0),
-        new(InventoryEntryKind.Consumable, HudAmmo.DefinitionId(HudAmmo.Kind(LaserAmmunitionType.Amarantine)), 10_000, 0, 0, -1, 0, -1, 0, 0),
+        new(InventoryEntryKind.Consumable, HudAmmo.DefinitionId(HudAmmo.Kind(LaserAmmunitionType.Syp2)), 10_000, 0, 0, -1, 0, -1, 0, 0),
         new(InventoryEntryKind.Consumable, MissileCatalog.All[1].ItemDefinitionId, 3, 0, 0, -1, 0, -1, 0, 0),
         new(InventoryEntryKind.Consumable, 2, 7, 0, 0, -1, 0, -1, 0, 0),
     ];
@@ -99,7 +99,7 @@ public partial class HangarCheck : SceneTree
     /// This is the same expression as the second ExtraPage entry. The two must stay equal, or
     /// StackSlot finds no SYP-2.
     /// </summary>
-    private static readonly int Syp2Id = HudAmmo.DefinitionId(HudAmmo.Kind(LaserAmmunitionType.Amarantine));
+    private static readonly int Syp2Id = HudAmmo.DefinitionId(HudAmmo.Kind(LaserAmmunitionType.Syp2));
 
     private static readonly (Vector2I Size, string Name, bool Mobile)[] ItemSizes =
     [(new(1920, 1080), "pc", false), (new(1200, 540), "telefono", true)];
@@ -318,8 +318,8 @@ public partial class HangarCheck : SceneTree
         // e il suggerimento dice quanto fa la carica.
         var syp2 = StackSlot(hangar, Syp2Id);
         string ammoTip = ((Control)syp2)._GetTooltip(Vector2.Zero);
-        Check(HangarItems.Name(syp2.Item) == LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Amarantine)
-            && syp2.IconTexture == InterfaceTextureCatalog.LoadItemIcon(ShopScreen.AmmoIconId(LaserAmmunitionType.Amarantine))
+        Check(HangarItems.Name(syp2.Item) == LaserAmmunitionRules.DisplayName(LaserAmmunitionType.Syp2)
+            && syp2.IconTexture == InterfaceTextureCatalog.LoadItemIcon(ShopScreen.AmmoIconId(LaserAmmunitionType.Syp2))
             && syp2.BadgeText == "×10.000" && ammoTip.Contains("munizioni laser")
                 && ammoTip.Contains("10.000 colpi") && ammoTip.Contains("scudo"),
             $"SYP-2: «{syp2.Text}» «{syp2.BadgeText}» «{ammoTip}»");
@@ -360,7 +360,7 @@ public partial class HangarCheck : SceneTree
             {
                 ItemCraftCatalog.EquipmentGroup.Weapon => InventoryEntryKind.WeaponModule,
                 ItemCraftCatalog.EquipmentGroup.Generator => InventoryEntryKind.EquipmentModule,
-                ItemCraftCatalog.EquipmentGroup.Pod => InventoryEntryKind.WingPodModule,
+                ItemCraftCatalog.EquipmentGroup.WingPod => InventoryEntryKind.WingPodModule,
                 ItemCraftCatalog.EquipmentGroup.Cpu => InventoryEntryKind.CpuModule,
                 _ => default(InventoryEntryKind),
             };
@@ -766,7 +766,7 @@ public partial class HangarCheck : SceneTree
         {
             Check(peer.Sent.Count > 0, "pacchetto non mandato");
             InventoryTransferRequestPacket packet = default;
-            Check(InventoryTransferRequestSerializer.TryDeserialize(peer.Sent[^1], ref packet), "pacchetto non letto");
+            Check(InventoryTransferRequestSerializer.TryDeserialize(peer.Sent[^1], out packet), "pacchetto non letto");
             client.Inventory.CancelPendingTransfer();
             return packet;
         }
@@ -833,7 +833,7 @@ public partial class HangarCheck : SceneTree
             sellPod.EmitSignal(BaseButton.SignalName.Pressed);
             WingPodSaleRequestPacket wingPodSale = default;
             Check(peer.Sent.Count == before + 1
-                  && WingPodSaleSerializer.TryDeserialize(peer.Sent[^1], ref wingPodSale)
+                  && WingPodSaleSerializer.TryDeserialize(peer.Sent[^1], out wingPodSale)
                   && wingPodSale.ModuleId == 48, "seconda pressione: vendita del Dagger 48 non mandata");
             // This clears the sale the client is now waiting on, so the next selection is judged
             // with no sale in flight.
@@ -846,7 +846,7 @@ public partial class HangarCheck : SceneTree
             // Every recorded packet that decodes as a transfer request is checked: ShipId 0 is
             // never accepted, Unequip included.
             foreach (var sent in peer.Sent)
-                if (InventoryTransferRequestSerializer.TryDeserialize(sent, ref ignored)) Check(ignored.ShipId != 0, "Unequip nella forma vecchia «tutto a zero»");
+                if (InventoryTransferRequestSerializer.TryDeserialize(sent, out ignored)) Check(ignored.ShipId != 0, "Unequip nella forma vecchia «tutto a zero»");
             // Si torna alla prima configurazione.
             configPicker.Select(0);
             configPicker.EmitSignal(OptionButton.SignalName.ItemSelected, 0);

@@ -219,7 +219,7 @@ public partial class ItemSaleUiCheck : SceneTree
         HangarItems.Name(new InventoryEntryPacket(kind, definition, 1, 1, 0, -1, 0, -1, 0, 0));
 
     private int ItemSaleRequests() =>
-        _peer.Sent.Count(sent => ItemSaleSerializer.TryDeserialize(sent.data, out _));
+        _peer.Sent.Count(sent => ItemSaleSerializer.TryDeserialize(sent.data, out ItemSaleRequestPacket _));
 
     private void Refusals()
     {

@@ -402,8 +402,8 @@ public partial class TechLabCheck : SceneTree
         foreach (var recipe in new[]
                  {
                      ItemSynthesisRecipe.SolarLance,
-                     ItemSynthesisRecipe.Graviton,
-                     ItemSynthesisRecipe.QuantumBarrierMk3
+                     ItemSynthesisRecipe.GravitonDriver,
+                     ItemSynthesisRecipe.QuantumBarrier
                  })
         {
             var card = lab.FindChild("Recipe" + (byte)recipe, true, false) as Control;
@@ -417,11 +417,11 @@ public partial class TechLabCheck : SceneTree
             "nomi veri delle ricette T4: " +
             string.Join(", ", lab.FindChildren("Name", recursive: true, owned: false).Cast<Label>().Select(l => l.Text)));
 
-        Check(TechLabView.VoidShardSource.Contains("Apex Shard") && TechLabView.VoidShardSource.Contains("Hive Monolith"),
+        Check(TechLabView.VoidShardsNote.Contains("Apex Shard") && TechLabView.VoidShardsNote.Contains("Hive Monolith"),
             "l'avviso dice da quali alieni cadono i Void Shards");
-        var note = (Control)lab.FindChild($"Recipe{(byte)ItemSynthesisRecipe.VortexX6}", true, false);
+        var note = (Control)lab.FindChild($"Recipe{(byte)ItemSynthesisRecipe.VortexRepeater}", true, false);
         var vortexNote = note.FindChild("VoidShardsNote", true, false) as Label;
-        Check(vortexNote is not null && vortexNote.Text == TechLabView.VoidShardSource,
+        Check(vortexNote is not null && vortexNote.Text == TechLabView.VoidShardsNote,
             "il Vortex mostra l'avviso dei Void Shards");
         // Exactly seven cards must carry the note, no more and no fewer.
         Check(lab.FindChildren("VoidShardsNote", recursive: true, owned: false).Count == 7,
@@ -451,8 +451,8 @@ public partial class TechLabCheck : SceneTree
         Control Card(ItemSynthesisRecipe recipe) =>
             (Control)cards.FindChild("Recipe" + (byte)recipe, false, false);
 
-        var valkyrie = Card(ItemSynthesisRecipe.ValkyrieMod);
-        var oracle = Card(ItemSynthesisRecipe.DroneAxis);
+        var valkyrie = Card(ItemSynthesisRecipe.ValkyriePod);
+        var oracle = Card(ItemSynthesisRecipe.OraclePod);
         Check(CardReason(valkyrie) == "Già posseduto: uno per tipo" &&
               ((Button)valkyrie.FindChild("Synthesize", true, false)).Disabled &&
               valkyrie.FindChildren("Need", recursive: true, owned: false).Count > 0,
@@ -464,7 +464,7 @@ public partial class TechLabCheck : SceneTree
             "Oracle: " + (CardReason(oracle) ?? "nessun motivo"));
         // Despite its name, this holds Vortex's Disabled state. Oracle's button must be disabled
         // at full bay, and otherwise must match Vortex's button.
-        var enabled = ((Button)Card(ItemSynthesisRecipe.VortexX6).FindChild("Synthesize", true, false)).Disabled;
+        var enabled = ((Button)Card(ItemSynthesisRecipe.VortexRepeater).FindChild("Synthesize", true, false)).Disabled;
         Check(((Button)oracle.FindChild("Synthesize", true, false)).Disabled == (fullBay || enabled),
             "Oracle: SINTETIZZA " + (fullBay ? "acceso a baia piena" : "diverso dalle altre ricette"));
         foreach (var card in cards.GetChildren().Cast<Control>())
