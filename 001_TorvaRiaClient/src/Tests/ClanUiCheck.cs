@@ -109,10 +109,10 @@ public partial class ClanUiCheck : SceneTree
     {
         var clans = new ClientClanState();
         clans.ApplyState(new ClanStatePacket(
-            0UL, FactionId.CostellaRossa, "", "", Array.Empty<ClanMemberStatePacket>()), "Luigi");
+            0L, FactionId.One, "", "", Array.Empty<ClanMemberStatePacket>()), "Luigi");
         // The pending list arrives as begin, entries and end, all with the same id.
         clans.BeginPending(new ClanPendingResetPacket(1));
-        clans.AddPending(new ClanPendingEntryPacket(1, ClanPendingKind.Invitation, 7UL, "Lupi Neri", "LUPI", ""));
+        clans.AddPending(new ClanPendingEntryPacket(1, ClanPendingKind.Invitation, 7L, "Lupi Neri", "LUPI", ""));
         clans.EndPending(new ClanPendingEndPacket(1));
         _screen.RenderClanUi(clans, "Luigi");
 
@@ -134,7 +134,7 @@ public partial class ClanUiCheck : SceneTree
         Check(Visible("ClanCreate") && !Visible("ClanChoice"), "CREA UN CLAN non apre la creazione");
         Find<Button>("ClanJoinPath").EmitSignal(BaseButton.SignalName.Pressed);
         _clans.ApplyState(new ClanStatePacket(
-            7UL, FactionId.CostellaRossa, "Lupi Neri", "LUPI",
+            7L, FactionId.One, "Lupi Neri", "LUPI",
             new[] { new ClanMemberStatePacket("Capo", ClanMemberRole.Leader) }), "Luigi");
         _screen.RenderClanUi(_clans, "Luigi");
         Check(Visible("ClanJoin") && !Visible("ClanCreate"), "UNISCITI A UN CLAN non apre la ricerca");
@@ -144,7 +144,7 @@ public partial class ClanUiCheck : SceneTree
         // The clan built above has one member, so the card must read "1 membri".
         Check(found.Text == "Lupi Neri [LUPI] · 1 membri", $"scheda del clan trovato: {found.Text}");
         _clans.ApplyResult(new ClanActionResultPacket(
-            ClanAction.QueryClanByTag, ClanResultCode.NotFound, 0UL));
+            ClanAction.QueryClanByTag, ClanResultCode.NotFound, 0L));
         _screen.RenderClanUi(_clans, "Luigi");
         Check(Find<Label>("ClanFeedback").Text == "Nessun clan con quel tag.",
             $"esito a parole: {Find<Label>("ClanFeedback").Text}");
@@ -154,7 +154,7 @@ public partial class ClanUiCheck : SceneTree
     {
         var clans = new ClientClanState();
         clans.ApplyState(new ClanStatePacket(
-            9UL, FactionId.CostellaRossa, "Stelle Cadenti", "SC", new[]
+            9L, FactionId.One, "Stelle Cadenti", "SC", new[]
             {
                 new ClanMemberStatePacket("Luigi", ClanMemberRole.Leader),
                 new ClanMemberStatePacket("Marco", ClanMemberRole.Officer),

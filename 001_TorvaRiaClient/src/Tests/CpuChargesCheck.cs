@@ -75,9 +75,9 @@ public partial class CpuChargesCheck : SceneTree
             // access throws, and the catch below reports it as FAIL.
             var charges = typeof(global::TorvaRia.Client.UI.PostLoginScreen)
                 .GetMethod("CpuCharges", BindingFlags.Static | BindingFlags.NonPublic)!;
-            Check((int)charges.Invoke(null, [network, Data.CpuEffect.StealthRechargeBoost])! == 7,
+            Check((int)charges.Invoke(null, [network, Data.CpuEffect.Cloak])! == 7,
                 "il velo conta cariche fuori dalla nave attiva o dalla configurazione in uso");
-            Check((int)charges.Invoke(null, [network, Data.CpuEffect.IntelTargetCount])! == 0,
+            Check((int)charges.Invoke(null, [network, Data.CpuEffect.HomeJump])! == 0,
                 "il navigatore di un'altra nave non deve contare");
             var describe = typeof(global::TorvaRia.Client.UI.PostLoginScreen)
                 .GetMethod("DescribeCpuResult", BindingFlags.Static | BindingFlags.NonPublic)!;
@@ -85,11 +85,11 @@ public partial class CpuChargesCheck : SceneTree
             // afresh.
             string Said(Data.CpuEffect effect, Packets.CpuActivateCode code, ushort left) =>
                 (string)describe.Invoke(null, [new Packets.CpuActivateResultPacket(effect, code, left)])!;
-            Check(Said(Data.CpuEffect.StealthRechargeBoost, Packets.CpuActivateCode.Applied, 6).Contains("primo attacco")
-                && Said(Data.CpuEffect.StealthRechargeBoost, Packets.CpuActivateCode.Applied, 6).Contains("6")
-                && Said(Data.CpuEffect.IntelTargetCount, Packets.CpuActivateCode.Applied, 19).Contains("stazione")
-                && Said(Data.CpuEffect.IntelTargetCount, Packets.CpuActivateCode.NoCharge, 0).Contains("fuori combattimento")
-                && Said(Data.CpuEffect.IntelTargetCount, Packets.CpuActivateCode.OutOfRange, 0).Contains("settore"),
+            Check(Said(Data.CpuEffect.Cloak, Packets.CpuActivateCode.Accepted, 6).Contains("primo attacco")
+                && Said(Data.CpuEffect.Cloak, Packets.CpuActivateCode.Accepted, 6).Contains("6")
+                && Said(Data.CpuEffect.HomeJump, Packets.CpuActivateCode.Accepted, 19).Contains("stazione")
+                && Said(Data.CpuEffect.HomeJump, Packets.CpuActivateCode.InCombat, 0).Contains("fuori combattimento")
+                && Said(Data.CpuEffect.HomeJump, Packets.CpuActivateCode.NotAllowedHere, 0).Contains("settore"),
                 "messaggi delle CPU a cariche non leggibili");
             GD.Print("PASS cpu charges: cariche della nave attiva nella configurazione in uso, messaggi d'esito");
             // The exit code carries the result: 0 on pass, 1 on any failed check or exception.

@@ -57,7 +57,7 @@ public partial class DropModelPreview : SceneTree
         host.AddChild(_camera);
         PlanarWorldCamera.Configure(_camera);
         _camera.AddChild(new SectorBackdrop());
-        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.Hangar);
+        _camera.GetChild<SectorBackdrop>(0).SetSector(SectorId.S1_1);
 
         PlanarWorldCamera.Follow(_camera, new Vector3(1.6f, 0f, 0f));
         host.AddChild(new DirectionalLight3D
@@ -86,21 +86,21 @@ public partial class DropModelPreview : SceneTree
         var gold = Flat(new Color(1.00f, 0.82f, 0.12f));
         var teal = Flat(new Color(0.10f, 0.90f, 0.85f));
         // Drops are spaced 1.6 apart along x, in two rows at z -1.6 and -3.2.
-        Place(1101, SectorId.Stazione, 0.6f, -1.6f, gold);
-        Place(1102, SectorId.Stazione, 2.2f, -1.6f, gold);
-        Place(1103, SectorId.Stazione, 3.8f, -1.6f, gold);
-        Place(1001, SectorId.Stazione, 5.4f, -1.6f, gold);
-        Place(1002, SectorId.Stazione, 7f, -1.6f, teal);
-        Place(1104, SectorId.Stazione, 0.6f, -3.2f, gold);
-        Place(1105, SectorId.Stazione, 2.2f, -3.2f, gold);
+        Place(1101, SectorId.S1_1, 0.6f, -1.6f, gold);
+        Place(1102, SectorId.S1_1, 2.2f, -1.6f, gold);
+        Place(1103, SectorId.S1_1, 3.8f, -1.6f, gold);
+        Place(1001, SectorId.S1_1, 5.4f, -1.6f, gold);
+        Place(1002, SectorId.S1_1, 7f, -1.6f, teal);
+        Place(1104, SectorId.S1_1, 0.6f, -3.2f, gold);
+        Place(1105, SectorId.S1_1, 2.2f, -3.2f, gold);
 
         // Le cache: una per ciascuna di tre zone, piu la variante cifrata,
         // cosi da leggere come cambia il modello per zona e con la cifratura.
-        _caches.Add(Place(9001, SectorId.Stazione, 0.6f, 1.4f, null));
+        _caches.Add(Place(9001, SectorId.S1_1, 0.6f, 1.4f, null));
         // All caches share item id 9001, so only the sector and encryption change the model.
-        _caches.Add(Place(9001, SectorId.Plitonio, 2.2f, 1.4f, null));
-        _caches.Add(Place(9001, SectorId.Ncarte, 3.8f, 1.4f, null));
-        _caches.Add(Place(9001, SectorId.ConfinDesimorfi, 8.8f, -1.6f, null, encrypted: true));
+        _caches.Add(Place(9001, SectorId.S1_5, 2.2f, 1.4f, null));
+        _caches.Add(Place(9001, SectorId.S4_1, 3.8f, 1.4f, null));
+        _caches.Add(Place(9001, SectorId.S4_2, 8.8f, -1.6f, null, encrypted: true));
 
         // I tre nodi di recupero, in scala di gioco.
         (string file, string node)[] nodes =

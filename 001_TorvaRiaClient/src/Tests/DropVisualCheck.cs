@@ -55,19 +55,19 @@ public partial class DropVisualCheck : SceneTree
         {
             // 1. qualunque nuovo id di drop è ancora riconosciuto e casse/cache sono famiglie diverse.
             Check(DropVisualPool.KindOf(1101, SectorId.S1_1) == DropVisualKind.FerriteCrate
-                && DropVisualPool.KindOf(1102, SectorId.S1_6) == DropVisualKind.SiliciumCrate
+                && DropVisualPool.KindOf(1102, SectorId.S4_1) == DropVisualKind.SiliciumCrate
                 && DropVisualPool.KindOf(1103, SectorId.S1_5) == DropVisualKind.CobaltCrate
-                && DropVisualPool.KindOf(1104, SectorId.S1_6) == DropVisualKind.PyroniteCrate
+                && DropVisualPool.KindOf(1104, SectorId.S4_1) == DropVisualKind.PyroniteCrate
                 && DropVisualPool.KindOf(1105, SectorId.S1_1) == DropVisualKind.CryoniteCrate
-                && DropVisualPool.KindOf(1002, SectorId.S1_6) == DropVisualKind.VoidShards
+                && DropVisualPool.KindOf(1002, SectorId.S4_1) == DropVisualKind.VoidShards
                 && DropVisualPool.KindOf(1001, SectorId.S1_1) == DropVisualKind.LootCrate
                 && DropVisualPool.KindOf(1003, SectorId.S1_1) == DropVisualKind.LootCrate
                 && DropVisualPool.KindOf(9001, SectorId.S1_1) == DropVisualKind.CacheLow
                 && DropVisualPool.KindOf(9002, SectorId.S1_5) == DropVisualKind.CacheMedium
                 && DropVisualPool.KindOf(2003, SectorId.S1_1) == DropVisualKind.CacheLow
-                && DropVisualPool.KindOf(1004, SectorId.S1_6) == DropVisualKind.CacheHigh
+                && DropVisualPool.KindOf(1004, SectorId.S4_1) == DropVisualKind.CacheHigh
                 // Anche nel settore 0 una cache è classificata per identità.
-                && DropVisualPool.KindOf(9001, SectorId.R0) == DropVisualKind.CacheLow,
+                && DropVisualPool.KindOf(9001, SectorId.None) == DropVisualKind.CacheLow,
                 "aspetto scelto dall'id o dal settore errato");
 
             // 1b. il minerale della cassa si legge subito anche nel reticolo, nel rapporto e nel feedback.
@@ -81,7 +81,7 @@ public partial class DropVisualCheck : SceneTree
 
             // 1c. una cassa sola anche dai relitti: aspetto, luce e nome sono quelli della cassa.
             Check(DropVisualPool.KindOf(1100, SectorId.S1_1) == DropVisualKind.LootCrate
-                && DropVisualPool.KindOf(1100, SectorId.S1_6) == DropVisualKind.LootCrate
+                && DropVisualPool.KindOf(1100, SectorId.S4_1) == DropVisualKind.LootCrate
                 && DropVisualPool.HasGlow(DropVisualKind.LootCrate)
                 && DropVisualPool.Describe(1100, 9) == "9 minerali"
                 && LootTractorEffects.RewardText(1100, 9) == "+9 minerali",
@@ -208,7 +208,7 @@ public partial class DropVisualCheck : SceneTree
                     && !DropVisualPool.IsCache(DropVisualKind.PyroniteCrate)
                     && !DropVisualPool.IsCache(DropVisualKind.CryoniteCrate),
                 "pyronite e cryonite devono sembrare casse, non cache");
-            Check(pool.TryRent(1104, SectorId.S1_6, out MeshInstance3D pyriteCrate, out DropVisualKind pyriteKind, encrypted: false)
+            Check(pool.TryRent(1104, SectorId.S4_1, out MeshInstance3D pyriteCrate, out DropVisualKind pyriteKind, encrypted: false)
                 && pyriteKind == DropVisualKind.PyroniteCrate && Model(pyriteCrate).MaterialOverlay == pool.PyroniteOverlay,
                 "cassa di pyronite senza il suo velo");
             // Each crate is returned at once so these rents don't reduce the capacity counted
@@ -223,7 +223,7 @@ public partial class DropVisualCheck : SceneTree
             // e il modello resta vicino alla base.
             Check(pool.TryRent(1102, SectorId.S1_1, out MeshInstance3D crystal, out DropVisualKind ck, encrypted: false)
                 && ck == DropVisualKind.SiliciumCrate, "cassa non disponibile");
-            Check(pool.TryRent(9001, SectorId.S1_6, out MeshInstance3D dome, out DropVisualKind dk, encrypted: false)
+            Check(pool.TryRent(9001, SectorId.S4_1, out MeshInstance3D dome, out DropVisualKind dk, encrypted: false)
                 && dk == DropVisualKind.CacheHigh, "cache non disponibile");
             ((Node3D)crystal).Position = new Vector3(3.0f, 1.0f, -2.0f);
             pool.Animate(crystal, 0.0f);
@@ -242,13 +242,13 @@ public partial class DropVisualCheck : SceneTree
             Check(!((Node3D)dome).Visible, "visual reso ancora visibile");
             // 9002 and 9001 both resolve to CacheHigh in R16, so the node returned above must come
             // back with its rotation reset to zero.
-            Check(pool.TryRent(9002, SectorId.S1_6, out MeshInstance3D reused,
+            Check(pool.TryRent(9002, SectorId.S4_1, out MeshInstance3D reused,
                     out DropVisualKind reusedKind, encrypted: false)
                 && reused == dome && reused.Rotation == Vector3.Zero, "il pool non riusa il nodo reso");
 
             // 5. pressione massima: esaurito il pool, nessun nodo nuovo e il noleggio fallisce.
             int rented = 1;
-            while (pool.TryRent(9001, SectorId.S1_6, out MeshInstance3D _, out DropVisualKind _, encrypted: false))
+            while (pool.TryRent(9001, SectorId.S4_1, out MeshInstance3D _, out DropVisualKind _, encrypted: false))
             {
                 rented++;
             }

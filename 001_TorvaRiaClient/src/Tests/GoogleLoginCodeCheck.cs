@@ -204,7 +204,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
         Check(_opened == Url && Client.GoogleStage == GoogleLoginStage.WaitingBrowser
             && Status == "Completa l'accesso nel browser, poi torna qui.", "attesa del browser cambiata");
         Check(!Node<Control>("GoogleCodeBox").Visible, "campo del codice visibile prima del ritorno");
-        Result(GoogleLoginOutcome.BrowserPending);
+        Result(GoogleLoginOutcome.ConfirmationRequired);
     }
 
     private void StepCodeField()
@@ -243,7 +243,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
         byte[] packet = _peer.Sent[^1];
         // The expected packet is the type byte followed by the six ASCII digits. The space typed
         // in «123 456» never reaches the wire.
-        Check(packet.Length == 7 && packet[0] == (byte)ClientPacketType.GoogleLoginConfirm
+        Check(packet.Length == 7 && packet[0] == (byte)PacketType.GoogleLoginConfirmRequest
             && Encoding.ASCII.GetString(packet, 1, 6) == "123456", "pacchetto del codice sbagliato: " + Convert.ToHexString(packet));
         Check(Client.GoogleCodeAttempts == 1 && Client.GoogleCodePending && CodeInput.Text == "", "invio non registrato");
         Check(Client.CurrentAuthenticationState == ClientAuthenticationState.NotAuthenticated
@@ -255,7 +255,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
     private void StepWrongCode()
     {
         Check(Status == "Verifica del codice..." && Confirm.Disabled, "attesa della verifica senza avviso");
-        Result(GoogleLoginOutcome.BrowserPending);
+        Result(GoogleLoginOutcome.ConfirmationRequired);
     }
 
     private void StepSecondCode()
@@ -298,7 +298,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
         for (int i = 0; i < 7; i++)
         {
             SendCode($"{i}{i}{i}{i}{i}{i}");
-            Result(GoogleLoginOutcome.BrowserPending);
+            Result(GoogleLoginOutcome.ConfirmationRequired);
             Check(Client.GoogleStage == GoogleLoginStage.WaitingCode && Client.GoogleCodeRejected
                 && !Client.GoogleCodePending, $"uscito dallo stadio del codice al rifiuto {i + 1}");
         }
@@ -333,7 +333,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
     {
         CheckIdle("Accesso con Google annullato.");
         // A BrowserPending that arrives after a cancel must not reopen the code field.
-        Result(GoogleLoginOutcome.BrowserPending);
+        Result(GoogleLoginOutcome.ConfirmationRequired);
         Check(Client.GoogleStage == GoogleLoginStage.Idle, "richiesta del codice dopo l'annullamento non ignorata");
     }
 
@@ -387,7 +387,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
             && Client.AuthenticatedAccountId == 9, "LoggedIn dopo il codice non autentica");
         // The faction state is supplied only after authentication. The final wait then expects
         // PostLoginScreen as the current scene.
-        SetFaction(new AccountFactionStatePacket(FactionId.Player2, SectorId.Ai0, FactionChoiceStatus.LockedIn));
+        SetFaction(new AccountFactionStatePacket(FactionId.Two, SectorId.HomeTwo, FactionChoiceStatus.Chosen));
     }
 
     /// <summary>
@@ -399,7 +399,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
         PressGoogle();
         Receive(GoogleLoginSerializer.Serialize(new GoogleLoginStartResponsePacket(GoogleLoginStartStatus.Ready, Url)));
         Check(Client.GoogleStage == GoogleLoginStage.WaitingBrowser, "nuovo avvio non arrivato al browser");
-        Result(GoogleLoginOutcome.BrowserPending);
+        Result(GoogleLoginOutcome.ConfirmationRequired);
         Check(Client.GoogleStage == GoogleLoginStage.WaitingCode && Client.GoogleCodeAttempts == 0,
             "nuovo avvio con tentativi vecchi");
     }
@@ -526,7 +526,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
 
         public void Send(byte[] data, byte channelNumber, DeliveryMethod deliveryMethod)
         {
-            if (data.Length != 0 && data[0] == (byte)ClientPacketType.GoogleLoginConfirm)
+            if (data.Length != 0 && data[0] == (byte)PacketType.GoogleLoginConfirmRequest)
                 Check(channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered, "codice non sul canale affidabile");
             Sent.Add(data);
         }

@@ -19,7 +19,7 @@ public partial class HonorUiCheck : SceneTree
             // A fixed day keeps the texts independent of the date the check runs on.
             var day = new DateOnly(2026, 10, 26);
             var state = new HonorStatePacket(day, 340, 4, 1, 2, 1200, 2, 176400, 80,
-                HonorReason.HostileKill, false, 7);
+                HonorReason.EnemyKill, false, 7);
             var section = new HonorSectionView();
             Root.AddChild(section);
             section.Show(state, new PlayerStatisticsPacket(12, 4, 1, 7, 12, 340));
@@ -55,19 +55,19 @@ public partial class HonorUiCheck : SceneTree
                 && HonorText.EventColor(state).G > 0.7f, "avviso dell'uccisione");
             // Each variant starts from state and changes only the fields it names. The expected
             // death text uses the minus sign U+2212, not a hyphen.
-            HonorStatePacket death = state; death.LastDelta = -40; death.LastWasDeath = true;
+            HonorStatePacket death = state with { LastDelta = -40, LastWasDeath = true };
             Check(HonorText.Event(death, "rival") == "Abbattuto da rival: −40 onore"
                 && HonorText.EventColor(death).G < 0.5f, "avviso della morte");
             // A zero gain from a repeated kill must explain the cooldown in the text.
-            HonorStatePacket repeat = state; repeat.LastDelta = 0; repeat.LastReason = HonorReason.DuplicateKill;
+            HonorStatePacket repeat = state with { LastDelta = 0, LastReason = HonorReason.RepeatedVictim };
             Check(HonorText.Event(repeat, "rival")
                 == $"Hai abbattuto rival: nessun onore (stesso pilota entro {HonorCatalog.RepeatCooldownMinutes} minuti)",
                 "avviso senza onore");
             // No title means an empty name and plain white.
-            Check(HonorText.TitleName(HonorTitles.None).Length == 0
-                && HonorText.TitleName(HonorTitles.Ace) == "Campione della settimana"
-                && HonorText.TitleColor(HonorTitles.Ace).R > 0.9f
-                && HonorText.TitleColor(HonorTitles.None) == Colors.White, "nomi e colori dei titoli");
+            Check(HonorText.TitleName(0).Length == 0
+                && HonorText.TitleName(1) == "Campione della settimana"
+                && HonorText.TitleColor(1).R > 0.9f
+                && HonorText.TitleColor(0) == Colors.White, "nomi e colori dei titoli");
             GD.Print("PASS honor ui: schede della settimana e del grado, regole, nomi delle fazioni, "
                 + "avvisi di uccisione, morte e stessa coppia, colori dei titoli");
             Quit(0);

@@ -39,7 +39,7 @@ public partial class NpcStatusBarsCheck : SceneTree
             ("wasp", NpcVariant.Standard, new Vector3(2, 0, -3), 0.6f, 0),
             ("shardling", NpcVariant.Standard, new Vector3(11, 0, -3), 0.25f, 0.5f),
             ("crusher", NpcVariant.Standard, new Vector3(23, 0, -3), 0.9f, 1),
-            ("stalker", NpcVariant.Prime, new Vector3(-12, 0, 9), 0.5f, 0.5f),
+            ("stalker", NpcVariant.Alpha, new Vector3(-12, 0, 9), 0.5f, 0.5f),
             ("crusher", NpcVariant.Apex, new Vector3(10, 0, 9), 0.7f, 0.2f),
         },
         new[]
@@ -85,7 +85,7 @@ public partial class NpcStatusBarsCheck : SceneTree
             {
                 float length = ShipVisualScale.Alien(specie, NpcVariant.Standard) * 2;
                 Check(Mathf.IsEqualApprox(length, longest), $"{specie}: lato lungo {length}, atteso {longest}");
-                float playerMax = ShipVisualScale.Player(ShipType.Vulture) * 2;
+                float playerMax = ShipVisualScale.Player(ShipType.ColossusPrime) * 2;
                 float apex = ShipVisualScale.Alien(specie, NpcVariant.Apex) * 2;
                 bool boss = ShipVisualScale.IsBoss(specie);
                 // APEX is 1.6 times the standard size, capped at the Colossus Prime for
@@ -94,7 +94,7 @@ public partial class NpcStatusBarsCheck : SceneTree
                       $"{specie}: APEX {apex}, atteso ×1,6 fino alla Colossus Prime ({playerMax})");
                 // Bosses must be larger than the player's largest ship. Every other species must
                 // fit within it at the Standard, Prime and APEX variants.
-                Check(boss ? length > playerMax : length <= playerMax && apex <= playerMax && ShipVisualScale.Alien(specie, NpcVariant.Prime) * 2 <= playerMax,
+                Check(boss ? length > playerMax : length <= playerMax && apex <= playerMax && ShipVisualScale.Alien(specie, NpcVariant.Alpha) * 2 <= playerMax,
                       $"{specie}: taglia {length} sbagliata rispetto alla Colossus Prime ({playerMax})");
                 // Half the APEX side is a radius and must not pass 25. The Monolith's is 9.6.
                 Check(apex * 0.5f <= 25f, specie + ": APEX oltre il tetto dei raggi");
@@ -160,7 +160,7 @@ public partial class NpcStatusBarsCheck : SceneTree
                     uint npcId = (uint)(1000 + scene * 100 + index);
                     // Current values are the maximum times the share, so each bar's Fraction must
                     // come back equal to the share.
-                    states[index] = new NpcStatePacket(npcId, NpcType.Asteroid, maximumHull * hull, maximumShield * shield,
+                    states[index] = new NpcStatePacket(npcId, NpcType.Passive, maximumHull * hull, maximumShield * shield,
                         NpcLifecycleState.Active, 1, 0, species.NetworkId, variant);
 
                     var box = mesh.GetAabb();
@@ -231,35 +231,35 @@ public partial class NpcStatusBarsCheck : SceneTree
     private static void CheckLogic(Camera3D camera, NpcStatusBars bars)
     {
         Check(NpcCatalog.TryGet("crusher", out NpcSpecies crusher), "crusher assente");
-        NpcStatusBars.Maximums(crusher.NetworkId, NpcVariant.Prime, out float hullMax, out float shieldMax);
-        float multiplier = NpcCatalog.Multipliers(NpcVariant.Prime).Item1;
+        NpcStatusBars.Maximums(crusher.NetworkId, NpcVariant.Alpha, out float hullMax, out float shieldMax);
+        float multiplier = NpcCatalog.Multipliers(NpcVariant.Alpha).Item1;
         Check(Mathf.IsEqualApprox(hullMax, crusher.Hull * multiplier) &&
               Mathf.IsEqualApprox(shieldMax, crusher.Shield * multiplier),
               "massimi diversi da quelli del server");
 
         bars.BeginFrame();
         // A species the catalog does not know takes its first values as the maximums.
-        bars.Show(camera, 1, Vector3.Zero, 2, new NpcStatePacket(1, NpcType.Asteroid, 500, 200, NpcLifecycleState.Active, 1, 0, 0, NpcVariant.Standard));
+        bars.Show(camera, 1, Vector3.Zero, 2, new NpcStatePacket(1, NpcType.Passive, 500, 200, NpcLifecycleState.Active, 1, 0, 0, NpcVariant.Standard));
         LocalShipStatusBars panel = bars.BarsOf(1)!;
         Check(panel.Fraction(0) == 1 && panel.Fraction(1) == 1, "specie ignota: il primo valore fa da massimo");
         // Node counts are recorded before the update to prove a second Show reuses the nodes.
         int built = bars.GetChildCount();
         int children = panel.GetChildCount();
         // 250 against the first-seen 500 gives 0.5. A shield of 0 hides its fill.
-        bars.Show(camera, 1, Vector3.Zero, 2, new NpcStatePacket(1, NpcType.Asteroid, 250, 0, NpcLifecycleState.Active, 2, 0, 0, NpcVariant.Standard));
+        bars.Show(camera, 1, Vector3.Zero, 2, new NpcStatePacket(1, NpcType.Passive, 250, 0, NpcLifecycleState.Active, 2, 0, 0, NpcVariant.Standard));
         Check(Mathf.IsEqualApprox(panel.Fraction(0), 0.5f) && panel.Fraction(1) == 0 && !panel.FillAt(1).Visible,
             "specie ignota: quote sul massimo visto");
         Check(bars.GetChildCount() == built && panel.GetChildCount() == children, "un aggiornamento crea nodi");
 
         // A value over the maximum fills the bar, NaN empties it.
-        bars.Show(camera, 2, Vector3.Zero, 2, new NpcStatePacket(2, NpcType.Asteroid, hullMax * 2, float.NaN, NpcLifecycleState.Active, 1, 0, crusher.NetworkId, NpcVariant.Prime));
+        bars.Show(camera, 2, Vector3.Zero, 2, new NpcStatePacket(2, NpcType.Passive, hullMax * 2, float.NaN, NpcLifecycleState.Active, 1, 0, crusher.NetworkId, NpcVariant.Alpha));
         Check(bars.BarsOf(2)!.Fraction(0) == 1 && bars.BarsOf(2)!.Fraction(1) == 0, "valore oltre il massimo o NaN");
         bars.EndFrame();
 
         // An alien not shown in a frame hides its bars and stops counting.
         bars.BeginFrame();
         // Only alien 2 is shown this frame, so alien 1's panel is hidden and the count is 1.
-        bars.Show(camera, 2, Vector3.Zero, 2, new NpcStatePacket(2, NpcType.Asteroid, hullMax, shieldMax, NpcLifecycleState.Active, 2, 0, crusher.NetworkId, NpcVariant.Prime));
+        bars.Show(camera, 2, Vector3.Zero, 2, new NpcStatePacket(2, NpcType.Passive, hullMax, shieldMax, NpcLifecycleState.Active, 2, 0, crusher.NetworkId, NpcVariant.Alpha));
         bars.EndFrame();
         Check(!panel.Visible && bars.BarsOf(2)!.Visible && bars.VisibleCount == 1, "un alieno non mostrato resta con le barre");
         bars.Remove(1);

@@ -44,7 +44,7 @@ public partial class RefinementPiecesCheck : SceneTree
         holder.AddChild(row);
 
         var tree = new RefineryTreeView();
-        tree.Refresh(Cargo, assigned: true, requestSent: false);
+        tree.Refresh(Cargo, available: true, refinePending: false, lastRefine: null, salePending: false, lastSale: null);
         row.AddChild(tree);
 
         _view = new RefinementPiecesView();
@@ -141,9 +141,9 @@ public partial class RefinementPiecesCheck : SceneTree
                 10UL),
             100d);
         // The accepted result gives the outcome label the "torna in stiva" text checked later.
-        _view.Refresh(Cargo, assigned: true, requestSent: false, res: new RefinementLoadResultPacket(
+        _view.Refresh(Cargo, available: true, pending: false, lastResult: new RefinementLoadResultPacket(
             Guid.NewGuid(), RefinementPiece.Engines, ResourceType.Pyronite, 12,
-            true, ResourceRefineRejectReason.None, 1), state: _mobileState, now: 100d);
+            true, ResourceRefineRejectReason.None, 1), state: _mobileState, nowSeconds: 100d);
     }
 
     private void CheckMobile()
@@ -215,7 +215,7 @@ public partial class RefinementPiecesCheck : SceneTree
         Expect(asked is not null && asked.Value == (RefinementPiece.Engines, ResourceType.Valkyrium, 4), "CARICA: " + asked);
 
         // Senza carico l'anteprima riporta il bonus.
-        _view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: new ClientRefinementPiecesState(), now: 100d);
+        _view.Refresh(Cargo, available: true, pending: false, lastResult: null, state: new ClientRefinementPiecesState(), nowSeconds: 100d);
         Expect(Text("Motori", "Preview").Contains("% velocità"), "anteprima: " + Text("Motori", "Preview"));
     }
 
@@ -231,7 +231,7 @@ public partial class RefinementPiecesCheck : SceneTree
         var state = new ClientRefinementPiecesState();
 
         // Tutti i pezzi vuoti: senza bonus.
-        view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 100d);
+        view.Refresh(Cargo, available: true, pending: false, lastResult: null, state: state, nowSeconds: 100d);
         Expect(Text("Motori", "Loaded") == "Vuoto" && Text("Motori", "Bonus") == "nessun bonus", "motori vuoti");
 
         // I due carichi: residuo a tempo per i motori e a unità per le armi, bonus in
@@ -242,7 +242,7 @@ public partial class RefinementPiecesCheck : SceneTree
             default,
             new RefinementPieceCharge(ResourceType.Darkmatter, 250u),
             10UL), 100d);
-        view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 100d);
+        view.Refresh(Cargo, available: true, pending: false, lastResult: null, state: state, nowSeconds: 100d);
         // A charge of 1,200,000 shows as 20:00 at now=100. At now=190, 90 s later, it shows 18:30,
         // while the unit charge stays at 250.
         Expect(Text("Motori", "Loaded") == "Valkyrium · 20:00" && Text("Motori", "Bonus") == "+20% velocità",
@@ -251,7 +251,7 @@ public partial class RefinementPiecesCheck : SceneTree
             "armi cariche: " + Text("Armi", "Loaded") + " " + Text("Armi", "Bonus"));
 
         // Il conto scorre da sé fra un arrivo e l'altro, senza che il server parli.
-        view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 190d);
+        view.Refresh(Cargo, available: true, pending: false, lastResult: null, state: state, nowSeconds: 190d);
         Expect(Text("Motori", "Loaded") == "Valkyrium · 18:30" && Text("Armi", "Loaded") == "Darkmatter · 250 unità", "il conto non scorre: " + Text("Motori", "Loaded"));
         // Long past expiry, the remainder is clamped to 0, never negative.
         Expect(state.Remaining(RefinementPiece.Engines, 99_999d) == 0L, "il residuo va sotto zero");
@@ -260,7 +260,7 @@ public partial class RefinementPiecesCheck : SceneTree
         view.DropForProbes(RefinementPiece.Engines, ResourceType.Pyronite);
         // The drop selects Pyronite at its full stock of 12. The refresh updates the replacement
         // preview.
-        view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 190d);
+        view.Refresh(Cargo, available: true, pending: false, lastResult: null, state: state, nowSeconds: 190d);
         Expect(view.SelectedForProbes(RefinementPiece.Engines) == ResourceType.Pyronite
             && view.QuantityForProbes(RefinementPiece.Engines) == 12, "trascinamento sui motori");
 
@@ -291,12 +291,12 @@ public partial class RefinementPiecesCheck : SceneTree
             "esito rifiutato");
 
         // Mandata in volo: si attende il server.
-        view.Refresh(Cargo, assigned: true, requestSent: true, res: null, state: state, now: 190d);
+        view.Refresh(Cargo, available: true, pending: true, lastResult: null, state: state, nowSeconds: 190d);
         // While requestSent is true, the outcome label shows the waiting text.
         Expect(Text("RefinementPieces", "LoadOutcome") == "Caricamento in attesa del server...", "attesa");
 
         // Di nuovo fermi.
-        view.Refresh(Cargo, assigned: true, requestSent: false, res: null, state: state, now: 190d);
+        view.Refresh(Cargo, available: true, pending: false, lastResult: null, state: state, nowSeconds: 190d);
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ public partial class SectorBackdropCheck : SceneTree
 
             // Every world has its own faction-coloured sky and stellar population: always the
             // faction background, procedural stars only while the sector has no artwork of its own.
-            foreach (SectorId sectorId in (SectorId[])[SectorId.HomeOne, SectorId.PirateHaven, SectorId.TraderRoute, SectorId.Frontier])
+            foreach (SectorId sectorId in (SectorId[])[SectorId.HomeOne, SectorId.HomeTwo, SectorId.HomeThree, SectorId.Central])
             {
                 // The second argument says whether the sector has artwork: false must show stars,
                 // true must hide them, and the background stays the same either way.
@@ -68,26 +68,26 @@ public partial class SectorBackdropCheck : SceneTree
                     $"{sectorId}: background kept with artwork");
             }
             Color haven = SectorBackdrop.BackgroundOf(SectorId.HomeOne);
-            Color pirate = SectorBackdrop.BackgroundOf(SectorId.PirateHaven);
-            Color trader = SectorBackdrop.BackgroundOf(SectorId.TraderRoute);
+            Color pirate = SectorBackdrop.BackgroundOf(SectorId.HomeTwo);
+            Color trader = SectorBackdrop.BackgroundOf(SectorId.HomeThree);
             Check(!haven.IsEqualApprox(pirate) && !pirate.IsEqualApprox(trader),
                 "the three factions must have distinct backgrounds");
 
             // One seed per sector: the population differs between factions (whatever the random view
             // direction) and is stable when the player comes back to a sector.
             MeshInstance3D sky = backdrop.GetNode<MeshInstance3D>("ProceduralStars");
-            backdrop.SetSector(SectorId.PirateHaven, false);
+            backdrop.SetSector(SectorId.HomeTwo, false);
             // The star mesh's bounding box stands in for its population: different sectors must
             // give different boxes, and returning to PirateHaven must give the same box again.
             Aabb pirateBounds = sky.Mesh!.GetAabb();
-            backdrop.SetSector(SectorId.TraderRoute, false);
+            backdrop.SetSector(SectorId.HomeThree, false);
             Check(sky.Mesh!.GetAabb().IsEqualApprox(pirateBounds) is false, "each sector has its own sky");
-            backdrop.SetSector(SectorId.PirateHaven, false);
+            backdrop.SetSector(SectorId.HomeTwo, false);
             Check(sky.Mesh!.GetAabb().IsEqualApprox(pirateBounds), "returning to a sector restores its sky");
             // Unknown is the outside-the-world state, with no stars and the neutral background.
-            backdrop.SetSector(SectorId.Unknown, false);
+            backdrop.SetSector(SectorId.None, false);
             Check(backdrop.StarsVisible is false, "stars hidden outside the world");
-            Check(backdrop.Environment!.BackgroundColor.IsEqualApprox(SectorBackdrop.BackgroundOf(SectorId.Unknown)),
+            Check(backdrop.Environment!.BackgroundColor.IsEqualApprox(SectorBackdrop.BackgroundOf(SectorId.None)),
                 "neutral background outside the world");
 
             // Capture is optional, so without a directory only the checks run.
@@ -95,7 +95,7 @@ public partial class SectorBackdropCheck : SceneTree
             {
                 // Creates the directory if it is missing and does nothing if it already exists.
                 Directory.CreateDirectory(args[0]);
-                backdrop.SetSector(SectorId.PirateHaven, false);
+                backdrop.SetSector(SectorId.HomeTwo, false);
                 for (int frame = 0; frame < 4; frame++)
                 {
                     await ToSignal(this, SignalName.ProcessFrame);

@@ -65,18 +65,18 @@ namespace TorvaRia.Client.Tests
                 // The cold cost of loading 1-4, which the gate charge is meant to hide.
                 await ToSignal(this, SceneTree.SignalName.ProcessFrame);
                 var watch = Stopwatch.StartNew();
-                background.LoadSectorTheme(SectorId.CapriIrony);
+                background.LoadSectorTheme(SectorId.S1_4);
                 double coldBackground = watch.Elapsed.TotalMilliseconds;
                 watch.Restart();
-                aliens.PreloadSector(SectorId.CapriIrony);
+                aliens.PreloadSector(SectorId.S1_4);
                 double coldAliens = watch.Elapsed.TotalMilliseconds;
 
                 // Start prefetching 1-5, as the gate does.
-                int images = SectorBackgroundCatalog.PrefetchSector(SectorId.Broceliande);
+                int images = SectorBackgroundCatalog.PrefetchSector(SectorId.S1_5);
                 // A sector with no alien models is allowed, since the alien timing check is
                 // skipped when models is 0. Backgrounds must exist, or the speed comparison means
                 // nothing.
-                int models = aliens.PrefetchSector(SectorId.Broceliande);
+                int models = aliens.PrefetchSector(SectorId.S1_5);
                 Require(images > 0, "1-5 has no background images to prefetch");
 
                 // Wait as the gate charge would, for up to 15 seconds.
@@ -100,10 +100,10 @@ namespace TorvaRia.Client.Tests
                 // Arrival: the switch uploads the prefetched data instead of decoding it,
                 // and uses all of it.
                 watch.Restart();
-                background.LoadSectorTheme(SectorId.Broceliande);
+                background.LoadSectorTheme(SectorId.S1_5);
                 double prefetchedBackground = watch.Elapsed.TotalMilliseconds;
                 watch.Restart();
-                aliens.PreloadSector(SectorId.Broceliande);
+                aliens.PreloadSector(SectorId.S1_5);
                 double prefetchedAliens = watch.Elapsed.TotalMilliseconds;
                 Require(background.HasSectorArtwork, "1-5 artwork missing after prefetch");
                 // Zero left over means arrival consumed every prefetched item.
@@ -121,12 +121,12 @@ namespace TorvaRia.Client.Tests
                 Require(models == 0 || prefetchedAliens < 40, $"aliens after prefetch {prefetchedAliens:F0} ms");
 
                 // A prefetch that has not finished must not keep the normal load from working.
-                SectorBackgroundCatalog.PrefetchSector(SectorId.Eledore);
+                SectorBackgroundCatalog.PrefetchSector(SectorId.S1_7);
                 // Loading straight after starting the prefetch, without waiting, makes the normal
                 // load run while the 1-7 prefetch is still busy.
-                aliens.PrefetchSector(SectorId.Eledore);
-                background.LoadSectorTheme(SectorId.Eledore);
-                aliens.PreloadSector(SectorId.Eledore);
+                aliens.PrefetchSector(SectorId.S1_7);
+                background.LoadSectorTheme(SectorId.S1_7);
+                aliens.PreloadSector(SectorId.S1_7);
                 Require(background.HasSectorArtwork, "1-7 artwork missing when the prefetch was not done");
 
                 // Let the outstanding prefetch finish, then put the 1-5 alien models in the scene.
@@ -138,7 +138,7 @@ namespace TorvaRia.Client.Tests
                 {
                     await ToSignal(this, SceneTree.SignalName.ProcessFrame);
                 }
-                foreach (NpcSpecies species in NpcCatalog.SpeciesFor(SectorId.Broceliande))
+                foreach (NpcSpecies species in NpcCatalog.SpeciesFor(SectorId.S1_5))
                 {
                     world.AddChild(new MeshInstance3D { Mesh = aliens.Get(species) });
                 }
