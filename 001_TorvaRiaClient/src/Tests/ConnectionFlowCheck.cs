@@ -295,7 +295,7 @@ public partial class ConnectionFlowCheck : SceneTree
         Set("GoogleStage", GoogleLoginStage.WaitingBrowser);
         Invoke("HandleTransportDisconnected", "Caduta");
         ForceRefresh();
-        Check(Client.GoogleStage == GoogleLoginStage.None && Client.GoogleInterruptedByDisconnect, "Google non interrotto");
+        Check(Client.GoogleStage == GoogleLoginStage.Idle && Client.GoogleInterruptedByDisconnect, "Google non interrotto");
     }
 
     private void StepGoogleExpiredShown()
@@ -329,8 +329,8 @@ public partial class ConnectionFlowCheck : SceneTree
         Check(CurrentScene is LoginScreen, "non è tornato al login: " + CurrentScene?.GetType().Name);
         // The client has replaced the scene, so later lookups must target the new login screen.
         _screen = (Control)CurrentScene!;
-        Check(!Client.SessionLost && Client.CurrentAuthenticationState == ClientAuthenticationState.Unauthenticated
-            && Client.CurrentWorldState == ClientWorldState.None && Client.AuthenticatedAccountId == 0
+        Check(!Client.SessionLost && Client.CurrentAuthenticationState == ClientAuthenticationState.NotAuthenticated
+            && Client.CurrentWorldState == ClientWorldState.NotInWorld && Client.AuthenticatedAccountId == 0
             && Client.PlayerEntityId == 0 && !Client.IsRunning, "stato della sessione non azzerato");
         Check(Status == "Connessione al server persa. Accedi di nuovo.", "avviso della sessione persa: " + Status);
         Check(Node<LineEdit>("UsernameInput").Text == "pilot_one", "credenziali ricordate perse");

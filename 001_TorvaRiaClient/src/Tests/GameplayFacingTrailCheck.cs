@@ -71,7 +71,7 @@ public partial class GameplayFacingTrailCheck : SceneTree
         Check(!PostLoginScreen.TryGetAttackedTargetPosition(client, 0, 0, 11.0, out _),
             "Stop must release facing target");
 
-        lifecycles[2] = new ShipLifecyclePacket(2, ShipLifecycleState.Wreck, 12, 100, 0, 0, RespawnFreeReason.PvpKill);
+        lifecycles[2] = new ShipLifecyclePacket(2, ShipLifecycleState.Wreck, 12, 100, 0, 0, RespawnFreeReason.None);
         Check(!PostLoginScreen.TryGetAttackedTargetPosition(client, 0, 2, 12.0, out _),
             "wreck must release target");
         // Clearing lifecycles leaves the RemotePlayers removal as the only reason left to drop the
@@ -81,13 +81,13 @@ public partial class GameplayFacingTrailCheck : SceneTree
         Check(!PostLoginScreen.TryGetAttackedTargetPosition(client, 0, 2, 12.0, out _),
             "despawn must release target");
 
-        var npc = new ClientNpcSpatialState(3, SectorId.Nebula);
+        var npc = new ClientNpcSpatialState(3, SectorId.S5_1);
         npcs[3] = npc;
         npc.TryApplySnapshot(10, new System.Numerics.Vector3(-5f, 0f, 3f), System.Numerics.Vector3.Zero);
         Check(PostLoginScreen.TryGetAttackedTargetPosition(client, 3, 0, 10.0, out playerPoint) &&
             playerPoint.X == -5f, "NPC facing regression");
         npc.TryApplyState(new NpcStatePacket(
-            3, NpcType.Drone, 0, 0, NpcLifecycleState.Wreck, 11, 100, 0, NpcVariant.Standard));
+            3, NpcType.Aggressive, 0, 0, NpcLifecycleState.Wreck, 11, 100, 0, NpcVariant.Standard));
         Check(!PostLoginScreen.TryGetAttackedTargetPosition(client, 3, 0, 11.0, out _),
             "NPC wreck must release target");
         for (var index = 0; index < 60; ++index)
@@ -318,7 +318,7 @@ public partial class GameplayFacingTrailCheck : SceneTree
         {
             // The step is fixed at 1/60 s whatever the real frame time, while the loop length
             // follows the wall clock and always runs at least once.
-            trail.UpdateTrail(10f, 1.0 / 60.0, ShipExhaust.For(ShipType.Spectre), 1.5f, 1f);
+            trail.UpdateTrail(10f, 1.0 / 60.0, ShipExhaust.For(ShipType.Phantom), 1.5f, 1f);
             await ToSignal(this, SignalName.ProcessFrame);
         } while (Time.GetTicksMsec() < end);
     }

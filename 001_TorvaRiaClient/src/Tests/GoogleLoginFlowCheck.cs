@@ -94,7 +94,7 @@ public partial class GoogleLoginFlowCheck : SceneTree
                 Capture($"google-waiting-{Sizes[_size].X}x{Sizes[_size].Y}.png");
 
                 Google(GoogleLoginStage.Idle, null, new GoogleLoginResultPacket(
-                    GoogleLoginOutcome.Cancelled, 0, "", ""));
+                    GoogleLoginOutcome.Denied, 0, "", ""));
             }
             else if (_frames == 9)
             {
@@ -145,7 +145,7 @@ public partial class GoogleLoginFlowCheck : SceneTree
                 Set(nameof(NetworkClient.LastAuthenticationWasRegistration), true);
                 // This is a rejection while registering, so the message is expected in the form's
                 // own Status label, not in the login's.
-                Set(nameof(NetworkClient.LastRegisterRejectReason), RegisterRejectReason.GoogleNotVerified);
+                Set(nameof(NetworkClient.LastRegisterRejectReason), RegisterRejectReason.GoogleExpired);
                 Set(nameof(NetworkClient.CurrentAuthenticationState), ClientAuthenticationState.Rejected);
             }
             else if (_frames == 17)
@@ -168,7 +168,7 @@ public partial class GoogleLoginFlowCheck : SceneTree
             else if (_frames == 23)
             {
                 SetFaction(new AccountFactionStatePacket(
-                    FactionId.HelionArmada, SectorId.HelionArmada, FactionChoiceStatus.Active));
+                    FactionId.Three, SectorId.HomeThree, FactionChoiceStatus.Chosen));
             }
             else if (_frames == 30)
             {

@@ -76,7 +76,7 @@ public partial class GraphicsCostProbe : SceneTree
             world.AddChild(camera);
             PlanarWorldCamera.Configure(camera);
             PlanarWorldCamera.Follow(camera, Vector3.Zero);
-            var background = AddBackground(world, SectorId.OortCloud);
+            var background = AddBackground(world, SectorId.S1_3);
             var actors = new Node3D { Name = "Actors" };
             world.AddChild(actors);
             var pods = new WingPodVisuals();
@@ -119,7 +119,7 @@ public partial class GraphicsCostProbe : SceneTree
                 {
                     Mesh = mesh,
                     Position = new Vector3((i - 3) * 9.0f, 0.0f, 16.0f),
-                    Scale = Vector3.One * ShipVisualScale.Alien(aliens[i], NpcVariant.Wild)
+                    Scale = Vector3.One * ShipVisualScale.Alien(aliens[i], NpcVariant.Standard)
                 });
             }
             var rows = new List<(string Name, double Ms)>();
@@ -133,12 +133,12 @@ public partial class GraphicsCostProbe : SceneTree
             background.QueueFree();
             // The backdrop is rebuilt after the static flag flips so the new instance picks up
             // bilinear filtering.
-            background = AddBackground(world, SectorId.OortCloud);
+            background = AddBackground(world, SectorId.S1_3);
             await Measure("fondale bilineare");
             SectorParallaxBackground.BicubicBackdropForProbes = true;
             background.QueueFree();
             // Restores bicubic and rebuilds again so later rows match the first one.
-            background = AddBackground(world, SectorId.OortCloud);
+            background = AddBackground(world, SectorId.S1_3);
             Root.Scaling3DScale = 0.75f;
             await Measure("3D al 75%");
             Root.Scaling3DScale = 0.5f;

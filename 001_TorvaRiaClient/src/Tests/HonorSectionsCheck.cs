@@ -122,14 +122,14 @@ public partial class HonorSectionsCheck : SceneTree
     private static void Fill(HonorSectionView honor, StatisticsSectionView statistics)
     {
         var day = new DateOnly(2026, 11, 9);
-        var state = new HonorStatePacket(day, 1840, 23, 6, 4, 48250, 3, 266400, 0, HonorReason.Baseline, false);
+        var state = new HonorStatePacket(day, 1840, 23, 6, 4, 48250, 3, 266400, 0, HonorReason.None, false, 0);
         var stats = new PlayerStatisticsPacket(3412, 187, 64, 14, 12, 340);
         honor.Show(state, stats);
-        honor.Board.ShowPacket(LeaderboardUiCheck.Page(LeaderboardCategory.Points, LeaderboardScope.YearAlliance, 0, 57));
+        honor.Board.ShowPacket(LeaderboardUiCheck.Page(LeaderboardCategory.HonorLifetime, LeaderboardScope.Faction, 0, 57));
         statistics.Show("Titan", "330",
             new AccountProgressionStatePacket(2456780000, 16, 48250),
             state, stats);
-        statistics.Board.ShowPacket(LeaderboardUiCheck.Page(LeaderboardCategory.PvpKills, LeaderboardScope.YearAlliance, 4, 0));
+        statistics.Board.ShowPacket(LeaderboardUiCheck.Page(LeaderboardCategory.PvpKills, LeaderboardScope.Faction, 4, 0));
     }
 
     private void CheckLayout(string label, Control content, LeaderboardView board)

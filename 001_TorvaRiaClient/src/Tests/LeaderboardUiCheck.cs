@@ -37,7 +37,7 @@ public partial class LeaderboardUiCheck : SceneTree
         string[] names = ["Vex", "Kaida_Nox", "Orion", "Luigi", "Sable", "Tarsis", "Mira-7",
             "Quill", "Hadrian", "Nyx", "Brann", "Corvo", "Ilya", "Dagger", "Ryn", "Selene",
             "Torque", "Ulric", "Wren", "ZetaPrime_Lungo_Nome"];
-        FactionId[] factions = [FactionId.ArmsDealer, FactionId.Teladi, FactionId.Pirat];
+        FactionId[] factions = [FactionId.One, FactionId.Two, FactionId.Three];
         var entries = new LeaderboardEntry[HonorCatalog.LeaderboardSize];
         for (var i = 0; i < entries.Length; i++)
         {
@@ -47,7 +47,7 @@ public partial class LeaderboardUiCheck : SceneTree
             // Faction scope puts every row in Teladi. Otherwise factions cycle ArmsDealer, Teladi,
             // Pirat. Score is 1,250,000 divided by position. Rank byte is 21 minus index, floored
             // at 1, so row 1 gets 21 and row 20 gets 2.
-            entries[i] = new(i + 1, scope == LeaderboardScope.Faction ? FactionId.Teladi : factions[i % 3],
+            entries[i] = new(i + 1, scope == LeaderboardScope.Faction ? FactionId.Two : factions[i % 3],
                 1_250_000L / (i + 1), (byte)Math.Max(1, 21 - i), name);
         }
         var position = own > 0 ? own : ownOutside;
@@ -85,7 +85,7 @@ public partial class LeaderboardUiCheck : SceneTree
         var server = new Dictionary<(LeaderboardCategory, LeaderboardScope), (LeaderboardPacket, uint)>();
         var asked = new List<(LeaderboardCategory, LeaderboardScope)>();
         var view = new LeaderboardView("Board", "Classifiche",
-            [LeaderboardCategory.HighestKills, LeaderboardCategory.Richest, LeaderboardCategory.HighestBounty])
+            [LeaderboardCategory.PvpKills, LeaderboardCategory.HonorLifetime, LeaderboardCategory.NpcKills])
         {
             Request = (c, s) =>
             {
@@ -111,18 +111,18 @@ public partial class LeaderboardUiCheck : SceneTree
         Check(asked.Count == 0, "nessuna richiesta prima che la sezione si apra");
 
         view.Activate();
-        Check(asked.SequenceEqual([(LeaderboardCategory.HighestKills, LeaderboardScope.Global)])
+        Check(asked.SequenceEqual([(LeaderboardCategory.PvpKills, LeaderboardScope.Server)])
             && view.IsWaiting && view.StatusText.Contains("In attesa") && view.VisibleRows().Count == 0,
             "apertura: richiesta della prima categoria sul server, in attesa");
 
-        server[(LeaderboardCategory.HighestKills, LeaderboardScope.Global)] = (Page(
-            LeaderboardCategory.HighestKills, LeaderboardScope.Global, own: 4), 1);
+        server[(LeaderboardCategory.PvpKills, LeaderboardScope.Server)] = (Page(
+            LeaderboardCategory.PvpKills, LeaderboardScope.Server, own: 4), 1);
         view.Poll();
         var rows = view.VisibleRows();
         Check(!view.IsWaiting && view.StatusText.Length == 0
             && rows.Count == HonorCatalog.LeaderboardSize, $"20 righe dopo la risposta ({rows.Count}, «{view.StatusText}»)");
         // Scores are shown with dot digit grouping.
-        Check(rows[0] == $"1|Vex|{HonorText.FactionName(FactionId.ArmsDealer)}|1.250.000",
+        Check(rows[0] == $"1|Vex|{HonorText.FactionName(FactionId.One)}|1.250.000",
             $"prima riga: {rows[0]}");
         Check(rows[0].Contains("Ares Syndicate") && rows[1].Contains("Aegis Directorate"),
             "fazione per nome, come Info");
@@ -139,11 +139,11 @@ public partial class LeaderboardUiCheck : SceneTree
 
         // Cambiare categoria e ambito chiede; la risposta mostra la posizione
         // fuori classifica.
-        view.Select(LeaderboardCategory.Richest, LeaderboardScope.Faction);
-        Check(asked.Last() == (LeaderboardCategory.Richest, LeaderboardScope.Faction) && view.IsWaiting,
+        view.Select(LeaderboardCategory.HonorLifetime, LeaderboardScope.Faction);
+        Check(asked.Last() == (LeaderboardCategory.HonorLifetime, LeaderboardScope.Faction) && view.IsWaiting,
             "cambio di categoria e ambito: nuova richiesta");
-        server[(LeaderboardCategory.Richest, LeaderboardScope.Faction)] = (Page(
-            LeaderboardCategory.Richest, LeaderboardScope.Faction, own: 0, ownOutside: 57), 2);
+        server[(LeaderboardCategory.HonorLifetime, LeaderboardScope.Faction)] = (Page(
+            LeaderboardCategory.HonorLifetime, LeaderboardScope.Faction, own: 0, ownOutside: 57), 2);
         view.Poll();
         Check(view.OwnRowIndex() < 0 && view.OwnText == "La tua posizione: 57ª · 21.929",
             $"piede della posizione: «{view.OwnText}»");
@@ -151,26 +151,26 @@ public partial class LeaderboardUiCheck : SceneTree
 
         // Una classifica vuota non mostra righe e dice che non si è in
         // classifica.
-        view.Select(LeaderboardCategory.HighestBounty, LeaderboardScope.Global);
+        view.Select(LeaderboardCategory.NpcKills, LeaderboardScope.Server);
         // Select runs before the answer is stored, so the view first waits.
-        var emptyPage = Page(LeaderboardCategory.HighestBounty, LeaderboardScope.Global, own: 0);
+        var emptyPage = Page(LeaderboardCategory.NpcKills, LeaderboardScope.Server, own: 0);
         // Entries are emptied after building the page. Own position is 0, so there is neither a
         // row nor a footer position.
-        emptyPage.Entries = [];
-        server[(LeaderboardCategory.HighestBounty, LeaderboardScope.Global)] = (emptyPage, 3);
+        emptyPage = emptyPage with { Entries = [] };
+        server[(LeaderboardCategory.NpcKills, LeaderboardScope.Server)] = (emptyPage, 3);
         view.Poll();
         Check(view.OwnText == "Non sei ancora in classifica" && view.StatusText.Contains("Nessun pilota"),
             "classifica vuota e fuori classifica");
 
         // Una versione nuova al posto dell'attesa: la classifica già vista
         // resta finché non arriva la nuova.
-        view.Select(LeaderboardCategory.HighestKills, LeaderboardScope.Global);
+        view.Select(LeaderboardCategory.PvpKills, LeaderboardScope.Server);
         // The rows seen earlier for this key stay on screen while the newer version is awaited.
         Check(view.IsWaiting && view.VisibleRows().Count == 20
             && view.StatusText == "Aggiornamento…",
             "la classifica già vista resta mentre arriva la nuova");
-        server[(LeaderboardCategory.HighestKills, LeaderboardScope.Global)] = (Page(
-            LeaderboardCategory.HighestKills, LeaderboardScope.Global, own: 9), 4);
+        server[(LeaderboardCategory.PvpKills, LeaderboardScope.Server)] = (Page(
+            LeaderboardCategory.PvpKills, LeaderboardScope.Server, own: 9), 4);
         view.Poll();
         Check(!view.IsWaiting && view.OwnRowIndex() == 8, "versione nuova: attesa finita, riga propria nuova");
 
@@ -187,9 +187,9 @@ public partial class LeaderboardUiCheck : SceneTree
     private static void CheckThrottle()
     {
         var throttle = new LeaderboardRequestThrottle();
-        var first = new LeaderboardRequestPacket(LeaderboardCategory.HighestLevel, LeaderboardScope.Global);
-        var second = new LeaderboardRequestPacket(LeaderboardCategory.FastestXp, LeaderboardScope.Global);
-        var third = new LeaderboardRequestPacket(LeaderboardCategory.FastestXp, LeaderboardScope.Faction);
+        var first = new LeaderboardRequestPacket(LeaderboardCategory.Experience, LeaderboardScope.Server);
+        var second = new LeaderboardRequestPacket(LeaderboardCategory.HonorWeekly, LeaderboardScope.Server);
+        var third = new LeaderboardRequestPacket(LeaderboardCategory.HonorWeekly, LeaderboardScope.Faction);
 
         // Times are in milliseconds.
         Check(throttle.Request(first, 10_000, out var sent) && sent == first && !throttle.HasPending,

@@ -59,7 +59,7 @@ public partial class LoginFlowCheck : SceneTree
             {
                 // Carries a faction id but status Unset, so the first-login choice must still be
                 // shown.
-                SetFaction(new AccountFactionStatePacket(FactionId.Frontier, default, FactionChoiceStatus.Unset));
+                SetFaction(new AccountFactionStatePacket(FactionId.One, default, FactionChoiceStatus.Unchosen));
                 return false;
             }
             // Fazione ancora ignota: si lasciano passare alcuni frame prima delle verifiche.
@@ -104,14 +104,14 @@ public partial class LoginFlowCheck : SceneTree
                     "la scheda scelta non accende la conferma");
                 Capture($"login-faction-{Sizes[_size].X}x{Sizes[_size].Y}.png");
                 var sent = false;
-                ((FactionChoiceView)choice).Chosen += faction => sent = faction == FactionId.IndustrialCombine;
+                ((FactionChoiceView)choice).Chosen += faction => sent = faction == FactionId.Two;
                 confirm.EmitSignal(BaseButton.SignalName.Pressed);
                 Check(sent, "la conferma non manda la fazione scelta");
                 _chosen = true;
-                _requested = FactionId.IndustrialCombine;
+                _requested = FactionId.Two;
                 // Stands in for the server accepting the choice, with a sector assigned, so the
                 // world can load.
-                SetFaction(new AccountFactionStatePacket(_requested, (SectorId)21, FactionChoiceStatus.Accepted));
+                SetFaction(new AccountFactionStatePacket(_requested, (SectorId)21, FactionChoiceStatus.Chosen));
                 return false;
             }
 

@@ -132,27 +132,27 @@ public partial class MinimapIconsCheck : SceneTree
 			float width = Mathf.Min(230f - 2f * margin, Mathf.Min(Size.X, Size.Y) - 32f - 30f);
 			float height = (width - 12f) * 13000f / 21000f + 12f;
 			Map = new Rect2(16f + margin, Size.Y - height - 16f - margin, width, height);
-			System.Numerics.Vector2 station = SectorStations.Station(SectorId.Polaris);
+			System.Numerics.Vector2 station = SectorStations.Station(SectorId.S1_1);
 			Vector2 playerWorld = new Vector2(station.X + 1800f, station.Y + 1400f);
 			Vector2 alienWorld = playerWorld + new Vector2(1200f, -500f);
 			Vector2 enemyWorld = playerWorld + new Vector2(-900f, 900f);
 			Vector2 destinationWorld = playerWorld + new Vector2(2600f, 600f);
-			SectorMinimapView.Draw(this, Map, SectorId.Polaris, playerWorld, false);
+			SectorMinimapView.Draw(this, Map, SectorId.S1_1, playerWorld, false);
 			Vector2 routeEnd = playerWorld + new Vector2(-4000f, -2000f);
 			SectorMinimapView.DrawNavigationLine(this, Map, playerWorld, routeEnd);
 			Route = (SectorMinimapProjection.WorldToMap(playerWorld, Map, 2f) + SectorMinimapProjection.WorldToMap(routeEnd, Map, 2f)) * 0.5f;
-			SectorMinimapView.DrawGateMarkers(this, Map, SectorId.Polaris, false);
+			SectorMinimapView.DrawGateMarkers(this, Map, SectorId.S1_1, false);
 			var riftState = new ClientRiftState();
 			// Only gates with NetworkId up to 2 are fully built and active. The Ember and Bastion
 			// checks assume the markers come back in catalog order.
 			riftState.Apply(new RiftStatePacket(0, 0, 0, 0, false, 100, RiftDiscountFlags.None, RiftCatalog.All.Select(r => r.NetworkId <= 2 ? new RiftGateState(r.NetworkId, r.FullMask, true, 5, 0, 1, 1, 0) : new RiftGateState(r.NetworkId, RiftPartsMask.Empty, false, 0, 0, 0, 0, 0)).ToList(), RiftActiveRun.None), 0);
-			var riftMarkers = RiftGateVisuals.Markers(SectorId.Polaris, riftState, FactionId.Nordic);
+			var riftMarkers = RiftGateVisuals.Markers(SectorId.S1_1, riftState, FactionId.One);
 			RiftCount = riftMarkers.Count;
 			RiftGateVisuals.DrawMinimap(this, Map, riftMarkers);
 			Ember = SectorMinimapProjection.WorldToMap(new Vector2(riftMarkers[0].Position.X, riftMarkers[0].Position.Y), Map, 7.5f);
 			Bastion = SectorMinimapProjection.WorldToMap(new Vector2(riftMarkers[1].Position.X, riftMarkers[1].Position.Y), Map, 7.5f);
 			foreach (var gate in GateCatalog.All)
-				if (gate.FromSector == SectorId.Polaris)
+				if (gate.FromSector == SectorId.S1_1)
 				{
 					Gate = SectorMinimapProjection.WorldToMap(new Vector2(gate.PositionXZ.X, gate.PositionXZ.Y), Map, 8f);
 					break;

@@ -230,14 +230,14 @@ public partial class MissileBudgetCheck : Node
 							Call("OnMissileSpawn", new FS.MissileSpawnPacket(uint.MaxValue - index,
 								_client.PlayerEntityId, FS.MissileTargetKind.Npc, _client.PlayerEntityId,
 								_client.CurrentSectorId, center + new System.Numerics.Vector3(-10, 0, (int)(index * 2 - 5)),
-								_client.LastReceivedServerTick, TorvaRia.Shared.Data.MissileType.R_MISS, 1));
+								_client.LastReceivedServerTick, TorvaRia.Shared.Data.MissileType.Rocket, 1));
 						}
 						Check(_effects.EffectCount == 4, "four missile effects created");
 						// With four effects already live, a fifth spawn must leave the count at 4.
 						Call("OnMissileSpawn", new FS.MissileSpawnPacket(uint.MaxValue - 5,
 							_client.PlayerEntityId, FS.MissileTargetKind.Npc, _client.PlayerEntityId,
 							_client.CurrentSectorId, center, _client.LastReceivedServerTick,
-							TorvaRia.Shared.Data.MissileType.R_MISS, 1));
+							TorvaRia.Shared.Data.MissileType.Rocket, 1));
 						Check(_effects.EffectCount == 4, "fifth missile rejected");
 						var hits = Field<Dictionary<uint, ulong>>("_npcHitFlashUntil");
 						Check(hits.Count == 0, "no real combat during synthetic budget probe");

@@ -36,12 +36,12 @@ public partial class MissileLifecycleVisualCheck : SceneTree
     }
 
     private static MissileSpawnPacket Spawn(uint id, MissileType type = MissileType.Rocket,
-        byte rockets = 1) => new(id, 1, MissileTargetKind.Player, 2, SectorId.WindowUtopia,
+        byte rockets = 1) => new(id, 1, MissileTargetKind.Player, 2, SectorId.S1_1,
             System.Numerics.Vector3.Zero, 10, type, rockets);
 
     private static MissileImpactPacket Impact(uint id,
         MissileType type = MissileType.Rocket) => new(id, MissileTargetKind.Player, 2,
-            new System.Numerics.Vector3(6, 0, 0), 0, type == MissileType.CryoMine ? 0 : 40, 12, type);
+            new System.Numerics.Vector3(6, 0, 0), 0, type == MissileType.Cryo ? 0 : 40, 12, type);
 
     private async Task FlushDeletes()
     {
@@ -110,17 +110,17 @@ public partial class MissileLifecycleVisualCheck : SceneTree
 
             foreach (var effects in views)
             {
-                Check(effects.TrySpawn(Spawn(id, MissileType.LaserMissile, 3)), "salvo spawn");
+                Check(effects.TrySpawn(Spawn(id, MissileType.Swarm, 3)), "salvo spawn");
                 var body = effects.GetChildren().OfType<Node3D>().First(node => node.Visible);
                 effects.UpdateVisuals(0.02, (_, _) => new Vector3(6, 0, 0));
                 // Six visible meshes means three rocket bodies and three trails.
                 Check(body.GetChildren().OfType<MeshInstance3D>().Count(part => part.Visible) == 6,
                     "salvo of three rockets does not draw three bodies and three trails");
                 effects.Despawn(id);
-                Check(effects.TrySpawn(Spawn(id + 1, MissileType.CryoMine)), "cryo spawn");
-                var packet = Impact(id + 1, MissileType.CryoMine);
+                Check(effects.TrySpawn(Spawn(id + 1, MissileType.Cryo)), "cryo spawn");
+                var packet = Impact(id + 1, MissileType.Cryo);
                 Check(effects.Impact(packet), "cryo impact");
-                effects.ShowStatus(packet, MissileCatalog.Get(MissileType.CryoMine));
+                effects.ShowStatus(packet, MissileCatalog.Get(MissileType.Cryo));
                 effects.UpdateVisuals(0.1, (_, _) => new Vector3(6, 0, 0));
                 Check(effects.GetChildren().OfType<MeshInstance3D>().Count(node =>
                     node.Visible && node.Name.ToString().StartsWith("PooledMissileStatus")) == 1,

@@ -152,7 +152,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                         foreach (var npc in client.Npcs.Values)
                         {
                             if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Active
-                                || state.Type != NpcType.Drone
+                                || state.Type != NpcType.Aggressive
                                 || !npc.SnapshotBuffer.TryGetLatest(out var sample)) continue;
 
                             float distance = Vector3.Distance(player.Position, sample.Position);

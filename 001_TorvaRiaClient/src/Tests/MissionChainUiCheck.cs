@@ -46,12 +46,12 @@ public partial class MissionChainUiCheck : SceneTree
 
             // Past the last step, and with no state at all, there is no minimap objective.
             Check(MissionChainText.CurrentObjective(new MissionChainStatePacket(chainId, 0, 0))
-                    == MissionObjective.VisitLocation
+                    == MissionObjective.VisitGate
                 && MissionChainText.CurrentObjective(new MissionChainStatePacket(chainId, 3, 0))
-                    == MissionObjective.MineOre
+                    == MissionObjective.Purchase
                 && MissionChainText.CurrentObjective(new MissionChainStatePacket(chainId, chainDone, 0))
-                    == MissionObjective.None
-                && MissionChainText.CurrentObjective(null) == MissionObjective.None,
+                    == default(MissionObjective)
+                && MissionChainText.CurrentObjective(null) == default(MissionObjective),
                 "obiettivo in corso");
             Check(MissionChainText.Hint(new MissionChainStatePacket(chainId, 2, 0))
                 .Contains("20 ferrite + 10 silicium"), "suggerimento della raffinazione");

@@ -87,9 +87,9 @@ public partial class RespawnButtonCheck : SceneTree
             "attesa di 120 s non letta dal relitto o pulsante acceso");
         ship.SetValue(client, new ShipLifecyclePacket(
             7, ShipLifecycleState.Wreck, 100, 0, 0,
-            0, RespawnFreeReason.IncludedWithPremium));
+            0, RespawnFreeReason.Premium));
         Check(client.TryGetLocalRespawnQuote(out NetworkClient.LocalRespawnQuote premium)
-            && premium.FreeReason == RespawnFreeReason.IncludedWithPremium,
+            && premium.FreeReason == RespawnFreeReason.Premium,
             "motivo Premium non letto dal relitto");
         ship.SetValue(client, new ShipLifecyclePacket(
             7, ShipLifecycleState.Active, 100, 0, 0,
@@ -125,7 +125,7 @@ public partial class RespawnButtonCheck : SceneTree
                         "stato pagato: " + _button.Text);
                     Capture("respawn-paid.png");
                     RespawnButtonView.Refresh(_button, _status,
-                        new NetworkClient.LocalRespawnQuote(0, 0, RespawnFreeReason.IncludedWithPremium),
+                        new NetworkClient.LocalRespawnQuote(0, 0, RespawnFreeReason.Premium),
                         false, true, null, "idle");
                     return false;
                 case 2:
@@ -135,7 +135,7 @@ public partial class RespawnButtonCheck : SceneTree
                         "stato gratuito col Premium: " + _button.Text);
                     Capture("respawn-free-premium.png");
                     RespawnButtonView.Refresh(_button, _status,
-                        new NetworkClient.LocalRespawnQuote(0, 0, RespawnFreeReason.DemoRemotePlayer),
+                        new NetworkClient.LocalRespawnQuote(0, 0, RespawnFreeReason.Rift),
                         false, true, "rift", "idle");
                     Check(_button.Text == "RINASCI · GRATIS" && _status.Text == "rift",
                         "gratis senza Premium, riga del Rift");

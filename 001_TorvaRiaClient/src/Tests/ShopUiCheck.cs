@@ -149,6 +149,23 @@ public partial class ShopUiCheck : SceneTree
         return false;
     }
 
+    // A fresh shop in the phone layout: a 1200x540 window with the shop in MobileArea.
+    private void StartMobile()
+    {
+        PostLoginScreen.MobileLayoutForProbes = true;
+        Root.Size = new Vector2I(1200, 540);
+        Root.ContentScaleSize = Root.Size;
+        _screen.GetParent().QueueFree();
+        _mobileHolder = new Control { Position = MobileArea.Position, Size = MobileArea.Size };
+        Root.AddChild(_mobileHolder);
+        _screen = new ShopScreen();
+        _screen.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        _mobileHolder.AddChild(_screen);
+        _mobile = true;
+        _frames = 0;
+        _tab = 0;
+    }
+
     // The shop in the phone layout, every tab once.
     private bool ProcessMobile()
     {
@@ -310,7 +327,7 @@ public partial class ShopUiCheck : SceneTree
             var text = ShopScreen.Describe(offer);
             // Only cannon equipment whose equipment data id starts with "ion_disruptor" counts,
             // and exactly 3 are expected below.
-            if (offer.Category == ShopCategory.CannonEquipment && TorvaRia.Shared.Data.ItemCraftCatalog.TryGetEquipmentDataId(offer.DefinitionId, out var equipmentDataId) && equipmentDataId.StartsWith("ion_disruptor"))
+            if (offer.Category == ShopCategory.Laser && TorvaRia.Shared.Data.ItemCraftCatalog.TryGetEquipmentDataId(offer.DefinitionId, out var equipmentDataId) && equipmentDataId.StartsWith("ion_disruptor"))
             {
                 ions++;
                 if (text.Contains("contro") || text.Contains("scafo per cannone") ||
@@ -753,7 +770,7 @@ public partial class ShopUiCheck : SceneTree
     // The cipher key: its icon, its price and its cap.
     private bool CheckCipherKey(Control page)
     {
-        var key = ShopCatalog.Offers.Single(o => o.Category == ShopCategory.CipherKey);
+        var key = ShopCatalog.Offers.Single(o => o.Category == ShopCategory.Material);
         // The card is the button with this name that also has a CardPrice label, since other
         // buttons can carry the same tooltip.
         var card = Descendants(page).OfType<Button>().Single(c =>
@@ -825,7 +842,7 @@ public partial class ShopUiCheck : SceneTree
 
     private static void CheckPurchaseTexts()
     {
-        var drone = ShopCatalog.Offers.First(o => o.Category == ShopCategory.Drone);
+        var drone = ShopCatalog.Offers.First(o => o.Category == ShopCategory.WingPod);
         // Every purchase code needs a text, so a new enum value with no text fails here.
         foreach (var code in Enum.GetValues<ShopPurchaseCode>())
             if (string.IsNullOrWhiteSpace(ShopScreen.PurchaseCodeText(code, drone, true)))
@@ -836,7 +853,7 @@ public partial class ShopUiCheck : SceneTree
         var bought = ShopScreen.PurchaseCodeText(ShopPurchaseCode.Accepted, drone, true);
         if (!bought.Contains("già montato"))
             throw new InvalidOperationException("drone comprato: " + bought);
-        var key = ShopCatalog.Offers.Single(o => o.Category == ShopCategory.CipherKey);
+        var key = ShopCatalog.Offers.Single(o => o.Category == ShopCategory.Material);
         var capped = ShopScreen.PurchaseCodeText(ShopPurchaseCode.LimitReached, key, false);
         if (capped != "Chiave cifrata: hai già il massimo di 20 nel magazzino.")
             throw new InvalidOperationException("tetto delle chiavi dal server: " + capped);

@@ -83,7 +83,7 @@ public partial class StabilizationPlaytest : SceneTree
                 && Client.TryGetEconomyState(out _)
                 && Client.TryGetAccountFaction(out var seeded))
             {
-                Check(seeded.Faction == FactionId.Imperial, "seeded faction");
+                Check(seeded.Faction == FactionId.One, "seeded faction");
                 Mark("ready", Client.AuthenticatedAccountId.ToString());
                 _phase = 3;
                 return false;
