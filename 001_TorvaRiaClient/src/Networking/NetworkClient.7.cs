@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System;
-using TorvaRia.Client.Protocol;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
@@ -21,7 +20,7 @@ public sealed partial class NetworkClient
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !GateCatalog.TryGet(gateId, out var gate) ||
             gate.FromSector != CurrentSectorId)
         {
@@ -44,7 +43,7 @@ public sealed partial class NetworkClient
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !float.IsFinite(destinationX) ||
             !float.IsFinite(destinationZ))
         {
@@ -116,7 +115,7 @@ public sealed partial class NetworkClient
 
     public bool SendAbilityUseRequest(
         string abilityId,
-        AbilityTargetKind targetKind = AbilityTargetKind.Self,
+        AbilityTargetKind targetKind = AbilityTargetKind.None,
         uint targetEntityId = 0U)
     {
         if (CurrentState != ClientConnectionState.Connected ||
@@ -126,7 +125,7 @@ public sealed partial class NetworkClient
             PlayerEntityId == 0 ||
             !AbilityCatalog.TryGet(abilityId, out _) ||
             !Enum.IsDefined(targetKind) ||
-            targetKind == AbilityTargetKind.Self != (targetEntityId == 0U) ||
+            targetKind == AbilityTargetKind.None != (targetEntityId == 0U) ||
             targetEntityId == PlayerEntityId)
         {
             return false;
@@ -231,20 +230,20 @@ public sealed partial class NetworkClient
         CombatFireAction action,
         uint targetPlayerEntityId)
     {
-        // A laser needs a known remote player as target and a live ship. A rocket must carry
+        // Start needs a known remote player as target and a live ship. Stop must carry
         // target 0. Any other action is refused.
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            (action == CombatFireAction.FireLaser &&
-             _localShipLifecycle?.State == ShipLifecycleState.Dead) ||
-            (action == CombatFireAction.FireLaser &&
+            (action == CombatFireAction.Start &&
+             _localShipLifecycle?.State == ShipLifecycleState.Wreck) ||
+            (action == CombatFireAction.Start &&
              !_remotePlayerRegistry.Contains(targetPlayerEntityId)) ||
-            (action == CombatFireAction.FireRocket && targetPlayerEntityId != 0) ||
-            (action != CombatFireAction.FireLaser &&
-             action != CombatFireAction.FireRocket))
+            (action == CombatFireAction.Stop && targetPlayerEntityId != 0) ||
+            (action != CombatFireAction.Start &&
+             action != CombatFireAction.Stop))
         {
             return false;
         }
@@ -262,9 +261,9 @@ public sealed partial class NetworkClient
 
         return true;
     }
-    public bool SendMissileLaunchRequest(MissileTargetKind targetKind, uint targetEntityId, MissileType type = MissileType.Ciblage)
+    public bool SendMissileLaunchRequest(MissileTargetKind targetKind, uint targetEntityId, MissileType type = MissileType.Rocket)
     {
-        // An NPC target must be known, in the current sector and in the Alive state. Only the
+        // An NPC target must be known, in the current sector and in the Active state. Only the
         // Player and Npc kinds are accepted, and target 0 is always refused.
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
@@ -277,7 +276,7 @@ public sealed partial class NetworkClient
              (!_npcs.TryGetValue(targetEntityId, out var npc) ||
               npc.SectorId != CurrentSectorId ||
               !npc.TryGetState(out var npcState) ||
-              npcState.State != NpcLifecycleState.Alive)) ||
+              npcState.State != NpcLifecycleState.Active)) ||
             targetKind is not MissileTargetKind.Player and not MissileTargetKind.Npc)
             return false;
         // The sequence sent is the value before the increment. If the counter wraps to 0 it is
@@ -297,22 +296,22 @@ public sealed partial class NetworkClient
         CombatFireAction action,
         uint targetNpcEntityId)
     {
-        // Lasers at NPCs need a live ship and a live NPC in the current sector. A rocket must
+        // Start at an NPC needs a live ship and a live NPC in the current sector. Stop must
         // carry target 0. Any other action is refused.
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            (action == CombatFireAction.FireLaser &&
-             (_localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            (action == CombatFireAction.Start &&
+             (_localShipLifecycle?.State == ShipLifecycleState.Wreck ||
               !_npcs.TryGetValue(targetNpcEntityId, out var target) ||
               target.SectorId != CurrentSectorId ||
               !target.TryGetState(out var targetState) ||
-              targetState.State != NpcLifecycleState.Alive)) ||
-            (action == CombatFireAction.FireRocket && targetNpcEntityId != 0) ||
-            (action != CombatFireAction.FireLaser &&
-             action != CombatFireAction.FireRocket))
+              targetState.State != NpcLifecycleState.Active)) ||
+            (action == CombatFireAction.Stop && targetNpcEntityId != 0) ||
+            (action != CombatFireAction.Start &&
+             action != CombatFireAction.Stop))
         {
             return false;
         }
@@ -333,7 +332,7 @@ public sealed partial class NetworkClient
     {
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
-            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !_drops.TryGetValue(dropEntityId, out var drop) ||
             drop.SectorId != CurrentSectorId)
         {
@@ -357,7 +356,7 @@ public sealed partial class NetworkClient
     {
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
-            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 || _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !_resources.TryGetValue(resourceEntityId, out var resource) ||
             !resource.IsAvailable ||
             resource.SectorId != CurrentSectorId)
@@ -554,7 +553,7 @@ public sealed partial class NetworkClient
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected } ||
             !IsAuthenticated || !IsInWorld || PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             !_shipCargoState.HasValue ||
             HasPendingResourceRefineRequest ||
             !Enum.IsDefined(recipe))
@@ -588,7 +587,7 @@ public sealed partial class NetworkClient
             !IsAuthenticated ||
             !IsInWorld ||
             PlayerEntityId == 0 ||
-            _localShipLifecycle?.State == ShipLifecycleState.Dead ||
+            _localShipLifecycle?.State == ShipLifecycleState.Wreck ||
             _serverPeer is not { ConnectionState: ConnectionState.Connected })
         {
             return;
@@ -672,7 +671,7 @@ public sealed partial class NetworkClient
         if (CurrentState != ClientConnectionState.Connected ||
             _serverPeer is null ||
             CurrentAuthenticationState is
-                ClientAuthenticationState.AuthenticationInProgress or
+                ClientAuthenticationState.Authenticating or
                 ClientAuthenticationState.Authenticated)
         {
             return false;
