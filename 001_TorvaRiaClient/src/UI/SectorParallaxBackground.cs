@@ -310,7 +310,7 @@ internal sealed partial class SectorParallaxBackground : Node3D
         // Old nodes are removed before building, so counts and lists describe only this sector.
         Clear();
         HasSectorArtwork = false;
-        // No sector has no background: it only clears the nodes and restores the light.
+        // SectorId.None, outside any sector, has no background: it only clears the nodes and restores the light.
         if (sector == SectorId.None)
         {
             RestoreLight();
