@@ -1,9 +1,11 @@
 using TorvaRia.Client.UI;
+using TorvaRia.Shared.Data;
+using TorvaRia.Shared.Packets;
 using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 31: premium and booster lines of the info panel and the HUD.
+// Job 31: premium rows of the info panel and the booster timers on the HUD.
 public class BoosterPremiumTextTests
 {
     [Theory]
@@ -15,12 +17,18 @@ public class BoosterPremiumTextTests
     }
 
     [Fact]
-    public void BoosterTimersShowHoursOnlyWhenThereAreAny()
+    public void ActivePremiumShowsTheEndDayInThePlayersZone()
     {
-        Assert.Equal("1:02:05", BoosterText.Clock(3725));
-        Assert.Equal("02:05", BoosterText.Clock(125));
-        Assert.Equal("00:00", BoosterText.Clock(-5));
-        Assert.Equal("1 h 30 min", BoosterText.Duration(5400));
-        Assert.Equal("1 h", BoosterText.Duration(3600));
+        var zone = TimeZoneInfo.CreateCustomTimeZone("UTC+2", TimeSpan.FromHours(2), "UTC+2", "UTC+2");
+        long until = new DateTimeOffset(2026, 12, 13, 23, 30, 0, TimeSpan.Zero).ToUnixTimeSeconds();
+        Assert.Equal([("Premium", "attivo fino al 14/12/2026"), ("Dagli alieni", "+10% XP e Solaris"), ("Assegno", "10 Aetherium al giorno\noggi ricevuti")],
+            PremiumText.Rows(until, true, until - 60, zone));
+    }
+
+    [Fact]
+    public void BoosterHudListsKnownTimersWithHoursOnlyWhenThereAreAny()
+    {
+        BoosterTimer[] active = [new(BoosterKind.Damage, 3725), new((BoosterKind)9, 99), new(BoosterKind.Experience, 125)];
+        Assert.Equal("DANNO 1:02:05\nXP 02:05", BoosterText.Hud(active));
     }
 }
