@@ -174,7 +174,7 @@ internal static class SectorMinimapView
         var coordinates = DisplayCoordinates(player);
         DrawHeader(canvas, map, sector, coordinates, irradiated, label);
         // The dark base goes down first, so translucent art or the fallback tint blends over it.
-        // The Deep sector deliberately keeps just this base.
+        // With no sector known (None) just this base is kept.
         canvas.DrawRect(map, new Color(0.04f, 0.08f, 0.12f), true);
         if (!DrawSectorArt(canvas, map, sector) && sector != SectorId.None)
             canvas.DrawRect(map, SectorBackgroundCatalog.ThemeOf(sector).FallbackTint * 0.85f, true);
