@@ -457,7 +457,7 @@ internal static class RiftText
     /// <summary>Shared body of the public phase lines, with the lives text already built.</summary>
     private static List<string> PhaseLines(RiftActiveRun run, int seconds, string lives)
     {
-        // Switch arms are tested in order, so the captain arm must stay above the plain Combat arm
+        // Switch arms are tested in order, so the captain arm must stay above the plain SubWave arm
         // or the "CAPO in campo" line would never show.
         return run.Phase switch
         {
@@ -622,7 +622,7 @@ internal static class RiftText
                 RiftEnterCode.NotAvailable => "Non disponibile adesso: riprova tra poco.",
                 _ => $"{UnknownPrefix} ({(byte)code})."
             },
-            // Choice portal outcomes. Duplicate/Busy/InternalError are handled as generic
+            // Choice portal outcomes. StaleRequest/Busy/ServerError are handled as generic
             // answers above; the per-button text covers the rest.
             RiftAction.Continue or RiftAction.ExitSave => code switch
             {
