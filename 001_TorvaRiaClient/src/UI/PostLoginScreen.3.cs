@@ -216,7 +216,7 @@ public partial class PostLoginScreen : Control
     /// </summary>
     internal static string ClanResultText(ClanActionResultPacket result)
     {
-        // Accepted replies to ListClans, ViewClan and ListPendingRequests return empty text: those
+        // Accepted replies to QueryMyState, QueryClanByTag and QueryClan return empty text: those
         // replies bring state, not a message. Codes not listed fall back to the generic server
         // error.
         return result.Code switch
@@ -228,7 +228,7 @@ public partial class PostLoginScreen : Control
                 ClanAction.AcceptInvitation => "Benvenuto nel clan.",
                 ClanAction.Leave => "Sei uscito dal clan.",
                 ClanAction.Disband => "Clan sciolto.",
-                ClanAction.QueryMyState or ClanAction.QueryClanByTag or ClanAction.QueryMyState => string.Empty,
+                ClanAction.QueryMyState or ClanAction.QueryClanByTag or ClanAction.QueryClan => string.Empty,
                 _ => "Fatto.",
             },
             ClanResultCode.NotFound => "Nessun clan con quel tag.",
