@@ -47,4 +47,19 @@ public class PostLoginScreenRulesTests
         Assert.Equal("Navigatore di rientro: non vale da questo settore", Said(CpuEffect.HomeJump, CpuActivateCode.NotAllowedHere, 0));
         Assert.Equal("Velo ottico: errore del server", Said(CpuEffect.Cloak, CpuActivateCode.ServerError, 0));
     }
+
+    // Job 17: a refused gate jump names its reason; the level case alone reads the client, so the
+    // others are checked without one.
+    [Theory]
+    [InlineData(GateTravelRejectReason.TooFar, "Gate rifiutato: troppo lontano dal portale")]
+    [InlineData(GateTravelRejectReason.WrongSector, "Gate rifiutato: portale di un altro settore")]
+    [InlineData(GateTravelRejectReason.Wreck, "Gate rifiutato: nave distrutta")]
+    [InlineData(GateTravelRejectReason.InvalidGate, "Gate rifiutato: portale non valido")]
+    [InlineData(GateTravelRejectReason.ServerError, "Gate rifiutato: ServerError")]
+    public void GateRejectTextNamesTheReason(GateTravelRejectReason reason, string expected)
+    {
+        MethodInfo describe = typeof(PostLoginScreen).GetMethod("DescribeGateReject", BindingFlags.Static | BindingFlags.NonPublic)!;
+        var gate = new GateTravelResultPacket(GateId.None, SectorId.None, false, reason, 1, default);
+        Assert.Equal(expected, (string)describe.Invoke(null, [null, gate])!);
+    }
 }
