@@ -1,13 +1,5 @@
 using TorvaRia.Client.Networking;
-using TorvaRia.Client.Presentation;
-using TorvaRia.Client.Presentation.Models;
-using TorvaRia.Shared.Chat;
 using TorvaRia.Shared.Data;
-using TorvaRia.Shared.Diagnostics;
-using TorvaRia.Shared.Factions;
-using TorvaRia.Shared.Models;
-using TorvaRia.Shared.Protocol;
-using TorvaRia.Shared.Static;
 using Godot;
 using System;
 using System.Collections.Generic;
@@ -288,7 +280,7 @@ public partial class PostLoginScreen
             InterfaceTextureCatalog.LoadItemIcon(VeilIcon),
             "VELO",
             "Velo ottico\nOccultamento fino al primo attacco; usa le cariche della CPU montata.\nTrascinalo su Q, W o E per dargli un tasto.",
-            () => RequestCpu(CpuEffect.RemoteCloak));
+            () => RequestCpu(CpuEffect.Cloak));
         _veilButton.Visible = false;
         // Only drag data is supplied; the default callables leave nothing droppable onto the veil
         // button.
