@@ -73,8 +73,9 @@ namespace TorvaRia.Client.UI
                 ItemCraftRejectReason.InsufficientMaterials => "Materiali insufficienti.",
                 ItemCraftRejectReason.InsufficientCredits => "Solaris insufficienti.",
                 ItemCraftRejectReason.WarehouseFull => "Magazzino pieno.",
+                ItemCraftRejectReason.ItemUnavailable => "Ferma la nave e attendi 10 s fuori combattimento.",
                 ItemCraftRejectReason.MaximumLevel => "Livello massimo già raggiunto.",
-                ItemCraftRejectReason.ItemUnavailable => "Richiesta rifiutata dal server.",
+                ItemCraftRejectReason.InvalidRequest => "Richiesta rifiutata dal server.",
                 ItemCraftRejectReason.ServerError => "Errore server. Riprova.",
                 ItemCraftRejectReason.PodBayFull => "Baia dei droni piena (" + WingPodSlotCount + "/" + WingPodSlotCount + "): vendi un drone per farne un altro.",
                 ItemCraftRejectReason.PermanentPodOwned => "Hai già questo drone: se ne può avere uno per tipo.",
@@ -445,6 +446,7 @@ namespace TorvaRia.Client.UI
             return code switch
             {
                 WingPodSaleCode.Accepted => "Drone venduto.",
+                WingPodSaleCode.Mounted => "Vendita rifiutata: riprova fra un attimo.",
                 WingPodSaleCode.InCombat => "Attendi 10 s fuori combattimento per vendere.",
                 WingPodSaleCode.NotOwned => "Il drone non è più tuo.",
                 WingPodSaleCode.NotAPod => "Si vendono solo i droni del negozio.",

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TorvaRia.Client.Networking;
+using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using Godot;
 
@@ -101,8 +102,8 @@ public partial class InventoryManagementScreen : Control
     /// A ShipId of -1 marks entries held in the pod bay rather than on a ship.
     /// </summary>
     private const long PodBay = -1;
-    private static readonly int WingPodSlotCount = 2;
-    private static readonly int SlotsPerWingPod = 3;
+    private static readonly int WingPodSlotCount = SharedDataCatalog.Current.Arrays.GetProperty("wingPodConfig").GetProperty("maxTotalPods").GetInt32();
+    private static readonly int SlotsPerWingPod = SharedDataCatalog.Current.Arrays.GetProperty("wingPodConfig").GetProperty("slotsPerPod").GetInt32();
     private int _warehouseMounted;
     private long _hiddenPick;
     private byte _lastConfigInUse;
@@ -530,7 +531,7 @@ public partial class InventoryManagementScreen : Control
         // gli slot si leggono a 0 finché il server non risponde.
         var hasStats = _service.Client.TryGetShipEffectiveStats(selected.ShipId, out var stats);
         // Weapon, equipment and CPU slots read 0 until the ship's stats arrive. The wing pod count
-        // is fixed at 2.
+        // is the bay size of the shared catalog.
         foreach (var card in _hangars)
             card.Refresh($"HANGAR · {ShipTypeName(selected.DefinitionId).ToUpperInvariant()} · CONFIG {configId}{(hasStats ? string.Empty : " · statistiche in attesa")}",
                 hasStats ? stats.WeaponSlots : 0, hasStats ? stats.EquipmentSlots : 0, WingPodSlotCount,

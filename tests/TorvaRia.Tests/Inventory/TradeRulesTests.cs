@@ -32,6 +32,19 @@ public class TradeRulesTests
         Assert.Equal(0, refund);
     }
 
+    // Job 25: a pod recipe is blocked by its permanent twin already owned, then by a full bay.
+    [Theory]
+    [InlineData(5001, 1, InventoryManagementScreen.PermanentPodOwnedCard)]
+    [InlineData(5002, 1, null)]
+    [InlineData(5002, 10, InventoryManagementScreen.PodBayFullCard)]
+    [InlineData(3007, 10, null)]
+    public void PodRecipeNeedsNoTwinAndAFreeBay(int product, int pods, string? block)
+    {
+        var entries = Enumerable.Range(0, pods).Select(i => new InventoryEntryPacket(
+            InventoryEntryKind.WingPodModule, i == 0 ? 5001 : 5004, 1, 10 + i, 0, -1)).ToList();
+        Assert.Equal(block, InventoryManagementScreen.RecipeBlock(product, entries));
+    }
+
     // Job 26: one bid at a time, only on a cached lot, and only its own reply ends it.
     [Fact]
     public void AuctionBidWaitsForItsOwnResult()
