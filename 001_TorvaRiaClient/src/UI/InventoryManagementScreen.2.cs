@@ -17,7 +17,8 @@ public partial class InventoryManagementScreen : Control
         if (!TryGetSelected(_ships, _shipEntries, out var ship)) return false;
         // Wing pods and the modules fitted into them are placed with ShipId -1, the shared bay, not
         // on the selected ship, so they move with the pod rather than with a hull. The pod itself
-        // goes in with config 0, and everything else takes the config chosen in the destination picker.
+        // goes in with config 0, and everything else takes the config chosen in the destination
+        // picker.
         var inPod = kind is HangarSlotKind.Pod or HangarSlotKind.PodHousing;
         place = new(inPod ? -1 : ship.ShipId, (short)slotIndex, (sbyte)podSlot,
             kind == HangarSlotKind.Pod ? (byte)0 : SelectedConfig());
