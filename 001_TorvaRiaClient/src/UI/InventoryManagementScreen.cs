@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TorvaRia.Client.Networking;
+using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using Godot;
 
@@ -101,14 +102,14 @@ public partial class InventoryManagementScreen : Control
     /// A ShipId of -1 marks entries held in the pod bay rather than on a ship.
     /// </summary>
     private const long PodBay = -1;
-    private static readonly int WingPodSlotCount = 2;
-    private static readonly int SlotsPerWingPod = 3;
+    private static readonly int WingPodSlotCount = SharedDataCatalog.Current.Arrays.GetProperty("wingPodConfig").GetProperty("maxTotalPods").GetInt32();
+    private static readonly int SlotsPerWingPod = SharedDataCatalog.Current.Arrays.GetProperty("wingPodConfig").GetProperty("slotsPerPod").GetInt32();
     private int _warehouseMounted;
     private long _hiddenPick;
     private byte _lastConfigInUse;
     private long _configChoiceShipId;
     private static readonly CultureInfo ItalianCulture = CultureInfo.GetCultureInfo("it-IT");
-    private static bool IsBayPod(InventoryEntryPacket item) => item.ShipId == PodBay && item.Kind == InventoryEntryKind.Pod;
+    private static bool IsBayPod(InventoryEntryPacket item) => item.ShipId == PodBay && item.Kind == InventoryEntryKind.WingPodModule;
     private static bool IsBayHoused(InventoryEntryPacket item) => item.ShipId == PodBay && item.PodSlotIndex != HullSlot;
 
     public override void _Ready()
@@ -182,7 +183,7 @@ public partial class InventoryManagementScreen : Control
         _activateShip.Pressed += OnActivateShip;
         _buyLaser.Pressed += OnBuyLaser;
         // Each item's ID is the enum value, so lookups must go by ID, not by list position.
-        foreach (var type in new[] { LaserAmmunitionType.Normal, LaserAmmunitionType.Doom, LaserAmmunitionType.ShieldBuster, LaserAmmunitionType.QuantumDisaggregation, LaserAmmunitionType.AbsoluteEnd, LaserAmmunitionType.Collectible })
+        foreach (var type in new[] { LaserAmmunitionType.X1, LaserAmmunitionType.X2, LaserAmmunitionType.X3, LaserAmmunitionType.X4, LaserAmmunitionType.Syp2, LaserAmmunitionType.X6 })
             _laserPurchaseType.AddItem(LaserAmmunitionRules.DisplayName(type), (int)type);
         _laserPurchaseType.Select(0);
         _laserPurchaseType.ItemSelected += _ => RefreshControls();
@@ -195,9 +196,9 @@ public partial class InventoryManagementScreen : Control
         _auctionBid.Pressed += OnAuctionBid;
         _auctionRefresh.Pressed += OnAuctionRefresh;
         _enter.Pressed += OnEnter;
-        _factionOne.Pressed += () => OnChooseFaction(FactionId.Terran);
-        _factionTwo.Pressed += () => OnChooseFaction(FactionId.Xenon);
-        _factionThree.Pressed += () => OnChooseFaction(FactionId.Kran);
+        _factionOne.Pressed += () => OnChooseFaction(FactionId.One);
+        _factionTwo.Pressed += () => OnChooseFaction(FactionId.Two);
+        _factionThree.Pressed += () => OnChooseFaction(FactionId.Three);
         if (OpenedInWorld)
         {
             _enter.Text = "Chiudi";
@@ -331,16 +332,16 @@ public partial class InventoryManagementScreen : Control
 
     /// <summary>
     /// Management requires a connected, authenticated client outside an active sector. Only
-    /// Disconnected, SectorLoading and SectorLoaded qualify.
+    /// NotInWorld, EnteringWorld and InWorld qualify.
     /// </summary>
     private static bool CanManage(NetworkClient client) => client.IsConnected && client.IsAuthenticated &&
-        client.CurrentWorldState is ClientWorldState.Disconnected or ClientWorldState.SectorLoading or ClientWorldState.SectorLoaded;
+        client.CurrentWorldState is ClientWorldState.NotInWorld or ClientWorldState.EnteringWorld or ClientWorldState.InWorld;
 
     /// <summary>
     /// Ships, materials and ammunition are not modules.
     /// </summary>
     private static bool IsModule(InventoryEntryPacket item)
-        => item.Kind is InventoryEntryKind.Laser or InventoryEntryKind.Shield or InventoryEntryKind.Cpu or InventoryEntryKind.Pod;
+        => item.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule or InventoryEntryKind.CpuModule or InventoryEntryKind.WingPodModule;
 
     private static int SelectedIndex(ItemList list)
     {
@@ -352,13 +353,13 @@ public partial class InventoryManagementScreen : Control
     private static string ItemText(InventoryEntryPacket item) => item.Kind switch
     {
         InventoryEntryKind.Material => $"{MaterialName(item.DefinitionId)} ×{item.Quantity}",
-        InventoryEntryKind.Ammunition => $"{HangarItems.Name(item)} ×{item.Quantity.ToString("N0", CultureInfo.GetCultureInfo("it-IT"))}",
+        InventoryEntryKind.Consumable => $"{HangarItems.Name(item)} ×{item.Quantity.ToString("N0", CultureInfo.GetCultureInfo("it-IT"))}",
         _ => $"{ModuleName(item.DefinitionId)} · modulo #{item.ModuleId} · L{item.UpgradeLevel}",
     };
 
     private static string SlotName(InventoryEntryPacket item) => item.Kind switch
     {
-        InventoryEntryKind.Laser => "Laser", InventoryEntryKind.Pod => "Pod", InventoryEntryKind.Cpu => "CPU", _ => "Generatore",
+        InventoryEntryKind.WeaponModule => "Laser", InventoryEntryKind.WingPodModule => "Pod", InventoryEntryKind.CpuModule => "CPU", _ => "Generatore",
     };
 
     private bool TryGetSelected(ItemList list, List<InventoryEntryPacket> entries, out InventoryEntryPacket item)
@@ -386,7 +387,7 @@ public partial class InventoryManagementScreen : Control
         {
             foreach (var ship in inventory.Entries)
             {
-                if (ship.Kind != InventoryEntryKind.Ship) continue;
+                if (ship.Kind != InventoryEntryKind.OwnedShip) continue;
                 _shipEntries.Add(ship);
                 _ships.AddItem($"{ShipTypeName(ship.DefinitionId)} · nave #{ship.ShipId}{(ship.ShipId == activeShip ? " · ATTIVA" : string.Empty)}");
             }
@@ -530,7 +531,7 @@ public partial class InventoryManagementScreen : Control
         // gli slot si leggono a 0 finché il server non risponde.
         var hasStats = _service.Client.TryGetShipEffectiveStats(selected.ShipId, out var stats);
         // Weapon, equipment and CPU slots read 0 until the ship's stats arrive. The wing pod count
-        // is fixed at 2.
+        // is the bay size of the shared catalog.
         foreach (var card in _hangars)
             card.Refresh($"HANGAR · {ShipTypeName(selected.DefinitionId).ToUpperInvariant()} · CONFIG {configId}{(hasStats ? string.Empty : " · statistiche in attesa")}",
                 hasStats ? stats.WeaponSlots : 0, hasStats ? stats.EquipmentSlots : 0, WingPodSlotCount,
