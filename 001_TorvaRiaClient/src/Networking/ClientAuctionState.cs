@@ -2,8 +2,6 @@ using System.Diagnostics;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TorvaRia.Tests")]
-
 namespace TorvaRia.Client.Networking;
 
 /// <summary>Cached public and private auction state, including one request.</summary>

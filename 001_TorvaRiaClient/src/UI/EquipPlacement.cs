@@ -1,9 +1,6 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
-
-[assembly: InternalsVisibleTo("TorvaRia.Tests")]
 
 namespace TorvaRia.Client.UI;
 

@@ -2,8 +2,6 @@ using System;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TorvaRia.Tests")]
-
 namespace TorvaRia.Client.UI;
 
 /// <summary>
