@@ -73,19 +73,19 @@ public partial class ClientStateResetCheck : SceneTree
                 Field("_playerStatistics").SetValue(client,new PlayerStatisticsPacket(1,2,3,4,5,6));
                 Field("_knownLocalRankId").SetValue(client,(byte)7);
                 ((System.Collections.IDictionary)Field("_leaderboards").GetValue(client)!).Add((LeaderboardCategory.HonorLifetime,LeaderboardScope.Faction),(new LeaderboardPacket(LeaderboardCategory.HonorLifetime,LeaderboardScope.Faction,Array.Empty<LeaderboardEntry>(),0,0),1U));
-                client.Rift.Apply(new(7,41,9,(byte)TorvaRia.Shared.Data.RiftQuality.Quadrant,true,100,TorvaRia.Shared.Data.RiftDiscountFlags.None,(RiftCatalog.All.Select(r=>new RiftGateState(r.NetworkId,TorvaRia.Shared.Data.RiftPartsMask.Of(0),false,0,0,0,0,1)).ToList()),new RiftActiveRun(1,RiftRunPhase.Active,(byte)TorvaRia.Shared.Data.RiftDifficulty.Nightmare,10,2,2,0,0,0,4,0)),1);
+                client.Rift.Apply(new(7,41,9,1,true,100,TorvaRia.Shared.Data.RiftDiscountFlags.None,(RiftCatalog.All.Select(r=>new RiftGateState(r.NetworkId,TorvaRia.Shared.Data.RiftPartsMask.Of(0),false,0,0,0,0,1)).ToList()),new RiftActiveRun(1,RiftRunPhase.SubWave,3,10,2,2,0,0,0,4,0)),1);
                 // The spin result must be accepted, so spin 42 is marked sent before its result
                 // arrives.
-                client.Rift.MarkSpinSent(42,1);Check(client.Rift.ApplySpinResult(new(42,1,RiftSpinCode.Offered,1,1,100,TorvaRia.Shared.Data.RiftDiscountFlags.None,0,2,true,2,true,Array.Empty<RiftPoolMask>(),Array.Empty<RiftSpinEntry>())),"Rift spin seed");
+                client.Rift.MarkSpinSent(42,1);Check(client.Rift.ApplySpinResult(new(42,1,RiftSpinCode.Ok,1,1,100,TorvaRia.Shared.Data.RiftDiscountFlags.None,0,2,true,2,true,Array.Empty<RiftPoolMask>(),Array.Empty<RiftSpinEntry>())),"Rift spin seed");
                 Check(client.Rift.RecentSpins.Count==1&&client.Rift.LastRiftNetworkId==1,"Rift log seed");
                 client.Rift.ApplyCompletion(RiftCompletionResultPacket.Create(RiftCatalog.All[0],false,2,Array.Empty<RiftRareDrop>(),-1));
                 // Spin 43 is left unanswered so the reset must clear a pending spin.
                 client.Rift.MarkSpinSent(43,1);
-                Check(client.Rift.TryGetNextActionNumber(RiftAction.Abandon,1,0,out var riftOne)&&riftOne==10,"Rift action number");
-                client.Rift.MarkActionSent(riftOne,RiftAction.Abandon,1,0,1);
+                Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var riftOne)&&riftOne==10,"Rift action number");
+                client.Rift.MarkActionSent(riftOne,RiftAction.ExitSave,1,0,1);
                 // Resending the unacknowledged Abandon reuses number 10, while a different action
                 // takes 11; the Abandon stays pending for the reset to clear.
-                Check(client.Rift.TryGetNextActionNumber(RiftAction.Abandon,1,0,out var retryOne)&&retryOne==10&&client.Rift.TryGetNextActionNumber(RiftAction.AttemptCore,1,5_000,out var coreOne)&&coreOne==11,"Rift action resend number");
+                Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var retryOne)&&retryOne==10&&client.Rift.TryGetNextActionNumber(RiftAction.Continue,1,5_000,out var coreOne)&&coreOne==11,"Rift action resend number");
                 client.Premium.Apply(new PremiumStatePacket(4_000_000_000L,true,TorvaRia.Shared.Data.PremiumCatalog.DailyAetherium,3600));
                 Check(client.Premium.TryGet(out _),"Premium seed");
                 Property(client,"GoogleStage",GoogleLoginStage.WaitingCode);Property(client,"GoogleCodeAttempts",3);
@@ -107,7 +107,7 @@ public partial class ClientStateResetCheck : SceneTree
                 Check(!client.Rift.TryGet(out _)&&client.Rift.LastSpinResult==null&&client.Rift.LastEnterResult==null&&client.Rift.RecentSpins.Count==0&&client.Rift.LastCompletion==null&&client.Rift.LastRiftNetworkId==0&&!client.Rift.HasPendingSpin(1)&&!client.Rift.HasPendingAction(1)&&!client.Rift.TryGetNextSpinNumber(out _)&&client.Rift.Version!=riftVersion,"Rift state survived");
                 Check(!client.Premium.TryGet(out _)&&!client.Premium.TryTakeGrant(out _)&&client.Premium.Version!=premiumVersion,"Premium state survived");
                 // After reset no code attempts are used and 5 remain.
-                Check(client.GoogleStage==GoogleLoginStage.Logout&&client.GoogleCodeAttempts==0&&!client.GoogleCodePending&&!client.GoogleCodeRejected&&client.GoogleCodeAttemptsLeft==5&&client.GoogleVersion!=googleVersion,"Google confirmation state survived");
+                Check(client.GoogleStage==GoogleLoginStage.Idle&&client.GoogleCodeAttempts==0&&!client.GoogleCodePending&&!client.GoogleCodeRejected&&client.GoogleCodeAttemptsLeft==5&&client.GoogleVersion!=googleVersion,"Google confirmation state survived");
                 // A second Disconnect on an already reset client must not throw; the finally block
                 // calls it once more.
                 client.Disconnect();

@@ -122,7 +122,7 @@ public partial class HiveMonolithTargetCheck : SceneTree
     {
         var mesh = ModelCatalog.LoadMesh(ModelCatalog.Alien(id)); Check(mesh != null, "modello " + id + " assente");
         // The in-game alien scale is applied so that hit and inner radii match real sizes.
-        var node = new MeshInstance3D { Mesh = mesh, Position = position, Scale = Vector3.One * ShipVisualScale.Alien(id, NpcVariant.Standard) };
+        var node = new MeshInstance3D { Mesh = mesh, Position = position, Scale = Vector3.One * ShipVisualScale.Alien(id, TorvaRia.Shared.Data.NpcVariant.Standard) };
         world.AddChild(node); return node;
     }
 }

@@ -23,7 +23,7 @@ public partial class MinimapRadarCheck : SceneTree
 		try
 		{
 			Vector2 player = World(50f, 50f);
-			float radius = SectorMinimapRadar.RadiusWorldUnits;
+			float radius = SectorMinimapRadar.Radius;
 			Check(radius == 2000f, "radar radius must be 2000 world units");
 			Check(SectorMinimapRadar.IsInRange(player, player + new Vector2(radius, 0f)), "radius includes east boundary");
 			Check(SectorMinimapRadar.IsInRange(player, player + new Vector2(0f, -radius)), "north boundary");
@@ -49,16 +49,16 @@ public partial class MinimapRadarCheck : SceneTree
 			// A position alone does not show the NPC until a state with an active lifecycle
 			// arrives.
 			Check(!SectorMinimapRadar.Contacts(net, player).Any(), "unknown lifecycle hidden");
-			npc.TryApplyState(new(3u, NpcType.Raider, 100f, 0f, NpcLifecycleState.Active, 1, 0, 0, NpcVariant.Standard));
+			npc.TryApplyState(new(3u, NpcType.Aggressive, 100f, 0f, NpcLifecycleState.Active, 1, 0, 0, NpcVariant.Standard));
 			Check(SectorMinimapRadar.Contacts(net, player).Count() == 1, "active NPC visible");
 			// The radar centers on the position passed in, so moving the observer away hides a
 			// stationary NPC.
 			Check(!SectorMinimapRadar.Contacts(net, player + new Vector2(radius + 100f, 0f)).Any(), "NPC leaves moving radar");
-			npc.TryApplyState(new(3u, NpcType.Raider, 0f, 0f, NpcLifecycleState.Wreck, 2, 100, 0, NpcVariant.Standard));
+			npc.TryApplyState(new(3u, NpcType.Aggressive, 0f, 0f, NpcLifecycleState.Wreck, 2, 100, 0, NpcVariant.Standard));
 			Check(!SectorMinimapRadar.Contacts(net, player).Any(), "NPC wreck hidden");
 			// Reactivate before clearing so the next hidden result comes from removal, not from
 			// the wreck state.
-			npc.TryApplyState(new(3u, NpcType.Raider, 100f, 0f, NpcLifecycleState.Active, 3, 0, 0, NpcVariant.Standard));
+			npc.TryApplyState(new(3u, NpcType.Aggressive, 100f, 0f, NpcLifecycleState.Active, 3, 0, 0, NpcVariant.Standard));
 			npcs.Clear();
 			Check(!SectorMinimapRadar.Contacts(net, player).Any(), "NPC despawn hidden");
 			var players = (System.Collections.Generic.Dictionary<uint, ClientPlayerSpatialState>)typeof(NetworkClient)
@@ -74,20 +74,20 @@ public partial class MinimapRadarCheck : SceneTree
 			Check(!SectorMinimapRadar.Contacts(net, player + new Vector2(radius + 100f, 0f)).Any(), "far remote hidden");
 			typeof(NetworkClient).GetProperty(nameof(NetworkClient.PlayerEntityId)).SetValue(net, 1u);
 			typeof(NetworkClient).GetField("_localPlayerIdentity", BindingFlags.Instance | BindingFlags.NonPublic)
-				.SetValue(net, new PlayerIdentityPacket(1, "me", "", 100, 100, 0, FactionId.VantaGaard, 0, default));
+				.SetValue(net, new PlayerIdentityPacket(1, "me", "", 100, 100, 0, FactionId.One, 0, default));
 			var identities = (System.Collections.Generic.Dictionary<uint, PlayerIdentityPacket>)typeof(NetworkClient)
 				.GetField("_remotePlayerIdentities", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(net);
 			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.None, 0, default);
 			// In each faction case the remote shows in exactly one list: hostile contacts or
 			// faction allies.
 			Check(SectorMinimapRadar.Contacts(net, player).Count() == 1 && !SectorMinimapRadar.FactionAllies(net, player).Any(), "identity without faction stays red");
-			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.VantaGaard, 0, default);
+			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.One, 0, default);
 			Check(!SectorMinimapRadar.Contacts(net, player).Any() && SectorMinimapRadar.FactionAllies(net, player).Count() == 1, "same faction is an ally");
 			Check(!SectorMinimapRadar.FactionAllies(net, player + new Vector2(radius + 100f, 0f)).Any(), "far ally hidden");
-			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.KarnGol, 0, default);
+			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.Two, 0, default);
 			Check(SectorMinimapRadar.Contacts(net, player).Count() == 1 && !SectorMinimapRadar.FactionAllies(net, player).Any(), "other faction stays red");
 			// Restore the shared faction first so grouping is shown to hide an ally as well.
-			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.VantaGaard, 0, default);
+			identities[2u] = new(2, "other", "", 100, 100, 0, FactionId.One, 0, default);
 			net.Groups.ApplyState(new(1, 1, new uint[] { 1, 2 }), 1);
 			Check(!SectorMinimapRadar.Contacts(net, player).Any() && !SectorMinimapRadar.FactionAllies(net, player).Any(), "group companion hidden");
 			// Clear the group so the despawn check is not masked by group exclusion.

@@ -110,13 +110,13 @@ public partial class MissileBudgetCheck : Node
 					break;
 				case Phase.Faction:
 					if (!_client.TryGetAccountFaction(out var faction)) break;
-					// While the faction is NONE, the choose request is sent on every frame. Any
-					// faction other than TERRAN fails the enter-world check.
-					if (faction.Faction is FS.FactionId.NONE)
-						Check(_client.SendChooseFactionRequest(FS.FactionId.TERRAN), "faction");
+					// While the faction is None, the choose request is sent on every frame. Any
+					// faction other than One fails the enter-world check.
+					if (faction.Faction is FS.FactionId.None)
+						Check(_client.SendChooseFactionRequest(FS.FactionId.One), "faction");
 					else
 					{
-						Check(faction.Faction is FS.FactionId.TERRAN && _client.SendEnterWorldRequest(), "enter world");
+						Check(faction.Faction is FS.FactionId.One && _client.SendEnterWorldRequest(), "enter world");
 						Next(Phase.World);
 					}
 					break;
@@ -539,7 +539,7 @@ public partial class MissileBudgetCheck : Node
 			// Only active pirate NPCs with a snapshot are candidates. Ties keep the first one
 			// found, and 0 means none was found.
 			if (!state.TryGetState(out var npc) || npc.State != FS.NpcLifecycleState.Active
-				|| npc.Type != FS.NpcType.PIRATE
+				|| npc.Type != FS.NpcType.Aggressive
 				|| !state.SnapshotBuffer.TryGetLatest(out var snapshot)) continue;
 			float distance = System.Numerics.Vector3.Distance(snapshot.Position, _client.LocalPlayerSpatialState.Position);
 			if (distance >= nearest) continue;

@@ -72,7 +72,7 @@ public partial class SectorGradeCheck : SceneTree
             // behaviour of a graded map without depending on which real map has one.
             string masterRoot = ProjectSettings.GlobalizePath("res://") + "../002_TorvaRiaShared/shared-data/";
             JsonObject document = JsonNode.Parse(File.ReadAllText(masterRoot + "backgrounds.json"))!.AsObject();
-            // Replaces the whole "1-2" backdrop object with only a grade. OverTarHex below must be
+            // Replaces the whole "1-2" backdrop object with only a grade. SectorId.S1_2 below must be
             // the map stored under this key.
             document["sectors"]!["1-2"]!["backdrop"] = new JsonObject
             {
@@ -84,7 +84,7 @@ public partial class SectorGradeCheck : SceneTree
                 "graded copy of backgrounds.json is not valid: " + string.Join(" ", gradeErrors));
             SectorBackgroundCatalog.DataOverrideForLocalProbes = gradedData;
 
-            GradeSpec grade = SectorBackgroundCatalog.Background(SectorId.OverTarHex).Backdrop.Grade;
+            GradeSpec grade = SectorBackgroundCatalog.Background(SectorId.S1_2).Backdrop.Grade;
             Check(grade != null, "the graded copy lost its grade");
             (float expectedR, float expectedG, float expectedB) = grade!.Apply(0.30f, 0.12f, 0.06f);
 
@@ -146,9 +146,9 @@ public partial class SectorGradeCheck : SceneTree
                 Distance(new Color(expectedR, expectedG, expectedB), new Color(0.30f, 0.12f, 0.06f)) > 0.10f,
                 "the 1-2 grade must visibly change a red backdrop");
 
-            Color plainRendered = await Capture(SectorId.GreatGalacticDesert);
-            Color gradedRendered = await Capture(SectorId.OverTarHex);
-            Color unsharedLayerRendered = await Capture(SectorId.CylonControl);
+            Color plainRendered = await Capture(SectorId.S2_2);
+            Color gradedRendered = await Capture(SectorId.S1_2);
+            Color unsharedLayerRendered = await Capture(SectorId.S2_1);
 
             // The graded map rendered through the shader must match the image graded beforehand.
             Check(
@@ -160,15 +160,15 @@ public partial class SectorGradeCheck : SceneTree
 
             // The minimap is graded with the same grade as the backdrop.
             Check(
-                !SectorBackgroundCatalog.TryLoadGradedMinimap(SectorBackgroundCatalog.Background(SectorId.CylonControl), out _),
+                !SectorBackgroundCatalog.TryLoadGradedMinimap(SectorBackgroundCatalog.Background(SectorId.S2_1), out _),
                 "a map without a grade must keep the plain minimap");
 
             Check(SectorBackgroundCatalog.TryLoadGradedMinimap(
-                SectorBackgroundCatalog.Background(SectorId.OverTarHex), out Texture2D gradedMinimap), "graded minimap not built");
+                SectorBackgroundCatalog.Background(SectorId.S1_2), out Texture2D gradedMinimap), "graded minimap not built");
             // The same Texture2D instance must come back, compared by reference.
             Check(
                 SectorBackgroundCatalog.TryLoadGradedMinimap(
-                    SectorBackgroundCatalog.Background(SectorId.OverTarHex), out Texture2D cached) && cached == gradedMinimap,
+                    SectorBackgroundCatalog.Background(SectorId.S1_2), out Texture2D cached) && cached == gradedMinimap,
                 "graded minimap must be cached");
 
             using (Image gradedImage = gradedMinimap.GetImage())

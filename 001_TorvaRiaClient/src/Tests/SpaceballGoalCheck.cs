@@ -143,10 +143,10 @@ public partial class SpaceballGoalCheck : SceneTree
         // Stesse luci e sfondo del Jump Gate in Hyperspace, per il confronto affiancato.
         var parallax = new SectorParallaxBackground();
         _world.AddChild(parallax);
-        parallax.LoadSectorTheme(SectorId.Hyperspace);
+        parallax.LoadSectorTheme(SectorId.Central);
         var gate = new SectorGateVisuals();
         _world.AddChild(gate);
-        gate.SetSector(SectorId.Hyperspace);
+        gate.SetSector(SectorId.Central);
 
         _goals = SpaceballVisuals.CreateGoalRings(_world);
         _places = SpaceballVisuals.Goals(out var goalRadius);
@@ -255,12 +255,12 @@ public partial class SpaceballGoalCheck : SceneTree
         for (var index = 0; index < 3; index++)
         {
             var faction = _places[index].Faction;
-            // Any faction other than Ares and Demeter maps to Arena3.
-            var sector = faction == FactionId.One ? SectorId.Arena1
-                : faction == FactionId.Demeter ? SectorId.Arena2
-                : SectorId.Arena3;
+            // Any faction other than Ares and Aegis maps to 4-3.
+            var sector = faction == FactionId.One ? SectorId.S4_1
+                : faction == FactionId.Two ? SectorId.S4_2
+                : SectorId.S4_3;
             // The same destination is reused through ref for each lookup.
-            Check(GateCatalog.TryGetBetween(SectorId.Hyperspace, sector, ref destination), $"portale di 4-4 verso {sector}");
+            Check(GateCatalog.TryGetBetween(SectorId.Central, sector, ref destination), $"portale di 4-4 verso {sector}");
             var arrival = SectorSceneScale.ToScene(_places[index].Place.X, _places[index].Place.Y);
             var portal = SectorSceneScale.ToScene(destination.PositionXZ.X, destination.PositionXZ.Y);
             // The camera size is compared with the screen height, so the horizontal spread is
