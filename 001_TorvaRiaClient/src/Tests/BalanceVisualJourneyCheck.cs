@@ -137,7 +137,7 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                             // state to show the new faction.
                             if (!_factionRequested)
                             {
-                                Check(client.SendChooseFactionRequest(FactionId.Solarian), "faction intention");
+                                Check(client.SendChooseFactionRequest(FactionId.One), "faction intention");
                                 _factionRequested = true;
                             }
                         }
@@ -145,7 +145,7 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                         {
                             // An account that already has any other faction fails here instead of
                             // switching.
-                            Check(account.Faction == FactionId.Solarian && client.SendEnterWorldRequest(), "world intention");
+                            Check(account.Faction == FactionId.One && client.SendEnterWorldRequest(), "world intention");
                             _phase = Phase.World;
                         }
                     }
@@ -202,7 +202,7 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                     if (TryRead("observer-positioned", out _) && PeerVisualReady())
                     {
                         Capture("home-two-dart");
-                        GateCatalog.TryGet(GateCatalog.Between(SectorId.Stanton, SectorId.Kliper), out GateDefinition gate);
+                        GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), out GateDefinition gate);
                         Vector3 origin = client.LocalPlayerSpatialState!.Position;
                         Vector3 destination = new(gate.PositionXZ.X, 0, gate.PositionXZ.Y);
                         _startDistance = Vector3.Distance(origin, destination);
@@ -221,7 +221,7 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                     }
                     break;
                 case Phase.Flying:
-                    GateCatalog.TryGet(GateCatalog.Between(SectorId.Stanton, SectorId.Kliper), out GateDefinition activeGate);
+                    GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), out GateDefinition activeGate);
                     Vector3 position = client.LocalPlayerSpatialState!.Position;
                     _arrivalDistance = Vector3.Distance(position, new Vector3(activeGate.PositionXZ.X, 0, activeGate.PositionXZ.Y));
                     if (activeGate.IsWithinActivationRadius(position))
@@ -236,7 +236,7 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                     }
                     break;
                 case Phase.Settling:
-                    GateCatalog.TryGet(GateCatalog.Between(SectorId.Stanton, SectorId.Kliper), out GateDefinition settledGate);
+                    GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), out GateDefinition settledGate);
                     ClientPlayerSpatialState settled = client.LocalPlayerSpatialState!;
                     // This waits for a full stop and for the gate-arrival screenshot to finish
                     // before the UI starts changing.
@@ -263,16 +263,16 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                     // While the ship is still in the home sector with an unchanged version, this
                     // keeps the largest displacement from the charge start. Any mixed state simply
                     // waits.
-                    if (client.CurrentSectorId == SectorId.Stanton && client.GateTravelVersion == _gateVersion)
+                    if (client.CurrentSectorId == SectorId.S1_1 && client.GateTravelVersion == _gateVersion)
                     {
                         _chargeMoveDistance = MathF.Max(
                             _chargeMoveDistance,
                             Vector3.Distance(client.LocalPlayerSpatialState!.Position, _chargeStart));
                     }
-                    else if (client.CurrentSectorId == SectorId.Kliper && client.GateTravelVersion != _gateVersion)
+                    else if (client.CurrentSectorId == SectorId.S1_2 && client.GateTravelVersion != _gateVersion)
                     {
                         Check(client.LastGateTravelResult is { Accepted: true } result
-                            && result.GateId == GateCatalog.Between(SectorId.Stanton, SectorId.Kliper),
+                            && result.GateId == GateCatalog.Between(SectorId.S1_1, SectorId.S1_2),
                             "server accepted the 1-1 to 1-2 gate");
                         // The ship must have moved more than 100 world units during the charge,
                         // and the jump must still have been accepted.
@@ -325,7 +325,7 @@ public partial class BalanceVisualJourneyCheck : Godot.SceneTree
                     // screen's visuals, while the observer is still in the home sector.
                     if (TryRead("pilot-jumped", out _) && !client.RemotePlayers.Contains(_peerId))
                     {
-                        Check(client.CurrentSectorId == SectorId.Stanton
+                        Check(client.CurrentSectorId == SectorId.S1_1
                             && !Field<Dictionary<uint, Godot.MeshInstance3D>>("_remotePlayerVisuals").ContainsKey(_peerId),
                             "remote Dart despawn after sector transfer");
                         _phase = Phase.Finish;

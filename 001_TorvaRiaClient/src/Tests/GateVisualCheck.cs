@@ -40,7 +40,7 @@ public partial class GateVisualCheck : SceneTree
     private static GateId HomeGate()
     {
         foreach (var definition in GateCatalog.All)
-            if (definition.FromSector == SectorId.HomeSector) return definition.Id;
+            if (definition.FromSector == SectorId.HomeOne) return definition.Id;
         throw new InvalidOperationException("home gate absent");
     }
 
@@ -51,8 +51,8 @@ public partial class GateVisualCheck : SceneTree
     /// Anchors whose gates lean away from the map centre.
     /// </summary>
     private static bool IsInner(GateAnchor anchor) =>
-        anchor is GateAnchor.InnerNorth or GateAnchor.InnerWest
-              or GateAnchor.TransitStation;
+        anchor is GateAnchor.InnerTopRight or GateAnchor.InnerLeft
+              or GateAnchor.InnerBottomRight;
 
     /// <summary>
     /// First catalog entry with this topology anchor; false lets the caller skip the anchor.
@@ -168,7 +168,7 @@ public partial class GateVisualCheck : SceneTree
             Root.AddChild(world);
             var gates = new SectorGateVisuals();
             world.AddChild(gates);
-            gates.SetSector(SectorId.HomeSector);
+            gates.SetSector(SectorId.HomeOne);
             Node3D gate = null!;
             foreach (var child in gates.GetChildren())
                 if (child.Name.ToString().StartsWith("Gate_")) gate = (Node3D)child;
@@ -181,7 +181,7 @@ public partial class GateVisualCheck : SceneTree
             worldCamera.Size = 24f;
             PlanarWorldCamera.Follow(worldCamera, center);
             var torusNormal = CheckGateModel(
-                worldCamera, gate, DefinitionAt(SectorId.HomeSector, center));
+                worldCamera, gate, DefinitionAt(SectorId.HomeOne, center));
 
             var light = new DirectionalLight3D { RotationDegrees = new Vector3(-55, -25, 0),
                 LightEnergy = 1.5f };
@@ -240,7 +240,7 @@ public partial class GateVisualCheck : SceneTree
                 }
             // Eight chevrons per gate; only gates carrying GateChevronLights are counted, so
             // equality also requires every gate to have that node.
-            Check(chevronLights == GateCount(SectorId.HomeSector) * 8,
+            Check(chevronLights == GateCount(SectorId.HomeOne) * 8,
                 "idle chevron lights on every gate");
             // A dot above 0.99 keeps the effect's up axis within about 8° of the gate normal.
             chargeCenter = effect.GlobalBasis * Vector3.Up;
@@ -429,8 +429,8 @@ public partial class GateVisualCheck : SceneTree
             // Every edge of the constellation: each anchor faces the camera and
             // leans toward the map centre, inner gates away from it
             var checkedEdges = 0;
-            foreach (var anchor in new[] { GateAnchor.NorthEast, GateAnchor.SouthEast,
-                         GateAnchor.SouthWest, GateAnchor.TransitStation })
+            foreach (var anchor in new[] { GateAnchor.TopRight, GateAnchor.BottomRight,
+                         GateAnchor.BottomLeft, GateAnchor.InnerBottomRight })
             {
                 if (!TryFirstGate(anchor, out var definition)) continue;
                 gates.SetSector(definition.FromSector);
@@ -480,11 +480,11 @@ public partial class GateVisualCheck : SceneTree
             // Anchors with no gate are skipped, but at least three of the four must be checked.
             Check(checkedEdges >= 3, $"only {checkedEdges} gates on different edges checked");
 
-            gates.SetSector(SectorId.HomeSector);
+            gates.SetSector(SectorId.HomeOne);
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
             Check(gates.BeginCharge(HomeGate(), 2f), "charge before sector change");
-            gates.SetSector(SectorId.OutpostAlpha);
+            gates.SetSector(SectorId.S1_2);
             // Checked before any frame passes, so SetSector itself must cancel.
             Check(!gates.IsCharging && !gates.IsJumping, "sector change cancels charge");
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
@@ -493,7 +493,7 @@ public partial class GateVisualCheck : SceneTree
             foreach (var child in gates.GetChildren())
                 if (child.Name.ToString().StartsWith("Gate_")) count++;
             // One Gate_ node per gate leaving the new sector.
-            Check(count == GateCount(SectorId.OutpostAlpha), "sector change replaces models");
+            Check(count == GateCount(SectorId.S1_2), "sector change replaces models");
             gates.SetSector(SectorId.None);
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);

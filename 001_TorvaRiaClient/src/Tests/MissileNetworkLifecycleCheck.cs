@@ -84,11 +84,11 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     if (!client.TryGetAccountFaction(out var account)) break;
                     if (account.Faction == FactionId.None)
                     {
-                        Check(client.SendChooseFactionRequest(FactionId.Republic), "faction intention");
+                        Check(client.SendChooseFactionRequest(FactionId.One), "faction intention");
                         break;
                     }
 
-                    Check(account.Faction == FactionId.Republic && client.SendEnterWorldRequest(), "world intention");
+                    Check(account.Faction == FactionId.One && client.SendEnterWorldRequest(), "world intention");
                     _phase = Phase.World;
                     break;
                 case Phase.World:
@@ -196,7 +196,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     if (_scenario == "gate")
                     {
                         GateDefinition gate = default;
-                        GateCatalog.TryGet(GateCatalog.Between(SectorId.Frontier, SectorId.CanyonRun), ref gate);
+                        GateCatalog.TryGet(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2), out gate);
                         // Retried every frame until the ship is inside the activation radius.
                         if (!gate.IsWithinActivationRadius(setupPlayer.Position)) break;
                         typeof(PostLoginScreen).GetMethod("TrySendNearestGateTravel", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -211,7 +211,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     }
                     break;
                 case Phase.Charging:
-                    Check(client.CurrentSectorId == SectorId.Frontier, "no travel before charge ends");
+                    Check(client.CurrentSectorId == SectorId.S1_1, "no travel before charge ends");
                     var visuals = Field<SectorGateVisuals>("_sectorGateVisuals");
                     var charge = (GateChargeEffect?)typeof(SectorGateVisuals).GetField("_charge", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(visuals);
                     Check(charge != null, "charge not cancelled before launch");
@@ -280,9 +280,9 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     if (!_despawnSeen) break;
                     if (_scenario == "gate" && _attacker)
                     {
-                        if (client.CurrentSectorId != SectorId.CanyonRun) break;
+                        if (client.CurrentSectorId != SectorId.S1_2) break;
                         Check(client.LastGateTravelResult is { Accepted: true } travel
-                            && travel.GateId == GateCatalog.Between(SectorId.Frontier, SectorId.CanyonRun),
+                            && travel.GateId == GateCatalog.Between(SectorId.S1_1, SectorId.S1_2),
                             "actual gate travel accepted");
                         Check(Time.GetTicksMsec() - _chargeStarted >= 1900, "charge completed before transport");
                     }
@@ -435,7 +435,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
             {
                 // In wreck, the observer fires at the attacker to destroy its ship.
                 Check(Root.GetNode<NetworkService>("NetworkService").Client.SendCombatFireRequest(
-                    CombatFireAction.EquippedWeapon, _attackerId),
+                    CombatFireAction.Start, _attackerId),
                     "laser intention to destroy prepared attacker");
             }
         }
@@ -444,10 +444,10 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
     private void OnDespawn(MissileDespawnPacket despawn)
     {
         if (despawn.MissileEntityId != _missile) return;
-        // The expected reason depends on the scenario: Intercepted for gate, OwnerDisconnect for
-        // target-lost, NoValidTarget otherwise. The scene effect must already be gone.
-        Check(despawn.Reason == (_scenario == "gate" ? MissileDespawnReason.Intercepted
-            : _targetDisconnect ? MissileDespawnReason.AttackerGone
+        // The expected reason depends on the scenario: WorldChanged for gate, TargetLost for
+        // target-lost and otherwise. The scene effect must already be gone.
+        Check(despawn.Reason == (_scenario == "gate" ? MissileDespawnReason.WorldChanged
+            : _targetDisconnect ? MissileDespawnReason.TargetLost
             : MissileDespawnReason.TargetLost) && _effects!.EffectCount == 0,
             "authoritative despawn removed scene effect");
         _despawnSeen = true;

@@ -359,14 +359,14 @@ public partial class RiftPanelCheck : SceneTree
         _scenarios.Add(new("prezzo55", () => new RiftPanelData
         {
             State = State(0, new[] { Gate(Ember, RiftPartsMask.Of(0)) },
-                discounts: RiftDiscountFlags.One10 | RiftDiscountFlags.Five20 | RiftDiscountFlags.Ten25),
+                discounts: RiftDiscountFlags.Weekend | RiftDiscountFlags.Premium | RiftDiscountFlags.DiscountPack),
             Level = 20,
             AetheriumCents = 500000,
         }, Ember.NetworkId, view =>
         {
             Expect(view.PriceLabel.Text == "GIRO 55 AET (BASE 100)", "prezzo: " + view.PriceLabel.Text);
             List<string> badges = view.BadgeTexts.ToList();
-            Expect(badges.SequenceEqual(RiftText.DiscountBadges(RiftDiscountFlags.One10 | RiftDiscountFlags.Five20 | RiftDiscountFlags.Ten25))
+            Expect(badges.SequenceEqual(RiftText.DiscountBadges(RiftDiscountFlags.Weekend | RiftDiscountFlags.Premium | RiftDiscountFlags.DiscountPack))
                 && badges.Count == 3, "badge: " + string.Join(" | ", badges));
             // 10 spins at 55 is 550 AET.
             Expect(view.SpinButton.Text == "GIRA ×10\n550 AET", "costo a 55: " + view.SpinButton.Text);
@@ -426,16 +426,16 @@ public partial class RiftPanelCheck : SceneTree
             State = State(0, new[] { Gate(Ember, Ember.FullMask, placed: true, lives: 2, bought: 8,
                 wave: 1, subWave: 1) }),
             // Un giro rifiutato e una vita rifiutata al limite: il pannello mostra i due motivi.
-            LastSpin = new RiftSpinResultPacket(43, Ember.NetworkId, RiftSpinCode.Notified, 5, 0, 85, RiftDiscountFlags.One10,
+            LastSpin = new RiftSpinResultPacket(43, Ember.NetworkId, RiftSpinCode.PoolComplete, 5, 0, 85, RiftDiscountFlags.Weekend,
                 0, 0, false, 0, false, Array.Empty<RiftPoolMask>(), Array.Empty<RiftSpinEntry>()),
             SpinResultVersion = 9,
-            LastEnter = new RiftEnterResultPacket(8, RiftAction.BuyLife, Ember.NetworkId, RiftEnterCode.LimitReached),
+            LastEnter = new RiftEnterResultPacket(8, RiftAction.BuyLife, Ember.NetworkId, RiftEnterCode.LifeLimitReached),
             Level = 20,
             AetheriumCents = 500000000,
         }, Ember.NetworkId, view =>
         {
-            Expect(view.SpinReason.Text == RiftText.SpinCode(RiftSpinCode.Notified, Ember), "rifiuto del lotto: " + view.SpinReason.Text);
-            Expect(view.ActionReason.Text == RiftText.EnterCode(RiftAction.BuyLife, RiftEnterCode.LimitReached, Ember), "rifiuto della vita: " + view.ActionReason.Text);
+            Expect(view.SpinReason.Text == RiftText.SpinCode(RiftSpinCode.PoolComplete, Ember), "rifiuto del lotto: " + view.SpinReason.Text);
+            Expect(view.ActionReason.Text == RiftText.EnterCode(RiftAction.BuyLife, RiftEnterCode.LifeLimitReached, Ember), "rifiuto della vita: " + view.ActionReason.Text);
             Expect(view.BuyLifeButton.Disabled && view.BuyLifeButton.Text == "LIMITE VITE RAGGIUNTO", "vite al limite: " + view.BuyLifeButton.Text);
             Expect(!view.LifeConfirmRow.Visible, "conferma della vita al limite");
         }));
@@ -586,13 +586,13 @@ public partial class RiftPanelCheck : SceneTree
                 kind is RiftSpinEntryKind.NewPart or RiftSpinEntryKind.Duplicate or RiftSpinEntryKind.GuaranteedParts
                     ? RiftPartIndices.Of(new byte[] { 1 }) : RiftPartIndices.None,
                 kind == RiftSpinEntryKind.Item ? (ushort)2004 : (ushort)0,
-                kind == RiftSpinEntryKind.Booster ? BoosterKind.Booster_x1 : BoosterKind.None,
+                kind == RiftSpinEntryKind.Booster ? BoosterKind.Damage : BoosterKind.None,
                 1);
             Expect(!RiftText.Entry(entry).StartsWith("Esito sconosciuto"), $"voce {kind} senza testo");
         }
 
         foreach (RiftCompletionEntryKind kind in Enum.GetValues<RiftCompletionEntryKind>())
-            Expect(!RiftText.CompletionEntry(new RiftCompletionEntry(kind, RiftCompletionSource.Direct,
+            Expect(!RiftText.CompletionEntry(new RiftCompletionEntry(kind, RiftCompletionSource.Reward,
                 kind == RiftCompletionEntryKind.Item ? (ushort)2004 : (ushort)1, 1))
                 .StartsWith("Esito sconosciuto"), $"voce del premio {kind} senza testo");
 

@@ -87,10 +87,10 @@ public partial class RiftVisualCheck : SceneTree
 
     private static RiftActiveRun Choice(byte lives = 3, ushort seconds = 0) => new(
         Ember.NetworkId, RiftRunPhase.Choice, 6, 10, (byte)Ember.SubWaveCount(6), (byte)Ember.SubWaveCount(6), 0, 0, seconds,
-        lives);
+        lives, 0);
 
     private static RiftActiveRun Countdown(byte lives = 3) => new(
-        Ember.NetworkId, RiftRunPhase.Countdown, 7, 10, 1, (byte)Ember.SubWaveCount(7), 0, 0, 15, lives);
+        Ember.NetworkId, RiftRunPhase.Countdown, 7, 10, 1, (byte)Ember.SubWaveCount(7), 0, 0, 15, lives, 0);
 
     /// <summary>Il punto dell'ingresso dichiarato dal catalogo, per leggerne la distanza dai perni.</summary>
     private static System.Numerics.Vector2 Entrance(RiftDefinition rift, SectorId sector) => RiftCatalog.TryGetEntrance(rift, sector, out var at)
@@ -160,10 +160,10 @@ public partial class RiftVisualCheck : SceneTree
         Check(Bastion.Id == "bastion_rift" && Zenith.Id == "zenith_rift" && !Zenith.Extractable, "id di Bastion e Zenith");
         // Triangle and diamond are each one closed stroke of 3 and 4 points. The hooked circle has
         // 5 strokes. The crown is a closed 7-point ring plus one open stroke.
-        Check(RiftGateVisuals.Outline(RiftSign.Triangle) is [var triangle] && triangle.closed && triangle.points.Length == 3
-            && RiftGateVisuals.Outline(RiftSign.Diamond) is [var diamond] && diamond.closed && diamond.points.Length == 4
+        Check(RiftGateVisuals.Outline(RiftSign.Triangle) is [var triangle] && triangle.Closed && triangle.Loop.Length == 3
+            && RiftGateVisuals.Outline(RiftSign.Diamond) is [var diamond] && diamond.Closed && diamond.Loop.Length == 4
             && RiftGateVisuals.Outline(RiftSign.HookedCircle).Count == 5
-            && RiftGateVisuals.Outline(RiftSign.Crown) is [var ring, var crown] && ring is { closed: true, points.Length: 7 } && !crown.closed,
+            && RiftGateVisuals.Outline(RiftSign.Crown) is [var ring, var crown] && ring is { Closed: true, Loop.Length: 7 } && !crown.Closed,
             "linee delle sagome");
         Check(RiftText.GateColor(Ember) == new Color("FFA830") && RiftText.GateColor(Zenith) == new Color("E9EEF6"),
             "colori di Ember e Zenith");
@@ -764,7 +764,7 @@ public partial class RiftVisualCheck : SceneTree
                 MobileRadarView.DrawFrame(this, radar, scale);
                 MobileRadarView.DrawGates(this, radar, scale, _player, _sector);
                 RiftGateVisuals.DrawRadar(this, radar, scale, _player, markers);
-                MobileRadarView.DrawSelf(this, radar);
+                MobileRadarView.DrawSelf(this, radar, 0f);
             }
             // Resetting on every draw leaves Banner null whenever no run is shown, which
             // CheckBanner reports as missing.

@@ -259,8 +259,8 @@ public partial class SpaceballGoalCheck : SceneTree
             var sector = faction == FactionId.One ? SectorId.S4_1
                 : faction == FactionId.Two ? SectorId.S4_2
                 : SectorId.S4_3;
-            // The same destination is reused through ref for each lookup.
-            Check(GateCatalog.TryGetBetween(SectorId.Central, sector, ref destination), $"portale di 4-4 verso {sector}");
+            // The same destination is reused through out for each lookup.
+            Check(GateCatalog.TryGetBetween(SectorId.Central, sector, out destination), $"portale di 4-4 verso {sector}");
             var arrival = SectorSceneScale.ToScene(_places[index].Place.X, _places[index].Place.Y);
             var portal = SectorSceneScale.ToScene(destination.PositionXZ.X, destination.PositionXZ.Y);
             // The camera size is compared with the screen height, so the horizontal spread is
