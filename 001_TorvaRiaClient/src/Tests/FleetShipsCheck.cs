@@ -77,12 +77,12 @@ public partial class FleetShipsCheck : SceneTree
             // The size classes, against the lengths above.
             Check(L(ShipType.Strider) < L(ShipType.Dart) && L(ShipType.Dart) < L(ShipType.Raptor),
                 "Strider non fra Dart e Raptor");
-            foreach (ShipType t in new[] { ShipType.Ravager, ShipType.Decimator, ShipType.Vanquisher })
+            foreach (ShipType t in new[] { ShipType.Prospector, ShipType.Lancer, ShipType.Warden })
                 Check(L(t) > L(ShipType.Raptor) && L(t) < L(ShipType.Titan), $"{t} non fra Raptor e Titan");
-            foreach (ShipType t in new[] { ShipType.Peacemaker, ShipType.Guardian, ShipType.Defender, ShipType.Miner, ShipType.BattleFreighter })
+            foreach (ShipType t in new[] { ShipType.Nemesis, ShipType.Seraph, ShipType.Phantom, ShipType.Bastion, ShipType.Mirage })
                 Check(L(t) > L(ShipType.Titan), $"{t} non più grande del Titan");
-            foreach (ShipType t in new[] { ShipType.BarracudaT3, ShipType.InterceptorT3, ShipType.LightningT3, ShipType.RaptorT3, ShipType.TitanT3 })
-                Check(L(t) > L(ShipType.TitanT2) && L(t) > L(ShipType.Peacemaker), $"{t} non più grande dei T3");
+            foreach (ShipType t in new[] { ShipType.Manticore, ShipType.Valkyrie, ShipType.Vindicator, ShipType.ValkyriePrime, ShipType.ColossusPrime })
+                Check(L(t) > L(ShipType.TitanPrime) && L(t) > L(ShipType.Nemesis), $"{t} non più grande dei T3");
 
             var lengths = new System.Collections.Generic.List<string>();
             foreach (var (t, l) in length)

@@ -81,21 +81,21 @@ public partial class SectorParallaxCheck : SceneTree
         try
         {
             // Il tema viene dai dati.
-            Check(SectorBackgroundCatalog.Background(SectorId.Knot) != null,
+            Check(SectorBackgroundCatalog.Background(SectorId.S1_1) != null,
                 "backgrounds.json non si carica nel client");
-            Check(SectorBackgroundCatalog.ThemeOf(SectorId.DeepSwarm).Id == "Deep_Swarm",
+            Check(SectorBackgroundCatalog.ThemeOf(SectorId.S1_5).Id == "Deep_Swarm",
                 "il tema non viene dai dati");
-            Check(SectorBackgroundCatalog.ThemeOf(SectorId.NullSpace).Id == "Null_Space",
+            Check(SectorBackgroundCatalog.ThemeOf(SectorId.SN_1).Id == "Null_Space",
                 "il tema non viene dai dati");
-            Check(SectorBackgroundCatalog.ThemeOf(SectorId.EclipseCore).Id == "Eclipse_Core",
+            Check(SectorBackgroundCatalog.ThemeOf(SectorId.S4_4).Id == "Eclipse_Core",
                 "il tema non viene dai dati");
 
             // Settore senza fondale: niente immagine e niente elementi scenici.
-            background.LoadSectorTheme(SectorId.Hub);
+            background.LoadSectorTheme(SectorId.None);
             Check(!background.BackdropNode.Visible && background.LandmarkCount == 0,
                 "qualcosa è visibile prima di caricare un settore");
 
-            background.LoadSectorTheme(SectorId.Knot);
+            background.LoadSectorTheme(SectorId.S1_1);
             Check(background.HasSectorArtwork, "il fondale di 1-1 non è stato trovato");
             Check(background.LandmarkCount == 1 && background.LensflareCount == 1,
                 "elementi scenici e lens flare di 1-1 diversi dai dati");
@@ -127,7 +127,7 @@ public partial class SectorParallaxCheck : SceneTree
             // This is the zoom passed to UpdateView; the view width is this value times the
             // aspect.
             const float Day = 36f;
-            var knot = SectorBackgroundCatalog.Background(SectorId.Knot);
+            var knot = SectorBackgroundCatalog.Background(SectorId.S1_1);
             var knotLayout = SectorParallaxBackground.LayoutOf(knot.Backdrop);
             var areaHalf = new Vector2(21000f * SectorSceneScale.WorldToScene,
                 13000f * SectorSceneScale.WorldToScene);
@@ -338,7 +338,7 @@ public partial class SectorParallaxCheck : SceneTree
             var source = JsonNode.Parse(File.ReadAllText(
                 ProjectSettings.GlobalizePath("res://") + "../002_TorvaRiaShared/shared-data/backgrounds.json"))!.AsObject();
             // The null-forgiving lookups throw if the "1-2" entry is missing. The light checks
-            // below expect Descent to read this entry.
+            // below expect SectorId.S1_2 to read this entry.
             source["sectors"]!["1-2"]!["light"] = new JsonObject
             {
                 ["color"] = "#FF8040",
@@ -351,14 +351,14 @@ public partial class SectorParallaxCheck : SceneTree
             // The override is cleared again after the unlit sector. If a check throws in between,
             // the outer finally block clears it.
             SectorBackgroundCatalog.DataOverrideForLocalProbes = lit;
-            background.LoadSectorTheme(SectorId.Descent);
+            background.LoadSectorTheme(SectorId.S1_2);
             // Pitch and yaw are read in degrees and map to the X and Y rotations, with no roll.
             Check(Mathf.Abs(light.LightEnergy - 1.6f) < 0.001f
                   && light.LightColor.IsEqualApprox(SectorBackgroundCatalog.ColorOf(0xFF8040, 1f))
                   && light.Basis.IsEqualApprox(Basis.FromEuler(
                       new Vector3(Mathf.DegToRad(-50f), Mathf.DegToRad(35f), 0f))),
                 "la luce dichiarata non è stata applicata");
-            background.LoadSectorTheme(SectorId.VoidNexus);
+            background.LoadSectorTheme(SectorId.S1_3);
             Check(light.Basis.IsEqualApprox(initialBasis)
                   && light.LightColor == initialColor
                   && Mathf.Abs(light.LightEnergy - 1f) < 0.001f,
@@ -385,9 +385,9 @@ public partial class SectorParallaxCheck : SceneTree
                 // what it found earlier.
                 SectorBackgroundCatalog.ClearCache();
                 SectorBackgroundCatalog.SharedRootOverrideForLocalProbes = probeId;
-                // Loading Hub first empties the backdrop, so Crossing is built from the new files.
-                background.LoadSectorTheme(SectorId.Hub);
-                background.LoadSectorTheme(SectorId.Crossing);
+                // Loading no sector first empties the backdrop, so 2-1 is built from the new files.
+                background.LoadSectorTheme(SectorId.None);
+                background.LoadSectorTheme(SectorId.S2_1);
                 Check(background.BackdropGrid == new Vector2I(2, 2)
                       && background.BackdropNode.GetChildCount() == 4
                       && background.HasSectorArtwork
@@ -427,8 +427,8 @@ public partial class SectorParallaxCheck : SceneTree
                 // backdrop showing only the theme tint.
                 File.Delete(Path.Combine(probeFolder, "Layer 1_r1c1.png"));
                 SectorBackgroundCatalog.ClearCache();
-                background.LoadSectorTheme(SectorId.Hub);
-                background.LoadSectorTheme(SectorId.Crossing);
+                background.LoadSectorTheme(SectorId.None);
+                background.LoadSectorTheme(SectorId.S2_1);
                 Check(background.BackdropGrid == Vector2I.One && !background.HasSectorArtwork,
                     "una griglia incompleta non ricade sulla tinta del tema");
             }
@@ -444,11 +444,11 @@ public partial class SectorParallaxCheck : SceneTree
 
             // Settore senza immagine ma con un tema: il ripiego mostra la tinta, gli
             // elementi scenici e il Layer 3 del tema.
-            background.LoadSectorTheme(SectorId.Ashfield);
+            background.LoadSectorTheme(SectorId.S5_1);
             Check(background.BackdropNode.Visible && !background.HasSectorArtwork
                   && background.LandmarkCount == 2 && background.OverlayCount == 1,
                 "il ripiego del tema non funziona");
-            background.LoadSectorTheme(SectorId.Hub);
+            background.LoadSectorTheme(SectorId.None);
             Check(!background.BackdropNode.Visible && !background.StarfieldVisible,
                 "qualcosa resta visibile fuori dal mondo");
 
@@ -579,8 +579,8 @@ public partial class SectorParallaxCheck : SceneTree
         _zone = new RadiationZoneVisuals { Name = "RadiationZoneVisuals" };
         world.AddChild(_zone);
         Root.AddChild(world);
-        background.LoadSectorTheme(SectorId.Knot);
-        _zone.SetSector(SectorId.Knot);
+        background.LoadSectorTheme(SectorId.S1_1);
+        _zone.SetSector(SectorId.S1_1);
         _seamBackground = background;
         _renderCamera = view;
     }
@@ -648,7 +648,7 @@ public partial class SectorParallaxCheck : SceneTree
             _flare = _seamBackground!.FindChild("Lensflare0", true, false) as MeshInstance3D;
             if (_flare != null)
             {
-                var spec = SectorBackgroundCatalog.Background(SectorId.Knot)!.Lensflares[0];
+                var spec = SectorBackgroundCatalog.Background(SectorId.S1_1)!.Lensflares[0];
                 var at = SectorParallaxBackground.SafeToScene(spec.X, spec.Z);
                 _flareAnchor = new Vector3(at.X, 0f, at.Y);
                 // The reference, the band and the landmarks are hidden so the difference between
@@ -851,8 +851,8 @@ public partial class SectorParallaxCheck : SceneTree
 
         SectorBackgroundCatalog.ClearCache();
         SectorBackgroundCatalog.SharedRootOverrideForLocalProbes = _seamFolder;
-        _seamBackground!.LoadSectorTheme(SectorId.Hub);
-        _seamBackground.LoadSectorTheme(SectorId.Crossing);
+        _seamBackground!.LoadSectorTheme(SectorId.None);
+        _seamBackground.LoadSectorTheme(SectorId.S2_1);
         // The reference and the band are hidden so they cannot cover the seam.
         _ship!.Visible = false;
         _zone!.Visible = false;

@@ -19,8 +19,8 @@ public partial class SpaceMapCheck : SceneTree
 
     private static readonly (SectorId Sector, SpaceMapLevel Wing, SectorId Now)[] Shots =
     [
-        (SectorId.InitiationLowerHub, SpaceMapLevel.Lower, SectorId.Unknown),
-        (SectorId.VaultOfFuturesPast, SpaceMapLevel.Upper, SectorId.ZenithRespawn),
+        (SectorId.S1_1, SpaceMapLevel.Lower, SectorId.None),
+        (SectorId.S1_5, SpaceMapLevel.Upper, SectorId.S1_8),
     ];
 
     private static readonly IReadOnlyList<RiftDefinition> RiftPlaced = [RiftCatalog.All[0], RiftCatalog.Zenith];
@@ -28,7 +28,7 @@ public partial class SpaceMapCheck : SceneTree
     private PostLoginScreen? _world;
     private ControlPanelView? _panel;
     private SpaceMapView? _map;
-    private SectorId _current = SectorId.InitiationLowerHub;
+    private SectorId _current = SectorId.S1_1;
     private int _frames;
     private int _size;
     private int _shot;
@@ -65,7 +65,7 @@ public partial class SpaceMapCheck : SceneTree
                     "la scheda in alto deve seguire quella aperta");
                 // When Now is set, that sector is selected on the canvas. The details then
                 // describe it, not the current one.
-                if (now != SectorId.Unknown) _map!.CurrentCanvas.Select(now);
+                if (now != SectorId.None) _map!.CurrentCanvas.Select(now);
                 return false;
             }
             // Measuring and capturing wait 40 frames after opening, so the layout has settled at
@@ -96,7 +96,7 @@ public partial class SpaceMapCheck : SceneTree
             Vector2 cell = c.Boxes.Values.First().Size;
             Check(cell.X >= 40 && cell.Y >= 20, $"{label}: riquadri troppo piccoli {cell}");
             // Uses the selected sector if the shot has one, otherwise the current one.
-            CheckDetails(Shots[_shot].Now != SectorId.Unknown ? Shots[_shot].Now : _current, label);
+            CheckDetails(Shots[_shot].Now != SectorId.None ? Shots[_shot].Now : _current, label);
             CheckRiftSigns(c, label);
 
             Capture($"{label}.png");
@@ -150,8 +150,8 @@ public partial class SpaceMapCheck : SceneTree
         _panel = new ControlPanelView();
         Root.AddChild(_panel);
         _panel.AddSection("info", "Info", new Label { Text = "Info" });
-        _map = new SpaceMapView(() => _current, () => (FactionId.Tase, RiftPlaced));
-        _panel.AddSection("spacemap", "Mappa spaziale", _map, refresh: () =>
+        _map = new SpaceMapView(() => _current, () => (FactionId.One, RiftPlaced));
+        _panel.AddSection("spacemap", "Mappa spaziale", _map, opened: () =>
         {
             _map.Refresh();
             _panel.SetTabs("spacemap", _map.Tabs);
@@ -175,7 +175,7 @@ public partial class SpaceMapCheck : SceneTree
         Check(open.Count == 29, $"mappe aperte attese 29, trovate {open.Count}");
         Check(lower.Union(upper).ToHashSet().SetEquals(open), "ogni mappa aperta deve stare in una scheda");
         Check(!lower.Union(upper).Any(SectorTopology.IsFutureSector), "le mappe future non si mostrano");
-        Check(lower.Intersect(upper).SequenceEqual([SectorId.Nexus]), "solo 4-4 sta in entrambe le schede");
+        Check(lower.Intersect(upper).SequenceEqual([SectorId.S4_4]), "solo 4-4 sta in entrambe le schede");
         Check(!lower.Union(upper).Any(SectorTopology.IsRiftSlot)
             && SectorTopology.RiftSlots.All(slot => SpaceMapLayout.LevelOf(slot) == SpaceMapLevel.Lower
                 && SpaceMapView.RegionName(slot) == "Arena del Rift Nexus"),
@@ -203,19 +203,19 @@ public partial class SpaceMapCheck : SceneTree
     {
         foreach (SectorId sector in canvas.Boxes.Keys)
         {
-            bool home = sector is SectorId.OriginHub or SectorId.ZenithRespawn;
-            Check(RiftCatalog.IsHomeBase(FactionId.Tase, sector) == home,
+            bool home = sector is SectorId.S1_1 or SectorId.S1_8;
+            Check(RiftCatalog.IsHomeBase(FactionId.One, sector) == home,
                 $"{label}: {SectorTopology.Label(sector)} base della fazione Due? {!home}");
         }
-        Check(!RiftCatalog.IsHomeBase(FactionId.Tase, SectorId.ApprenticeshipSpringAfterlife)
-              && !RiftCatalog.IsHomeBase(FactionId.Tase, SectorId.RemembranceRespawnAfterlife)
-              && !RiftCatalog.IsHomeBase(FactionId.None, SectorId.ZenithRespawn),
+        Check(!RiftCatalog.IsHomeBase(FactionId.One, SectorId.S2_1)
+              && !RiftCatalog.IsHomeBase(FactionId.One, SectorId.S2_8)
+              && !RiftCatalog.IsHomeBase(FactionId.None, SectorId.S1_8),
             $"{label}: x-8 d'altri o senza fazione");
         // Under the headless display the pixel check is skipped, because it reads the rendered
         // viewport texture.
         if (DisplayServer.GetName() == "headless") return;
 
-        var homeSector = canvas.Level == SpaceMapLevel.Lower ? SectorId.OriginHub : SectorId.ZenithRespawn;
+        var homeSector = canvas.Level == SpaceMapLevel.Lower ? SectorId.S1_1 : SectorId.S1_8;
         Check(canvas.Boxes.TryGetValue(homeSector, out Rect2 box), $"{label}: riquadro di {SectorTopology.Label(homeSector)} assente");
         Rect2 rect = canvas.GetGlobalRect();
         // Radius is 11% of the box height, kept within 3.5 to 7. A 40-pixel-high box gives 4.4, a

@@ -68,19 +68,19 @@ public partial class WorldEntryPrefetchCheck : SceneTree
 
             // Per-account memory (case-insensitive, so "Pilot" and "pilot" share one entry).
             Require(!entry.TryRead("Pilot", out _, out _), "memory before any session");
-            Require(entry.Prefetch("Pilot", SectorId.Observatory, aliens) == 0
-                    && entry.LastPrefetchedSector == SectorId.Observatory, "prefetch without any sector");
-            entry.Prefetch("Pilot", SectorId.ForwardHub, aliens);
-            Require(entry.LastPrefetchedSector == SectorId.ForwardHub, "faction home not used as fallback");
+            Require(entry.Prefetch("Pilot", SectorId.None, aliens) == 0
+                    && entry.LastPrefetchedSector == SectorId.None, "prefetch without any sector");
+            entry.Prefetch("Pilot", SectorId.HomeOne, aliens);
+            Require(entry.LastPrefetchedSector == SectorId.HomeOne, "faction home not used as fallback");
             // A second call in the same access must queue nothing.
-            Require(entry.Prefetch("Pilot", SectorId.ForwardHub, aliens) == 0, "prefetched twice in one access");
+            Require(entry.Prefetch("Pilot", SectorId.HomeOne, aliens) == 0, "prefetched twice in one access");
             // Lets the queued loads finish so they do not overlap the timings below.
             await WaitIdle();
-            entry.Remember("Pilot", SectorId.OutpostDen, ShipType.Seraph);
+            entry.Remember("Pilot", SectorId.S1_3, ShipType.Seraph);
             // Writing the same memory twice must still read back as one entry.
-            entry.Remember("Pilot", SectorId.OutpostDen, ShipType.Seraph);
+            entry.Remember("Pilot", SectorId.S1_3, ShipType.Seraph);
             Require(entry.TryRead("pilot", out var remembered, out var hull)
-                    && remembered == SectorId.OutpostDen && hull == ShipType.Seraph,
+                    && remembered == SectorId.S1_3 && hull == (int)ShipType.Seraph,
                 $"memory read back {remembered} {hull}");
             Require(!entry.TryRead("Other", out _, out _), "memory shared between accounts");
             // Hulls owned are remembered per account beside the location, without duplicates.
@@ -99,8 +99,8 @@ public partial class WorldEntryPrefetchCheck : SceneTree
 
             // Cold baseline: sector theme, aliens and a ship model loaded uncached, timed together.
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            background.LoadSectorTheme(SectorId.GreenForest);
-            aliens.PreloadSector(SectorId.GreenForest);
+            background.LoadSectorTheme(SectorId.S2_1);
+            aliens.PreloadSector(SectorId.S2_1);
             var coldMesh = ModelCatalog.LoadMesh(ModelCatalog.Ship(ShipType.Phantom));
             var cold = watch.Elapsed.TotalMilliseconds;
             Require(coldMesh != null, "Phantom model missing");
@@ -109,10 +109,10 @@ public partial class WorldEntryPrefetchCheck : SceneTree
             entry.Reset();
 
             // The click prefetch: primes the account's remembered sector AND its remembered hull.
-            var queued = entry.Prefetch("Pilot", SectorId.ForwardHub, aliens);
-            // The remembered OutpostDen and Seraph must win over the ForwardHub fallback passed
+            var queued = entry.Prefetch("Pilot", SectorId.HomeOne, aliens);
+            // The remembered 1-3 and Seraph must win over the home fallback passed
             // in.
-            Require(entry.LastPrefetchedSector == SectorId.OutpostDen && entry.LastPrefetchedShip == ShipType.Seraph
+            Require(entry.LastPrefetchedSector == SectorId.S1_3 && entry.LastPrefetchedShip == (int)ShipType.Seraph
                     && queued > 0,
                 $"hangar prefetch {entry.LastPrefetchedSector} {entry.LastPrefetchedShip} queued {queued}");
             await WaitIdle();
@@ -139,8 +139,8 @@ public partial class WorldEntryPrefetchCheck : SceneTree
 
             // The entry now: everything it needs is cached.
             watch.Restart();
-            background.LoadSectorTheme(SectorId.OutpostDen); // Seraph's sector
-            aliens.PreloadSector(SectorId.OutpostDen);
+            background.LoadSectorTheme(SectorId.S1_3); // Seraph's sector
+            aliens.PreloadSector(SectorId.S1_3);
             var warmMesh = ModelCatalog.LoadMesh(ModelCatalog.Ship(ShipType.Seraph));
             var warm = watch.Elapsed.TotalMilliseconds;
             Require(warmMesh != null && background.HasSectorArtwork, "entry without ship model or artwork");
