@@ -12,6 +12,9 @@ namespace TorvaRia.Client.Tests;
 
 public partial class ServerEventBannerCheck : SceneTree
 {
+    /// <summary>The events' network ids, as events.json numbers them; RiftRun has no entry there.</summary>
+    private enum ServerEventId : byte { InvasionX3 = 1, FactionBossX8 = 3, Spaceball = 4, RiftRun = 5 }
+
     private const string SettingsPath = "user://server_event_banner_check.cfg";
     private static readonly SpaceballStatePacket BallState = new(2, 1, 0, 77u, 0f, 0f, FactionId.Two, 0, 600);
     private static readonly MobileDisplay.Insets Notch = new(48f, 0f, 0f, 14f);
@@ -19,7 +22,7 @@ public partial class ServerEventBannerCheck : SceneTree
     private static readonly Vector2 BossAt = new(-4200f, 3100f);
     private static readonly Color BossColor = new(0.9f, 0.2f, 0.2f);
     private static readonly Rect2 BallMap = new(250f, 380f, 130f, 80f);
-    private static readonly RiftActiveRun RiftWave = new(1, RiftRunPhase.WaveActive, 3, 10, 2, 3, 2, 4, 120, 3, 0u);
+    private static readonly RiftActiveRun RiftWave = new(1, RiftRunPhase.SubWave, 3, 10, 2, 3, 2, 4, 120, 3, 0u);
     private static readonly RiftActiveRun RiftChoice = new(1, RiftRunPhase.Choice, 4, 10, 3, 3, 0, 0, 0, 3, 0u);
     private static readonly RiftActiveRun RiftChoiceTimed = RiftChoice with { SecondsToNext = 292 };
     private static readonly RiftActiveRun RiftCountdown = new(1, RiftRunPhase.Countdown, 5, 10, 1, 2, 0, 0, 15, 3, 0u);
@@ -119,16 +122,16 @@ public partial class ServerEventBannerCheck : SceneTree
         // Hours appear only from 3600 s upward: 3725 s = 1 h 2 min 5 s, shown as "1:02:05". Below
         // an hour the format is mm:ss.
         Check(ServerEventBannerView.Clock(3725) == "1:02:05" && ServerEventBannerView.Clock(59) == "00:59", "orologio del riquadro");
-        // The invitation appears only for Spaceball and only for SectorId.Rush. Any other sector,
+        // The invitation appears only for Spaceball and only for SectorId.Central. Any other sector,
         // or any other event, gets an empty string.
-        Check(ServerEventBannerView.Invitation(visible[0], SectorId.Rush) == "Vai nel settore 4-4 per giocare"
-                && ServerEventBannerView.Invitation(visible[0], SectorId.Epsilon).Length == 0
-                && ServerEventBannerView.Invitation(visible[1], SectorId.Rush).Length == 0,
+        Check(ServerEventBannerView.Invitation(visible[0], SectorId.Central) == "Vai nel settore 4-4 per giocare"
+                && ServerEventBannerView.Invitation(visible[0], SectorId.S1_1).Length == 0
+                && ServerEventBannerView.Invitation(visible[1], SectorId.Central).Length == 0,
             "invito alla Spaceball");
-        var layout = ServerEventBannerView.Build(visible, SectorId.Rush, detail: null, width: 240f);
+        var layout = ServerEventBannerView.Build(visible, SectorId.Central, detail: null, width: 240f, narrow: false);
         Check(layout.HeaderCount == 2 && layout.Rows.Count == 3 && layout.Size.X == 240f && layout.Size.Y < 80f,
             $"riquadro impaginato: {layout.Rows.Count} righe, {layout.Size}");
-        Check(ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), SectorId.Rush, detail: null, width: 240f).IsEmpty,
+        Check(ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), SectorId.Central, detail: null, width: 240f, narrow: false).IsEmpty,
             "riquadro senza eventi");
         client.Reset();
         Check(client.Visible(1000).Count == 0, "lo stato azzerato mostra ancora eventi");
@@ -142,7 +145,7 @@ public partial class ServerEventBannerCheck : SceneTree
         static bool One(IReadOnlyList<string>? lines, string text) =>
             lines is { Count: 1 } && lines[0] == text;
 
-        var wave = ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.WaveInProgress,
+        var wave = ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.Running,
             3, 3, 12, 2, 0, 640, 77u, 3), 10d);
         // The elapsed time is subtracted from the timer: 640 − 10 = 630 s, shown as 10:30. The
         // sector number is split into digits, so 13 becomes "1-3".
@@ -152,14 +155,14 @@ public partial class ServerEventBannerCheck : SceneTree
 
         // Tra un'ondata e l'altra il riquadro conta i secondi.
         var pause = ServerEventBannerView.InvasionLines(new InvasionStatePacket(2, (SectorId)25,
-            InvasionPhase.WaveInProgress, 1, 3, 0, 0, 20, 900, 0, 9), 5d);
+            InvasionPhase.Running, 1, 3, 0, 0, 20, 900, 0, 9), 5d);
         // 20 − 5 = 15 s until the next wave, shown as 00:15. 900 − 5 = 895 s overall, shown as
         // 14:55.
         Check(pause[0] == "2-5: ondata 1/3 respinta · prossima fra 00:15" && pause[1] == "Tempo 14:55 · partecipi al premio",
             "attesa dell'ondata: " + string.Join(" | ", pause));
-        Check(One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)33, InvasionPhase.AwaitingDefeatAcknowledgement,
+        Check(One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)33, InvasionPhase.Won,
                     3, 3, 0, 0, 0, 0, 0, 6), 0), "3-3: invasione respinta! Premio ricevuto.")
-                && One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)33, InvasionPhase.Failed, 3, 3, 0, 0, 0, 0, 0, 0), 0),
+                && One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)33, InvasionPhase.Lost, 3, 3, 0, 0, 0, 0, 0, 0), 0),
                     "3-3: gli invasori si sono ritirati."),
             "esiti dell'invasione");
 
@@ -171,7 +174,7 @@ public partial class ServerEventBannerCheck : SceneTree
 
         // L'ultimo stato ricevuto viene tolto quando il suo evento non è più in corso.
         var client = new ClientInvasionState();
-        client.Apply(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.WaveInProgress, 1, 3, 8, 0, 0, 900, 0, 0), 0d);
+        client.Apply(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.Running, 1, 3, 8, 0, 0, 900, 0, 0), 0d);
         client.RetainActive(new ServerEventsStatePacket(new[]
         {
             new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Active, 600)
@@ -184,25 +187,25 @@ public partial class ServerEventBannerCheck : SceneTree
 
         // Il boss di fazione: scelta del settore, fasi, contributo e premio.
         Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18,
-                    FactionBossPhase.WaveInProgress, 91, 7, 3, 124, 0, 0f, 0f), null), "1-8: contributo 12,4% · 3° di 7")
+                    FactionBossPhase.Running, 91, 7, 3, 124, 0, 0f, 0f), null), "1-8: contributo 12,4% · 3° di 7")
                 && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)28,
-                    FactionBossPhase.WaveInProgress, 91, 7, 0, 0, 0, 0f, 0f), null), "2-8: boss in campo · colpiscilo per il premio")
+                    FactionBossPhase.Running, 91, 7, 0, 0, 0, 0f, 0f), null), "2-8: boss in campo · colpiscilo per il premio")
                 && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18,
-                    FactionBossPhase.AwaitingDefeatAcknowledgement, 0, 7, 1, 400, 1640000, 0f, 0f), null), "1-8: boss abbattuto! Premio 1.640.000 Solaris")
-                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)38, FactionBossPhase.NoWork, 0, 0, 0, 0, 0, 0f, 0f), null),
+                    FactionBossPhase.Killed, 0, 7, 1, 400, 1640000, 0f, 0f), null), "1-8: boss abbattuto! Premio 1.640.000 Solaris")
+                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)38, FactionBossPhase.Escaped, 0, 0, 0, 0, 0, 0f, 0f), null),
                     "3-8: il boss si è ritirato."),
             "righe del boss di fazione");
 
         // La distanza dal boss c'è solo se il cliente conosce la sua posizione.
-        Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.WaveInProgress,
+        Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.Running,
                     91, 0, 0, 0, 0, -4200f, 3100f), Vector2.Zero), "1-8: boss in campo · a 5.200 · colpiscilo per il premio")
-                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.WaveInProgress,
+                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.Running,
                     91, 7, 3, 124, 0, 1000f, 0f), new Vector2(0f, 0f)), "1-8: contributo 12,4% · 3° di 7 · a 1.000"),
             "distanza dal boss");
 
         // L'ultimo stato del boss viene tolto quando il suo evento non è più in corso.
         var fight = new ClientFactionBossState();
-        fight.Apply(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.WaveInProgress, 91, 0, 0, 0, 0, 0f, 0f));
+        fight.Apply(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.Running, 91, 0, 0, 0, 0, 0f, 0f));
         fight.RetainActive(new ServerEventsStatePacket(new[]
         {
             new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600)
@@ -234,8 +237,8 @@ public partial class ServerEventBannerCheck : SceneTree
         holder.AddChild(ship);
         holder.AddChild(target);
         holder.AddChild(captain);
-        target.ShowUnder(ship, gimbal: true);
-        captain.ShowUnder(ship, gimbal: true);
+        target.ShowUnder(ship, hostile: true);
+        captain.ShowUnder(ship, hostile: true);
         // The captain ring must end up with a larger scale than the group-target ring under the
         // same ship, and with CaptainColor.
         Check(captain.Visible && captain.Transform.Basis.X.Length() > target.Transform.Basis.X.Length()
@@ -308,7 +311,7 @@ public partial class ServerEventBannerCheck : SceneTree
         var choice = ServerEventBannerView.RiftHeader(RiftChoiceTimed, 292);
         var pressed = ServerEventBannerView.RiftHeader(RiftChoiceTimed, 20);
         var victory = RiftWave with { Phase = RiftRunPhase.Won };
-        var gone = RiftWave with { Phase = RiftRunPhase.Failed, Lives = 0 };
+        var gone = RiftWave with { Phase = RiftRunPhase.Closed, Lives = 0 };
         // With 292 s left the choice header reads "SCEGLI 04:52" in the gate colour. At 20 s the
         // time turns amber while the title keeps the gate colour. With no time it reads just
         // "SCEGLI".
@@ -338,22 +341,22 @@ public partial class ServerEventBannerCheck : SceneTree
                 && timed_lines[1] == "CONTINUA a sinistra, ESCI E SALVA a destra: [J] sul portale; allo scadere: Esci e salva"
                 && no_lives is { Count: 2 } && no_lives[1] == "Vivi 2 · in arrivo 4 · vite 3"
                 && ServerEventBannerView.RiftLines(victory, 0, 0).Count == 1
-                && ServerEventBannerView.RiftLines(RiftWave with { Phase = RiftRunPhase.Failed }, 0, 0).Count == 1
+                && ServerEventBannerView.RiftLines(RiftWave with { Phase = RiftRunPhase.Closed }, 0, 0).Count == 1
                 && ServerEventBannerView.RiftLines(RiftActiveRun.None, 0, 0).Count == 0,
             "righe del Rift: " + string.Join(" | ", ServerEventBannerView.RiftLines(RiftWave, 0, 5)));
 
         // Il riquadro senza eventi compare lo stesso, in accento.
-        var idle = ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), (SectorId)61, ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoice, 0, 5)), width: 240f, rift: ServerEventBannerView.RiftHeader(RiftChoice, 0));
+        var idle = ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), (SectorId)61, ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoice, 0, 5)), width: 240f, narrow: false, rift: ServerEventBannerView.RiftHeader(RiftChoice, 0));
         // A rift header alone is enough to build a banner: one header, the detail rows, and an
         // amber accent.
         Check(!idle.IsEmpty && idle.HeaderCount == 1 && idle.Rows.Count >= 3 && idle.AccentColor == HudStyle.Amber,
             $"riquadro del Rift senza eventi: {idle.Rows.Count} righe");
-        Check(ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), (SectorId)61, detail: null, width: 240f).IsEmpty, "riquadro vuoto senza corsa");
+        Check(ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), (SectorId)61, detail: null, width: 240f, narrow: false).IsEmpty, "riquadro vuoto senza corsa");
 
         // Sopra si legge prima l'evento, poi il Rift.
         var client = new ClientServerEventState();
         client.Apply(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600) }), 0);
-        var layout = ServerEventBannerView.Build(client.Visible(0), (SectorId)61, detail: null, width: 240f,
+        var layout = ServerEventBannerView.Build(client.Visible(0), (SectorId)61, detail: null, width: 240f, narrow: false,
             rift: ServerEventBannerView.RiftHeader(RiftWave, 0));
         // Event headers come first, and the rift header is always the last row.
         Check(layout.HeaderCount == 2 && layout.Rows[^1].Spans[0].Text == "RIFT · EMBER", "ordine delle intestazioni");
@@ -677,7 +680,7 @@ public partial class ServerEventBannerCheck : SceneTree
             }),
             (SectorId)13,
             () => ServerEventBannerView.Plain(ServerEventBannerView.InvasionLines(
-                new(1, (SectorId)13, InvasionPhase.WaveInProgress, 3, 3, 12, 2, 0, 640, 77u, 3), 0))),
+                new(1, (SectorId)13, InvasionPhase.Running, 3, 3, 12, 2, 0, 640, 77u, 3), 0))),
         new(
             "rift",
             new(Array.Empty<ServerEventEntry>()),
@@ -736,7 +739,7 @@ public partial class ServerEventBannerCheck : SceneTree
         {
             // Processing stops after the HUD has settled, so the forced visibility below is not
             // undone.
-            _world!.ProcessMode = ProcessModeEnum.Disabled;
+            _world!.ProcessMode = Node.ProcessModeEnum.Disabled;
             Find("HudTopBar").Visible = true;
             if (mobile)
             {
