@@ -43,7 +43,7 @@ public partial class LaserVolleyCheck : SceneTree
             var volley = new LaserVolley(LaserAmmoProfile.X1, 4);
             Root.AddChild(volley);
             var target = new Vector3(20f, 0f, -10f);
-            volley.UpdatePose(ship, target, 0.05f);
+            volley.UpdatePose(ship, target, 0.05f, imported: false);
 
             // Cannons sit outside the hull, apart from each other.
             var in0 = volley.GetNode<MeshInstance3D>("Muzzle0");
@@ -56,60 +56,60 @@ public partial class LaserVolleyCheck : SceneTree
             // Moving and turning the ship keeps the cannons on its hull.
             ship.RotateY(1f);
             ship.Position += new Vector3(3f, 0f, 2f);
-            volley.UpdatePose(ship, target, 0.1f);
+            volley.UpdatePose(ship, target, 0.1f, imported: false);
             Check(ship.ToLocal(in0.GlobalPosition).DistanceTo(shipLocal) < 1e-3f,
                 "mounts follow ship rotation and movement");
 
             // After the shot's life the beams hide until the next shot.
-            volley.UpdatePose(ship, target, 1.0f);
+            volley.UpdatePose(ship, target, 1.0f, imported: false);
             Check(!volley.Visible, "expired shot hidden");
-            volley.UpdatePose(ship, target, 0.1f);
+            volley.UpdatePose(ship, target, 0.1f, imported: false);
             Check(volley.Visible, "next shot can restart");
 
             // Muzzle point: every beam runs from one point on the ship.
             volley.Lane = 4;
             var lean = new Vector3(-1f, -0.052f, 0f);
             volley.MuzzleMount = lean;
-            volley.UpdatePose(ship, target, 0.5f);
+            volley.UpdatePose(ship, target, 0.5f, imported: false);
             // MuzzleMount is in ship-local space, so the shared point is ship.ToGlobal(lean).
             Check(in0.GlobalPosition.DistanceTo(ship.ToGlobal(lean)) < 1e-3f &&
                   in0.GlobalPosition.DistanceTo(in3.GlobalPosition) < 1e-3f &&
                   volley.GetNode<MeshInstance3D>("Core3").Visible, "single muzzle: four beams from one point");
             volley.MuzzleMount = null;
             volley.Lane = -1;
-            volley.UpdatePose(ship, target, 0.05f);
+            volley.UpdatePose(ship, target, 0.05f, imported: false);
             Check(in0.GlobalPosition.DistanceTo(in3.GlobalPosition) > 1f,
                 "without a muzzle the lanes come back");
 
             // The dart fires from the cannon tip on the axis.
-            Check(ShipMuzzle.TryGet(ShipType.Villain18, out var dart) && dart.X <= -0.95f &&
+            Check(ShipMuzzle.TryGet(ShipType.ColossusPrime, out var dart) && dart.X <= -0.95f &&
                   Mathf.Abs(dart.Z) < 1e-3f &&
-                  !ShipMuzzle.TryGet(ShipType.Villain13, out _),
+                  !ShipMuzzle.TryGet(ShipType.Bastion, out _),
                 "Colossus Prime fires from the cannon tip on the axis");
 
             // One lane at a time: one beam, the next shot from the other side.
             volley.Lane = 0;
-            volley.UpdatePose(ship, target, 0.05f);
+            volley.UpdatePose(ship, target, 0.05f, imported: false);
             var single0 = in0.GlobalPosition;
             Check(in0.Visible && !in3.Visible &&
                   !volley.GetNode<MeshInstance3D>("Core1").Visible, "single lane shows one beam");
             volley.Lane = 1;
-            volley.UpdatePose(ship, target, 0.05f);
+            volley.UpdatePose(ship, target, 0.05f, imported: false);
             Check(in0.Visible && in0.GlobalPosition.DistanceTo(single0) > 0.5f && !in3.Visible,
                 "the next single shot leaves the other side");
             volley.Lane = -1;
-            volley.UpdatePose(ship, target, 0.05f);
+            volley.UpdatePose(ship, target, 0.05f, imported: false);
             Check(in3.Visible, "all cannons fire again without a lane");
 
             // A pair: first the centre, then the wider sides.
             var in1 = volley.GetNode<MeshInstance3D>("Muzzle1");
             volley.Lane = 2;
-            volley.UpdatePose(ship, target, 0.2f);
+            volley.UpdatePose(ship, target, 0.2f, imported: false);
             var pairHalf = in0.GlobalPosition.DistanceTo(in1.GlobalPosition);
             Check(in0.Visible && in1.Visible && !in3.Visible &&
                   !volley.GetNode<MeshInstance3D>("Core2").Visible, "centre pair shows two beams");
             volley.Lane = 3;
-            volley.UpdatePose(ship, target, 0.2f);
+            volley.UpdatePose(ship, target, 0.2f, imported: false);
             var sideHalf = in0.GlobalPosition.DistanceTo(in1.GlobalPosition);
             Check(in0.Visible && in1.Visible && !in3.Visible && sideHalf > pairHalf * 2f,
                 $"side pair not wider than the centre pair: {sideHalf:0.00} vs {pairHalf:0.00}");
@@ -118,12 +118,12 @@ public partial class LaserVolleyCheck : SceneTree
             var at = target;
             volley.Lane = 2;
             // At 0.02 the second cannon of the pair has not fired yet.
-            volley.UpdatePose(ship, at, 0.02f);
+            volley.UpdatePose(ship, at, 0.02f, imported: false);
             Check(in0.Visible != in1.Visible, "the pair fires one cannon after the other");
 
             // The burst: all cannons at once.
             volley.Lane = 4;
-            volley.UpdatePose(ship, at, 0.5f);
+            volley.UpdatePose(ship, at, 0.5f, imported: false);
             for (var i = 0; i < 4; i++)
                 Check(volley.GetNode<MeshInstance3D>($"Core{i}").Visible, "the burst shows four beams");
 
@@ -134,12 +134,12 @@ public partial class LaserVolleyCheck : SceneTree
             volley.Lane = 2;
             // Twenty updates over one life must still give exactly one impact per beam, not one
             // per update.
-            for (float life = 0.01f; life < 1f; life += 0.05f) volley.UpdatePose(ship, at, life);
+            for (float life = 0.01f; life < 1f; life += 0.05f) volley.UpdatePose(ship, at, life, imported: false);
             Check(effects.ActiveCount == 2, $"one impact per beam, got {effects.ActiveCount}");
             volley.Impact = LaserImpactKind.None;       // a miss: the beams, no spark
             // Starting again at 0.01 begins a new shot. The earlier two impacts stay alive because
             // effects have not been advanced.
-            for (float life = 0.01f; life < 1f; life += 0.05f) volley.UpdatePose(ship, at, life);
+            for (float life = 0.01f; life < 1f; life += 0.05f) volley.UpdatePose(ship, at, life, imported: false);
             Check(effects.ActiveCount == 2, "a missed shot has no impact");
             // Advances the effects by one second. Every impact must have ended by then.
             effects.Update(1.0);
@@ -183,8 +183,8 @@ public partial class LaserVolleyCheck : SceneTree
                   LaserVolley.AmmoColor(LaserAmmoProfile.X6).G > .3f, "approved ammo palette");
             foreach (var type in new[]
             {
-                LaserAmmunitionType.Red, LaserAmmunitionType.Blue, LaserAmmunitionType.Green,
-                LaserAmmunitionType.White, LaserAmmunitionType.Emerald, LaserAmmunitionType.Rainbow
+                LaserAmmunitionType.X1, LaserAmmunitionType.X3, LaserAmmunitionType.X2,
+                LaserAmmunitionType.X4, LaserAmmunitionType.X6, LaserAmmunitionType.Syp2
             })
             {
                 var profile = LaserVolley.ProfileFor(type);
@@ -248,8 +248,8 @@ public partial class LaserVolleyCheck : SceneTree
             // Rows pair up per profile: even rows thin, odd rows heavy.
             var volley = new LaserVolley(profiles[i / 2], 1, heavy: i % 2 == 1);
             viewport.AddChild(volley);
-            // Muzzle flash is off so no light at the mount adds to the measured area.
-            volley.UpdatePose(mount, target with { Z = (i - 2.5f) * 1.4f }, 0.65f, muzzleFlash: false);
+            // The mount is a plain box, not an imported hull.
+            volley.UpdatePose(mount, target with { Z = (i - 2.5f) * 1.4f }, 0.65f, imported: false);
         }
         // Three process frames, then the post-draw signal, so GetImage reads a finished render.
         for (var i = 0; i < 3; i++) await ToSignal(this, SceneTree.SignalName.ProcessFrame);
@@ -305,8 +305,8 @@ public partial class LaserVolleyCheck : SceneTree
         camera.LookAt(Vector3.Zero, Vector3.Forward);
         var types = new[]
         {
-            LaserAmmunitionType.Red, LaserAmmunitionType.Blue, LaserAmmunitionType.Green,
-            LaserAmmunitionType.White, LaserAmmunitionType.Emerald,
+            LaserAmmunitionType.X1, LaserAmmunitionType.X3, LaserAmmunitionType.X2,
+            LaserAmmunitionType.X4, LaserAmmunitionType.X6,
         };
         for (var i = 0; i < types.Length; i++)
         {
@@ -318,7 +318,7 @@ public partial class LaserVolleyCheck : SceneTree
             viewport.AddChild(mount);
             var volley = new LaserVolley(LaserVolley.ProfileFor(types[i]), 1);
             viewport.AddChild(volley);
-            volley.UpdatePose(mount, new Vector3(5, 0, (i - 2) * 3), .65f, muzzleFlash: false);
+            volley.UpdatePose(mount, new Vector3(5, 0, (i - 2) * 3), .65f, imported: false);
         }
         for (var i = 0; i < 3; i++) await ToSignal(this, SceneTree.SignalName.ProcessFrame);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);

@@ -270,9 +270,9 @@ public partial class VisualPolishPreview : SceneTree
         _camera!.Size = 36f;
         (string Species, NpcVariant Variant, float X)[] aliens =
         [
-            ("wasp", NpcVariant.Swarm, -13f),
+            ("wasp", NpcVariant.Standard, -13f),
             ("crusher", NpcVariant.Alpha, -2f),
-            ("overlord", NpcVariant.Boss, 11f),
+            ("overlord", NpcVariant.Apex, 11f),
         ];
         AlienExplosionEffect explosions = new();
         _world!.AddChild(explosions);
@@ -308,7 +308,7 @@ public partial class VisualPolishPreview : SceneTree
             if (!AdvanceStrip(strip, ref time, explosions.Update)) return;
             // Il pool non cresce con gli scoppi ripetuti.
             for (int index = 0; index < 10; index++)
-                explosions.Play(Vector3.Zero, 1f, NpcVariant.Swarm);
+                explosions.Play(Vector3.Zero, 1f, NpcVariant.Standard);
             // After ten plays only eight are active, which pins the pool size at eight.
             Check(explosions.ActiveCount == 8, "pool limitato");
             // A single two-second update must finish every explosion and hide its slot root.
@@ -336,7 +336,7 @@ public partial class VisualPolishPreview : SceneTree
         for (int index = 0; index < tableIds.Length; index++)
         {
             Check(pool.TryRent(tableIds[index], SectorId.S4_4, out MeshInstance3D visual,
-                out DropVisualKind kind, persistent: false), "drop " + tableIds[index]);
+                out DropVisualKind kind, encrypted: false), "drop " + tableIds[index]);
             // Only the first five tables have a glow. The last one must have none.
             Check(DropVisualPool.HasGlow(kind) == (index < 5), $"bagliore su {kind}");
             visual.Position = new Vector3(-6f + 2.4f * index, 0f, 0f);
@@ -372,11 +372,11 @@ public partial class VisualPolishPreview : SceneTree
         _world!.AddChild(impacts);
         MeshInstance3D titan = AddShip(ShipType.Titan, new Vector3(-12f, 0f, -4.5f), -Mathf.Pi / 2f);
         MeshInstance3D strider = AddShip(ShipType.Strider, new Vector3(-12f, 0f, 5.5f), -Mathf.Pi / 2f);
-        MeshInstance3D hullTarget = AddAlien("crusher", NpcVariant.Swarm, new Vector3(10f, 0f, -4.5f));
-        MeshInstance3D shieldTarget = AddAlien("stalker", NpcVariant.Swarm, new Vector3(10f, 0f, 5.5f));
-        LaserVolley burst = new(LaserAmmoProfile.X1, 4, bold: true)
+        MeshInstance3D hullTarget = AddAlien("crusher", NpcVariant.Standard, new Vector3(10f, 0f, -4.5f));
+        MeshInstance3D shieldTarget = AddAlien("stalker", NpcVariant.Standard, new Vector3(10f, 0f, 5.5f));
+        LaserVolley burst = new(LaserAmmoProfile.X1, 4, heavy: true)
             { Lane = 4, Impacts = impacts, Impact = LaserImpactKind.Hull };
-        LaserVolley pair = new(LaserAmmoProfile.X2, 4, bold: false)
+        LaserVolley pair = new(LaserAmmoProfile.X2, 4, heavy: false)
             { Lane = 2, Impacts = impacts, Impact = LaserImpactKind.Shield };
         _world!.AddChild(burst);
         _world!.AddChild(pair);
@@ -395,8 +395,8 @@ public partial class VisualPolishPreview : SceneTree
                 float progress = (float)(time + step) / duration;
                 Vector3 hullLane = hullTarget.GlobalPosition + Vector3.Up * 0.25f + Vector3.Left * 2.6f;
                 Vector3 shieldLane = shieldTarget.GlobalPosition + Vector3.Up * 0.25f + Vector3.Left * 1.6f;
-                burst.UpdatePose(titan, hullLane, progress);
-                pair.UpdatePose(strider, shieldLane, progress);
+                burst.UpdatePose(titan, hullLane, progress, imported: true);
+                pair.UpdatePose(strider, shieldLane, progress, imported: true);
                 impacts.Update(step);
             })) return;
             // Four impacts come from the lane-4 volley and two from the lane-2 volley.
@@ -536,7 +536,7 @@ public partial class VisualPolishPreview : SceneTree
     private void BuildEngines()
     {
         _camera!.Size = 24f;
-        ShipType[] flagship = [ShipType.Strider, ShipType.Raptor, ShipType.Titan, ShipType.ScoutMk5];
+        ShipType[] flagship = [ShipType.Strider, ShipType.Raptor, ShipType.Titan, ShipType.Dart];
         (MeshInstance3D Ship, LocalShipTrail Trail, ShipExhaust Exhaust, bool Flying)[] ships =
             new (MeshInstance3D, LocalShipTrail, ShipExhaust, bool)[flagship.Length * 2];
         for (int index = 0; index < ships.Length; index++)
@@ -582,10 +582,10 @@ public partial class VisualPolishPreview : SceneTree
     {
         SectorParallaxBackground background = new();
         _world!.AddChild(background);
-        background.LoadSectorTheme(SectorId.Cruciata);
+        background.LoadSectorTheme(SectorId.S1_1);
         RadiationZoneVisuals zone = new();
         _world!.AddChild(zone);
-        zone.SetSector(SectorId.Cruciata);
+        zone.SetSector(SectorId.S1_1);
         // Sul confine nord, a 10500 unità: onde intere sia dentro sia fuori.
         Vector3 focus = SectorSceneScale.ToScene(0f, -10500f);
         PlanarWorldCamera.Follow(_camera!, focus);
@@ -617,7 +617,7 @@ public partial class VisualPolishPreview : SceneTree
         // A default definition has Id 0. It stays that way when no gate leaves Cruciata.
         GateDefinition gate = new();
         foreach (GateDefinition definition in GateCatalog.All)
-            if (definition.FromSector == SectorId.Cruciata) { gate = definition; break; }
+            if (definition.FromSector == SectorId.S1_1) { gate = definition; break; }
         Check(gate.Id != 0, "1-1 senza portali");
         Vector2 portal = new(gate.PositionXZ.X, gate.PositionXZ.Y);
         Vector2 away = portal + new Vector2(500f, 0f);
@@ -625,21 +625,21 @@ public partial class VisualPolishPreview : SceneTree
         // These cases pin IsGateHop's behaviour. A point 260 from the centre fails with a radius
         // of 200 and passes with 600. A point 1400 from the view centre, or far from any gate,
         // never counts, and neither does NaN.
-        Check(PostLoginScreen.IsGateHop(SectorId.Cruciata, portal, away, radius),
+        Check(PostLoginScreen.IsGateHop(SectorId.S1_1, portal, away, radius),
             "comparsa sul centro del portale = arrivo");
-        Check(!PostLoginScreen.IsGateHop(SectorId.Cruciata, portal + new Vector2(0f, 260f), away, radius),
+        Check(!PostLoginScreen.IsGateHop(SectorId.S1_1, portal + new Vector2(0f, 260f), away, radius),
             "comparsa a 260 unità dal centro: non è un arrivo");
-        Check(PostLoginScreen.IsGateHop(SectorId.Cruciata, portal + new Vector2(0f, 260f), away, 600),
+        Check(PostLoginScreen.IsGateHop(SectorId.S1_1, portal + new Vector2(0f, 260f), away, 600),
             "sparizione a 260 unità dal portale = partenza");
-        Check(!PostLoginScreen.IsGateHop(SectorId.Cruciata, portal, portal + new Vector2(1400f, 0f), radius),
+        Check(!PostLoginScreen.IsGateHop(SectorId.S1_1, portal, portal + new Vector2(1400f, 0f), radius),
             "sul portale ma al margine della vista: non è un salto");
-        Check(!PostLoginScreen.IsGateHop(SectorId.Cruciata, away + new Vector2(0f, 700f), away, 600),
+        Check(!PostLoginScreen.IsGateHop(SectorId.S1_1, away + new Vector2(0f, 700f), away, 600),
             "lontano dai portali: non è un salto");
-        Check(!PostLoginScreen.IsGateHop(SectorId.Cruciata, new Vector2(float.NaN, 0f), away, 600), "NaN");
+        Check(!PostLoginScreen.IsGateHop(SectorId.S1_1, new Vector2(float.NaN, 0f), away, 600), "NaN");
 
         SectorGateVisuals gates = new();
         _world!.AddChild(gates);
-        gates.SetSector(SectorId.Cruciata);
+        gates.SetSector(SectorId.S1_1);
         Vector3 centre = SectorSceneScale.ToScene(portal.X, portal.Y);
         PlanarWorldCamera.Follow(_camera!, centre + Vector3.Right * 4f);
         MeshInstance3D leaving = AddShip(ShipType.Raptor, centre + new Vector3(-6f, 0f, 4f), -Mathf.Pi / 2);
@@ -691,7 +691,7 @@ public partial class VisualPolishPreview : SceneTree
         int[] tables = [1001, 1101, 1102, 1103, 1002];
         int crates = 0;
         foreach (int table in tables)
-            while (drops.TryRent(table, SectorId.S4_4, out MeshInstance3D visual, out _, persistent: false)
+            while (drops.TryRent(table, SectorId.S4_4, out MeshInstance3D visual, out _, encrypted: false)
                 && crates < 40)
             {
                 // Ten crates per row, 6.2 apart, with rows 2.2 apart. For example, crate 23 sits
@@ -710,10 +710,10 @@ public partial class VisualPolishPreview : SceneTree
         ShipExhaust titanExhaust = ShipExhaust.For(ShipType.Titan);
         RadiationZoneVisuals zone = new();
         _world!.AddChild(zone);
-        zone.SetSector(SectorId.Cruciata);
+        zone.SetSector(SectorId.S1_1);
         SectorGateVisuals gates = new();
         _world!.AddChild(gates);
-        gates.SetSector(SectorId.Cruciata);
+        gates.SetSector(SectorId.S1_1);
         string[] abilityIds = ["nanite_mend", "capacitor_surge", "plasma_thruster",
             "refraction_field", "corrosive_swarm", "taunt_pulse",
             "phase_cloak"];
@@ -803,7 +803,7 @@ public partial class VisualPolishPreview : SceneTree
             // cycle, progress is held at 0.999.
             float progress = (float)(time % 0.30 / 0.24);
             for (int index = 0; index < volleys.Length; index++)
-                volleys[index].UpdatePose(ships[index % 3], new Vector3(14f, 0.25f, -12 + 9 * (index % 3) + index / 3 * 0.7f), Math.Min(progress, 0.999f));
+                volleys[index].UpdatePose(ships[index % 3], new Vector3(14f, 0.25f, -12 + 9 * (index % 3) + index / 3 * 0.7f), Math.Min(progress, 0.999f), imported: true);
             PlacePods(delta);
             // Only the effect updates since started are counted. Frame timing is measured
             // separately, from one frame to the next.
