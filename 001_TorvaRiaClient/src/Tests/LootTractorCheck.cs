@@ -67,7 +67,7 @@ public partial class LootTractorCheck : SceneTree
 
             // A cache floating under the ship.
             var cacheVisuals = new DropVisualPool(stage);
-            Check(cacheVisuals.TryRent(9001, SectorId.Sector03, out var loot, out var lootKind, false), "no cache visual");
+            Check(cacheVisuals.TryRent(9001, SectorId.S1_3, out var loot, out var lootKind, false), "no cache visual");
             loot.Position = new Vector3(0f, -3f, 0f);
             loot.Visible = true;
             cacheVisuals.Animate(loot, 0.7f);
@@ -95,10 +95,10 @@ public partial class LootTractorCheck : SceneTree
             Check(effects.UsesFlashSheet, "FX/World/pickup_flash.png not loaded");
 
             // --- Hook: the cube starts on the loot, under the ship ---------------------------
-            Check(effects.Begin(LootKind.ShipCache, 7, loot, collectorId: 42), "begin refused");
+            Check(effects.Begin(LootKind.Drop, 7, loot, collectorEntityId: 42), "begin refused");
             // The effect only reports what it hides, so the caller has to hide the loot itself.
-            loot.Visible = !effects.Hides(LootKind.ShipCache, 7);
-            Check(effects.ActiveCount == 1 && effects.Hides(LootKind.ShipCache, 7), "pickup did not start");
+            loot.Visible = !effects.Hides(LootKind.Drop, 7);
+            Check(effects.ActiveCount == 1 && effects.Hides(LootKind.Drop, 7), "pickup did not start");
             // Hiding is keyed by kind and id together.
             Check(!effects.Hides(LootKind.Resource, 7), "a resource with the same id is hidden");
             Check(effects.GetChildCount() == built, "begin created nodes");
@@ -140,7 +140,7 @@ public partial class LootTractorCheck : SceneTree
                 {
                     Check(caustic.Visible && caustic.Scale.X > 0.999f && !spark.Visible, "implosion before delivery");
                     Check(beam.Visible && shell.Visible, "beam or shell missing while hooked");
-                    effects.Complete(LootKind.ShipCache, 7, popupText: rewardText);
+                    effects.Complete(LootKind.Drop, 7, reward: rewardText);
                     hid = true;
                 }
                 // Only Update is measured. Captures and checks between frames stay outside the
@@ -195,7 +195,7 @@ public partial class LootTractorCheck : SceneTree
                 {
                     // Once completed the loot stays hidden in captures even after Hides turns
                     // false. It has been collected and must not reappear.
-                    loot.Visible = !hid && !effects.Hides(LootKind.ShipCache, 7);
+                    loot.Visible = !hid && !effects.Hides(LootKind.Drop, 7);
                     shots.Add(await Capture(viewport, captureDir, next + 1));
                     next++;
                 }
@@ -210,28 +210,28 @@ public partial class LootTractorCheck : SceneTree
             Check(popupAnchor.DistanceTo(lootStart) < 0.05f, "the popup does not start where the loot was");
             Check(popup.Text == rewardText, $"popup text: {popup.Text}");
             Check(LootTractorEffects.PopupColor is { G: > 0.9f, R: < 0.6f, B: < 0.6f }, "the popup is not green");
-            Check(!effects.Hides(LootKind.ShipCache, 7) && !caustic.Visible && !beam.Visible && !shell.Visible && !spark.Visible && !popup.Visible, "nodes still visible after the animation");
+            Check(!effects.Hides(LootKind.Drop, 7) && !caustic.Visible && !beam.Visible && !shell.Visible && !spark.Visible && !popup.Visible, "nodes still visible after the animation");
             // The first run may allocate up to 256 bytes for one-time JIT work. The second run
             // must allocate nothing.
             Check(allocated <= 256, $"the first animation allocated {allocated} bytes: {string.Join(", ", worst)}"); // the one-time JIT
             // A second one: the animation must not allocate.
-            Check(effects.Begin(LootKind.ShipCache, 12, loot, collectorId: 42), "begin refused (second)");
+            Check(effects.Begin(LootKind.Drop, 12, loot, collectorEntityId: 42), "begin refused (second)");
 
             // Stops one frame short of BeamSeconds and completes there, the same timing as the
             // first run.
             long secondMeasured = StepMeasured(effects, LootTractorEffects.BeamSeconds - Frame);
-            effects.Complete(LootKind.ShipCache, 12, popupText: rewardText);
+            effects.Complete(LootKind.Drop, 12, reward: rewardText);
             secondMeasured += StepMeasured(effects, LootTractorEffects.NominalSeconds);
             Check(effects.ActiveCount == 0 && effects.ActivePopupCount == 0, "second animation not over");
             Check(secondMeasured == 0, $"the second animation allocated {secondMeasured} bytes");
 
             // --- The hook holds while the server is still collecting, then releases -----------
-            Check(effects.Begin(LootKind.ShipCache, 8, loot, collectorId: 42), "begin refused (hold)");
+            Check(effects.Begin(LootKind.Drop, 8, loot, collectorEntityId: 42), "begin refused (hold)");
             // No Complete has arrived, so the hook must keep the cube at full scale past
             // BeamSeconds.
             Step(effects, 0.9f); // well past BeamSeconds
-            Check(effects.Hides(LootKind.ShipCache, 8) && caustic.Visible && caustic.Scale.X > 0.999f && beam.Visible, "the hook did not hold while the server was still collecting");
-            effects.Complete(LootKind.ShipCache, 8);
+            Check(effects.Hides(LootKind.Drop, 8) && caustic.Visible && caustic.Scale.X > 0.999f && beam.Visible, "the hook did not hold while the server was still collecting");
+            effects.Complete(LootKind.Drop, 8);
             Step(effects, 0.05f);
             Check(caustic.Scale.X < 0.999f, "a late delivery did not start the implosion");
             Step(effects, 0.2f);
@@ -242,11 +242,11 @@ public partial class LootTractorCheck : SceneTree
             Check(effects.ActiveCount == 0, "late delivery not released");
 
             // --- A delivery that beats the clasp: the hook is never skipped -------------------
-            Check(effects.Begin(LootKind.Resource, 9, loot, collectorId: 42), "begin refused (early)");
+            Check(effects.Begin(LootKind.Resource, 9, loot, collectorEntityId: 42), "begin refused (early)");
             // Completes at 0.1 s, before the beam has reached the belly. The hook must still run
             // its full course.
             Step(effects, 0.1f);
-            effects.Complete(LootKind.Resource, 9, popupText: LootTractorEffects.RewardText(ResourceType.Ferrite, 5));
+            effects.Complete(LootKind.Resource, 9, reward: LootTractorEffects.RewardText(ResourceType.Ferrite, 5));
             Step(effects, 0.05f);
             Check(caustic.Scale.X > 0.999f, "an early delivery skipped the hook");
             Step(effects, 0.3f);
@@ -255,14 +255,14 @@ public partial class LootTractorCheck : SceneTree
             Check(effects.ActiveCount == 0 && effects.ActivePopupCount == 0, "early delivery not released");
 
             // --- Cancel: no popup, everything back to idle ---------------------------------
-            Check(effects.Begin(LootKind.ShipCache, 10, loot, collectorId: 42), "begin refused (cancel)");
+            Check(effects.Begin(LootKind.Drop, 10, loot, collectorEntityId: 42), "begin refused (cancel)");
             Step(effects, 0.3f);
-            effects.Cancel(LootKind.ShipCache, 10);
+            effects.Cancel(LootKind.Drop, 10);
             Step(effects, 0.5f);
-            Check(effects.ActiveCount == 0 && !effects.Hides(LootKind.ShipCache, 10) && !caustic.Visible && !beam.Visible && effects.ActivePopupCount == 0, "cancel did not restore the loot");
+            Check(effects.ActiveCount == 0 && !effects.Hides(LootKind.Drop, 10) && !caustic.Visible && !beam.Visible && effects.ActivePopupCount == 0, "cancel did not restore the loot");
 
             // --- The ship can go out of view mid-hook: the beam stays up ----------------------
-            Check(effects.Begin(LootKind.ShipCache, 11, loot, collectorId: 42), "begin refused (lost ship)");
+            Check(effects.Begin(LootKind.Drop, 11, loot, collectorEntityId: 42), "begin refused (lost ship)");
             Step(effects, 0.2f);
             // Null here means the ship position is unknown, as when it leaves the view.
             collectorAt = null;
@@ -270,12 +270,12 @@ public partial class LootTractorCheck : SceneTree
             Check(beam.Visible, "the beam vanished with the ship out of view");
             // Restored so the pickups below have a ship to pull into.
             collectorAt = collector.GlobalPosition;
-            effects.Cancel(LootKind.ShipCache, 11);
+            effects.Cancel(LootKind.Drop, 11);
 
             // --- Past the capacity a pickup goes without a tractor ----------------------------
             for (uint index = 100; index < 108; index++)
-                Check(effects.Begin(LootKind.ShipCache, index, loot, collectorId: 42), "pool smaller than its capacity");
-            Check(!effects.Begin(LootKind.ShipCache, 999, loot, collectorId: 42) && !effects.Hides(LootKind.ShipCache, 999), "a pickup beyond the pool");
+                Check(effects.Begin(LootKind.Drop, index, loot, collectorEntityId: 42), "pool smaller than its capacity");
+            Check(!effects.Begin(LootKind.Drop, 999, loot, collectorEntityId: 42) && !effects.Hides(LootKind.Drop, 999), "a pickup beyond the pool");
             for (var index = 0; index < 8; index++)
                 Check(effects.ShowPopup(Vector3.Zero, "+1 Ferrite") == index < 6, "popup pool capacity");
             Check(effects.GetChildCount() == built, "a full pool created nodes");
@@ -289,9 +289,9 @@ public partial class LootTractorCheck : SceneTree
             Check(LootTractorEffects.RewardText(2008, 40) == "+40 SYP-2", "SYP-2");
             Check(LootTractorEffects.RewardText(1002, 2) == "+2 Schegge del Vuoto", "shards");
             // A zero amount gives no text, and so no popup.
-            Check(LootTractorEffects.RewardText(2003, 0) is null && LootTractorEffects.RewardText(ResourceType.Antimatter, 0) is null, "a popup for nothing");
+            Check(LootTractorEffects.RewardText(2003, 0) is null && LootTractorEffects.RewardText(ResourceType.Cobalt, 0) is null, "a popup for nothing");
             var state = new ShipCargoStatePacket(1, 100, 1, 2, 3, 4, 5, 6, 7);
-            Check(LootTractorEffects.CargoAmount(state, ResourceType.Ferrite) == 1 && LootTractorEffects.CargoAmount(state, ResourceType.Antimatter) == 3 && LootTractorEffects.CargoAmount(state, ResourceType.SingularityShards) == 7, "cargo amounts");
+            Check(LootTractorEffects.CargoAmount(state, ResourceType.Ferrite) == 1 && LootTractorEffects.CargoAmount(state, ResourceType.Cobalt) == 3 && LootTractorEffects.CargoAmount(state, ResourceType.Darkmatter) == 7, "cargo amounts");
 
             // --- The strip (captures on disk) ---------------------------------------------
             if (captureDir is not null) SaveStrip(shots, captureDir);

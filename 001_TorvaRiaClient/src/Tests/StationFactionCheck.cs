@@ -128,13 +128,13 @@ public partial class StationFactionCheck : SceneTree
             // Hues are fractions of a full turn compared exactly. For example 0.5972222 × 360 =
             // 215°, the blue entry in expectedHues.
             Check(
-                SectorStationVisuals.FactionHue(SectorId.R0R2) == 0.9861111f &&
-                SectorStationVisuals.FactionHue(SectorId.B1B2) == 0.5972222f &&
-                SectorStationVisuals.FactionHue(SectorId.G1G2) == 0.41666666f,
+                SectorStationVisuals.FactionHue(SectorId.S1_8) == 0.9861111f &&
+                SectorStationVisuals.FactionHue(SectorId.S2_8) == 0.5972222f &&
+                SectorStationVisuals.FactionHue(SectorId.S3_8) == 0.41666666f,
                 "x-8 stations must take the colour of their faction");
 
             foreach (var (sector, expectedRings) in new[] {
-                (SectorId.R1B0, 1), (SectorId.B1B2, 3), (SectorId.R0G1, 4), (SectorId.L1, 6) })
+                (SectorId.S1_1, 1), (SectorId.S2_8, 3), (SectorId.S1_4, 4), (SectorId.S4_4, 6) })
             {
                 var rings = new SafeZoneRings();
                 rings.SetSector(sector);
@@ -152,7 +152,7 @@ public partial class StationFactionCheck : SceneTree
                         $"{ring.Name} radius {worldRadius:F0}");
                 }
 
-                if (sector == SectorId.B1B2)
+                if (sector == SectorId.S2_8)
                 {
                     var centre = SectorStations.Station(sector);
                     var scenePos = SectorSceneScale.ToScene(centre.X, centre.Y);
@@ -199,7 +199,7 @@ public partial class StationFactionCheck : SceneTree
             // station.
             camera.Size = 44f;
 
-            var sectors = new[] { SectorId.R1B0, SectorId.B0B2, SectorId.G0G2 };
+            var sectors = new[] { SectorId.S1_1, SectorId.S2_1, SectorId.S3_1 };
             var names = new[] { "red", "blue", "green" };
             var stations = new SectorStationVisuals[3];
             var shots = new Image[3];
@@ -230,10 +230,10 @@ public partial class StationFactionCheck : SceneTree
                 stations[i] = station;
             }
 
-            foreach (var sector in new[] { SectorId.R1B0, SectorId.B0B2, SectorId.G0G2, SectorId.R0R2, SectorId.B1B2, SectorId.G1G2 })
+            foreach (var sector in new[] { SectorId.S1_1, SectorId.S2_1, SectorId.S3_1, SectorId.S1_8, SectorId.S2_8, SectorId.S3_8 })
                 Check(SectorStationVisuals.IsStationSector(sector), $"{sector} has no minimap base icon");
 
-            foreach (var sector in new[] { SectorId.B0G0, SectorId.L1, SectorId.Any })
+            foreach (var sector in new[] { SectorId.S2_4, SectorId.S4_4, SectorId.None })
                 Check(!SectorStationVisuals.IsStationSector(sector), $"{sector} would show a base icon");
 
             // Each base icon lands inside the minimap, in the corner that
@@ -241,7 +241,7 @@ public partial class StationFactionCheck : SceneTree
             const float MinimapSize = 300f;
             var mapRect = new Rect2(0f, 0f, MinimapSize, 160f);
             foreach (var (sector, expectedX, expectedY) in new[] {
-                (SectorId.R1B0, -1, -1), (SectorId.B0B2, 1, -1), (SectorId.G0G2, 1, 1) })
+                (SectorId.S1_1, -1, -1), (SectorId.S2_1, 1, -1), (SectorId.S3_1, 1, 1) })
             {
                 var stationPosition = SectorStations.Station(sector);
                 var icon = SectorMinimapProjection.WorldToMap(
@@ -292,7 +292,7 @@ public partial class StationFactionCheck : SceneTree
             }
 
             var twin = new SectorStationVisuals();
-            twin.SetSector(SectorId.B0B2);
+            twin.SetSector(SectorId.S2_1);
             // The twin is never added to the tree, yet it must get the very same material object
             // as the blue station.
             Check(StationMesh(twin).GetSurfaceOverrideMaterial(0) == blueLight, "same colour shares one material");
