@@ -48,44 +48,44 @@ public partial class GroupMarkerUiCheck : SceneTree
             var markers = new ClientGroupMarkers();
 
             // Un ping per compagno: il nuovo non ne propaga un altro.
-            markers.ApplyPing(new GroupPingPacket(7, SectorId.Offshore, 100, 200), 1_000);
-            markers.ApplyPing(new GroupPingPacket(7, SectorId.Offshore, 300, 400), 2_000);
-            markers.ApplyPing(new GroupPingPacket(8, SectorId.Polaris, 0, 0), 2_000);
-            var pings = markers.ActivePings(SectorId.Offshore, 3_000).ToArray();
+            markers.ApplyPing(new GroupPingPacket(7, SectorId.S1_1, 100, 200), 1_000);
+            markers.ApplyPing(new GroupPingPacket(7, SectorId.S1_1, 300, 400), 2_000);
+            markers.ApplyPing(new GroupPingPacket(8, SectorId.S1_2, 0, 0), 2_000);
+            var pings = markers.ActivePings(SectorId.S1_1, 3_000).ToArray();
             // The second ping from sender 7 moves the point to 300 but keeps the first SentAt of
-            // 1_000. Sender 8's ping is in Polaris, so it is not counted here.
-            Check(pings.Length == 1 && pings[0].Ping.X == 300 && pings[0].SentAt == 1_000,
+            // 1_000. Sender 8's ping is in 1-2, so it is not counted here.
+            Check(pings.Length == 1 && pings[0].Packet.X == 300 && 3_000 - pings[0].AgeMilliseconds == 1_000,
                 "un ping per compagno, solo nel settore");
             // At 8_000 the ping is 7_000 ms past its 1_000 SentAt, beyond the 6 s the message
             // names.
-            Check(!markers.ActivePings(SectorId.Offshore, 8_000).Any(),
+            Check(!markers.ActivePings(SectorId.S1_1, 8_000).Any(),
                 "il ping non scade dopo 6 s");
 
             // Bersaglio di gruppo: chi l'ha condiviso lo cambia, nessun altro lo toglie.
-            markers.ApplyTarget(new GroupTargetPacket(7, SectorId.Offshore, GroupTargetKind.Entity, 40), 1_000);
+            markers.ApplyTarget(new GroupTargetPacket(7, SectorId.S1_1, GroupTargetKind.Npc, 40), 1_000);
             // A None packet from sender 8 must not clear the target that sender 7 set.
-            markers.ApplyTarget(new GroupTargetPacket(8, SectorId.Offshore, GroupTargetKind.None, 0), 1_100);
-            Check(markers.TryGetTarget(SectorId.Offshore, 1_200, out var target) && target.EntityId == 40,
+            markers.ApplyTarget(new GroupTargetPacket(8, SectorId.S1_1, GroupTargetKind.None, 0), 1_100);
+            Check(markers.TryGetTarget(SectorId.S1_1, 1_200, out var target) && target.EntityId == 40,
                 "un compagno ha tolto il bersaglio di un altro");
-            Check(!markers.TryGetTarget(SectorId.Polaris, 1_200, out _), "bersaglio di un altro settore");
+            Check(!markers.TryGetTarget(SectorId.S1_2, 1_200, out _), "bersaglio di un altro settore");
             // 61_000 is 60 s after the target was set at 1_000.
-            Check(!markers.TryGetTarget(SectorId.Offshore, 61_000,
+            Check(!markers.TryGetTarget(SectorId.S1_1, 61_000,
                 out _), "il bersaglio non scade dopo 60 s");
 
             // Uscire dal gruppo spegne solo i propri: gli altri compagni restano.
-            markers.ApplyTarget(new GroupTargetPacket(8, SectorId.Offshore, GroupTargetKind.Missile, 9), 5_000);
-            markers.ApplyPing(new GroupPingPacket(8, SectorId.Offshore, 1, 1), 5_000);
-            // Sender 8's Missile target had replaced sender 7's, so dropping 8 leaves no target.
+            markers.ApplyTarget(new GroupTargetPacket(8, SectorId.S1_1, GroupTargetKind.Player, 9), 5_000);
+            markers.ApplyPing(new GroupPingPacket(8, SectorId.S1_1, 1, 1), 5_000);
+            // Sender 8's target had replaced sender 7's, so dropping 8 leaves no target.
             // Sender 7's ping from 1_000 is still alive at 5_100.
             markers.KeepOnly([7]);
-            Check(!markers.TryGetTarget(SectorId.Offshore, 5_100, out _)
-                  && markers.ActivePings(SectorId.Offshore, 5_100).All(p => p.Ping.SenderPlayerEntityId == 7),
+            Check(!markers.TryGetTarget(SectorId.S1_1, 5_100, out _)
+                  && markers.ActivePings(SectorId.S1_1, 5_100).All(p => p.Packet.SenderPlayerEntityId == 7),
                 "ping e bersaglio di chi ha lasciato il gruppo restano");
 
             // E chi l'ha condiviso lo toglie davvero.
-            markers.ApplyTarget(new GroupTargetPacket(7, SectorId.Offshore, GroupTargetKind.Entity, 40), 6_000);
-            markers.ApplyTarget(new GroupTargetPacket(7, SectorId.Offshore, GroupTargetKind.None, 0), 6_100);
-            Check(!markers.TryGetTarget(SectorId.Offshore, 6_200, out _),
+            markers.ApplyTarget(new GroupTargetPacket(7, SectorId.S1_1, GroupTargetKind.Npc, 40), 6_000);
+            markers.ApplyTarget(new GroupTargetPacket(7, SectorId.S1_1, GroupTargetKind.None, 0), 6_100);
+            Check(!markers.TryGetTarget(SectorId.S1_1, 6_200, out _),
                 "chi l'ha condiviso non lo toglie");
 
             // Anello del gruppo: stessa astronave, un po' più grande dell'anello di selezione.

@@ -71,8 +71,8 @@ public partial class MovementContextCheck : SceneTree
             Property("CurrentAuthenticationState", ClientAuthenticationState.Authenticated);
             Property("CurrentWorldState", ClientWorldState.InWorld);
             Property("PlayerEntityId", 42u);
-            Property("CurrentSectorId", SectorId.Korad);
-            void SendContext(ulong epoch, SectorId sector = SectorId.Korad, uint owner = 42)
+            Property("CurrentSectorId", SectorId.S1_1);
+            void SendContext(ulong epoch, SectorId sector = SectorId.S1_1, uint owner = 42)
             {
                 var bytes = MovementContextSerializer.Serialize(
                     new MovementContextPacket(owner, epoch, sector, 10));
@@ -104,10 +104,10 @@ public partial class MovementContextCheck : SceneTree
             }
 
             Blocked("Movement allowed before server context");
-            // Neither packet may unlock movement: owner 99 is not PlayerEntityId 42, and Jorak is
-            // not the current sector Korad.
-            SendContext(1, SectorId.Korad, 99);
-            SendContext(1, SectorId.Jorak);
+            // Neither packet may unlock movement: owner 99 is not PlayerEntityId 42, and 1-2 is
+            // not the current sector 1-1.
+            SendContext(1, SectorId.S1_1, 99);
+            SendContext(1, SectorId.S1_2);
             Blocked("Invalid owner/sector unlocked movement");
             SendContext(1);
             Check(client.SendMovementInput(1f, 0f, 0f), "Initial movement blocked");
@@ -120,7 +120,7 @@ public partial class MovementContextCheck : SceneTree
                 peer.Sent[^1],
                 out var targetPacket);
             Check(target && targetPacket!.MovementContextEpoch == 1, "Target missed epoch");
-            Check(client.SendGateTravelRequest(GateCatalog.Between(SectorId.Korad, SectorId.Jorak)),
+            Check(client.SendGateTravelRequest(GateCatalog.Between(SectorId.S1_1, SectorId.S1_2)),
                   "Gate not sent");
             // A sent gate request does not lock movement while the gate charges; sends keep epoch
             // 1 until a gate result arrives.
@@ -133,10 +133,10 @@ public partial class MovementContextCheck : SceneTree
             RetryGuard(1, true);
             gateTravel(peer, GateTravelResultSerializer.Serialize(
                 new GateTravelResultPacket(
-                    GateCatalog.Between(SectorId.Korad, SectorId.Jorak),
-                    SectorId.Korad,
+                    GateCatalog.Between(SectorId.S1_1, SectorId.S1_2),
+                    SectorId.S1_1,
                     false,
-                    GateTravelRejectReason.IntentRequired,
+                    GateTravelRejectReason.TooFar,
                     11,
                     Vector3.Zero)));
             // A rejected gate still locks movement until new context metadata arrives, even when
@@ -145,7 +145,7 @@ public partial class MovementContextCheck : SceneTree
             SendContext(1);
             Check(client.SendMoveToRequest(10f, 20f), "Rejected gate did not resume");
             Check(client.SendGateTravelRequest(
-                GateCatalog.Between(SectorId.Korad, SectorId.Jorak)),
+                GateCatalog.Between(SectorId.S1_1, SectorId.S1_2)),
                 "Second gate not sent");
             var ownPods = new TorvaRia.Shared.Packets.ShipPodEntry[]
                 { new(0, 5003, 3) };
@@ -164,8 +164,8 @@ public partial class MovementContextCheck : SceneTree
                   "Own pods not stored");
             gateTravel(peer, GateTravelResultSerializer.Serialize(
                 new GateTravelResultPacket(
-                    GateCatalog.Between(SectorId.Korad, SectorId.Jorak),
-                    SectorId.Jorak,
+                    GateCatalog.Between(SectorId.S1_1, SectorId.S1_2),
+                    SectorId.S1_2,
                     true,
                     GateTravelRejectReason.None,
                     12,
@@ -176,33 +176,33 @@ public partial class MovementContextCheck : SceneTree
             Check(!shipPods.ContainsKey(77u), "Remote Wing-Pods kept after the gate");
             // After an accepted gate, context with the old epoch 1 does not unlock movement; the
             // next line needs epoch 2.
-            SendContext(1, SectorId.Jorak);
+            SendContext(1, SectorId.S1_2);
             Blocked("Accepted gate reused epoch");
-            SendContext(2, SectorId.Jorak);
+            SendContext(2, SectorId.S1_2);
             Check(client.SendMovementInput(1f, 0f, 0f) &&
                   MovementInputSerializer.TryDeserialize(peer.Sent[^1], out movementPacket) &&
                   movementPacket!.MovementContextEpoch == 2,
                   "Gate epoch not used");
             lifecycle(peer, ShipLifecycleSerializer.Serialize(new ShipLifecyclePacket(
-                42, ShipLifecycleState.Wreck, 13, 0, 0, 0, RespawnFreeReason.Normal)));
+                42, ShipLifecycleState.Wreck, 13, 0, 0, 0, RespawnFreeReason.None)));
             // A wreck keeps movement locked even when the context matches the current epoch.
-            SendContext(2, SectorId.Jorak);
+            SendContext(2, SectorId.S1_2);
             Blocked("Wreck moved");
             lifecycle(peer, ShipLifecycleSerializer.Serialize(new ShipLifecyclePacket(
                 42, ShipLifecycleState.Active, 113, 0,
                 173, 0,
-                RespawnFreeReason.Normal)));
+                RespawnFreeReason.None)));
             // A respawn also needs a newer epoch: 2 is refused and 3 unlocks.
-            SendContext(2, SectorId.Jorak);
+            SendContext(2, SectorId.S1_2);
             Blocked("Respawn reused epoch");
-            SendContext(3, SectorId.Jorak);
+            SendContext(3, SectorId.S1_2);
             Check(client.SendMoveToRequest(10f, 20f) &&
                   MoveToRequestSerializer.TryDeserialize(peer.Sent[^1], out targetPacket) &&
                   targetPacket!.MovementContextEpoch == 3,
                   "Respawn epoch not used");
             RetryGuard(3, true);
             // A lower epoch is ignored, so movement stays unlocked and sends still carry epoch 3.
-            SendContext(1, SectorId.Jorak);
+            SendContext(1, SectorId.S1_2);
             Check(client.SendMovementInput(1f, 0f, 0f) &&
                   MovementInputSerializer.TryDeserialize(peer.Sent[^1], out movementPacket) &&
                   movementPacket!.MovementContextEpoch == 3,
