@@ -43,9 +43,9 @@ public partial class SafeZoneRingsPreview : SceneTree
 
             (SectorId Id, string Name)[] spawnSectors =
             [
-                (SectorId.HomeOneStation, "Home One Station"),
-                (SectorId.PirateSpawn, "Pirate Cinder Run"),
-                (SectorId.TraderSpawn, "Trader Midway Run"),
+                (SectorId.HomeOne, "Home One Station"),
+                (SectorId.S5_1, "Pirate Cinder Run"),
+                (SectorId.S5_2, "Trader Midway Run"),
             ];
 
             // Its own world keeps the preview apart from the root scene, and Always redraws every
@@ -65,11 +65,24 @@ public partial class SafeZoneRingsPreview : SceneTree
             SafeZoneRings safeZone = new SafeZoneRings();
             camera.AddChild(safeZone);
 
-            Check(backdrop.Preview(SectorId.HomeOneStation, true) == "Home One Station", "preview did not name the sector");
+            // The preview drives the project's own sector members: backdrop theme, stations, rings
+            // and gates follow the sector, and leaving the world clears them all. It returns the
+            // sector's name on the space map.
+            string Preview(SectorId sector, bool inWorld)
+            {
+                SectorId shown = inWorld ? sector : SectorId.None;
+                backdrop.LoadSectorTheme(shown);
+                stations.SetSector(shown);
+                safeZone.SetSector(shown);
+                gates.SetSector(shown);
+                return SpaceMapView.RegionName(sector);
+            }
+
+            Check(Preview(SectorId.HomeOne, true) == "Home One Station", "preview did not name the sector");
             // Anchor counts are read only after a process frame, so the safety layer has reacted
             // to the sector change.
             await ToSignal(this, SignalName.ProcessFrame);
-            Check(safeZone.AnchorCountForPreview >= 1, "Home One Station's supply bay did not win the safety anchor");
+            Check(safeZone.RingCount >= 1, "Home One Station's supply bay did not win the safety anchor");
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
             using (Image frame = viewport.GetTexture().GetImage())
             {
@@ -81,13 +94,13 @@ public partial class SafeZoneRingsPreview : SceneTree
             // expects at least one anchor; the other sectors expect none.
             for (int sector = 1; sector < spawnSectors.Length; sector++)
             {
-                backdrop.Preview(spawnSectors[sector].Id, true);
+                Preview(spawnSectors[sector].Id, true);
                 await ToSignal(this, SignalName.ProcessFrame);
-                Check(safeZone.AnchorCountForPreview == 0, $"{spawnSectors[sector].Name} has no storefront; its own station decks must carry the safety");
+                Check(safeZone.RingCount == 0, $"{spawnSectors[sector].Name} has no storefront; its own station decks must carry the safety");
                 await ToSignal(this, SignalName.ProcessFrame);
                 await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
                 using Image frame = viewport.GetTexture().GetImage();
-                // The enum name is lowercased, so PirateSpawn gives spawn-piratespawn.png.
+                // The enum name is lowercased, so S5_1 gives spawn-s5_1.png.
                 string slug = spawnSectors[sector].Id.ToString().ToLowerInvariant();
                 string path = System.IO.Path.Combine(args[0], $"spawn-{slug}.png");
                 Check(frame.SavePng(path) == Error.Ok, "capture save failed");
@@ -95,17 +108,16 @@ public partial class SafeZoneRingsPreview : SceneTree
             }
             // Gates share the corridor with the rings; leaving the world must clear the lane and
             // the stations together so nothing of the sanctuary survives a menu return.
-            backdrop.Preview(SectorId.HomeOneStation, true);
+            Preview(SectorId.HomeOne, true);
             await ToSignal(this, SignalName.ProcessFrame);
-            gates.SetGate(SectorVisualId.Create(SectorId.HomeOneStation), SectorId.TraderSpawn, "gate.return");
-            gates.SetGate(SectorVisualId.Create(SectorId.HomeOneStation), SectorId.Frontier, "gate.far");
+            gates.SetSector(SectorId.HomeOne);
             // One anchor for the storefront, plus one when the first gate group holds any gate, so
             // the expected count is 1 or 2.
-            Check(safeZone.AnchorCountForPreview == 1 + (gates.GetNode("gates").GetChild(0).GetChildCount() != 0 ? 1 : 0), "storefront plus on-lane gate");
-            backdrop.Preview(SectorId.HomeOneStation, false);
+            Check(safeZone.RingCount == 1 + (gates.GetNode("gates").GetChild(0).GetChildCount() != 0 ? 1 : 0), "storefront plus on-lane gate");
+            Preview(SectorId.HomeOne, false);
             await ToSignal(this, SignalName.ProcessFrame);
-            Check(safeZone.AnchorCountForPreview == 0, "safety layer survived leaving the world");
-            Check(stations.AnchorCountForPreview == 0, "stations survived leaving the world");
+            Check(safeZone.RingCount == 0, "safety layer survived leaving the world");
+            Check(!stations.HasStation, "stations survived leaving the world");
             Check(gates.GetNode("gates").GetChild(0).GetChildCount() == 0, "far gate survived leaving the world");
 
             GD.Print("PASS sanctuary previews: three rings at the storefront, one on the corridor gate, cleared with the world");
