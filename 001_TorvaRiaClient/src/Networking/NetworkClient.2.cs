@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using TorvaRia.Client.Configuration;
+using TorvaRia.Shared;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -183,16 +185,16 @@ public sealed partial class NetworkClient
 
         GD.Print(
             "[NET] Connessione a " +
-            "127.0.0.1:" +
-            "9050...");
+            $"{ClientNetworkConfiguration.ServerHost}:" +
+            $"{ProtocolConstants.ServerPort}...");
 
         // The connection timeout counts from the moment the connect request is issued.
         _connectionTimer.Restart();
         // The returned peer is stored at once, because incoming packets are only accepted from it.
         _udpServerPeer = _client.Connect(
-            "127.0.0.1",
-            9050,
-            "TorvaRiaWar");
+            ClientNetworkConfiguration.ServerHost,
+            ProtocolConstants.ServerPort,
+            ProtocolConstants.ConnectionKey);
         return true;
     }
 

@@ -26,12 +26,12 @@ public static class ChatWireRules
     public static bool IsValidChannel(ChatChannel channel) =>
         IsUserWritable(channel) || channel == ChatChannel.System;
 
-    /// <summary>Checks that a scope is canonical for its channel. Factions are 1-3; sectors are 1-4.</summary>
+    /// <summary>Checks that a scope is canonical for its channel. Factions are 1-3; sectors are the defined sector ids.</summary>
     public static bool IsValidScope(ChatChannel channel, byte scopeId) => channel switch
     {
         ChatChannel.Global or ChatChannel.System => scopeId == 0,
         ChatChannel.Faction => scopeId is >= 1 and <= 3,
-        ChatChannel.Sector => scopeId is >= 1 and <= 4,
+        ChatChannel.Sector => scopeId != 0 && Enum.IsDefined((SectorId)scopeId),
         _ => false,
     };
 

@@ -27,4 +27,21 @@ public class WireRulesTests
         frame[^7] = (byte)role;
         Assert.Equal(valid, ClanStateSerializer.TryDeserialize(frame, out _));
     }
+
+    [Theory]
+    [InlineData((byte)SectorId.S1_1, true)]
+    [InlineData((byte)SectorId.S4_5, true)]
+    [InlineData(0, false)]
+    [InlineData(4, false)]
+    public void SectorChatCarriesTheSectorIdAsScope(byte scope, bool valid)
+    {
+        var message = new ChatMessagePacket(ChatChannel.Sector, scope, 7, 1_700_000_000_000, false, "ciao");
+        if (!valid)
+        {
+            Assert.Throws<ArgumentException>(() => ChatMessageSerializer.Serialize(message));
+            return;
+        }
+        Assert.True(ChatMessageSerializer.TryDeserialize(ChatMessageSerializer.Serialize(message), out var read));
+        Assert.Equal(scope, read.ScopeId);
+    }
 }
