@@ -194,7 +194,7 @@ public partial class MissileBudgetCheck : Node
 						// of frame timing.
 						_budgetDurationSeconds = (now - _phaseStarted) / 1000.0;
 						_effects.Clear();
-						Call("StopImpactSounds");
+						Call("StopWorldAudio", true);
 						foreach (var laser in _lasers) laser.QueueFree();
 						_lasers.Clear();
 						if (_recording != null)
@@ -220,7 +220,7 @@ public partial class MissileBudgetCheck : Node
 					if (_cycleStarted == 0 || now - _cycleStarted >= 300)
 					{
 						_effects.Clear();
-						Call("StopImpactSounds");
+						Call("StopWorldAudio", true);
 						var center = _client.LocalPlayerSpatialState.Position;
 						for (uint index = 1; index <= 4; ++index)
 						{
