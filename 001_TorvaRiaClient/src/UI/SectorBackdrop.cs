@@ -45,7 +45,7 @@ internal sealed partial class SectorBackdrop : Node3D
         // The Environment is only created in _Ready, so this must not be called before the node is
         // ready.
         _worldEnvironment.Environment.BackgroundColor = BackgroundOf(sector);
-        _stars.Visible = !sectorHasArtwork && sector != SectorId.S4_5;
+        _stars.Visible = !sectorHasArtwork && sector != SectorId.None;
         // The old mesh is kept while hidden and is replaced on the next visible sector.
         if (_stars.Visible)
         {
@@ -59,7 +59,7 @@ internal sealed partial class SectorBackdrop : Node3D
             FactionId.Two => new Color(0.025f, 0.05f, 0.095f, 1f),
             FactionId.One => new Color(0.058f, 0.037f, 0.085f, 1f),
             FactionId.Three => new Color(0.023f, 0.065f, 0.07f, 1f),
-            FactionId.None when sector != SectorId.S4_5 => new Color(0.063f, 0.047f, 0.065f, 1f),
+            FactionId.None when sector != SectorId.None => new Color(0.063f, 0.047f, 0.065f, 1f),
             _ => NeutralBackground
         };
 

@@ -61,8 +61,8 @@ public class WorldVisualRulesTests
     {
         Assert.NotEqual(SectorBackdrop.BackgroundOf(SectorId.S1_1), SectorBackdrop.BackgroundOf(SectorId.S2_1));
         Assert.Equal(SectorBackdrop.BackgroundOf(SectorId.S3_1), SectorBackdrop.BackgroundOf(SectorId.S3_4));
-        // The protected station keeps the neutral sky; other unowned sectors get the dim one.
-        Assert.NotEqual(SectorBackdrop.BackgroundOf(SectorId.S4_5), SectorBackdrop.BackgroundOf(SectorId.S4_1));
+        // Outside the world keeps the neutral sky; unowned sectors get the dim one.
+        Assert.NotEqual(SectorBackdrop.BackgroundOf(SectorId.None), SectorBackdrop.BackgroundOf(SectorId.S4_1));
     }
 
     [Theory]
