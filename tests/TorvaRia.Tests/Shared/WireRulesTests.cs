@@ -1,3 +1,4 @@
+using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Xunit;
@@ -43,5 +44,17 @@ public class WireRulesTests
         }
         Assert.True(ChatMessageSerializer.TryDeserialize(ChatMessageSerializer.Serialize(message), out var read));
         Assert.Equal(scope, read.ScopeId);
+    }
+
+    [Theory]
+    [InlineData("ciao a tutti", "ciao a tutti", true)]
+    [InlineData("che C4ZZ0 dici", "che ***** dici", false)]
+    [InlineData("cazzone", "cazzone", true)]
+    [InlineData("pilota_cazzo123", "pilota_cazzo123", false)]
+    public void ChatFilterMasksWholeWordsAndNames(string text, string shown, bool nameAllowed)
+    {
+        Assert.Equal(shown, ChatFilter.Mask(text));
+        Assert.Equal(text != shown, ChatFilter.Contains(text));
+        Assert.Equal(nameAllowed, ChatFilter.IsNameAllowed(text));
     }
 }
