@@ -120,10 +120,10 @@ public partial class PostLoginScreen : Control
         _clanNameInput = new LineEdit { PlaceholderText = "Nome del clan", MaxLength = 64 };
         // Every keystroke re-runs RefreshClanUi, so the buttons that depend on these fields follow
         // what has been typed.
-        _clanNameInput.TextChanged += _ => RefreshClanUi();
+        _clanNameInput.TextChanged += _ => RefreshClanUi(force: true);
         _clanCreate.AddChild(_clanNameInput);
         _clanTagInput = new LineEdit { PlaceholderText = "Tag (sigla breve)", MaxLength = 16 };
-        _clanTagInput.TextChanged += _ => RefreshClanUi();
+        _clanTagInput.TextChanged += _ => RefreshClanUi(force: true);
         _clanCreate.AddChild(_clanTagInput);
         AddClanActionButton(_clanCreate, "CREA", ClanAction.Create);
         _clanCreate.AddChild(ClanBackLink());
@@ -137,7 +137,7 @@ public partial class PostLoginScreen : Control
         _clanPending = new RichTextLabel { CustomMinimumSize = new Vector2(ActionFeedbackWidth, 105), ScrollFollowing = false };
         _clanPendingBox.AddChild(_clanPending);
         _clanProposalPicker = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        _clanProposalPicker.ItemSelected += _ => RefreshClanUi();
+        _clanProposalPicker.ItemSelected += _ => RefreshClanUi(force: true);
         _clanPendingBox.AddChild(_clanProposalPicker);
         HFlowContainer proposalActions = new();
         _clanPendingBox.AddChild(proposalActions);
@@ -154,7 +154,7 @@ public partial class PostLoginScreen : Control
         _clanMembers = new RichTextLabel { CustomMinimumSize = new Vector2(ActionFeedbackWidth, 105), ScrollFollowing = false };
         _clanManage.AddChild(_clanMembers);
         _clanMemberPicker = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        _clanMemberPicker.ItemSelected += _ => RefreshClanUi();
+        _clanMemberPicker.ItemSelected += _ => RefreshClanUi(force: true);
         _clanManage.AddChild(_clanMemberPicker);
         HFlowContainer memberActions = new();
         _clanManage.AddChild(memberActions);
@@ -166,7 +166,7 @@ public partial class PostLoginScreen : Control
         HBoxContainer inviteRow = new();
         _clanManage.AddChild(inviteRow);
         _clanTargetUsername = new LineEdit { PlaceholderText = "Nickname del pilota", MaxLength = 32, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        _clanTargetUsername.TextChanged += _ => RefreshClanUi();
+        _clanTargetUsername.TextChanged += _ => RefreshClanUi(force: true);
         inviteRow.AddChild(_clanTargetUsername);
         AddClanActionButton(inviteRow, "INVITA", ClanAction.Invite);
         AddClanActionButton(inviteRow, "REVOCA", ClanAction.RevokeInvitation);
@@ -193,12 +193,12 @@ public partial class PostLoginScreen : Control
     }
 
     /// <summary>
-    /// Changing the path alone changes nothing on screen until RefreshClanUi runs.
+    /// The path leaves the clan version unchanged, so the refresh is forced to redraw the panel.
     /// </summary>
     private void SetClanPath(ClanPath path)
     {
         _clanPath = path;
-        RefreshClanUi();
+        RefreshClanUi(force: true);
     }
 
     private LinkButton ClanBackLink()
