@@ -394,7 +394,7 @@ public partial class PostLoginScreen
 
             if (key.Keycode == Key.H)
             {
-                RequestCpu(CpuEffect.Repair);
+                RequestCpu(CpuEffect.HomeJump);
                 GetViewport().SetInputAsHandled();
                 return;
             }
