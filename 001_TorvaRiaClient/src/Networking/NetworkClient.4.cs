@@ -395,11 +395,13 @@ public sealed partial class NetworkClient
         if (!attackerVisible || !targetVisible)
             return;
         _lastCombatHit = hit;
-        // Hits with no shield or hull damage (misses) are not queued.
-        if ((hit.ShieldDamage > 0f || hit.HullDamage > 0f))
+        var missed = hit.Outcome == CombatShotOutcome.Miss;
+        // Hits with no shield or hull damage are not queued unless they are misses, which the
+        // views draw as a beam and a miss text.
+        if ((hit.ShieldDamage > 0f || hit.HullDamage > 0f || missed))
         {
-            // The local hit sound is flagged only for the local player's hits.
-            if (hit.AttackerPlayerEntityId == PlayerEntityId)
+            // The local hit sound is flagged only for the local player's hits that did not miss.
+            if (!missed && hit.AttackerPlayerEntityId == PlayerEntityId)
                 _pendingLocalPvpHitSound = true;
             // The visual queue holds at most 32 hits. The oldest one is dropped to make room.
             if (_pendingPvpVisualHits.Count == 32)
@@ -458,12 +460,13 @@ public sealed partial class NetworkClient
             !_remotePlayerRegistry.Contains(hit.PlayerEntityId))
             return;
         _lastNpcCombatHit = hit;
-        // Only NpcToPlayer and PlayerToNpc hits with damage are queued, capped at 32 like player
-        // hits.
+        // Only NpcToPlayer and PlayerToNpc hits with damage, or misses, are queued, capped at 32
+        // like player hits.
         if ((hit.Direction == NpcCombatDirection.NpcToPlayer ||
              hit.Direction == NpcCombatDirection.PlayerToNpc) &&
             (hit.ShieldDamage > 0f ||
-             hit.HullDamage > 0f))
+             hit.HullDamage > 0f ||
+             hit.Outcome == CombatShotOutcome.Miss))
         {
             if (_pendingNpcVisualHits.Count == 32)
                 _pendingNpcVisualHits.Dequeue();
