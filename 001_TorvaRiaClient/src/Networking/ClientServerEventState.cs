@@ -79,7 +79,7 @@ public sealed class ClientServerEventState
                 list.Add(new ServerEventTimer(Event, Phase, secondsLeft));
             }
         }
-        // Phases sort by descending enum value, so running-first order depends on Running having
+        // Phases sort by descending enum value, so running-first order depends on Active having
         // the larger value.
         list.Sort((a, b) => a.Phase == b.Phase
             ? a.SecondsLeft.CompareTo(b.SecondsLeft)

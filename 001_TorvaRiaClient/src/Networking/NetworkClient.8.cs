@@ -810,7 +810,7 @@ public sealed partial class NetworkClient
         _authenticationTimer.Reset();
 
         RegisterResponsePacket response;
-        // An unreadable reply is treated as a rejection with MalformedRequest, so the state never
+        // An unreadable reply is treated as a rejection with InvalidRequest, so the state never
         // stays stuck in Authenticating.
         if (!RegistrationSerializer.TryDeserialize(data, out response))
         {

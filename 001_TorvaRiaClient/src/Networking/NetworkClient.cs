@@ -878,7 +878,7 @@ namespace TorvaRia.Client.Networking
 
         /// <summary>
         /// Field-name compatible Enlistment snapshot for UI that has always read Enlistment.
-        /// It delegates to the paired Initiation chain, whose record also adds track identity.
+        /// It delegates to the paired Front chain, whose record also adds track identity.
         /// </summary>
         public bool TryGetMissionChainState(out MissionChainStatePacket state)
             => TryGetMissionChainState(1, out state);

@@ -136,7 +136,7 @@ internal partial class GroupPanelView : PanelContainer
                 if (memberId == client.PlayerEntityId) names.Append(" (tu)");
                 else
                 {
-                    // The local player is left out of the picker, so Remove and TransferLeader
+                    // The local player is left out of the picker, so Remove and TransferLeadership
                     // never target oneself.
                     _groupSelectableMemberIds.Add(memberId);
                     _groupMemberPicker.AddItem($"#{memberId}");
@@ -162,7 +162,7 @@ internal partial class GroupPanelView : PanelContainer
         _groupAcceptButton!.Disabled = !hasInvitation;
         _groupDeclineButton!.Disabled = !hasInvitation;
         _groupLeaveButton!.Disabled = !groups.HasGroup;
-        // Remove and TransferLeader share this rule: leader only, with at least one other member.
+        // Remove and TransferLeadership share this rule: leader only, with at least one other member.
         _groupMemberPicker.Disabled = !isLeader || _groupSelectableMemberIds.Count == 0;
         _groupRemoveButton!.Disabled = _groupMemberPicker.Disabled;
         _groupTransferButton!.Disabled = _groupMemberPicker.Disabled;

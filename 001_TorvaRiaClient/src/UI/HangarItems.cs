@@ -270,7 +270,7 @@ internal static class HangarItems
                     ? $"{name} · CPU\n{CpuEffectText(cpu)}\nrimaste {item.Quantity}"
                     : $"{name} · CPU\n{CpuEffectText(cpu)}";
             default:
-                // Unknown kinds have already returned above, so only Laser and Generator reach
+                // Unknown kinds have already returned above, so only WeaponModule and EquipmentModule reach
                 // this branch.
                 var kind = item.Kind == InventoryEntryKind.WeaponModule ? "laser" : "generatore";
                 var head = $"{name} · {kind} · livello {item.UpgradeLevel}";

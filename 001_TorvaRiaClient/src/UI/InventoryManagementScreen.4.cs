@@ -449,7 +449,7 @@ public partial class InventoryManagementScreen
     /// </summary>
     internal static string? RecipeBlock(int productDefinitionId, IReadOnlyList<InventoryEntryPacket> entries)
     {
-        // Only Statistics-group products have ownership limits; every other product is never
+        // Only WingPod-group products have ownership limits; every other product is never
         // blocked here.
         if (ItemCraftCatalog.GroupOf(productDefinitionId) !=
             ItemCraftCatalog.EquipmentGroup.WingPod)

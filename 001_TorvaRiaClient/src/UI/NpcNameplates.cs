@@ -131,7 +131,7 @@ internal sealed partial class NpcNameplates : Node3D
         => _plates.TryGetValue(npcEntityId, out Plate? plate) ? plate.Label : null;
 
     /// <summary>
-    /// An unknown species is shown as "Alieno". Normal variants add nothing; any other variant
+    /// An unknown species is shown as "Alieno". Standard variants add nothing; any other variant
     /// appends its enum name in upper case.
     /// </summary>
     internal static string Compose(ushort speciesNetworkId, TorvaRia.Shared.Data.NpcVariant variant)

@@ -259,7 +259,7 @@ public partial class PostLoginScreen
             TrySendNearestGateTravel();
             return;
         }
-        // A gate in range wins, then a rift. Only when neither applies is the Earth CPU effect
+        // A gate in range wins, then a rift. Only when neither applies is the HomeJump CPU effect
         // requested.
         if (!TryUseContextRift()) RequestCpu(CpuEffect.HomeJump);
     }

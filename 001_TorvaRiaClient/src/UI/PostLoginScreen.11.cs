@@ -821,10 +821,10 @@ public partial class PostLoginScreen : Control
             return null;
         }
 
-        // Dial species share one static mesh instead of the alien mesh cache.
+        // Spaceball species share one static mesh instead of the alien mesh cache.
         if (species.Ai == NpcAiPattern.Spaceball)
         {
-            // Dial species get their mesh whatever the scale value.
+            // Spaceball species get their mesh whatever the scale value.
             scale = ShipVisualScale.Alien(species.Id, state.Variant);
             return SpaceballVisuals.Mesh;
         }

@@ -132,7 +132,7 @@ public partial class PostLoginScreen : Control
                         ? (_dropVisuals.TryGetValue(loot.LootEntityId, out var dropVisual) ? dropVisual : null)!
                         : (_resourceVisuals.TryGetValue(loot.LootEntityId, out var resourceVisual) ? resourceVisual : null)!;
                     // A missing or hidden visual skips the tractor and the baseline. A later
-                    // Collected for that loot then finds no baseline and shows no reward text.
+                    // Completed for that loot then finds no baseline and shows no reward text.
                     if (sourceVisual is null || !sourceVisual.Visible) continue;
                     _lootTractor.Begin(loot.Kind, loot.LootEntityId, sourceVisual, loot.CollectorEntityId);
                     // Baselines are kept only for the local player's pickups, so only those get

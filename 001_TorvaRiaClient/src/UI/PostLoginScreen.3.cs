@@ -182,7 +182,7 @@ public partial class PostLoginScreen : Control
             fireRed.ContentMarginLeft = fireRed.ContentMarginRight = 12f;
             fireRed.ContentMarginTop = fireRed.ContentMarginBottom = 6f;
             // The lookup throws if the action has no button yet, so this loop has to run after
-            // Expel, Leave and Disband are added above.
+            // Kick, Leave and Disband are added above.
             _clanActionButtons[emphatic].AddThemeStyleboxOverride("hover", fireRed);
             _clanActionButtons[emphatic].AddThemeColorOverride("font_hover_color", HudStyle.Fire);
         }

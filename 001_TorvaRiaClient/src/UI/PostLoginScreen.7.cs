@@ -11,7 +11,7 @@ public partial class PostLoginScreen
 {
     internal void RenderClanUi(ClientClanState clans, string username)
     {
-        // A clan with ClanId 0 counts as no clan here. RequestCreate and RequestJoin instead need
+        // A clan with ClanId 0 counts as no clan here. Create and Apply instead need
         // OwnClan present with ClanId 0, so a null OwnClan leaves both disabled.
         var hasOwn = clans.OwnClan is { ClanId: not 0 };
         // Being in a clan resets the path to Choice, so after leaving the player sees the choice

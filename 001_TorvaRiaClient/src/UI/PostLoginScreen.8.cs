@@ -112,7 +112,7 @@ public partial class PostLoginScreen
         foreach (KeyValuePair<uint, MeshInstance3D> entry in _npcVisuals)
         {
             MeshInstance3D npcVisual = entry.Value;
-            // NPC plates and bars are shown only for visible NPCs whose state is known and Alive.
+            // NPC plates and bars are shown only for visible NPCs whose state is known and Active.
             if (!npcVisual.Visible
                 || npcVisual.Mesh is null
                 || !client.Npcs.TryGetValue(entry.Key, out ClientNpcSpatialState npc)
@@ -636,7 +636,7 @@ public partial class PostLoginScreen
                 _requestedFireTargetId = 0;
             }
 
-            // An NPC target is kept only while its state is known and Alive.
+            // An NPC target is kept only while its state is known and Active.
             if (_selectedNpcTargetId != 0
                 && (!client.Npcs.TryGetValue(_selectedNpcTargetId, out ClientNpcSpatialState? npc)
                     || !npc.TryGetState(out NpcStatePacket npcState)

@@ -156,7 +156,7 @@ public partial class PostLoginScreen
             {
                 _audio.Play("ship/return_navigator");
             }
-            // Sound plays only for an activated Return, but every result gets a message.
+            // Sound plays only for an activated HomeJump, but every result gets a message.
             if (client.LastCpuActivateResult is { } cpuResult) {
                 ShowActionFeedback(DescribeCpuResult(cpuResult),
                     cpuResult.Code == CpuActivateCode.Accepted

@@ -20,7 +20,7 @@ public partial class PostLoginScreen
     private bool IsClanChatSelected() => _chatChannelPicker.GetSelectedId() == 6;
 
     /// <summary>
-    /// The scope selects which stored history is shown. Local and System share 0, and Faction uses
+    /// The scope selects which stored history is shown. Global and System share 0, and Faction uses
     /// the account faction or 0 while unknown. Sector uses the sector id cast to byte, and any
     /// other channel uses 255.
     /// </summary>

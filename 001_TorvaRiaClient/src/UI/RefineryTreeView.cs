@@ -28,7 +28,7 @@ internal sealed partial class RefineryTreeView : VBoxContainer
     private sealed record Recipe(ResourceRefineRecipe Id, Ore Output, Ore Main, Ore Side);
 
     /// <summary>
-    /// These are the inputs for one unit of output. With 25 Ferrite and 9 Silicium, Fergaspiro
+    /// These are the inputs for one unit of output. With 25 Ferrite and 9 Silicium, FerriteAndSiliciumToPyronite
     /// stays disabled because the side ore is below 10.
     /// </summary>
     private const int MainAmount = 20, SideAmount = 10;

@@ -573,7 +573,7 @@ internal static class RiftText
     {
         // An unknown rift falls back to the plain word in every message.
         string name = rift?.Name ?? "Rift";
-        // Built up front because both Enter and Prepare use the same level text.
+        // Built up front because both Enter and PrepareJump use the same level text.
         string level = rift == null ? "Livello troppo basso per questo portale." : $"Serve il livello {rift.MinLevel} per il {name}.";
         // These three answers are the same for every action, so they are handled before the
         // per-action switch.

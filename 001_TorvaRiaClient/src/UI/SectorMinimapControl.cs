@@ -133,7 +133,7 @@ internal static class SectorMinimapRadar
                 continue;
             }
 
-            // A player with no lifecycle packet yet is still shown. Only a known Destroyed state
+            // A player with no lifecycle packet yet is still shown. Only a known Wreck state
             // hides the ship.
             if (client.TryGetShipLifecycle(playerEntityId, out ShipLifecyclePacket lifecycle) &&
                 lifecycle.State == ShipLifecycleState.Wreck)

@@ -41,7 +41,7 @@ internal static class SpaceMapLayout
 	}
 	public static bool Contains(SpaceMapLevel level, SectorId sector) => Cells(level).ContainsKey(sector);
 	/// <summary>
-	/// X44 has cells on both levels but resolves to Lower here. Any sector in neither table, other
+	/// S4_4 has cells on both levels but resolves to Lower here. Any sector in neither table, other
 	/// than a rift slot, resolves to Upper.
 	/// </summary>
 	public static SpaceMapLevel LevelOf(SectorId sector) => LowerCells.ContainsKey(sector) || SectorTopology.IsRiftSlot(sector)

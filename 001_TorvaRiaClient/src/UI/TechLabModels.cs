@@ -107,7 +107,7 @@ internal static class WingPodLevelText
 
     public static string LevelUp(WingPodLevelUpPacket levelUp)
     {
-        // Builds a one-off Module entry only to reuse the hangar's naming of the module.
+        // Builds a one-off WingPodModule entry only to reuse the hangar's naming of the module.
         return $"{HangarItems.Name(new InventoryEntryPacket(InventoryEntryKind.WingPodModule,
             levelUp.DefinitionId, 1, levelUp.ModuleId, 0, -1, 0, -1, 0, 0))} " +
             $"salito al livello {levelUp.Level}";

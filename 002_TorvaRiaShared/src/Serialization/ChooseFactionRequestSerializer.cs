@@ -33,7 +33,7 @@ public static class ChooseFactionRequestSerializer
             return false;
         }
 
-        // Any byte can be cast to FactionId; only Solar, Armada and Kuiper pass IsPlayable.
+        // Any byte can be cast to FactionId; only One, Two and Three pass IsPlayable.
         var faction = (FactionId)data[1];
         if (!IsPlayable(faction))
         {

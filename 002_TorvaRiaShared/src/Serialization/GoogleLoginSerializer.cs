@@ -60,7 +60,7 @@ public static class GoogleLoginSerializer
         if (data.Length - 4 != urlLength ||
             !TryDecode(data.Slice(4, urlLength), MaxUrlBytes, out string url))
             return false;
-        // The status byte is cast unchecked; IsConsistent rejects values past Error.
+        // The status byte is cast unchecked; IsConsistent rejects values past InvalidRequest.
         var decoded = new GoogleLoginStartResponsePacket((GoogleLoginStartStatus)data[1], url);
         if (!IsConsistent(decoded)) return false;
         packet = decoded;

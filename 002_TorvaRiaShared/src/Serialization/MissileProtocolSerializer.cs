@@ -213,7 +213,7 @@ public static class MissileProtocolSerializer
         byte[] data = new byte[DespawnSize];
         data[0] = (byte)packet.Header.Type;
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(1, 4), packet.MissileEntityId);
-        // The reason byte must fall between ExpiredAtTarget and CanceledBySectorInstance, so this
+        // The reason byte must fall between Expired and Missed, so this
         // check depends on the enum order.
         data[5] = (byte)packet.Reason;
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(6, 8), packet.ServerTick);

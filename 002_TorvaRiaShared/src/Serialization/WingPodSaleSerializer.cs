@@ -60,7 +60,7 @@ public static class WingPodSaleSerializer
         packet.RequestId.TryWriteBytes(data.AsSpan(1, 16));
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(17, 8), packet.ModuleId);
         data[25] = (byte)packet.Code;
-        // The refund slot is always written; for codes other than Sold it holds 0.
+        // The refund slot is always written; for codes other than Accepted it holds 0.
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(26, 8), packet.Refund);
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(34, 8), packet.Solaris);
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(42, 8), packet.AetheriumCents);
