@@ -23,10 +23,10 @@ internal static class HudAmmo
 	[
 		LaserAmmunitionType.X1,
 		LaserAmmunitionType.X2,
-		LaserAmmunitionType.X4,
-		LaserAmmunitionType.X6,
-		LaserAmmunitionType.Syp2,
 		LaserAmmunitionType.X3,
+		LaserAmmunitionType.X4,
+		LaserAmmunitionType.Syp2,
+		LaserAmmunitionType.X6,
 	];
 	public static IReadOnlyList<string> Kinds { get; } = BuildKinds();
 	private static string[] BuildKinds()
@@ -84,15 +84,15 @@ internal static class HudAmmo
 	{
 		if (TryGetMissile(kind, out var definition)) return definition.ItemDefinitionId;
 		if (!TryGetLaser(kind, out var laser)) return 0;
-		// The ids are keyed by type, not by position in Lasers: X3 and Syp2 sit in the opposite
+		// The ids are keyed by type, not by position in Lasers: X6 and Syp2 sit in the opposite
 		// order there. An unknown kind gives 0.
 		return laser switch
 		{
 			LaserAmmunitionType.X1 => 2003,
 			LaserAmmunitionType.X2 => 2004,
-			LaserAmmunitionType.X4 => 2005,
-			LaserAmmunitionType.X6 => 2006,
-			LaserAmmunitionType.X3 => 2007,
+			LaserAmmunitionType.X3 => 2005,
+			LaserAmmunitionType.X4 => 2006,
+			LaserAmmunitionType.X6 => 2007,
 			LaserAmmunitionType.Syp2 => 2008,
 			_ => 0,
 		};
