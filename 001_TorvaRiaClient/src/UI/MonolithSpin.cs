@@ -11,7 +11,7 @@ internal static class MonolithSpin
 
     public static bool Spins(ushort speciesNetworkId)
     {
-        return NpcCatalog.TryGetByNetworkId(speciesNetworkId, out NpcSpecies species) && species.Ai == NpcAiPattern.RaidBoss;
+        return NpcCatalog.TryGetByNetworkId(speciesNetworkId, out NpcSpecies species) && species.Ai == NpcAiPattern.SpawnerHive;
     }
 
     public static float Yaw(ulong milliseconds)
