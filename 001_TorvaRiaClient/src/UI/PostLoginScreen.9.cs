@@ -66,7 +66,7 @@ public partial class PostLoginScreen
                     ServerEventBannerView.FactionBossLines(boss, new Vector2(localState.Position.X, localState.Position.Z)),
                     null);
             }
-            else if (client.CurrentSectorId == SpaceballSector && client.Spaceball.TryGet(now, out SpaceballStatePacket ball, out double ballSeconds))
+            else if (client.CurrentSectorId == SectorId.Central && client.Spaceball.TryGet(now, out SpaceballStatePacket ball, out double ballSeconds))
             {
                 // An unknown account faction falls back to faction value 0 rather than skipping
                 // the spaceball rows.
@@ -246,7 +246,7 @@ public partial class PostLoginScreen
             SectorMinimapView.DrawEncryptedCaches(canvas, map, caches);
         }
 
-        if (client.CurrentSectorId == SpaceballSector && client.Spaceball.TryGet(Time.GetTicksMsec() / 1000d, out SpaceballStatePacket ball, out _))
+        if (client.CurrentSectorId == SectorId.Central && client.Spaceball.TryGet(Time.GetTicksMsec() / 1000d, out SpaceballStatePacket ball, out _))
         {
             SectorMinimapView.DrawSpaceball(canvas, map, ball);
         }

@@ -1,5 +1,4 @@
 using TorvaRia.Client.Networking;
-using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -112,19 +111,11 @@ public partial class PostLoginScreen
         _groupTargetRing.ShowUnder(targetVisual, hostile: false);
     }
 
-    /// <summary>
-    /// The sector the spaceball event is played in, from the event catalog; None when the catalog
-    /// holds no such event.
-    /// </summary>
-    private static SectorId SpaceballSector
-        => EventCatalog.TryGet("spaceball", out ServerEventDefinition spaceball) && spaceball.Spaceball is { } ball
-            ? ball.Sector : SectorId.None;
-
     /// Porte della Spaceball: visibili solo nella Fortezza quando c'è uno stato di partita.
     private void RefreshSpaceballGoals(NetworkClient client)
     {
         // Visible is written only when it differs from the computed state.
-        var show = client.CurrentSectorId == SpaceballSector &&
+        var show = client.CurrentSectorId == SectorId.Central &&
                    client.Spaceball.TryGet(Time.GetTicksMsec() / 1000.0, out _, out _);
         foreach (var goal in _spaceballGoals)
             if (goal.Visible != show) goal.Visible = show;
