@@ -165,7 +165,7 @@ internal sealed partial class AlienExplosionEffect : Node3D
 
     /// <summary>An unshaded, transparent material for a burst piece, additive or
     /// mixed, optionally billboarded.</summary>
-    private static StandardMaterial3D Glow(Color color, Texture2D texture, bool billboard, bool additive) => new()
+    internal static StandardMaterial3D Glow(Color color, Texture2D? texture, bool billboard, bool additive) => new()
     {
         ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
         Transparency = BaseMaterial3D.TransparencyEnum.Alpha,

@@ -66,8 +66,8 @@ internal sealed partial class MissileVisualEffects : Node3D
             _trails[i] = new MeshInstance3D[RocketsMaximum];
             for (int r = 0; r < RocketsMaximum; r++)
             {
-                _rockets[i][r] = Part(_bodies[i], $"Rocket{r}", rocketMesh, Sprite(null, Colors.White, false, false));
-                _trails[i][r] = Part(_bodies[i], $"Trail{r}", trailMesh, Sprite(trailTexture, TrailColor, true, false));
+                _rockets[i][r] = Part(_bodies[i], $"Rocket{r}", rocketMesh, AlienExplosionEffect.Glow(Colors.White, null, false, false));
+                _trails[i][r] = Part(_bodies[i], $"Trail{r}", trailMesh, AlienExplosionEffect.Glow(TrailColor, trailTexture, true, false));
             }
             _exhausts[i] = new CpuParticles3D
             {
@@ -76,7 +76,7 @@ internal sealed partial class MissileVisualEffects : Node3D
                 LocalCoords = false,
                 Amount = 24,
                 Lifetime = 0.35d,
-                Mesh = new QuadMesh { Size = Vector2.One * 0.14f, Material = Sprite(ShipExplosionEffect.GlowTexture(), TrailColor, true, true) },
+                Mesh = new QuadMesh { Size = Vector2.One * 0.14f, Material = AlienExplosionEffect.Glow(TrailColor, ShipExplosionEffect.GlowTexture(), true, true) },
                 Gravity = Vector3.Zero,
                 InitialVelocityMin = 0f,
                 InitialVelocityMax = 0.2f,
@@ -84,9 +84,9 @@ internal sealed partial class MissileVisualEffects : Node3D
                 ScaleAmountMax = 1f,
             };
             _bodies[i].AddChild(_exhausts[i]);
-            _flashes[i] = Part(this, $"PooledMissileFlash_{i}", quad, Sprite(null, Colors.White, true, true));
-            _halos[i] = Part(this, $"PooledMissileHalo_{i}", plane, Sprite(ShipExplosionEffect.RingTexture(), Colors.White, false, true));
-            _statuses[i] = Part(this, $"PooledMissileStatus{i}", plane, Sprite(ShipExplosionEffect.RingTexture(), CryoColor, false, true));
+            _flashes[i] = Part(this, $"PooledMissileFlash_{i}", quad, AlienExplosionEffect.Glow(Colors.White, null, true, true));
+            _halos[i] = Part(this, $"PooledMissileHalo_{i}", plane, AlienExplosionEffect.Glow(Colors.White, ShipExplosionEffect.RingTexture(), false, true));
+            _statuses[i] = Part(this, $"PooledMissileStatus{i}", plane, AlienExplosionEffect.Glow(CryoColor, ShipExplosionEffect.RingTexture(), false, true));
         }
     }
 
@@ -303,19 +303,6 @@ internal sealed partial class MissileVisualEffects : Node3D
         _exhausts[slot].Emitting = false;
         _bodies[slot].Visible = false;
     }
-
-    private static StandardMaterial3D Sprite(Texture2D? texture, Color color, bool billboard, bool additive) => new()
-    {
-        ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
-        Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
-        BlendMode = additive ? BaseMaterial3D.BlendModeEnum.Add : BaseMaterial3D.BlendModeEnum.Mix,
-        CullMode = BaseMaterial3D.CullModeEnum.Disabled,
-        DisableFog = true,
-        AlbedoColor = color,
-        AlbedoTexture = texture,
-        BillboardMode = billboard ? BaseMaterial3D.BillboardModeEnum.Enabled : BaseMaterial3D.BillboardModeEnum.Disabled,
-        BillboardKeepScale = billboard,
-    };
 
     private static MeshInstance3D Part(Node3D parent, string name, Mesh mesh, Material material)
     {
