@@ -529,18 +529,8 @@ internal sealed partial class GateJumpSprite : Node3D
     {
         if (_quad != null) return;
         _sheet = FxTextureCatalog.Load(SheetPath);
-        _material = new StandardMaterial3D
-        {
-            ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
-            Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
-            BlendMode = BaseMaterial3D.BlendModeEnum.Add,
-            CullMode = BaseMaterial3D.CullModeEnum.Disabled,
-            BillboardMode = BaseMaterial3D.BillboardModeEnum.Enabled,
-            BillboardKeepScale = true,
-            DisableFog = true,
-            AlbedoTexture = _sheet ?? ShipExplosionEffect.GlowTexture(),
-            Uv1Scale = _sheet != null ? new Vector3(1f / SheetColumns, 1f / SheetColumns, 1f) : Vector3.One,
-        };
+        _material = AlienExplosionEffect.Glow(Colors.White, _sheet ?? ShipExplosionEffect.GlowTexture(), true, true);
+        _material.Uv1Scale = _sheet != null ? new Vector3(1f / SheetColumns, 1f / SheetColumns, 1f) : Vector3.One;
         _quad = new MeshInstance3D
         {
             Name = "Flash",
