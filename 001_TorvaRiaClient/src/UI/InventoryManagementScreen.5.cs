@@ -378,8 +378,8 @@ public partial class InventoryManagementScreen : Control
     }
 
     /// <summary>
-    /// A fleet card shows its ship in the hangar; pressing the shown one again goes back to the
-    /// ship in flight.
+    /// A fleet card shows its ship in the hangar and, for a parked ship, asks to activate it as
+    /// OnActivateShip does.
     /// </summary>
     private void ToggleShipInspection(int index)
     {
@@ -391,15 +391,13 @@ public partial class InventoryManagementScreen : Control
         long shipId = _shipEntries[index].ShipId;
         long activeShipId = _service.Client.TryGetEconomyState(out EconomyStatePacket economy) ? economy.ActiveShipId : 0;
         // As in OnShipPicked, 0 means the view follows the ship in flight.
-        _pickedShipId = shipId == activeShipId || shipId == _pickedShipId ? 0 : shipId;
-        int shown = _shipEntries.FindIndex(ship => ship.ShipId == (_pickedShipId == 0 ? activeShipId : shipId));
-        if (shown < 0)
-        {
-            return;
-        }
-
-        _ships.Select(shown, true);
+        _pickedShipId = shipId == activeShipId ? 0 : shipId;
+        _ships.Select(index, true);
         OnShipSelected();
+        if (_pickedShipId != 0)
+        {
+            OnActivateShip();
+        }
     }
 
     /// <summary>Square card: scene icon on top, a name label and an optional footer below.</summary>
