@@ -12,7 +12,7 @@ internal static class ModuleSlots
     /// <summary>
     /// Index i of Keys is the hotkey for slot i, so it must keep Count entries.
     /// </summary>
-    public static readonly Key[] Keys = [Key.F2, Key.F3, Key.F4];
+    public static readonly Key[] Keys = [Key.Q, Key.W, Key.E];
 
     public const string Veil = "optic_veil";
 
