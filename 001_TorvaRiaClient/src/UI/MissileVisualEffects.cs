@@ -156,6 +156,7 @@ internal sealed partial class MissileVisualEffects : Node3D
         Vector3 at = SectorSceneScale.ToScene(impact.Position);
         var material = (StandardMaterial3D)_flashes[slot].MaterialOverride;
         material.AlbedoTexture = FxTextureCatalog.Load(path);
+        material.AlbedoColor = Colors.White;
         material.Uv1Scale = sheet ? new Vector3(1f / SheetColumns, 1f / SheetColumns, 1f) : Vector3.One;
         material.Uv1Offset = Vector3.Zero;
         _flashSheet[slot] = sheet;
