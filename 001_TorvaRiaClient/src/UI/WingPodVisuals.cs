@@ -19,7 +19,7 @@ public partial class WingPodVisuals : Node3D
     /// <summary>A pod's size, as a fraction of its mesh length.</summary>
     private const float PodSizeFactor = 0.8f;
 
-    /// <summary>How quickly a pod swings to its ship's heading, in full turns per second at most.</summary>
+    /// <summary>How quickly a pod swings to its ship's heading, in radians per second at most.</summary>
     private const float TurnFollowRate = 8f;
 
     /// <summary>The rate, in metres a second, at which a pod gets to where its ship's array puts it, when the sender reshapes it.</summary>
@@ -349,12 +349,13 @@ public partial class WingPodVisuals : Node3D
                 continue;
             }
             EnsurePod(ship, playerEntityId, placed, pod.DefinitionId, pod.Level);
-            var ahead = Mathf.DegToRad(heading);
-            var sideways = ahead + (Mathf.Pi / 2);
-            var along = (scale[placed] * shipLength) + (direction[placed] * (PodSize(shipLength) * FormationSpread));
-            // This turns the ship-frame offset (X along the nose, Y across it) by the heading. At
-            // 0° the result is (along.X, -along.Y), and at 90° it is (along.Y, along.X). Its Y
-            // becomes the world Z below.
+            var ahead = -heading - (Mathf.Pi / 2);
+            var sideways = ahead - (Mathf.Pi / 2);
+            var along = (scale[placed] * shipLength) + (direction[placed] * (PodLength(shipLength) * FormationSpread));
+            // This turns the ship-frame offset (X along the nose, Y across it) by the heading, in
+            // radians as a Godot yaw: at 0 the nose is -Z and the right side +X, so the result is
+            // (along.Y, -along.X), and at π/2 it is (-along.X, -along.Y). Its Y becomes the world
+            // Z below.
             var target = new Vector2(
                 (along.X * Mathf.Cos(ahead)) - (along.Y * Mathf.Cos(sideways)),
                 (along.X * Mathf.Sin(ahead)) - (along.Y * Mathf.Sin(sideways)));
@@ -385,19 +386,19 @@ public partial class WingPodVisuals : Node3D
         else
         {
             var turn = heading - ship.Heading;
-            while (turn > 180f)
+            while (turn > Mathf.Pi)
             {
-                turn -= 360;
+                turn -= Mathf.Tau;
             }
-            while (turn <= -180f)
+            while (turn <= -Mathf.Pi)
             {
-                turn += 360;
+                turn += Mathf.Tau;
             }
 
-            // The difference is wrapped into (-180, 180] first, so going from 350° to 10° is +20°,
-            // not -340°. The step is then capped at 8 × 360 × delta, which is 48° at 1/60 s.
+            // The difference is wrapped into (-π, π] first, so going from 6 to 0.2 is about +0.48,
+            // not -5.8. The step is then capped at 8 × delta, which is 0.4 at 0.05 s.
             // ship.Heading itself is not kept in range; only the difference is wrapped.
-            ship.Heading += Mathf.Clamp(turn, -TurnFollowRate * 360 * delta, TurnFollowRate * 360 * delta);
+            ship.Heading += Mathf.Clamp(turn, -TurnFollowRate * delta, TurnFollowRate * delta);
         }
 
         // Every pod takes the eased heading.
@@ -405,8 +406,8 @@ public partial class WingPodVisuals : Node3D
         {
             if (pod is not null)
             {
-                // The heading turns the other way around Godot's Y axis, so the pod turns by its negation.
-                pod.RotationDegrees = new Vector3(0f, -ship.Heading, 0f);
+                // A pod's yaw is the heading less a quarter turn, the same rule as the imported hulls.
+                pod.Rotation = new Vector3(0f, ship.Heading - (Mathf.Pi / 2), 0f);
             }
         }
     }
