@@ -1,5 +1,6 @@
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
+using TorvaRia.Shared.Serialization;
 using Xunit;
 
 namespace TorvaRia.Tests.Data;
@@ -60,6 +61,7 @@ public class CatalogTests
         var masks = RiftCatalog.All.Where(rift => rift.Extractable).ToDictionary(rift => rift.NetworkId, _ => RiftPartsMask.Empty);
         var batch = RiftCatalog.SpinBatch(ember, 10, new RiftGeneratorState(0, false), masks, new Random(7));
         Assert.Equal(10, batch.Spins.Count);
+        Assert.True(RiftSpinSerializer.IsAllowedBatch(5));
         Assert.Equal("zenith_rift", RiftCatalog.Zenith.Id);
         Assert.Equal(55, RiftCatalog.Generator.Pricing.PriceFor(RiftDiscountFlags.All));
     }
