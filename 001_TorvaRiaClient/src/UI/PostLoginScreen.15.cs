@@ -18,7 +18,7 @@ public partial class PostLoginScreen : Control
         {
             var step = client.GetMissionTrack(track).CurrentStep;
             if (step is null) continue;
-            if (step.Objective == MissionObjective.VisitSector) return true;
+            if (step.Objective == MissionObjective.VisitGate) return true;
             // This step highlights only while the current sector is not accepted. If the account's
             // faction is unknown, it highlights nothing.
             if (step.Objective == MissionObjective.VisitSector
