@@ -24,18 +24,21 @@ internal static class SectorMinimapProjection
         world.Y >= WorldBounds.Position.Y && world.Y <= WorldBounds.End.Y;
 
     /// <summary>
-    /// The sector corners land MarkerPadding plus pad inside the map; points beyond the sector
-    /// clamp to that inset. X and Y scale independently.
+    /// The sector corners land MarkerPadding inside the map whatever the pad, so every marker of one
+    /// world point shares a pixel; the point is then kept pad further inside, and points beyond
+    /// the sector clamp to that inset. X and Y scale independently.
     /// </summary>
     public static Vector2 WorldToMap(Vector2 world, Rect2 map, float pad = 0f)
     {
-        var inset = new Vector2(MarkerPadding + pad, MarkerPadding + pad);
+        var inset = new Vector2(MarkerPadding, MarkerPadding);
         var t = ((world - WorldBounds.Position) / WorldBounds.Size).Clamp(Vector2.Zero, Vector2.One);
-        return map.Position + inset + t * (map.Size - inset * 2f);
+        var edge = inset + new Vector2(pad, pad);
+        return (map.Position + inset + t * (map.Size - inset * 2f)).Clamp(map.Position + edge, map.End - edge);
     }
 
     /// <summary>
-    /// Inverse of WorldToMap without pad; clicks in the margin clamp to the sector corner.
+    /// Inverse of WorldToMap whatever the pad, save where the pad clamped the point; clicks in the
+    /// margin clamp to the sector corner.
     /// </summary>
     public static Vector2 MapToWorld(Vector2 mapPoint, Rect2 map)
     {

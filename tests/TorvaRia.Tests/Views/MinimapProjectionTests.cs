@@ -19,6 +19,8 @@ public class MinimapProjectionTests
             var back = SectorMinimapProjection.MapToWorld(SectorMinimapProjection.WorldToMap(world, Map), Map);
             Assert.True(back.DistanceTo(world) < 0.05f, $"{world} -> {back}");
         }
+        // A padded marker (a gate, pad 8) lands where the unpadded point does, so a click on it moves there.
+        Assert.Equal(SectorMinimapProjection.WorldToMap(new(2550f, -2925f), Map), SectorMinimapProjection.WorldToMap(new(2550f, -2925f), Map, 8f));
         // A click in the 6 px margin clamps to the sector corner.
         Assert.Equal(new Vector2(-8500f, -4500f), SectorMinimapProjection.MapToWorld(Map.Position, Map));
     }
