@@ -69,7 +69,7 @@ public sealed class WssAuthenticationClient : IAsyncDisposable
     {
         await _socket.ConnectAsync(_endpoint, cancellationToken);
         var request = ConnectRequestSerializer.Serialize(
-            new ConnectRequestPacket(111));
+            new ConnectRequestPacket(TorvaRia.Shared.ProtocolConstants.CurrentProtocolVersion));
         await _socket.SendAsync(new ArraySegment<byte>(request), WebSocketMessageType.Binary, endOfMessage: true, cancellationToken);
         var response = new ConnectResponsePacket();
         if (!ConnectResponseSerializer.TryDeserialize(await ReceiveMessageAsync(cancellationToken), out response))
