@@ -75,7 +75,7 @@ public partial class FleetShipsCheck : SceneTree
             }
 
             // The size classes, against the lengths above.
-            Check(L(ShipType.Strider) < L(ShipType.Dart) && L(ShipType.Dart) < L(ShipType.Raptor),
+            Check(L(ShipType.Dart) < L(ShipType.Strider) && L(ShipType.Strider) < L(ShipType.Raptor),
                 "Strider non fra Dart e Raptor");
             foreach (ShipType t in new[] { ShipType.Prospector, ShipType.Lancer, ShipType.Warden })
                 Check(L(t) > L(ShipType.Raptor) && L(t) < L(ShipType.Titan), $"{t} non fra Raptor e Titan");
