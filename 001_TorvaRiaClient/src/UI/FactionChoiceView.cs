@@ -74,7 +74,7 @@ internal sealed partial class FactionChoiceView : CenterContainer
 
         var group = new ButtonGroup();
         for (var i = 0; i < Factions.Length; i++)
-            _cards[i] = Card(i, group);
+            _grid.AddChild(_cards[i] = Card(i, group));
 
         _confirm = new Button
         {
