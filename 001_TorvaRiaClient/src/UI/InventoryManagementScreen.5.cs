@@ -298,6 +298,7 @@ public partial class InventoryManagementScreen : Control
         for (int index = 0; index < _shipEntries.Count; index++)
         {
             InventoryEntryPacket entry = _shipEntries[index];
+            int shipIndex = index;
             bool active = entry.ShipId == activeShipId;
             // The byte cast keeps only the low 8 bits: a DefinitionId of 300 becomes 44. Ships
             // without an item icon fall back to the shop's ship tab icon.
@@ -309,7 +310,7 @@ public partial class InventoryManagementScreen : Control
                 Disabled = active,
                 FocusMode = FocusModeEnum.None,
             };
-            actionButton.Pressed += () => ToggleShipInspection(index);
+            actionButton.Pressed += () => ToggleShipInspection(shipIndex);
             if (active)
             {
                 actionButton.AddThemeColorOverride("font_disabled_color", HudStyle.Accent);
@@ -343,7 +344,7 @@ public partial class InventoryManagementScreen : Control
                 var hover = HudStyle.Glow(new Color(HudStyle.Accent, 0.6f), border: 1);
                 card.MouseEntered += () => glow.AddThemeStyleboxOverride("panel", hover);
                 card.MouseExited += () => glow.AddThemeStyleboxOverride("panel", new StyleBoxEmpty());
-                card.Pressed += () => ToggleShipInspection(index);
+                card.Pressed += () => ToggleShipInspection(shipIndex);
                 card.TooltipText = "Attiva questa nave";
             }
 
