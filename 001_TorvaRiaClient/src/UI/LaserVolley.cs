@@ -128,10 +128,10 @@ internal sealed partial class LaserVolley : Node3D
 		}
 		for (int i = 0; i < cannonCount; i++)
 		{
-			_cores[i] = Part(beamMesh, beamVisual, $"Core{i}");
+			_cores[i] = Part(beamMesh, _beamMaterial?.Duplicate() as Material ?? beamVisual, $"Core{i}");
 			_halos[i] = Part(haloMesh, halo, $"Halo{i}");
 			_muzzles[i] = Part(burstMesh, muzzle, $"Muzzle{i}");
-			_trails[i] = Part(beamMesh, _trailMaterial ?? (Material)halo, $"Trail{i}");
+			_trails[i] = Part(beamMesh, _trailMaterial?.Duplicate() as Material ?? halo, $"Trail{i}");
 			_trails[i].Visible = false;
 		}
 	}
@@ -226,12 +226,12 @@ internal sealed partial class LaserVolley : Node3D
 			if (_beamMaterial != null)
 			{
 				// Camera-facing sprites; the texture tiles along the beam length.
-				SetSprite(_cores[shot], _beamMaterial, mid, travel, head - tail, width);
+				SetSprite(_cores[shot], (StandardMaterial3D)_cores[shot].MaterialOverride, mid, travel, head - tail, width);
 				_halos[shot].Visible = false;
 				// The dim trail covers up to 1.4 × trailLength behind the tail and never starts
 				// before the muzzle.
 				float tailStart = Mathf.Max(0, tail - trailLength * 1.4f);
-				SetSprite(_trails[shot], _trailMaterial!, origin + travel * (tail + tailStart) * .5f, travel, tail - tailStart, width * .7f);
+				SetSprite(_trails[shot], (StandardMaterial3D)_trails[shot].MaterialOverride, origin + travel * (tail + tailStart) * .5f, travel, tail - tailStart, width * .7f);
 			}
 			else
 			{
