@@ -128,8 +128,8 @@ internal sealed partial class RadiationZoneVisuals : Node3D
             int next = (corner + 1) % 4;
             // Two triangles per side; the material culls back faces, so the
             // winding decides which way the ring faces.
-            Triangle(surface, inner[corner], inner[next], outer[next]);
-            Triangle(surface, inner[corner], outer[next], outer[corner]);
+            Triangle(surface, inner[corner], outer[next], inner[next]);
+            Triangle(surface, inner[corner], outer[corner], outer[next]);
         }
         return surface.Commit();
     }
