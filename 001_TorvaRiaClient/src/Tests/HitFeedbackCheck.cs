@@ -240,6 +240,8 @@ public partial class HitFeedbackCheck : SceneTree
         marker.Name = "FacingMarker";
         standard.AddChild(marker);
         ShipVeil.Apply(standard, true);
+        // The veil swaps the instance-wide style for its translucent copy too.
+        Material? veiledStyle = standard.MaterialOverride;
 
         // Records the per-surface veil materials, so they can be compared after the flash.
         Material?[] baseMaterials = new Material[standard.Mesh!.GetSurfaceCount()];
@@ -258,7 +260,7 @@ public partial class HitFeedbackCheck : SceneTree
                     <= 0.2801f,
             "lampo del giocatore remoto assente o pieno");
         Check(
-            standard.MaterialOverride == style && standard.MaterialOverlay == overlay,
+            standard.MaterialOverride == veiledStyle && standard.MaterialOverlay == overlay,
             "il lampo non deve toccare stile e velo della nave");
         for (int surface = 0; surface < baseMaterials.Length; surface++)
             Check(

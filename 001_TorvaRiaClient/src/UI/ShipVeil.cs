@@ -25,17 +25,29 @@ internal static class ShipVeil
     /// </summary>
     private static readonly Dictionary<Material, Material> Veiled = new();
     private static Material _fallback;
+    private const string SourceMeta = "veil_source";
 
     public static void Apply(MeshInstance3D target, bool veiled)
     {
         Mesh mesh = target?.Mesh;
         if (mesh is null) return;
+        Material own = target.HasMeta(SourceMeta)
+            ? target.GetMeta(SourceMeta).As<Material>()
+            : target.MaterialOverride;
+        if (own is not null)
+        {
+            // The instance-wide override wins over surface overrides, so it is swapped too and
+            // its original kept so it can be restored.
+            if (veiled) target.SetMeta(SourceMeta, own);
+            else target.RemoveMeta(SourceMeta);
+            target.MaterialOverride = veiled ? VeiledCopy(own) : own;
+        }
         for (int i = 0; i < mesh.GetSurfaceCount(); i++)
         {
             // Passing null when not veiled clears the override and restores the mesh's own
             // materials.
             target.SetSurfaceOverrideMaterial(i,
-                veiled ? VeiledCopy(target.MaterialOverride ?? mesh.SurfaceGetMaterial(i)) : null);
+                veiled ? VeiledCopy(own ?? mesh.SurfaceGetMaterial(i)) : null);
         }
     }
 
