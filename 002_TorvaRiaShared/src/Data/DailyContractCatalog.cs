@@ -264,7 +264,7 @@ public static class DailyContractCatalog
             experience is < 0 or > 100_000_000L ||
             boosterDuration < 0 ||
             boosterDuration > BoosterCatalog.MaximumSecondsPerKind ||
-            cipherKeys is < 0 or > MaximumAllCompletedRiftTickets ||
+            cipherKeys < 0 || cipherKeys > MaximumCipherKeys ||
             aetherium is < 0 or > 10000)
         {
             throw new InvalidDataException(
