@@ -95,8 +95,8 @@ public static class AbilitySerializer
         uint targetId = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(34, sizeof(uint)));
         uint caster = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(RequestSize, sizeof(uint)));
         ushort duration = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(42, sizeof(ushort)));
-        // Reading also rejects a caster whose id equals the target id.
-        if (caster == 0 || caster == targetId || !IsValid(abilityId, kind, targetId))
+        // Reading applies the same checks as writing.
+        if (caster == 0 || !IsValid(abilityId, kind, targetId))
         {
             return false;
         }

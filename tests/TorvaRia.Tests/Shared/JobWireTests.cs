@@ -148,6 +148,15 @@ public class JobWireTests
         else Assert.Throws<ArgumentException>(() => GroupActionRequestSerializer.Serialize(new GroupActionRequestPacket(action, target)));
     }
 
+    // Job 14: an ability effect reads back whole, one that a pilot casts on its own ship too.
+    [Fact]
+    public void AbilityEffectOnTheCaster()
+    {
+        var effect = new AbilityFxPacket(42, "restoration_beacon", 3000, AbilityTargetKind.Player, 42);
+        Assert.True(AbilitySerializer.TryDeserializeFx(AbilitySerializer.Serialize(effect), out var read));
+        Assert.Equal(effect, read);
+    }
+
     // Job 34: a wing-pod level-up never names the first level.
     [Fact]
     public void WingPodLevelUp()
