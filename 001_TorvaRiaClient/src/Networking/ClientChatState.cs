@@ -5,7 +5,7 @@ namespace TorvaRia.Client.Networking;
 
 /// <summary>
 /// Cached lossy chat slices for local and zone channels. This is cache state
-/// only: drawing, input, and sending belong to later GUI phases.
+/// only: drawing and input belong to the UI, and sending to NetworkClient.
 /// </summary>
 public sealed class ClientChatState
 {

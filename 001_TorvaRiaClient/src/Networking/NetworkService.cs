@@ -50,7 +50,7 @@ namespace TorvaRia.Client.Networking
     GD.Print("[NET] NetworkService inizializzato.");
     GD.Print(BuildInfo.StartupLine());
 
-            // A partire dalla schermata di accesso (Fase S1-M6.1). La connessione si apre
+            // A partire dalla schermata di accesso. La connessione si apre
             // quando serve per la prima volta: Login, Registra o Entra con Google (Reconnect).
             GD.Print("[NET] Nessuna connessione all'avvio: si collega con Login, Registra o Google.");
 }
