@@ -390,7 +390,7 @@ public sealed partial class NetworkClient
         }
 
         if (_authenticationTimer.ElapsedMilliseconds
-            < 5000)
+            < ClientNetworkConfiguration.AuthenticationTimeoutMilliseconds)
         {
             return;
         }
@@ -441,7 +441,7 @@ public sealed partial class NetworkClient
                 Stopwatch.Frequency;
 
             if (waitingMilliseconds
-                < 10000d)
+                < ClientNetworkConfiguration.PendingPingTimeoutMilliseconds)
             {
                 continue;
             }
@@ -530,7 +530,7 @@ public sealed partial class NetworkClient
         }
 
         ConnectRequestPacket packet = new(
-            111);
+            ProtocolConstants.CurrentProtocolVersion);
 
         byte[] data =
             ConnectRequestSerializer.Serialize(

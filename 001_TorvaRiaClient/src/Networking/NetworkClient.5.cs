@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
+using TorvaRia.Client.Configuration;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -725,7 +726,7 @@ public sealed partial class NetworkClient
 
         // Timeout of 5000 ms from when the connection timer was started.
         if (_connectionTimer.ElapsedMilliseconds
-            < 5000)
+            < ClientNetworkConfiguration.ConnectionTimeoutMilliseconds)
         {
             return;
         }
@@ -735,7 +736,7 @@ public sealed partial class NetworkClient
 
         GD.PrintErr(
             $"[NET] Timeout connessione dopo " +
-            $"{5000} ms.");
+            $"{ClientNetworkConfiguration.ConnectionTimeoutMilliseconds} ms.");
         LastAttemptFailed = true;
 
         SetState(ClientConnectionState.TimedOut);
@@ -755,7 +756,7 @@ public sealed partial class NetworkClient
         }
 
         if (_handshakeTimer.ElapsedMilliseconds
-            < 5000)
+            < ClientNetworkConfiguration.HandshakeTimeoutMilliseconds)
         {
             return;
         }
@@ -764,7 +765,7 @@ public sealed partial class NetworkClient
 
         GD.PrintErr(
             $"[NET] Timeout handshake dopo " +
-            $"{5000} ms.");
+            $"{ClientNetworkConfiguration.HandshakeTimeoutMilliseconds} ms.");
         LastAttemptFailed = true;
 
         SetState(ClientConnectionState.TimedOut);
@@ -783,7 +784,7 @@ public sealed partial class NetworkClient
             return;
         }
 
-        if (_pingTimer.ElapsedMilliseconds < 2000)
+        if (_pingTimer.ElapsedMilliseconds < ClientNetworkConfiguration.PingIntervalMilliseconds)
         {
             return;
         }
