@@ -77,7 +77,7 @@ public sealed partial class NetworkClient
             // The FX queue holds at most 16 entries. When full, the oldest is dequeued before the
             // new one is added, so a 17th effect evicts the first. _lastAbilityFx always holds the
             // newest.
-            case PacketType.AbilityFx: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && AbilitySerializer.TryDeserializeFx(data, out var abilityFx)) { _lastAbilityFx = abilityFx; AbilityFxVersion++; if (_abilityFxQueue.Count >= 16) _abilityFxQueue.Dequeue(); _abilityFxQueue.Enqueue(abilityFx); } break;
+            case PacketType.AbilityFx: if (channelNumber == 0 && deliveryMethod == DeliveryMethod.ReliableOrdered && fromPeer == _serverPeer && IsAuthenticated && IsInWorld && AbilitySerializer.TryDeserializeFx(data, out var abilityFx)) { _lastAbilityFx = abilityFx; AbilityFxVersion++; if (_abilityFxQueue.Count >= AbilityFxQueueCapacity) _abilityFxQueue.Dequeue(); _abilityFxQueue.Enqueue(abilityFx); } break;
             // The formation sound plays only when an earlier state exists and its array id
             // differs. The first state after login and same-id updates stay silent. The comparison
             // must run before _arrayState is overwritten.

@@ -404,7 +404,7 @@ public sealed partial class NetworkClient
             if (!missed && hit.AttackerPlayerEntityId == PlayerEntityId)
                 _pendingLocalPvpHitSound = true;
             // The visual queue holds at most 32 hits. The oldest one is dropped to make room.
-            if (_pendingPvpVisualHits.Count == 32)
+            if (_pendingPvpVisualHits.Count == MaximumPendingPvpVisualHits)
                 _pendingPvpVisualHits.Dequeue();
             _pendingPvpVisualHits.Enqueue(hit);
         }
@@ -468,7 +468,7 @@ public sealed partial class NetworkClient
              hit.HullDamage > 0f ||
              hit.Outcome == CombatShotOutcome.Miss))
         {
-            if (_pendingNpcVisualHits.Count == 32)
+            if (_pendingNpcVisualHits.Count == MaximumPendingNpcVisualHits)
                 _pendingNpcVisualHits.Dequeue();
             _pendingNpcVisualHits.Enqueue(hit);
         }

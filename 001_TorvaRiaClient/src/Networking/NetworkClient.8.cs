@@ -462,7 +462,7 @@ public sealed partial class NetworkClient
         }
 
         // The queue holds at most 16 rewards. When it is full, the oldest is dropped to make room.
-        if (_killRewards.Count >= 16)
+        if (_killRewards.Count >= KillRewardQueueCapacity)
         {
             _killRewards.Dequeue();
         }

@@ -33,7 +33,7 @@ public sealed partial class NetworkClient
     /// A request counts as pending for only 3 seconds after sending, so an answer that never comes
     /// cannot block respawning for good.
     /// </summary>
-    public bool HasPendingRespawnRequest => _respawnRequestTimestamp != 0 && Stopwatch.GetElapsedTime(_respawnRequestTimestamp).TotalSeconds < 3;
+    public bool HasPendingRespawnRequest => _respawnRequestTimestamp != 0 && Stopwatch.GetElapsedTime(_respawnRequestTimestamp).TotalSeconds < RespawnRequestRetrySeconds;
     public bool CanRequestRespawn => IsLocalShipDestroyed && !HasPendingRespawnRequest && !(TryGetLocalRespawnQuote(out var respawnQuote) && respawnQuote.IsWaiting)
         && CurrentState == ClientConnectionState.Connected && IsAuthenticated && _serverPeer?.ConnectionState == global::LiteNetLib.ConnectionState.Connected;
     public uint RespawnVersion { get; private set; }
