@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TorvaRia.Shared.Packets;
+using TorvaRia.Shared.Serialization;
 
 namespace TorvaRia.Client.Networking;
 
@@ -50,7 +51,7 @@ public sealed class ClientGroupMarkers
             // Unsigned subtraction: if now is earlier than the receive time, age wraps to a huge
             // value and the ping is hidden. Pings show for under 6000 ms.
             ulong age = nowMilliseconds - ping.ReceivedMilliseconds;
-            if (ping.Packet.SectorId == sector && age < 6000UL)
+            if (ping.Packet.SectorId == sector && age < GroupMarkerRules.PingDurationMilliseconds)
             {
                 yield return (ping.Packet, age);
             }
@@ -63,7 +64,7 @@ public sealed class ClientGroupMarkers
         // The target shows for under 60000 ms, with the same wraparound. An expired target is only
         // hidden here, not removed.
         if (_target is { } current && current.SectorId == sector &&
-            nowMilliseconds - _targetReceivedMilliseconds < 60000UL)
+            nowMilliseconds - _targetReceivedMilliseconds < GroupMarkerRules.TargetLifetimeMilliseconds)
         {
             target = current;
             return true;

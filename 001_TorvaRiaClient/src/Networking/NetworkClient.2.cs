@@ -36,7 +36,7 @@ public sealed partial class NetworkClient
     private readonly Dictionary<uint, ShipLifecyclePacket> _remoteShipLifecycles = new();
 
     private readonly int[] _missileStock = new int[256];
-    private readonly ulong[] _missileReadyTicks = new ulong[4];
+    private readonly ulong[] _missileReadyTicks = new ulong[TorvaRia.Shared.Data.MissileCatalog.CooldownSlotCount];
     private uint _nextMissileRequestSequence = 1;
 
     private readonly Queue<AbilityFxPacket> _abilityFxQueue = new();

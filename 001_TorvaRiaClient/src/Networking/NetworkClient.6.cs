@@ -250,7 +250,7 @@ public sealed partial class NetworkClient
     {
         // Quantity must be within 1..100000, and the mineral must be loadable into the chosen
         // piece.
-        if (!CanManageInventory || HasPendingRefinementLoad || quantity < 1 || quantity > 100000 ||
+        if (!CanManageInventory || HasPendingRefinementLoad || quantity < 1 || quantity > TorvaRia.Shared.Data.FoundryRefinement.MaximumLoadQuantity ||
             !TorvaRia.Shared.Data.FoundryRefinement.CanLoad(mineral, piece)) return false;
         Guid id = Guid.NewGuid();
         _serverPeer!.Send(RefinementPieceSerializer.Serialize(new RefinementLoadRequestPacket(id, piece, mineral, quantity)), 0, LiteNetLib.DeliveryMethod.ReliableOrdered);

@@ -648,7 +648,7 @@ public sealed partial class NetworkClient
     /// Floored at 0, so 7 recorded attempts give 0 left, not -2.
     /// </summary>
     public int GoogleCodeAttemptsLeft =>
-        Math.Max(0, 5 - GoogleCodeAttempts);
+        Math.Max(0, GoogleLoginConfirmation.MaxAttempts - GoogleCodeAttempts);
     public bool GoogleCodePending { get; private set; }
     public bool GoogleCodeRejected { get; private set; }
 

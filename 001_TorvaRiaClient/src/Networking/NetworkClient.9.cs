@@ -22,7 +22,7 @@ public sealed partial class NetworkClient
             // packet arrived. Example: 100 ticks left is 5 s, and if it arrived 1.5 s ago that
             // leaves 3.5 s. The result never drops below 0, and a zero receive timestamp subtracts
             // nothing.
-            waitSeconds = Math.Max(0, (lifecycle.RespawnAtTick - lifecycle.ServerTick) / 20.0
+            waitSeconds = Math.Max(0, (lifecycle.RespawnAtTick - lifecycle.ServerTick) / ClientRenderClock.ServerTicksPerSecond
                 - (_localLifecycleReceivedAt == 0 ? 0 : Stopwatch.GetElapsedTime(_localLifecycleReceivedAt).TotalSeconds));
         }
         quote = new LocalRespawnQuote(lifecycle.RespawnCostAetherium, waitSeconds, lifecycle.RespawnFreeReason);

@@ -149,7 +149,7 @@ public sealed class SmoothnessMeter
 
         // Positive is how long the render position waits for the server at that moment, negative is
         // extrapolating past the last snapshot. Extrapolation a little is expected with clock holds.
-        var slack = (latestTick - targetTick) / 20.0 * 1000.0;
+        var slack = (latestTick - targetTick) / ClientRenderClock.ServerTicksPerSecond * 1000.0;
         _minimumSlackMilliseconds = Math.Min(_minimumSlackMilliseconds, slack);
         _slackSum += slack;
         _slackSamples++;
@@ -159,7 +159,7 @@ public sealed class SmoothnessMeter
         {
             // A 16.7 ms frame expects 0.33 ticks. Under 0.083 counts as a hold and over 0.67
             // counts as a skip.
-            var expected = deltaSeconds * 20.0;
+            var expected = deltaSeconds * ClientRenderClock.ServerTicksPerSecond;
             var advanced = targetTick - _lastTarget;
             if (advanced < expected * 0.25)
             {

@@ -37,7 +37,7 @@ public sealed class WssAuthenticationClient : IAsyncDisposable
             }
             // FromHexString throws on non-hex text or an odd length. SHA-256 produces 32 bytes.
             var pin = Convert.FromHexString(loopbackCertificateSha256);
-            if (pin.Length != 32)
+            if (pin.Length != SHA256.HashSizeInBytes)
             {
                 throw new ArgumentException(
                     "SHA-256 del certificato non valido.",

@@ -75,7 +75,7 @@ public sealed class WssClientTransportPeer : IClientTransportPeer, IAsyncDisposa
         // FromHexString throws on non-hex text or an odd length. 64 hex digits give the 32 bytes
         // of a SHA-256 digest.
         var pin = Convert.FromHexString(loopbackCertificateSha256);
-        if (pin.Length != 32)
+        if (pin.Length != SHA256.HashSizeInBytes)
         {
             throw new ArgumentException("SHA-256 del certificato non valido.",
                 nameof(loopbackCertificateSha256));
@@ -274,7 +274,7 @@ public sealed class WssClientTransportPeer : IClientTransportPeer, IAsyncDisposa
     private static void ClearPasswordPacket(byte[] data)
     {
         // Only packets whose first byte is 5 are zeroed. Other packets are left as they are.
-        if (data.Length != 0 && data[0] == 5)
+        if (data.Length != 0 && data[0] == (byte)TorvaRia.Shared.Packets.PacketType.LoginRequest)
         {
             CryptographicOperations.ZeroMemory(data);
         }
