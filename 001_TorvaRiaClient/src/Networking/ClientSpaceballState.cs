@@ -26,7 +26,7 @@ public sealed class ClientSpaceballState
             NetworkClient.Sound("world/spaceball_goal");
             // Score one is checked first, then two. Team three is assumed when neither rose, so it
             // wins no tie.
-            LastScorer = (FactionId)(byte)(packet.ScoreOne > previous.ScoreOne ? 1
+            LastScorer = (FactionId)(packet.ScoreOne > previous.ScoreOne ? 1
                 : packet.ScoreTwo > previous.ScoreTwo ? 2 : 3);
         }
         _state = packet;

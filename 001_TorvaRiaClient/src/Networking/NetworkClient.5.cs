@@ -596,9 +596,7 @@ public sealed partial class NetworkClient
         var elapsedTicks = Stopwatch.GetTimestamp() - sentAt;
         // Converts Stopwatch ticks to milliseconds. For example, 450000 ticks at a frequency of
         // 10000000 gives 45.0 ms.
-        var rtt = elapsedTicks * 1000.0 / Stopwatch.Frequency;
-
-        LastRttMilliseconds = rtt;
+        LastRttMilliseconds = elapsedTicks * 1000.0 / Stopwatch.Frequency;
         // The entry is removed after use, so a duplicate pong for the same sequence is reported as
         // unexpected.
         _pendingPings.Remove(pong.SequenceId);

@@ -71,8 +71,7 @@ public sealed class WssAuthenticationClient : IAsyncDisposable
         var request = ConnectRequestSerializer.Serialize(
             new ConnectRequestPacket(TorvaRia.Shared.ProtocolConstants.CurrentProtocolVersion));
         await _socket.SendAsync(new ArraySegment<byte>(request), WebSocketMessageType.Binary, endOfMessage: true, cancellationToken);
-        var response = new ConnectResponsePacket();
-        if (!ConnectResponseSerializer.TryDeserialize(await ReceiveMessageAsync(cancellationToken), out response))
+        if (!ConnectResponseSerializer.TryDeserialize(await ReceiveMessageAsync(cancellationToken), out var response))
         {
             throw new InvalidDataException("ConnectResponse WSS non valida.");
         }
@@ -103,9 +102,8 @@ public sealed class WssAuthenticationClient : IAsyncDisposable
             // send succeeds.
             CryptographicOperations.ZeroMemory(request);
         }
-        LoginResponsePacket response = new();
         if (!LoginResponseSerializer.TryDeserialize(
-                await ReceiveMessageAsync(cancellationToken), out response))
+                await ReceiveMessageAsync(cancellationToken), out LoginResponsePacket response))
         {
             throw new InvalidDataException("LoginResponse WSS non valida.");
         }
