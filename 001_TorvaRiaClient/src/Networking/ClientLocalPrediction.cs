@@ -185,12 +185,12 @@ public sealed class ClientLocalPrediction
             // Commands are applied in history order once their estimated server arrival falls
             // within the tick being replayed. Estimated arrival is send time relative to snapshot
             // receipt plus half the RTT, never under one tick.
-            while (history.TryGetAt(index, out ClientMoveToCommand expired) &&
+            while (history.TryGetAt(index, out ClientMoveToCommand arrived) &&
                    Math.Max(TickIntervalSeconds,
-                       (expired.FirstSentTimestamp - receivedTimestamp) / (double)Stopwatch.Frequency + halfRttSeconds)
+                       (arrived.FirstSentTimestamp - receivedTimestamp) / (double)Stopwatch.Frequency + halfRttSeconds)
                    <= tick * TickIntervalSeconds + 1e-9)
             {
-                _target = ClampTarget(new Vector2(expired.DestinationX, expired.DestinationZ));
+                _target = ClampTarget(new Vector2(arrived.DestinationX, arrived.DestinationZ));
                 index++;
             }
 
@@ -228,11 +228,11 @@ public sealed class ClientLocalPrediction
     /// </summary>
     public Vector3 ConstrainVisualPosition(Vector3 position)
     {
-        // Holds the target point at the position's height, not a direction.
-        var directionToTarget = new Vector3(_target.X, position.Y, _target.Y);
+        // The target point, at the position's height.
+        var targetPoint = new Vector3(_target.X, position.Y, _target.Y);
         // Distance past the target along the last heading. It is positive only when the position
         // lies beyond the target.
-        float overshoot = Vector3.Dot(position - directionToTarget, _lastTravelDirection);
+        float overshoot = Vector3.Dot(position - targetPoint, _lastTravelDirection);
         if (overshoot > 0.0f)
         {
             position -= _lastTravelDirection * overshoot;

@@ -96,7 +96,7 @@ public sealed partial class NetworkClient
 
     private readonly Dictionary<
         (LeaderboardCategory, LeaderboardScope),
-        (LeaderboardPacket Packet, uint ReceivedClientSeconds)> _leaderboards = new();
+        (LeaderboardPacket Packet, uint Version)> _leaderboards = new();
 
     private readonly LeaderboardRequestThrottle _leaderboardThrottle = new();
 

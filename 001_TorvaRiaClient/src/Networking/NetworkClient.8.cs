@@ -550,8 +550,8 @@ public sealed partial class NetworkClient
         {
             return false;
         }
-        leaderboard = cached.Item1;
-        version = cached.Item2;
+        leaderboard = cached.Packet;
+        version = cached.Version;
         return true;
     }
 

@@ -76,7 +76,7 @@ public readonly record struct MissionTrackState(
     {
         var states = new Dictionary<byte, MissionChainStatePacket>();
         // A null state leaves the dictionary empty, so Resolve returns the Waiting phase.
-        if (state is { } various) states[various.ChainId] = various;
+        if (state is { } chainState) states[chainState.ChainId] = chainState;
         return Resolve(track, states);
     }
 }

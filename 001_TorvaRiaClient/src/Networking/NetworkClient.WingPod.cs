@@ -16,7 +16,7 @@ public sealed partial class NetworkClient
         // the world, which is the audience the event promises.
         if (_serverPeer is null || !ReferenceEquals(fromPeer, _serverPeer) ||
             !IsAuthenticated || !IsInWorld ||
-            !WingPodLevelUpSerializer.TryDeserialize(data, out var up)) return;
-        WingPodLevelUpReceived?.Invoke(up);
+            !WingPodLevelUpSerializer.TryDeserialize(data, out var levelUp)) return;
+        WingPodLevelUpReceived?.Invoke(levelUp);
     }
 }
