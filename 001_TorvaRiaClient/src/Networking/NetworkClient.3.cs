@@ -5,9 +5,6 @@ using Godot;
 using System;
 using TorvaRia.Shared.Serialization;
 using TorvaRia.Shared.Packets;
-using PlayerEntity = Godot.Node3D;
-using ProjectileEntity = Godot.Node3D;
-using NpcEntity = Godot.Node3D;
 using System.Linq;
 
 namespace TorvaRia.Client.Networking;

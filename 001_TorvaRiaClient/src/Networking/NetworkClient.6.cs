@@ -4,7 +4,6 @@ using System.Threading;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
-using GodotTimer = Godot.Timer;
 
 namespace TorvaRia.Client.Networking;
 
