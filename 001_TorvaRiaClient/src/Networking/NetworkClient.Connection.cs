@@ -36,7 +36,7 @@ public sealed partial class NetworkClient
     private readonly Dictionary<uint, ShipLifecyclePacket> _remoteShipLifecycles = new();
 
     private readonly int[] _missileStock = new int[256];
-    private readonly ulong[] _missileReadyTicks = new ulong[4];
+    private readonly ulong[] _missileReadyTicks = new ulong[TorvaRia.Shared.Data.MissileCatalog.CooldownSlotCount];
     private uint _nextMissileRequestSequence = 1;
 
     private readonly Queue<AbilityFxPacket> _abilityFxQueue = new();
@@ -96,7 +96,7 @@ public sealed partial class NetworkClient
 
     private readonly Dictionary<
         (LeaderboardCategory, LeaderboardScope),
-        (LeaderboardPacket Packet, uint ReceivedClientSeconds)> _leaderboards = new();
+        (LeaderboardPacket Packet, uint Version)> _leaderboards = new();
 
     private readonly LeaderboardRequestThrottle _leaderboardThrottle = new();
 
@@ -390,7 +390,7 @@ public sealed partial class NetworkClient
         }
 
         if (_authenticationTimer.ElapsedMilliseconds
-            < 5000)
+            < ClientNetworkConfiguration.AuthenticationTimeoutMilliseconds)
         {
             return;
         }
@@ -441,7 +441,7 @@ public sealed partial class NetworkClient
                 Stopwatch.Frequency;
 
             if (waitingMilliseconds
-                < 10000d)
+                < ClientNetworkConfiguration.PendingPingTimeoutMilliseconds)
             {
                 continue;
             }
@@ -530,7 +530,7 @@ public sealed partial class NetworkClient
         }
 
         ConnectRequestPacket packet = new(
-            111);
+            ProtocolConstants.CurrentProtocolVersion);
 
         byte[] data =
             ConnectRequestSerializer.Serialize(

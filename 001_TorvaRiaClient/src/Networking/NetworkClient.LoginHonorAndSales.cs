@@ -462,7 +462,7 @@ public sealed partial class NetworkClient
         }
 
         // The queue holds at most 16 rewards. When it is full, the oldest is dropped to make room.
-        if (_killRewards.Count >= 16)
+        if (_killRewards.Count >= KillRewardQueueCapacity)
         {
             _killRewards.Dequeue();
         }
@@ -550,8 +550,8 @@ public sealed partial class NetworkClient
         {
             return false;
         }
-        leaderboard = cached.Item1;
-        version = cached.Item2;
+        leaderboard = cached.Packet;
+        version = cached.Version;
         return true;
     }
 

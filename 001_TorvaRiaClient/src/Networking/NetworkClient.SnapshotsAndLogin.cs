@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
+using TorvaRia.Client.Configuration;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -595,9 +596,7 @@ public sealed partial class NetworkClient
         var elapsedTicks = Stopwatch.GetTimestamp() - sentAt;
         // Converts Stopwatch ticks to milliseconds. For example, 450000 ticks at a frequency of
         // 10000000 gives 45.0 ms.
-        var rtt = elapsedTicks * 1000.0 / Stopwatch.Frequency;
-
-        LastRttMilliseconds = rtt;
+        LastRttMilliseconds = elapsedTicks * 1000.0 / Stopwatch.Frequency;
         // The entry is removed after use, so a duplicate pong for the same sequence is reported as
         // unexpected.
         _pendingPings.Remove(pong.SequenceId);
@@ -725,7 +724,7 @@ public sealed partial class NetworkClient
 
         // Timeout of 5000 ms from when the connection timer was started.
         if (_connectionTimer.ElapsedMilliseconds
-            < 5000)
+            < ClientNetworkConfiguration.ConnectionTimeoutMilliseconds)
         {
             return;
         }
@@ -735,7 +734,7 @@ public sealed partial class NetworkClient
 
         GD.PrintErr(
             $"[NET] Timeout connessione dopo " +
-            $"{5000} ms.");
+            $"{ClientNetworkConfiguration.ConnectionTimeoutMilliseconds} ms.");
         LastAttemptFailed = true;
 
         SetState(ClientConnectionState.TimedOut);
@@ -755,7 +754,7 @@ public sealed partial class NetworkClient
         }
 
         if (_handshakeTimer.ElapsedMilliseconds
-            < 5000)
+            < ClientNetworkConfiguration.HandshakeTimeoutMilliseconds)
         {
             return;
         }
@@ -764,7 +763,7 @@ public sealed partial class NetworkClient
 
         GD.PrintErr(
             $"[NET] Timeout handshake dopo " +
-            $"{5000} ms.");
+            $"{ClientNetworkConfiguration.HandshakeTimeoutMilliseconds} ms.");
         LastAttemptFailed = true;
 
         SetState(ClientConnectionState.TimedOut);
@@ -783,7 +782,7 @@ public sealed partial class NetworkClient
             return;
         }
 
-        if (_pingTimer.ElapsedMilliseconds < 2000)
+        if (_pingTimer.ElapsedMilliseconds < ClientNetworkConfiguration.PingIntervalMilliseconds)
         {
             return;
         }
