@@ -5,14 +5,14 @@ using TorvaRia.Shared.Packets;
 using Godot;
 
 /// <summary>
-/// First-login faction picker — PLAN.md §13.2: "la prima login mostra tre card: Ares Syndicate /
-/// Aegis Directorate / Helios Collective con foto e slogan → conferma". The choice is permanent and
+/// First-login faction picker: three cards (Ares Syndicate / Aegis Directorate / Helios Collective)
+/// with emblem and motto, then a confirm button. The choice is permanent and
 /// sets the player's home, so both the cards and the confirm button sit behind an explicit step.
 /// </summary>
 internal sealed partial class FactionChoiceView : CenterContainer
 {
     /// <summary>Below this viewport width the three cards stack in one column instead of a row — a
-    /// phone-size window cannot fit three emblem+text cards side by side (PLAN.md §14).</summary>
+    /// phone-size window cannot fit three emblem+text cards side by side.</summary>
     public const float NarrowWidth = 760f;
 
     /// <summary>The picked faction; <see cref="FactionId.None"/> while nothing is chosen yet.</summary>

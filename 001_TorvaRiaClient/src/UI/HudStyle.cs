@@ -96,7 +96,7 @@ internal static partial class HudStyle
         return box;
     }
 
-    /// Tier-3 polished ornament: accent border + soft outer glow (shadow size
+    /// Polished ornament: accent border + soft outer glow (shadow size
     /// doubles as a glow when offset is zero). Use for fleet tiles, quest
     /// cards, objective banners.
     public static StyleBoxFlat Glow(Color color, int border = 2, int shadow = 6, float fill = 0.0f)
@@ -169,7 +169,7 @@ internal static partial class HudStyle
         return box;
     }
 
-    // Tier-3 status badge: a compact pill with a colored outline - the label
+    // Status badge: a compact pill with a colored outline - the label
     // next to a quest number or a fleet tile's role. Filled subtle to read as
     // a chip, outlined strongly to read as a tag.
     public static StyleBoxFlat Badge(Color fill, Color line)

@@ -203,8 +203,7 @@ internal sealed partial class LootTractorEffects : Node3D
         // shape is measured: asteroid/fragment/boss drops are one MeshInstance3D itself,
         // while a wrecked ship's drop is the empty wreck-root Node3D with the cube as its
         // CHILD, at origin — so `loot.Mesh` is null and `loot.GetAabb()` comes out empty
-        // and `.Size` spins forever at 1000000 (proven by a malformed import that crashed
-        // a 3b VideoTest before reaching its report, and by damage-crate-2).
+        // and `.Size` spins forever at 1000000.
         MeshInstance3D cube = loot;
         // The child is used only when the first child is a mesh instance that actually has a mesh.
         if (loot.GetChildCount() > 0
@@ -548,7 +547,7 @@ internal sealed partial class LootTractorEffects : Node3D
             case 1100: name = "minerali"; break; // ore notification keeps its resource name
             default:
                 if (AlienOreDrops.TryGetOre(itemDefinitionId, out ore)) { name = ore.ToString(); break; }
-                // Laser ammo (measured: "oggetto #2003" while rig 3 was live).
+                // Laser ammo.
                 switch (itemDefinitionId)
                 {
                     case 2003: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X1); break;
@@ -588,7 +587,7 @@ internal sealed partial class LootTractorEffects : Node3D
         => "+" + quantity.ToString("N0", ItalianCulture) + " " + name;
 
     /// <summary>Must be read BEFORE applying the result: projecting first always matched and
-    /// silenced every server notification — invisible in a 3 s capture, empty by Phase 5.</summary>
+    /// silenced every server notification.</summary>
     internal static int CargoAmount(in ShipCargoStatePacket cargo, ResourceType ore) => ore switch
     {
         ResourceType.Ferrite => cargo.Ferrite,
