@@ -170,14 +170,14 @@ internal sealed class DropVisualPool
     {
         switch (itemDefinitionId)
         {
-            case 1100: return DropVisualKind.LootCrate;
-            case 1101: return DropVisualKind.FerriteCrate;
-            case 1102: return DropVisualKind.SiliciumCrate;
-            case 1103: return DropVisualKind.CobaltCrate;
-            case 1104: return DropVisualKind.PyroniteCrate;
-            case 1105: return DropVisualKind.CryoniteCrate;
-            case 1002: return DropVisualKind.VoidShards;
-            case 1001 or 1003: return DropVisualKind.LootCrate;
+            case AlienOreDrops.CrateId: return DropVisualKind.LootCrate;
+            case AlienOreDrops.FerriteCrateId: return DropVisualKind.FerriteCrate;
+            case AlienOreDrops.SiliciumCrateId: return DropVisualKind.SiliciumCrate;
+            case AlienOreDrops.CobaltCrateId: return DropVisualKind.CobaltCrate;
+            case AlienOreDrops.PyroniteCrateId: return DropVisualKind.PyroniteCrate;
+            case AlienOreDrops.CryoniteCrateId: return DropVisualKind.CryoniteCrate;
+            case ItemCraftCatalog.VoidShardsId: return DropVisualKind.VoidShards;
+            case ItemCraftCatalog.BasicMaterialId or ItemCraftCatalog.ChronoAlloyId: return DropVisualKind.LootCrate;
             default: return CacheKindOf(sector);
         }
     }
@@ -294,9 +294,9 @@ internal sealed class DropVisualPool
     {
         switch (itemDefinitionId)
         {
-            case 1100: return $"{quantity} minerali";
-            case 9001: return $"{quantity} crediti";
-            case 9002: return $"{quantity} Aetherium";
+            case AlienOreDrops.CrateId: return $"{quantity} minerali";
+            case WorldCacheCatalog.CreditsRewardId: return $"{quantity} crediti";
+            case WorldCacheCatalog.AetheriumRewardId: return $"{quantity} Aetherium";
             // Booster nella cassa: nome e durata, non "oggetto #" fuori catalogo.
             default:
                 if (BoosterCatalog.TryGetByRewardId(itemDefinitionId, out var booster))
@@ -318,7 +318,7 @@ internal sealed class DropVisualPool
                 // 2003 to 2006 map to x1 to x4; 2007 is x6, not x5.
                 return $"{quantity} munizioni x{itemDefinitionId - 2002}";
             case 2007: return $"{quantity} munizioni x6";
-            case 1008: return $"{quantity} Ticket Rift";
+            case ItemCraftCatalog.RiftTicketId: return $"{quantity} Ticket Rift";
             default:
                 if (ItemCraftCatalog.TryGetMaterialDataId(itemDefinitionId, out var material))
                 {

@@ -86,7 +86,7 @@ internal static class HangarItems
     {
         // This id is checked before both catalogues, so it always shows this fixed name, even if
         // the missile catalogue has an entry for it.
-        if (definitionId == 2002)
+        if (definitionId == MissileRules.AmmunitionItemDefinitionId)
         {
             return "Razzi";
         }
@@ -340,11 +340,11 @@ internal static class HangarItems
         // Only these material ids have a specific use. Every other material gets the generic text.
         return definitionId switch
         {
-            1002 => "sintesi molecolare: 100 per un Vortex Repeater, 150 per una Solar Lance, 200 per un Graviton Driver, 150 per un Quantum Barrier Mk3, 150 per un Wing-Pod speciale, 500 per uno scafo Prime. I Void Shards cadono da Apex Shard e Hive Monolith (x-6, x-7); in futuro anche nel Null-Space.",
-            1003 => "sintesi molecolare: 250 per uno scafo Prime",
-            1004 => "Tech Lab: 1 per ogni potenziamento dal livello 13",
-            1007 => "apre una Encrypted Cache · si compra nel Negozio",
-            1008 => "un giro del Generatore del Rift al posto di 100 AET (Pannello di controllo › Rift Nexus) · esce dalle casse premio",
+            ItemCraftCatalog.VoidShardsId => "sintesi molecolare: 100 per un Vortex Repeater, 150 per una Solar Lance, 200 per un Graviton Driver, 150 per un Quantum Barrier Mk3, 150 per un Wing-Pod speciale, 500 per uno scafo Prime. I Void Shards cadono da Apex Shard e Hive Monolith (x-6, x-7); in futuro anche nel Null-Space.",
+            ItemCraftCatalog.ChronoAlloyId => "sintesi molecolare: 250 per uno scafo Prime",
+            ItemCraftCatalog.SynthCoolantId => "Tech Lab: 1 per ogni potenziamento dal livello 13",
+            ItemCraftCatalog.CipherKeyId => "apre una Encrypted Cache · si compra nel Negozio",
+            ItemCraftCatalog.RiftTicketId => "un giro del Generatore del Rift al posto di 100 AET (Pannello di controllo › Rift Nexus) · esce dalle casse premio",
             _ => "materiale di sintesi",
         };
     }

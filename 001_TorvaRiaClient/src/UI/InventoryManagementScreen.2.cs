@@ -536,7 +536,7 @@ public partial class InventoryManagementScreen : Control
     static string MaterialName(int definitionId)
         => definitionId switch
         {
-            1008 => "Ticket Rift",
+            ItemCraftCatalog.RiftTicketId => "Ticket Rift",
             _ => ItemCraftCatalog.TryGetMaterialDataId(definitionId, out var dataId)
                 ? dataId : $"materiale #{definitionId}",
         };

@@ -184,10 +184,10 @@ namespace TorvaRia.Client.UI
             _upgradeStatus.Text = "Potenziamento · " + name + ": livello " + target.UpgradeLevel + " → " + next + " di " + maximum
                 + " · " + ItemCraftCatalog.UpgradePrice(target.UpgradeLevel).ToString("N0", ItalianCulture) + " Solaris";
             // The coolant requirement is keyed on the level being reached; it costs one unit of
-            // material definition 1004.
+            // the SynthCoolantId material.
             if (ItemCraftCatalog.RequiresCoolant(next))
             {
-                _upgradeStatus.Text += " · " + 1 + " " + MaterialName(1004) + " (ne hai " + OwnedMaterial(1004).ToString("N0", ItalianCulture) + ")";
+                _upgradeStatus.Text += " · " + 1 + " " + MaterialName(ItemCraftCatalog.SynthCoolantId) + " (ne hai " + OwnedMaterial(ItemCraftCatalog.SynthCoolantId).ToString("N0", ItalianCulture) + ")";
             }
             if (client.HasPendingUpgrade)
             {

@@ -432,7 +432,7 @@ public partial class InventoryManagementScreen
                 // the current level.
                 if (ItemCraftCatalog.RequiresCoolant(module.Level + 1))
                 {
-                    requirements.Add(MaterialNeed(1004, 1));
+                    requirements.Add(MaterialNeed(ItemCraftCatalog.SynthCoolantId, 1));
                 }
             }
 

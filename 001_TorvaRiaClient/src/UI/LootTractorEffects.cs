@@ -539,12 +539,12 @@ internal sealed partial class LootTractorEffects : Node3D
         string name;
         switch (itemDefinitionId)
         {
-            case 9001: name = "Solaris"; break;
-            case 9002: name = "Aetherium"; break;
-            case 1002: name = "Schegge del Vuoto"; break;
-            case 1007: name = quantity == 1 ? "chiave cifrata" : "chiavi cifrate"; break;
-            case 1008: name = "Ticket Rift"; break;
-            case 1100: name = "minerali"; break; // ore notification keeps its resource name
+            case WorldCacheCatalog.CreditsRewardId: name = "Solaris"; break;
+            case WorldCacheCatalog.AetheriumRewardId: name = "Aetherium"; break;
+            case ItemCraftCatalog.VoidShardsId: name = "Schegge del Vuoto"; break;
+            case ItemCraftCatalog.CipherKeyId: name = quantity == 1 ? "chiave cifrata" : "chiavi cifrate"; break;
+            case ItemCraftCatalog.RiftTicketId: name = "Ticket Rift"; break;
+            case AlienOreDrops.CrateId: name = "minerali"; break; // ore notification keeps its resource name
             default:
                 if (AlienOreDrops.TryGetOre(itemDefinitionId, out ore)) { name = ore.ToString(); break; }
                 // Laser ammo.
