@@ -162,7 +162,7 @@ internal sealed partial class AbilityEffects : Node3D
 
         // The shortest run is one 16-frame cycle; the caller's own duration counts when it is
         // the longer of the two.
-        double oneCycle = 16.0 / look.Fps;
+        double oneCycle = Frames / look.Fps;
         slot.EntityId = entityId;
         slot.Look = look;
         slot.StaysWhereVanished = staysWhereVanished;
@@ -264,7 +264,7 @@ internal sealed partial class AbilityEffects : Node3D
         {
             // A cloak outliving its ship: play out at the last known point, but no longer
             // than the end of the current cycle.
-            double framePeriod = 16.0 / slot.Look.Fps;
+            double framePeriod = Frames / slot.Look.Fps;
             // framePeriod is a whole 16-frame cycle, not one frame. The cap only ever shortens the
             // lifetime, to the end of the current cycle. Example for Cloak at 14 fps: the period
             // is about 1.143 s, and at age 2.0 the new end is 2.0 + 1.143 − 0.857 ≈ 2.286 s.

@@ -11,7 +11,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
     public const float NarrowSlotSide = 40f;
 
     private readonly string[] _slots = HudAmmo.Defaults();
-    private readonly HotbarSlot[] _buttons = new HotbarSlot[7];
+    private readonly HotbarSlot[] _buttons = new HotbarSlot[HudAmmo.SlotCount];
     private readonly GridContainer _grid;
     private readonly System.Collections.Generic.Dictionary<string, Button> _choices = [];
     private string _settingsPath = string.Empty;
@@ -50,11 +50,11 @@ internal sealed partial class AmmoBarView : HBoxContainer
         // The empty-string choice acts as an eraser and is keyed as "" in _choices.
         Palette.AddChild(Choice(string.Empty, group));
 
-        _grid = new GridContainer { Name = "AmmoSlots", Columns = 7, MouseFilter = MouseFilterEnum.Ignore };
+        _grid = new GridContainer { Name = "AmmoSlots", Columns = HudAmmo.SlotCount, MouseFilter = MouseFilterEnum.Ignore };
         _grid.AddThemeConstantOverride("h_separation", 4);
         _grid.AddThemeConstantOverride("v_separation", 4);
         AddChild(_grid);
-        for (var i = 0; i < 7; i++) _grid.AddChild(Slot(i));
+        for (var i = 0; i < HudAmmo.SlotCount; i++) _grid.AddChild(Slot(i));
 
         ConfigButton = new Button
         {
@@ -70,7 +70,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
     {
         _settingsPath = settingsPath;
         // Only the first seven entries are taken, so Load must return at least seven.
-        System.Array.Copy(HudAmmo.Load(settingsPath), _slots, 7);
+        System.Array.Copy(HudAmmo.Load(settingsPath), _slots, HudAmmo.SlotCount);
         RefreshSlots();
     }
 
@@ -78,7 +78,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
     {
         _narrow = narrow;
         // Narrow mode wraps the seven slots into rows of 4 and 3.
-        _grid.Columns = narrow ? 4 : 7;
+        _grid.Columns = narrow ? 4 : HudAmmo.SlotCount;
         var side = narrow ? NarrowSlotSide : WideSlotSide;
         foreach (var slot in _buttons) slot.SetSide(side);
         foreach (var choice in _choices.Values)
@@ -106,7 +106,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
 
     public void Activate(int index)
     {
-        if (index is < 0 or >= 7) return;
+        if (index is < 0 or >= HudAmmo.SlotCount) return;
         // While configuring, a press places the armed kind. Otherwise an empty slot does nothing.
         if (Configuring) { if (_armed is not null) Assign(index, _armed); }
         else if (_slots[index].Length > 0) SlotActivated?.Invoke(_slots[index]);
@@ -116,10 +116,10 @@ internal sealed partial class AmmoBarView : HBoxContainer
     {
         // An empty kind clears the slot and may fill any number of slots. Unknown non-empty kinds
         // and out-of-range indices are ignored.
-        if (index is < 0 or >= 7 || kind.Length > 0 && !HudAmmo.IsKnown(kind)) return;
+        if (index is < 0 or >= HudAmmo.SlotCount || kind.Length > 0 && !HudAmmo.IsKnown(kind)) return;
         // Two slots never share the same munition.
         if (kind.Length > 0)
-            for (var i = 0; i < 7; i++)
+            for (var i = 0; i < HudAmmo.SlotCount; i++)
                 if (_slots[i] == kind) _slots[i] = string.Empty;
         _slots[index] = kind;
         // Nothing is written until LoadSlots has supplied a path; earlier changes stay in memory
@@ -210,7 +210,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
         System.Collections.Generic.IReadOnlyDictionary<string, float> cooldowns,
         string? activeMissile = null)
     {
-        for (var i = 0; i < 7; i++)
+        for (var i = 0; i < HudAmmo.SlotCount; i++)
         {
             var kind = _slots[i];
             var known = counts.TryGetValue(kind, out var quantity);
@@ -226,7 +226,7 @@ internal sealed partial class AmmoBarView : HBoxContainer
 
     private void RefreshSlots()
     {
-        for (var i = 0; i < 7; i++)
+        for (var i = 0; i < HudAmmo.SlotCount; i++)
         {
             var kind = _slots[i];
             var button = _buttons[i];

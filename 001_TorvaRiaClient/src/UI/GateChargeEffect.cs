@@ -364,7 +364,7 @@ void fragment() {
         ParticleFlow = flashRemaining > 0F ? 0F : Mathf.Clamp((float)((_elapsed - ParticlesStart) / (DurationSeconds - ParticlesStart)), 0F, 1F);
         // Ramps over the last 0.25 s of the charge, 1.75 s to 2.0 s, so the core and particle
         // intensity swell just before the flash.
-        float collapse = Mathf.Clamp((float)((_elapsed - (DurationSeconds - 0.25)) / CollapseSeconds), 0F, 1F);
+        float collapse = Mathf.Clamp((float)((_elapsed - (DurationSeconds - CollapseSeconds)) / CollapseSeconds), 0F, 1F);
         // Reaches exactly 1 at 2.0 s, where both flow and collapse are 1. At 1.75 s it is about
         // 0.43.
         CoreIntensity = flashRemaining > 0F ? 0F : Mathf.Clamp(ParticleFlow * ParticleFlow * 0.6F + collapse * 0.4F, 0F, 1F);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using TorvaRia.Client.Networking;
 using TorvaRia.Shared.Packets;
+using TorvaRia.Shared.Serialization;
 using Godot;
 
 namespace TorvaRia.Client.UI;
@@ -158,7 +159,7 @@ internal partial class GroupPanelView : PanelContainer
                                     inviteTargetId != 0 && inviteTargetId != client.PlayerEntityId;
         // Only a leader, or a player with no group, may invite. Five members is treated as full.
         _groupInviteButton!.Disabled = !hasValidInviteTarget || (groups.HasGroup && !isLeader) ||
-                                       groups.MemberPlayerEntityIds.Count >= 5;
+                                       groups.MemberPlayerEntityIds.Count >= GroupWireRules.MaximumMembers;
         _groupAcceptButton!.Disabled = !hasInvitation;
         _groupDeclineButton!.Disabled = !hasInvitation;
         _groupLeaveButton!.Disabled = !groups.HasGroup;

@@ -20,7 +20,7 @@ public partial class InventoryManagementScreen : Control
         // goes in with config 0, and everything else takes the config chosen in the destination
         // picker.
         var inPod = kind is HangarSlotKind.Pod or HangarSlotKind.PodHousing;
-        place = new(inPod ? -1 : ship.ShipId, (short)slotIndex, (sbyte)podSlot,
+        place = new(inPod ? PodBay : ship.ShipId, (short)slotIndex, (sbyte)podSlot,
             kind == HangarSlotKind.Pod ? (byte)0 : SelectedConfig());
         return true;
     }
@@ -105,7 +105,7 @@ public partial class InventoryManagementScreen : Control
         {
             if (!IsModule(e)) continue;
             // ShipId -1 is the shared bay that holds wing pods and the modules fitted in them.
-            if (e.ShipId == -1) bay.Add(e);
+            if (e.ShipId == PodBay) bay.Add(e);
             else if (e.ShipId == ship.ShipId) current.Add(e);
         }
         var active = ConfigInUse(ship);
@@ -234,7 +234,7 @@ public partial class InventoryManagementScreen : Control
             // Bay pods pass this filter for every ship, since they are shared, so the pod count is
             // the same whichever ship is asked about. Other entries must sit on this ship, or on
             // ShipId -1 when IsBayHoused holds, and must belong to the ship's active config.
-            if (!IsBayPod(item) && (item.ShipId != (IsBayHoused(item) ? -1 : shipId)
+            if (!IsBayPod(item) && (item.ShipId != (IsBayHoused(item) ? PodBay : shipId)
                 || item.ConfigIndex != activeConfig)) continue;
             if (item.Kind == InventoryEntryKind.WeaponModule) weaponCount++;
             else if (item.Kind == InventoryEntryKind.EquipmentModule) equipmentCount++;
@@ -317,7 +317,7 @@ public partial class InventoryManagementScreen : Control
         _podDestination.AddItem("Scafo");
         // -1 stands for the hull. _podDestinations runs parallel to the picker's items, so indexes
         // must be added in the same order.
-        _podDestinations.Add(-1);
+        _podDestinations.Add(HullSlot);
         var selectedModule = TryGetSelected(_ships, _shipEntries, out _)
             && TryGetWarehouseSelected(out var item)
             && item.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule;
@@ -338,7 +338,7 @@ public partial class InventoryManagementScreen : Control
     {
         var index = _podDestination.Selected;
         // A missing or out-of-range selection is treated as the hull (-1).
-        return index < 0 || index >= _podDestinations.Count ? (sbyte)-1 : _podDestinations[index];
+        return index < 0 || index >= _podDestinations.Count ? HullSlot : _podDestinations[index];
     }
     void RefreshSlots()
     {
@@ -352,7 +352,7 @@ public partial class InventoryManagementScreen : Control
         // La capacita di ogni alloggiamento deriva dal grado del suo Pod
         // (via ItemCraftCatalog), indipendentemente dalla nave.
         var podSlot = SelectedPodSlot();
-        if (podSlot != -1)
+        if (podSlot != HullSlot)
         {
             // If no bay pod sits at that slot, capacity keeps the default SlotsPerWingPod.
             // Otherwise it follows the pod's definition, whatever the ship.

@@ -522,7 +522,7 @@ namespace TorvaRia.Client.UI
             }
             var podSlot = SelectedPodSlot();
             var placement = new EquipPlace(
-                module.Kind == InventoryEntryKind.WingPodModule || podSlot != -1 ? -1 : ship.ShipId,
+                module.Kind == InventoryEntryKind.WingPodModule || podSlot != HullSlot ? PodBay : ship.ShipId,
                 (short)_slot.GetSelectedId(), podSlot, module.Kind == InventoryEntryKind.WingPodModule ? (byte)0 : SelectedConfig());
 
             // A local refusal is shown instead of sending, so a request refused locally never

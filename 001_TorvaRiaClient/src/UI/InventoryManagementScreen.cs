@@ -448,7 +448,7 @@ public partial class InventoryManagementScreen : Control
         }
         // Mounted modules still take warehouse space. With 37 listed and 3 mounted the title reads
         // "Magazzino (40/100 slot) · 3 montati".
-        _warehouseTitle.Text = $"Magazzino ({_warehouseEntries.Count + _warehouseMounted}/{100} slot)"
+        _warehouseTitle.Text = $"Magazzino ({_warehouseEntries.Count + _warehouseMounted}/{EquipPlacement.WarehouseCapacity} slot)"
             + (_warehouseMounted > 0 ? $" · {_warehouseMounted} montati" : string.Empty);
     }
 
@@ -512,7 +512,7 @@ public partial class InventoryManagementScreen : Control
                 ? "HANGAR · nessuna nave"
                 : "HANGAR · in attesa del server";
             // With no ship selected, the cards show zero slots and empty pod lists.
-            foreach (var card in _hangars) card.Refresh(selectionText, 0, 0, 0, bayPods, hullPods, _warehouseEntries, shipId, 100, 0, _places, _warehouseMounted);
+            foreach (var card in _hangars) card.Refresh(selectionText, 0, 0, 0, bayPods, hullPods, _warehouseEntries, shipId, EquipPlacement.WarehouseCapacity, 0, _places, _warehouseMounted);
             return;
         }
 
@@ -535,6 +535,6 @@ public partial class InventoryManagementScreen : Control
         foreach (var card in _hangars)
             card.Refresh($"HANGAR · {ShipTypeName(selected.DefinitionId).ToUpperInvariant()} · CONFIG {configId}{(hasStats ? string.Empty : " · statistiche in attesa")}",
                 hasStats ? stats.WeaponSlots : 0, hasStats ? stats.EquipmentSlots : 0, WingPodSlotCount,
-                bayPods, hullPods, _warehouseEntries, shipId, 100, hasStats ? stats.CpuSlots : 0, _places, _warehouseMounted);
+                bayPods, hullPods, _warehouseEntries, shipId, EquipPlacement.WarehouseCapacity, hasStats ? stats.CpuSlots : 0, _places, _warehouseMounted);
     }
 }

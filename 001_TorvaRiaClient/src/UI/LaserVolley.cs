@@ -73,7 +73,7 @@ internal sealed partial class LaserVolley : Node3D
 		return $"Lasers/laser_{kind}{(heavy ? "_full" : "")}.png";
 	}
 	/// Progress of the last observed shot — a lower value on the next update marks a restarted shot.
-	private float _lastProgress = 3.4028235E+38f;
+	private float _lastProgress = float.MaxValue;
 
 	public LaserImpactKind Impact { get; set; } = LaserImpactKind.Hull;
 	/// Which mount pattern this volley fires from: 0/1 = one mount of a pair, 2/3 = centre or side pair,

@@ -122,7 +122,7 @@ internal sealed partial class LocalShipStatusBars : Node3D
         if (!_flat)
         {
             float panelWidth = _width + 2f * _border;
-            _panel = Bar("StatusPanel", quad, PanelColor, 4);
+            _panel = Bar("StatusPanel", quad, PanelColor, RenderPriority);
             StyleBoxTexture frame = InterfaceTextureCatalog.NineSlice("bar_frame");
             // When the frame loads, its nine-slice material replaces the flat panel colour but
             // keeps the panel's priority.

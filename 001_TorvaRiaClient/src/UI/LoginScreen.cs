@@ -1,5 +1,6 @@
 using Godot;
 using TorvaRia.Client.Networking;
+using TorvaRia.Shared;
 using TorvaRia.Shared.Packets;
 using Environment = System.Environment;
 
@@ -646,14 +647,14 @@ public partial class LoginScreen : Control
                     SetStatus(RejectText(
                         client.LastConnectionRejectReason,
                         client.LastServerProtocolVersion,
-                        111));
+                        ProtocolConstants.CurrentProtocolVersion));
                     // The download button also needs a site URL; without one only the message
                     // appears.
                     _updateButton.Visible = BuildInfo.Current?.SiteUrl != null
                                             && IsClientOutdated(
                                                 client.LastConnectionRejectReason,
                                                 client.LastServerProtocolVersion,
-                                                111);
+                                                ProtocolConstants.CurrentProtocolVersion);
                     break;
 
                 case ClientConnectionState.TimedOut:
@@ -1252,7 +1253,7 @@ public partial class LoginScreen : Control
         GetNode<Control>("CenterContainer").Visible = false;
         _loading = new LoadingOverlay();
         AddChild(_loading);
-        _loading.Start(0.25f,
+        _loading.Start(LoadingOverlay.Authenticated,
             "Accesso riuscito. Stato del pilota...");
 
         // Si legge solo lo stato ricevuto DOPO il login: uno vecchio potrebbe
@@ -1280,7 +1281,7 @@ public partial class LoginScreen : Control
 
         if (!client.TryGetAccountFaction(out AccountFactionStatePacket state))
         {
-            _loading!.SetStep(0.25f, "Accesso riuscito. Stato del pilota...");
+            _loading!.SetStep(LoadingOverlay.Authenticated, "Accesso riuscito. Stato del pilota...");
             return;
         }
 
@@ -1300,7 +1301,7 @@ public partial class LoginScreen : Control
                 _loading!.GetNodeOrNull<CanvasItem>("Logo")?.Hide();
             }
 
-            _loading!.SetStep(0.25f, "Primo accesso: scegli la fazione.");
+            _loading!.SetStep(LoadingOverlay.Authenticated, "Primo accesso: scegli la fazione.");
             _factionChoice.SetWaiting(
                 _factionRequestPending,
                 _factionRequestPending ? "Scelta in attesa del server..." : state.Status switch
@@ -1319,7 +1320,7 @@ public partial class LoginScreen : Control
         }
 
         // Fazione nota: si passa al mondo.
-        _loading!.SetStep(0.4f, "Ingresso nel mondo...");
+        _loading!.SetStep(LoadingOverlay.FactionKnown, "Ingresso nel mondo...");
         GoToWorld();
     }
 
