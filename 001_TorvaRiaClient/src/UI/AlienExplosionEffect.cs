@@ -394,7 +394,7 @@ internal sealed partial class AlienExplosionEffect : Node3D
         float column = frame % SheetColumns;
         float row = frame / SheetColumns;
         bool flip = slot.Mirrored[index];
-        var material = (StandardMaterial3D)slot.SheetMaterials[index];
+        var material = slot.SheetMaterials[index];
         // The sheet is a 4x4 grid, so one scale serves both axes. A mirrored piece uses a negative
         // x scale, and the offset below moves one column right so the same cell is read backwards.
         material.Uv1Scale = new Vector3((flip ? -1f : 1f) / SheetColumns, 1f / SheetColumns, 1f);

@@ -131,7 +131,7 @@ public partial class ArrayFormationPreview : Control
         else
         {
             // Stesso ovale allungato e puntato del volo, non un cerchio generico.
-            Vector2 half = new Vector2(HullHalf.X, HullHalf.Y) * ShipLength * scale;
+            Vector2 half = HullHalf * ShipLength * scale;
             // The scaled transform stretches the unit circle into an ellipse with these half-axes.
             // It is reset right after so later draws are unscaled.
             DrawSetTransform(centre, 0f, half);

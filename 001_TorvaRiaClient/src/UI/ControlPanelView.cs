@@ -72,14 +72,13 @@ internal sealed partial class ControlPanelView : Control
 		// Righe impilate: header e corpo.
 		var rows = new VBoxContainer { Name = "Rows" };
 		_rows = rows;
-		var root = rows;
-		root.AddThemeConstantOverride("separation", 8);
-		window.AddChild(root);
+		rows.AddThemeConstantOverride("separation", 8);
+		window.AddChild(rows);
 
 		var header = new HBoxContainer { Name = "Header" };
 		_header = header;
 		header.AddThemeConstantOverride("separation", 16);
-		root.AddChild(header);
+		rows.AddChild(header);
 		_title = new Label { Name = "Title", Text = "PANNELLO DI CONTROLLO", ThemeTypeVariation = "TitleLabel", VerticalAlignment = VerticalAlignment.Center };
 		header.AddChild(_title);
 		// Header contestuale: le tab della sotto-vista stanno accanto al titolo;
@@ -99,7 +98,7 @@ internal sealed partial class ControlPanelView : Control
 		_close = close;
 
 		_body = new BoxContainer { Name = "Body", SizeFlagsVertical = SizeFlags.ExpandFill };
-		root.AddChild(_body);
+		rows.AddChild(_body);
 		_body.AddThemeConstantOverride("separation", 12);
 		var columnScroll = new ScrollContainer { Name = "ColumnScroll", HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
 		_body.AddChild(columnScroll);

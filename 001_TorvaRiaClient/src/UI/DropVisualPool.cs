@@ -305,8 +305,7 @@ internal sealed class DropVisualPool
                     // becomes 1800.
                     return $"{booster.Name} ({BoosterText.Duration(quantity * 60)})";
                 }
-                var oreType = default(ResourceType);
-                if (AlienOreDrops.TryGetOre(itemDefinitionId, out oreType))
+                if (AlienOreDrops.TryGetOre(itemDefinitionId, out var oreType))
                 {
                     return $"{quantity} {oreType.ToString().ToLowerInvariant()}";
                 }

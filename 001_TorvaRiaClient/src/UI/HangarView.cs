@@ -128,8 +128,7 @@ internal sealed partial class HangarView : HFlowContainer
             };
             TouchScroll.Pass(button);
             TouchScroll.FingerSize(button, 0f, 44f);
-            var chosen = tab;
-            button.Pressed += () => SelectTab(chosen);
+            button.Pressed += () => SelectTab(tab);
             _tabButtons[tab] = button;
             _tabBar.AddChild(button);
         }
@@ -637,12 +636,12 @@ internal sealed partial class HangarView : HFlowContainer
 
     private void UpdateColumns()
     {
-        const float Slot = 76f, Block = BlockGap;  // Una casella col suo spazio.
+        const float Slot = 76f;  // Una casella col suo spazio.
         float width = AvailableWidth();
         // Side by side needs 6 × 76 + 24 + 20 = 500 px. At 800 px each half is (800 − 24) / 2 =
         // 388. That gives (388 + 4) / 76 = 5 ship columns and (388 − 20 + 4) / 76 = 4 warehouse
         // columns, both kept within 3..12.
-        float shipWidth = width >= 6 * Slot + Block + 20 ? (width - Block) / 2 : width;
+        float shipWidth = width >= 6 * Slot + BlockGap + 20 ? (width - BlockGap) / 2 : width;
         int shipColumns = Math.Clamp((int)((shipWidth + SlotGap) / Slot), 3, 12);
         int shipWarehouseColumns = Math.Clamp((int)((shipWidth - 20 + SlotGap) / Slot), 3, 12);  // Il magazzino ha in più la sua barra di scorrimento.
         // It returns early when nothing changed, so resizes that keep the column counts don't

@@ -135,7 +135,7 @@ internal static class HudAmmo
 		settings.Load(settingsPath);
 		var values = new string[slots.Count];
 		for (int i = 0; i < slots.Count; i++) values[i] = slots[i];
-		settings.SetValue(Section, Key, (Variant)values);
+		settings.SetValue(Section, Key, values);
 		if (settings.Save(settingsPath) != Error.Ok) GD.PushWarning("[UI] Impossibile salvare la barra delle munizioni.");
 	}
 	public static string Count(int value, bool compact = false)

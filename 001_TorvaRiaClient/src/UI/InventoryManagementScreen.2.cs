@@ -399,8 +399,7 @@ public partial class InventoryManagementScreen : Control
             out var purchaseQuantity) && purchaseQuantity > 0;
         _buyLaser.Disabled = !economyReady || !purchaseQuantityValid || client.HasPendingLaserPurchase;
         var purchaseType = (LaserAmmunitionType)(byte)_laserPurchaseType.GetSelectedId();
-        var purchaseRule = new LaserAmmunitionDefinition();
-        LaserAmmunitionRules.TryGet(purchaseType, out purchaseRule);
+        LaserAmmunitionRules.TryGet(purchaseType, out var purchaseRule);
         // A positive credit price is shown in credits. Otherwise the premium price is in cents, so
         // 250 is displayed as "2,5 Vanadium".
         var purchasePrice = purchaseRule.CreditPrice > 0
@@ -516,8 +515,7 @@ public partial class InventoryManagementScreen : Control
     }
     static string RecipeProductName(ItemSynthesisRecipe recipe)
     {
-        var craft = default(ItemCraftCatalog.Recipe);
-        if (!ItemCraftCatalog.TryGetRecipe(recipe, out craft))
+        if (!ItemCraftCatalog.TryGetRecipe(recipe, out var craft))
             return recipe.ToString();
         // Hull products are named by the catalog entry whose legacyShipType matches the enum
         // value, falling back to the enum name.

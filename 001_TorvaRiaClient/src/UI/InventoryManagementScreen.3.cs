@@ -27,8 +27,7 @@ namespace TorvaRia.Client.UI
                 _synthesisStatus.Text = "Banco di sintesi: sessione non disponibile.";
                 return;
             }
-            ItemCraftCatalog.Recipe recipe = default;
-            if (!ItemCraftCatalog.TryGetRecipe(selected, out recipe))
+            if (!ItemCraftCatalog.TryGetRecipe(selected, out var recipe))
             {
                 _synthesisStatus.Text = "Banco di sintesi: ricetta fuori catalogo.";
                 return;
@@ -89,8 +88,7 @@ namespace TorvaRia.Client.UI
         /// </summary>
         internal static string SynthesisDoneText(ItemSynthesisResultPacket result)
         {
-            ItemCraftCatalog.Recipe recipe = default;
-            if (!ItemCraftCatalog.TryGetRecipe(result.Recipe, out recipe))
+            if (!ItemCraftCatalog.TryGetRecipe(result.Recipe, out var recipe))
             {
                 return "Assemblato: modulo #" + result.ModuleId + ", lo trovi in magazzino.";
             }

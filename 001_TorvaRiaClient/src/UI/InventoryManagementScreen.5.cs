@@ -182,7 +182,7 @@ public partial class InventoryManagementScreen : Control
             LotRow row = _lots[i];
             // A quantity-1 entry built from the lot's definition lets the hangar helpers supply
             // icon, name and description as they would for an owned item.
-            InventoryEntryPacket view = new(LotKind(lot.DefinitionId), lot.DefinitionId, 1, 0, 0, (short)-1, 0, -1, 0, 0);
+            InventoryEntryPacket view = new(LotKind(lot.DefinitionId), lot.DefinitionId, 1, 0, 0, -1, 0, -1, 0, 0);
             row.Icon.Texture = HangarItems.Icon(view);
             row.Name.Text = HangarItems.Name(view);
             row.Root.TooltipText = HangarItems.Describe(view);

@@ -94,7 +94,7 @@ internal sealed partial class LaserImpactEffects : Node3D
             // The flipbook quad, showing one frame of the sheet at a time.
             slot.SheetMaterial = Billboard(null);
             // The UV scale selects one cell of 0.25 × 0.5.
-            slot.SheetMaterial.Uv1Scale = new Vector3((float)1 / SheetColumns, (float)1 / SheetRows, 1f);
+            slot.SheetMaterial.Uv1Scale = new Vector3(1f / SheetColumns, 1f / SheetRows, 1f);
             slot.Sheet = Part(slot.Root, "Sheet", quad, slot.SheetMaterial);
 
             // The rising sparks (additive glow puffs), all tinted as one batch.

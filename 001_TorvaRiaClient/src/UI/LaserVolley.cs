@@ -131,7 +131,7 @@ internal sealed partial class LaserVolley : Node3D
 			_cores[i] = Part(beamMesh, beamVisual, $"Core{i}");
 			_halos[i] = Part(haloMesh, halo, $"Halo{i}");
 			_muzzles[i] = Part(burstMesh, muzzle, $"Muzzle{i}");
-			_trails[i] = Part(beamMesh, _trailMaterial ?? (Material)halo, $"Trail{i}");
+			_trails[i] = Part(beamMesh, _trailMaterial ?? halo, $"Trail{i}");
 			_trails[i].Visible = false;
 		}
 	}

@@ -108,9 +108,8 @@ internal sealed partial class LeaderboardView : VBoxContainer
         foreach (LeaderboardCategory candidate in categories)
         {
             Button button = SelectorButton("Category" + candidate, HonorText.CategoryName(candidate), categoryGroup);
-            LeaderboardCategory chosen = candidate;
             // Keeps whatever scope is current when the button is pressed.
-            button.Pressed += () => Select(chosen, _scope);
+            button.Pressed += () => Select(candidate, _scope);
             // With a single category the switch is pointless, so its button is hidden.
             button.Visible = categories.Length > 1;
             categorySelector.AddChild(button);
@@ -354,7 +353,7 @@ internal sealed partial class LeaderboardView : VBoxContainer
 
     public override void _Notification(int what)
     {
-        if ((long)what == NotificationResized)
+        if (what == NotificationResized)
         {
             bool narrow = Size.X < NarrowWidth;
             // Layout is only touched when the width crosses the threshold. Exactly 560 counts as
@@ -499,7 +498,7 @@ internal sealed partial class LeaderboardView : VBoxContainer
         {
             // Compares by reference, so it only works because own rows always get the shared
             // static OwnRow instance, never a fresh style.
-            if (_rows[i].Panel.Visible && _rows[i].Panel.GetThemeStylebox("panel") == (StyleBox)OwnRow)
+            if (_rows[i].Panel.Visible && _rows[i].Panel.GetThemeStylebox("panel") == OwnRow)
             {
                 return i;
             }

@@ -529,7 +529,6 @@ internal sealed partial class LootTractorEffects : Node3D
 
     internal static string RewardText(int itemDefinitionId, int quantity)
     {
-        ResourceType ore = default;
         // A zero or negative quantity yields null, which ShowPopup treats as no popup.
         if (quantity <= 0) return null;
         if (WorldCacheCatalog.IsBooster(itemDefinitionId))
@@ -546,7 +545,7 @@ internal sealed partial class LootTractorEffects : Node3D
             case ItemCraftCatalog.RiftTicketId: name = "Ticket Rift"; break;
             case AlienOreDrops.CrateId: name = "minerali"; break; // ore notification keeps its resource name
             default:
-                if (AlienOreDrops.TryGetOre(itemDefinitionId, out ore)) { name = ore.ToString(); break; }
+                if (AlienOreDrops.TryGetOre(itemDefinitionId, out var ore)) { name = ore.ToString(); break; }
                 // Laser ammo.
                 switch (itemDefinitionId)
                 {
