@@ -102,7 +102,7 @@ public partial class GameplayFacingTrailCheck : SceneTree
         ((Node)ship).AddChild(trail);
         trail.UpdateTrail(10f, 0.1, null, 1f, 1f);
         var jet = trail.Jets[0];
-        var trailDot = trail.Sparks[0];
+        var trailDot = trail.Dots[0];
         // Local coordinates keep the flame on the nozzle, while world coordinates leave the dots
         // on the route behind a turning ship.
         Check(jet.LocalCoords, "flame must stay attached to the nozzle");
@@ -244,7 +244,7 @@ public partial class GameplayFacingTrailCheck : SceneTree
                             $"{type}: flame {index} shorter than half the hull");
                         Check(((StandardMaterial3D)((PrimitiveMesh)flame.Mesh).Material).BillboardKeepScale,
                             $"{type}: flame billboards must keep their nozzle size");
-                        var dot = trail.Sparks[index];
+                        var dot = trail.Dots[index];
                         Check(!dot.LocalCoords && dot.Emitting, $"{type}: trail {index} left in the world while moving");
                         Check(dot.GlobalPosition.DistanceTo(flame.GlobalPosition) < 0.001f,
                             $"{type}: trail {index} starts at its nozzle");

@@ -36,13 +36,13 @@ internal sealed partial class LocalShipTrail : Node3D
     private static QuadMesh? _glowMesh;
 
     private readonly List<CpuParticles3D> _jets = new();
-    private readonly List<CpuParticles3D> _sparks = new();
+    private readonly List<CpuParticles3D> _dots = new();
     private readonly List<MeshInstance3D> _glows = new();
     private double _stoppedSeconds;
     private double _time;
 
     internal IReadOnlyList<CpuParticles3D> Jets => _jets;
-    internal IReadOnlyList<CpuParticles3D> Sparks => _sparks;
+    internal IReadOnlyList<CpuParticles3D> Dots => _dots;
     internal IReadOnlyList<MeshInstance3D> Glows => _glows;
 
     /// <summary>
@@ -82,7 +82,7 @@ internal sealed partial class LocalShipTrail : Node3D
             float radius = nozzle.Radius * scale;
             Vector3 at = (nozzle.Position + axis * nozzle.Radius * FlameSetback) * (scale / nodeScale);
             CpuParticles3D jet = _jets[index];
-            CpuParticles3D dot = _sparks[index];
+            CpuParticles3D dot = _dots[index];
             foreach (CpuParticles3D particles in new[] { jet, dot })
             {
                 particles.Position = at;
@@ -113,7 +113,7 @@ internal sealed partial class LocalShipTrail : Node3D
     {
         foreach (CpuParticles3D particles in _jets)
             Stop(particles);
-        foreach (CpuParticles3D particles in _sparks)
+        foreach (CpuParticles3D particles in _dots)
             Stop(particles);
         foreach (MeshInstance3D light in _glows)
             light.Visible = false;
@@ -134,10 +134,10 @@ internal sealed partial class LocalShipTrail : Node3D
         {
             int last = _jets.Count - 1;
             _jets[last].QueueFree();
-            _sparks[last].QueueFree();
+            _dots[last].QueueFree();
             _glows[last].QueueFree();
             _jets.RemoveAt(last);
-            _sparks.RemoveAt(last);
+            _dots.RemoveAt(last);
             _glows.RemoveAt(last);
         }
         while (_jets.Count < count)
@@ -148,7 +148,7 @@ internal sealed partial class LocalShipTrail : Node3D
             var jet = Emitter("Flame", _flameMesh, FlameSeconds, 16, true);
             jet.Spread = 6f;
             _jets.Add(jet);
-            _sparks.Add(Emitter("Dots", _dotMesh, DotSeconds, 40, false));
+            _dots.Add(Emitter("Dots", _dotMesh, DotSeconds, 40, false));
             var light = new MeshInstance3D
             {
                 Name = $"Glow{_glows.Count}",
