@@ -264,12 +264,12 @@ internal sealed partial class AbilityEffects : Node3D
         {
             // A cloak outliving its ship: play out at the last known point, but no longer
             // than the end of the current cycle.
-            double framePeriod = Frames / slot.Look.Fps;
-            // framePeriod is a whole 16-frame cycle, not one frame. The cap only ever shortens the
+            double cyclePeriod = Frames / slot.Look.Fps;
+            // cyclePeriod is a whole 16-frame cycle. The cap only ever shortens the
             // lifetime, to the end of the current cycle. Example for Cloak at 14 fps: the period
             // is about 1.143 s, and at age 2.0 the new end is 2.0 + 1.143 − 0.857 ≈ 2.286 s.
             slot.Lifetime = System.Math.Min(slot.Lifetime,
-                slot.Age + framePeriod - (slot.Age % framePeriod));
+                slot.Age + cyclePeriod - (slot.Age % cyclePeriod));
         }
         else
         {

@@ -219,7 +219,7 @@ internal sealed partial class AlienExplosionEffect : Node3D
         // `null` is "asked for and not arrived yet": the pixels are scheduled, the
         // burst still reads, and the next destruction re-asks.
         var main = FxTextureCatalog.Load(slot.Main.Path);
-        var asteroidBurst = FxTextureCatalog.Load(Small.Path);
+        var smallSheet = FxTextureCatalog.Load(Small.Path);
         // Only the main sheet decides HasSheet. The follow-ons check the small sheet on their own.
         slot.HasSheet = main != null;
 
@@ -234,7 +234,7 @@ internal sealed partial class AlienExplosionEffect : Node3D
             // and the small sheet is loaded.
             bool show = s == 0
                 ? slot.HasSheet
-                : s <= slot.Secondaries && asteroidBurst != null;
+                : s <= slot.Secondaries && smallSheet != null;
             // Every piece is hidden first, so one that is skipped this time does not carry over
             // from the burst that last used this slot.
             slot.Sheets[s].Visible = false;
@@ -243,7 +243,7 @@ internal sealed partial class AlienExplosionEffect : Node3D
 
             if (show)
             {
-                slot.SheetMaterials[s].AlbedoTexture = s == 0 ? main : asteroidBurst;
+                slot.SheetMaterials[s].AlbedoTexture = s == 0 ? main : smallSheet;
 
                 // The follow-on pieces sit off the centre, reading as a hull coming apart.
                 if (s > 0)

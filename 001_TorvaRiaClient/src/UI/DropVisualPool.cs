@@ -33,7 +33,7 @@ internal sealed class DropVisualPool
         Shader? fallback = null;
         for (var kindIndex = 0; kindIndex < KindCount; kindIndex++)
         {
-            _models[kindIndex] = ModelCatalog.LoadMesh(Specs[kindIndex].Item1);
+            _models[kindIndex] = ModelCatalog.LoadMesh(Specs[kindIndex].ModelPath);
             _fromFile[kindIndex] = _models[kindIndex] != null;
             // Pyronite and Cryonite load the ferrite crate file (see Specs), so each gets its own
             // Mesh resource rather than sharing the one the ferrite kind holds. The range check
@@ -50,7 +50,7 @@ internal sealed class DropVisualPool
         }
         for (var kindIndex = 0; kindIndex < KindCount; kindIndex++)
         {
-            var capacity = Specs[kindIndex].Item5;
+            var capacity = Specs[kindIndex].InitialCapacity;
             var stack = new Stack<MeshInstance3D>(capacity);
             _free[kindIndex] = stack;
             for (var i = 0; i < capacity; i++)
@@ -73,7 +73,7 @@ internal sealed class DropVisualPool
                 if (_fromFile[kindIndex])
                 {
                     model.Position = new Vector3(0f, ModelBaseHeight, 0f);
-                    model.Scale = Vector3.One * Specs[kindIndex].Item2;
+                    model.Scale = Vector3.One * Specs[kindIndex].Scale;
                 }
                 visual.AddChild(model);
                 // All glow nodes share one quad and one material, so a uniform set on GlowMaterial
@@ -152,10 +152,10 @@ internal sealed class DropVisualPool
         var phase = Mathf.PosMod(Mathf.Sin(origin.X * 12.9898f + origin.Z * 78.233f) * 43758.5453f, 1f) * Mathf.Tau;
         // Spin speed in rad/s from Specs; cache kinds have 0, so they hold a fixed angle equal to
         // their phase. Example: 10 s at 0.35 gives 3.5 rad plus phase.
-        model.Rotation = new Vector3(0f, (seconds * Specs[(int)kind].Item3) + phase, 0f);
+        model.Rotation = new Vector3(0f, (seconds * Specs[(int)kind].RotationSpeed) + phase, 0f);
         // Bob of ±HoverAmount around ModelBaseHeight with a period of about 3.5 s (2π / 1.8). Void
         // shards: -0.45 ± 0.09, so -0.54 to -0.36.
-        model.Position = new Vector3(0f, ModelBaseHeight + (Mathf.Sin(seconds * 1.8f + phase) * Specs[(int)kind].Item4), 0f);
+        model.Position = new Vector3(0f, ModelBaseHeight + (Mathf.Sin(seconds * 1.8f + phase) * Specs[(int)kind].HoverAmount), 0f);
     }
 
     /// <summary>
@@ -333,7 +333,7 @@ internal sealed class DropVisualPool
     /// ferrite file plus a colour overlay. RotationSpeed is in rad/s; InitialCapacity is the fixed
     /// pool size.
     /// </summary>
-    private static readonly (string KindSource, float Scale, float RotationSpeed, float HoverAmount, int InitialCapacity)[] Specs = new[]
+    private static readonly (string ModelPath, float Scale, float RotationSpeed, float HoverAmount, int InitialCapacity)[] Specs = new[]
     {
         (ModelCatalog.Drop("loot_crate", "LootCrate"), 1f, 0.35f, 0.05f, 24),
         (ModelCatalog.Drop("crate_ferrite", "CrateFerrite"), 0.9f, 0.35f, 0.05f, 4),

@@ -43,10 +43,10 @@ internal static class FxTextureCatalog
             return ResourceLoader.Load<Texture2D>(embedded);
         }
         // An empty override counts as unset.
-        string stablePath = SharedRootOverrideForLocalProbes;
-        if (string.IsNullOrEmpty(stablePath)) stablePath = SharedAssets.Root;
-        if (stablePath == null) return null;
-        string path = Path.GetFullPath(Path.Combine(stablePath, "FX", relativePath));
+        string sharedRoot = SharedRootOverrideForLocalProbes;
+        if (string.IsNullOrEmpty(sharedRoot)) sharedRoot = SharedAssets.Root;
+        if (sharedRoot == null) return null;
+        string path = Path.GetFullPath(Path.Combine(sharedRoot, "FX", relativePath));
         if (!File.Exists(path)) return null;
         Image image = Image.LoadFromFile(path);
         if (image == null) return null;

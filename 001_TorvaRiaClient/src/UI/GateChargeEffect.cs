@@ -326,10 +326,10 @@ void fragment() {
 
         // Runs from 0 at the end of the charge to 1 when the flash has played out. For example,
         // 2.15 s gives 0.5. It stays 0 throughout the charge.
-        float flashRemaining = _elapsed > DurationSeconds
+        float flashProgress = _elapsed > DurationSeconds
             ? (float)((_elapsed - DurationSeconds) / FlashDurationSeconds)
             : 0F;
-        float effectFade = 1F - flashRemaining;
+        float effectFade = 1F - flashProgress;
 
         var chevronGlow = _colour.Lerp(FlashColor, 0.6F);
         LitChevrons = 0;
@@ -361,13 +361,13 @@ void fragment() {
 
         // Ramps from 0 at 0.35 s to 1 at 2.0 s, and drops to 0 as soon as the flash starts. For
         // example, 1.175 s gives 0.5.
-        ParticleFlow = flashRemaining > 0F ? 0F : Mathf.Clamp((float)((_elapsed - ParticlesStart) / (DurationSeconds - ParticlesStart)), 0F, 1F);
+        ParticleFlow = flashProgress > 0F ? 0F : Mathf.Clamp((float)((_elapsed - ParticlesStart) / (DurationSeconds - ParticlesStart)), 0F, 1F);
         // Ramps over the last 0.25 s of the charge, 1.75 s to 2.0 s, so the core and particle
         // intensity swell just before the flash.
         float collapse = Mathf.Clamp((float)((_elapsed - (DurationSeconds - CollapseSeconds)) / CollapseSeconds), 0F, 1F);
         // Reaches exactly 1 at 2.0 s, where both flow and collapse are 1. At 1.75 s it is about
         // 0.43.
-        CoreIntensity = flashRemaining > 0F ? 0F : Mathf.Clamp(ParticleFlow * ParticleFlow * 0.6F + collapse * 0.4F, 0F, 1F);
+        CoreIntensity = flashProgress > 0F ? 0F : Mathf.Clamp(ParticleFlow * ParticleFlow * 0.6F + collapse * 0.4F, 0F, 1F);
 
         var particles = _particles!;
         particles.Visible = ParticleFlow > 0F;
@@ -395,24 +395,24 @@ void fragment() {
             rimGlow * (0.25F + 0.35F * ParticleFlow) * effectFade);
 
         // Near 1 just after 2.0 s, falling to 0 at 2.3 s. The flash quad grows as it fades.
-        FlashIntensity = flashRemaining > 0F ? 1F - flashRemaining : 0F;
+        FlashIntensity = flashProgress > 0F ? 1F - flashProgress : 0F;
         Place(
             _flash!,
             Vector3.Zero,
-            Vector2.One * _holeRadius * (1.6F + 2.6F * flashRemaining),
+            Vector2.One * _holeRadius * (1.6F + 2.6F * flashProgress),
             FlashColor,
             FlashIntensity);
 
         // Ease-out, so the wave expands fastest at first. Its radius grows from the chevron radius
         // to 3.4 times that radius.
-        float expansion = 1F - (1F - flashRemaining) * (1F - flashRemaining);
+        float expansion = 1F - (1F - flashProgress) * (1F - flashProgress);
         float waveRadius = _chevronRadius * (1F + 2.4F * expansion);
         Place(
             _shockwave!,
             Vector3.Zero,
             Vector2.One * waveRadius * 2F,
             _colour.Lerp(chevronGlow, 0.4F),
-            flashRemaining > 0F ? 0.9F * FlashIntensity : 0F);
+            flashProgress > 0F ? 0.9F * FlashIntensity : 0F);
 
         return !wasOver && _elapsed >= TotalDurationSeconds;
     }

@@ -356,7 +356,7 @@ internal static class HangarItems
         LaserAmmunitionDefinition ammunition = default;
         if (TryGetLaser(item.DefinitionId, out var laser) && LaserAmmunitionRules.TryGet(laser, out ammunition))
         {
-            var fiction = $"danno ×{ammunition.DamageMultiplier} per colpo";
+            var effect = $"danno ×{ammunition.DamageMultiplier} per colpo";
             // GetProperty throws if the shared data has no "ammoCells". This differs from the
             // TryGetProperty used for weapons and generators.
             foreach (var cell in SharedDataCatalog.Current.Equipment.GetProperty("ammoCells").EnumerateArray())
@@ -369,17 +369,17 @@ internal static class HangarItems
 
                 if (cell.TryGetProperty("shieldOnly", out var shieldOnly) && shieldOnly.GetBoolean())
                 {
-                    fiction += ", solo sullo scudo";
+                    effect += ", solo sullo scudo";
                 }
 
                 // Both flags can apply, in this order. Every matching cell appends its text.
                 if (cell.TryGetProperty("siphonShield", out var siphon) && siphon.GetBoolean())
                 {
-                    fiction += ": lo scudo tolto passa al tuo";
+                    effect += ": lo scudo tolto passa al tuo";
                 }
             }
 
-            return $"{name} · munizioni laser\n{count} colpi\n{fiction}\nSi scelgono nella plancia dei colpi.";
+            return $"{name} · munizioni laser\n{count} colpi\n{effect}\nSi scelgono nella plancia dei colpi.";
         }
 
         if (MissileCatalog.TryGetByItem(item.DefinitionId, out var missile))

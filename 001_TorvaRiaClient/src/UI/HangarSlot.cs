@@ -266,14 +266,14 @@ internal sealed partial class MountedMark : Control
     public override void _Draw()
     {
         var corner = new Vector2(Inset, Inset);
-        var pool = new[]
+        var points = new[]
         {
             corner,
             corner + new Vector2(Leg, 0),
             corner + new Vector2(0, Leg),
         };
-        DrawColoredPolygon(pool, HudStyle.Accent);
+        DrawColoredPolygon(points, HudStyle.Accent);
         // Repeating the first point closes the outline around the triangle.
-        DrawPolyline([pool[0], pool[1], pool[2], pool[0]], Colors.Black, 1f, true);
+        DrawPolyline([points[0], points[1], points[2], points[0]], Colors.Black, 1f, true);
     }
 }

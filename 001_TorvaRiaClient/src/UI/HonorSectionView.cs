@@ -88,22 +88,22 @@ internal sealed partial class HonorSectionView : VBoxContainer
         string placement = statistics is { FactionPosition: > 0 } s
             ? $"{HonorText.Ordinal(s.FactionPosition)} su {HonorText.Number(s.FactionSize)}"
             : statistics is not null ? "non ancora calcolata" : "in attesa";
-        string nextCategory, honorNeeded;
+        string nextRankName, honorNeeded;
         if (statistics is null)
-            nextCategory = honorNeeded = "in attesa";
+            nextRankName = honorNeeded = "in attesa";
         else if (HonorCatalog.TryGetNextRank(rankId, out var next))
         {
-            nextCategory = next.Name;
+            nextRankName = next.Name;
             honorNeeded = HonorText.Number(next.MinHonor);
         }
         else
         {
-            nextCategory = "grado massimo raggiunto";
+            nextRankName = "grado massimo raggiunto";
             honorNeeded = "—";
         }
         _rank.SetRows(new[] { ("Onore di sempre", honor is null ? "in attesa" : HonorText.Number(honor.Value.LifetimeHonor)),
                       ("Posizione in fazione", placement),
-                      ("Grado successivo", nextCategory),
+                      ("Grado successivo", nextRankName),
                       ("Onore richiesto", honorNeeded) });
         _rank.SetNote("Il grado dipende anche dalla posizione nella tua fazione per onore di sempre.");
 

@@ -281,12 +281,12 @@ public partial class InventoryManagementScreen : Control
             return $"{label} #{shipId}: in attesa delle statistiche server...";
         // Italian number formatting: N0 turns 12345 into "12.345", and "0.##" turns 2.5 into
         // "2,5".
-        var invariant = CultureInfo.GetCultureInfo("it-IT");
+        var italian = CultureInfo.GetCultureInfo("it-IT");
         return $"{label} #{shipId}: " +
-               $"scafo max {stats.MaximumHull.ToString("N0", invariant)} · " +
-               $"scudo max {stats.MaximumShield.ToString("N0", invariant)} · " +
-               $"velocità max {stats.MaximumSpeed.ToString("0.##", invariant)} u/s · " +
-               $"laser {stats.LaserDamage.ToString("0.##", invariant)}/colpo · " +
+               $"scafo max {stats.MaximumHull.ToString("N0", italian)} · " +
+               $"scudo max {stats.MaximumShield.ToString("N0", italian)} · " +
+               $"velocità max {stats.MaximumSpeed.ToString("0.##", italian)} u/s · " +
+               $"laser {stats.LaserDamage.ToString("0.##", italian)}/colpo · " +
                $"slot armi/equip./CPU {stats.WeaponSlots}/{stats.EquipmentSlots}/{stats.CpuSlots}";
     }
     void RefreshConfigDestinations()
@@ -476,9 +476,9 @@ public partial class InventoryManagementScreen : Control
             || !IsModule(moduleItem) || !TryGetSelected(_ships, _shipEntries, out _)
             || _slot.ItemCount == 0;
         _unequip.Disabled = !ready || !TryGetSelectedEquipment(out _);
-        var boughtAtAll = TryGetWarehouseSelected(out var shopPod);
-        var shopReady = boughtAtAll && IsShopPod(shopPod);
-        var permanentPod = boughtAtAll && IsPermanentPod(shopPod);
+        var warehousePicked = TryGetWarehouseSelected(out var shopPod);
+        var shopReady = warehousePicked && IsShopPod(shopPod);
+        var permanentPod = warehousePicked && IsPermanentPod(shopPod);
         _sellPod.Disabled = !ready || client.HasPendingPodSale || !shopReady;
         // Selling takes two presses. Once the selected pod is the armed one, the label asks for
         // confirmation, while the permanent-pod label takes precedence over both.

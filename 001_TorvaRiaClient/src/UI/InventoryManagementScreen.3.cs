@@ -254,7 +254,7 @@ namespace TorvaRia.Client.UI
         private void RefreshAuctionControls()
         {
             var client = _service.Client;
-            var manager = CanManage(client);
+            var canManage = CanManage(client);
             var hasState = client.TryGetAuctionState(out var auction);
             // With no auction state the remaining time is 0, which alone keeps the bid button
             // disabled.
@@ -262,9 +262,9 @@ namespace TorvaRia.Client.UI
             // NumberStyles.None rejects signs, spaces and separators, so "1.000" or " 500" fail.
             // The amount must also reach MinimumNextBid.
             var valid = long.TryParse(_auctionAmount.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var amount) && hasState && amount >= auction.MinimumNextBid;
-            _auctionBid.Disabled = !manager || !hasState || remainingMs == 0 || client.HasPendingAuctionBid || !valid;
-            _auctionRefresh.Disabled = !manager;
-            var status = !manager ? "Asta: sessione non disponibile."
+            _auctionBid.Disabled = !canManage || !hasState || remainingMs == 0 || client.HasPendingAuctionBid || !valid;
+            _auctionRefresh.Disabled = !canManage;
+            var status = !canManage ? "Asta: sessione non disponibile."
                 : !hasState ? "Asta: in attesa del lotto server..."
                 : "Asta #" + auction.AuctionId + ": " + HangarItems.Name(new InventoryEntryPacket(LotKind(auction.DefinitionId), auction.DefinitionId, 1, 0, 0, -1, 0, -1))
                 + " · migliore " + auction.HighestBid + " crediti · minimo " + auction.MinimumNextBid + " · scade tra " + remainingMs / 1000 + "s" + (auction.IsLeader ? " · Sei in testa" : string.Empty);
@@ -285,14 +285,14 @@ namespace TorvaRia.Client.UI
             // When RefreshAuctionLots returns true, the line carries only the timeout notice, with
             // its leading " · " trimmed, or nothing at all. Otherwise it shows the lot summary
             // plus the result.
-            _auctionStatus.Text = RefreshAuctionLots(manager, ref openLot)
+            _auctionStatus.Text = RefreshAuctionLots(canManage, ref openLot)
                 ? (client.AuctionBidTimedOut ? result.TrimStart(' ', '·') : string.Empty)
                 : status + result;
 
             // Re-queries when the turn has run out or a lot is open, at most once every 1000 ms.
             // The timestamp moves only on a successful send, so a failed send is retried on the
             // next refresh.
-            if (((hasState && remainingMs == 0) || openLot) && manager && Godot.Time.GetTicksMsec() - _lastAuctionRefreshTicks >= 1000 && client.SendAuctionQuery())
+            if (((hasState && remainingMs == 0) || openLot) && canManage && Godot.Time.GetTicksMsec() - _lastAuctionRefreshTicks >= 1000 && client.SendAuctionQuery())
             {
                 _lastAuctionRefreshTicks = Godot.Time.GetTicksMsec();
             }

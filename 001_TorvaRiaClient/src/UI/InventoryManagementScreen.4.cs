@@ -485,9 +485,9 @@ public partial class InventoryManagementScreen
 
     private TechLabRequirement MaterialNeed(int definitionId, int quantity)
     {
-        var open = new InventoryEntryPacket(InventoryEntryKind.Material, definitionId, quantity,
+        var material = new InventoryEntryPacket(InventoryEntryKind.Material, definitionId, quantity,
             0, 0, -1, 0, -1, 0, 0);
-        return new TechLabRequirement(HangarItems.IconId(open), HangarItems.Name(open),
+        return new TechLabRequirement(HangarItems.IconId(material), HangarItems.Name(material),
             OwnedMaterial(definitionId), quantity);
     }
 

@@ -501,18 +501,18 @@ public partial class InventoryManagementScreen : Control
 
     private void RefreshHangar()
     {
-        var bayPods = new List<InventoryEntryPacket>();
-        var hullPods = new List<InventoryEntryPacket>();
-        // This holds the ModuleId of the warehouse pick, which may be the hidden pick, not a ship
-        // ID. It is 0 when nothing is picked.
-        var shipId = TryGetWarehouseSelected(out var moved) ? moved.ModuleId : 0L;
+        var mounted = new List<InventoryEntryPacket>();
+        var housed = new List<InventoryEntryPacket>();
+        // This holds the ModuleId of the warehouse pick, which may be the hidden pick. It is 0 when
+        // nothing is picked.
+        var selectedModuleId = TryGetWarehouseSelected(out var moved) ? moved.ModuleId : 0L;
         if (!TryGetSelected(_ships, _shipEntries, out var selected))
         {
             var selectionText = _service.Client.Inventory.IsComplete
                 ? "HANGAR · nessuna nave"
                 : "HANGAR · in attesa del server";
             // With no ship selected, the cards show zero slots and empty pod lists.
-            foreach (var card in _hangars) card.Refresh(selectionText, 0, 0, 0, bayPods, hullPods, _warehouseEntries, shipId, EquipPlacement.WarehouseCapacity, 0, _places, _warehouseMounted);
+            foreach (var card in _hangars) card.Refresh(selectionText, 0, 0, 0, mounted, housed, _warehouseEntries, selectedModuleId, EquipPlacement.WarehouseCapacity, 0, _places, _warehouseMounted);
             return;
         }
 
@@ -521,10 +521,10 @@ public partial class InventoryManagementScreen : Control
         {
             // The first matching branch wins. Every pod in the bay is listed whatever its config.
             // Other bay entries sitting in a pod slot count only for the selected config. Modules
-            // fitted on the selected ship in that config join the bay list.
-            if (IsBayPod(entry)) bayPods.Add(entry);
-            else if (IsBayHoused(entry) && entry.ConfigIndex == configId) hullPods.Add(entry);
-            else if (IsModule(entry) && entry.ShipId == selected.ShipId && entry.ConfigIndex == configId) bayPods.Add(entry);
+            // fitted on the selected ship in that config join the same list as the bay pods.
+            if (IsBayPod(entry)) mounted.Add(entry);
+            else if (IsBayHoused(entry) && entry.ConfigIndex == configId) housed.Add(entry);
+            else if (IsModule(entry) && entry.ShipId == selected.ShipId && entry.ConfigIndex == configId) mounted.Add(entry);
         }
 
         // La nave selezionata esiste ma le sue statistiche non sono ancora arrivate:
@@ -535,6 +535,6 @@ public partial class InventoryManagementScreen : Control
         foreach (var card in _hangars)
             card.Refresh($"HANGAR · {ShipTypeName(selected.DefinitionId).ToUpperInvariant()} · CONFIG {configId}{(hasStats ? string.Empty : " · statistiche in attesa")}",
                 hasStats ? stats.WeaponSlots : 0, hasStats ? stats.EquipmentSlots : 0, WingPodSlotCount,
-                bayPods, hullPods, _warehouseEntries, shipId, EquipPlacement.WarehouseCapacity, hasStats ? stats.CpuSlots : 0, _places, _warehouseMounted);
+                mounted, housed, _warehouseEntries, selectedModuleId, EquipPlacement.WarehouseCapacity, hasStats ? stats.CpuSlots : 0, _places, _warehouseMounted);
     }
 }
