@@ -94,7 +94,7 @@ internal sealed partial class LaserVolley : Node3D
 
 		Color color = AmmoColor(ammo); _color = color;
 		var core = Material(color.Lerp(Colors.White, .58f), 1);
-		var halo = Material(color, TargetSpread);
+		var halo = Material(color, .3f);
 		var muzzle = Material(color, .65f);
 		float scale = heavy ? 1.7f : 1;
 		// Cylinder beam, kept as the fallback when the beam texture is missing.
@@ -112,14 +112,14 @@ internal sealed partial class LaserVolley : Node3D
 			beamVisual = _beamMaterial;
 			// A separate copy, so the trail's .3 alpha leaves the beam material untouched.
 			_trailMaterial = (StandardMaterial3D)_beamMaterial.Duplicate();
-			_trailMaterial.AlbedoColor = new Color(1, 1, 1, TargetSpread);
+			_trailMaterial.AlbedoColor = new Color(1, 1, 1, .3f);
 		}
 		Mesh burstMesh = new SphereMesh { Radius = .13f, Height = .26f, RadialSegments = 8, Rings = 4 };
 		var burstTexture = FxTextureCatalog.Load("Lasers/muzzle_flash.png");
 		if (burstTexture != null)
 		{
 			burstMesh = new QuadMesh { Size = Vector2.One * (heavy ? 2.2f : 1.8f) };
-			muzzle = Material(color.Lerp(Colors.White, BeamWidth), 1);
+			muzzle = Material(color.Lerp(Colors.White, .6f), 1);
 			muzzle.AlbedoTexture = burstTexture;
 			muzzle.BillboardMode = BaseMaterial3D.BillboardModeEnum.Enabled;
 			muzzle.BillboardKeepScale = true;

@@ -91,7 +91,7 @@ internal sealed partial class LoadingOverlay : Control
         var bottom = new VBoxContainer
         {
             Name = "Bottom",
-            AnchorLeft = Authenticated,
+            AnchorLeft = 0.25f,
             AnchorRight = 0.75f,
             AnchorTop = 1f,
             AnchorBottom = 1f,
@@ -119,7 +119,7 @@ internal sealed partial class LoadingOverlay : Control
         Resized += () =>
         {
             bool narrow = Size.X < 700f;
-            bottom.AnchorLeft = narrow ? 0.08f : Authenticated;
+            bottom.AnchorLeft = narrow ? 0.08f : 0.25f;
             bottom.AnchorRight = narrow ? 0.92f : 0.75f;
         };
     }

@@ -310,9 +310,9 @@ internal sealed partial class LootTractorEffects : Node3D
             var strobe = 0.5f + 0.5f * MathF.Sin(slot.Elapsed * Mathf.Tau * 6f);
             // The beam grows with an ease-out over 0.12 s. Its alpha pulses at 6 Hz between 0.45
             // and 0.65.
-            PlaceBeam(slot, cube, 1f - (1f - grow) * (1f - grow), 1f, 0.45f + ImplodeSeconds * strobe);
+            PlaceBeam(slot, cube, 1f - (1f - grow) * (1f - grow), 1f, 0.45f + 0.2f * strobe);
             // The shell alpha pulses between 0.4 and 0.7 and its scale between 1 and 1.06.
-            PlaceShell(slot, cube, grow, 1f + 0.06f * strobe, BurstSeconds + 0.3f * strobe);
+            PlaceShell(slot, cube, grow, 1f + 0.06f * strobe, 0.4f + 0.3f * strobe);
             return;
         }
         var since = slot.Elapsed - slot.ImplodeAt;
@@ -329,7 +329,7 @@ internal sealed partial class LootTractorEffects : Node3D
             slot.Pivot.Scale = Vector3.One * MathF.Max(
                 0.001f, (1f - progress) * (1f - progress * 0.35f));
             // The beam alpha falls from 0.65 to 0.26 across the implosion.
-            PlaceBeam(slot, cube, 1f, 1f - progress * 0.7f, 0.65f * (1f - progress * SpinStart));
+            PlaceBeam(slot, cube, 1f, 1f - progress * 0.7f, 0.65f * (1f - progress * 0.6f));
             PlaceShell(slot, cube, 1f, MathF.Max(0.05f, 1f - progress), 0.9f);
             return;
         }
