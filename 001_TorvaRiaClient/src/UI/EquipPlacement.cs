@@ -168,7 +168,7 @@ internal static class EquipPlacement
 
         // Destinazione: il posto di un drone nella baia (ShipId == -1, PodSlot < 0),
         // non un posto dentro il drone.
-        var toBackPod = target.ShipId == PodBay && target.PodSlot < 0;
+        var toBayPod = target.ShipId == PodBay && target.PodSlot < 0;
         foreach (var entry in entries)
         {
             if (!IsMountedEntry(entry))
@@ -195,7 +195,7 @@ internal static class EquipPlacement
             }
             // Another module at the target blocks only a bay drone slot; other occupied slots are
             // left to the server's SlotOccupied reply.
-            if (same && toBackPod)
+            if (same && toBayPod)
             {
                 return "Slot occupato da un drone: un drone della baia non si sposta.";
             }
