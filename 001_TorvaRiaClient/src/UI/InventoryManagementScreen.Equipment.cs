@@ -20,7 +20,7 @@ public partial class InventoryManagementScreen : Control
         // goes in with config 0, and everything else takes the config chosen in the destination
         // picker.
         var inPod = kind is HangarSlotKind.Pod or HangarSlotKind.PodHousing;
-        place = new(inPod ? -1 : ship.ShipId, (short)slotIndex, (sbyte)podSlot,
+        place = new(inPod ? PodBay : ship.ShipId, (short)slotIndex, (sbyte)podSlot,
             kind == HangarSlotKind.Pod ? (byte)0 : SelectedConfig());
         return true;
     }
@@ -105,7 +105,7 @@ public partial class InventoryManagementScreen : Control
         {
             if (!IsModule(e)) continue;
             // ShipId -1 is the shared bay that holds wing pods and the modules fitted in them.
-            if (e.ShipId == -1) bay.Add(e);
+            if (e.ShipId == PodBay) bay.Add(e);
             else if (e.ShipId == ship.ShipId) current.Add(e);
         }
         var active = ConfigInUse(ship);
@@ -234,7 +234,7 @@ public partial class InventoryManagementScreen : Control
             // Bay pods pass this filter for every ship, since they are shared, so the pod count is
             // the same whichever ship is asked about. Other entries must sit on this ship, or on
             // ShipId -1 when IsBayHoused holds, and must belong to the ship's active config.
-            if (!IsBayPod(item) && (item.ShipId != (IsBayHoused(item) ? -1 : shipId)
+            if (!IsBayPod(item) && (item.ShipId != (IsBayHoused(item) ? PodBay : shipId)
                 || item.ConfigIndex != activeConfig)) continue;
             if (item.Kind == InventoryEntryKind.WeaponModule) weaponCount++;
             else if (item.Kind == InventoryEntryKind.EquipmentModule) equipmentCount++;
@@ -281,12 +281,12 @@ public partial class InventoryManagementScreen : Control
             return $"{label} #{shipId}: in attesa delle statistiche server...";
         // Italian number formatting: N0 turns 12345 into "12.345", and "0.##" turns 2.5 into
         // "2,5".
-        var invariant = CultureInfo.GetCultureInfo("it-IT");
+        var italian = CultureInfo.GetCultureInfo("it-IT");
         return $"{label} #{shipId}: " +
-               $"scafo max {stats.MaximumHull.ToString("N0", invariant)} · " +
-               $"scudo max {stats.MaximumShield.ToString("N0", invariant)} · " +
-               $"velocità max {stats.MaximumSpeed.ToString("0.##", invariant)} u/s · " +
-               $"laser {stats.LaserDamage.ToString("0.##", invariant)}/colpo · " +
+               $"scafo max {stats.MaximumHull.ToString("N0", italian)} · " +
+               $"scudo max {stats.MaximumShield.ToString("N0", italian)} · " +
+               $"velocità max {stats.MaximumSpeed.ToString("0.##", italian)} u/s · " +
+               $"laser {stats.LaserDamage.ToString("0.##", italian)}/colpo · " +
                $"slot armi/equip./CPU {stats.WeaponSlots}/{stats.EquipmentSlots}/{stats.CpuSlots}";
     }
     void RefreshConfigDestinations()
@@ -317,7 +317,7 @@ public partial class InventoryManagementScreen : Control
         _podDestination.AddItem("Scafo");
         // -1 stands for the hull. _podDestinations runs parallel to the picker's items, so indexes
         // must be added in the same order.
-        _podDestinations.Add(-1);
+        _podDestinations.Add(HullSlot);
         var selectedModule = TryGetSelected(_ships, _shipEntries, out _)
             && TryGetWarehouseSelected(out var item)
             && item.Kind is InventoryEntryKind.WeaponModule or InventoryEntryKind.EquipmentModule;
@@ -338,7 +338,7 @@ public partial class InventoryManagementScreen : Control
     {
         var index = _podDestination.Selected;
         // A missing or out-of-range selection is treated as the hull (-1).
-        return index < 0 || index >= _podDestinations.Count ? (sbyte)-1 : _podDestinations[index];
+        return index < 0 || index >= _podDestinations.Count ? HullSlot : _podDestinations[index];
     }
     void RefreshSlots()
     {
@@ -352,7 +352,7 @@ public partial class InventoryManagementScreen : Control
         // La capacita di ogni alloggiamento deriva dal grado del suo Pod
         // (via ItemCraftCatalog), indipendentemente dalla nave.
         var podSlot = SelectedPodSlot();
-        if (podSlot != -1)
+        if (podSlot != HullSlot)
         {
             // If no bay pod sits at that slot, capacity keeps the default SlotsPerWingPod.
             // Otherwise it follows the pod's definition, whatever the ship.
@@ -399,8 +399,7 @@ public partial class InventoryManagementScreen : Control
             out var purchaseQuantity) && purchaseQuantity > 0;
         _buyLaser.Disabled = !economyReady || !purchaseQuantityValid || client.HasPendingLaserPurchase;
         var purchaseType = (LaserAmmunitionType)(byte)_laserPurchaseType.GetSelectedId();
-        var purchaseRule = new LaserAmmunitionDefinition();
-        LaserAmmunitionRules.TryGet(purchaseType, out purchaseRule);
+        LaserAmmunitionRules.TryGet(purchaseType, out var purchaseRule);
         // A positive credit price is shown in credits. Otherwise the premium price is in cents, so
         // 250 is displayed as "2,5 Vanadium".
         var purchasePrice = purchaseRule.CreditPrice > 0
@@ -477,9 +476,9 @@ public partial class InventoryManagementScreen : Control
             || !IsModule(moduleItem) || !TryGetSelected(_ships, _shipEntries, out _)
             || _slot.ItemCount == 0;
         _unequip.Disabled = !ready || !TryGetSelectedEquipment(out _);
-        var boughtAtAll = TryGetWarehouseSelected(out var shopPod);
-        var shopReady = boughtAtAll && IsShopPod(shopPod);
-        var permanentPod = boughtAtAll && IsPermanentPod(shopPod);
+        var warehousePicked = TryGetWarehouseSelected(out var shopPod);
+        var shopReady = warehousePicked && IsShopPod(shopPod);
+        var permanentPod = warehousePicked && IsPermanentPod(shopPod);
         _sellPod.Disabled = !ready || client.HasPendingPodSale || !shopReady;
         // Selling takes two presses. Once the selected pod is the armed one, the label asks for
         // confirmation, while the permanent-pod label takes precedence over both.
@@ -516,8 +515,7 @@ public partial class InventoryManagementScreen : Control
     }
     static string RecipeProductName(ItemSynthesisRecipe recipe)
     {
-        var craft = default(ItemCraftCatalog.Recipe);
-        if (!ItemCraftCatalog.TryGetRecipe(recipe, out craft))
+        if (!ItemCraftCatalog.TryGetRecipe(recipe, out var craft))
             return recipe.ToString();
         // Hull products are named by the catalog entry whose legacyShipType matches the enum
         // value, falling back to the enum name.
@@ -536,7 +534,7 @@ public partial class InventoryManagementScreen : Control
     static string MaterialName(int definitionId)
         => definitionId switch
         {
-            1008 => "Ticket Rift",
+            ItemCraftCatalog.RiftTicketId => "Ticket Rift",
             _ => ItemCraftCatalog.TryGetMaterialDataId(definitionId, out var dataId)
                 ? dataId : $"materiale #{definitionId}",
         };

@@ -203,8 +203,7 @@ internal sealed partial class LootTractorEffects : Node3D
         // shape is measured: asteroid/fragment/boss drops are one MeshInstance3D itself,
         // while a wrecked ship's drop is the empty wreck-root Node3D with the cube as its
         // CHILD, at origin — so `loot.Mesh` is null and `loot.GetAabb()` comes out empty
-        // and `.Size` spins forever at 1000000 (proven by a malformed import that crashed
-        // a 3b VideoTest before reaching its report, and by damage-crate-2).
+        // and `.Size` spins forever at 1000000.
         MeshInstance3D cube = loot;
         // The child is used only when the first child is a mesh instance that actually has a mesh.
         if (loot.GetChildCount() > 0
@@ -311,9 +310,9 @@ internal sealed partial class LootTractorEffects : Node3D
             var strobe = 0.5f + 0.5f * MathF.Sin(slot.Elapsed * Mathf.Tau * 6f);
             // The beam grows with an ease-out over 0.12 s. Its alpha pulses at 6 Hz between 0.45
             // and 0.65.
-            PlaceBeam(slot, cube, 1f - (1f - grow) * (1f - grow), 1f, 0.45f + ImplodeSeconds * strobe);
+            PlaceBeam(slot, cube, 1f - (1f - grow) * (1f - grow), 1f, 0.45f + 0.2f * strobe);
             // The shell alpha pulses between 0.4 and 0.7 and its scale between 1 and 1.06.
-            PlaceShell(slot, cube, grow, 1f + 0.06f * strobe, BurstSeconds + 0.3f * strobe);
+            PlaceShell(slot, cube, grow, 1f + 0.06f * strobe, 0.4f + 0.3f * strobe);
             return;
         }
         var since = slot.Elapsed - slot.ImplodeAt;
@@ -330,7 +329,7 @@ internal sealed partial class LootTractorEffects : Node3D
             slot.Pivot.Scale = Vector3.One * MathF.Max(
                 0.001f, (1f - progress) * (1f - progress * 0.35f));
             // The beam alpha falls from 0.65 to 0.26 across the implosion.
-            PlaceBeam(slot, cube, 1f, 1f - progress * 0.7f, 0.65f * (1f - progress * SpinStart));
+            PlaceBeam(slot, cube, 1f, 1f - progress * 0.7f, 0.65f * (1f - progress * 0.6f));
             PlaceShell(slot, cube, 1f, MathF.Max(0.05f, 1f - progress), 0.9f);
             return;
         }
@@ -530,7 +529,6 @@ internal sealed partial class LootTractorEffects : Node3D
 
     internal static string RewardText(int itemDefinitionId, int quantity)
     {
-        ResourceType ore = default;
         // A zero or negative quantity yields null, which ShowPopup treats as no popup.
         if (quantity <= 0) return null;
         if (WorldCacheCatalog.IsBooster(itemDefinitionId))
@@ -540,15 +538,15 @@ internal sealed partial class LootTractorEffects : Node3D
         string name;
         switch (itemDefinitionId)
         {
-            case 9001: name = "Solaris"; break;
-            case 9002: name = "Aetherium"; break;
-            case 1002: name = "Schegge del Vuoto"; break;
-            case 1007: name = quantity == 1 ? "chiave cifrata" : "chiavi cifrate"; break;
-            case 1008: name = "Ticket Rift"; break;
-            case 1100: name = "minerali"; break; // ore notification keeps its resource name
+            case WorldCacheCatalog.CreditsRewardId: name = "Solaris"; break;
+            case WorldCacheCatalog.AetheriumRewardId: name = "Aetherium"; break;
+            case ItemCraftCatalog.VoidShardsId: name = "Schegge del Vuoto"; break;
+            case ItemCraftCatalog.CipherKeyId: name = quantity == 1 ? "chiave cifrata" : "chiavi cifrate"; break;
+            case ItemCraftCatalog.RiftTicketId: name = "Ticket Rift"; break;
+            case AlienOreDrops.CrateId: name = "minerali"; break; // ore notification keeps its resource name
             default:
-                if (AlienOreDrops.TryGetOre(itemDefinitionId, out ore)) { name = ore.ToString(); break; }
-                // Laser ammo (measured: "oggetto #2003" while rig 3 was live).
+                if (AlienOreDrops.TryGetOre(itemDefinitionId, out var ore)) { name = ore.ToString(); break; }
+                // Laser ammo.
                 switch (itemDefinitionId)
                 {
                     case 2003: name = LaserAmmunitionRules.DisplayName(LaserAmmunitionType.X1); break;
@@ -588,7 +586,7 @@ internal sealed partial class LootTractorEffects : Node3D
         => "+" + quantity.ToString("N0", ItalianCulture) + " " + name;
 
     /// <summary>Must be read BEFORE applying the result: projecting first always matched and
-    /// silenced every server notification — invisible in a 3 s capture, empty by Phase 5.</summary>
+    /// silenced every server notification.</summary>
     internal static int CargoAmount(in ShipCargoStatePacket cargo, ResourceType ore) => ore switch
     {
         ResourceType.Ferrite => cargo.Ferrite,
