@@ -33,7 +33,7 @@ public static class ItemCraftCatalog
     /// </summary>
     public static long UpgradeSolarisStep => SharedDataCatalog.Current.UpgradeSolarisPerLevel;
 
-    [Obsolete("Valore di prima di BIL13-A: usare UpgradePrice o UpgradeSolarisStep.")]
+    [Obsolete("Valore fisso di prima: usare UpgradePrice o UpgradeSolarisStep.")]
     public const long UpgradeSolarisPerLevel = 1000;
     public const int CoolantFromLevel = 13;
     public const int CoolantPerStep = 1;

@@ -3,7 +3,7 @@ using System.Numerics;
 namespace TorvaRia.Shared.Data;
 
 /// <summary>
-///     The defender generator (spec 34). It is a counter, not a switch: charging it goes from
+///     The defender generator. It is a counter, not a switch: charging it goes from
 ///     strike to strike, which is what makes the captain smash it while a drifting beast does not.
 ///     It walks back down when nobody strikes, and the whole instance dissolves once that
 ///     reaches nothing.
@@ -11,7 +11,7 @@ namespace TorvaRia.Shared.Data;
 public readonly record struct RiftGeneratorState(
     /// <summary>0 is intact. Anything above is partial until the generator is armed.</summary>
     byte Progress,
-    /// <summary>The opened-ranks window (spec 34 T12). One falling edge, so it collapses once.</summary>
+    /// <summary>The opened-ranks window. One falling edge, so it collapses once.</summary>
     bool Armed)
 {
     /// <summary>
@@ -21,7 +21,7 @@ public readonly record struct RiftGeneratorState(
 }
 
 /// <summary>
-///     The instance doctrine (spec 34 T11), carried whole so the shard and the client agree
+///     The instance doctrine, carried whole so the shard and the client agree
 ///     without asking each other anything.
 /// </summary>
 public sealed record RiftInstanceRules(
@@ -38,7 +38,7 @@ public sealed record RiftInstanceRules(
 {
     /// <summary>The arena is a rectangle, so it has four corners.</summary>
     public const int CornerCount = 4;
-    /// <summary>After the ranks break (spec 34 T07).</summary>
+    /// <summary>After the ranks break.</summary>
     public int ChoiceTimeoutSeconds { get; init; }
     public int WreckTimeoutSeconds { get; init; }
 
@@ -61,7 +61,7 @@ public sealed record RiftInstanceRules(
     /// <summary>
     ///     Corner zero is the (-x,-y) corner, one is (+x,-y), two (-x,+y), three (+x,+y). Kept
     ///     as an index because a kind has to be able to pull itself back to the corner it came
-    ///     from (spec 34 Section 4.4).
+    ///     from.
     /// </summary>
     public Vector2 Corner(Vector2 arenaCenter, int corner)
     {
@@ -108,7 +108,7 @@ public sealed record RiftInstanceRules(
 }
 
 /// <summary>
-///     Lives (spec 34 Section 2.6, T14): a starting allotment plus a capped number of
+///     Lives: a starting allotment plus a capped number of
 ///     purchases whose price doubles with each one bought.
 /// </summary>
 public sealed record RiftLifeRules(
@@ -147,7 +147,7 @@ public sealed record RiftLifeRules(
 
 /// <summary>
 ///     One hull in one group, which is the whole shape of a rift's roster. Two fields cannot
-///     express "2 beasts plus 1 captain", so the entry carries a count (spec 34 Section 2.1, T06).
+///     express "2 beasts plus 1 captain", so the entry carries a count.
 /// </summary>
 public readonly record struct RiftSpawn(
     NpcSpecies Species,
@@ -158,6 +158,6 @@ public readonly record struct RiftSpawn(
     bool Flees);
 
 /// <summary>
-///     The captain a group marched with, kept apart from the screen (spec 34 T06).
+///     The captain a group marched with, kept apart from the screen.
 /// </summary>
 public readonly record struct RiftCaptain(NpcSpecies Species, NpcVariant Variant, bool Flees);

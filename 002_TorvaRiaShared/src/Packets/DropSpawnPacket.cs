@@ -31,7 +31,7 @@ public readonly struct DropSpawnPacket
     /// therefore sent as one packet per recipient, not one shared copy.
     /// </summary>
     public bool IsOwner { get; }
-    /// <summary>Whether this is an E3-03 loot cache — the client renders it as
+    /// <summary>Whether this is an encrypted loot cache — the client renders it as
     /// a glowing crate rather than an ore pile (DropFeature.md §5.6).</summary>
     public bool IsEncrypted { get; }
 

@@ -3,7 +3,7 @@ using TorvaRia.Shared.Data;
 namespace TorvaRia.Shared.Packets;
 
 /// <summary>
-/// Phase 1.2 — death / respawn lifecycle. Server sends on every state
+/// Death / respawn lifecycle. Server sends on every state
 /// transition (alive → dead_waiting → respawning → alive). Health & ship
 /// state packets continue during DeadWaiting / Respawning so the client can
 /// render the spectator overlay's last-known position; the lifecycle packet
@@ -17,8 +17,8 @@ namespace TorvaRia.Shared.Packets;
 ///   <item>ServerTick: 8</item>
 ///   <item>RespawnAtTick: 8 (0 if not in DeadWaiting/Respawning)</item>
 ///   <item>ProtectedUntilTick: 8</item>
-///   <item>RespawnCostAetherium: 4 (Mission C.3)</item>
-///   <item>RespawnFreeReason: 1 (Mission C.3)</item>
+///   <item>RespawnCostAetherium: 4</item>
+///   <item>RespawnFreeReason: 1</item>
 ///   <item>Total: 35 bytes</item>
 /// </list>
 /// </summary>
@@ -35,11 +35,11 @@ public readonly struct ShipLifecyclePacket
     public ulong              RespawnAtTick       { get; }
     public ulong              ProtectedUntilTick  { get; }
 
-    /// <summary>Phase 2.D — current respawn fee; updated live on every
+    /// <summary>Current respawn fee; updated live on every
     /// state transition so the death screen reflects the post-decay price.</summary>
     public uint               RespawnCostAetherium { get; }
 
-    /// <summary>Mission C.3 — surfaced alongside <see cref="RespawnCostAetherium"/>
+    /// <summary>Surfaced alongside <see cref="RespawnCostAetherium"/>
     /// so the death screen can render "0 Aetherium (Combat Artillery
     /// promotion)" instead of just "0 Æ".</summary>
     public RespawnFreeReason RespawnFreeReason { get; }

@@ -17,11 +17,10 @@ public readonly record struct ShipPodEntry(
 /// remaining slots render as empty in the UI and dispatch a Lance beam at
 /// fire time per the per-pod slot rule.
 ///
-/// <para>Combat Lasers addendum: the header now carries an <see cref="ArrayId"/>
-/// string so the client's loadout panel (D7) renders array-conditioned pods
-/// against the player's currently-equipped array. <c>"standard_array"</c> is
-/// the only Phase 1 value; Phase 2 will land <c>"Sunderer_blue"</c> etc.
-/// (architecture.md &sect;16.5).</para>
+/// <para>The header also carries an <see cref="ArrayId"/>
+/// string so the client's loadout panel renders array-conditioned pods
+/// against the player's currently-equipped array; <c>"standard_array"</c> is
+/// the default (architecture.md &sect;16.5).</para>
 /// </summary>
 public readonly struct ShipPodsPacket
 {
@@ -32,7 +31,7 @@ public readonly struct ShipPodsPacket
     /// </summary>
     public ShipPodEntry[]    Pods           { get; }
 
-    /// <summary>Phase 1: <c>"standard_array"</c> only. Phase 2: equipped array variant id.</summary>
+    /// <summary>Equipped array id; <c>"standard_array"</c> by default.</summary>
     public string            ArrayId        { get; }
 
     /// <summary>

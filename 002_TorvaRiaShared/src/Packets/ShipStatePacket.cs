@@ -16,11 +16,11 @@ public readonly struct ShipStatePacket
     public ShipType     ShipType       { get; }
     public float        MaximumSpeed   { get; }
 
-    /// <summary>Sector Control chapter 4 — true when the local ship is sitting in
+    /// <summary>True when the local ship is sitting in
     /// a capturable plot. The client's BackgroundRenderer reads this to draw the
     /// amber heavy-beam indicator (diamond + container corners) at the ship.
     /// Added at the tail so withheld-event senders that fall back to a shorter
-    /// payload still parse cleanly (Phase 1 packets must read to EOF).</summary>
+    /// payload still parse cleanly (every packet must be read to its end).</summary>
     public bool         HeavyLaserBeam { get; }
 
     /// <summary>

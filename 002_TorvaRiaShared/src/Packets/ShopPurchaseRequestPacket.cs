@@ -3,8 +3,7 @@ using System;
 namespace TorvaRia.Shared.Packets;
 
 /// <summary>
-/// Combat Lasers Phase 1 (D1.2 — *planning.md* Combat Lasers chapter):
-/// client → server request to buy from the Depot. Server validates the
+/// Client → server request to buy from the Depot. Server validates the
 /// offer id against the catalog, runs the per-code gate, debits the
 /// per-currency balance via the existing withdraw services, and replies
 /// with a <see cref="ShopPurchaseResultPacket"/>.

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace TorvaRia.Shared.Packets;
 
 /// <summary>
-/// Player-state-headered shop snapshot. Server → client on connect
-/// (Phase 1 minimum scope per *planning.md* Combat Lasers D7).
+/// Player-state-headered shop snapshot. Server → client on connect.
 ///
 /// <para>Layout: Header(1) + StandardPods(1) + count(4) + offerIds × N.</para>
 /// </summary>

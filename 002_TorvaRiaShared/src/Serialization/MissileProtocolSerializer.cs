@@ -6,7 +6,7 @@ using System.Numerics;
 namespace TorvaRia.Shared.Serialization;
 
 /// <summary>
-/// Serializzatore binario little-endian per le estensioni M2 dei missili.
+/// Serializzatore binario little-endian dei pacchetti dei missili.
 /// </summary>
 public static class MissileProtocolSerializer
 {
