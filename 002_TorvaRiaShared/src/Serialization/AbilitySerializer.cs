@@ -29,7 +29,7 @@ public static class AbilitySerializer
         }
 
         byte[] data = new byte[RequestSize];
-        data[0] = 0x5A;
+        data[0] = (byte)PacketType.AbilityUseRequest;
         WriteAbilityId(data.AsSpan(1, AbilityIdSize), packet.AbilityId);
         // Offsets 33 and 34 assume the id occupies bytes 1 to 32. They must move if AbilityIdSize
         // changes.
@@ -70,7 +70,7 @@ public static class AbilitySerializer
         }
 
         byte[] data = new byte[FxSize];
-        data[0] = 0x5B;
+        data[0] = (byte)PacketType.AbilityFx;
         WriteAbilityId(data.AsSpan(1, AbilityIdSize), packet.AbilityId);
         data[33] = (byte)packet.TargetKind;
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(34, sizeof(uint)), packet.TargetEntityId);

@@ -18,7 +18,7 @@ public static class AccountFactionStateSerializer
 
         return new[]
         {
-            (byte)0x19,
+            (byte)PacketType.AccountFactionState,
             (byte)packet.Faction,
             (byte)packet.HomeSector,
             (byte)packet.Status

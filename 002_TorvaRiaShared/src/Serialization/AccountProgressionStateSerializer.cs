@@ -20,7 +20,7 @@ public static class AccountProgressionStateSerializer
             throw new ArgumentException("AccountProgressionState non valido.", nameof(packet));
         }
         byte[] data = new byte[PacketSize];
-        data[0] = 0x17;
+        data[0] = (byte)PacketType.AccountProgressionState;
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(1, sizeof(long)), packet.ExperiencePoints);
         BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(1 + sizeof(long), sizeof(int)), packet.Level);
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(1 + sizeof(long) + sizeof(int), sizeof(long)), packet.HonorPoints);

@@ -29,7 +29,7 @@ public static class ArraySerializer
             throw new ArgumentException("ArraySwitchRequest non valido.", nameof(packet));
         }
         byte[] data = new byte[RequestSize];
-        data[0] = 0x5C;
+        data[0] = (byte)PacketType.ArraySwitchRequest;
         WriteId(data.AsSpan(1, ArrayIdSize), packet.ArrayId);
         return data;
     }
@@ -56,7 +56,7 @@ public static class ArraySerializer
             throw new ArgumentException("ArrayState non valido.", nameof(packet));
         }
         byte[] data = new byte[StateSize];
-        data[0] = 0x5D;
+        data[0] = (byte)PacketType.ArrayState;
         WriteId(data.AsSpan(1, ArrayIdSize), packet.ArrayId);
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(RequestSize, sizeof(ulong)), packet.NextReadyTick);
         return data;

@@ -19,7 +19,7 @@ public static class AuctionRequestSerializer
         }
 
         byte[] data = new byte[PacketSize];
-        data[0] = 0x2C;
+        data[0] = (byte)PacketType.AuctionRequest;
         data[1] = (byte)packet.Action;
         // The span is exactly 16 bytes, so the write always fits. new Guid(span) reads the same
         // byte layout back.
@@ -38,7 +38,7 @@ public static class AuctionRequestSerializer
         packet = default;
         // The type byte is compared directly here. IsValid still checks the header type of the
         // parsed packet.
-        if (data.Length != PacketSize || data[0] != 0x2C)
+        if (data.Length != PacketSize || data[0] != (byte)PacketType.AuctionRequest)
         {
             return false;
         }

@@ -19,7 +19,7 @@ public static class AuctionResultSerializer
         }
 
         byte[] data = new byte[PacketSize];
-        data[0] = 0x2E;
+        data[0] = (byte)PacketType.AuctionResult;
         packet.RequestId.TryWriteBytes(data.AsSpan(1, 16));
         BinaryPrimitives.WriteInt64LittleEndian(
             data.AsSpan(17, sizeof(long)),
@@ -32,7 +32,7 @@ public static class AuctionResultSerializer
     public static bool TryDeserialize(ReadOnlySpan<byte> data, out AuctionResultPacket packet)
     {
         packet = default;
-        if (data.Length != PacketSize || data[0] != 0x2E)
+        if (data.Length != PacketSize || data[0] != (byte)PacketType.AuctionResult)
         {
             return false;
         }

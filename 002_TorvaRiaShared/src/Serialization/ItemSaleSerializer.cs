@@ -17,7 +17,7 @@ public static class ItemSaleSerializer
     public static byte[] Serialize(ItemSaleRequestPacket packet)
     {
         if(!ValidRequest(packet.RequestId,packet.ModuleId))throw new ArgumentException("ItemSaleRequest non valida.",nameof(packet));
-        var result=new byte[RequestSize];result[0]=0x9B;
+        var result=new byte[RequestSize];result[0]=(byte)PacketType.ItemSaleRequest;
         packet.RequestId.TryWriteBytes(result.AsSpan(1,16));
         BinaryPrimitives.WriteInt64LittleEndian(result.AsSpan(17,8),packet.ModuleId);
         return result;
@@ -26,14 +26,14 @@ public static class ItemSaleSerializer
     {
         // Length and tag are checked before any field is read, so the later slices always fall
         // inside the buffer.
-        packet=default;if(data.Length!=RequestSize||data[0]!=0x9B)return false;
+        packet=default;if(data.Length!=RequestSize||data[0]!=(byte)PacketType.ItemSaleRequest)return false;
         var id=new Guid(data.Slice(1,16));var moduleId=BinaryPrimitives.ReadInt64LittleEndian(data.Slice(17,8));
         if(!ValidRequest(id,moduleId))return false;packet=new(id,moduleId);return true;
     }
     public static byte[] Serialize(ItemSaleResultPacket packet)
     {
         if(!ValidResult(packet))throw new ArgumentException("ItemSaleResult non valido.",nameof(packet));
-        var result=new byte[ResultSize];result[0]=0x9C;
+        var result=new byte[ResultSize];result[0]=(byte)PacketType.ItemSaleResult;
         packet.RequestId.TryWriteBytes(result.AsSpan(1,16));
         BinaryPrimitives.WriteInt64LittleEndian(result.AsSpan(17,8),packet.ModuleId);
         // Code is one byte, so its values must fit in 0-255 to survive the round trip.
@@ -44,7 +44,7 @@ public static class ItemSaleSerializer
     }
     public static bool TryDeserialize(ReadOnlySpan<byte>data,out ItemSaleResultPacket packet)
     {
-        packet=default;if(data.Length!=ResultSize||data[0]!=0x9C)return false;
+        packet=default;if(data.Length!=ResultSize||data[0]!=(byte)PacketType.ItemSaleResult)return false;
         var result=new ItemSaleResultPacket(new Guid(data.Slice(1,16)),BinaryPrimitives.ReadInt64LittleEndian(data.Slice(17,8)),(ItemSaleCode)data[25],BinaryPrimitives.ReadInt64LittleEndian(data.Slice(26,8)),BinaryPrimitives.ReadInt64LittleEndian(data.Slice(34,8)));
         if(!ValidResult(result))return false;packet=result;return true;
     }

@@ -22,14 +22,14 @@ public static class LaserAmmunitionSerializer
         }
 
         // Select request is exactly the tag 0x53 and the type byte.
-        return[0x53,(byte)packet.Type];
+        return[(byte)PacketType.LaserAmmunitionSelectRequest,(byte)packet.Type];
     }
 
     public static bool TryDeserialize(ReadOnlySpan<byte> data,
         out LaserAmmunitionSelectRequestPacket packet)
     {
         packet=default;
-        if(data.Length!=SelectRequestSize||data[0]!=0x53||
+        if(data.Length!=SelectRequestSize||data[0]!=(byte)PacketType.LaserAmmunitionSelectRequest||
            !LaserAmmunitionRules.TryGet((LaserAmmunitionType)data[1],out _))
         {
             return false;
@@ -52,7 +52,7 @@ public static class LaserAmmunitionSerializer
         // State layout is tag 0x54, type 1, little-endian RemainingAmmunition 2-5, NextReadyTick
         // 6-13, reason 14: 1 + 1 + 4 + 8 + 1 = 15.
         var result=new byte[StateSize];
-        result[0]=0x54;
+        result[0]=(byte)PacketType.LaserAmmunitionState;
         result[1]=(byte)packet.Type;
         BinaryPrimitives.WriteInt32LittleEndian(result.AsSpan(2,4),
             packet.RemainingAmmunition);
@@ -69,7 +69,7 @@ public static class LaserAmmunitionSerializer
         packet=default;
         // Length is checked before data[1] is read. Remaining and reason are only read once the
         // type is known to be valid.
-        if(data.Length!=StateSize||data[0]!=0x54||
+        if(data.Length!=StateSize||data[0]!=(byte)PacketType.LaserAmmunitionState||
            !LaserAmmunitionRules.TryGet((LaserAmmunitionType)data[1],out _))
         {
             return false;

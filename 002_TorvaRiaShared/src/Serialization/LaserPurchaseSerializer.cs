@@ -24,7 +24,7 @@ public static class LaserPurchaseSerializer
         }
 
         var result=new byte[RequestSize];
-        result[0]=0x55;
+        result[0]=(byte)PacketType.LaserPurchaseRequest;
         packet.RequestId.TryWriteBytes(result.AsSpan(1,16));
         result[17]=(byte)packet.Type;
         BinaryPrimitives.WriteInt32LittleEndian(result.AsSpan(18,4),packet.Quantity);
@@ -37,7 +37,7 @@ public static class LaserPurchaseSerializer
         packet=default;
         // Length, tag and type are checked before the Guid and quantity are read, so those slices
         // never run past the buffer.
-        if(data.Length!=RequestSize||data[0]!=0x55||
+        if(data.Length!=RequestSize||data[0]!=(byte)PacketType.LaserPurchaseRequest||
            !LaserAmmunitionRules.TryGet((LaserAmmunitionType)data[17],out _))
         {
             return false;
@@ -66,7 +66,7 @@ public static class LaserPurchaseSerializer
         // Result layout is tag 0x56, Guid 1-16, type 17, code 18, little-endian Credits 19-26,
         // RemainingAmmunition 27-30, and byte 31, giving 32 bytes.
         var result=new byte[ResultSize];
-        result[0]=0x56;
+        result[0]=(byte)PacketType.LaserPurchaseResult;
         packet.RequestId.TryWriteBytes(result.AsSpan(1,16));
         result[17]=(byte)packet.Type;
         result[18]=(byte)packet.Code;
@@ -85,7 +85,7 @@ public static class LaserPurchaseSerializer
         packet=default;
         // The code is checked only for being defined. Credits and remaining are not tied to the
         // code, so zero values pass with any code.
-        if(data.Length!=ResultSize||data[0]!=0x56||
+        if(data.Length!=ResultSize||data[0]!=(byte)PacketType.LaserPurchaseResult||
            !LaserAmmunitionRules.TryGet((LaserAmmunitionType)data[17],out _)||
            data[31]!=0||
            !Enum.IsDefined((LaserPurchaseCode)data[18]))

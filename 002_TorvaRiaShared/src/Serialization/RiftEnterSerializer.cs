@@ -53,7 +53,7 @@ public static class RiftEnterSerializer
         // Layout: tag, request number (LE), action, rift id, maximum price (LE): 1+4+1+1+4 = 11
         // bytes.
         byte[] data = new byte[ActionRequestSize];
-        data[0] = 0x96;
+        data[0] = (byte)PacketType.RiftActionRequest;
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(1), packet.RequestNumber);
         data[5] = (byte)packet.Action;
         data[6] = packet.RiftNetworkId;
@@ -65,7 +65,7 @@ public static class RiftEnterSerializer
     {
         packet = default;
         // The exact length and leading tag keep request and result messages apart.
-        if (data.Length != ActionRequestSize || data[0] != 0x96)
+        if (data.Length != ActionRequestSize || data[0] != (byte)PacketType.RiftActionRequest)
         {
             return false;
         }
@@ -96,7 +96,7 @@ public static class RiftEnterSerializer
 
         // Layout: tag, request number (LE), action, rift id, code: 1+4+1+1+1 = 8 bytes.
         byte[] data = new byte[EnterResultSize];
-        data[0] = 0x94;
+        data[0] = (byte)PacketType.RiftEnterResult;
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(1), packet.RequestNumber);
         data[5] = (byte)packet.Action;
         data[6] = packet.RiftNetworkId;
@@ -107,7 +107,7 @@ public static class RiftEnterSerializer
     public static bool TryDeserialize(ReadOnlySpan<byte> data, out RiftEnterResultPacket packet)
     {
         packet = default;
-        if (data.Length != EnterResultSize || data[0] != 0x94)
+        if (data.Length != EnterResultSize || data[0] != (byte)PacketType.RiftEnterResult)
         {
             return false;
         }
