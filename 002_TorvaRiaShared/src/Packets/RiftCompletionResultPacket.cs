@@ -28,7 +28,7 @@ public readonly record struct RiftCompletionResultPacket(byte RiftNetworkId, boo
 		bool zenith = zenithPart >= 0 && RiftCatalog.Zenith is not null;
 		return new RiftCompletionResultPacket(rift.NetworkId, firstTime, completedCount,
 			zenith ? RiftCatalog.Zenith!.NetworkId : (byte)0,
-			zenith ? (byte)zenithPart : (byte)255,
+			zenith ? (byte)zenithPart : RiftWire.NoPart,
 			rift.Reward.Solaris + (firstTime ? first.Solaris : 0L), rift.Reward.Experience + (firstTime ? first.Experience : 0L),
 			rift.Reward.Aetherium + (firstTime ? first.Aetherium : 0L), rift.Reward.Honor + (firstTime ? first.Honor : 0L), entries);
 

@@ -27,7 +27,7 @@ public static class ClanChatHistoryRequestSerializer
     {
         packet = default;
         // Any extra byte is rejected, so the request has a single valid encoding.
-        if (data.Length != 1 || data[0] != (byte)PacketType.ClanChatHistoryRequest) return false;
+        if (data.Length != PacketSize || data[0] != (byte)PacketType.ClanChatHistoryRequest) return false;
         packet = new ClanChatHistoryRequestPacket();
         return true;
     }

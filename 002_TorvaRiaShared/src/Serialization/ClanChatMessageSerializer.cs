@@ -13,7 +13,7 @@ public static class ClanChatMessageSerializer
     /// <summary>
     /// Upper bound is a 32-byte username plus 256 bytes of text: 21 + 32 + 256 = 309.
     /// </summary>
-    public const int MaximumPacketSize = HeaderSize + 32 + 256;
+    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumUsernameBytes + ChatWireRules.MaxTextUtf8Bytes;
 
     public static byte[] Serialize(ClanChatMessagePacket packet)
     {
@@ -21,7 +21,7 @@ public static class ClanChatMessageSerializer
             packet.ClanId <= 0 ||
             packet.SentAtUnixMilliseconds <= 0 ||
             !ClanWireRules.IsValidUsername(packet.SenderUsername) ||
-            !ClanWireRules.TryEncode(packet.SenderUsername, 32, out var username) ||
+            !ClanWireRules.TryEncode(packet.SenderUsername, ClanWireRules.MaximumUsernameBytes, out var username) ||
             !ChatWireRules.TryEncodeText(packet.Text, out var text))
             throw new ArgumentException("ClanChatMessage non valido.", nameof(packet));
 
@@ -49,9 +49,9 @@ public static class ClanChatMessageSerializer
         var usernameLength = data[18];
         var textLengthOffset = 19 + usernameLength;
         var textOffset = textLengthOffset + 2;
-        if (usernameLength > 32 ||
+        if (usernameLength > ClanWireRules.MaximumUsernameBytes ||
             data.Length < textOffset + 1 ||
-            !ClanWireRules.TryDecode(data.Slice(19, usernameLength), 32, out var username) ||
+            !ClanWireRules.TryDecode(data.Slice(19, usernameLength), ClanWireRules.MaximumUsernameBytes, out var username) ||
             !ClanWireRules.IsValidUsername(username) ||
             BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(textLengthOffset, 2)) != data.Length - textOffset ||
             !ChatWireRules.TryDecodeText(data[textOffset..], out var text))

@@ -9,7 +9,7 @@ public static class ClanChatSendRequestSerializer
     /// Type byte plus a two-byte little-endian text length.
     /// </summary>
     public const int HeaderSize = 3;
-    public const int MaximumPacketSize = HeaderSize + 256;
+    public const int MaximumPacketSize = HeaderSize + ChatWireRules.MaxTextUtf8Bytes;
 
     public static byte[] Serialize(ClanChatSendRequestPacket packet)
     {

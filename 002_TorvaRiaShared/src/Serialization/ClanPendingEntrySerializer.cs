@@ -10,15 +10,15 @@ public static class ClanPendingEntrySerializer
     /// (1) and applicant length (1), totalling 18.
     /// </summary>
     public const int HeaderSize = 18;
-    public const int MaximumPacketSize = HeaderSize + 256 + 64 + 32;
+    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumNameBytes + ClanWireRules.MaximumTagBytes + ClanWireRules.MaximumUsernameBytes;
 
     public static byte[] Serialize(ClanPendingEntryPacket packet)
     {
         if (packet.Header.Type != PacketType.ClanPendingEntry ||
             !IsValid(packet) ||
-            !ClanWireRules.TryEncode(packet.ClanName, 256, out var clanName) ||
-            !ClanWireRules.TryEncode(packet.ClanTag, 64, out var clanTag) ||
-            !ClanWireRules.TryEncode(packet.ApplicantUsername, 32, out var applicant))
+            !ClanWireRules.TryEncode(packet.ClanName, ClanWireRules.MaximumNameBytes, out var clanName) ||
+            !ClanWireRules.TryEncode(packet.ClanTag, ClanWireRules.MaximumTagBytes, out var clanTag) ||
+            !ClanWireRules.TryEncode(packet.ApplicantUsername, ClanWireRules.MaximumUsernameBytes, out var applicant))
             throw new ArgumentException("ClanPendingEntry non valida.", nameof(packet));
         var data = new byte[HeaderSize + clanName.Length + clanTag.Length + applicant.Length];
         data[0] = (byte)PacketType.ClanPendingEntry;
@@ -45,18 +45,18 @@ public static class ClanPendingEntrySerializer
         var nameLength = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(14, 2));
         var cursor = 16;
         // Besides the name bytes, the tag and applicant length bytes that follow must still fit.
-        if (nameLength > 256 || data.Length - cursor < nameLength + 2) return false;
-        if (!ClanWireRules.TryDecode(data.Slice(cursor, nameLength), 256, out var clanName)) return false;
+        if (nameLength > ClanWireRules.MaximumNameBytes || data.Length - cursor < nameLength + 2) return false;
+        if (!ClanWireRules.TryDecode(data.Slice(cursor, nameLength), ClanWireRules.MaximumNameBytes, out var clanName)) return false;
         cursor += nameLength;
         var tagLength = data[cursor++];
         // The tag bytes plus the applicant length byte must still fit.
-        if (tagLength > 64 || data.Length - cursor < tagLength + 1) return false;
-        if (!ClanWireRules.TryDecode(data.Slice(cursor, tagLength), 64, out var clanTag)) return false;
+        if (tagLength > ClanWireRules.MaximumTagBytes || data.Length - cursor < tagLength + 1) return false;
+        if (!ClanWireRules.TryDecode(data.Slice(cursor, tagLength), ClanWireRules.MaximumTagBytes, out var clanTag)) return false;
         cursor += tagLength;
         var applicantLength = data[cursor++];
         // The applicant must end the packet exactly, so trailing bytes fail.
-        if (applicantLength > 32 || data.Length - cursor != applicantLength) return false;
-        if (!ClanWireRules.TryDecode(data.Slice(cursor, applicantLength), 32, out var applicant)) return false;
+        if (applicantLength > ClanWireRules.MaximumUsernameBytes || data.Length - cursor != applicantLength) return false;
+        if (!ClanWireRules.TryDecode(data.Slice(cursor, applicantLength), ClanWireRules.MaximumUsernameBytes, out var applicant)) return false;
         var candidate = new ClanPendingEntryPacket(revision, kind, clanId, clanName, clanTag, applicant);
         // Field rules are checked after decoding, so the reader accepts only what Serialize would
         // write.

@@ -16,7 +16,7 @@ public static class ClanStateSerializer
     /// Each member takes at most a role byte, a length byte and 32 username bytes, so 34. That
     /// gives 14 + 256 + 64 + 50 * 34 = 2034.
     /// </summary>
-    public const int MaximumPacketSize = HeaderSize + 256 + 64 + MaximumMembers * 34;
+    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumNameBytes + ClanWireRules.MaximumTagBytes + MaximumMembers * 34;
 
     public static byte[] Serialize(ClanStatePacket packet)
     {
@@ -25,13 +25,13 @@ public static class ClanStateSerializer
 
         // Results are ignored because IsValid has already checked that name, tag and every
         // username encode within their limits.
-        ClanWireRules.TryEncode(packet.Name, 256, out var name);
-        ClanWireRules.TryEncode(packet.Tag, 64, out var tag);
+        ClanWireRules.TryEncode(packet.Name, ClanWireRules.MaximumNameBytes, out var name);
+        ClanWireRules.TryEncode(packet.Tag, ClanWireRules.MaximumTagBytes, out var tag);
         var encodedMembers = new byte[packet.Members.Count][];
         var length = HeaderSize + name.Length + tag.Length;
         for (var index = 0; index < encodedMembers.Length; index++)
         {
-            ClanWireRules.TryEncode(packet.Members[index].Username, 32, out encodedMembers[index]);
+            ClanWireRules.TryEncode(packet.Members[index].Username, ClanWireRules.MaximumUsernameBytes, out encodedMembers[index]);
             length += 2 + encodedMembers[index].Length;
         }
 
@@ -73,12 +73,12 @@ public static class ClanStateSerializer
         var nameLength = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(11, 2));
         var cursor = 13;
         // The +1 keeps room for the tag length byte.
-        if (nameLength > 256 || data.Length - cursor < nameLength + 1) return false;
-        if (!ClanWireRules.TryDecode(data.Slice(cursor, nameLength), 256, out var name)) return false;
+        if (nameLength > ClanWireRules.MaximumNameBytes || data.Length - cursor < nameLength + 1) return false;
+        if (!ClanWireRules.TryDecode(data.Slice(cursor, nameLength), ClanWireRules.MaximumNameBytes, out var name)) return false;
         cursor += nameLength;
         var tagLength = data[cursor++];
-        if (tagLength > 64 || data.Length - cursor < tagLength) return false;
-        if (!ClanWireRules.TryDecode(data.Slice(cursor, tagLength), 64, out var tag)) return false;
+        if (tagLength > ClanWireRules.MaximumTagBytes || data.Length - cursor < tagLength) return false;
+        if (!ClanWireRules.TryDecode(data.Slice(cursor, tagLength), ClanWireRules.MaximumTagBytes, out var tag)) return false;
         cursor += tagLength;
         var members = new ClanMemberStatePacket[count];
         for (var index = 0; index < count; index++)
@@ -87,8 +87,8 @@ public static class ClanStateSerializer
             if (data.Length - cursor < 2) return false;
             var role = (ClanMemberRole)data[cursor++];
             var usernameLength = data[cursor++];
-            if (usernameLength > 32 || data.Length - cursor < usernameLength) return false;
-            if (!ClanWireRules.TryDecode(data.Slice(cursor, usernameLength), 32, out var username)) return false;
+            if (usernameLength > ClanWireRules.MaximumUsernameBytes || data.Length - cursor < usernameLength) return false;
+            if (!ClanWireRules.TryDecode(data.Slice(cursor, usernameLength), ClanWireRules.MaximumUsernameBytes, out var username)) return false;
             cursor += usernameLength;
             members[index] = new ClanMemberStatePacket(username, role);
         }

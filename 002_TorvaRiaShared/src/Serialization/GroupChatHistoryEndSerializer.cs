@@ -12,11 +12,11 @@ public static class GroupChatHistoryEndSerializer
 
     public static byte[] Serialize(GroupChatHistoryEndPacket packet)
     {
-        // The count cap of 50 is repeated in TryDeserialize; both must change together. Group id 0
-        // is rejected in both directions.
+        // The count is capped at ChatWireRules.MaxHistoryMessages and group id 0 is rejected, in
+        // both directions.
         if (packet.Header.Type != PacketType.GroupChatHistoryEnd ||
             packet.GroupId == 0 ||
-            packet.MessageCount > 50)
+            packet.MessageCount > ChatWireRules.MaxHistoryMessages)
         {
             throw new ArgumentException("GroupChatHistoryEnd non valido.", nameof(packet));
         }
@@ -35,7 +35,7 @@ public static class GroupChatHistoryEndSerializer
         packet = default;
         if (data.Length != PacketSize ||
             data[0] != (byte)PacketType.GroupChatHistoryEnd ||
-            data[5] > 50)
+            data[5] > ChatWireRules.MaxHistoryMessages)
         {
             return false;
         }

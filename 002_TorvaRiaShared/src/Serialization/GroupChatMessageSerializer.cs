@@ -13,7 +13,7 @@ public static class GroupChatMessageSerializer
     /// <summary>
     /// 20 + 1 + 255 = 276, so at most 256 text bytes follow the fixed part.
     /// </summary>
-    public const int MaximumPacketSize = 20 + 1 + 255;
+    public const int MaximumPacketSize = HeaderSize + 1 + 255;
 
     public static byte[] Serialize(GroupChatMessagePacket packet)
     {

@@ -95,7 +95,7 @@ public static class HonorSerializer
             // Ranks must strictly increase. Gaps are allowed, repeats are not; the first entry
             // only needs a rank above 0.
             if (!IsValid(entries[index], index == 0 ? 0 : entries[index - 1].Rank) ||
-                !ClanWireRules.TryEncode(entries[index].Username, 32, out var user))
+                !ClanWireRules.TryEncode(entries[index].Username, ClanWireRules.MaximumUsernameBytes, out var user))
                 throw new ArgumentException("Riga della classifica non valida.", nameof(packet));
             encoded.Add(user);
             size += EntryFixedSize + user.Length;
@@ -137,8 +137,8 @@ public static class HonorSerializer
             // rather than throwing.
             if (data.Length < offset + EntryFixedSize) return false;
             var length = data[offset + 11];
-            if (length > 32 || data.Length < offset + EntryFixedSize + length ||
-                !ClanWireRules.TryDecode(data.Slice(offset + EntryFixedSize, length), 32, out var username))
+            if (length > ClanWireRules.MaximumUsernameBytes || data.Length < offset + EntryFixedSize + length ||
+                !ClanWireRules.TryDecode(data.Slice(offset + EntryFixedSize, length), ClanWireRules.MaximumUsernameBytes, out var username))
                 return false;
             entries[index] = new HonorLeaderboardEntry(
                 BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(offset, 2)),

@@ -165,7 +165,7 @@ public static class InventoryPageSerializer
                 ? entry.Quantity is >= 1 and <= ushort.MaxValue
                 : entry.Quantity == 1;
             // Every module needs a positive module id and an upgrade level in 1..16.
-            if (!uniqueness || entry.ModuleId <= 0 || entry.UpgradeLevel is < 1 or > 16)
+            if (!uniqueness || entry.ModuleId <= 0 || entry.UpgradeLevel is < ItemCraftCatalog.MinimumUpgradeLevel or > ItemCraftCatalog.MaximumUpgradeLevel)
             {
                 return false;
             }
@@ -178,7 +178,7 @@ public static class InventoryPageSerializer
             }
 
             // shipId -1: il modulo sta sui pod, o è il pod stesso.
-            if (entry.ShipId == -1L)
+            if (entry.ShipId == InventoryEntryPacket.PodBayShipId)
             {
                 // A CPU cannot sit on the pods.
                 if (entry.Kind == InventoryEntryKind.CpuModule)
@@ -201,7 +201,7 @@ public static class InventoryPageSerializer
             // fitted to a ship, and a CPU only to slots 0..3.
             return entry.ShipId > 0 && entry.SlotIndex >= 0 &&
                    entry.Kind != InventoryEntryKind.WingPodModule &&
-                   (entry.Kind != InventoryEntryKind.CpuModule || entry.SlotIndex < 4) &&
+                   (entry.Kind != InventoryEntryKind.CpuModule || entry.SlotIndex < CpuCatalog.MaximumSlots) &&
                    entry.PodSlotIndex == -1 && IsConfig(entry.ConfigIndex);
         }
 

@@ -117,7 +117,7 @@ public static class InventoryTransferRequestSerializer
     {
         // shipId -1 indica i pod: senza slot di pod è il pod stesso,
         // altrimenti un modulo montato su un pod.
-        if (slotIndex >= 0 && shipId == -1L)
+        if (slotIndex >= 0 && shipId == InventoryEntryPacket.PodBayShipId)
         {
             return podSlotIndex == HullPodSlot
                 ? slotIndex < WingPodSlotCount && configIndex == NoConfig

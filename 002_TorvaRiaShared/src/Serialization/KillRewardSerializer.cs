@@ -12,4 +12,4 @@ public static bool TryDeserialize(ReadOnlySpan<byte>data,out KillRewardPacket pa
 /// Each long field must be from 0 to 100,000,000 and Honor from 0 to 1,000,000. A packet whose
 /// IsEmpty is true is refused both ways.
 /// </summary>
-static bool IsValid(KillRewardPacket p)=>p.Credits>=0&&p.Credits<=100000000L&&p.VanadiumCents>=0&&p.VanadiumCents<=100000000L&&p.Experience>=0&&p.Experience<=100000000L&&p.Honor>=0&&p.Honor<=1000000&&!p.IsEmpty;}}
+static bool IsValid(KillRewardPacket p)=>p.Credits>=0&&p.Credits<=KillRewardWire.MaximumCredits&&p.VanadiumCents>=0&&p.VanadiumCents<=KillRewardWire.MaximumVanadiumCents&&p.Experience>=0&&p.Experience<=KillRewardWire.MaximumExperience&&p.Honor>=0&&p.Honor<=KillRewardWire.MaximumHonor&&!p.IsEmpty;}}

@@ -73,7 +73,7 @@ namespace TorvaRia.Shared.Serialization
                 // The name is capped at 32 encoded bytes because its length is stored in a single
                 // byte.
                 if (!IsValid(entries, i, packet.Scope) ||
-                    !ClanWireRules.TryEncode(entries[i].Username, 32, out byte[] encodedName))
+                    !ClanWireRules.TryEncode(entries[i].Username, ClanWireRules.MaximumUsernameBytes, out byte[] encodedName))
                     throw new ArgumentException("Riga della classifica non valida.", nameof(packet));
                 encodedNames.Add(encodedName);
                 size += EntryFixedSize + encodedName.Length;
@@ -122,9 +122,9 @@ namespace TorvaRia.Shared.Serialization
                 if (data.Length < offset + EntryFixedSize)
                     return false;
                 int nameLength = data[offset + 14];
-                if (nameLength > 32 || data.Length < offset + EntryFixedSize + nameLength ||
+                if (nameLength > ClanWireRules.MaximumUsernameBytes || data.Length < offset + EntryFixedSize + nameLength ||
                     !ClanWireRules.TryDecode(
-                        data.Slice(offset + EntryFixedSize, nameLength), 32, out string name))
+                        data.Slice(offset + EntryFixedSize, nameLength), ClanWireRules.MaximumUsernameBytes, out string name))
                     return false;
                 entries[i] = new LeaderboardEntry(
                     BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)),

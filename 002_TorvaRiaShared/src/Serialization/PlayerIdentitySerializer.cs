@@ -12,7 +12,7 @@ public static class PlayerIdentitySerializer
     /// Type byte, entity id, hull and shield floats, then the username length byte at offset 13.
     /// </summary>
     public const int HeaderSize = 1 + 4 + 4 + 4 + 1;
-    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumUsernameBytes + 1 + ClanWireRules.MaximumTagBytes + 7;
+    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumUsernameBytes + 1 + ClanWireRules.MaximumTagBytes + TrailerSize;
     /// <summary>
     /// Title, faction and rank bytes plus the packed rift counts. They are read from the end
     /// because the two strings before them vary in length.

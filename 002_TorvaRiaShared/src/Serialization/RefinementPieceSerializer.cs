@@ -158,7 +158,7 @@ public static class RefinementPieceSerializer
     /// </summary>
     private static bool IsValidRequest(Guid requestId, RefinementPiece piece, ResourceType mineral, int quantity)
         => requestId != Guid.Empty && Enum.IsDefined(piece) && Enum.IsDefined(mineral)
-            && FoundryRefinement.CanLoad(mineral, piece) && quantity >= 1 && quantity <= 100_000;
+            && FoundryRefinement.CanLoad(mineral, piece) && quantity >= 1 && quantity <= FoundryRefinement.MaximumLoadQuantity;
 
     /// <summary>
     /// Accepted exactly when the reason is None. A rejection returns no units; an accepted result

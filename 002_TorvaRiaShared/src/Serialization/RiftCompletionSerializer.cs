@@ -14,7 +14,7 @@ namespace TorvaRia.Shared.Serialization;
 public static class RiftCompletionSerializer
 {
     public const int HeaderSize = 40, EntrySize = 8;
-    public const int MaximumSize = HeaderSize + EntrySize * 34;
+    public const int MaximumSize = HeaderSize + EntrySize * RiftWire.MaximumCompletionEntries;
     private const byte FirstTimeFlag = 1;
 
     public static byte[] Serialize(RiftCompletionResultPacket packet)
@@ -56,7 +56,7 @@ public static class RiftCompletionSerializer
         // flag bit other than FirstTimeFlag is refused.
         if (data.Length < HeaderSize || data.Length > MaximumSize ||
             (PacketType)data[0] != PacketType.RiftCompletionResult ||
-            (data[2] & ~FirstTimeFlag) != 0 || data[39] > 34 ||
+            (data[2] & ~FirstTimeFlag) != 0 || data[39] > RiftWire.MaximumCompletionEntries ||
             data.Length != HeaderSize + EntrySize * data[39]) return false;
         var entries = new RiftCompletionEntry[data[39]];
         var o = HeaderSize;
@@ -81,7 +81,7 @@ public static class RiftCompletionSerializer
     {
         // A first-time completion is only valid as the very first one, so CompletedCount must then
         // be 1.
-        if (packet.Entries is null || packet.Entries.Count > 34 ||
+        if (packet.Entries is null || packet.Entries.Count > RiftWire.MaximumCompletionEntries ||
             !RiftCatalog.TryGet(packet.RiftNetworkId, out var rift) ||
             packet.CompletedCount == 0 || packet.FirstTime && packet.CompletedCount != 1)
             return false;
@@ -102,7 +102,7 @@ public static class RiftCompletionSerializer
         // still passes; otherwise the id must be the active zenith and the part index below its
         // part count.
         var zenithAbsent = packet.ZenithRiftNetworkId == 0 &&
-            packet.ZenithPart == 255;
+            packet.ZenithPart == RiftWire.NoPart;
         var zenithPartsAwarded = RiftCatalog.ZenithPartsFor(rift, firstTime);
         var activeBehindZenith = RiftCatalog.Zenith;
         var zenithValid = zenithPartsAwarded == 0

@@ -106,7 +106,7 @@ public static class RiftSpinSerializer
         // re-encoding a decoded frame gives back the same bytes.
         if (data.Length < ResultHeaderSize || data.Length > MaximumResultSize ||
             data[0] != (byte)PacketType.RiftSpinResult || data[17] > 1 || data[19] > 1 ||
-            data[20] > 4 || data[21] > RiftWire.MaximumSpinEntries ||
+            data[20] > RiftCatalog.MaximumPoolSize || data[21] > RiftWire.MaximumSpinEntries ||
             data.Length != ResultHeaderSize + PoolMaskSize * data[20] + EntrySize * data[21])
             return false;
         int offset = ResultHeaderSize;

@@ -212,9 +212,9 @@ public static class RiftStateSerializer
                 && active.Alive <= rift.MaxAlive && active.Alive + active.Pending <= rift.Waves[active.Wave - 1].Total
                 && (active.CaptainNpcEntityId == 0 || finished),
             RiftRunPhase.Choice => carrying && idle && active.SubWave == active.SubWaveCount
-                && active.Wave < active.WaveCount && active.SecondsToNext <= 600,
-            RiftRunPhase.Won => idle && finished && active.SecondsToNext <= 60,
-            RiftRunPhase.Closed => idle && active.SecondsToNext <= 60,
+                && active.Wave < active.WaveCount && active.SecondsToNext <= RiftWire.MaximumChoiceSeconds,
+            RiftRunPhase.Won => idle && finished && active.SecondsToNext <= RiftWire.MaximumReturnSeconds,
+            RiftRunPhase.Closed => idle && active.SecondsToNext <= RiftWire.MaximumReturnSeconds,
             _ => false,
         };
     }

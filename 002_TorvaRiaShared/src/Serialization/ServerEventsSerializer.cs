@@ -61,7 +61,7 @@ public static class ServerEventsSerializer
 
     private static bool IsValid(ServerEventEntry[] entries)
     {
-        if (entries.Length > 16)
+        if (entries.Length > ServerEventsWire.MaximumEntries)
             return false;
 
         var identifiers = new System.Collections.Generic.HashSet<byte>();
@@ -73,8 +73,8 @@ public static class ServerEventsSerializer
 
             var phaseValid = entry.Phase switch
             {
-                ServerEventPhase.Upcoming => entry.Seconds >= 0 && entry.Seconds <= 691_200,
-                ServerEventPhase.Active => entry.Seconds >= 0 && entry.Seconds <= 86_400,
+                ServerEventPhase.Upcoming => entry.Seconds >= 0 && entry.Seconds <= ServerEventsWire.MaximumUpcomingSeconds,
+                ServerEventPhase.Active => entry.Seconds >= 0 && entry.Seconds <= ServerEventsWire.MaximumActiveSeconds,
                 _ => false,
             };
             if (!phaseValid)

@@ -83,7 +83,7 @@ public static class SessionTokenSerializer
     private static void WriteToken(string token, byte[] data)
     {
         // TryDecode writes straight into bytes 1 to 32 of the outgoing buffer.
-        if (!SessionTokenRules.TryDecode(token, data.AsSpan(1, 32)))
+        if (!SessionTokenRules.TryDecode(token, data.AsSpan(1, SessionTokenRules.TokenBytes)))
         {
             // The whole buffer is cleared before throwing, so no partly decoded token bytes stay
             // in the discarded array.
@@ -96,5 +96,5 @@ public static class SessionTokenSerializer
     /// Every token packet keeps the token at bytes 1 to 32, so one reader serves all three.
     /// </summary>
     private static string ReadToken(ReadOnlySpan<byte> data) =>
-        SessionTokenRules.Encode(data.Slice(1, 32));
+        SessionTokenRules.Encode(data.Slice(1, SessionTokenRules.TokenBytes));
 }

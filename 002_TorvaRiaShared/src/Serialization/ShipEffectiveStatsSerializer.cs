@@ -75,5 +75,5 @@ public static class ShipEffectiveStatsSerializer
         float.IsFinite(packet.MaximumShield) && packet.MaximumShield >= 0f &&
         float.IsFinite(packet.MaximumSpeed) && packet.MaximumSpeed > 0f &&
         float.IsFinite(packet.LaserDamage) && packet.LaserDamage >= 0f &&
-        packet.CpuSlots <= 4;
+        packet.CpuSlots <= Data.CpuCatalog.MaximumSlots;
 }
