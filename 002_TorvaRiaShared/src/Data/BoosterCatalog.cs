@@ -54,7 +54,7 @@ public static class BoosterCatalog
                 throw new InvalidDataException($"Booster {kind}: percent out of range");
             // Only ids in 9000..9999 are accepted, and 9001 and 9002 are rejected even though they
             // fall inside that range.
-            if (rewardId is 9001 or 9002 || rewardId < 9000 || rewardId > 9999)
+            if (rewardId is WorldCacheCatalog.CreditsRewardId or WorldCacheCatalog.AetheriumRewardId || rewardId < 9000 || rewardId > 9999)
                 throw new InvalidDataException($"Booster {kind}: reserved reward id {rewardId}");
 
             // A JSON null name or short name falls back to the kind's enum name. A missing

@@ -54,7 +54,7 @@ public static class EventCatalog
             AllEvents.Add(definition);
         }
         // The catalogue must hold between 1 and 16 events.
-        if (AllEvents.Count is <= 0 or > 16)
+        if (AllEvents.Count is <= 0 or > ServerEventsWire.MaximumEntries)
             throw new InvalidDataException("events.json: numero di eventi fuori dai limiti");
     }
 
@@ -321,7 +321,7 @@ public static class EventCatalog
             new(rw.GetProperty("solaris").GetInt64(), rw.GetProperty("experience").GetInt64(),
                 rw.GetProperty("aetherium").GetInt64(), booster, rw.GetProperty("boosterMinutes").GetInt32()));
         // Specularo esatto del Verifier lato server, che non pubblica invasioni invalide.
-        if (waves.Count is < 1 or > 9 || waves.Any(w => w.Standard < 0 || w.Alpha < 0 || w.Apex < 0 || w.Total is < 1 or > 255)
+        if (waves.Count is < 1 or > InvasionWire.MaximumWaves || waves.Any(w => w.Standard < 0 || w.Alpha < 0 || w.Apex < 0 || w.Total is < 1 or > 255)
             || waves[^1].Apex != 1 || waves.Take(waves.Count - 1).Any(w => w.Apex != 0)
             || value.MaxAlive is < 1 or > 32 || value.NextWaveDelaySeconds is < 0 or > 600
             || value.WaveTimeoutSeconds is < 10 or > 3600 || value.MaxMinutes is < 1 or > 180

@@ -90,7 +90,7 @@ public static class ItemCraftCatalog
 
     private static readonly (int Id, string DataId)[] SpecsWeapons =
     [
-        (3002, "pulse_cannon_mk1"), (3003, "phase_cannon_mk2"),
+        (StarterWeaponId, "pulse_cannon_mk1"), (3003, "phase_cannon_mk2"),
         (3004, "ion_disruptor_pvp"), (3005, "ion_disruptor_pve"), (3006, "ion_disruptor_hull"),
         (VortexRepeaterId, "vortex_repeater"),
         (SolarLanceId, "solar_lance"), (GravitonDriverId, "graviton_driver")
@@ -106,7 +106,7 @@ public static class ItemCraftCatalog
     // Wing-pods.
     private static readonly (int Id, string DataId)[] SpecsWingPods =
     [
-        (5001, "valkyrie_pod"), (5002, "oracle_pod"), (5003, "standard_pod"), (5004, "solaris_pod")
+        (ValkyriePodId, "valkyrie_pod"), (OraclePodId, "oracle_pod"), (StandardPodId, "standard_pod"), (SolarisPodId, "solaris_pod")
     ];
 
     // CPU modules.
@@ -217,8 +217,8 @@ public static class ItemCraftCatalog
         found = recipe switch
         {
             ItemSynthesisRecipe.VortexRepeater => new Recipe(VortexRepeaterId, default, [new(VoidShardsId, VortexRepeaterVoidShards)]),
-            ItemSynthesisRecipe.ValkyriePod => new Recipe(ValkyriePodId, default, [new(VoidShardsId, 150)]),
-            ItemSynthesisRecipe.OraclePod => new Recipe(OraclePodId, default, [new(VoidShardsId, 150)]),
+            ItemSynthesisRecipe.ValkyriePod => new Recipe(ValkyriePodId, default, [new(VoidShardsId, SpecialPodVoidShards)]),
+            ItemSynthesisRecipe.OraclePod => new Recipe(OraclePodId, default, [new(VoidShardsId, SpecialPodVoidShards)]),
             ItemSynthesisRecipe.TitanPrime => new Recipe(0, ShipType.TitanPrime, [new(VoidShardsId, PrimeHullVoidShards), new(ChronoAlloyId, PrimeHullChronoAlloy)]),
             ItemSynthesisRecipe.SolarLance => new Recipe(SolarLanceId, default, [new(VoidShardsId, SolarLanceVoidShards)]),
             ItemSynthesisRecipe.GravitonDriver => new Recipe(GravitonDriverId, default, [new(VoidShardsId, GravitonDriverVoidShards)]),

@@ -37,7 +37,7 @@ public static class MissileCatalog
         // All is in enum order, whatever order the file lists the rows in.
         rows.Sort((first,second)=>first.Type.CompareTo(second.Type));All=rows;
         var missile=ByType[MissileType.Rocket]; // Pinned to the legacy missile row.
-        if(missile.ItemDefinitionId!=2002 || missile.Damage!=MissileRules.Damage || missile.CooldownTicks!=MissileRules.CooldownTicks)throw new InvalidDataException("Rocket row differs from legacyEquipment.missile");
+        if(missile.ItemDefinitionId!=MissileRules.AmmunitionItemDefinitionId || missile.Damage!=MissileRules.Damage || missile.CooldownTicks!=MissileRules.CooldownTicks)throw new InvalidDataException("Rocket row differs from legacyEquipment.missile");
     }
     public static MissileDefinition Get(MissileType type)=>ByType.TryGetValue(type,out var definition)?definition:throw new ArgumentOutOfRangeException(nameof(type));
     public static bool TryGet(MissileType type,out MissileDefinition definition)=>ByType.TryGetValue(type,out definition);

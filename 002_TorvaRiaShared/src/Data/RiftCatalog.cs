@@ -245,10 +245,10 @@ public static class RiftCatalog
     }
 
     public static bool IsGeneratorItem(int definitionId)
-        => definitionId is >= 2003 and <= 2008 or 1004 || MissileCatalog.TryGetByItem(definitionId, out _);
+        => definitionId is >= 2003 and <= 2008 or ItemCraftCatalog.SynthCoolantId || MissileCatalog.TryGetByItem(definitionId, out _);
 
     public static bool IsRewardItem(int definitionId)
-        => IsGeneratorItem(definitionId) || definitionId is 1002 or 1003;
+        => IsGeneratorItem(definitionId) || definitionId is ItemCraftCatalog.VoidShardsId or ItemCraftCatalog.ChronoAlloyId;
 
     private static void CheckEntrance(string id, SectorId home, Vector2 entrance)
     {
@@ -346,7 +346,7 @@ public static class RiftCatalog
         // The ticket must be 1008. There are 1–8 batch sizes, starting at 1, strictly increasing
         // and each at most 100. For example, [1, 5, 10] is valid, while [1, 5, 5] and [2, 5] are
         // not.
-        if (ticket != 1008 || batches.Count is < 1 or > 8
+        if (ticket != ItemCraftCatalog.RiftTicketId || batches.Count is < 1 or > 8
             || batches[0] != 1 || batches.Where((b, i) => b > 100 || i > 0 && b <= batches[i - 1]).Any())
             throw new InvalidDataException("Generatore del Rift: ticket o lotti fuori dai limiti");
         RiftPricing pricing = ReadPricing(row.GetProperty("pricing"));
@@ -370,7 +370,7 @@ public static class RiftCatalog
             foreach (JsonElement member in entry.GetProperty("rifts").EnumerateArray())
                 members.Add(member.GetString() ?? "");
             // A shared pool has 2–4 members, and an isolated pool has exactly one.
-            if (!IsDataId(id) || pools.Any(p => p.id == id) || (kind == RiftPoolKind.Shared ? members.Count is < 2 or > 4 : members.Count != 1))
+            if (!IsDataId(id) || pools.Any(p => p.id == id) || (kind == RiftPoolKind.Shared ? members.Count is < 2 or > MaximumPoolSize : members.Count != 1))
                 throw new InvalidDataException($"Bacino {id} non valido");
             pools.Add((id, kind, members));
         }
@@ -548,7 +548,7 @@ public static class RiftCatalog
             || minimumLevel is < 1 or > 100 || parts is < MinimumSubWaves or > MaximumParts
             || extractable != (poolId is not null)
             || poolId is not null && !IsDataId(poolId)
-            || maximumAlive < 1 || maximumAlive > Math.Min(8, instance.MaxAlivePerSlot) || color.Length != 7 || color[0] != '#'
+            || maximumAlive < 1 || maximumAlive > Math.Min(MaximumAlive, instance.MaxAlivePerSlot) || color.Length != 7 || color[0] != '#'
             || !uint.TryParse(color.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint rgb))
             throw new InvalidDataException("Rift non valido: " + id);
 
@@ -567,7 +567,7 @@ public static class RiftCatalog
         int completionEntries = CompletionEntries(reward) + CompletionEntries(firstReward) + reward.RareDrops.Count + firstReward.RareDrops.Count;
         // With the per-reward caps of 8 items, one booster and 8 rare drops, two rewards reach at
         // most (8+1+8)·2 = 34 entries.
-        if (completionEntries > 34) throw new InvalidDataException($"Rift {id}: premio troppo lungo per il filo");
+        if (completionEntries > RiftWire.MaximumCompletionEntries) throw new InvalidDataException($"Rift {id}: premio troppo lungo per il filo");
 
         return new RiftDefinition((byte)networkId, id, name, nickname, minimumLevel, parts, poolId, extractable,
             maximumAlive, rgb, waves, reward, firstReward, entrance);
@@ -671,7 +671,7 @@ public static class RiftCatalog
         if (reward.Solaris is < 0 or > 100000000 || reward.Experience is < 0 or > 100000000
             || reward.Aetherium is < 0 or > 1000000 || reward.Honor is < 0 or > 1000000
             || reward.BoosterMinutes is < 0 || (long)reward.BoosterMinutes * 60L > BoosterCatalog.MaximumSecondsPerKind
-            || (reward.Booster == BoosterKind.None) != (reward.BoosterMinutes == 0) || items.Count > 8 || rareDrops.Count > 8
+            || (reward.Booster == BoosterKind.None) != (reward.BoosterMinutes == 0) || items.Count > RiftWire.MaximumRewardItems || rareDrops.Count > RiftWire.MaximumRareDrops
             || reward.ZenithParts is < 0 or > 1)
             throw new InvalidDataException("Premio del Rift " + id + " non valido");
         return reward;

@@ -142,7 +142,7 @@ public sealed class SharedDataCatalog
         // Duplicates throw above, so five entries means X1, X2, X3, X4 and X6 are all present.
         if (_lasers.Count != 5) throw new InvalidDataException("Missing legacy laser ammunition entries");
         JsonElement missileRules = equipmentRules.GetProperty("missile");
-        if (PositiveInt(missileRules.GetProperty("definitionId")) != 2002) throw new InvalidDataException("Legacy missile ID changed");
+        if (PositiveInt(missileRules.GetProperty("definitionId")) != MissileRules.AmmunitionItemDefinitionId) throw new InvalidDataException("Legacy missile ID changed");
         Missile = new LegacyMissile(
             PositiveInt(missileRules.GetProperty("starterQuantity")),
             PositiveInt(missileRules.GetProperty("cooldownTicks")),

@@ -40,7 +40,7 @@ public static class ShopCatalog
     {
         // Aetherium prices are stored in hundredths, so the divisor is the same 100. For example,
         // paid 1234 gives 1234 * 50 / 100 = 617.
-        return paid <= 0 ? 0 : paid * 50 / AetheriumCents;
+        return paid <= 0 ? 0 : paid * PodRefundPercent / AetheriumCents;
     }
 
     /// <summary>The dismissal refund for a pod's first list price, so Auction Hall applies the same refund as the shop; 0 when the pod has no offer or price.</summary>
@@ -212,7 +212,7 @@ public static class ShopCatalog
                     item = row.GetProperty("definitionId").GetInt32();
                     // Only this one material definition may be sold, and its quantity is bounded
                     // by the cipher key cap.
-                    if (item != 1007)
+                    if (item != ItemCraftCatalog.CipherKeyId)
                         throw new InvalidDataException("Shop offer " + id + " sells material " + item);
                     maximum = row.GetProperty("maxQuantity").GetInt32();
                     if (maximum < 1 || maximum > DailyContractCatalog.MaximumCipherKeys)
