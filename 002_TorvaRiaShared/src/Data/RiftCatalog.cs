@@ -257,7 +257,7 @@ public static class RiftCatalog
         // and at least 300 from the spawn. Its whole 300 radius must stay within 2000 of the
         // station, so the center is at most 1700 away.
         if (entrance.X is < -8200f or > 8200f || entrance.Y is < -4200f or > 4200f
-            || distance < MinimumStationDistance || distance + EntranceRadius > 2000f
+            || distance < MinimumStationDistance || distance + EntranceRadius > SafeZones.StationRadius
             || Vector2.Distance(SectorStations.Spawn(home), entrance) <= EntranceRadius)
             throw new InvalidDataException($"Rift {id}: ingresso fuori dalla zona della stazione in {SectorTopology.Label(home)}");
         foreach (GateDefinition gate in GateCatalog.All)
@@ -501,7 +501,7 @@ public static class RiftCatalog
         float[] values = [rules.FleeHullFraction, rules.ArenaHalfWidth, rules.ArenaHalfHeight,
             rules.ChoicePortalOffsetX, rules.ChoicePortalRadius];
         if (values.Any(n => !float.IsFinite(n)) || rules.FleeHullFraction is <= 0f or >= 1f
-            || rules.ArenaHalfWidth is < 500f or > 8500f || rules.ArenaHalfHeight is < 500f or > 4500f
+            || rules.ArenaHalfWidth is < 500f or > SectorGeometry.MaximumX || rules.ArenaHalfHeight is < 500f or > SectorGeometry.MaximumZ
             || rules.ChoicePortalRadius is < 50f or > MinimumStationDistance
             || rules.ChoicePortalOffsetX < rules.ChoicePortalRadius
             || rules.ChoicePortalOffsetX + rules.ChoicePortalRadius > rules.ArenaHalfWidth

@@ -253,8 +253,8 @@ public sealed class SectorBackgroundData
 
         // The default map rectangle is 21000×13000 scaled by parallax and centred. Parallax 0.1 on
         // a 4096×2048 image gives 2100×1300 at (998, 374).
-        float rectWidth = 21000f * parallax;
-        float rectHeight = 13000f * parallax;
+        float rectWidth = SectorGeometry.Width * parallax;
+        float rectHeight = SectorGeometry.Height * parallax;
         float rectX = (width - rectWidth) * 0.5f;
         float rectY = (height - rectHeight) * 0.5f;
         // An explicit mapRect replaces the centred default entirely. Non-numeric entries throw in

@@ -62,8 +62,8 @@ public static class FactionBossStateSerializer
             packet.OwnRank == 0 && packet.OwnPermille != 0 ||
             packet.OwnRank == 0 && packet.OwnRewardSolaris != 0 ||
             !float.IsFinite(packet.BossX) || !float.IsFinite(packet.BossZ) ||
-            packet.BossX < -14500f || packet.BossX > 14500f ||
-            packet.BossZ < -10500f || packet.BossZ > 10500f) return false;
+            packet.BossX < SectorGeometry.SimulationMinimumX || packet.BossX > SectorGeometry.SimulationMaximumX ||
+            packet.BossZ < SectorGeometry.SimulationMinimumZ || packet.BossZ > SectorGeometry.SimulationMaximumZ) return false;
         bool defaultPosition = packet.BossX == 0f && packet.BossZ == 0f;
         // Killed and Escaped carry no boss entity and the position (0, 0). Of the two, only Killed
         // may carry a reward. Running needs a boss entity id and no reward. Unknown phases are

@@ -19,7 +19,7 @@ public static class GroupMarkerRules
     /// </summary>
     public static bool IsValidPoint(float x, float z) =>
         float.IsFinite(x) && float.IsFinite(z) &&
-        x is >= -14500 and <= 14500 && z is >= -10500 and <= 10500;
+        x is >= SectorGeometry.SimulationMinimumX and <= SectorGeometry.SimulationMaximumX && z is >= SectorGeometry.SimulationMinimumZ and <= SectorGeometry.SimulationMaximumZ;
 
     /// <summary>
     /// None requires entity id 0, and Player or Npc require a nonzero id. Any other kind value,

@@ -69,8 +69,8 @@ public static class SpaceballStateSerializer
         var fieldValid = packet.BallNpcEntityId != 0
             && float.IsFinite(packet.BallX)
             && float.IsFinite(packet.BallZ)
-            && packet.BallX is >= -14_500f and <= 14_500f
-            && packet.BallZ is >= -10_500f and <= 10_500f
+            && packet.BallX is >= SectorGeometry.SimulationMinimumX and <= SectorGeometry.SimulationMaximumX
+            && packet.BallZ is >= SectorGeometry.SimulationMinimumZ and <= SectorGeometry.SimulationMaximumZ
             && packet.Pushing <= FactionId.Three;
         // While a restart countdown runs, no faction may be pushing.
         return fieldValid && (packet.SecondsToRestart == 0
