@@ -313,7 +313,7 @@ public static class MissionChainCatalog
         if (!step.TryGetProperty("offers", out JsonElement array))
             return [];
         List<ushort> ids = new();
-        bool allUnlimited = true;
+        bool allOwnedOnce = true;
         foreach (JsonElement value in array.EnumerateArray())
         {
             int id = value.GetInt32();
@@ -325,12 +325,12 @@ public static class MissionChainCatalog
             // Ships and owned-once offers can each be held only once. When every listed offer is
             // one of these, count may not exceed the number of offers, so two such offers with
             // count 3 are rejected.
-            allUnlimited &= offer.Category == ShopCategory.Ship || offer.IsOwnedOnce;
+            allOwnedOnce &= offer.Category == ShopCategory.Ship || offer.IsOwnedOnce;
             ids.Add((ushort)id);
         }
         if (ids.Count == 0)
             throw new InvalidDataException($"{where}: empty offer list");
-        if (allUnlimited && count > ids.Count)
+        if (allOwnedOnce && count > ids.Count)
             throw new InvalidDataException($"{where}: count above what can be owned");
         return ids;
     }

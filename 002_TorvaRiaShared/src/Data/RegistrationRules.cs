@@ -45,7 +45,7 @@ public static class RegistrationRules
         // constructor, and every later use of RegistrationRules throws
         // TypeInitializationException.
         if (MinimumAge < 1 || MaximumAge <= MinimumAge || NicknameMinLength < 3 || NicknameMaxLength < NicknameMinLength
-            || NicknameMaxLength > TermsVersionMaxLength || PasswordMinLength < 8 || PasswordMaxLength < PasswordMinLength)
+            || NicknameMaxLength > Serialization.RegistrationSerializer.MaxNicknameBytes || PasswordMinLength < 8 || PasswordMaxLength < PasswordMinLength)
             throw new InvalidDataException("registration.json fuori dai limiti");
 
         foreach (var reserved in root.GetProperty("reservedNicknames").EnumerateArray())
@@ -92,16 +92,16 @@ public static class RegistrationRules
     public static RegisterRejectReason CheckNickname(string nickname)
     {
         if (nickname == null || nickname.Length < NicknameMinLength || nickname.Length > NicknameMaxLength) return RegisterRejectReason.NicknameInvalid;
-        var hasLetterOrDigit = false;
+        var hasLetter = false;
         foreach (var c in nickname)
         {
             // Only letters set the flag, so a name made only of digits and underscores is
             // rejected.
-            if (char.IsAsciiLetter(c)) hasLetterOrDigit = true;
+            if (char.IsAsciiLetter(c)) hasLetter = true;
             else if (!char.IsAsciiDigit(c) && c != '_') return RegisterRejectReason.NicknameInvalid;
         }
         // Underscores may appear only as single separators inside the name, never at either end.
-        if (!hasLetterOrDigit || nickname[0] == '_' || nickname[^1] == '_' || nickname.Contains("__", StringComparison.Ordinal)) return RegisterRejectReason.NicknameInvalid;
+        if (!hasLetter || nickname[0] == '_' || nickname[^1] == '_' || nickname.Contains("__", StringComparison.Ordinal)) return RegisterRejectReason.NicknameInvalid;
 
         var lower = nickname.ToLowerInvariant();
         // Squeeze drops underscores, so "b_0b" is compared as "bob". Underscores therefore cannot

@@ -188,7 +188,7 @@ public static class StatCalculator
         var pod = catalog.Arrays.GetProperty("wingPodConfig");
         // This counts every slot that could hold a generator: hull generator slots plus
         // maxTotalPods × slotsPerPod. For example, 4 + 10 × 2 = 24.
-        int totalPods = ship.GetProperty("generatorSlots").GetInt32() + pod.GetProperty("maxTotalPods").GetInt32() * pod.GetProperty("slotsPerPod").GetInt32();
+        int generatorSlots = ship.GetProperty("generatorSlots").GetInt32() + pod.GetProperty("maxTotalPods").GetInt32() * pod.GetProperty("slotsPerPod").GetInt32();
         float baseShield = ship.TryGetProperty("baseShield", out var value) ? value.GetSingle() : 0;
         float generatorUnit = 0;
         foreach (var item in catalog.Equipment.GetProperty("generators").EnumerateArray())
@@ -207,7 +207,7 @@ public static class StatCalculator
         // Each factor takes its largest catalog value on its own, with the shield booster on. The
         // hull-slot generators also get the best pod level bonus. The product is therefore an
         // upper bound over every combination.
-        ceiling = (baseShield + totalPods * generatorUnit * (1 + catalog.PodShieldBonusByLevel.Max())) *
+        ceiling = (baseShield + generatorSlots * generatorUnit * (1 + catalog.PodShieldBonusByLevel.Max())) *
             (1 + setBonus) * (1 + array) * (1 + refinement) * BoosterCatalog.Multiplier(BoosterKind.Shield, true);
         // This fails when a negative modifier pulls the ceiling below the bare hull shield.
         return float.IsFinite(ceiling) && ceiling >= baseShield;

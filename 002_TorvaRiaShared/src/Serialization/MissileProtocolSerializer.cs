@@ -53,14 +53,14 @@ public static class MissileProtocolSerializer
         if (!HasType(data, LaunchRequestSize, PacketType.MissileLaunchRequest))
             return false;
         uint sequence = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(1, 4));
-        var target = (MissileTargetKind)data[5];
+        var targetKind = (MissileTargetKind)data[5];
         uint entity = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(6, 4));
         // A raw byte cast to an enum can be an undefined value, so the catalog and target checks
         // below are what reject it.
-        var kind = (MissileType)data[10];
-        if (sequence == 0 || !ValidTarget(target, entity) || !MissileCatalog.IsKnown(kind))
+        var type = (MissileType)data[10];
+        if (sequence == 0 || !ValidTarget(targetKind, entity) || !MissileCatalog.IsKnown(type))
             return false;
-        packet = new MissileLaunchRequestPacket(sequence, target, entity, kind);
+        packet = new MissileLaunchRequestPacket(sequence, targetKind, entity, type);
         return true;
     }
 

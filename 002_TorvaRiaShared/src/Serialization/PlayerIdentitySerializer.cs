@@ -69,9 +69,9 @@ public static class PlayerIdentitySerializer
         BinaryPrimitives.WriteSingleLittleEndian(data.AsSpan(9), packet.MaximumShield);
         data[13] = (byte)username.Length;
         username.CopyTo(data.AsSpan(HeaderSize));
-        var clanTagLength = HeaderSize + username.Length;
-        data[clanTagLength] = (byte)clanTag.Length;
-        clanTag.CopyTo(data.AsSpan(clanTagLength + 1));
+        var clanTagLengthOffset = HeaderSize + username.Length;
+        data[clanTagLengthOffset] = (byte)clanTag.Length;
+        clanTag.CopyTo(data.AsSpan(clanTagLengthOffset + 1));
         data[^7] = packet.TitleId;
         data[^6] = (byte)packet.Faction;
         data[^5] = packet.RankId;

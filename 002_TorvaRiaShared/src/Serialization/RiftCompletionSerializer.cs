@@ -104,12 +104,12 @@ public static class RiftCompletionSerializer
         var zenithAbsent = packet.ZenithRiftNetworkId == 0 &&
             packet.ZenithPart == RiftWire.NoPart;
         var zenithPartsAwarded = RiftCatalog.ZenithPartsFor(rift, firstTime);
-        var activeBehindZenith = RiftCatalog.Zenith;
+        var zenithRift = RiftCatalog.Zenith;
         var zenithValid = zenithPartsAwarded == 0
             ? zenithAbsent
-            : zenithAbsent || activeBehindZenith is not null &&
-                packet.ZenithRiftNetworkId == activeBehindZenith.NetworkId &&
-                packet.ZenithPart < activeBehindZenith.Parts;
+            : zenithAbsent || zenithRift is not null &&
+                packet.ZenithRiftNetworkId == zenithRift.NetworkId &&
+                packet.ZenithPart < zenithRift.Parts;
         if (!zenithValid) return false;
         // Required entries are the base reward's items and booster, then the first-time ones. They
         // must open the list in exactly this order and value.
