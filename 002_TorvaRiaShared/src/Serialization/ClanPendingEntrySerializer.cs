@@ -27,10 +27,10 @@ public static class ClanPendingEntrySerializer
         data[5] = (byte)packet.Kind;
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(6, 8), packet.ClanId);
         BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(14, 2), (ushort)clanName.Length);
-        var c = 16;
-        clanName.CopyTo(data.AsSpan(c)); c += clanName.Length;
-        data[c++] = (byte)clanTag.Length; clanTag.CopyTo(data.AsSpan(c)); c += clanTag.Length;
-        data[c++] = (byte)applicant.Length; applicant.CopyTo(data.AsSpan(c));
+        var cursor = 16;
+        clanName.CopyTo(data.AsSpan(cursor)); cursor += clanName.Length;
+        data[cursor++] = (byte)clanTag.Length; clanTag.CopyTo(data.AsSpan(cursor)); cursor += clanTag.Length;
+        data[cursor++] = (byte)applicant.Length; applicant.CopyTo(data.AsSpan(cursor));
         return data;
     }
 

@@ -34,11 +34,11 @@ public static class OreSaleSerializer
         packet = default;
         if (data.Length != RequestSize || data[0] != (byte)PacketType.OreSaleRequest) return false;
         Guid id = new(data.Slice(1, 16));
-        ushort f = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(17, 2));
-        ushort s = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(19, 2));
-        ushort c = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(21, 2));
-        if (!ValidRequest(id, f, s, c)) return false;
-        packet = new OreSaleRequestPacket(id, f, s, c); return true;
+        ushort ferrite = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(17, 2));
+        ushort silicium = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(19, 2));
+        ushort cobalt = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(21, 2));
+        if (!ValidRequest(id, ferrite, silicium, cobalt)) return false;
+        packet = new OreSaleRequestPacket(id, ferrite, silicium, cobalt); return true;
     }
 
     public static byte[] Serialize(OreSaleResultPacket packet)

@@ -37,14 +37,14 @@ public static class RiftCompletionSerializer
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(31), packet.Honor);
         // The count fits in a byte because IsValid has already capped it at 34.
         data[39] = (byte)packet.Entries.Count;
-        var o = HeaderSize;
+        var offset = HeaderSize;
         foreach (var entry in packet.Entries)
         {
-            data[o] = (byte)entry.Kind;
-            data[o + 1] = (byte)entry.Source;
-            BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(o + 2), entry.Id);
-            BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(o + 4), entry.Quantity);
-            o += EntrySize;
+            data[offset] = (byte)entry.Kind;
+            data[offset + 1] = (byte)entry.Source;
+            BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(offset + 2), entry.Id);
+            BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(offset + 4), entry.Quantity);
+            offset += EntrySize;
         }
         return data;
     }
@@ -59,12 +59,12 @@ public static class RiftCompletionSerializer
             (data[2] & ~FirstTimeFlag) != 0 || data[39] > RiftWire.MaximumCompletionEntries ||
             data.Length != HeaderSize + EntrySize * data[39]) return false;
         var entries = new RiftCompletionEntry[data[39]];
-        var o = HeaderSize;
+        var offset = HeaderSize;
         for (int i = 0; i < entries.Length; i++)
         {
-            entries[i] = new RiftCompletionEntry((RiftCompletionEntryKind)data[o],
-                (RiftCompletionSource)data[o + 1], BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(o + 2)),
-                BinaryPrimitives.ReadInt32LittleEndian(data.Slice(o + 4))); o += EntrySize;
+            entries[i] = new RiftCompletionEntry((RiftCompletionEntryKind)data[offset],
+                (RiftCompletionSource)data[offset + 1], BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(offset + 2)),
+                BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset + 4))); offset += EntrySize;
         }
         var result = new RiftCompletionResultPacket(data[1], data[2] == FirstTimeFlag,
             BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(3)), data[5], data[6],
