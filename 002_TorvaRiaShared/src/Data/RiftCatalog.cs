@@ -447,7 +447,7 @@ public static class RiftCatalog
                             "FRIDAY" => DayOfWeek.Friday,
                             "SATURDAY" => DayOfWeek.Saturday,
                             "SUNDAY" => DayOfWeek.Sunday,
-                            _ => (DayOfWeek?)null
+                            _ => null
                         };
                         if (value is null || weekendDays.Contains(value.Value))
                             throw new InvalidDataException("Prezzi del Rift: giorno del fine settimana non valido");
@@ -659,7 +659,7 @@ public static class RiftCatalog
                 BoosterKind entryBooster = BoosterCatalog.ParseKind(boosterId.GetString());
                 read = new RiftRareDrop(0, 0, entryBooster, entry.GetProperty("minutes").GetInt32(), chance);
                 if (!BoosterCatalog.TryGet(entryBooster, out _) || read.Minutes is < 1
-                    || (long)read.Minutes * 60L > BoosterCatalog.MaximumSecondsPerKind)
+                    || read.Minutes * 60L > BoosterCatalog.MaximumSecondsPerKind)
                     throw new InvalidDataException($"Premio del Rift {id}: booster raro non valido");
             }
             rareDrops.Add(read);
@@ -670,7 +670,7 @@ public static class RiftCatalog
             row.GetProperty("zenithParts").GetInt32());
         if (reward.Solaris is < 0 or > 100000000 || reward.Experience is < 0 or > 100000000
             || reward.Aetherium is < 0 or > 1000000 || reward.Honor is < 0 or > 1000000
-            || reward.BoosterMinutes is < 0 || (long)reward.BoosterMinutes * 60L > BoosterCatalog.MaximumSecondsPerKind
+            || reward.BoosterMinutes is < 0 || reward.BoosterMinutes * 60L > BoosterCatalog.MaximumSecondsPerKind
             || (reward.Booster == BoosterKind.None) != (reward.BoosterMinutes == 0) || items.Count > RiftWire.MaximumRewardItems || rareDrops.Count > RiftWire.MaximumRareDrops
             || reward.ZenithParts is < 0 or > 1)
             throw new InvalidDataException("Premio del Rift " + id + " non valido");

@@ -78,8 +78,7 @@ public static class ShopCatalog
 
     public static bool IsItemSellable(int definitionId)
     {
-        long ignored;
-        return TryItemSaleRefund(definitionId, out ignored);
+        return TryItemSaleRefund(definitionId, out _);
     }
 
     /// <summary>Floored sale refund of a list price; returns 0 for non-positive prices.</summary>
@@ -200,8 +199,7 @@ public static class ShopCatalog
                     break;
                 case ShopCategory.Missile:
                     item = row.GetProperty("definitionId").GetInt32();
-                    MissileDefinition _missile;
-                    if (!MissileCatalog.TryGetByItem(item, out _missile))
+                    if (!MissileCatalog.TryGetByItem(item, out _))
                         throw new InvalidDataException("Shop offer " + id + " is not a missile");
                     // Only missiles and materials take a quantity from the data. Every other
                     // category keeps a maximum of 1.
@@ -295,9 +293,8 @@ public static class ShopCatalog
     /// <summary>An existing array that has no shop offer is free.</summary>
     public static bool IsFreeArray(string arrayId)
     {
-        ShopOffer ignored;
         // An unknown array id is never free.
-        return ArrayCatalog.Exists(arrayId) && !TryGetArrayOffer(arrayId, out ignored);
+        return ArrayCatalog.Exists(arrayId) && !TryGetArrayOffer(arrayId, out _);
     }
 
     private static (ShopCurrency, List<long>) ReadPrices(JsonElement row, ushort id)

@@ -13,7 +13,7 @@ public readonly record struct RiftPartIndices(ulong Packed, byte Count)
         get
         {
             ArgumentOutOfRangeException.ThrowIfNegative(index);
-            ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, (int)Count);
+            ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, Count);
             return (byte)(Packed >> 8 * index);
         }
     }

@@ -148,6 +148,6 @@ public static class AbilitySerializer
             && Encoding.ASCII.GetByteCount(abilityId) <= AbilityIdSize
             && AbilityCatalog.TryGet(abilityId, out _)
             && Enum.IsDefined(targetKind)
-            && (((byte)targetKind == 0) == (targetEntityId == 0));
+            && ((targetKind == AbilityTargetKind.None) == (targetEntityId == 0));
     }
 }

@@ -52,7 +52,7 @@ public static class AccountFactionStateSerializer
     {
         // The unchosen state is faction byte 0 with no home sector. Each chosen faction must have
         // its own fixed starting sector.
-        bool unchosen = (byte)faction == 0 && homeSector == SectorId.None;
+        bool unchosen = faction == FactionId.None && homeSector == SectorId.None;
         bool chosen = faction switch
         {
             FactionId.One => homeSector == SectorId.S1_1,

@@ -69,7 +69,7 @@ public static class GateTravelResultSerializer
         return knownSectorId && finitePosition && (gateId == GateId.None || knownGateId) &&
             (accepted
                 ? reason == GateTravelRejectReason.None &&
-                  ((ushort)gateId == 0 || gate.ToSector == sectorId)
+                  (gateId == GateId.None || gate.ToSector == sectorId)
                 : (ushort)reason > 0 && (ushort)reason <= 6);
     }
 }

@@ -169,7 +169,7 @@ public static class HonorSerializer
         packet.SecondsToReset is >= 0 and <= 608400 &&
         (byte)packet.LastReason <= 5 &&
         (packet.LastReason == HonorReason.None) == (packet.LastOtherPlayerEntityId == 0) &&
-        ((byte)packet.LastReason != 0 || (packet.LastDelta == 0 && !packet.LastWasDeath));
+        (packet.LastReason != HonorReason.None || (packet.LastDelta == 0 && !packet.LastWasDeath));
 
     /// <summary>
     /// The faction must lie in 1..Three, so 0 and any later value fail.

@@ -53,5 +53,5 @@ public static class ItemSaleSerializer
     /// Code value 0 requires a positive Refund, and every other code requires Refund 0. Solaris may
     /// be zero but never negative.
     /// </summary>
-    static bool ValidResult(ItemSaleResultPacket packet)=>packet.RequestId!=Guid.Empty&&packet.ModuleId>0&&Enum.IsDefined(packet.Code)&&packet.Solaris>=0&&((byte)packet.Code==0?packet.Refund>0:packet.Refund==0);
+    static bool ValidResult(ItemSaleResultPacket packet)=>packet.RequestId!=Guid.Empty&&packet.ModuleId>0&&Enum.IsDefined(packet.Code)&&packet.Solaris>=0&&(packet.Code==ItemSaleCode.Accepted?packet.Refund>0:packet.Refund==0);
 }

@@ -21,4 +21,4 @@ public static bool TryDeserialize(ReadOnlySpan<byte>data,out ItemSynthesisResult
 /// Accepted needs reason value 0 and a positive ModuleId. Rejected needs a reason other than None
 /// and ModuleId 0, so a failure never names a module.
 /// </summary>
-static bool IsValid(ItemSynthesisResultPacket packet)=>packet.RequestId!=Guid.Empty&&Enum.IsDefined(packet.Recipe)&&Enum.IsDefined(packet.RejectReason)&&(packet.Accepted?(byte)packet.RejectReason==0&&packet.ModuleId>0:packet.RejectReason!=ItemCraftRejectReason.None&&packet.ModuleId==0);}}
+static bool IsValid(ItemSynthesisResultPacket packet)=>packet.RequestId!=Guid.Empty&&Enum.IsDefined(packet.Recipe)&&Enum.IsDefined(packet.RejectReason)&&(packet.Accepted?packet.RejectReason==ItemCraftRejectReason.None&&packet.ModuleId>0:packet.RejectReason!=ItemCraftRejectReason.None&&packet.ModuleId==0);}}

@@ -17,4 +17,4 @@ public static bool TryDeserialize(ReadOnlySpan<byte>data,out ItemUpgradeResultPa
 /// Rejected needs a nonzero reason and level 0. Accepted needs reason 0 and a level from 2 to 16
 /// inclusive, so levels 0, 1 and 17 and up are refused.
 /// </summary>
-static bool IsValid(ItemUpgradeResultPacket packet){if(packet.RequestId==Guid.Empty||packet.ModuleId<=0||!Enum.IsDefined(packet.RejectReason))return false;if(!packet.Accepted)return(byte)packet.RejectReason!=0&&packet.UpgradeLevel==0;return(byte)packet.RejectReason==0&&packet.UpgradeLevel>=2&&packet.UpgradeLevel<=16;}}}
+static bool IsValid(ItemUpgradeResultPacket packet){if(packet.RequestId==Guid.Empty||packet.ModuleId<=0||!Enum.IsDefined(packet.RejectReason))return false;if(!packet.Accepted)return packet.RejectReason!=ItemCraftRejectReason.None&&packet.UpgradeLevel==0;return packet.RejectReason==ItemCraftRejectReason.None&&packet.UpgradeLevel>=2&&packet.UpgradeLevel<=16;}}}

@@ -156,7 +156,7 @@ public static class RiftEnterSerializer
         // Each purchase doubles the price, so the cap is the last allowed purchase. With
         // FirstPrice 100 and MaxPurchases 4 the accepted range is 100 to 100 << 3 = 800.
         long maximum = life.FirstPrice << (life.MaxPurchases - 1);
-        return (long)price >= life.FirstPrice && (long)price <= maximum;
+        return price >= life.FirstPrice && price <= maximum;
     }
 
     internal static bool IsKnownRift(byte networkId) => RiftCatalog.TryGet(networkId, out _);

@@ -231,7 +231,7 @@ public static class RiftSpinSerializer
         // overflowing.
         if (drawn < 1 || drawn > packet.Batch || drawn < packet.Batch && !RiftCatalog.Current.IsPoolComplete(pool, final) ||
             packet.TicketsUsed > drawn ||
-            (long)packet.AetheriumCentsSpent != (long)(drawn - packet.TicketsUsed) * packet.PriceAetherium * 100L)
+            packet.AetheriumCentsSpent != (long)(drawn - packet.TicketsUsed) * packet.PriceAetherium * 100L)
             return false;
         return Replay(generator, pool, final, packet);
     }
