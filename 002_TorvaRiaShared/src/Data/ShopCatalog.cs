@@ -40,7 +40,7 @@ public static class ShopCatalog
     {
         // Aetherium prices are stored in hundredths, so the divisor is the same 100. For example,
         // paid 1234 gives 1234 * 50 / 100 = 617.
-        return paid <= 0 ? 0 : paid * 50 / AetheriumCents;
+        return paid <= 0 ? 0 : paid * PodRefundPercent / AetheriumCents;
     }
 
     /// <summary>The dismissal refund for a pod's first list price, so Auction Hall applies the same refund as the shop; 0 when the pod has no offer or price.</summary>
@@ -78,8 +78,7 @@ public static class ShopCatalog
 
     public static bool IsItemSellable(int definitionId)
     {
-        long ignored;
-        return TryItemSaleRefund(definitionId, out ignored);
+        return TryItemSaleRefund(definitionId, out _);
     }
 
     /// <summary>Floored sale refund of a list price; returns 0 for non-positive prices.</summary>
@@ -200,8 +199,7 @@ public static class ShopCatalog
                     break;
                 case ShopCategory.Missile:
                     item = row.GetProperty("definitionId").GetInt32();
-                    MissileDefinition _missile;
-                    if (!MissileCatalog.TryGetByItem(item, out _missile))
+                    if (!MissileCatalog.TryGetByItem(item, out _))
                         throw new InvalidDataException("Shop offer " + id + " is not a missile");
                     // Only missiles and materials take a quantity from the data. Every other
                     // category keeps a maximum of 1.
@@ -212,7 +210,7 @@ public static class ShopCatalog
                     item = row.GetProperty("definitionId").GetInt32();
                     // Only this one material definition may be sold, and its quantity is bounded
                     // by the cipher key cap.
-                    if (item != 1007)
+                    if (item != ItemCraftCatalog.CipherKeyId)
                         throw new InvalidDataException("Shop offer " + id + " sells material " + item);
                     maximum = row.GetProperty("maxQuantity").GetInt32();
                     if (maximum < 1 || maximum > DailyContractCatalog.MaximumCipherKeys)
@@ -295,9 +293,8 @@ public static class ShopCatalog
     /// <summary>An existing array that has no shop offer is free.</summary>
     public static bool IsFreeArray(string arrayId)
     {
-        ShopOffer ignored;
         // An unknown array id is never free.
-        return ArrayCatalog.Exists(arrayId) && !TryGetArrayOffer(arrayId, out ignored);
+        return ArrayCatalog.Exists(arrayId) && !TryGetArrayOffer(arrayId, out _);
     }
 
     private static (ShopCurrency, List<long>) ReadPrices(JsonElement row, ushort id)

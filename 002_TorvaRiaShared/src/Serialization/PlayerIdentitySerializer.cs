@@ -12,7 +12,7 @@ public static class PlayerIdentitySerializer
     /// Type byte, entity id, hull and shield floats, then the username length byte at offset 13.
     /// </summary>
     public const int HeaderSize = 1 + 4 + 4 + 4 + 1;
-    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumUsernameBytes + 1 + ClanWireRules.MaximumTagBytes + 7;
+    public const int MaximumPacketSize = HeaderSize + ClanWireRules.MaximumUsernameBytes + 1 + ClanWireRules.MaximumTagBytes + TrailerSize;
     /// <summary>
     /// Title, faction and rank bytes plus the packed rift counts. They are read from the end
     /// because the two strings before them vary in length.
@@ -69,9 +69,9 @@ public static class PlayerIdentitySerializer
         BinaryPrimitives.WriteSingleLittleEndian(data.AsSpan(9), packet.MaximumShield);
         data[13] = (byte)username.Length;
         username.CopyTo(data.AsSpan(HeaderSize));
-        var clanTagLength = HeaderSize + username.Length;
-        data[clanTagLength] = (byte)clanTag.Length;
-        clanTag.CopyTo(data.AsSpan(clanTagLength + 1));
+        var clanTagLengthOffset = HeaderSize + username.Length;
+        data[clanTagLengthOffset] = (byte)clanTag.Length;
+        clanTag.CopyTo(data.AsSpan(clanTagLengthOffset + 1));
         data[^7] = packet.TitleId;
         data[^6] = (byte)packet.Faction;
         data[^5] = packet.RankId;

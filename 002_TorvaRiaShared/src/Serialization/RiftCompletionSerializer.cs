@@ -14,7 +14,7 @@ namespace TorvaRia.Shared.Serialization;
 public static class RiftCompletionSerializer
 {
     public const int HeaderSize = 40, EntrySize = 8;
-    public const int MaximumSize = HeaderSize + EntrySize * 34;
+    public const int MaximumSize = HeaderSize + EntrySize * RiftWire.MaximumCompletionEntries;
     private const byte FirstTimeFlag = 1;
 
     public static byte[] Serialize(RiftCompletionResultPacket packet)
@@ -37,14 +37,14 @@ public static class RiftCompletionSerializer
         BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(31), packet.Honor);
         // The count fits in a byte because IsValid has already capped it at 34.
         data[39] = (byte)packet.Entries.Count;
-        var o = HeaderSize;
+        var offset = HeaderSize;
         foreach (var entry in packet.Entries)
         {
-            data[o] = (byte)entry.Kind;
-            data[o + 1] = (byte)entry.Source;
-            BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(o + 2), entry.Id);
-            BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(o + 4), entry.Quantity);
-            o += EntrySize;
+            data[offset] = (byte)entry.Kind;
+            data[offset + 1] = (byte)entry.Source;
+            BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(offset + 2), entry.Id);
+            BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(offset + 4), entry.Quantity);
+            offset += EntrySize;
         }
         return data;
     }
@@ -56,15 +56,15 @@ public static class RiftCompletionSerializer
         // flag bit other than FirstTimeFlag is refused.
         if (data.Length < HeaderSize || data.Length > MaximumSize ||
             (PacketType)data[0] != PacketType.RiftCompletionResult ||
-            (data[2] & ~FirstTimeFlag) != 0 || data[39] > 34 ||
+            (data[2] & ~FirstTimeFlag) != 0 || data[39] > RiftWire.MaximumCompletionEntries ||
             data.Length != HeaderSize + EntrySize * data[39]) return false;
         var entries = new RiftCompletionEntry[data[39]];
-        var o = HeaderSize;
+        var offset = HeaderSize;
         for (int i = 0; i < entries.Length; i++)
         {
-            entries[i] = new RiftCompletionEntry((RiftCompletionEntryKind)data[o],
-                (RiftCompletionSource)data[o + 1], BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(o + 2)),
-                BinaryPrimitives.ReadInt32LittleEndian(data.Slice(o + 4))); o += EntrySize;
+            entries[i] = new RiftCompletionEntry((RiftCompletionEntryKind)data[offset],
+                (RiftCompletionSource)data[offset + 1], BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(offset + 2)),
+                BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset + 4))); offset += EntrySize;
         }
         var result = new RiftCompletionResultPacket(data[1], data[2] == FirstTimeFlag,
             BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(3)), data[5], data[6],
@@ -81,7 +81,7 @@ public static class RiftCompletionSerializer
     {
         // A first-time completion is only valid as the very first one, so CompletedCount must then
         // be 1.
-        if (packet.Entries is null || packet.Entries.Count > 34 ||
+        if (packet.Entries is null || packet.Entries.Count > RiftWire.MaximumCompletionEntries ||
             !RiftCatalog.TryGet(packet.RiftNetworkId, out var rift) ||
             packet.CompletedCount == 0 || packet.FirstTime && packet.CompletedCount != 1)
             return false;
@@ -102,14 +102,14 @@ public static class RiftCompletionSerializer
         // still passes; otherwise the id must be the active zenith and the part index below its
         // part count.
         var zenithAbsent = packet.ZenithRiftNetworkId == 0 &&
-            packet.ZenithPart == 255;
+            packet.ZenithPart == RiftWire.NoPart;
         var zenithPartsAwarded = RiftCatalog.ZenithPartsFor(rift, firstTime);
-        var activeBehindZenith = RiftCatalog.Zenith;
+        var zenithRift = RiftCatalog.Zenith;
         var zenithValid = zenithPartsAwarded == 0
             ? zenithAbsent
-            : zenithAbsent || activeBehindZenith is not null &&
-                packet.ZenithRiftNetworkId == activeBehindZenith.NetworkId &&
-                packet.ZenithPart < activeBehindZenith.Parts;
+            : zenithAbsent || zenithRift is not null &&
+                packet.ZenithRiftNetworkId == zenithRift.NetworkId &&
+                packet.ZenithPart < zenithRift.Parts;
         if (!zenithValid) return false;
         // Required entries are the base reward's items and booster, then the first-time ones. They
         // must open the list in exactly this order and value.
