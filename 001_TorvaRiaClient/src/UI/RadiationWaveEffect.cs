@@ -4,10 +4,10 @@ using Godot;
 namespace TorvaRia.Client.UI;
 
 /// <summary>
-/// SFXO-Welle P7.3 — rein kosmetischer Strahlungs-Effekt. Er zeichnet nur die vom Server
+/// Rein kosmetischer Strahlungs-Effekt. Er zeichnet nur die vom Server
 /// BESTÄTIGTE Strahlung nach (das Client-Lesezeichen <see cref="RadiationEnvironment.State"/>
 /// und die bestätigten DamagePulses): es breitet sich NICHTS autoritativ, nichts entsteht
-/// auf dem Client — Strahlenzone und Schaden kommen unverändert vom P7.2-Server.
+/// auf dem Client — Strahlenzone und Schaden kommen unverändert vom Server.
 ///
 /// Mechanik wie die Puls-/Traktor-Ringe (<see cref="ServerDebugOverlay"/>): eine kleine
 /// feste Menge einfarbiger Scheiben-Ringe (Ring-Textur am 3D-Plane-Quad, tex*COLOR wie die

@@ -38,7 +38,7 @@ internal sealed partial class TechLabView : VBoxContainer
         Container upgrade = this;
         if (Mobile)
         {
-            // I banchi affiancati, proporzionati: la sintesi tre parti, il potenziamento due (#128).
+            // I banchi affiancati, proporzionati: la sintesi tre parti, il potenziamento due.
             SizeFlagsVertical = SizeFlags.ExpandFill;
             // Vertical ExpandFill on the view and on this box gives the columns the full height
             // they scroll in.
@@ -93,7 +93,7 @@ internal sealed partial class TechLabView : VBoxContainer
         upgradeRow.AddChild(upgradePanel);
         if (Mobile)
         {
-            // Le due colonne condividono la larghezza del banco (#131).
+            // Le due colonne condividono la larghezza del banco.
             picker.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             upgradePanel.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         }
@@ -104,7 +104,7 @@ internal sealed partial class TechLabView : VBoxContainer
     /// <summary>Un banco con il suo scorrimento verticale.</summary>
     private static VBoxContainer BenchColumn(HBoxContainer benches, string name, float ratio)
     {
-        // Nessuno scorrimento orizzontale: la colonna corre alla larghezza del banco (#128).
+        // Nessuno scorrimento orizzontale: la colonna corre alla larghezza del banco.
         ScrollContainer scroll = new ScrollContainer { Name = name, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill, SizeFlagsStretchRatio = ratio };
         benches.AddChild(scroll);
         VBoxContainer column = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill };
@@ -195,7 +195,7 @@ internal sealed partial class TechLabView : VBoxContainer
             column.AddChild(NeedRow(need));
         }
 
-        // La nota delle Void Shards, anche mancando: dire che servono senza dire dove cadono non si capirebbe (#160).
+        // La nota delle Void Shards, anche mancando: dire che servono senza dire dove cadono non si capirebbe.
         if (recipe.Needs.Any(n => n.IconId == VoidShardsIcon))
         {
             Label voidShardsNote = new()
@@ -291,7 +291,7 @@ internal sealed partial class TechLabView : VBoxContainer
         return tile;
     }
 
-    /// <summary>La barra del livello e, da sotto il tetto, l'avanzamento del pod: il passo fino al prossimo si legge qui (#124).</summary>
+    /// <summary>La barra del livello e, da sotto il tetto, l'avanzamento del pod: il passo fino al prossimo si legge qui.</summary>
     private void RenderUpgradeCard(TechLabUpgrade? upgrade, bool canUpgrade)
     {
         Clear(_upgradeCard);
@@ -342,7 +342,7 @@ internal sealed partial class TechLabView : VBoxContainer
         _upgradeCard.AddChild(button);
     }
 
-    /// <summary>Il capitolo vivo del livello Wing: barra, esperienza e come si fa a salire, senza sintesi e senza costo (#124).</summary>
+    /// <summary>Il capitolo vivo del livello Wing: barra, esperienza e come si fa a salire, senza sintesi e senza costo.</summary>
     private void RenderPodExperience(TechLabModule module, long experience, string where)
     {
         bool atMaximum = WingPodLevelText.AtMaximum(module.Level);
@@ -483,7 +483,7 @@ internal sealed partial class TechLabView : VBoxContainer
     {
         PanelContainer panel = new() { Name = name };
         StyleBoxFlat style = HudStyle.PanelBase();
-        // Telai più magri su mobile: più spazio per il contenuto (#192).
+        // Telai più magri su mobile: più spazio per il contenuto.
         style.ContentMarginLeft = style.ContentMarginRight = Mobile ? 8 : 10;
         style.ContentMarginTop = style.ContentMarginBottom = Mobile ? 6 : 10;
         panel.AddThemeStyleboxOverride("panel", style);
@@ -499,7 +499,7 @@ internal sealed partial class TechLabView : VBoxContainer
         Label note = new() { Text = hint, ThemeTypeVariation = "SecondaryLabel", AutowrapMode = TextServer.AutowrapMode.WordSmart };
         if (Mobile)
         {
-            // Su mobile la nota si stringe (#128).
+            // Su mobile la nota si stringe.
             note.AddThemeFontSizeOverride("font_size", 12);
         }
 
