@@ -4,7 +4,6 @@ using TorvaRia.Client.Networking;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using Godot;
-using BuiltinVector2 = Godot.Vector2;
 
 namespace TorvaRia.Client.UI;
 
@@ -207,39 +206,39 @@ internal sealed partial class RiftGateVisuals : Node3D
     /// <summary>Each sign as unit loops: closed outlines and open strokes. The four shapes differ
     /// in TOPOLOGY (a point, a hollow, an arc, a branch), not just in outline, so colour doesn't
     /// carry the whole load.</summary>
-    public static List<(BuiltinVector2[] Loop, bool Closed)> Outline(RiftSign sign)
+    public static List<(Vector2[] Loop, bool Closed)> Outline(RiftSign sign)
     {
-        var loops = new List<(BuiltinVector2[], bool)>();
+        var loops = new List<(Vector2[], bool)>();
         switch (sign)
         {
             case RiftSign.Triangle:
-                loops.Add((new[] { new BuiltinVector2(0f, -1f), new BuiltinVector2(0.866f, 0.5f), new BuiltinVector2(-0.866f, 0.5f) }, true));
+                loops.Add((new[] { new Vector2(0f, -1f), new Vector2(0.866f, 0.5f), new Vector2(-0.866f, 0.5f) }, true));
                 break;
             case RiftSign.Diamond:
-                loops.Add((new[] { new BuiltinVector2(0f, -1f), new BuiltinVector2(0.78f, 0f), new BuiltinVector2(0f, 1f), new BuiltinVector2(-0.78f, 0f) }, true));
+                loops.Add((new[] { new Vector2(0f, -1f), new Vector2(0.78f, 0f), new Vector2(0f, 1f), new Vector2(-0.78f, 0f) }, true));
                 break;
             case RiftSign.Crown:
                 // The crown's outline, then the band across it.
                 loops.Add((new[]
                 {
-                    new BuiltinVector2(-0.82f, 0.62f), new BuiltinVector2(SignFraction, 0.62f),
-                    new BuiltinVector2(0.86f, -0.62f), new BuiltinVector2(0.42f, -0.02f),
-                    new BuiltinVector2(0f, -0.86f), new BuiltinVector2(-0.42f, -0.02f),
-                    new BuiltinVector2(-0.86f, -0.62f),
+                    new Vector2(-0.82f, 0.62f), new Vector2(SignFraction, 0.62f),
+                    new Vector2(0.86f, -0.62f), new Vector2(0.42f, -0.02f),
+                    new Vector2(0f, -0.86f), new Vector2(-0.42f, -0.02f),
+                    new Vector2(-0.86f, -0.62f),
                 }, true));
                 // ScaleFraction and SignFraction also serve as coordinates in this outline, so
                 // changing either constant reshapes the crown.
-                loops.Add((new[] { new BuiltinVector2(-0.8f, 0.3f), new BuiltinVector2(ScaleFraction, 0.3f) }, false));
+                loops.Add((new[] { new Vector2(-0.8f, 0.3f), new Vector2(ScaleFraction, 0.3f) }, false));
                 break;
             default:
                 // A 28-segment circle with four hooks pointing out along the diagonals.
-                var disc = new BuiltinVector2[28];
-                for (var i = 0; i < disc.Length; i++) disc[i] = BuiltinVector2.FromAngle((float)(Math.PI * 2 * i / disc.Length)) * 0.74f;
+                var disc = new Vector2[28];
+                for (var i = 0; i < disc.Length; i++) disc[i] = Vector2.FromAngle((float)(Math.PI * 2 * i / disc.Length)) * 0.74f;
                 loops.Add((disc, true));
                 for (var k = 0; k < 4; k++)
                 {
-                    var direction = BuiltinVector2.FromAngle((float)(Math.PI / 4 + Math.PI / 2 * k));
-                    var across = new BuiltinVector2(-direction.Y, direction.X);
+                    var direction = Vector2.FromAngle((float)(Math.PI / 4 + Math.PI / 2 * k));
+                    var across = new Vector2(-direction.Y, direction.X);
                     // Each hook starts outside the disc at 1.0, crosses its 0.74 rim inward to
                     // 0.4, then bends sideways by 0.22.
                     loops.Add((new[] { direction * 1.0f, direction * 0.4f, direction * 0.4f + across * 0.22f }, false));
@@ -252,7 +251,7 @@ internal sealed partial class RiftGateVisuals : Node3D
     /// <summary>Draw one sign by a CENTRE and a RADIUS, so callers own placement and size.
     /// <paramref name="filled"/> fills the shape's first loop only at 30% — the hooked circle as one
     /// disc — and every loop is then stroked over a dark outline.</summary>
-    public static void DrawSign(CanvasItem canvas, BuiltinVector2 centre, float radius, RiftSign sign, Color color, bool filled, float width = 2f)
+    public static void DrawSign(CanvasItem canvas, Vector2 centre, float radius, RiftSign sign, Color color, bool filled, float width = 2f)
     {
         var loops = Outline(sign);
         if (filled)
@@ -270,11 +269,11 @@ internal sealed partial class RiftGateVisuals : Node3D
         foreach (var (loop, closed) in loops) canvas.DrawPolyline(Place(loop, centre, radius, closed), color, width, true);
     }
 
-    private static BuiltinVector2[] Place(BuiltinVector2[] unit, BuiltinVector2 centre, float radius, bool closed)
+    private static Vector2[] Place(Vector2[] unit, Vector2 centre, float radius, bool closed)
     {
         // Closed loops repeat their first point, because DrawPolyline doesn't join the ends by
         // itself.
-        var points = new BuiltinVector2[unit.Length + (closed ? 1 : 0)];
+        var points = new Vector2[unit.Length + (closed ? 1 : 0)];
         for (var i = 0; i < unit.Length; i++) points[i] = centre + unit[i] * radius;
         if (closed) points[^1] = points[0];
         return points;
@@ -293,7 +292,7 @@ internal sealed partial class RiftGateVisuals : Node3D
     {
         foreach (var marker in markers)
         {
-            var world = new BuiltinVector2(marker.Position.X, marker.Position.Y);
+            var world = new Vector2(marker.Position.X, marker.Position.Y);
             if (!SectorMinimapProjection.Contains(world)) continue;
             var point = SectorMinimapProjection.WorldToMap(world, map, 7.5f);
             DrawSign(canvas, point, MinimapSignRadius, SignOf(marker.Rift), SignColor(marker), marker.Lit, 1.5f);
@@ -301,12 +300,12 @@ internal sealed partial class RiftGateVisuals : Node3D
     }
 
     /// <summary>The normal radar — signs share its range and sit beside its other marks.</summary>
-    public static void DrawRadar(CanvasItem canvas, BuiltinVector2 centre, float radius, BuiltinVector2 observer, IReadOnlyList<RiftMarker> markers)
+    public static void DrawRadar(CanvasItem canvas, Vector2 centre, float radius, Vector2 observer, IReadOnlyList<RiftMarker> markers)
     {
         foreach (var marker in markers)
         {
             // The projection range is shrunk by 8 px while the sign's radius is 6 px.
-            var offset = MobileRadarView.Project(observer, new BuiltinVector2(marker.Position.X, marker.Position.Y), radius - 8f, out var inside);
+            var offset = MobileRadarView.Project(observer, new Vector2(marker.Position.X, marker.Position.Y), radius - 8f, out var inside);
             if (!inside) continue;
             DrawSign(canvas, centre + offset, 6f, SignOf(marker.Rift), SignColor(marker), marker.Lit, 1.5f);
         }
@@ -323,7 +322,7 @@ internal sealed partial class RiftGateVisuals : Node3D
         // 3.5 and 7 px.
         var radius = Mathf.Clamp(box.Size.Y * 0.11f, 3.5f, 7f);
         var step = radius * 2.4f;
-        var centre = new BuiltinVector2(box.End.X - radius - 4f, box.Position.Y + radius + 4f);
+        var centre = new Vector2(box.End.X - radius - 4f, box.Position.Y + radius + 4f);
         // Walking backward from the right corner keeps catalog order reading left to right, with
         // the last placed rift nearest the corner.
         for (var i = placed.Count - 1; i >= 0; i--)
@@ -388,12 +387,12 @@ internal sealed partial class RiftGateVisuals : Node3D
 
     /// <summary>A rift's gate model, with its aperture. Null when no hole is known for the rift,
     /// models are missing, or none is installed — the caller then shows the glyph.</summary>
-    internal static Node3D RiftModel(RiftDefinition rift, out BuiltinVector2 holeCentre, out float holeRadius, out float top)
+    internal static Node3D RiftModel(RiftDefinition rift, out Vector2 holeCentre, out float holeRadius, out float top)
     {
         // This default is returned when no hole is known or the model fails to load.
         top = 0.5f; // model-free estimate of the gate's top above its hole, in metres.
 
-        holeCentre = BuiltinVector2.Zero;
+        holeCentre = Vector2.Zero;
         holeRadius = 0;
         if (ModelsMissingForProbes || !RiftPieceCatalog.TryGetModelHole(rift, out holeCentre, out holeRadius)) return null;
         var model = ModelCatalog.Instantiate(ModelCatalog.Rift(rift.Id));
@@ -440,7 +439,7 @@ internal sealed partial class RiftGateVisuals : Node3D
         var aim = SectorGateVisuals.FaceBasis(direction, -60f);
         var exit = marker.Kind == RiftPortalKind.ExitSave;
 
-        var holeCentre = BuiltinVector2.Zero;
+        var holeCentre = Vector2.Zero;
         var holeRadius = 0f;
         var top = 0f;
         // The exit portal never takes a rift model, so its aperture values stay zero.
@@ -542,7 +541,7 @@ internal sealed partial class RiftGateVisuals : Node3D
                 var a = loop[i];
                 var b = loop[(i + 1) % loop.Length];
                 var along = (b - a).Normalized();
-                var across = new BuiltinVector2(-along.Y, along.X) * half;
+                var across = new Vector2(-along.Y, along.X) * half;
 
                 // Square caps, so stroke ends and corners don't leave gaps.
                 a -= along * half;
