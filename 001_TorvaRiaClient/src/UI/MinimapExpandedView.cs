@@ -44,11 +44,11 @@ internal sealed partial class MinimapExpandedView : Control
     {
         var margin = 8f;
         var aspect = 0.61904764f;
-        var headSide = screen.X * 0.8f - 2 * margin;
-        var footSide = screen.Y * 0.8f - 30f - margin;
+        var sideByWidth = screen.X * 0.8f - 2 * margin;
+        var availableHeight = screen.Y * 0.8f - 30f - margin;
         // Takes whichever limit is smaller. On 1000x800 the width allows 784 and the height about
         // 965, so the side is 784 and the map is about 490 tall.
-        var side = MathF.Min(headSide, (footSide - 12f) / aspect + 12f);
+        var side = MathF.Min(sideByWidth, (availableHeight - 12f) / aspect + 12f);
         var map = new Vector2(side + 2 * margin, (side - 12f) * aspect + 12f + 30f + margin);
         // Flooring keeps the map on whole pixels.
         var origin = ((screen - map) * 0.5f).Floor();

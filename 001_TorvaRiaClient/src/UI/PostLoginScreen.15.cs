@@ -424,11 +424,11 @@ public partial class PostLoginScreen : Control
         // Wraps the raw difference into [-π, π] so the ship always turns the short way. For
         // example, a target of 3.0 and a current yaw of -3.0 give a raw 6.0, which wraps to about
         // -0.28.
-        float delta0 = MathF.Atan2(MathF.Sin(target - current), MathF.Cos(target - current));
+        float difference = MathF.Atan2(MathF.Sin(target - current), MathF.Cos(target - current));
         // Frame-rate independent easing. At 60 fps, 1 - e^(-8/60) ≈ 0.125 of the remaining angle
         // is covered this frame. A negative delta is clamped to 0, which leaves the yaw unchanged.
         float blend = 1f - MathF.Exp(-8f * (float)Math.Max(0d, delta));
-        visual.Rotation = new Vector3(0f, current + (delta0 * blend), 0f);
+        visual.Rotation = new Vector3(0f, current + (difference * blend), 0f);
     }
 
     private void ShowEnterWorldRejectedMessage(EnterWorldRejectReason reason)

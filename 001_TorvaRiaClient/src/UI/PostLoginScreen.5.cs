@@ -47,12 +47,12 @@ public partial class PostLoginScreen
 
         // The top bar clears the device insets inside its own right margin;
         // on mobile it leaves extra room at the right edge.
-        float tbMargin = rightMargin + (IsMobileLayout ? 134f : 0f);
+        float topBarMargin = rightMargin + (IsMobileLayout ? 134f : 0f);
         // Left equals right and top equals bottom, so the bar gets no explicit size and takes its
         // size from its content.
-        _hudTopBar.OffsetLeft = -tbMargin;
+        _hudTopBar.OffsetLeft = -topBarMargin;
         _hudTopBar.OffsetTop = margin + _safeInsets.Top;
-        _hudTopBar.OffsetRight = -tbMargin;
+        _hudTopBar.OffsetRight = -topBarMargin;
         _hudTopBar.OffsetBottom = margin + _safeInsets.Top;
         ApplyTopBarPanelWidths();
 
@@ -69,11 +69,11 @@ public partial class PostLoginScreen
             ? Mathf.Min(Mathf.Max(314f, infoMenuMinHeight),
                 Mathf.Max(160f, Size.Y - infoMenuTop - margin))
             : Mathf.Max(306f, infoMenuMinHeight);
-        _infoMenuPanel.OffsetLeft = -infoMenuWidth - (tbMargin - margin);
+        _infoMenuPanel.OffsetLeft = -infoMenuWidth - (topBarMargin - margin);
         _infoMenuPanel.OffsetTop = infoMenuTop;
         // The right edge shares the top bar's right offset, so the menu lines up under the bar,
         // including the extra mobile room.
-        _infoMenuPanel.OffsetRight = -tbMargin;
+        _infoMenuPanel.OffsetRight = -topBarMargin;
         _infoMenuPanel.OffsetBottom = infoMenuTop + infoMenuHeight;
 
         Vector2 tacticalDeckSize = _lastResponsiveActionMinimumSize;
@@ -407,7 +407,7 @@ public partial class PostLoginScreen
 
     private void RefreshMissionTracker(NetworkClient client)
     {
-        MissionTrackState generality = client.GetMissionTrack(MissionTrack.Main);
+        MissionTrackState main = client.GetMissionTrack(MissionTrack.Main);
         MissionTrackState chain = client.GetMissionTrack(MissionTrack.Front);
         // Announcing contracts first matters: a new contracts version resets _contractHudNextMsec
         // to 0, so the tracker below redraws on this same call.
@@ -425,11 +425,11 @@ public partial class PostLoginScreen
                 : null;
             int missionLevel = MissionLevel(client);
             _questTracker.UpdateMission(MissionBoardView.Tracker(
-                generality, chain, contracts, rerollsLeft, _trackedMission, missionLevel, out _trackerShowsContracts));
-            string tracked = MissionBoardView.Resolve(generality, chain, contracts, _trackedMission);
+                main, chain, contracts, rerollsLeft, _trackedMission, missionLevel, out _trackerShowsContracts));
+            string tracked = MissionBoardView.Resolve(main, chain, contracts, _trackedMission);
             _questTracker.TooltipText = _trackerShowsContracts
                 ? DailyContractText.Hint(contracts)
-                : MissionChainText.Hint(tracked == "chain:front" ? chain.RunningState : generality.RunningState);
+                : MissionChainText.Hint(tracked == "chain:front" ? chain.RunningState : main.RunningState);
             // The board is refreshed only while the missions tab is open.
             if (_controlPanel.Visible && _controlPanel.CurrentSection == "missions")
             {
@@ -524,12 +524,12 @@ public partial class PostLoginScreen
     // Board sources: both mission tracks, the daily contracts and the account level.
     private void RefreshMissionBoard(NetworkClient client)
     {
-        MissionTrackState generality = client.GetMissionTrack(MissionTrack.Main);
+        MissionTrackState main = client.GetMissionTrack(MissionTrack.Main);
         MissionTrackState chain = client.GetMissionTrack(MissionTrack.Front);
         DailyContractsStatePacket? contracts = client.TryGetDailyContracts(out DailyContractsStatePacket contractsState, out int rerollsLeft)
             ? contractsState
             : null;
-        _missionBoard.Refresh(generality, chain, contracts, rerollsLeft, _trackedMission, MissionLevel(client));
+        _missionBoard.Refresh(main, chain, contracts, rerollsLeft, _trackedMission, MissionLevel(client));
     }
 
     private void AnnounceContracts(NetworkClient client)

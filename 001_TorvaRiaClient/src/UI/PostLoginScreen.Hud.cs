@@ -655,10 +655,10 @@ public partial class PostLoginScreen
 
     private void ApplyTopBarPanelWidths()
     {
-        var woven = IsResponsiveNarrow();
-        _questTracker.CustomMinimumSize = new Vector2(woven ? 190 : 240, 0);
+        var narrow = IsResponsiveNarrow();
+        _questTracker.CustomMinimumSize = new Vector2(narrow ? 190 : 240, 0);
         ((Control)_boosterHud.GetParent().GetParent()).CustomMinimumSize = new Vector2(
-            woven ? 190 : 240,
+            narrow ? 190 : 240,
             0);
     }
 }

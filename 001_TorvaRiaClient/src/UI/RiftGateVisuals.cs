@@ -422,7 +422,7 @@ internal sealed partial class RiftGateVisuals : Node3D
         foreach (var gate in GateCatalog.All)
             neighbours |= gate.FromSector == sector && RiftCatalog.IsHomeBase(faction, gate.ToSector);
         if (neighbours)
-            foreach (var rift_ in Placed(rift)) models.Add(ModelCatalog.Rift(rift_.Id));
+            foreach (var placed in Placed(rift)) models.Add(ModelCatalog.Rift(placed.Id));
         return models;
     }
 

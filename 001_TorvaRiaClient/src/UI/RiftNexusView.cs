@@ -936,11 +936,11 @@ internal sealed partial class RiftNexusView : HBoxContainer
     {
         byte batch = SelectedBatch;
         int tickets = data.State?.RiftTickets ?? 0;
-        int base_ = data.State?.SpinPriceAetherium ?? RiftCatalog.Generator.Pricing.BaseAetherium;
+        int price = data.State?.SpinPriceAetherium ?? RiftCatalog.Generator.Pricing.BaseAetherium;
         // Only the Aetherium share of the batch cost. Tickets are spent first, so this can be 0
         // when the tickets cover the batch.
-        long aeityPerSpin = RiftText.BatchCost(batch, tickets, base_).Aetherium;
-        _spin.Text = $"GIRA ×{batch}\n{RiftText.BatchCostText(batch, tickets, base_)}";
+        long aetheriumPerSpin = RiftText.BatchCost(batch, tickets, price).Aetherium;
+        _spin.Text = $"GIRA ×{batch}\n{RiftText.BatchCostText(batch, tickets, price)}";
 
         string reason = string.Empty;
         Color accent = HudStyle.Muted;
@@ -962,9 +962,9 @@ internal sealed partial class RiftNexusView : HBoxContainer
             reason = RiftText.SpinCode(RiftSpinCode.PoolComplete, rift);
             accent = HudStyle.Amber;
         }
-        else if (data.AetheriumCents is { } aether && aeityPerSpin * 100L > aether)
+        else if (data.AetheriumCents is { } aether && aetheriumPerSpin * 100L > aether)
         {
-            reason = "Aetherium insufficiente: per i giri senza ticket servono " + RiftText.Aetherium(aeityPerSpin) + ".";
+            reason = "Aetherium insufficiente: per i giri senza ticket servono " + RiftText.Aetherium(aetheriumPerSpin) + ".";
             accent = HudStyle.Amber;
         }
         else if (data.SpinPending)
@@ -982,7 +982,7 @@ internal sealed partial class RiftNexusView : HBoxContainer
         if (!enabled)
             _confirming = false;
         _confirmRow.Visible = _confirming;
-        _confirmText.Text = "Confermi 100 giri? " + RiftText.BatchCostText(100, tickets, base_);
+        _confirmText.Text = "Confermi 100 giri? " + RiftText.BatchCostText(100, tickets, price);
         _spin.Visible = !_confirming;
         // The batch is locked while confirming. The confirm button always sends 100, so the
         // selection must not change under it.

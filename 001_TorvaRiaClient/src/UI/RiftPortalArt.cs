@@ -57,10 +57,10 @@ internal static class RiftPieceCatalog
 			Loaded.Insert(0, entry);
 			return entry.Art;
 		}
-		long load0 = LoadTimings.Start();
+		long started = LoadTimings.Start();
 		RiftPortalArt art = Load(rift);
 		// The timing is recorded whether or not the load succeeded.
-		LoadTimings.RecordSince("ui", $"Rift/{FolderName(rift.Id)}/portal", load0);
+		LoadTimings.RecordSince("ui", $"Rift/{FolderName(rift.Id)}/portal", started);
 		if (art is null) { Missing.Add(rift.Id); return null; }
 		Loaded.Insert(0, (rift.Id, art));
 		// An evicted art is released, so a caller still holding it sees Released set and a

@@ -78,11 +78,11 @@ internal sealed partial class SelectionRing : MeshInstance3D
             return;
         }
         // A missing friendly picture falls back to the hostile one, then to the generated ring.
-        Texture2D? fsp = InterfaceTextureCatalog.Load(hostile ? "selection_ring_hostile.png" : "selection_ring.png")
-                         ?? InterfaceTextureCatalog.Load("selection_ring_hostile.png");
-        if (fsp is not null)
+        Texture2D? picture = InterfaceTextureCatalog.Load(hostile ? "selection_ring_hostile.png" : "selection_ring.png")
+                             ?? InterfaceTextureCatalog.Load("selection_ring_hostile.png");
+        if (picture is not null)
         {
-            _material!.AlbedoTexture = fsp;
+            _material!.AlbedoTexture = picture;
             _material.AlbedoColor = Colors.White;
             // The picture plane is 2.5 wide, so its edge reaches 1.25 × r.
             _plane!.Size = Vector2.One * 2f * TextureHalfSize;
