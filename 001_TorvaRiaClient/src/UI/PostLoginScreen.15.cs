@@ -189,7 +189,7 @@ public partial class PostLoginScreen : Control
             _abilityEffects!.Play(
                 fx.AbilityId,
                 fx.CasterPlayerEntityId,
-                fx.TargetKind == AbilityTargetKind.Player ? (uint)fx.TargetEntityId : 0,
+                fx.TargetKind == AbilityTargetKind.Player ? fx.TargetEntityId : 0,
                 fx.DurationMilliseconds / 1000.0);
 
             // The timer for the player's own casts starts from the cast packet.

@@ -382,11 +382,11 @@ internal sealed partial class SectorParallaxBackground : Node3D
             if (!element.Mesh.Size.IsEqualApprox(planeSize))
             {
                 element.Mesh.Size = planeSize;
-                ((StandardMaterial3D)element.Material).Uv1Scale = new Vector3(
+                element.Material.Uv1Scale = new Vector3(
                     planeSize.X / element.TileSize, planeSize.Y / element.TileSize, 1f);
             }
             element.Node.Position = Lift(target, element.Height);
-            ((StandardMaterial3D)element.Material).Uv1Offset = new Vector3(
+            element.Material.Uv1Offset = new Vector3(
                 (target.X * element.Parallax / element.TileSize),
                 (target.Y * element.Parallax / element.TileSize),
                 0f);
@@ -455,7 +455,7 @@ internal sealed partial class SectorParallaxBackground : Node3D
             StarfieldHeight, -100f, -101);
         element.Parallax = starfield.Parallax;
         element.TileSize = starfield.TileSize;
-        ((StandardMaterial3D)element.Material).Transparency =
+        element.Material.Transparency =
             BaseMaterial3D.TransparencyEnum.Disabled;
         _tiled.Add(element);
         StarfieldVisible = true;
