@@ -227,7 +227,7 @@ public partial class PostLoginScreen
         float rightX = MathF.Min(
             Size.X - margin - _safeInsets.Right - TouchJoystickRadius,
             MathF.Max(Size.X * 0.76f, Size.X * 0.5f + TouchJoystickRadius));
-        float topBarHeight = IsResponsiveNarrow() ? ResponsiveTopBarNarrowHeight : 60f;
+        float topBarHeight = IsResponsiveNarrow() ? ResponsiveTopBarNarrowHeight : ResponsiveTopBarWideHeight;
         float fallbackY = Size.Y - margin - actionHeight - topBarHeight - TouchJoystickRadius - 14f;
         Rect2 minimap = GetMinimapRect();
         // The left stick sits above the minimap with 42 px of clearance. Without a minimap it

@@ -442,7 +442,7 @@ public partial class PostLoginScreen : Control
         {
             _portalFxSector = client.CurrentSectorId;
             // Bursts are suppressed for 1500 ms after a sector change.
-            _portalFxQuietUntil = Time.GetTicksMsec() + 1500UL;
+            _portalFxQuietUntil = Time.GetTicksMsec() + PortalFxQuietMilliseconds;
         }
 
         foreach (uint remotePlayerId in client.RemotePlayers.PlayerEntityIds)
@@ -608,7 +608,7 @@ public partial class PostLoginScreen : Control
 
         // Drop the oldest flashes when the effect budget cannot fit another
         // flash on top of the missile and local hit effects.
-        int maximumEffects = Mathf.Max(0, 8 - _missileEffects.EffectCount
+        int maximumEffects = Mathf.Max(0, MaximumTransientHitFlashes - _missileEffects.EffectCount
             - (_localHitEffect.IsActive ? 1 : 0));
         TrimRemotePlayerHitFlashesToCount(maximumEffects);
         // Remote players keep priority: NPC flashes get only the slots the remote flashes leave
@@ -682,7 +682,7 @@ public partial class PostLoginScreen : Control
                 }
 
                 // Each hit (re)starts a 100 ms flash.
-                _remotePlayerHitFlashUntil[targetPlayerId] = now + 100UL;
+                _remotePlayerHitFlashUntil[targetPlayerId] = now + RemotePlayerHitFlashMilliseconds;
                 // The flash kind must be recorded before StartRemoteHitBeam runs, because that
                 // method reads _remoteShieldOnlyHitFlashes to choose the beam's impact look.
                 SetRemoteHitFlashKind(targetPlayerId, packet.ShieldDamage, packet.HullDamage);

@@ -16,7 +16,7 @@ public partial class PostLoginScreen : Control
         // 5 - 1 - 1 leaves 1 slot for NPC flashes.
         int remainingMissileSlots = Math.Max(
             0,
-            8 - _missileEffects.EffectCount
+            MaximumTransientHitFlashes - _missileEffects.EffectCount
               - (_localHitEffect.IsActive ? 1 : 0)
               - _remotePlayerHitFlashUntil.Count);
         // Shrink the existing NPC flashes to the budget before any new hit is read, so a budget
@@ -34,7 +34,7 @@ public partial class PostLoginScreen : Control
             if (hit.Direction == NpcCombatDirection.NpcToPlayer)
             {
                 // The alien keeps facing its target for 1500 ms after its last shot.
-                _npcAttackFacing[hit.NpcEntityId] = (hit.PlayerEntityId, Time.GetTicksMsec() + 1500);
+                _npcAttackFacing[hit.NpcEntityId] = (hit.PlayerEntityId, Time.GetTicksMsec() + NpcAttackFacingMilliseconds);
                 if (visual.Visible)
                 {
                     _alienLaserBeams.Start(
@@ -97,7 +97,7 @@ public partial class PostLoginScreen : Control
                 TrimNpcHitFlashesToCount(remainingMissileSlots - 1);
             }
             // A flash lasts 100 ms, and a repeated hit extends it.
-            _npcHitFlashUntil[hit.NpcEntityId] = hitAt + 100;
+            _npcHitFlashUntil[hit.NpcEntityId] = hitAt + NpcHitFlashMilliseconds;
             SetNpcHitFlashKind(hit.NpcEntityId, hit.ShieldDamage, hit.HullDamage);
 
             if (visual.Visible)
@@ -390,7 +390,7 @@ public partial class PostLoginScreen : Control
         // it would never match the next call's key, and the slots would redraw every frame.
         _moduleSlotsKey = signature + "|" + string.Join(",", _moduleSlots);
 
-        for (int slot = 0; slot < 3; slot++)
+        for (int slot = 0; slot < ModuleSlots.Count; slot++)
         {
             HotbarSlot button = _moduleButtons[slot];
             string module = ModuleSlots.Usable(_moduleSlots, slot, owns);
@@ -496,13 +496,13 @@ public partial class PostLoginScreen : Control
             _shipAbilityButtons[slot].Visible = true;
             slot++;
             // At most three active abilities are shown; later ones are ignored.
-            if (slot == 3)
+            if (slot == ShipAbilitySlots)
             {
                 break;
             }
         }
         // Leftover slots are cleared and hidden so a previous hull's ability cannot be used.
-        for (; slot < 3; slot++)
+        for (; slot < ShipAbilitySlots; slot++)
         {
             _shipAbilityIds[slot] = string.Empty;
             _shipAbilityButtons[slot].Visible = false;

@@ -18,7 +18,7 @@ public partial class PostLoginScreen : Control
     {
         var player = attackerId == _networkService.Client.PlayerEntityId;
         if (player) _lastCombatMilliseconds = Time.GetTicksMsec();
-        _audio.Play(heavy ? "combat/laser_fire_heavy" : "combat/laser_fire", player ? 0 : -7);
+        _audio.Play(heavy ? "combat/laser_fire_heavy" : "combat/laser_fire", player ? 0 : OtherShipsDb);
     }
 
     private void UpdateMusicAndAmbience(NetworkClient client)

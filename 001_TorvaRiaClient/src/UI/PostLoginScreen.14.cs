@@ -365,7 +365,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 		if (client.Drops.TryGetValue(dropVisualPair.Key, out DropSpawnPacket drop))
 		{
 			// Drops and resources are lowered by 3 scene units below their world position.
-			dropVisualPair.Value.Position = SectorSceneScale.ToScene(drop.Position) + Vector3.Up * -3f;
+			dropVisualPair.Value.Position = SectorSceneScale.ToScene(drop.Position) + Vector3.Up * LootRenderHeight;
 			_dropVisualPool.Animate(dropVisualPair.Value, (float)now / 1000f);
 			if (DropVisualPool.IsCache(_dropVisualPool.KindOf(dropVisualPair.Value)))
 			{
@@ -393,7 +393,7 @@ private void RefreshRenderPositionsUi(double delta, bool localWreck)
 	{
 		if (client.Resources.TryGetValue(resourceVisualPair.Key, out ResourceStatePacket resource))
 		{
-			resourceVisualPair.Value.Position = SectorSceneScale.ToScene(resource.Position) + Vector3.Up * -3f;
+			resourceVisualPair.Value.Position = SectorSceneScale.ToScene(resource.Position) + Vector3.Up * LootRenderHeight;
 			// Only PrimitiveMesh resources get a type material. Any type other than A or B uses
 			// the C material. Other meshes get a null override and keep their own materials.
 			resourceVisualPair.Value.MaterialOverride =

@@ -427,7 +427,7 @@ public partial class PostLoginScreen : Control
         float difference = MathF.Atan2(MathF.Sin(target - current), MathF.Cos(target - current));
         // Frame-rate independent easing. At 60 fps, 1 - e^(-8/60) ≈ 0.125 of the remaining angle
         // is covered this frame. A negative delta is clamped to 0, which leaves the yaw unchanged.
-        float blend = 1f - MathF.Exp(-8f * (float)Math.Max(0d, delta));
+        float blend = 1f - MathF.Exp(-ShipFacingTurnRate * (float)Math.Max(0d, delta));
         visual.Rotation = new Vector3(0f, current + (difference * blend), 0f);
     }
 
@@ -468,7 +468,7 @@ public partial class PostLoginScreen : Control
         _destinationSendAccumulator += delta;
         // Destinations go out at most every 0.05 s, about 20 per second while the button is held.
         // The accumulator is reset to zero, so leftover time is dropped.
-        if (_destinationSendAccumulator < 0.05d)
+        if (_destinationSendAccumulator < DestinationSendIntervalSeconds)
         {
             return;
         }
@@ -573,7 +573,7 @@ public partial class PostLoginScreen : Control
         }
 
         // The target is dropped after a sector change or once the ship is within 60 units of it.
-        if (_navigationSector != client.CurrentSectorId || position.DistanceTo(target) < 60.0f)
+        if (_navigationSector != client.CurrentSectorId || position.DistanceTo(target) < NavigationArrivalDistance)
         {
             _navigationTarget = null;
             return false;

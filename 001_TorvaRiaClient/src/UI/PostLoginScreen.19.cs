@@ -18,14 +18,14 @@ public partial class PostLoginScreen : Control
     private uint _contractsSeenVersion = uint.MaxValue;
     private uint _honorEventSeenVersion = uint.MaxValue;
     private uint _honorSeenVersion = uint.MaxValue;
-    private readonly Theme _hudFontTheme = new() { DefaultFontSize = 14 };
+    private readonly Theme _hudFontTheme = new() { DefaultFontSize = HudFontSize };
     private readonly Dictionary<byte, byte> _lastMissionSteps = new();
     private uint _missionStatesSeenVersion = uint.MaxValue;
     private uint _boosterHudVersion = uint.MaxValue;
     private readonly Dictionary<string, string> _padLabels = new();
     private MissileType _selectedSingleMissile = MissileType.Rocket;
     private readonly string[] _moduleSlots = ModuleSlots.Empty();
-    private readonly HotbarSlot[] _moduleButtons = new HotbarSlot[3];
+    private readonly HotbarSlot[] _moduleButtons = new HotbarSlot[ModuleSlots.Count];
     private string _moduleSlotsKey = string.Empty;
     internal string SettingsFilePath { get; set; } = "user://torvaria_settings.cfg";
 
@@ -44,12 +44,12 @@ public partial class PostLoginScreen : Control
     /// </summary>
     private readonly Dictionary<(LootKind Kind, uint ObjectId), LootRewardBaseline> _lootRewards = new();
     private readonly HashSet<uint> _remoteActiveShips = new();
-    private readonly HotbarSlot[] _shipAbilityButtons = new HotbarSlot[3];
+    private readonly HotbarSlot[] _shipAbilityButtons = new HotbarSlot[ShipAbilitySlots];
     /// <summary>
     /// Holds one ability id per button in _shipAbilityButtons and one per label in
     /// PadAbilityLabels. All three arrays must stay the same length.
     /// </summary>
-    private readonly string[] _shipAbilityIds = new string[3];
+    private readonly string[] _shipAbilityIds = new string[ShipAbilitySlots];
     private string _shipAbilitiesShipId = string.Empty;
     private static readonly string[] WingPodArrayIds = ReadWingPodArrayIds();
     private static readonly string[] TacticalModuleIds = ReadTacticalModuleIds();

@@ -273,8 +273,8 @@ public partial class PostLoginScreen : Control
         _chatChannelPicker.AddItem("Fazione", 2);
         _chatChannelPicker.AddItem("Settore", 3);
         _chatChannelPicker.AddItem("Sistema", 4);
-        _chatChannelPicker.AddItem("Gruppo", 5);
-        _chatChannelPicker.AddItem("Clan", 6);
+        _chatChannelPicker.AddItem("Gruppo", GroupChatPickerId);
+        _chatChannelPicker.AddItem("Clan", ClanChatPickerId);
         _chatChannelPicker.Selected = 0;
         _chatChannelPicker.ItemSelected += OnChatChannelSelected;
         header.AddChild(_chatChannelPicker);

@@ -40,7 +40,7 @@ public partial class PostLoginScreen
         _hudFontTheme.DefaultFontSize = narrow ? HudNarrowFontSize : HudFontSize;
         float margin = GetResponsiveMargin();
         float topMargin = (narrow ? 8f : 12f) + _safeInsets.Top;
-        float topBarHeight = narrow ? 48f : 60f;
+        float topBarHeight = narrow ? ResponsiveTopBarNarrowHeight : ResponsiveTopBarWideHeight;
         float leftMargin = margin + _safeInsets.Left;
         float rightMargin = margin + _safeInsets.Right;
         float bottomMargin = margin + _safeInsets.Bottom;
@@ -77,7 +77,7 @@ public partial class PostLoginScreen
         _infoMenuPanel.OffsetBottom = infoMenuTop + infoMenuHeight;
 
         Vector2 tacticalDeckSize = _lastResponsiveActionMinimumSize;
-        float deckBottomMargin = (narrow ? margin : 12f) + _safeInsets.Bottom;
+        float deckBottomMargin = (narrow ? margin : DeckBottomMargin) + _safeInsets.Bottom;
         float undercarriageLeft = IsMobileLayout ? leftMargin : leftMargin + MinimapLayoutSide() + ResponsiveWideMargin + 12f;
         float deckLeftWhenCentered = Mathf.Max((Size.X - tacticalDeckSize.X) * 0.5f, undercarriageLeft);
         // A narrow screen never counts as fitting centred, so the radar moves above the deck
@@ -184,12 +184,12 @@ public partial class PostLoginScreen
     internal float AlertTop()
     {
         bool narrow = IsResponsiveNarrow();
-        return _safeInsets.Top + (narrow ? 8f : 12f) + (narrow ? ResponsiveTopBarNarrowHeight : 60f) + 6f;
+        return _safeInsets.Top + (narrow ? 8f : 12f) + (narrow ? ResponsiveTopBarNarrowHeight : ResponsiveTopBarWideHeight) + 6f;
     }
 
     private float GetResponsiveMargin()
     {
-        return IsResponsiveNarrow() ? 12f : ResponsiveWideMargin;
+        return IsResponsiveNarrow() ? ResponsiveNarrowMargin : ResponsiveWideMargin;
     }
 
     private static string DescribeNpcTarget(NetworkClient client, uint npcEntityId)

@@ -184,7 +184,7 @@ public partial class PostLoginScreen
                    + _remotePlayerHitFlashUntil.Count
                    + _npcHitFlashUntil.Count
                    + (_localHitEffect.IsActive ? 1 : 0);
-        return Math.Max(0, 8 - used);
+        return Math.Max(0, MaximumTransientHitFlashes - used);
     }
 
     private void OnMissileSpawn(MissileSpawnPacket spawn)
@@ -200,7 +200,7 @@ public partial class PostLoginScreen
 
         // The player's own launches play at 0, while other players' launches play at -7.
         _audio.Play(GameAudio.MissileLaunchKey(MissileCatalog.Get(spawn.Type)),
-            spawn.AttackerPlayerEntityId == _networkService.Client.PlayerEntityId ? 0f : -7f, 1f);
+            spawn.AttackerPlayerEntityId == _networkService.Client.PlayerEntityId ? 0f : OtherShipsDb, 1f);
     }
 
     private void OnMissileImpact(MissileImpactPacket impact)

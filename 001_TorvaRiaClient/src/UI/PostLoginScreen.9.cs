@@ -621,7 +621,7 @@ public partial class PostLoginScreen
             _isFollowingCursor = false;
             // On non-mobile layouts the sticks have fixed centres with a 94 px reach (94² = 8836),
             // and a touch inside one engages it at once.
-            float joystickReachSquared = 94f * 94f;
+            float joystickReachSquared = TouchJoystickActivationRadius * TouchJoystickActivationRadius;
             if (touch.Position.DistanceSquaredTo(GetTouchJoystickCenter(true)) <= joystickReachSquared)
             {
                 if (_moveTouchIndex < 0)
@@ -813,7 +813,7 @@ public partial class PostLoginScreen
         _touchMovementAccumulator += delta;
         // Movement is sent at most every 0.05 s while the stick is engaged. The accumulator keeps
         // growing when idle, so the first send after engaging is immediate.
-        if (_moveTouchIndex >= 0 && _moveTouchEngaged && _touchMovementAccumulator >= 0.05)
+        if (_moveTouchIndex >= 0 && _moveTouchEngaged && _touchMovementAccumulator >= TouchMovementSendIntervalSeconds)
         {
             _touchMovementAccumulator = 0d;
             Vector2 direction = GetTouchJoystickVector(_moveTouchStart, _moveTouchPosition);

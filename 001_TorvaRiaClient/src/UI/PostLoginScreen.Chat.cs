@@ -15,9 +15,9 @@ public partial class PostLoginScreen
     /// Picker ids 5 and 6 are the group and clan rooms. Every caller tests these before casting the
     /// id to ChatChannel.
     /// </summary>
-    private bool IsGroupChatSelected() => _chatChannelPicker.GetSelectedId() == 5;
+    private bool IsGroupChatSelected() => _chatChannelPicker.GetSelectedId() == GroupChatPickerId;
 
-    private bool IsClanChatSelected() => _chatChannelPicker.GetSelectedId() == 6;
+    private bool IsClanChatSelected() => _chatChannelPicker.GetSelectedId() == ClanChatPickerId;
 
     /// <summary>
     /// The scope selects which stored history is shown. Global and System share 0, and Faction uses

@@ -247,8 +247,8 @@ public partial class PostLoginScreen
         _contextButton.Pressed += UseContextAction;
 
         // Tre slot modulo trascinabili, legati ai tasti di ModuleSlots.
-        Array.Copy(ModuleSlots.Load(SettingsFilePath), _moduleSlots, 3);
-        for (int slot=0;slot<3;slot++)
+        Array.Copy(ModuleSlots.Load(SettingsFilePath), _moduleSlots, ModuleSlots.Count);
+        for (int slot=0;slot<ModuleSlots.Count;slot++)
         {
             // A for-loop variable is shared by every iteration, so each lambda captures its own
             // copy; without it every slot would act on the last value of slot.
@@ -290,7 +290,7 @@ public partial class PostLoginScreen
             default);
 
         // Abilita della nave: partono vuote e nascoste.
-        for (int slot=0;slot<3;slot++)
+        for (int slot=0;slot<ShipAbilitySlots;slot++)
         {
             // Same per-iteration copy as the module loop, so each ability button reads its own
             // entry.
