@@ -37,8 +37,8 @@ internal static class MobilePadLayout
     // Raggio e gradi di ciascuno slot: due archi, da sinistra verso l'alto.
     private static readonly (float Radius, float Degrees)[] Slots =
     {
-        (124f, 168f), (124f, 202f), (124f, 236f), (124f, 270f),
-        (188f, 164f), (188f, 185f), (188f, 206f), (188f, 227f), (188f, 248f), (188f, 270f),
+        (InnerRadius, 168f), (InnerRadius, 202f), (InnerRadius, 236f), (InnerRadius, 270f),
+        (OuterRadius, 164f), (OuterRadius, 185f), (OuterRadius, 206f), (OuterRadius, 227f), (OuterRadius, 248f), (OuterRadius, 270f),
     };
 
     /// <summary>Dove il pulsante <paramref name="slot"/> ha il proprio centro attorno a <paramref name="stick"/>.</summary>

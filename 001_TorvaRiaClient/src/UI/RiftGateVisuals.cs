@@ -436,7 +436,7 @@ internal sealed partial class RiftGateVisuals : Node3D
         // rather than normalising a near-zero vector. Every other gate faces back toward the
         // origin.
         var direction = marker.Arena || world.LengthSquared() < 1f ? Vector3.Zero : -world.Normalized();
-        var aim = SectorGateVisuals.FaceBasis(direction, -60f);
+        var aim = SectorGateVisuals.FaceBasis(direction, SectorGateVisuals.JumpGateTiltDegrees);
         var exit = marker.Kind == RiftPortalKind.ExitSave;
 
         var holeCentre = Vector2.Zero;
@@ -471,14 +471,14 @@ internal sealed partial class RiftGateVisuals : Node3D
 
         // The idle lights and the sign sit on their own tilted plane above the aperture.
         var planeTilt = SectorGateVisuals.FaceBasis(direction, 30f);
-        var planeOffset = new Vector3(0, -0.3f, -0.3f * SectorParallaxBackground.TiltZPerHeight) + planeTilt * Vector3.Up * (0.03f * GateScale);
+        var planeOffset = new Vector3(0, SectorGateVisuals.ChargeHeight, SectorGateVisuals.ChargeHeight * SectorParallaxBackground.TiltZPerHeight) + planeTilt * Vector3.Up * (SectorGateVisuals.JumpGateFaceOffset * GateScale);
         // Without a model the hole is 0.18 scaled. lamp is then exactly GateScale, so the idle
         // lights grow with the real aperture's share of that default.
-        var holeR = model is not null ? holeRadius * GateScale : 0.18f * GateScale;
-        var lamp = holeR / 0.18f;
+        var holeR = model is not null ? holeRadius * GateScale : SectorGateVisuals.JumpGateHoleRadius * GateScale;
+        var lamp = holeR / SectorGateVisuals.JumpGateHoleRadius;
         if (marker.Lit)
         {
-            var cold = GateChargeEffect.CreateIdleLights(0.33f * lamp, holeR, 0.26f * lamp, signColor);
+            var cold = GateChargeEffect.CreateIdleLights(SectorGateVisuals.JumpGateChevronRadius * lamp, holeR, SectorGateVisuals.JumpGateBandRadius * lamp, signColor);
             cold.Basis = planeTilt;
             cold.Position = planeOffset;
             root.AddChild(cold);

@@ -13,8 +13,8 @@ internal sealed partial class SectorGateVisuals : Node3D
     /// <summary>
     /// Sized for the gate model; _Ready swaps in fixed radii when the model is missing.
     /// </summary>
-    private float _chevronRadius = 0.33f * JumpGateScale;
-    private float _holeRadius = 0.18f * JumpGateScale;
+    private float _chevronRadius = JumpGateChevronRadius * JumpGateScale;
+    private float _holeRadius = JumpGateHoleRadius * JumpGateScale;
     private Color _lightColour = GateChargeEffect.NeutralColor;
     internal const float JumpGateRingFraction = 0.6f;
     /// <summary>The side lean on the gate's line out.</summary>
@@ -179,10 +179,10 @@ internal sealed partial class SectorGateVisuals : Node3D
         foreach (var sprite in _remoteJumps)
             if (sprite?.IsPlaying == true) sprite.Advance(delta);
         // Ease-out regrowth over ShipFadeSeconds after an interrupted jump's arrival.
-        if (_arrivalElapsed < 0.22 + 1.0)
+        if (_arrivalElapsed < ShipFadeSeconds + 1.0)
         {
             _arrivalElapsed += delta;
-            var ride = Mathf.Clamp((float)(_arrivalElapsed / 0.22), 0f, 1f);
+            var ride = Mathf.Clamp((float)(_arrivalElapsed / ShipFadeSeconds), 0f, 1f);
             LocalShipScale = 1f - (1f - ride) * (1f - ride);
         }
     }
