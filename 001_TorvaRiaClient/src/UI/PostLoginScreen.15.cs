@@ -607,7 +607,7 @@ public partial class PostLoginScreen : Control
 
         // The map height keeps a 13000:21000 ratio to its width, with 12 px outside the ratio. For
         // example, a side of 222 gives 210 × 13000 / 21000 + 12 = 142.
-        float totalHeight = (side - 12f) * 13000f / 21000f + 12f;
+        float totalHeight = (side - 12f) * SectorGeometry.Height / SectorGeometry.Width + 12f;
         const float pad = 8f;
         if (_hudPositions.TryGetValue("minimap", out Vector2 stored))
         {

@@ -90,10 +90,10 @@ internal sealed partial class RadiationZoneVisuals : Node3D
         {
             // Samples each texel's centre in world units. Here stepZ is 65.625, so texel row 0
             // reads z = -10467.2 rather than the zone edge.
-            float zoneZ = -10500.0f + (texelZ + 0.5f) * stepZ;
+            float zoneZ = TorvaRia.Shared.Packets.SectorGeometry.SimulationMinimumZ + (texelZ + 0.5f) * stepZ;
             for (int texelX = 0; texelX < TextureWidth; texelX++)
             {
-                float zoneX = -14500.0f + (texelX + 0.5f) * stepX;
+                float zoneX = TorvaRia.Shared.Packets.SectorGeometry.SimulationMinimumX + (texelX + 0.5f) * stepX;
                 float depth = TorvaRia.Shared.Packets.SectorGeometry.RadiationDepth(zoneX, zoneZ);
                 image.SetPixel(texelX, texelZ, new Color(Haze.R, Haze.G, Haze.B, Opacity(depth)));
             }

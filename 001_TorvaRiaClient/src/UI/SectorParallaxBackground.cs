@@ -53,8 +53,8 @@ internal sealed partial class SectorParallaxBackground : Node3D
     private static readonly float DefaultViewWidth = 64f;
 
     private static readonly Vector2 MapSceneSize = new(
-        21000f * SectorSceneScale.WorldToScene,
-        13000f * SectorSceneScale.WorldToScene);
+        SectorGeometry.Width * SectorSceneScale.WorldToScene,
+        SectorGeometry.Height * SectorSceneScale.WorldToScene);
 
     private const string BackdropShaderCode = """
 
