@@ -34,13 +34,13 @@ public partial class PostLoginScreen : Control
         {
             // SetPressedNoSignal keeps the toggle in step with the widget without firing its press
             // handler again.
-            widget.Item1.Visible = !collapsed; widget.Item2.SetPressedNoSignal(!collapsed);
+            widget.Content.Visible = !collapsed; widget.Toggle.SetPressedNoSignal(!collapsed);
             return;
         }
         // The booster widget shows expanded and its icon shows collapsed; both stay hidden while
         // no booster is active. Mission and booster return early, skipping the info-panel refresh
         // and the redraw.
-        if (key == "booster") { var active = key != "booster" || _boosterHudActive; widget.Item1.Visible = active && !collapsed; widget.Item2.Visible = active && collapsed; return; }
+        if (key == "booster") { var active = key != "booster" || _boosterHudActive; widget.Content.Visible = active && !collapsed; widget.Toggle.Visible = active && collapsed; return; }
         // UpdateInfoPanelVisibility dereferences _actionFeedbackPanel outside the world, so it
         // only runs once that panel exists.
         if (_actionFeedbackPanel != null) UpdateInfoPanelVisibility();
