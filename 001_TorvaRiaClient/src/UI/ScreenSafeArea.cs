@@ -33,10 +33,10 @@ internal static class ScreenSafeArea
         Basis basis=camera.GlobalTransform.Basis.Orthonormalized();
         // Body radius is limited to 0–25 units, and a non-finite radius counts as 0.
         float bodyRadius=(float.IsFinite(radius)?Mathf.Clamp(radius,0f,25f):0f)*pixelsPerUnit;
-        Rect2 intersectionBounds=new(body-new Vector2(bodyRadius,bodyRadius),new Vector2(2f*bodyRadius,2f*bodyRadius));
+        Rect2 bodyBounds=new(body-new Vector2(bodyRadius,bodyRadius),new Vector2(2f*bodyRadius,2f*bodyRadius));
         // When the body is wholly off screen, the label follows its anchor instead of being pinned
         // to an edge.
-        if(!intersectionBounds.Intersects(new Rect2(Vector2.Zero,viewport),true))return anchor;
+        if(!bodyBounds.Intersects(new Rect2(Vector2.Zero,viewport),true))return anchor;
         Rect2 safe=Rect(viewport);
         float minX=safe.Position.X+halfWidth,maxX=safe.End.X-halfWidth,minY=safe.Position.Y+above,maxY=safe.End.Y-below;
         // A label larger than the safe area is pinned to its centre.
