@@ -189,7 +189,7 @@ public partial class PostLoginScreen : Control
             _abilityEffects!.Play(
                 fx.AbilityId,
                 fx.CasterPlayerEntityId,
-                fx.TargetKind == AbilityTargetKind.Player ? (uint)fx.TargetEntityId : 0,
+                fx.TargetKind == AbilityTargetKind.Player ? fx.TargetEntityId : 0,
                 fx.DurationMilliseconds / 1000.0);
 
             // The timer for the player's own casts starts from the cast packet.
@@ -424,11 +424,11 @@ public partial class PostLoginScreen : Control
         // Wraps the raw difference into [-π, π] so the ship always turns the short way. For
         // example, a target of 3.0 and a current yaw of -3.0 give a raw 6.0, which wraps to about
         // -0.28.
-        float delta0 = MathF.Atan2(MathF.Sin(target - current), MathF.Cos(target - current));
+        float difference = MathF.Atan2(MathF.Sin(target - current), MathF.Cos(target - current));
         // Frame-rate independent easing. At 60 fps, 1 - e^(-8/60) ≈ 0.125 of the remaining angle
         // is covered this frame. A negative delta is clamped to 0, which leaves the yaw unchanged.
-        float blend = 1f - MathF.Exp(-8f * (float)Math.Max(0d, delta));
-        visual.Rotation = new Vector3(0f, current + (delta0 * blend), 0f);
+        float blend = 1f - MathF.Exp(-ShipFacingTurnRate * (float)Math.Max(0d, delta));
+        visual.Rotation = new Vector3(0f, current + (difference * blend), 0f);
     }
 
     private void ShowEnterWorldRejectedMessage(EnterWorldRejectReason reason)
@@ -468,7 +468,7 @@ public partial class PostLoginScreen : Control
         _destinationSendAccumulator += delta;
         // Destinations go out at most every 0.05 s, about 20 per second while the button is held.
         // The accumulator is reset to zero, so leftover time is dropped.
-        if (_destinationSendAccumulator < 0.05d)
+        if (_destinationSendAccumulator < DestinationSendIntervalSeconds)
         {
             return;
         }
@@ -573,7 +573,7 @@ public partial class PostLoginScreen : Control
         }
 
         // The target is dropped after a sector change or once the ship is within 60 units of it.
-        if (_navigationSector != client.CurrentSectorId || position.DistanceTo(target) < 60.0f)
+        if (_navigationSector != client.CurrentSectorId || position.DistanceTo(target) < NavigationArrivalDistance)
         {
             _navigationTarget = null;
             return false;
@@ -607,7 +607,7 @@ public partial class PostLoginScreen : Control
 
         // The map height keeps a 13000:21000 ratio to its width, with 12 px outside the ratio. For
         // example, a side of 222 gives 210 × 13000 / 21000 + 12 = 142.
-        float totalHeight = (side - 12f) * 13000f / 21000f + 12f;
+        float totalHeight = (side - 12f) * SectorGeometry.Height / SectorGeometry.Width + 12f;
         const float pad = 8f;
         if (_hudPositions.TryGetValue("minimap", out Vector2 stored))
         {
