@@ -9,7 +9,7 @@ public class LoginScreenTests
 {
     static readonly Assembly Client = Assembly.Load("TorvaRia.Client");
 
-    // Job 1: the version check's message and update button agree on who is out of date.
+    // The version check's message and update button agree on who is out of date.
     [Theory]
     [InlineData(ConnectionRejectReason.ProtocolMismatch, 112, "Versione non aggiornata: scarica la nuova dal sito.", true)]
     [InlineData(ConnectionRejectReason.ProtocolMismatch, 110, "Il server è in aggiornamento. Riprova fra qualche minuto.", false)]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Account;
 
-// The checks RegistrationView.OnCreatePressed makes before the form may be sent (job 4).
+// The checks RegistrationView.OnCreatePressed makes before the form may be sent.
 public class RegistrationFormTests
 {
     static readonly DateOnly Today = new(2026, 12, 13);

@@ -8,7 +8,7 @@ public class SavedLoginTests
 {
     static readonly Assembly Client = Assembly.Load("TorvaRia.Client");
 
-    // Job 3: a remembered token logs in only with a token and an expiry after now.
+    // A remembered token logs in only with a token and an expiry after now.
     [Theory]
     [InlineData("t", 1001L, true)]
     [InlineData("t", 1000L, false)]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Inventory;
 
-// Job 22: the hangar's equip and unequip arrows follow these rules before SendInventoryTransfer.
+// The hangar's equip and unequip arrows follow these rules before SendInventoryTransfer.
 public class EquipPlacementTests
 {
     // Laser 11 sits in the warehouse and on ship 7 (config 1, slot 2); pod 21 fills bay slot 0,

@@ -8,7 +8,7 @@ namespace TorvaRia.Tests.Inventory;
 
 public class TradeRulesTests
 {
-    // Job 23: the shop's drone ladder is priced by the pods owned and stops at its last step.
+    // The shop's drone ladder is priced by the pods owned and stops at its last step.
     [Theory]
     [InlineData(0, 1, true, 100)]
     [InlineData(2, 1, true, 300)]
@@ -21,7 +21,7 @@ public class TradeRulesTests
         Assert.Equal(total, price);
     }
 
-    // Job 24: drones go to their own sale and stacks are never sold, before any catalog lookup.
+    // Drones go to their own sale and stacks are never sold, before any catalog lookup.
     [Theory]
     [InlineData(InventoryEntryKind.WingPodModule, InventoryManagementScreen.PodSaleRedirectText)]
     [InlineData(InventoryEntryKind.Material, InventoryManagementScreen.StackNotSellableText)]
@@ -32,7 +32,7 @@ public class TradeRulesTests
         Assert.Equal(0, refund);
     }
 
-    // Job 25: a pod recipe is blocked by its permanent twin already owned, then by a full bay.
+    // A pod recipe is blocked by its permanent twin already owned, then by a full bay.
     [Theory]
     [InlineData(5001, 1, InventoryManagementScreen.PermanentPodOwnedCard)]
     [InlineData(5002, 1, null)]
@@ -45,7 +45,7 @@ public class TradeRulesTests
         Assert.Equal(block, InventoryManagementScreen.RecipeBlock(product, entries));
     }
 
-    // Job 26: one bid at a time, only on a cached lot, and only its own reply ends it.
+    // One bid at a time, only on a cached lot, and only its own reply ends it.
     [Fact]
     public void AuctionBidWaitsForItsOwnResult()
     {

@@ -9,7 +9,7 @@ namespace TorvaRia.Tests.Networking;
 // What the client keeps from the server's feeds (paths that play no cue: cues need the engine).
 public class FeedStateTests
 {
-    // Job 34: running events first, upcoming ones only inside the preview; an ended invasion leaves.
+    // Running events first, upcoming ones only inside the preview; an ended invasion leaves.
     [Fact]
     public void ServerEventsShowRunningFirstAndEndedInvasionsLeave()
     {
@@ -29,7 +29,7 @@ public class FeedStateTests
         Assert.False(invasions.TryGet(SectorId.S1_3, 102, out _, out _));
     }
 
-    // Job 34: the pulse is timed from arrival, pulses count while inside, leaving clears it.
+    // The pulse is timed from arrival, pulses count while inside, leaving clears it.
     [Fact]
     public void RadiationTimesThePulseFromArrivalAndEndsOnLeaving()
     {
@@ -42,7 +42,7 @@ public class FeedStateTests
         Assert.Equal((false, 0.0), (radiation.InRadiation, radiation.SecondsToNextPulse(14)));
     }
 
-    // Job 20: a snapshot must list the pilot; pings fade after 6 s; only the sharer clears the target.
+    // A snapshot must list the pilot; pings fade after 6 s; only the sharer clears the target.
     [Fact]
     public void GroupSnapshotListsThePilotAndMarkersFadeOrClearByTheirSharer()
     {

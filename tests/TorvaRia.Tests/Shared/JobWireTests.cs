@@ -6,10 +6,10 @@ using Xunit;
 
 namespace TorvaRia.Tests.Shared;
 
-// Each job's packets read back whole through the serializer both ends use, which refuses the rest.
+// Each feature's packets read back whole through the serializer both ends use, which refuses the rest.
 public class JobWireTests
 {
-    // Job 5: the typed code goes out as six ASCII digits; the browser opens only an https page; a
+    // The typed code goes out as six ASCII digits; the browser opens only an https page; a
     // login names the account.
     [Fact]
     public void GoogleSignIn()
@@ -25,7 +25,7 @@ public class JobWireTests
         Assert.True(GoogleLoginSerializer.TryDeserialize(GoogleLoginSerializer.Serialize(login), out GoogleLoginResultPacket result) && result == login);
     }
 
-    // Job 7: only the three playable factions go on the wire; the answer names each one's own home.
+    // Only the three playable factions go on the wire; the answer names each one's own home.
     [Theory]
     [InlineData(FactionId.One, SectorId.S1_1)]
     [InlineData(FactionId.Three, SectorId.S3_1)]
@@ -46,7 +46,7 @@ public class JobWireTests
         Assert.False(AccountFactionStateSerializer.TryDeserialize(state, out _));
     }
 
-    // Job 8: the request is one byte; only an accepted answer names the player's entity.
+    // The request is one byte; only an accepted answer names the player's entity.
     [Fact]
     public void EnterWorld()
     {
@@ -59,7 +59,7 @@ public class JobWireTests
         Assert.False(EnterWorldResponseSerializer.TryDeserialize(answer, out _));
     }
 
-    // Job 12: an ammunition is selectable only where the rules know it (SYP-2 from its own table).
+    // An ammunition is selectable only where the rules know it (SYP-2 from its own table).
     [Theory]
     [InlineData(LaserAmmunitionType.X1, true)]
     [InlineData(LaserAmmunitionType.Syp2, true)]
@@ -72,7 +72,7 @@ public class JobWireTests
         else Assert.Throws<ArgumentException>(() => LaserAmmunitionSerializer.Serialize(new LaserAmmunitionSelectRequestPacket(type)));
     }
 
-    // Job 13: a salvo fits its pod; an impact without damage is only for an effect missile (Cryo).
+    // A salvo fits its pod; an impact without damage is only for an effect missile (Cryo).
     [Fact]
     public void MissileLaunchSpawnAndImpact()
     {
@@ -86,7 +86,7 @@ public class JobWireTests
         Assert.Throws<ArgumentException>(() => MissileProtocolSerializer.Serialize(impact with { Type = MissileType.Rocket }));
     }
 
-    // Job 15: only an accepted pickup carries ore.
+    // Only an accepted pickup carries ore.
     [Fact]
     public void DropPickupAndLoot()
     {
@@ -99,7 +99,7 @@ public class JobWireTests
         Assert.True(LootCollectionSerializer.TryDeserialize(loot, out var collected) && collected.LootEntityId == 77);
     }
 
-    // Job 16: a sale earns exactly the catalogue's price; a piece takes only a refined mineral.
+    // A sale earns exactly the catalogue's price; a piece takes only a refined mineral.
     [Fact]
     public void MineSellAndLoadAPiece()
     {
@@ -113,7 +113,7 @@ public class JobWireTests
         Assert.Throws<ArgumentException>(() => RefinementPieceSerializer.Serialize(load with { Mineral = ResourceType.Ferrite }));
     }
 
-    // Job 18: a wreck waits for its free timer (after tick 100) or quotes a price, never both; an
+    // A wreck waits for its free timer (after tick 100) or quotes a price, never both; an
     // active ship owes nothing.
     [Theory]
     [InlineData(ShipLifecycleState.Wreck, 0UL, 0UL, 5000u, true)]
@@ -134,7 +134,7 @@ public class JobWireTests
         Assert.Equal((respawnAt, protectedUntil, cost), (read.RespawnAtTick, read.ProtectedUntilTick, read.RespawnCostAetherium));
     }
 
-    // Job 20: invite, remove and hand-over name a pilot; accept, decline and leave name none.
+    // Invite, remove and hand-over name a pilot; accept, decline and leave name none.
     [Theory]
     [InlineData(GroupAction.Invite, 5u, true)]
     [InlineData(GroupAction.Invite, 0u, false)]
@@ -148,7 +148,7 @@ public class JobWireTests
         else Assert.Throws<ArgumentException>(() => GroupActionRequestSerializer.Serialize(new GroupActionRequestPacket(action, target)));
     }
 
-    // Job 34: a wing-pod level-up never names the first level.
+    // A wing-pod level-up never names the first level.
     [Fact]
     public void WingPodLevelUp()
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 31: premium rows of the info panel and the booster timers on the HUD.
+// Premium rows of the info panel and the booster timers on the HUD.
 public class BoosterPremiumTextTests
 {
     [Theory]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 27: the daily contract tracker pinned on the HUD.
+// The daily contract tracker pinned on the HUD.
 public class DailyContractTextTests
 {
     [Fact]

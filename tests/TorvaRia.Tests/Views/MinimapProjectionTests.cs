@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 30: minimap markers and minimap clicks (MoveTo targets) go through one projection.
+// Minimap markers and minimap clicks (MoveTo targets) go through one projection.
 public class MinimapProjectionTests
 {
     static readonly Rect2 Map = new(40f, 80f, 240f, 120f);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 27: the mission tracker line for the active step, and for a track with nothing running.
+// The mission tracker line for the active step, and for a track with nothing running.
 public class MissionTextTests
 {
     static MissionStep Step(MissionObjective objective, ushort count) => new(objective, count, "Compra", "Testo", default);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 28: the Rift Nexus answers and the run HUD.
+// The Rift Nexus answers and the run HUD.
 public class RiftTextTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TorvaRia.Tests.Views;
 
-// Job 11 on a touch screen: the aim stick picks the target the lasers fire at.
+// On a touch screen, the aim stick picks the target the lasers fire at.
 public class TouchAimTests
 {
     [Fact]

@@ -10,7 +10,7 @@ namespace TorvaRia.Tests.World;
 // Static rules of the world screen that touch no engine call.
 public class PostLoginScreenRulesTests
 {
-    // Job 21: the clan panel answers each server result in the shared ClanAction/ClanResultCode vocabulary.
+    // The clan panel answers each server result in the shared ClanAction/ClanResultCode vocabulary.
     [Theory]
     [InlineData(ClanAction.Create, ClanResultCode.Accepted, "Clan creato.")]
     [InlineData(ClanAction.Apply, ClanResultCode.Accepted, "Domanda inviata: aspetta la risposta del clan.")]
@@ -22,7 +22,7 @@ public class PostLoginScreenRulesTests
     public void ClanResultTextFollowsActionAndCode(ClanAction action, ClanResultCode code, string expected)
         => Assert.Equal(expected, PostLoginScreen.ClanResultText(new ClanActionResultPacket(action, code, 0)));
 
-    // Job 31: the ship tab's hull and shield rows (DurabilityText); overhealth shows only on the hull
+    // The ship tab's hull and shield rows (DurabilityText); overhealth shows only on the hull
     // and only once it is a whole point.
     [Theory]
     [InlineData(1200.3f, 1000f, true, true, true, "1,200 / 1,000 (+200)")]
@@ -34,7 +34,7 @@ public class PostLoginScreenRulesTests
         bool extraHull, string expected)
         => Assert.Equal(expected, PostLoginScreen.FormatStat(current, maximum, durable, hasStats, extraHull, CultureInfo.InvariantCulture));
 
-    // Job 14: the CPU result line names the veil or the return navigator and the charges left.
+    // The CPU result line names the veil or the return navigator and the charges left.
     [Fact]
     public void CpuResultTextNamesTheEffectAndChargesLeft()
     {
@@ -48,7 +48,7 @@ public class PostLoginScreenRulesTests
         Assert.Equal("Velo ottico: errore del server", Said(CpuEffect.Cloak, CpuActivateCode.ServerError, 0));
     }
 
-    // Job 17: a refused gate jump names its reason; the level case alone reads the client, so the
+    // A refused gate jump names its reason; the level case alone reads the client, so the
     // others are checked without one.
     [Theory]
     [InlineData(GateTravelRejectReason.TooFar, "Gate rifiutato: troppo lontano dal portale")]
