@@ -7,7 +7,7 @@ using Xunit;
 namespace TorvaRia.Tests.Shared;
 
 // Each feature's packets read back whole through the serializer both ends use, which refuses the rest.
-public class JobWireTests
+public class FeatureWireTests
 {
     // The typed code goes out as six ASCII digits; the browser opens only an https page; a
     // login names the account.
