@@ -87,7 +87,7 @@ public class AccountWireTests
         Assert.True(RegistrationSerializer.TryDeserialize(RegistrationSerializer.Serialize(packet with { InviteKey = "" }), out RegisterRequestPacket _));
         Assert.Throws<ArgumentException>(() => RegistrationSerializer.Serialize(packet with { InviteKey = "sfe-abcd-2345-6789" }));
         // The key's 18 bytes sit before the 5 date and terms bytes; 'O' is not in the alphabet.
-        frame[frame.Length - 5 - 18 + 5] = (byte)'O';
+        frame[frame.Length - 5 - InviteKeyRules.NormalizedLength + 5] = (byte)'O';
         Assert.False(RegistrationSerializer.TryDeserialize(frame, out RegisterRequestPacket _));
     }
 }
