@@ -46,18 +46,18 @@ public partial class LaserVolleyCheck : SceneTree
             volley.UpdatePose(ship, target, 0.05f, imported: false);
 
             // Cannons sit outside the hull, apart from each other.
-            var in0 = volley.GetNode<MeshInstance3D>("Muzzle0");
-            var in3 = volley.GetNode<MeshInstance3D>("Muzzle3");
-            Check(in0.GlobalPosition.DistanceTo(in3.GlobalPosition) > 1f, "distinct firing points");
-            Check(in0.GlobalPosition.DistanceTo(ship.GlobalPosition) > 1f, "shots must leave hull, not center");
+            var muzzle0 = volley.GetNode<MeshInstance3D>("Muzzle0");
+            var muzzle3 = volley.GetNode<MeshInstance3D>("Muzzle3");
+            Check(muzzle0.GlobalPosition.DistanceTo(muzzle3.GlobalPosition) > 1f, "distinct firing points");
+            Check(muzzle0.GlobalPosition.DistanceTo(ship.GlobalPosition) > 1f, "shots must leave hull, not center");
             // Kept in the ship's local frame so it can be compared after the ship moves and turns.
-            var shipLocal = ship.ToLocal(in0.GlobalPosition);
+            var shipLocal = ship.ToLocal(muzzle0.GlobalPosition);
 
             // Moving and turning the ship keeps the cannons on its hull.
             ship.RotateY(1f);
             ship.Position += new Vector3(3f, 0f, 2f);
             volley.UpdatePose(ship, target, 0.1f, imported: false);
-            Check(ship.ToLocal(in0.GlobalPosition).DistanceTo(shipLocal) < 1e-3f,
+            Check(ship.ToLocal(muzzle0.GlobalPosition).DistanceTo(shipLocal) < 1e-3f,
                 "mounts follow ship rotation and movement");
 
             // After the shot's life the beams hide until the next shot.
@@ -72,46 +72,46 @@ public partial class LaserVolleyCheck : SceneTree
             volley.MuzzleMount = lean;
             volley.UpdatePose(ship, target, 0.5f, imported: false);
             // MuzzleMount is in ship-local space, so the shared point is ship.ToGlobal(lean).
-            Check(in0.GlobalPosition.DistanceTo(ship.ToGlobal(lean)) < 1e-3f &&
-                  in0.GlobalPosition.DistanceTo(in3.GlobalPosition) < 1e-3f &&
+            Check(muzzle0.GlobalPosition.DistanceTo(ship.ToGlobal(lean)) < 1e-3f &&
+                  muzzle0.GlobalPosition.DistanceTo(muzzle3.GlobalPosition) < 1e-3f &&
                   volley.GetNode<MeshInstance3D>("Core3").Visible, "single muzzle: four beams from one point");
             volley.MuzzleMount = null;
             volley.Lane = -1;
             volley.UpdatePose(ship, target, 0.05f, imported: false);
-            Check(in0.GlobalPosition.DistanceTo(in3.GlobalPosition) > 1f,
+            Check(muzzle0.GlobalPosition.DistanceTo(muzzle3.GlobalPosition) > 1f,
                 "without a muzzle the lanes come back");
 
-            // The dart fires from the cannon tip on the axis.
-            Check(ShipMuzzle.TryGet(ShipType.ColossusPrime, out var dart) && dart.X <= -0.95f &&
-                  Mathf.Abs(dart.Z) < 1e-3f &&
+            // The Colossus Prime fires from the cannon tip on the axis.
+            Check(ShipMuzzle.TryGet(ShipType.ColossusPrime, out var colossusMuzzle) && colossusMuzzle.X <= -0.95f &&
+                  Mathf.Abs(colossusMuzzle.Z) < 1e-3f &&
                   !ShipMuzzle.TryGet(ShipType.Bastion, out _),
                 "Colossus Prime fires from the cannon tip on the axis");
 
             // One lane at a time: one beam, the next shot from the other side.
             volley.Lane = 0;
             volley.UpdatePose(ship, target, 0.05f, imported: false);
-            var single0 = in0.GlobalPosition;
-            Check(in0.Visible && !in3.Visible &&
+            var lane0Position = muzzle0.GlobalPosition;
+            Check(muzzle0.Visible && !muzzle3.Visible &&
                   !volley.GetNode<MeshInstance3D>("Core1").Visible, "single lane shows one beam");
             volley.Lane = 1;
             volley.UpdatePose(ship, target, 0.05f, imported: false);
-            Check(in0.Visible && in0.GlobalPosition.DistanceTo(single0) > 0.5f && !in3.Visible,
+            Check(muzzle0.Visible && muzzle0.GlobalPosition.DistanceTo(lane0Position) > 0.5f && !muzzle3.Visible,
                 "the next single shot leaves the other side");
             volley.Lane = -1;
             volley.UpdatePose(ship, target, 0.05f, imported: false);
-            Check(in3.Visible, "all cannons fire again without a lane");
+            Check(muzzle3.Visible, "all cannons fire again without a lane");
 
             // A pair: first the centre, then the wider sides.
-            var in1 = volley.GetNode<MeshInstance3D>("Muzzle1");
+            var muzzle1 = volley.GetNode<MeshInstance3D>("Muzzle1");
             volley.Lane = 2;
             volley.UpdatePose(ship, target, 0.2f, imported: false);
-            var pairHalf = in0.GlobalPosition.DistanceTo(in1.GlobalPosition);
-            Check(in0.Visible && in1.Visible && !in3.Visible &&
+            var pairHalf = muzzle0.GlobalPosition.DistanceTo(muzzle1.GlobalPosition);
+            Check(muzzle0.Visible && muzzle1.Visible && !muzzle3.Visible &&
                   !volley.GetNode<MeshInstance3D>("Core2").Visible, "centre pair shows two beams");
             volley.Lane = 3;
             volley.UpdatePose(ship, target, 0.2f, imported: false);
-            var sideHalf = in0.GlobalPosition.DistanceTo(in1.GlobalPosition);
-            Check(in0.Visible && in1.Visible && !in3.Visible && sideHalf > pairHalf * 2f,
+            var sideHalf = muzzle0.GlobalPosition.DistanceTo(muzzle1.GlobalPosition);
+            Check(muzzle0.Visible && muzzle1.Visible && !muzzle3.Visible && sideHalf > pairHalf * 2f,
                 $"side pair not wider than the centre pair: {sideHalf:0.00} vs {pairHalf:0.00}");
 
             // The pair fires one cannon after the other: never both at once.
@@ -119,7 +119,7 @@ public partial class LaserVolleyCheck : SceneTree
             volley.Lane = 2;
             // At 0.02 the second cannon of the pair has not fired yet.
             volley.UpdatePose(ship, at, 0.02f, imported: false);
-            Check(in0.Visible != in1.Visible, "the pair fires one cannon after the other");
+            Check(muzzle0.Visible != muzzle1.Visible, "the pair fires one cannon after the other");
 
             // The burst: all cannons at once.
             volley.Lane = 4;
