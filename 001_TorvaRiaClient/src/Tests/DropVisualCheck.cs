@@ -208,12 +208,12 @@ public partial class DropVisualCheck : SceneTree
                     && !DropVisualPool.IsCache(DropVisualKind.PyroniteCrate)
                     && !DropVisualPool.IsCache(DropVisualKind.CryoniteCrate),
                 "pyronite e cryonite devono sembrare casse, non cache");
-            Check(pool.TryRent(1104, SectorId.S4_1, out MeshInstance3D pyriteCrate, out DropVisualKind pyriteKind, encrypted: false)
-                && pyriteKind == DropVisualKind.PyroniteCrate && Model(pyriteCrate).MaterialOverlay == pool.PyroniteOverlay,
+            Check(pool.TryRent(1104, SectorId.S4_1, out MeshInstance3D pyroniteCrate, out DropVisualKind pyroniteKind, encrypted: false)
+                && pyroniteKind == DropVisualKind.PyroniteCrate && Model(pyroniteCrate).MaterialOverlay == pool.PyroniteOverlay,
                 "cassa di pyronite senza il suo velo");
             // Each crate is returned at once so these rents don't reduce the capacity counted
             // later.
-            pool.Return(pyriteCrate);
+            pool.Return(pyroniteCrate);
             Check(pool.TryRent(1105, SectorId.S1_1, out MeshInstance3D cryoCrate, out DropVisualKind cryoKind, encrypted: false)
                 && cryoKind == DropVisualKind.CryoniteCrate && Model(cryoCrate).MaterialOverlay == pool.CryoniteOverlay,
                 "cassa di cryonite senza il suo velo");
@@ -221,10 +221,10 @@ public partial class DropVisualCheck : SceneTree
 
             // 3. animazione reale nel processo: il modello si muove, la radice resta ferma
             // e il modello resta vicino alla base.
-            Check(pool.TryRent(1102, SectorId.S1_1, out MeshInstance3D crystal, out DropVisualKind ck, encrypted: false)
-                && ck == DropVisualKind.SiliciumCrate, "cassa non disponibile");
-            Check(pool.TryRent(9001, SectorId.S4_1, out MeshInstance3D dome, out DropVisualKind dk, encrypted: false)
-                && dk == DropVisualKind.CacheHigh, "cache non disponibile");
+            Check(pool.TryRent(1102, SectorId.S1_1, out MeshInstance3D crystal, out DropVisualKind crystalKind, encrypted: false)
+                && crystalKind == DropVisualKind.SiliciumCrate, "cassa non disponibile");
+            Check(pool.TryRent(9001, SectorId.S4_1, out MeshInstance3D dome, out DropVisualKind domeKind, encrypted: false)
+                && domeKind == DropVisualKind.CacheHigh, "cache non disponibile");
             ((Node3D)crystal).Position = new Vector3(3.0f, 1.0f, -2.0f);
             pool.Animate(crystal, 0.0f);
             Transform3D first = ((Node3D)Model(crystal)).Transform;

@@ -154,7 +154,7 @@ public partial class GraphicsCostProbe : SceneTree
             actors.Visible = true;
             background.Visible = true;
             await Measure("tutto acceso, di nuovo");
-            var costumeTriangles = 0;
+            var actorTriangles = 0;
             // Nodes built in code have no owner, so owned must be false to find them.
             foreach (var node in actors.FindChildren("*", "MeshInstance3D", recursive: true, owned: false))
             {
@@ -165,10 +165,10 @@ public partial class GraphicsCostProbe : SceneTree
                 for (var i = 0; i < mesh.GetSurfaceCount(); ++i)
                 {
                     // Only index data is counted, at three indices per triangle.
-                    costumeTriangles += mesh.SurfaceGetArrays(i)[(int)Mesh.ArrayType.Index].AsInt32Array().Length / 3;
+                    actorTriangles += mesh.SurfaceGetArrays(i)[(int)Mesh.ArrayType.Index].AsInt32Array().Length / 3;
                 }
             }
-            GD.Print($"COSTO triangoli di navi, pod e alieni: {costumeTriangles}");
+            GD.Print($"COSTO triangoli di navi, pod e alieni: {actorTriangles}");
             var all = rows[0].Ms;
             // Depends on the order of Measure calls: "scena vuota" is the second-last row.
             var empty = rows[^2].Ms;

@@ -279,13 +279,13 @@ public partial class RefinementPiecesCheck : SceneTree
         Expect(asked is not null && asked.Value == (RefinementPiece.Engines, ResourceType.Pyronite, 12), "CARICA: " + asked);
 
         // Gli esiti, accettato e rifiutato.
-        var lid = Guid.NewGuid();
+        var requestId = Guid.NewGuid();
         Expect(RefinementPiecesView.OutcomeText(new RefinementLoadResultPacket(
-                lid, RefinementPiece.Engines, ResourceType.Pyronite, 12, true,
+                requestId, RefinementPiece.Engines, ResourceType.Pyronite, 12, true,
                 ResourceRefineRejectReason.None, 1))
             == "Motori: caricate 12 unità di pyronite. Il minerale di prima torna in stiva: 1 unità.", "esito accettato");
         Expect(RefinementPiecesView.OutcomeText(new RefinementLoadResultPacket(
-                    lid, RefinementPiece.Weapons, ResourceType.Darkmatter, 5, false,
+                    requestId, RefinementPiece.Weapons, ResourceType.Darkmatter, 5, false,
                     ResourceRefineRejectReason.ShipUnavailable, 0))
                 .Contains("fuori combattimento"),
             "esito rifiutato");

@@ -167,15 +167,15 @@ public partial class RiftVisualCheck : SceneTree
             "linee delle sagome");
         Check(RiftText.GateColor(Ember) == new Color("FFA830") && RiftText.GateColor(Zenith) == new Color("E9EEF6"),
             "colori di Ember e Zenith");
-        var dka = Entrance(Ember, SectorId.S1_1);
+        var emberEntrance = Entrance(Ember, SectorId.S1_1);
         // The offset (200, 150) is 250 units from the entrance and must trigger the jump. The
         // (320, 0) offset below must not. The jump radius therefore lies between 250 and 320.
-        Check(RiftGateVisuals.TryGetContext(SectorId.S1_1, dka + new System.Numerics.Vector2(200, 150), hasEmber, FactionId.One, out var context)
+        Check(RiftGateVisuals.TryGetContext(SectorId.S1_1, emberEntrance + new System.Numerics.Vector2(200, 150), hasEmber, FactionId.One, out var context)
             && context.Rift == Ember && context.Action == RiftAction.Enter && RiftGateVisuals.ContextLabel(context) == "SALTA RIFT",
             "salto vicino all'Ember piazzato");
-        Check(!RiftGateVisuals.TryGetContext(SectorId.S1_1, dka + new System.Numerics.Vector2(320, 0), hasEmber, FactionId.One, out _)
-            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, dka, empty, FactionId.One, out _)
-            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, dka, hasEmber, FactionId.Two, out _)
+        Check(!RiftGateVisuals.TryGetContext(SectorId.S1_1, emberEntrance + new System.Numerics.Vector2(320, 0), hasEmber, FactionId.One, out _)
+            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, emberEntrance, empty, FactionId.One, out _)
+            && !RiftGateVisuals.TryGetContext(SectorId.S1_1, emberEntrance, hasEmber, FactionId.Two, out _)
             && !RiftGateVisuals.TryGetContext(SectorId.S1_1, null, hasEmber, FactionId.One, out _),
             "salto fuori raggio, senza piazzamento, in casa d'altri o senza posizione");
         var choiceState = State(new[] { Ember.NetworkId }, Choice(3));
@@ -251,11 +251,11 @@ public partial class RiftVisualCheck : SceneTree
                     $"{label}: portale visibile alla fazione {other.faction}");
             }
             Check(RiftGateVisuals.Markers(eight, ember, FactionId.None).Count == 0, $"{label}: portale senza fazione");
-            var dka = Entrance(Ember, eight);
-            Check(RiftGateVisuals.TryGetContext(eight, dka + new System.Numerics.Vector2(200, 150), ember, faction, out var context)
+            var emberEntrance = Entrance(Ember, eight);
+            Check(RiftGateVisuals.TryGetContext(eight, emberEntrance + new System.Numerics.Vector2(200, 150), ember, faction, out var context)
                 && context.Rift == Ember && context.Action == RiftAction.Enter && RiftGateVisuals.ContextLabel(context) == "SALTA RIFT",
                 $"{label}: SALTA RIFT vicino all'Ember");
-            Check(!RiftGateVisuals.TryGetContext(eight, dka + new System.Numerics.Vector2(320, 0), ember, faction, out _),
+            Check(!RiftGateVisuals.TryGetContext(eight, emberEntrance + new System.Numerics.Vector2(320, 0), ember, faction, out _),
                 $"{label}: salto fuori raggio");
             var station = SectorStations.Station(eight);
             foreach (var rift in RiftCatalog.All)
@@ -591,14 +591,14 @@ public partial class RiftVisualCheck : SceneTree
                 station.SetSector(SectorId.S1_8);
                 sectorGates.SetSector(SectorId.S1_8);
                 var homeStation = SectorStations.Station(SectorId.S1_8);
-                var nearDka = Entrance(Ember, SectorId.S1_8);
+                var eightEmber = Entrance(Ember, SectorId.S1_8);
                 var nearZenith = Entrance(Zenith, SectorId.S1_8);
                 // This centres the view on the station and both entrances together.
-                var middleOfEight = (homeStation + nearDka + nearZenith) / 3f;
+                var middleOfEight = (homeStation + eightEmber + nearZenith) / 3f;
                 camera.Size = 120f;
                 PlanarWorldCamera.Follow(camera, SectorSceneScale.ToScene(middleOfEight.X, middleOfEight.Y));
                 // Il caccia accanto all'Ember di questa base: il salto aggancia quello.
-                var eightShip = nearDka + new System.Numerics.Vector2(240f, 120f);
+                var eightShip = eightEmber + new System.Numerics.Vector2(240f, 120f);
                 ship.Position = SectorSceneScale.ToScene(eightShip.X, eightShip.Y);
                 overlay.Show(SectorId.S1_8, placed, new Vector2(eightShip.X, eightShip.Y), mobile, null);
                 await Shot(folder, $"rift-x8-{tag}", rendering);

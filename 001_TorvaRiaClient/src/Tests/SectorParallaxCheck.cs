@@ -127,20 +127,20 @@ public partial class SectorParallaxCheck : SceneTree
             // This is the zoom passed to UpdateView; the view width is this value times the
             // aspect.
             const float Day = 36f;
-            var knot = SectorBackgroundCatalog.Background(SectorId.S1_1);
-            var knotLayout = SectorParallaxBackground.LayoutOf(knot.Backdrop);
+            var homeBackground = SectorBackgroundCatalog.Background(SectorId.S1_1);
+            var homeLayout = SectorParallaxBackground.LayoutOf(homeBackground.Backdrop);
             var areaHalf = new Vector2(21000f * SectorSceneScale.WorldToScene,
                 13000f * SectorSceneScale.WorldToScene);
             // The view width in scene units is 36 × 1280 / 720 = 64, so the 40% rule means a
             // backdrop plane about 160 wide.
             var viewSpan = Day * Aspect;
             // A zoom normale la vista mostra il 40% della larghezza del fondale.
-            Check(Mathf.Abs(viewSpan / knotLayout.PlaneSize.X - 0.4f) < 0.002f,
-                $"a zoom normale non si vede il 40% del fondale: piano {knotLayout.PlaneSize}, vista {viewSpan}");
+            Check(Mathf.Abs(viewSpan / homeLayout.PlaneSize.X - 0.4f) < 0.002f,
+                $"a zoom normale non si vede il 40% del fondale: piano {homeLayout.PlaneSize}, vista {viewSpan}");
 
             // Con la camera al centro della mappa appare esattamente il centro
             // dell'immagine.
-            var center = SectorParallaxBackground.ImageFractionAt(knotLayout, Vector2.Zero);
+            var center = SectorParallaxBackground.ImageFractionAt(homeLayout, Vector2.Zero);
             Check(Mathf.Abs(center.X - 0.5f) < 0.001f && Mathf.Abs(center.Y - 0.5f) < 0.001f,
                 "al centro della mappa non si vede il centro dell'immagine");
 
@@ -148,7 +148,7 @@ public partial class SectorParallaxCheck : SceneTree
             // dell'immagine: all'angolo dell'area sicura la vista arriva
             // esattamente ai bordi.
             var halfOffset = new Vector2(viewSpan, Day / 0.8660254f) * 0.5f
-                / knotLayout.PlaneSize;
+                / homeLayout.PlaneSize;
             foreach (var corner in new[]
                      {
                          new Vector2(-1, -1), new Vector2(1, 1), new Vector2(-1, 1), new Vector2(1, -1)
@@ -157,7 +157,7 @@ public partial class SectorParallaxCheck : SceneTree
                 // Il punto di controllo è nelle unità fisse del settore.
                 var worldScreen = SectorSceneScale.ToScene(corner.X * 8500f, corner.Y * 4500f);
                 var screenWorld = new Vector2(worldScreen.X, worldScreen.Z);
-                var corners = SectorParallaxBackground.ImageFractionAt(knotLayout, screenWorld);
+                var corners = SectorParallaxBackground.ImageFractionAt(homeLayout, screenWorld);
                 // This is the view's edge on that corner's side, as an image fraction. It must
                 // land on 0 or 1 within 0.002.
                 var borderCorners = corners + (corner * halfOffset);
@@ -168,7 +168,7 @@ public partial class SectorParallaxCheck : SceneTree
 
             // La minimappa mostra l'immagine intera: il controllo parte dal
             // rettangolo che la scena ne ricava.
-            var safeRect = SectorParallaxBackground.SafeImageRect(knot.Backdrop);
+            var safeRect = SectorParallaxBackground.SafeImageRect(homeBackground.Backdrop);
             Check(safeRect.Position.Length() < 0.002f && (safeRect.End - Vector2.One).Length() < 0.002f,
                 $"la minimappa non mostra il fondale intero: {safeRect}");
 
@@ -179,8 +179,8 @@ public partial class SectorParallaxCheck : SceneTree
             var moved = Flat(background.BackdropNode.Position) - atHome;
             // Moving the camera 40 units shifts the backdrop by 40 × (1 − parallax). With a
             // parallax of 0.9 that is 4 units.
-            Check(Mathf.Abs(moved.X - 40f * (1f - knotLayout.Parallax.X)) < 0.01f
-                  && Mathf.Abs(moved.Y - 40f * (1f - knotLayout.Parallax.Y)) < 0.01f,
+            Check(Mathf.Abs(moved.X - 40f * (1f - homeLayout.Parallax.X)) < 0.01f
+                  && Mathf.Abs(moved.Y - 40f * (1f - homeLayout.Parallax.Y)) < 0.01f,
                 $"il fondale non scorre alla sua parallasse: {moved}");
 
             // Il fondale copre la vista in ogni punto dell'area sicura, anche con la
@@ -201,7 +201,7 @@ public partial class SectorParallaxCheck : SceneTree
                         var tall = panelTall;
                         background.UpdateView(new Vector3(target.X, 0f, target.Y), half, Aspect, 0f);
                         var covered = Flat(background.BackdropNode.Position);
-                        var plane = knotLayout.PlaneSize * background.CurrentPlaneScale;
+                        var plane = homeLayout.PlaneSize * background.CurrentPlaneScale;
                         // The 1.5 factor counts the mirrored copies. The 2x2 grid later shows 32
                         // mirror children, which is eight copies of four tiles. The backdrop and
                         // its copies therefore span three planes, 1.5 planes on each side of the
@@ -215,7 +215,7 @@ public partial class SectorParallaxCheck : SceneTree
 
             // A ogni formato della finestra e a ogni zoom il fondale copre la vista
             // anche sull'orlo dell'area sicura.
-            float knotImageWidth = knot.Backdrop.ImageWidth;
+            float homeImageWidth = homeBackground.Backdrop.ImageWidth;
             foreach (var box in new Vector2[]
                      {
                          new Vector2(1920f, 1080f), new Vector2(2560f, 1440f),
@@ -242,7 +242,7 @@ public partial class SectorParallaxCheck : SceneTree
                         // pass 0.
                         background.UpdateView(new Vector3(place.X, 0f, place.Y), day, aspect,
                             box.X);
-                        var scale = knotLayout.PlaneSize * background.CurrentPlaneScale;
+                        var scale = homeLayout.PlaneSize * background.CurrentPlaneScale;
                         var viewed = Flat(background.BackdropNode.Position);
                         Check(Mathf.Abs(viewed.X - place.X) + panelHalf <= scale.X * 1.5f + 0.01f
                               && Mathf.Abs(viewed.Y - place.Y) + panelTall <= scale.Y * 1.5f + 0.01f,
@@ -252,11 +252,11 @@ public partial class SectorParallaxCheck : SceneTree
                     // La parte visibile del Layer 1 non cambia con lo zoom, e
                     // l'immagine non viene ingrandita oltre un pixel per texel salvo
                     // quando la vista ne mostra quasi tutta la larghezza.
-                    var viewWidth = day * aspect / (knotLayout.PlaneSize.X * background.CurrentPlaneScale);
+                    var viewWidth = day * aspect / (homeLayout.PlaneSize.X * background.CurrentPlaneScale);
                     // This is screen pixels per texel shown. At 1920 px wide with 40% of a
                     // 4000-texel image in view, 1920 / 1600 = 1.2, which fails unless the view
                     // spans at least 0.799 of the image width.
-                    var pixelsPerTexel = box.X / (viewWidth * knotImageWidth);
+                    var pixelsPerTexel = box.X / (viewWidth * homeImageWidth);
                     Check(pixelsPerTexel <= 1.001f || viewWidth >= 0.799f,
                         $"a {box} zoom {day} il Layer 1 è ingrandito: {pixelsPerTexel:0.00} pixel per texel");
                     if (coveredTexels == 0f)
@@ -285,7 +285,7 @@ public partial class SectorParallaxCheck : SceneTree
                 var extra = Flat(background.BackdropNode.Position) - planeNear;
                 // Past the image edge the backdrop keeps scrolling. Between the two points it must
                 // move by their distance times (1 − parallax) on each axis.
-                var expected = (far - near) * (Vector2.One - knotLayout.Parallax);
+                var expected = (far - near) * (Vector2.One - homeLayout.Parallax);
                 Check(extra.DistanceTo(expected) < 0.01f,
                     $"verso {direction} il fondale è fermo nella Zona Radioattiva: {extra}, atteso {expected}");
                 // The mirrored copies hang under a node that must sit exactly where the backdrop
@@ -306,8 +306,8 @@ public partial class SectorParallaxCheck : SceneTree
                 // on a plane 160 wide, the backdrop center sits 0.2 × 160 = 32 units back from the
                 // camera on that axis.
                 var expected = screenPlane
-                    - ((SectorParallaxBackground.ImageFractionAt(knotLayout, screenPlane)
-                        - new Vector2(0.5f, 0.5f)) * knotLayout.PlaneSize);
+                    - ((SectorParallaxBackground.ImageFractionAt(homeLayout, screenPlane)
+                        - new Vector2(0.5f, 0.5f)) * homeLayout.PlaneSize);
                 var actual = Flat(background.BackdropNode.Position);
                 Check(actual.DistanceTo(expected) < 0.01f,
                     $"in {point} il fondale è bloccato dentro l'area di gioco");
@@ -315,7 +315,7 @@ public partial class SectorParallaxCheck : SceneTree
 
             // L'elemento scenico sta sul suo punto della mappa e scorre alla
             // propria parallasse.
-            var landmark = knot.Landmarks[0];
+            var landmark = homeBackground.Landmarks[0];
             var landmarkHome = SectorParallaxBackground.SafeToScene(landmark.X, landmark.Z);
             background.UpdateView(new Vector3(landmarkHome.X, 0f, landmarkHome.Y), Day, Aspect, 0f);
             var mirrorHome = background.AnchoredNodes.First(

@@ -67,7 +67,7 @@ public partial class WingPodsCheck : SceneTree
             parent.AddChild(pods);
 
             // La posizione del pod della nave 7 in uno slot.
-            Vector3 Wm(int slot) => ((Node3D)pods.PodOf(7, slot)).Position;
+            Vector3 PodPosition(int slot) => ((Node3D)pods.PodOf(7, slot)).Position;
 
             // 1. il percorso del modello per kind e livello: il livello resta
             //    fra 1 e 6.
@@ -138,15 +138,15 @@ public partial class WingPodsCheck : SceneTree
             Require(ordered != null && ordered.Length == 10 && ordered[0] == 0 && ordered[1] == 1 && ordered[2] == 2 && ordered[3] == 3 && ordered[4] == 4 && ordered[5] == 5 && ordered[6] == 6 && ordered[7] == 7 && ordered[8] == 8 && ordered[9] == 9, "a bay already in order keeps its slots: " + string.Join(",", ordered));
 
             // due specialisti prendono 8-9: il terzo scende su uno slot blu.
-            var laser = new ShipPodEntry[]
+            var specialists = new ShipPodEntry[]
             {
                 new(8, 5002, 1), new(9, 5002, 1), new(2, 5001, 1),
             };
-            int[] lazer = new int[3];
-            WingPodVisuals.FormationSlots(laser, lazer);
+            int[] specialistSlots = new int[3];
+            WingPodVisuals.FormationSlots(specialists, specialistSlots);
             // Both 5002 entries already hold 8 and 9. The 5001 cannot keep its own slot 2 and
             // drops to the lowest blue slot, 0.
-            Require(lazer != null && lazer.Length == 3 && lazer[0] == 8 && lazer[1] == 9 && lazer[2] == 0, "a third special falls on a blue slot: " + string.Join(",", lazer));
+            Require(specialistSlots != null && specialistSlots.Length == 3 && specialistSlots[0] == 8 && specialistSlots[1] == 9 && specialistSlots[2] == 0, "a third special falls on a blue slot: " + string.Join(",", specialistSlots));
 
             // 4. la disposizione attorno alla nave ferma con muso a 0:
             //    0-1 a destra, 2-3 a sinistra, 4-7 a rombo dietro, 8-9 davanti.
@@ -154,10 +154,10 @@ public partial class WingPodsCheck : SceneTree
             pods.Place(7, Vector3.Zero, 0f, 4f, FullSet, 0.016f);
             pods.EndFrame();
             Require(pods.VisibleCount == 10, $"ten pods visible, got {pods.VisibleCount}");
-            Require(Wm(0).X > 2f && Wm(1).X > Wm(0).X + 0.5f && Mathf.IsEqualApprox(Wm(0).Z, Wm(1).Z), $"slots 0-1 side by side on the right: {Wm(0)} {Wm(1)}");
-            Require(Wm(2).X < -2f && Wm(3).X < Wm(2).X - 0.5f && Mathf.IsEqualApprox(Wm(2).Z, Wm(3).Z), $"slots 2-3 side by side on the left: {Wm(2)} {Wm(3)}");
-            Require(Mathf.Abs(Wm(4).X) < 0.01f && Mathf.Abs(Wm(7).X) < 0.01f && Wm(4).Z > 2f && Wm(7).Z > Wm(5).Z && Wm(5).X > 0f && Wm(6).X < 0f && Mathf.IsEqualApprox(Wm(5).Z, Wm(6).Z) && Wm(5).Z > Wm(4).Z, $"slots 4-7 rhombus behind: {Wm(4)} {Wm(5)} {Wm(6)} {Wm(7)}");
-            Require(Wm(8).Z < -2f && Wm(9).Z < -2f && Wm(8).X > 0f && Wm(9).X < 0f, $"slots 8-9 in front: {Wm(8)} {Wm(9)}");
+            Require(PodPosition(0).X > 2f && PodPosition(1).X > PodPosition(0).X + 0.5f && Mathf.IsEqualApprox(PodPosition(0).Z, PodPosition(1).Z), $"slots 0-1 side by side on the right: {PodPosition(0)} {PodPosition(1)}");
+            Require(PodPosition(2).X < -2f && PodPosition(3).X < PodPosition(2).X - 0.5f && Mathf.IsEqualApprox(PodPosition(2).Z, PodPosition(3).Z), $"slots 2-3 side by side on the left: {PodPosition(2)} {PodPosition(3)}");
+            Require(Mathf.Abs(PodPosition(4).X) < 0.01f && Mathf.Abs(PodPosition(7).X) < 0.01f && PodPosition(4).Z > 2f && PodPosition(7).Z > PodPosition(5).Z && PodPosition(5).X > 0f && PodPosition(6).X < 0f && Mathf.IsEqualApprox(PodPosition(5).Z, PodPosition(6).Z) && PodPosition(5).Z > PodPosition(4).Z, $"slots 4-7 rhombus behind: {PodPosition(4)} {PodPosition(5)} {PodPosition(6)} {PodPosition(7)}");
+            Require(PodPosition(8).Z < -2f && PodPosition(9).Z < -2f && PodPosition(8).X > 0f && PodPosition(9).X < 0f, $"slots 8-9 in front: {PodPosition(8)} {PodPosition(9)}");
             // Slot 4 holds a lv6 5003 and slot 0 a lv1 5003, so only the level differs.
             Require(pods.PodOf(7, 4).Mesh != null && pods.PodOf(7, 4).Mesh != pods.PodOf(7, 0).Mesh, "lv6 and lv1 pods use different models");
             // nessuna tinta: ogni kind si riconosce dal suo modello.
@@ -172,10 +172,10 @@ public partial class WingPodsCheck : SceneTree
             pods.Place(8, new Vector3(10f, 0f, 0f), Mathf.Pi / 2f, 4f, FullSet[..4], 0.016f);
             pods.Place(7, Vector3.Zero, 0f, 4f, FullSet, 0.016f);
             pods.EndFrame();
-            Vector3 rs = ((Node3D)pods.PodOf(8, 0)).Position - new Vector3(10f, 0f, 0f);
+            Vector3 rightOffset = ((Node3D)pods.PodOf(8, 0)).Position - new Vector3(10f, 0f, 0f);
             // At heading π/2 the right axis is -Z, so slot 0 sits at negative Z with almost no X
             // offset.
-            Require(rs.Z < -2f && Mathf.Abs(rs.X) < 1f, $"right side follows the heading: {rs}");
+            Require(rightOffset.Z < -2f && Mathf.Abs(rightOffset.X) < 1f, $"right side follows the heading: {rightOffset}");
             Require(Mathf.IsEqualApprox(((Node3D)pods.PodOf(8, 0)).Rotation.Y, 0f), "pod faces like the ship");
 
             // svuotato lo slot 0 il pod si spegne; la nave 8 sparita dal
