@@ -87,28 +87,28 @@ public partial class ShopUiCheck : SceneTree
                 var page = tabs.GetChild<Control>(_tab);
                 // The Navi tab spans several frames. The ability steps run first, then the level
                 // steps, and _tab stays the same while either returns false.
-                if ((string)tabs.GetTabTitle(_tab) == "Navi" && !_abilitiesDone)
+                if (tabs.GetTabTitle(_tab) == "Navi" && !_abilitiesDone)
                 {
                     _abilitiesDone = CheckShipAbilities(page);
                     return false;
                 }
                 // A check returning false keeps _tab unchanged, so the same tab runs again next
                 // frame.
-                if ((string)tabs.GetTabTitle(_tab) == "Navi" && !CheckShipLevel(page))
+                if (tabs.GetTabTitle(_tab) == "Navi" && !CheckShipLevel(page))
                     return false;
-                if ((string)tabs.GetTabTitle(_tab) == "Droni" && !CheckPodLadder(page))
+                if (tabs.GetTabTitle(_tab) == "Droni" && !CheckPodLadder(page))
                     return false;
-                if ((string)tabs.GetTabTitle(_tab) == "Assetti" && !CheckFormations(page))
+                if (tabs.GetTabTitle(_tab) == "Assetti" && !CheckFormations(page))
                     return false;
-                if ((string)tabs.GetTabTitle(_tab) == "Munizioni" && !CheckCipherKey(page))
+                if (tabs.GetTabTitle(_tab) == "Munizioni" && !CheckCipherKey(page))
                     return false;
-                if ((string)tabs.GetTabTitle(_tab) == "Laser")
+                if (tabs.GetTabTitle(_tab) == "Laser")
                     Capture($"shop-laser-{Sizes[_size].X}x{Sizes[_size].Y}.png");
                 // Buttons and fields outside the card scroll must end inside the screen.
                 foreach (var control in Descendants(tabs.GetChild<Control>(_tab)))
                     if (control is (Button or LineEdit) and Control visible && visible.IsVisibleInTree() &&
                         !IsInside(control, "CardsScroll"))
-                        CheckInside(visible, (string)tabs.GetTabTitle(_tab));
+                        CheckInside(visible, tabs.GetTabTitle(_tab));
                 // After the last tab the view goes back to tab 0, and the per-size capture is
                 // taken on the next frame with that tab shown.
                 if (++_tab < tabs.GetTabCount())
@@ -186,7 +186,7 @@ public partial class ShopUiCheck : SceneTree
             }
             if (_tab < tabs.GetTabCount())
             {
-                var title = (string)tabs.GetTabTitle(_tab);
+                var title = tabs.GetTabTitle(_tab);
                 CheckMobileTab(tabs.GetChild<Control>(_tab), title);
                 // The tallest pages are captured.
                 if (title is "Navi" or "Moduli")
