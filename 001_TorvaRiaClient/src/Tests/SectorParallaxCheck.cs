@@ -197,8 +197,6 @@ public partial class SectorParallaxCheck : SceneTree
                 {
                     foreach (var target in new[] { corner * areaHalf * 0.5f, corner * safeHalf })
                     {
-                        var half2 = panelSide;
-                        var tall = panelTall;
                         background.UpdateView(new Vector3(target.X, 0f, target.Y), half, Aspect, 0f);
                         var covered = Flat(background.BackdropNode.Position);
                         var plane = homeLayout.PlaneSize * background.CurrentPlaneScale;
@@ -206,8 +204,8 @@ public partial class SectorParallaxCheck : SceneTree
                         // mirror children, which is eight copies of four tiles. The backdrop and
                         // its copies therefore span three planes, 1.5 planes on each side of the
                         // backdrop's center.
-                        Check(Mathf.Abs(covered.X - target.X) + half2 <= plane.X * 1.5f + 0.01f
-                              && Mathf.Abs(covered.Y - target.Y) + tall <= plane.Y * 1.5f + 0.01f,
+                        Check(Mathf.Abs(covered.X - target.X) + panelSide <= plane.X * 1.5f + 0.01f
+                              && Mathf.Abs(covered.Y - target.Y) + panelTall <= plane.Y * 1.5f + 0.01f,
                             $"con la camera in {target} a zoom {half} il fondale non copre la vista");
                     }
                 }
