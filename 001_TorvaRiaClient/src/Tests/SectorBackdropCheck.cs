@@ -67,10 +67,10 @@ public partial class SectorBackdropCheck : SceneTree
                 Check(backdrop.Environment!.BackgroundColor.IsEqualApprox(SectorBackdrop.BackgroundOf(sectorId)),
                     $"{sectorId}: background kept with artwork");
             }
-            Color haven = SectorBackdrop.BackgroundOf(SectorId.HomeOne);
-            Color pirate = SectorBackdrop.BackgroundOf(SectorId.HomeTwo);
-            Color trader = SectorBackdrop.BackgroundOf(SectorId.HomeThree);
-            Check(!haven.IsEqualApprox(pirate) && !pirate.IsEqualApprox(trader),
+            Color homeOne = SectorBackdrop.BackgroundOf(SectorId.HomeOne);
+            Color homeTwo = SectorBackdrop.BackgroundOf(SectorId.HomeTwo);
+            Color homeThree = SectorBackdrop.BackgroundOf(SectorId.HomeThree);
+            Check(!homeOne.IsEqualApprox(homeTwo) && !homeTwo.IsEqualApprox(homeThree),
                 "the three factions must have distinct backgrounds");
 
             // One seed per sector: the population differs between factions (whatever the random view
@@ -78,13 +78,13 @@ public partial class SectorBackdropCheck : SceneTree
             MeshInstance3D sky = backdrop.GetNode<MeshInstance3D>("ProceduralStars");
             backdrop.SetSector(SectorId.HomeTwo, false);
             // The star mesh's bounding box stands in for its population: different sectors must
-            // give different boxes, and returning to PirateHaven must give the same box again.
-            Aabb pirateBounds = sky.Mesh!.GetAabb();
+            // give different boxes, and returning to HomeTwo must give the same box again.
+            Aabb homeTwoBounds = sky.Mesh!.GetAabb();
             backdrop.SetSector(SectorId.HomeThree, false);
-            Check(sky.Mesh!.GetAabb().IsEqualApprox(pirateBounds) is false, "each sector has its own sky");
+            Check(sky.Mesh!.GetAabb().IsEqualApprox(homeTwoBounds) is false, "each sector has its own sky");
             backdrop.SetSector(SectorId.HomeTwo, false);
-            Check(sky.Mesh!.GetAabb().IsEqualApprox(pirateBounds), "returning to a sector restores its sky");
-            // Unknown is the outside-the-world state, with no stars and the neutral background.
+            Check(sky.Mesh!.GetAabb().IsEqualApprox(homeTwoBounds), "returning to a sector restores its sky");
+            // None is the outside-the-world state, with no stars and the neutral background.
             backdrop.SetSector(SectorId.None, false);
             Check(backdrop.StarsVisible is false, "stars hidden outside the world");
             Check(backdrop.Environment!.BackgroundColor.IsEqualApprox(SectorBackdrop.BackgroundOf(SectorId.None)),
