@@ -208,7 +208,7 @@ public partial class GameplayFacingTrailCheck : SceneTree
                             1.0 / 60.0, yawOffset);
                     trail.UpdateTrail(10f, 0.1, exhaust, scale, remote ? scale : 1f);
                     Check(trail.Jets.Count == exhaust.Nozzles.Count, $"{type}: one flame per nozzle");
-                    var side0 = travel.Cross(Vector3.Up);
+                    var travelSide = travel.Cross(Vector3.Up);
                     for (var index = 0; index < trail.Jets.Count; ++index)
                     {
                         var flame = trail.Jets[index];
@@ -216,7 +216,7 @@ public partial class GameplayFacingTrailCheck : SceneTree
                         Check(flame.Emitting, $"{type}: flame {index} must burn while moving");
                         Check(offset.Dot(-travel) > 0.75f * rear * scale,
                             $"{type}: flame {index} must start at the tail for travel {travel} (remote {remote})");
-                        Check(MathF.Abs(offset.Dot(side0)) <= width * scale + 0.01f,
+                        Check(MathF.Abs(offset.Dot(travelSide)) <= width * scale + 0.01f,
                             $"{type}: flame {index} inside the hull width");
                         // The expected flame origin is pushed 0.3 nozzle radii past the nozzle
                         // along the exhaust axis, then carried through the ship's global

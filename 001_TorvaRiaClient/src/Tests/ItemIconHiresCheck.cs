@@ -23,7 +23,7 @@ public partial class ItemIconHiresCheck : SceneTree
         try
         {
             string dir = Path.GetFullPath(Path.Combine(ProjectSettings.GlobalizePath("res://"), "..", "TorvaRia.Shared", "Assets", "UI", "Items"));
-            int checked_ = 0;
+            int checkedIcons = 0;
             foreach (string file in Directory.GetFiles(dir, "*.png"))
             {
                 string id = Path.GetFileNameWithoutExtension(file);
@@ -37,12 +37,12 @@ public partial class ItemIconHiresCheck : SceneTree
                 Check(standard != null && standard.GetWidth() == 256, $"{id}: icona da 256 assente");
                 bool hires = hiresIcon != null && hiresIcon.GetWidth() == 512 && hiresIcon.GetHeight() == 512;
                 Check(hires, $"{id}: Larger non dà la @2x a 512 ({hiresIcon?.GetWidth()})");
-                checked_++;
+                checkedIcons++;
             }
             // Guards against a wrong or empty folder, where the loop would otherwise pass with
             // nothing checked.
-            Check(checked_ > 100, $"solo {checked_} icone trovate in {dir}");
-            GD.Print($"PASS item icon hires: {checked_} icone con la @2x a 512 usata da Larger per l'anteprima grande");
+            Check(checkedIcons > 100, $"solo {checkedIcons} icone trovate in {dir}");
+            GD.Print($"PASS item icon hires: {checkedIcons} icone con la @2x a 512 usata da Larger per l'anteprima grande");
             Quit();
         }
         catch (Exception exc)

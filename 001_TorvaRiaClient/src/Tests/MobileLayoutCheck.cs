@@ -78,13 +78,13 @@ public partial class MobileLayoutCheck : SceneTree
             // With Notch as 48, 0, 0, 14 this is x 48, y 0, 1152 by 526. The 0.5 growth below
             // allows for half-point rounding at the edges.
             var safe = new Rect2(Notch.Left, Notch.Top, Screen.X - Notch.Left - Notch.Right, Screen.Y - Notch.Top - Notch.Bottom);
-            var base_ = _world.TouchJoystickCenterForProbes(false);
+            var stickCenter = _world.TouchJoystickCenterForProbes(false);
             foreach (var box in new[] { topBar, _world.MobileVitalsForProbes, Find("ActionFeedback") })
                 Check(safe.Grow(0.5f).Encloses(box.GetGlobalRect()),
                     $"{box.Name} esce dall'area sicura: {box.GetGlobalRect()}");
             Check(!deck.Visible, "la plancia del PC c'è ancora nel modo mobile");
-            Check(base_.X + 74 > Screen.X - 40 && base_.Y + 74 > Screen.Y - Notch.Bottom - 40,
-                $"lo stick destro non scende nell'angolo: {base_}");
+            Check(stickCenter.X + 74 > Screen.X - 40 && stickCenter.Y + 74 > Screen.Y - Notch.Bottom - 40,
+                $"lo stick destro non scende nell'angolo: {stickCenter}");
             Check(_world.MinimapRectForProbes.Size.X <= 0, "la minimappa quadrata c'è ancora nel modo mobile");
             var radar = _world.MobileRadarRectForProbes;
             // The radar is 124 wide, sits inside the safe area, ends past x 1160 and starts above
@@ -95,8 +95,8 @@ public partial class MobileLayoutCheck : SceneTree
                 $"la barra in alto copre il radar: {topBar.GetGlobalRect()}");
             CheckRadarRules();
             CheckExpandedMap();
-            Check(base_.X + 74 <= Screen.X - Notch.Right && base_.Y + 74 <= Screen.Y - Notch.Bottom,
-                $"punto di riposo del pollice destro fuori dall'area sicura: {base_}");
+            Check(stickCenter.X + 74 <= Screen.X - Notch.Right && stickCenter.Y + 74 <= Screen.Y - Notch.Bottom,
+                $"punto di riposo del pollice destro fuori dall'area sicura: {stickCenter}");
             Check(!_world.TouchAimConeVisibleForProbes, "cono di mira disegnato senza stick");
             // Avvisi in testa ma sotto la barra in alto.
             Check(_world.AlertTop() >= Notch.Top + 60, "avvisi sopra la barra in alto");

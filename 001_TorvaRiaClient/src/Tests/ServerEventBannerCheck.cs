@@ -361,10 +361,10 @@ public partial class ServerEventBannerCheck : SceneTree
         // Event headers come first, and the rift header is always the last row.
         Check(layout.HeaderCount == 2 && layout.Rows[^1].Spans[0].Text == "RIFT · EMBER", "ordine delle intestazioni");
 
-        var keeper = RiftWave with { CaptainNpcEntityId = 9u };
+        var waveWithCaptain = RiftWave with { CaptainNpcEntityId = 9u };
         // The captain id counts only during the wave phase. During Choice it reads 0, so no ring
         // is shown.
-        Check(RiftText.Captain(keeper) == 9u && RiftText.Captain(RiftChoice with { CaptainNpcEntityId = 9u }) == 0u, "capo del Rift per l'anello");
+        Check(RiftText.Captain(waveWithCaptain) == 9u && RiftText.Captain(RiftChoice with { CaptainNpcEntityId = 9u }) == 0u, "capo del Rift per l'anello");
     }
 
     private static void CheckPlacementRules()
