@@ -34,7 +34,7 @@ public partial class ClientStateResetCheck : SceneTree
         {
             for(int iteration=0;iteration<20;iteration++)
             {
-                Property(client,"CurrentAuthenticationState",ClientAuthenticationState.Authenticated);Property(client,"AuthenticatedAccountId",123L);Property(client,"CurrentWorldState",ClientWorldState.InWorld);Property(client,"PlayerEntityId",42U);Property(client,"CurrentSectorId",(SectorId)11);Property(client,"HasReceivedWorldSnapshot",true);Property(client,"LastReceivedServerTick",500UL);
+                Property(client,"CurrentAuthenticationState",ClientAuthenticationState.Authenticated);Property(client,"AuthenticatedAccountId",123L);Property(client,"CurrentWorldState",ClientWorldState.InWorld);Property(client,"PlayerEntityId",42U);Property(client,"CurrentSectorId",SectorId.S1_1);Property(client,"HasReceivedWorldSnapshot",true);Property(client,"LastReceivedServerTick",500UL);
                 // TryAdd(99) must succeed on every pass, which also shows the previous disconnect
                 // emptied RemotePlayers.
                 Check(client.RemotePlayers.TryAdd(99U),"Remote seed");

@@ -25,7 +25,7 @@ public partial class EncryptedCacheUiCheck : SceneTree
             Node3D parent = new Node3D();
             Root.AddChild(parent);
             DropVisualPool pool = new(parent);
-            Check(pool.TryRent(9001, (SectorId)41, out MeshInstance3D encrypted,
+            Check(pool.TryRent(9001, SectorId.S4_1, out MeshInstance3D encrypted,
                 out DropVisualKind encryptedKind, encrypted: true)
                 && encryptedKind == DropVisualKind.EncryptedCache
                 && encrypted.Mesh is null
@@ -35,7 +35,7 @@ public partial class EncryptedCacheUiCheck : SceneTree
                 "aspetto della cassa cifrata");
             // The same drop id and sector rented with withModel false must still come back as an
             // ordinary medium cache.
-            Check(pool.TryRent(9001, (SectorId)41, out MeshInstance3D normal,
+            Check(pool.TryRent(9001, SectorId.S4_1, out MeshInstance3D normal,
                 out DropVisualKind normalKind, encrypted: false)
                 && normalKind == DropVisualKind.CacheMedium
                 && normal.Mesh is null
@@ -44,7 +44,7 @@ public partial class EncryptedCacheUiCheck : SceneTree
             // Starts at 1 to count the encrypted rent above. The loop rents until the pool
             // refuses, so the total must equal the per-sector limit.
             int encryptedRents = 1;
-            while (pool.TryRent(9002, (SectorId)42, out _, out _, encrypted: true)) encryptedRents++;
+            while (pool.TryRent(9002, SectorId.S4_2, out _, out _, encrypted: true)) encryptedRents++;
             Check(encryptedRents == WorldCacheCatalog.EncryptedTier.MaximumPerSector,
                 $"posti delle casse cifrate nel pool: {encryptedRents}");
 

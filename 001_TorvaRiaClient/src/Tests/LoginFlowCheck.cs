@@ -111,7 +111,7 @@ public partial class LoginFlowCheck : SceneTree
                 _requested = FactionId.Two;
                 // Stands in for the server accepting the choice, with a sector assigned, so the
                 // world can load.
-                SetFaction(new AccountFactionStatePacket(_requested, (SectorId)21, FactionChoiceStatus.Chosen));
+                SetFaction(new AccountFactionStatePacket(_requested, SectorId.S2_1, FactionChoiceStatus.Chosen));
                 return false;
             }
 

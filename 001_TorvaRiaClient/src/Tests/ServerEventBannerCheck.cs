@@ -145,7 +145,7 @@ public partial class ServerEventBannerCheck : SceneTree
         static bool One(IReadOnlyList<string>? lines, string text) =>
             lines is { Count: 1 } && lines[0] == text;
 
-        var wave = ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.Running,
+        var wave = ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, SectorId.S1_3, InvasionPhase.Running,
             3, 3, 12, 2, 0, 640, 77u, 3), 10d);
         // The elapsed time is subtracted from the timer: 640 − 10 = 630 s, shown as 10:30. The
         // sector number is split into digits, so 13 becomes "1-3".
@@ -154,15 +154,15 @@ public partial class ServerEventBannerCheck : SceneTree
             "righe dell'invasione: " + string.Join(" | ", wave));
 
         // Tra un'ondata e l'altra il riquadro conta i secondi.
-        var pause = ServerEventBannerView.InvasionLines(new InvasionStatePacket(2, (SectorId)25,
+        var pause = ServerEventBannerView.InvasionLines(new InvasionStatePacket(2, SectorId.S2_5,
             InvasionPhase.Running, 1, 3, 0, 0, 20, 900, 0, 9), 5d);
         // 20 − 5 = 15 s until the next wave, shown as 00:15. 900 − 5 = 895 s overall, shown as
         // 14:55.
         Check(pause[0] == "2-5: ondata 1/3 respinta · prossima fra 00:15" && pause[1] == "Tempo 14:55 · partecipi al premio",
             "attesa dell'ondata: " + string.Join(" | ", pause));
-        Check(One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)33, InvasionPhase.Won,
+        Check(One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, SectorId.S3_3, InvasionPhase.Won,
                     3, 3, 0, 0, 0, 0, 0, 6), 0), "3-3: invasione respinta! Premio ricevuto.")
-                && One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, (SectorId)33, InvasionPhase.Lost, 3, 3, 0, 0, 0, 0, 0, 0), 0),
+                && One(ServerEventBannerView.InvasionLines(new InvasionStatePacket(1, SectorId.S3_3, InvasionPhase.Lost, 3, 3, 0, 0, 0, 0, 0, 0), 0),
                     "3-3: gli invasori si sono ritirati."),
             "esiti dell'invasione");
 
@@ -174,53 +174,53 @@ public partial class ServerEventBannerCheck : SceneTree
 
         // L'ultimo stato ricevuto viene tolto quando il suo evento non è più in corso.
         var client = new ClientInvasionState();
-        client.Apply(new InvasionStatePacket(1, (SectorId)13, InvasionPhase.Running, 1, 3, 8, 0, 0, 900, 0, 0), 0d);
+        client.Apply(new InvasionStatePacket(1, SectorId.S1_3, InvasionPhase.Running, 1, 3, 8, 0, 0, 900, 0, 0), 0d);
         client.RetainActive(new ServerEventsStatePacket(new[]
         {
             new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Active, 600)
         }));
         // The invasion state is kept while InvasionX3 is listed in progress. It is dropped once an
         // events packet no longer lists it.
-        Check(client.TryGet((SectorId)13, 0d, out _, out _), "invasione tolta con l'evento in corso");
+        Check(client.TryGet(SectorId.S1_3, 0d, out _, out _), "invasione tolta con l'evento in corso");
         client.RetainActive(new ServerEventsStatePacket(Array.Empty<ServerEventEntry>()));
-        Check(!client.TryGet((SectorId)13, 0d, out _, out _), "invasione rimasta dopo la fine dell'evento");
+        Check(!client.TryGet(SectorId.S1_3, 0d, out _, out _), "invasione rimasta dopo la fine dell'evento");
 
         // Il boss di fazione: scelta del settore, fasi, contributo e premio.
-        Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18,
+        Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, SectorId.S1_8,
                     FactionBossPhase.Running, 91, 7, 3, 124, 0, 0f, 0f), null), "1-8: contributo 12,4% · 3° di 7")
-                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)28,
+                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, SectorId.S2_8,
                     FactionBossPhase.Running, 91, 7, 0, 0, 0, 0f, 0f), null), "2-8: boss in campo · colpiscilo per il premio")
-                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18,
+                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, SectorId.S1_8,
                     FactionBossPhase.Killed, 0, 7, 1, 400, 1640000, 0f, 0f), null), "1-8: boss abbattuto! Premio 1.640.000 Solaris")
-                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)38, FactionBossPhase.Escaped, 0, 0, 0, 0, 0, 0f, 0f), null),
+                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, SectorId.S3_8, FactionBossPhase.Escaped, 0, 0, 0, 0, 0, 0f, 0f), null),
                     "3-8: il boss si è ritirato."),
             "righe del boss di fazione");
 
         // La distanza dal boss c'è solo se il cliente conosce la sua posizione.
-        Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.Running,
+        Check(One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, SectorId.S1_8, FactionBossPhase.Running,
                     91, 0, 0, 0, 0, -4200f, 3100f), Vector2.Zero), "1-8: boss in campo · a 5.200 · colpiscilo per il premio")
-                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.Running,
+                && One(ServerEventBannerView.FactionBossLines(new FactionBossStatePacket(3, SectorId.S1_8, FactionBossPhase.Running,
                     91, 7, 3, 124, 0, 1000f, 0f), new Vector2(0f, 0f)), "1-8: contributo 12,4% · 3° di 7 · a 1.000"),
             "distanza dal boss");
 
         // L'ultimo stato del boss viene tolto quando il suo evento non è più in corso.
         var fight = new ClientFactionBossState();
-        fight.Apply(new FactionBossStatePacket(3, (SectorId)18, FactionBossPhase.Running, 91, 0, 0, 0, 0, 0f, 0f));
+        fight.Apply(new FactionBossStatePacket(3, SectorId.S1_8, FactionBossPhase.Running, 91, 0, 0, 0, 0, 0f, 0f));
         fight.RetainActive(new ServerEventsStatePacket(new[]
         {
             new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600)
         }));
         // A list holding only Spaceball removes the boss state, because its own event is absent.
-        Check(!fight.TryGet((SectorId)18, out _), "boss rimasto dopo la fine del suo evento");
+        Check(!fight.TryGet(SectorId.S1_8, out _), "boss rimasto dopo la fine del suo evento");
 
         // Il settore 1-8 si riconosce senza l'etichetta: colore della fazione, velo e modello proprio.
-        var onBoss = FactionBossTint.OverlayFor(17, (SectorId)18);
-        var aside = FactionBossTint.OverlayFor(17, (SectorId)28);
+        var onBoss = FactionBossTint.OverlayFor(17, SectorId.S1_8);
+        var aside = FactionBossTint.OverlayFor(17, SectorId.S2_8);
         // Only the species/sector pairs shown here are covered. The veil is the sector's faction
         // colour at alpha 0.35, and it must differ between sector 18 and sector 28.
         Check(onBoss is StandardMaterial3D bossVeil && aside is StandardMaterial3D npcVeil
-                && bossVeil.AlbedoColor == new Color(SpaceMapView.FactionColor((SectorId)18), 0.35f) && bossVeil.AlbedoColor != npcVeil.AlbedoColor
-                && FactionBossTint.OverlayFor(9, (SectorId)16) is null
+                && bossVeil.AlbedoColor == new Color(SpaceMapView.FactionColor(SectorId.S1_8), 0.35f) && bossVeil.AlbedoColor != npcVeil.AlbedoColor
+                && FactionBossTint.OverlayFor(9, SectorId.S1_6) is null
                 && ModelCatalog.Alien("hive_sovereign") == "_Tripo/out/aliens/hive_sovereign/HiveSovereign.glb"
                 && ModelCatalog.LoadMesh(ModelCatalog.Alien("hive_sovereign")) is { } bossModel
                 && bossModel != ModelCatalog.LoadMesh(ModelCatalog.Alien("hive_monolith"))
@@ -287,7 +287,7 @@ public partial class ServerEventBannerCheck : SceneTree
         var client = new ClientSpaceballState();
         client.Apply(BallState, 0);
         // The first packet has no earlier score to compare against, so it never produces a scorer.
-        Check(client.LastScorer == (FactionId)0, "gol inventato al primo pacchetto");
+        Check(client.LastScorer == FactionId.None, "gol inventato al primo pacchetto");
         client.Apply(BallState with { ScoreThree = 1, SecondsToRestart = 10 }, 1);
         // The third score going from 0 to 1 is credited to Helios.
         Check(client.LastScorer == FactionId.Three, "chi ha segnato");
@@ -346,17 +346,17 @@ public partial class ServerEventBannerCheck : SceneTree
             "righe del Rift: " + string.Join(" | ", ServerEventBannerView.RiftLines(RiftWave, 0, 5)));
 
         // Il riquadro senza eventi compare lo stesso, in accento.
-        var idle = ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), (SectorId)61, ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoice, 0, 5)), width: 240f, narrow: false, rift: ServerEventBannerView.RiftHeader(RiftChoice, 0));
+        var idle = ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), SectorId.Rift1, ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoice, 0, 5)), width: 240f, narrow: false, rift: ServerEventBannerView.RiftHeader(RiftChoice, 0));
         // A rift header alone is enough to build a banner: one header, the detail rows, and an
         // amber accent.
         Check(!idle.IsEmpty && idle.HeaderCount == 1 && idle.Rows.Count >= 3 && idle.AccentColor == HudStyle.Amber,
             $"riquadro del Rift senza eventi: {idle.Rows.Count} righe");
-        Check(ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), (SectorId)61, detail: null, width: 240f, narrow: false).IsEmpty, "riquadro vuoto senza corsa");
+        Check(ServerEventBannerView.Build(Array.Empty<ServerEventTimer>(), SectorId.Rift1, detail: null, width: 240f, narrow: false).IsEmpty, "riquadro vuoto senza corsa");
 
         // Sopra si legge prima l'evento, poi il Rift.
         var client = new ClientServerEventState();
         client.Apply(new ServerEventsStatePacket(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 600) }), 0);
-        var layout = ServerEventBannerView.Build(client.Visible(0), (SectorId)61, detail: null, width: 240f, narrow: false,
+        var layout = ServerEventBannerView.Build(client.Visible(0), SectorId.Rift1, detail: null, width: 240f, narrow: false,
             rift: ServerEventBannerView.RiftHeader(RiftWave, 0));
         // Event headers come first, and the rift header is always the last row.
         Check(layout.HeaderCount == 2 && layout.Rows[^1].Spans[0].Text == "RIFT · EMBER", "ordine delle intestazioni");
@@ -622,7 +622,7 @@ public partial class ServerEventBannerCheck : SceneTree
             }
             if (GoalMap is { } map)
             {
-                SectorMinimapView.Draw(this, map, (SectorId)44, Vector2.Zero, false);
+                SectorMinimapView.Draw(this, map, SectorId.Central, Vector2.Zero, false);
                 SectorMinimapView.DrawSpaceball(this, map, BallState);
             }
             // The layout is drawn only once a placement with width has been set.
@@ -642,12 +642,12 @@ public partial class ServerEventBannerCheck : SceneTree
         new(
             "ferma",
             new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242) }),
-            (SectorId)44,
+            SectorId.Central,
             () => SpaceballVisuals.Rows(BallState with { Pushing = 0 }, 0, FactionId.Two)),
         new(
             "spinta",
             new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242) }),
-            (SectorId)44,
+            SectorId.Central,
             () =>
             {
                 var ball = BallState with { Pushing = FactionId.Three };
@@ -656,7 +656,7 @@ public partial class ServerEventBannerCheck : SceneTree
         new(
             "gol",
             new(new[] { new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242) }),
-            (SectorId)44,
+            SectorId.Central,
             () =>
             {
                 var ball = BallState with { Pushing = 0, ScoreTwo = 2, SecondsToRestart = 9 };
@@ -669,7 +669,7 @@ public partial class ServerEventBannerCheck : SceneTree
                 new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Active, 1242),
                 new ServerEventEntry((byte)ServerEventId.FactionBossX8, ServerEventPhase.Upcoming, 598)
             }),
-            (SectorId)21,
+            SectorId.S2_1,
             () => null),
         new(
             "invasione",
@@ -678,37 +678,37 @@ public partial class ServerEventBannerCheck : SceneTree
                 new ServerEventEntry((byte)ServerEventId.InvasionX3, ServerEventPhase.Active, 640),
                 new ServerEventEntry((byte)ServerEventId.Spaceball, ServerEventPhase.Upcoming, 598)
             }),
-            (SectorId)13,
+            SectorId.S1_3,
             () => ServerEventBannerView.Plain(ServerEventBannerView.InvasionLines(
-                new(1, (SectorId)13, InvasionPhase.Running, 3, 3, 12, 2, 0, 640, 77u, 3), 0))),
+                new(1, SectorId.S1_3, InvasionPhase.Running, 3, 3, 12, 2, 0, 640, 77u, 3), 0))),
         new(
             "rift",
             new(Array.Empty<ServerEventEntry>()),
-            (SectorId)61,
+            SectorId.Rift1,
             () => ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftWave with { CaptainNpcEntityId = 9u }, 0, 5)),
             ServerEventBannerView.RiftHeader(RiftWave, 0)),
         new(
             "rift-scelta",
             new(Array.Empty<ServerEventEntry>()),
-            (SectorId)61,
+            SectorId.Rift1,
             () => ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoiceTimed, 292, 5)),
             ServerEventBannerView.RiftHeader(RiftChoiceTimed, 292)),
         new(
             "rift-scelta-ultimi",
             new(Array.Empty<ServerEventEntry>()),
-            (SectorId)61,
+            SectorId.Rift1,
             () => ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoiceTimed, 20, 5)),
             ServerEventBannerView.RiftHeader(RiftChoiceTimed, 20)),
         new(
             "rift-scelta-libera",
             new(Array.Empty<ServerEventEntry>()),
-            (SectorId)61,
+            SectorId.Rift1,
             () => ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftChoice, 0, 5)),
             ServerEventBannerView.RiftHeader(RiftChoice, 0)),
         new(
             "rift-conto",
             new(Array.Empty<ServerEventEntry>()),
-            (SectorId)61,
+            SectorId.Rift1,
             () => ServerEventBannerView.Plain(ServerEventBannerView.RiftLines(RiftCountdown, 15, 5)),
             ServerEventBannerView.RiftHeader(RiftCountdown, 15)
         ),
