@@ -332,7 +332,7 @@ public partial class GoogleLoginCodeCheck : SceneTree
     private void StepLateRequestIgnored()
     {
         CheckIdle("Accesso con Google annullato.");
-        // A BrowserPending that arrives after a cancel must not reopen the code field.
+        // A ConfirmationRequired that arrives after a cancel must not reopen the code field.
         Result(GoogleLoginOutcome.ConfirmationRequired);
         Check(Client.GoogleStage == GoogleLoginStage.Idle, "richiesta del codice dopo l'annullamento non ignorata");
     }

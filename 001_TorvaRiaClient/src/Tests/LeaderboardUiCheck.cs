@@ -44,8 +44,8 @@ public partial class LeaderboardUiCheck : SceneTree
             // Only the own row is named "Luigi". A row that would cycle onto "Luigi" is renamed,
             // so the name matches exactly one row. With own 9, index 3 becomes "Pilota_4".
             var name = i + 1 == own ? "Luigi" : names[i % names.Length] == "Luigi" ? "Pilota_4" : names[i % names.Length];
-            // Faction scope puts every row in Teladi. Otherwise factions cycle ArmsDealer, Teladi,
-            // Pirat. Score is 1,250,000 divided by position. Rank byte is 21 minus index, floored
+            // Faction scope puts every row in FactionId.Two. Otherwise factions cycle One, Two,
+            // Three. Score is 1,250,000 divided by position. Rank byte is 21 minus index, floored
             // at 1, so row 1 gets 21 and row 20 gets 2.
             entries[i] = new(i + 1, scope == LeaderboardScope.Faction ? FactionId.Two : factions[i % 3],
                 1_250_000L / (i + 1), (byte)Math.Max(1, 21 - i), name);

@@ -57,7 +57,7 @@ public partial class LoginFlowCheck : SceneTree
             Set(nameof(NetworkClient.CurrentAuthenticationState), ClientAuthenticationState.Authenticated);
             if (_frames == 4)
             {
-                // Carries a faction id but status Unset, so the first-login choice must still be
+                // Carries a faction id but status Unchosen, so the first-login choice must still be
                 // shown.
                 SetFaction(new AccountFactionStatePacket(FactionId.One, default, FactionChoiceStatus.Unchosen));
                 return false;

@@ -70,7 +70,7 @@ namespace TorvaRia.Client.Tests
                         foreach (var npc in client.Npcs.Values)
                         {
                             if (!npc.TryGetState(out var state) || state.State != NpcLifecycleState.Active) continue;
-                            // In death mode only GalacticSoldier targets are accepted.
+                            // In death mode only Aggressive targets are accepted.
                             if (_deathMode && state.Type != NpcType.Aggressive) continue;
                                 if (npc.SnapshotBuffer.TryGetLatest(out var position) && System.Numerics.Vector3.Distance(player.Position, position.Position) < 110f) { target = npc.NpcEntityId; break; }
                         }
@@ -119,7 +119,7 @@ namespace TorvaRia.Client.Tests
                         Check(!client.HasPendingMissileLaunch && client.MissileResultVersion == _previousVersion && (uint)RequestedField.GetValue(_screen) == 0,"scene did not clear lost target or launched at it");
                         GD.Print("PASS G4 Godot scene: toggle, Fire, automatic launch, cooldown, Stop and lost target"); Quit(0); return true;
                     case Phase.Death:
-                        // Keeps waiting while the NPC is absent, not yet Dying, or a launch is
+                        // Keeps waiting while the NPC is absent, not yet Wreck, or a launch is
                         // still pending; only the overall timeout ends this wait.
                         if (!client.Npcs.TryGetValue(_npcId, out var dyingNpc) || !dyingNpc.TryGetState(out var dead) || dead.State != NpcLifecycleState.Wreck || client.HasPendingMissileLaunch) return false;
                         // One or two missiles may have been accepted before the NPC started dying;

@@ -79,7 +79,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                     _phase = Phase.Faction;
                     break;
                 case Phase.Faction:
-                    // Until the account faction is known, or after choosing Republic, this phase
+                    // Until the account faction is known, or after choosing FactionId.One, this phase
                     // repeats on the next frame.
                     if (!client.TryGetAccountFaction(out var account)) break;
                     if (account.Faction == FactionId.None)
@@ -286,7 +286,7 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
                             "actual gate travel accepted");
                         Check(Time.GetTicksMsec() - _chargeStarted >= 1900, "charge completed before transport");
                     }
-                    // A wreck attacker waits until its own ship is reported Destroyed.
+                    // A wreck attacker waits until its own ship is reported Wreck.
                     if (_scenario == "wreck" && _attacker
                         && (!client.TryGetShipLifecycle(client.PlayerEntityId, out var ship)
                             || ship.State != ShipLifecycleState.Wreck)) break;

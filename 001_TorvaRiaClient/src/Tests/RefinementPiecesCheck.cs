@@ -292,7 +292,7 @@ public partial class RefinementPiecesCheck : SceneTree
 
         // Mandata in volo: si attende il server.
         view.Refresh(Cargo, available: true, pending: true, lastResult: null, state: state, nowSeconds: 190d);
-        // While requestSent is true, the outcome label shows the waiting text.
+        // While pending is true, the outcome label shows the waiting text.
         Expect(Text("RefinementPieces", "LoadOutcome") == "Caricamento in attesa del server...", "attesa");
 
         // Di nuovo fermi.

@@ -745,7 +745,7 @@ public partial class RiftVisualCheck : SceneTree
             // On mobile the map shifts right by 48 px, and the banner below gets the same shift.
             var map = new Rect2(margin + padding + (_mobile ? 48f : 0f), Size.Y - mapHeight - margin - padding, inner, mapHeight);
             Vector2 OnMap(System.Numerics.Vector2 world) => SectorMinimapProjection.WorldToMap(new Vector2(world.X, world.Y), map, 7.5f);
-            // The faction here is always Aurora, so other factions' views are not drawn.
+            // The faction here is always FactionId.One, so other factions' views are not drawn.
             var markers = RiftGateVisuals.Markers(_sector, _rift, FactionId.One);
             SectorMinimapView.Draw(this, map, _sector, _player, false, RiftGateVisuals.SectorLabel(_sector, _rift));
             RiftGateVisuals.DrawMinimap(this, map, markers);

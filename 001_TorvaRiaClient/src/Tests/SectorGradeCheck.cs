@@ -99,7 +99,7 @@ public partial class SectorGradeCheck : SceneTree
             {
                 // Target folders: "1-2" is the graded map, "2-2" is plain, and "2-1" is ungraded
                 // but its art is already passed through GradeSpec.Apply. Capture below reads them
-                // as OverTarHex, GreatGalacticDesert and CylonControl.
+                // as SectorId.S1_2, S2_2 and S2_1.
                 string layerDir = Path.Combine(sharedRoot, "Maps", maps, "Layer 1");
                 Directory.CreateDirectory(layerDir);
                 using Image image = Image.CreateEmpty(64, 40, false, Image.Format.Rgb8);

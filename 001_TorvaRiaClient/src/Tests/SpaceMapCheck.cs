@@ -196,7 +196,7 @@ public partial class SpaceMapCheck : SceneTree
     }
 
     /// <summary>
-    /// La Zona del Rift su ogni base che l'ha, cioè su quelle di Tase e non sulle
+    /// La Zona del Rift su ogni base che l'ha, cioè su quelle della fazione Uno e non sulle
     /// altre: un segno falso le indicherebbe entrate che i suoi giocatori non hanno.
     /// </summary>
     private void CheckRiftSigns(SpaceMapCanvas canvas, string label)

@@ -140,7 +140,7 @@ public partial class SpaceballGoalCheck : SceneTree
         WorldLighting.Apply(environment);
         _world.AddChild(new WorldEnvironment { Environment = environment });
 
-        // Stesse luci e sfondo del Jump Gate in Hyperspace, per il confronto affiancato.
+        // Stesse luci e sfondo del Jump Gate in 4-4, per il confronto affiancato.
         var parallax = new SectorParallaxBackground();
         _world.AddChild(parallax);
         parallax.LoadSectorTheme(SectorId.Central);

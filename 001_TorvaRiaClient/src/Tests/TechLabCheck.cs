@@ -217,7 +217,7 @@ public partial class TechLabCheck : SceneTree
             var networkClient = Root.GetNode<NetworkService>("/root/NetworkService").Client;
             // If the result is null when the wait ends, the result for this step is set again and
             // the wait restarts. Step 2 gets an accepted result at level 13, and step 3 gets a
-            // MaterialMissing rejection. The checks below only run once a result is present.
+            // InsufficientMaterials rejection. The checks below only run once a result is present.
             if ((_step is 2 or 3) && Time.GetTicksMsec() >= _waitUntil)
             {
                 if (networkClient.LastUpgradeResult is null)

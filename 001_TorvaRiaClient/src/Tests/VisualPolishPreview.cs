@@ -614,7 +614,7 @@ public partial class VisualPolishPreview : SceneTree
     /// <summary>Le altre navi che saltano: la partenza lascia un lampo dov'erano un attimo prima.</summary>
     private void BuildPortals()
     {
-        // A default definition has Id 0. It stays that way when no gate leaves Cruciata.
+        // A default definition has Id 0. It stays that way when no gate leaves 1-1.
         GateDefinition gate = new();
         foreach (GateDefinition definition in GateCatalog.All)
             if (definition.FromSector == SectorId.S1_1) { gate = definition; break; }
