@@ -5,15 +5,15 @@ using System.Linq;
 using Godot;
 using System.Reflection;
 using System.Text.Json;
-using D = System.Collections.Generic.Dictionary<string, string>;
-using FS = TorvaRia.Shared.Packets;
-using R = TorvaRia.Client.Networking.NetworkClient;
-using S = TorvaRia.Client.Networking.NetworkService;
-using U = TorvaRia.Client.UI;
+using Options = System.Collections.Generic.Dictionary<string, string>;
+using Packets = TorvaRia.Shared.Packets;
+using NetworkClient = TorvaRia.Client.Networking.NetworkClient;
+using NetworkService = TorvaRia.Client.Networking.NetworkService;
+using UI = TorvaRia.Client.UI;
 
 namespace TorvaRia.Client.Tests;
 
-using UI = TorvaRia.Client.UI.PostLoginScreen;
+using PostLoginScreen = TorvaRia.Client.UI.PostLoginScreen;
 
 public partial class MissileBudgetCheck : Node
 {
@@ -22,11 +22,11 @@ public partial class MissileBudgetCheck : Node
 
 	private Phase _phase = Phase.Connect;
 	private ulong _started, _phaseStarted, _cycleStarted;
-	private R _client = null!;
-	private UI _screen = null!;
-	private U.MissileVisualEffects _effects = null!;
+	private NetworkClient _client = null!;
+	private PostLoginScreen _screen = null!;
+	private UI.MissileVisualEffects _effects = null!;
 	private IReadOnlyList<AudioStreamPlayer> _voices = null!;
-	private readonly List<U.LaserVolley> _lasers = new();
+	private readonly List<UI.LaserVolley> _lasers = new();
 	private readonly List<double> _frameMs = new(), _deltaMs = new();
 	private ulong _lastFrameUsec;
 	private double _budgetDurationSeconds;
@@ -41,7 +41,7 @@ public partial class MissileBudgetCheck : Node
 	private uint _npc, _actualMissile;
 	private bool _impact, _capturePending, _budgetCaptured;
 	private Exception? _captureError;
-	private readonly D _options = new();
+	private readonly Options _options = new();
 	private string _output = null!, _input = null!;
 	private AudioEffectRecord? _recording;
 	private int _recordEffectIndex = -1, _reviewCue;
@@ -76,7 +76,7 @@ public partial class MissileBudgetCheck : Node
 		_output = Option("output");
 		DirAccess.MakeDirRecursiveAbsolute(_output);
 		_initialAmmo = int.Parse(Option("initial"));
-		_client = GetNode<S>("/root/NetworkService").Client;
+		_client = GetNode<NetworkService>("/root/NetworkService").Client;
 		// Any spawn overwrites _actualMissile. Impact is then matched only against that id.
 		_client.MissileSpawnReceived += packet => { _actualMissile = packet.MissileEntityId; Capture("manual-flight"); };
 		_client.MissileImpactReceived += packet =>
@@ -100,7 +100,7 @@ public partial class MissileBudgetCheck : Node
 			{
 				case Phase.Connect:
 					// Reconnect is called on every frame until the client reports a connection.
-					GetNode<S>("/root/NetworkService").Reconnect();
+					GetNode<NetworkService>("/root/NetworkService").Reconnect();
 					if (!_client.IsConnected) break;
 					Check(_client.SendLoginRequest(Option("account"), Option("password")), "login");
 					Next(Phase.Login);
@@ -112,23 +112,23 @@ public partial class MissileBudgetCheck : Node
 					if (!_client.TryGetAccountFaction(out var faction)) break;
 					// While the faction is None, the choose request is sent on every frame. Any
 					// faction other than One fails the enter-world check.
-					if (faction.Faction is FS.FactionId.None)
-						Check(_client.SendChooseFactionRequest(FS.FactionId.One), "faction");
+					if (faction.Faction is Packets.FactionId.None)
+						Check(_client.SendChooseFactionRequest(Packets.FactionId.One), "faction");
 					else
 					{
-						Check(faction.Faction is FS.FactionId.One && _client.SendEnterWorldRequest(), "enter world");
+						Check(faction.Faction is Packets.FactionId.One && _client.SendEnterWorldRequest(), "enter world");
 						Next(Phase.World);
 					}
 					break;
 				case Phase.World:
 					if (!_client.IsInWorld || !_client.TryGetMissileAmmoState(out var initial)) break;
 					Check(initial.Ammunition == _initialAmmo, "initial ammunition");
-					_screen = GD.Load<PackedScene>("res://Scenes/UI/PostLoginScreen.tscn").Instantiate<UI>();
+					_screen = GD.Load<PackedScene>("res://Scenes/UI/PostLoginScreen.tscn").Instantiate<PostLoginScreen>();
 					// Settings are written to the output folder.
 					_screen.SettingsFilePath = _output + "/settings.cfg";
 					GetTree().Root.AddChild(_screen);
-					_effects = Field<U.MissileVisualEffects>("_missileEffects");
-					_voices = U.GameAudio.Instance.EffectPlayers;
+					_effects = Field<UI.MissileVisualEffects>("_missileEffects");
+					_voices = UI.GameAudio.Instance.EffectPlayers;
 					// Later checks assume exactly twelve pooled voices.
 					Check(_voices.Count == 12, "pooled effect voices");
 					if (_options.GetValueOrDefault("record") == "1")
@@ -151,32 +151,32 @@ public partial class MissileBudgetCheck : Node
 					CheckWheelZoom();
 					CheckInfoPanels();
 					Check(_client.TryGetLaserAmmunitionState(out var initialLaser)
-						&& initialLaser.Type is FS.LaserAmmunitionType.X1, "initial laser selection from server");
-					Check(AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1))
-						&& AmmoSlot(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1))
+						&& initialLaser.Type is Packets.LaserAmmunitionType.X1, "initial laser selection from server");
+					Check(AmmoActive(UI.HudAmmo.Kind(Packets.LaserAmmunitionType.X1))
+						&& AmmoSlot(UI.HudAmmo.Kind(Packets.LaserAmmunitionType.X1))
 							.GetNode<Label>("Count").Text.Length > 0,
 						"authoritative laser stock shown in ammo bar");
 					// The server must confirm X2 before X1 is restored. This exercises both a
 					// UI-driven and a request-driven selection change.
-					Click(AmmoSlot(U.HudAmmo.Kind(FS.LaserAmmunitionType.X2)));
+					Click(AmmoSlot(UI.HudAmmo.Kind(Packets.LaserAmmunitionType.X2)));
 					Next(Phase.LaserSelected);
 					break;
 				case Phase.LaserSelected:
 					if (!_client.TryGetLaserAmmunitionState(out var temporaryLaser)
-						|| temporaryLaser.Type is not FS.LaserAmmunitionType.X2
-						|| !AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X2))) break;
-					Check(_client.SendLaserAmmunitionSelectRequest(FS.LaserAmmunitionType.X1),
+						|| temporaryLaser.Type is not Packets.LaserAmmunitionType.X2
+						|| !AmmoActive(UI.HudAmmo.Kind(Packets.LaserAmmunitionType.X2))) break;
+					Check(_client.SendLaserAmmunitionSelectRequest(Packets.LaserAmmunitionType.X1),
 						"restore x1 laser selection");
 					Next(Phase.LaserRestored);
 					break;
 				case Phase.LaserRestored:
 					if (!_client.TryGetLaserAmmunitionState(out var restoredLaser)
-						|| restoredLaser.Type is not FS.LaserAmmunitionType.X1
-						|| !AmmoActive(U.HudAmmo.Kind(FS.LaserAmmunitionType.X1))) break;
+						|| restoredLaser.Type is not Packets.LaserAmmunitionType.X1
+						|| !AmmoActive(UI.HudAmmo.Kind(Packets.LaserAmmunitionType.X1))) break;
 					for (int index = 0; index < 4; ++index)
 					{
 						// The casts 0 to 3 select the first four laser profiles.
-						var laser = new U.LaserVolley((U.LaserAmmoProfile)index, 4, false);
+						var laser = new UI.LaserVolley((UI.LaserAmmoProfile)index, 4, false);
 						Field<Node3D>("_worldRoot").AddChild(laser);
 						_lasers.Add(laser);
 					}
@@ -227,15 +227,15 @@ public partial class MissileBudgetCheck : Node
 							// Synthetic ids count down from uint.MaxValue (MaxValue-1 to
 							// MaxValue-4). The z offset index*2-5 places the four missiles at -3,
 							// -1, 1 and 3.
-							Call("OnMissileSpawn", new FS.MissileSpawnPacket(uint.MaxValue - index,
-								_client.PlayerEntityId, FS.MissileTargetKind.Npc, _client.PlayerEntityId,
+							Call("OnMissileSpawn", new Packets.MissileSpawnPacket(uint.MaxValue - index,
+								_client.PlayerEntityId, Packets.MissileTargetKind.Npc, _client.PlayerEntityId,
 								_client.CurrentSectorId, center + new System.Numerics.Vector3(-10, 0, (int)(index * 2 - 5)),
 								_client.LastReceivedServerTick, TorvaRia.Shared.Data.MissileType.Rocket, 1));
 						}
 						Check(_effects.EffectCount == 4, "four missile effects created");
 						// With four effects already live, a fifth spawn must leave the count at 4.
-						Call("OnMissileSpawn", new FS.MissileSpawnPacket(uint.MaxValue - 5,
-							_client.PlayerEntityId, FS.MissileTargetKind.Npc, _client.PlayerEntityId,
+						Call("OnMissileSpawn", new Packets.MissileSpawnPacket(uint.MaxValue - 5,
+							_client.PlayerEntityId, Packets.MissileTargetKind.Npc, _client.PlayerEntityId,
 							_client.CurrentSectorId, center, _client.LastReceivedServerTick,
 							TorvaRia.Shared.Data.MissileType.Rocket, 1));
 						Check(_effects.EffectCount == 4, "fifth missile rejected");
@@ -249,7 +249,7 @@ public partial class MissileBudgetCheck : Node
 						Check((int)Call("AvailableMissileEffectSlots") == 4, "four shared slots available again");
 						// There are twenty keys for a pool of twelve voices, so exactly twelve may
 						// end up playing.
-						foreach (var key in SaturationKeys) U.GameAudio.Instance.Play(key);
+						foreach (var key in SaturationKeys) UI.GameAudio.Instance.Play(key);
 						Check(_voices.Count(v => v.Playing) == 12, "audio saturation capped at the pool");
 						_cycleStarted = now;
 						_cycles++;
@@ -289,7 +289,7 @@ public partial class MissileBudgetCheck : Node
 					// _reviewCue is incremented after indexing. Cue i plays at i*800 ms: 0, 800,
 					// 1600, 2400 and 3200. The last cue plays all four sounds together.
 					if (_reviewCue < cues.Length && now - _phaseStarted >= (ulong)(_reviewCue * 800L))
-						foreach (string cue in cues[_reviewCue++]) U.GameAudio.Instance.Play(cue);
+						foreach (string cue in cues[_reviewCue++]) UI.GameAudio.Instance.Play(cue);
 					// Saving at 4800 ms leaves 1.6 s after the combined cue.
 					if (now - _phaseStarted >= 4800)
 					{
@@ -336,7 +336,7 @@ public partial class MissileBudgetCheck : Node
 					// Every condition must hold in the same frame. These are: server acceptance, a
 					// spawn received, ammunition changed, and the UI having consumed the latest
 					// missile result.
-					if (_client.LastMissileLaunchResult is { Status: FS.MissileLaunchStatus.Accepted } result
+					if (_client.LastMissileLaunchResult is { Status: Packets.MissileLaunchStatus.Accepted } result
 						&& _actualMissile != 0
 						&& _client.TryGetMissileAmmoState(out var afterLaunch)
 						&& afterLaunch.Ammunition != _initialAmmo
@@ -429,16 +429,16 @@ public partial class MissileBudgetCheck : Node
 
 	private void CheckStarterShipHud()
 	{
-		Check(_client.TryGetLocalShipState(out var ship) && ship.ShipType is FS.ShipType.Dart,
+		Check(_client.TryGetLocalShipState(out var ship) && ship.ShipType is Packets.ShipType.Dart,
 			"new account must receive authoritative Dart state");
 		Check(Field<Mesh>("_dartMesh") != null, "low-poly Dart mesh must load from the imported scene");
 		var local = Field<MeshInstance3D>("_localPlayerMesh");
 		Check(local.Visible && local.Mesh == Field<Mesh>("_dartMesh")
-			&& local.Scale.IsEqualApprox(Vector3.One * U.ShipVisualScale.Player(FS.ShipType.Dart)),
+			&& local.Scale.IsEqualApprox(Vector3.One * UI.ShipVisualScale.Player(Packets.ShipType.Dart)),
 			"local Dart uses the imported mesh and current visual scale");
 		Check(_client.TryGetShipDurability(_client.PlayerEntityId, out var durability)
 			&& durability.Hull > 0 && Field<HBoxContainer>("_hudTopBar").IsVisibleInTree()
-			&& Field<U.AmmoBarView>("_ammoBar").IsVisibleInTree()
+			&& Field<UI.AmmoBarView>("_ammoBar").IsVisibleInTree()
 			&& Field<PanelContainer>("_actionDock").IsVisibleInTree(),
 			"authoritative starter hull and gameplay controls visible");
 	}
@@ -538,8 +538,8 @@ public partial class MissileBudgetCheck : Node
 		{
 			// Only active pirate NPCs with a snapshot are candidates. Ties keep the first one
 			// found, and 0 means none was found.
-			if (!state.TryGetState(out var npc) || npc.State != FS.NpcLifecycleState.Active
-				|| npc.Type != FS.NpcType.Aggressive
+			if (!state.TryGetState(out var npc) || npc.State != Packets.NpcLifecycleState.Active
+				|| npc.Type != Packets.NpcType.Aggressive
 				|| !state.SnapshotBuffer.TryGetLatest(out var snapshot)) continue;
 			float distance = System.Numerics.Vector3.Distance(snapshot.Position, _client.LocalPlayerSpatialState.Position);
 			if (distance >= nearest) continue;
@@ -622,7 +622,7 @@ public partial class MissileBudgetCheck : Node
 	/// MissingFieldException.
 	/// </summary>
 	private static FieldInfo SceneField(string name) =>
-		typeof(UI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)
+		typeof(PostLoginScreen).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)
 		?? throw new MissingFieldException(name);
 
 	/// <summary>
@@ -632,7 +632,7 @@ public partial class MissileBudgetCheck : Node
 
 	private Button AmmoSlot(string kind)
 	{
-		U.AmmoBarView ammo = Field<U.AmmoBarView>("_ammoBar");
+		UI.AmmoBarView ammo = Field<UI.AmmoBarView>("_ammoBar");
 		int index = ammo.Slots.ToList().IndexOf(kind);
 		Check(index >= 0, kind + " missing from the ammo bar");
 		// Slot nodes are named from 1 in the order of Slots. For example, index 0 becomes
@@ -645,7 +645,7 @@ public partial class MissileBudgetCheck : Node
 	private void SetField(string name, object? value) => SceneField(name).SetValue(_screen, value);
 
 	private object? Call(string name, params object?[] args) =>
-		typeof(UI).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_screen, args);
+		typeof(PostLoginScreen).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_screen, args);
 
 	private static void Check(bool condition, string message)
 	{
