@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using TorvaRia.Client.Networking;
 using TorvaRia.Client.UI;
+using TorvaRia.Shared;
 using TorvaRia.Shared.Data;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
@@ -64,7 +65,7 @@ public partial class ConnectionFlowCheck : SceneTree
         _steps.Add(() => ExpectReject("Il server è pieno. Riprova fra qualche minuto.", false, null));
         _steps.Add(() => Reject(ConnectionRejectReason.ServerUnavailable, serverOffset: 0));
         _steps.Add(() => ExpectReject("Il server non accetta nuovi accessi in questo momento. Riprova più tardi.", false, null));
-        _steps.Add(() => Check(LoginScreen.RejectText(ConnectionRejectReason.None, 0, 111) == "Connessione rifiutata dal server.", "testo generico"));
+        _steps.Add(() => Check(LoginScreen.RejectText(ConnectionRejectReason.None, 0, ProtocolConstants.CurrentProtocolVersion) == "Connessione rifiutata dal server.", "testo generico"));
         _steps.Add(StepClosedBetweenAttempts);
         _steps.Add(StepRetryReconnects);
         _steps.Add(StepGoogleInterrupted);
@@ -202,14 +203,14 @@ public partial class ConnectionFlowCheck : SceneTree
         Check(Client.IsRunning && Client.CurrentState == ClientConnectionState.Connecting, "Login non avvia la connessione");
         typeof(NetworkClient).GetMethod("OnTransportConnected", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(Client, new object[] { _peer, "Finto" });
-        Check(_peer.Sent.Count == 1 && _peer.Sent[0][0] == 1, "ConnectRequest non mandata");
-        Receive(ConnectResponseSerializer.Serialize(new ConnectResponsePacket(true, 111, ConnectionRejectReason.None)));
+        Check(_peer.Sent.Count == 1 && _peer.Sent[0][0] == (byte)PacketType.ConnectRequest, "ConnectRequest non mandata");
+        Receive(ConnectResponseSerializer.Serialize(new ConnectResponsePacket(true, ProtocolConstants.CurrentProtocolVersion, ConnectionRejectReason.None)));
         Check(Client.IsConnected, "handshake non completato");
     }
 
     private void StepLoginSentAfterHandshake()
     {
-        Check(_peer.Sent.Exists(data => data[0] == 5), "LoginRequest non mandata dopo l'handshake");
+        Check(_peer.Sent.Exists(data => data[0] == (byte)PacketType.LoginRequest), "LoginRequest non mandata dopo l'handshake");
         Client.Disconnect();
     }
 
@@ -224,7 +225,7 @@ public partial class ConnectionFlowCheck : SceneTree
         FakeConnected(ClientConnectionState.Handshaking);
         // Example with client protocol 111: offset 1 gives 112 (the game is older), -1 gives 110
         // (the server is older), and null sends 0, a rejection without the server's protocol.
-        var serverVersion = serverOffset.HasValue ? (ushort)(111 + serverOffset.Value) : (ushort)0;
+        var serverVersion = serverOffset.HasValue ? (ushort)(ProtocolConstants.CurrentProtocolVersion + serverOffset.Value) : (ushort)0;
         Receive(ConnectResponseSerializer.Serialize(new ConnectResponsePacket(false, serverVersion, reason)));
         Check(Client.CurrentState == ClientConnectionState.Rejected && Client.LastConnectionRejectReason == reason
             && Client.LastServerProtocolVersion == serverVersion, "rifiuto non conservato");
@@ -251,7 +252,7 @@ public partial class ConnectionFlowCheck : SceneTree
 
     private void UseSite()
     {
-        BuildInfo.TextOverrideForProbes = $"{{\"version\":\"0.1.0\",\"protocolVersion\":{111},\"siteUrl\":\"{Site}\"}}";
+        BuildInfo.TextOverrideForProbes = $"{{\"version\":\"0.1.0\",\"protocolVersion\":{ProtocolConstants.CurrentProtocolVersion},\"siteUrl\":\"{Site}\"}}";
         BuildInfo.ResetForProbes();
         // Site must equal its own AbsoluteUri form, or this comparison fails even when siteUrl was
         // read.

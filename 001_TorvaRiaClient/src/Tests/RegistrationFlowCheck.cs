@@ -182,7 +182,7 @@ public partial class RegistrationFlowCheck : SceneTree
                 SelectDate(29, 2, 2004);
                 Form<CheckBox>("Terms").ButtonPressed = true;
                 Form<Button>("CreateButton").EmitSignal(BaseButton.SignalName.Pressed);
-                Check(_submitted is not null && _peer.Sent.Count == 1 && _peer.Sent[0][0] == 134,
+                Check(_submitted is not null && _peer.Sent.Count == 1 && _peer.Sent[0][0] == (byte)PacketType.RegisterRequest,
                     "registrazione buona non inviata");
                 Check(Client.CurrentAuthenticationState == ClientAuthenticationState.Authenticating,
                     "registrazione non in attesa");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using TorvaRia.Client.Networking;
 using TorvaRia.Client.UI;
+using TorvaRia.Shared;
 using TorvaRia.Shared.Packets;
 using TorvaRia.Shared.Serialization;
 using Godot;
@@ -112,7 +113,7 @@ public partial class RegistrationInviteCheck : SceneTree
         // Size 0 has no override, so there is no site URL. Size 1 supplies one. The resend-link
         // check depends on this split.
         BuildInfo.TextOverrideForProbes = _size == 0 ? null :
-            "{\"version\":\"0.1.0\",\"protocolVersion\":" + 111 + ",\"siteUrl\":\"" + Site + "\"}";
+            "{\"version\":\"0.1.0\",\"protocolVersion\":" + ProtocolConstants.CurrentProtocolVersion + ",\"siteUrl\":\"" + Site + "\"}";
         BuildInfo.ResetForProbes();
         // The previous login screen is freed before the new one is added. The guard skips a scene
         // that was already freed.
