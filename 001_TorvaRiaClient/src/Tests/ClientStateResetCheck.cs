@@ -85,7 +85,7 @@ public partial class ClientStateResetCheck : SceneTree
                 client.Rift.MarkActionSent(riftOne,RiftAction.ExitSave,1,0,1);
                 // Resending the unacknowledged ExitSave reuses number 10, while a different action
                 // takes 11; the ExitSave stays pending for the reset to clear.
-                Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var retryOne)&&retryOne==10&&client.Rift.TryGetNextActionNumber(RiftAction.Continue,1,5_000,out var coreOne)&&coreOne==11,"Rift action resend number");
+                Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var retryOne)&&retryOne==10&&client.Rift.TryGetNextActionNumber(RiftAction.Continue,1,5_000,out var continueOne)&&continueOne==11,"Rift action resend number");
                 client.Premium.Apply(new PremiumStatePacket(4_000_000_000L,true,TorvaRia.Shared.Data.PremiumCatalog.DailyAetherium,3600));
                 Check(client.Premium.TryGet(out _),"Premium seed");
                 Property(client,"GoogleStage",GoogleLoginStage.WaitingCode);Property(client,"GoogleCodeAttempts",3);
