@@ -34,7 +34,7 @@ public partial class ClientStateResetCheck : SceneTree
         {
             for(int iteration=0;iteration<20;iteration++)
             {
-                Property(client,"CurrentAuthenticationState",ClientAuthenticationState.Authenticated);Property(client,"AuthenticatedAccountId",123L);Property(client,"CurrentWorldState",ClientWorldState.InWorld);Property(client,"PlayerEntityId",42U);Property(client,"CurrentSectorId",(SectorId)11);Property(client,"HasReceivedWorldSnapshot",true);Property(client,"LastReceivedServerTick",500UL);
+                Property(client,"CurrentAuthenticationState",ClientAuthenticationState.Authenticated);Property(client,"AuthenticatedAccountId",123L);Property(client,"CurrentWorldState",ClientWorldState.InWorld);Property(client,"PlayerEntityId",42U);Property(client,"CurrentSectorId",SectorId.S1_1);Property(client,"HasReceivedWorldSnapshot",true);Property(client,"LastReceivedServerTick",500UL);
                 // TryAdd(99) must succeed on every pass, which also shows the previous disconnect
                 // emptied RemotePlayers.
                 Check(client.RemotePlayers.TryAdd(99U),"Remote seed");
@@ -83,9 +83,9 @@ public partial class ClientStateResetCheck : SceneTree
                 client.Rift.MarkSpinSent(43,1);
                 Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var riftOne)&&riftOne==10,"Rift action number");
                 client.Rift.MarkActionSent(riftOne,RiftAction.ExitSave,1,0,1);
-                // Resending the unacknowledged Abandon reuses number 10, while a different action
-                // takes 11; the Abandon stays pending for the reset to clear.
-                Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var retryOne)&&retryOne==10&&client.Rift.TryGetNextActionNumber(RiftAction.Continue,1,5_000,out var coreOne)&&coreOne==11,"Rift action resend number");
+                // Resending the unacknowledged ExitSave reuses number 10, while a different action
+                // takes 11; the ExitSave stays pending for the reset to clear.
+                Check(client.Rift.TryGetNextActionNumber(RiftAction.ExitSave,1,0,out var retryOne)&&retryOne==10&&client.Rift.TryGetNextActionNumber(RiftAction.Continue,1,5_000,out var continueOne)&&continueOne==11,"Rift action resend number");
                 client.Premium.Apply(new PremiumStatePacket(4_000_000_000L,true,TorvaRia.Shared.Data.PremiumCatalog.DailyAetherium,3600));
                 Check(client.Premium.TryGet(out _),"Premium seed");
                 Property(client,"GoogleStage",GoogleLoginStage.WaitingCode);Property(client,"GoogleCodeAttempts",3);

@@ -57,7 +57,7 @@ public partial class LoginFlowCheck : SceneTree
             Set(nameof(NetworkClient.CurrentAuthenticationState), ClientAuthenticationState.Authenticated);
             if (_frames == 4)
             {
-                // Carries a faction id but status Unset, so the first-login choice must still be
+                // Carries a faction id but status Unchosen, so the first-login choice must still be
                 // shown.
                 SetFaction(new AccountFactionStatePacket(FactionId.One, default, FactionChoiceStatus.Unchosen));
                 return false;
@@ -111,7 +111,7 @@ public partial class LoginFlowCheck : SceneTree
                 _requested = FactionId.Two;
                 // Stands in for the server accepting the choice, with a sector assigned, so the
                 // world can load.
-                SetFaction(new AccountFactionStatePacket(_requested, (SectorId)21, FactionChoiceStatus.Chosen));
+                SetFaction(new AccountFactionStatePacket(_requested, SectorId.S2_1, FactionChoiceStatus.Chosen));
                 return false;
             }
 
