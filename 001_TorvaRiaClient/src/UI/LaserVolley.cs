@@ -211,10 +211,10 @@ internal sealed partial class LaserVolley : Node3D
 			if (distance < .05f || beamProgress < 0 || beamProgress >= 1)
 			{ _cores[shot].Visible = _halos[shot].Visible = _trails[shot].Visible = _muzzles[shot].Visible = false; continue; }
 			travel /= distance;
-			float trailLength = Mathf.Min(3.5f, distance * TargetSpread);
+			float trailLength = Mathf.Min(3.5f, distance * .3f);
 			// Head runs at full speed; the tail lags a segment-length behind and holds at the target,
 			// so the bolt visibly stretches and retracts instead of scaling as a rigid unit.
-			float remaining = beamProgress * (distance + trailLength) + Stagger;
+			float remaining = beamProgress * (distance + trailLength) + .15f;
 			float head = Mathf.Min(remaining, distance);
 			float tail = Mathf.Clamp(remaining - trailLength, 0, distance);
 			var mid = origin + travel * (head + tail) * 0.5f;
@@ -222,7 +222,7 @@ internal sealed partial class LaserVolley : Node3D
 			var q = new Quaternion(Vector3.Up, travel);
 			// The width varies per beam from .85 to 1.15 of BeamWidth, then by the ±10% phase
 			// flare.
-			float width = BeamWidth * (.85f + TargetSpread * Hash(_shot, shot)) * phase;
+			float width = BeamWidth * (.85f + .3f * Hash(_shot, shot)) * phase;
 			if (_beamMaterial != null)
 			{
 				// Camera-facing sprites; the texture tiles along the beam length.
@@ -242,7 +242,7 @@ internal sealed partial class LaserVolley : Node3D
 			_muzzles[shot].Visible = beamProgress < MuzzleSpan;
 			// The flash shrinks from full size to 25% as beamProgress reaches MuzzleSpan, with a
 			// per-beam size factor of .8 to 1.2.
-			_muzzles[shot].Scale = Vector3.One * (1 - .75f * beamProgress / MuzzleSpan) * (.8f + BurstSpan * Hash(_shot + 7, shot));
+			_muzzles[shot].Scale = Vector3.One * (1 - .75f * beamProgress / MuzzleSpan) * (.8f + .4f * Hash(_shot + 7, shot));
 			// The impact fires once per beam per shot, on the frame the head reaches the aim
 			// point.
 			if (head >= distance && !_impacted[shot])
