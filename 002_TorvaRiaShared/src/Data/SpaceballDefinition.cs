@@ -1,4 +1,4 @@
-// shared/Game.Data.cs :: Data — SpaceballDefinition + GoalReward + WinReward
+// shared/SpaceballDefinition.cs :: Data — SpaceballDefinition + GoalReward + WinReward
 #nullable enable
 using System.Collections.Generic;
 using System.Linq;
