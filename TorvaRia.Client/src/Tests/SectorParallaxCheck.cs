@@ -334,7 +334,7 @@ public partial class SectorParallaxCheck : SceneTree
             // Un settore con luce propria applica e ritrova quella di partenza: il
             // documento viene modificato soltanto in memoria.
             var source = JsonNode.Parse(File.ReadAllText(
-                ProjectSettings.GlobalizePath("res://") + "../002_TorvaRiaShared/shared-data/backgrounds.json"))!.AsObject();
+                ProjectSettings.GlobalizePath("res://") + "../TorvaRia.Shared/shared-data/backgrounds.json"))!.AsObject();
             // The null-forgiving lookups throw if the "1-2" entry is missing. The light checks
             // below expect SectorId.S1_2 to read this entry.
             source["sectors"]!["1-2"]!["light"] = new JsonObject

@@ -70,7 +70,7 @@ public partial class SectorGradeCheck : SceneTree
 
             // A copy of backgrounds.json where one map keeps a grade, so the check covers the
             // behaviour of a graded map without depending on which real map has one.
-            string masterRoot = ProjectSettings.GlobalizePath("res://") + "../002_TorvaRiaShared/shared-data/";
+            string masterRoot = ProjectSettings.GlobalizePath("res://") + "../TorvaRia.Shared/shared-data/";
             JsonObject document = JsonNode.Parse(File.ReadAllText(masterRoot + "backgrounds.json"))!.AsObject();
             // Replaces the whole "1-2" backdrop object with only a grade. SectorId.S1_2 below must be
             // the map stored under this key.
