@@ -445,10 +445,10 @@ public partial class MissileNetworkLifecycleCheck : SceneTree
     {
         if (despawn.MissileEntityId != _missile) return;
         // The expected reason depends on the scenario: WorldChanged for gate, TargetLost for
-        // target-lost and otherwise. The scene effect must already be gone.
+        // target-lost and AttackerGone otherwise. The scene effect must already be gone.
         Check(despawn.Reason == (_scenario == "gate" ? MissileDespawnReason.WorldChanged
             : _targetDisconnect ? MissileDespawnReason.TargetLost
-            : MissileDespawnReason.TargetLost) && _effects!.EffectCount == 0,
+            : MissileDespawnReason.AttackerGone) && _effects!.EffectCount == 0,
             "authoritative despawn removed scene effect");
         _despawnSeen = true;
     }
