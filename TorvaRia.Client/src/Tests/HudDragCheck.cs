@@ -57,82 +57,91 @@ namespace TorvaRia.Client.Tests
         public override bool _Process(double delta)
         {
             if (_screen is null) return false;
-            // Stages 0–4 run at 960x540; stages 5 and 6 run on a fresh screen at 390x844.
-            int width = Sizes[_stage < 5 ? 0 : 1].X;
-            int height = Sizes[_stage < 5 ? 0 : 1].Y;
-            if (_frames == 0) DisplayServer.WindowSetSize(new Vector2I(width, height));
-            if (_frames < 6)
+            try
             {
-                _frames++;
-                return false;
+                // Stages 0–4 run at 960x540; stages 5 and 6 run on a fresh screen at 390x844.
+                int width = Sizes[_stage < 5 ? 0 : 1].X;
+                int height = Sizes[_stage < 5 ? 0 : 1].Y;
+                if (_frames == 0) DisplayServer.WindowSetSize(new Vector2I(width, height));
+                if (_frames < 6)
+                {
+                    _frames++;
+                    return false;
+                }
+                switch (_stage)
+                {
+                    case 0:
+                        DragPanels();
+                        _stage = 1;
+                        _frames = 0;
+                        break;
+                    case 1:
+                        if (_frames < 4) { _frames++; break; }
+                        CheckPanelsMoved();
+                        Capture("hud-after-drag.png");
+                        DragIcon();
+                        _stage = 2;
+                        _frames = 0;
+                        break;
+                    case 2:
+                        if (_frames < 4) { _frames++; break; }
+                        // Drag moved the pointer by the same offset as the icon. So if the icon
+                        // finished its move, its centre sits within 1px of the pointer.
+                        var gestureIcon = Find("ActionsIcon");
+                        CheckInside(gestureIcon.GetGlobalRect(), "ActionsIcon");
+                        Check(Root.GetMousePosition().DistanceTo(gestureIcon.GetGlobalRect().GetCenter()) <= 1f,
+                            "gesto sull'icona interrotto dal tween");
+                        Click(gestureIcon.GetGlobalRect().GetCenter());
+                        _stage = 3;
+                        _frames = 0;
+                        break;
+                    case 3:
+                        if (_frames < 4) { _frames++; break; }
+                        Check(Find("TacticalDeck").Visible, "tap su icona non ha aperto il dock");
+                        Capture("hud-gesture-open.png");
+                        var close = Find("ClosePanelButton");
+                        CheckInside(close.GetGlobalRect(), "ClosePanelButton");
+                        Click(close.GetGlobalRect().GetCenter());
+                        _stage = 4;
+                        _frames = 0;
+                        break;
+                    case 4:
+                        if (_frames < 4) { _frames++; break; }
+                        Check(!Find("TacticalDeck").Visible, "tap su chiudi non ha chiuso il dock");
+                        var chat = Find("CompactChat");
+                        CheckInside(chat.GetGlobalRect(), "CompactChat");
+                        Capture($"hud-chat-{width}.png");
+                        // A new screen is built for the narrow size instead of resizing the old one.
+                        _screen.QueueFree();
+                        _screen = NewScreen();
+                        _stage = 5;
+                        _frames = 0;
+                        break;
+                    case 5:
+                        if (_frames < 6) { _frames++; break; }
+                        var chatAfter = Find("CompactChat");
+                        // The signal is emitted directly, so no click position on the new layout has
+                        // to be worked out.
+                        chatAfter.EmitSignal(BaseButton.SignalName.Pressed);
+                        _stage = 6;
+                        _frames = 0;
+                        break;
+                    case 6:
+                        if (_frames < 10) { _frames++; break; }
+                        var opened = (Control)_screen.FindChild("ChatPanel")!;
+                        Check(opened.Visible, "chat interna non aperta");
+                        CheckInside(opened.GetGlobalRect(), "ChatPanel");
+                        Capture($"hud-chat-open-{width}.png");
+                        _screen.QueueFree();
+                        Quit();
+                        break;
+                }
             }
-            switch (_stage)
+            catch (Exception error)
             {
-                case 0:
-                    DragPanels();
-                    _stage = 1;
-                    _frames = 0;
-                    break;
-                case 1:
-                    if (_frames < 4) { _frames++; break; }
-                    CheckPanelsMoved();
-                    Capture("hud-after-drag.png");
-                    DragIcon();
-                    _stage = 2;
-                    _frames = 0;
-                    break;
-                case 2:
-                    if (_frames < 4) { _frames++; break; }
-                    // Drag moved the pointer by the same offset as the icon. So if the icon
-                    // finished its move, its centre sits within 1px of the pointer.
-                    var gestureIcon = Find("ActionsIcon");
-                    CheckInside(gestureIcon.GetGlobalRect(), "ActionsIcon");
-                    Check(Root.GetMousePosition().DistanceTo(gestureIcon.GetGlobalRect().GetCenter()) <= 1f,
-                        "gesto sull'icona interrotto dal tween");
-                    Click(gestureIcon.GetGlobalRect().GetCenter());
-                    _stage = 3;
-                    _frames = 0;
-                    break;
-                case 3:
-                    if (_frames < 4) { _frames++; break; }
-                    Check(Find("TacticalDeck").Visible, "tap su icona non ha aperto il dock");
-                    Capture("hud-gesture-open.png");
-                    var close = Find("ClosePanelButton");
-                    CheckInside(close.GetGlobalRect(), "ClosePanelButton");
-                    Click(close.GetGlobalRect().GetCenter());
-                    _stage = 4;
-                    _frames = 0;
-                    break;
-                case 4:
-                    if (_frames < 4) { _frames++; break; }
-                    Check(!Find("TacticalDeck").Visible, "tap su chiudi non ha chiuso il dock");
-                    var chat = Find("CompactChat");
-                    CheckInside(chat.GetGlobalRect(), "CompactChat");
-                    Capture($"hud-chat-{width}.png");
-                    // A new screen is built for the narrow size instead of resizing the old one.
-                    _screen.QueueFree();
-                    _screen = NewScreen();
-                    _stage = 5;
-                    _frames = 0;
-                    break;
-                case 5:
-                    if (_frames < 6) { _frames++; break; }
-                    var chatAfter = Find("CompactChat");
-                    // The signal is emitted directly, so no click position on the new layout has
-                    // to be worked out.
-                    chatAfter.EmitSignal(BaseButton.SignalName.Pressed);
-                    _stage = 6;
-                    _frames = 0;
-                    break;
-                case 6:
-                    if (_frames < 10) { _frames++; break; }
-                    var opened = (Control)_screen.FindChild("ChatPanel")!;
-                    Check(opened.Visible, "chat interna non aperta");
-                    CheckInside(opened.GetGlobalRect(), "ChatPanel");
-                    Capture($"hud-chat-open-{width}.png");
-                    _screen.QueueFree();
-                    Quit();
-                    break;
+                // Any failed Check or missing node ends the run with exit code 1.
+                GD.PrintErr("FAIL hud drag: " + error.Message);
+                Quit(1);
             }
             return false;
         }
