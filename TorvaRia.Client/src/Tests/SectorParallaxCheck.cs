@@ -682,6 +682,12 @@ public partial class SectorParallaxCheck : SceneTree
 
             return false;
         }
+        catch (Exception error)
+        {
+            Console.WriteLine("FAIL sector parallax render: " + error.Message);
+            Quit(1);
+            return true;
+        }
         finally
         {
             image?.Dispose();
